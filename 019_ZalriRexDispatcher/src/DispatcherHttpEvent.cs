@@ -1,0 +1,20 @@
+using System;
+using ZalriRex.ApplicationServer;
+using DataManager;
+using System.Timers;
+using ZalriRex.Client;
+using CRAppServerSettings;
+namespace ZalriRex.Dispatcher
+{
+    /// <summary>
+    /// Session event for dispatcher HTTP traffic; its event data is passed unchanged to the base
+    /// event.
+    /// </summary>
+    public class DispatcherHttpEvent : BaseSessionEvent
+    {
+        public DispatcherHttpEvent(params Object[] eventData) :
+            base(eventData)
+        {
+        }
+    }
+}

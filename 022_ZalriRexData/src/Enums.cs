@@ -1,0 +1,64 @@
+namespace ZalriRex.Data
+{
+    /// <summary>
+    /// These hex values just count up by one and are not bit flags, so they should not be combined.
+    /// </summary>
+    public enum MessageEventType
+    {
+        Enter = 0x0,
+        Leave = 0x1,
+        Say = 0x2,
+        Whisper = 0x3,
+        Activate = 0x4,
+        Wait = 0x5
+    }
+
+    public enum Reaction
+    {
+        None = 0x0,
+        Disconnect = 0x1,
+        Message = 0x2,
+        IVR = 0x3,
+        Rerout = 0x4
+    }
+
+    public enum RelationTypes
+    {
+        Undefined = 0,
+        InboundCallback = 1,
+        OutboundCallback = 2,
+        CallInContext = 3,
+        ActivityChange = 4,
+        ActivityConsultation = 5
+    }
+
+    public enum QueueType
+    {
+        Undefined = 0,
+        Standard = 1,
+        Personnel = 2
+    }
+
+    public enum QueueReason
+    {
+        Undefined = 0,
+        Queued = 1,
+        QueuePreprocessing = 2
+    }
+
+    /// <summary>
+    /// Values are set explicitly and skip 6 and 7, so a cast number names a defined member only for
+    /// the listed codes.
+    /// </summary>
+    public enum MappedReason
+    {
+        Undefined = 0,
+        Fax = 1,
+        Disturbed = 2,
+        NoAnswer = 3,
+        AnwseringMachine = 4,
+        Busy = 5,
+        NormalClearing = 8,
+        Congestion = 9
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Belnolia.Links.Mail
+{
+	/// <summary />
+	public interface IMailAddressCollection : IList<IMailAddress>
+	{
+	}
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Belnolia.Applications
+{
+    [Flags]
+    internal enum DebugFlags
+    {
+        SystemDataUpdates = 256
+    }
+}

@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+
+namespace Belnolia.Applications
+{
+    class SupInfoCache : SortedList<string, SupervisionInfo>
+    {
+        #region constructors
+
+        public SupInfoCache()
+        {
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,11 @@
+using Belnolia.Client;
+using Belnolia.Reporting;
+
+namespace LandaBex
+{
+    public interface IContactExtension
+    {
+        bool NewContact(ContactInfo cInfo);
+    }
+
+}
