@@ -1,5 +1,6 @@
 using System;
 using System.Security.Permissions;
+using ZalriRex.ApplicationServer.Diagnostics;
 
 namespace ZalriRex.ApplicationServer.Configuration
 {

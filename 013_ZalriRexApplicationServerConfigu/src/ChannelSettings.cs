@@ -3,7 +3,6 @@ using System.Net;
 using System.Xml;
 using System.Collections;
 using ZalriRex.ApplicationServer.Net;
-using ZalriRex.ApplicationServer.Data;
 using ZalriRex.ApplicationServer.Diagnostics;
 using ZalriRex.ApplicationServer.Diagnostics.PerformanceCounters;
 using ZalriRex.Tools.Diagnostics;

@@ -1,5 +1,6 @@
 using System;
 using System.Xml;
+using ZalriRex.ApplicationServer.Net;
 
 namespace ZalriRex.ApplicationServer.Configuration
 {

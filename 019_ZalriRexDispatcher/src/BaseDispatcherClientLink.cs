@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Reflection;
 
-using ZalriRex.DbMgr;
 using ZalriRex.Dispatcher.Diagnostics;
 using ZalriRex.Tools.Threading;
 using ZalriRex.Tools.Diagnostics;

@@ -7,9 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 using Microsoft.JScript;
 
 using ZalriRex.ApplicationServer;
-using ZalriRex.ApplicationServer.Collections;
 using ZalriRex.ApplicationServer.Formatting;
-using ZalriRex.ApplicationServer.Sockets;
 using ZalriRex.ApplicationServer.Configuration;
 using ZalriRex.ApplicationServer.Diagnostics;
 

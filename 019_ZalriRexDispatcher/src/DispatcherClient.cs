@@ -902,7 +902,7 @@ namespace ZalriRex.Dispatcher
         }
 
         public object[] GetItemData(
-            DispatcherItemTypes item, string itemId, string[] keys)
+            DispatcherItemTypes item, string itemId, params string[] keys)
         {
             return m_Dispatcher.GetItemData(item, itemId, keys);
         }

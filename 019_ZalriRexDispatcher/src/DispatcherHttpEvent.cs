@@ -1,9 +1,7 @@
 using System;
 using ZalriRex.ApplicationServer;
-using DataManager;
 using System.Timers;
 using ZalriRex.Client;
-using CRAppServerSettings;
 namespace ZalriRex.Dispatcher
 {
     /// <summary>

@@ -1,6 +1,5 @@
 using System;
 
-using ZalriRex.ApplicationServer.Log;
 
 namespace ZalriRex.Dispatcher 
 {
@@ -18,6 +17,18 @@ namespace ZalriRex.Dispatcher
 		Agent		= 0x0004,
 		Data		= 0x0008,
 		Supervision	= 0x0010,
+		// Other spellings of the basic items, as the callers name them
+		Services = Service, Server = Service, CtiService = Service, Call = Service, Controller = Service,
+		Source = Service, MediaType = Service, SiteRoutepoint = Service,
+		Contacts = Contact, CONTACT = Contact, DITT_CONTACT = Contact, Interaction = Contact, InteractionScript = Contact,
+		QueueItem = Contact, Query = Contact, Object = Contact, ClientScreen = Contact, Device = Contact, Dial = Contact,
+		ConnectedObject = Contact,
+		Agents = Agent, AGENT = Agent, Worker = Agent, Resource = Agent, DITT_RESOURCE = Agent, Staff = Agent,
+		Station = Agent, Radio = Agent, Client = Agent, AgentSession = Agent,
+		DataStores = Data, Storage = Data, Misc = Data, System = Data, Extended = Data, Campaign = Data,
+		Activity = Data, Dialing = Data, CallingList = Data, Cluster = Data,
+		SupItem = Supervision, SupMonitor = Supervision, DT_SUPERVISOR = Supervision, NormalString = Supervision,
+		PubEvent = Supervision, Timer = Supervision, Request = Supervision,
 		// Definable items
 		Private		= 0x1000,
 		All			= 0x0FFF,
@@ -41,6 +52,14 @@ namespace ZalriRex.Dispatcher
 		LoadAssembly= 0x0040,
 		// Private event types
 		Execute		= 0x0080,
+		// Other spellings of the event kinds, as the callers name them
+		LinkChanged = AddItem,
+		ItemRemoved = RemoveItem, Dequeued = RemoveItem, Ended = RemoveItem,
+		DataChanged = ChangeData, DataChanges = ChangeData, ItemDataChanged = ChangeData, ItemPropertyChanged = ChangeData,
+		AgentAvailable = ChangeData,
+		Triggers = Trigger, DistributionFound = Trigger,
+		ContactItemPrivate = Execute, NextAgentFound = Execute,
+		ItemManagement = AddItem | RemoveItem, ItemStatusChanged = AddItem | RemoveItem,
 		// Modifier
 		Persistent	= 0x4000,
 		// Combined event types
@@ -53,7 +72,11 @@ namespace ZalriRex.Dispatcher
 	public enum DispatcherDataModes
 	{
 		NoData,
-		Data
+		Data,
+		// Other spellings, as the callers name them: keys only, or keys with their values
+		Default = NoData,
+		Full = Data, Value = Data, Cached = Data, Buffered = Data, HashtableBased = Data, PreLoad = Data,
+		Changes = Data, Client = Data, Custom = Data, Item = Data
 	}
 
 	/// <summary>
@@ -224,6 +247,28 @@ namespace ZalriRex.Dispatcher
 		Custom		= 0x00,
 		Multiple	= 0xFF,
 
+	}
+
+	/// <summary>
+	/// Record kinds of a batch buffer (BaseDispatcherBatch); they carry the byte values of the
+	/// matching event kinds.
+	/// </summary>
+	internal enum BatchRecordTypes : byte
+	{
+		ItemAdd		= (byte)DispatcherEventTypes.AddItem,
+		ItemRemove	= (byte)DispatcherEventTypes.RemoveItem,
+		ItemDataSet	= (byte)DispatcherEventTypes.ChangeData,
+		ItemTrigger	= (byte)DispatcherEventTypes.Trigger,
+	}
+
+	/// <summary>
+	/// Data entry marker of a batch record: Set is followed by key and value, SetMultiple by a
+	/// count and that many Set entries, as DispatcherDataId Custom and Multiple are.
+	/// </summary>
+	internal enum DataSetTypes : byte
+	{
+		Set			= (byte)DispatcherDataId.Custom,
+		SetMultiple	= (byte)DispatcherDataId.Multiple,
 	}
 
 }

@@ -1,6 +1,6 @@
 using System.ComponentModel;
 using System.Configuration.Install;
-using ZalriRex.Dispatcher.Diagnostics.PerformanceCounters;
+using static ZalriRex.Dispatcher.Diagnostics.PerformanceCounters;
 
 namespace ZalriRex.Dispatcher
 {

@@ -1,6 +1,5 @@
 using System;
 using ZalriRex.ApplicationServer;
-using DataManager;
 using ZalriRex.Client;
 
 namespace ZalriRex.Dispatcher

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ZalriRex.ApplicationServer;
-using DataManager;
 using ZalriRex.Client;
 using System.Net;
 

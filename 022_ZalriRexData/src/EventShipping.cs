@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using System.Threading;
 
+using ZalriRex.ApplicationServer.Diagnostics;
 using ZalriRex.ApplicationServer.Diagnostics.PerformanceCounters;
 using ZalriRex.Tools.Diagnostics;
 using ZalriRex.Tools.Threading;

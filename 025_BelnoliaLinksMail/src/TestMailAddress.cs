@@ -79,7 +79,7 @@ namespace Belnolia.Links.Mail
 
 		/// <summary>
 		/// Parses a list split on ',' or ';'; a separator counts only once the pending text holds
-		/// an '@', so "Doe, John &lt;j@x&gt;" stays one entry.
+		/// an '@' or a bracketed address was read, so "Doe, John &lt;j@x&gt;" stays one entry.
 		/// </summary>
 		public static MailAddressCollection FromStringList(string fullName)
 		{
@@ -119,7 +119,7 @@ namespace Belnolia.Links.Mail
 					{
 						// Without an '@' so far this separator belongs to a display name, so it is
 						// kept as text.
-						if (displayName.ToString().IndexOf('@') < 0)
+						if (displayName.ToString().IndexOf('@') < 0 && realAddress == null)
 						{
 							displayName.Append(fullName[i]);
 						}
@@ -137,8 +137,8 @@ namespace Belnolia.Links.Mail
 									addresses.Add(new MailAddress(realAddress, displayName.ToString().Trim()));
 							}
 							catch {}
-							// realAddress is not reset here, so it carries over into the next
-							// entry unless that entry brings its own brackets.
+							// realAddress is reset, so it does not carry over into the next entry.
+							realAddress = null;
 							displayName.Remove(0, displayName.Length);
 						}
 					}

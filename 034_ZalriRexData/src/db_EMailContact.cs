@@ -26,7 +26,7 @@ namespace ZalriRex.Data {
     public string Cc {
       get { return m_Cc; }
       // Values longer than 250 characters are cut to 250 before storing.
-      set { m_Cc = Helpers.TruncateString(value, 250); m_Values[0] = m_Cc; }
+      set { m_Cc = Helpers.TruncateString(value, 250); m_Values[(int)ContactFields.Cc] = m_Cc; }
     }
     string m_Subject;
     [
@@ -34,7 +34,7 @@ namespace ZalriRex.Data {
     DbFieldInfo(FieldType=ContactFields.Subject)]
     public string Subject {
       get { return m_Subject; }
-      set { m_Subject = Helpers.TruncateString(value, 250); m_Values[0] = m_Subject;}
+      set { m_Subject = Helpers.TruncateString(value, 250); m_Values[(int)ContactFields.Subject] = m_Subject;}
     }
     int m_HoldTime;
     [

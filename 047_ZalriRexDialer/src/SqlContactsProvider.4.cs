@@ -110,7 +110,7 @@ namespace ZalriRex.Dialer
         public override void Initialize(string id, string connection, string dataSource, XmlNodeList configuration, NameValueCollection extraData)
         {
             m_AppointmentsContext = null;
-            try { m_AppointmentsContext = extraData["AppointmentContext"]; }
+            try { m_AppointmentsContext = extraData["AppointmentsContext"]; }
             catch { }
             try { m_SystemDataTable = extraData["SystemTable"]; }
             catch { }
@@ -239,7 +239,7 @@ namespace ZalriRex.Dialer
         public override void Initialize(string id, DBConnectionProperties connectionProperties, string dataSource, XmlNodeList configuration, NameValueCollection extraData)
         {
             m_AppointmentsContext = null;
-            try { m_AppointmentsContext = extraData["AppointmentContext"]; }
+            try { m_AppointmentsContext = extraData["AppointmentsContext"]; }
             catch { }
             try { m_SystemDataTable = extraData["SystemTable"]; }
             catch { }

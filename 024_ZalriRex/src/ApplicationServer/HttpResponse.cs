@@ -665,6 +665,10 @@ namespace ZalriRex.ApplicationServer
             {
                 throw new System.NotSupportedException();
             }
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                this.m_Response.AddRawData(buffer, offset, count);
+            }
             public override void Close()
             {
                 if (System.Threading.Interlocked.Exchange(ref Flushed, 1) == 0)

@@ -10,7 +10,7 @@ using ZalriRex.ApplicationServer.Diagnostics;
 
 namespace A
 {
-	internal partial class HK : BaseApplication
+	internal partial class AgendaServer : BaseApplication
 	{
 		/// <summary>
 		/// Shows the list of appointments that can be selected for the selected member.
@@ -36,13 +36,13 @@ namespace A
 						"",
 						"",
 						""}));
-				if (this.g.Member == null) return q.ToString();
-				if (this.g.Context == null) return q.ToString();
+				if (this.agendaManagerInfo.Member == null) return q.ToString();
+				if (this.agendaManagerInfo.Context == null) return q.ToString();
 				//Create a new connection do not remove it is used at a a little bit further
-				s = n.CreateConnectionNoInitialCatalog(this.g.Context.Id);
+				s = connectionProperties.CreateConnectionNoInitialCatalog(this.agendaManagerInfo.Context.Id);
 				s.MonitorConnection();
 				s.Open();
-				s.ChangeDatabase(n.GetInitialCatalog(this.g.Context.Id));
+				s.ChangeDatabase(connectionProperties.GetInitialCatalog(this.agendaManagerInfo.Context.Id));
 				//Append the start of the table
 				q.Append("<table class=\"stylesmall\">");
 				q.Append("<tr class=\"styletablesmallheader\">");
@@ -56,11 +56,11 @@ namespace A
 				SqlCommand c3 = s.CreateCommand();
 				c3.CommandType = CommandType.StoredProcedure;
 				c3.CommandText = "[void_agendaitems_sel_02]";
-				SqlParameter p = c3.Parameters.AddWithValue("MemberId", this.g.Member.Id);
-				if (this.g.System.FilterOnDate == true)
+				SqlParameter p = c3.Parameters.AddWithValue("MemberId", this.agendaManagerInfo.Member.Id);
+				if (this.agendaManagerInfo.System.FilterOnDate == true)
 				{
-					c3.Parameters.AddWithValue("FromDate", this.g.System.SelectionFromDate);
-					c3.Parameters.AddWithValue("ToDate", this.g.System.SelectionToDate);
+					c3.Parameters.AddWithValue("FromDate", this.agendaManagerInfo.System.SelectionFromDate);
+					c3.Parameters.AddWithValue("ToDate", this.agendaManagerInfo.System.SelectionToDate);
 				}
 				else
 				{
@@ -172,15 +172,15 @@ namespace A
 				stringBuilder.AppendLine("<FORM METHOD=\"post\">");
 				stringBuilder.AppendLine("<script>");
 
-				stringBuilder.AppendFormat("g_dialerkeySessionid = \"{0}\";", this.g.Member.Id);
-				stringBuilder.AppendFormat("g_dialerkeyInstance = \"{0}\";", this.g.Context.Id);
+				stringBuilder.AppendFormat("g_dialerkeySessionid = \"{0}\";", this.agendaManagerInfo.Member.Id);
+				stringBuilder.AppendFormat("g_dialerkeyInstance = \"{0}\";", this.agendaManagerInfo.Context.Id);
 
 				stringBuilder.AppendLine("try{doscroll('right');}catch(e){var doscroll=null;}");
 				stringBuilder.AppendLine("</script>\r\n<style></style>");
 
 				stringBuilder.AppendLine("</FORM>");
 				stringBuilder.AppendLine("<script src=\"datamanager2.js\"></script>");
-				stringBuilder.AppendFormat("<tr valign=\"top\"><td class=\"type1\">Agent</td><td>{0}</TD></TR>", this.g.Member.Description);
+				stringBuilder.AppendFormat("<tr valign=\"top\"><td class=\"type1\">Agent</td><td>{0}</TD></TR>", this.agendaManagerInfo.Member.Description);
 				stringBuilder.AppendLine("<script src=\"act0_functions.js\"></script>");
 
 				stringBuilder.AppendLine("<table cellspacing='1' cellpadding='5' class='stylesmall' style='position:absolute;left:0px;top:15px;width:100%;height:100%'>");
@@ -251,19 +251,19 @@ namespace A
 			DateTime dt = new DateTime(1970, 1, 1, 0, 0, 0, 0);
 			try
 			{
-				if (this.g.System.AppointmentIds.Length == 0) return E("Invalid id (length 0)", text, "");
-				if (this.g.Context == null) return E("ContextId not found!", text, "");
-				if (this.g.Member == null) return E("Agent not found!", text, "");
+				if (this.agendaManagerInfo.System.AppointmentIds.Length == 0) return E("Invalid id (length 0)", text, "");
+				if (this.agendaManagerInfo.Context == null) return E("ContextId not found!", text, "");
+				if (this.agendaManagerInfo.Member == null) return E("Agent not found!", text, "");
 				//Create a new connection do not remove it is used at a a little bit further
-				s = n.CreateConnectionNoInitialCatalog(this.g.Context.Id);
+				s = connectionProperties.CreateConnectionNoInitialCatalog(this.agendaManagerInfo.Context.Id);
 				s.MonitorConnection();
 				s.Open();
-				s.ChangeDatabase(n.GetInitialCatalog(this.g.Context.Id));
+				s.ChangeDatabase(connectionProperties.GetInitialCatalog(this.agendaManagerInfo.Context.Id));
 				SqlCommand c3 = s.CreateCommand();
 				c3.CommandType = CommandType.StoredProcedure;
 				//Get basic information about the customer field
 				c3.CommandText = "[void_agendaitem_sel_01]";
-				SqlParameter p0 = c3.Parameters.AddWithValue("ItemId", this.g.System.AppointmentIds[0]);
+				SqlParameter p0 = c3.Parameters.AddWithValue("ItemId", this.agendaManagerInfo.System.AppointmentIds[0]);
 
 				SqlDataReader r3 = c3.ExecuteReader();
 				if (r3.Read())
@@ -294,14 +294,14 @@ namespace A
 					}
 					stringBuilder.AppendLine("<FORM METHOD=\"post\">");
 					stringBuilder.AppendLine("<script>");
-					stringBuilder.AppendFormat("g_dialerkeySessionid = \"{0}\";", this.g.Member.Id);
-					stringBuilder.AppendFormat("g_dialerkeyInstance = \"{0}\";", this.g.Context.Id);
-					stringBuilder.AppendFormat("g_dialerkeyAppointmentId = \"{0}\";", this.g.System.AppointmentIds[0]);
+					stringBuilder.AppendFormat("g_dialerkeySessionid = \"{0}\";", this.agendaManagerInfo.Member.Id);
+					stringBuilder.AppendFormat("g_dialerkeyInstance = \"{0}\";", this.agendaManagerInfo.Context.Id);
+					stringBuilder.AppendFormat("g_dialerkeyAppointmentId = \"{0}\";", this.agendaManagerInfo.System.AppointmentIds[0]);
 					stringBuilder.AppendFormat("g_dialerkeyStartingTime = \"{0}\";", dateTimeCID.Subtract(dt).TotalMilliseconds );
 					stringBuilder.AppendFormat("g_dialerkeyLastModifiedTime = \"{0}\";", dateTimeMD.Subtract(dt).TotalMilliseconds);
 					stringBuilder.AppendFormat("g_pageDatasetFilter = new Array();");
 					stringBuilder.AppendLine("</script>");
-					stringBuilder.AppendFormat("<tr valign=\"top\" class=\"type2\"><td class=\"type1\">Agent</td><td>{0}</TD></TR>", this.g.Member.Description);
+					stringBuilder.AppendFormat("<tr valign=\"top\" class=\"type2\"><td class=\"type1\">Agent</td><td>{0}</TD></TR>", this.agendaManagerInfo.Member.Description);
 					stringBuilder.AppendLine("<style></style>");
 					stringBuilder.AppendLine("</body>");
 					stringBuilder.AppendFormat("<tr valign=\"top\" class=\"type2\"><td class=\"type1\">CreationDate</td><td>{0}</TD></TR>", dateTimeCID.ToString("yyyy-MM-dd HH:mm:ss:fff") );
@@ -371,16 +371,16 @@ namespace A
 
 			try
 			{
-				if (this.g.System.AppointmentIds.Length == 0) return E("Invalid id (length 0)", text, "");
-				if (this.g.Context == null) return E("ContextId not found!", text, "");
-				if (this.g.Member == null) return E("Agent not found!", text, "");
+				if (this.agendaManagerInfo.System.AppointmentIds.Length == 0) return E("Invalid id (length 0)", text, "");
+				if (this.agendaManagerInfo.Context == null) return E("ContextId not found!", text, "");
+				if (this.agendaManagerInfo.Member == null) return E("Agent not found!", text, "");
 
 				stringBuilder.Append("<script language=\"JavaScript\">");
-				stringBuilder.AppendFormat("<tr><td align=left bgcolor=#5A78B2 class=defaultbold12white>{0} Appointments removed</td>", this.g.System.AppointmentIds.Length, (this.g.System.AppointmentIds.Length > 1) ? "s" : "");
+				stringBuilder.AppendFormat("<tr><td align=left bgcolor=#5A78B2 class=defaultbold12white>{0} Appointments removed</td>", this.agendaManagerInfo.System.AppointmentIds.Length, (this.agendaManagerInfo.System.AppointmentIds.Length > 1) ? "s" : "");
 				stringBuilder.AppendLine("try { window.parent.screen.width; if (window.parent.screen.width < 1024) { window.parent.doFS(1); }}catch(e) { };</script>");
-				stringBuilder.AppendFormat("g_dialerkeySessionid = \"{0}\";", this.g.Member.Id);
-				stringBuilder.AppendFormat("g_dialerkeyInstance = \"{0}\";", this.g.Context.Id);
-				stringBuilder.AppendFormat("", string.Join(this.h.ToString(), this.g.System.AppointmentIds));
+				stringBuilder.AppendFormat("g_dialerkeySessionid = \"{0}\";", this.agendaManagerInfo.Member.Id);
+				stringBuilder.AppendFormat("g_dialerkeyInstance = \"{0}\";", this.agendaManagerInfo.Context.Id);
+				stringBuilder.AppendFormat("", string.Join(this.listSeparator.ToString(), this.agendaManagerInfo.System.AppointmentIds));
 				stringBuilder.AppendFormat("g_pageDatasetFilter = new Array();");
 				stringBuilder.AppendFormat("g_filteringByCbo = -1;");
 				stringBuilder.AppendLine("<form name \"Form1\"><input type=\"hidden\" name=\"u_id\" value=\"\"><input type=\"hidden\" name=\"user_id\" value=\"\"></form>");
@@ -399,10 +399,10 @@ namespace A
 						"",
 						""}));
 
-				s = n.CreateConnectionNoInitialCatalog(this.g.Context.Id);
+				s = connectionProperties.CreateConnectionNoInitialCatalog(this.agendaManagerInfo.Context.Id);
 				s.MonitorConnection();
 				s.Open();
-				s.ChangeDatabase(n.GetInitialCatalog(this.g.Context.Id));
+				s.ChangeDatabase(connectionProperties.GetInitialCatalog(this.agendaManagerInfo.Context.Id));
 
 				//Append the start of the table
 				stringBuilder.Append("<table class=\"stylesmall\">");
@@ -420,7 +420,7 @@ namespace A
 				c3.CommandType = CommandType.StoredProcedure;
 				//Get basic information about the customer field
 				c3.CommandText = "[void_agendaitem_sel_01]";
-				SqlParameter p0 = c3.Parameters.AddWithValue("ItemId", string.Join(this.h.ToString(), this.g.System.AppointmentIds));
+				SqlParameter p0 = c3.Parameters.AddWithValue("ItemId", string.Join(this.listSeparator.ToString(), this.agendaManagerInfo.System.AppointmentIds));
 
 				SqlDataReader r3 = c3.ExecuteReader();
 				stringBuilder.AppendLine("<tr valign=\"bottom\"><td colspan=\"7\"><table style=\"width:100%; height:100%;\"><tbody>");
@@ -481,19 +481,19 @@ namespace A
 			try
 			{
 				bool ok = false;
-				if (g.System.UrlCommands.ContainsKey("force-unlock"))
+				if (agendaManagerInfo.System.UrlCommands.ContainsKey("force-unlock"))
 				{
-					bool.TryParse(g.System.UrlCommands["force-unlock"], out ok);
+					bool.TryParse(agendaManagerInfo.System.UrlCommands["force-unlock"], out ok);
 				}
 				if (ok == true)
 				{
-					if (this.g.System.AppointmentIds.Length != 0) unlock = true;
+					if (this.agendaManagerInfo.System.AppointmentIds.Length != 0) unlock = true;
 					DateTime dateTimeCID = DateTime.MinValue;
 					try
 					{
-						if (g.System.UrlCommands.ContainsKey("cid"))
+						if (agendaManagerInfo.System.UrlCommands.ContainsKey("cid"))
 						{
-							dateTimeCID = dt.AddMilliseconds(double.Parse(g.System.UrlCommands["cid"]));
+							dateTimeCID = dt.AddMilliseconds(double.Parse(agendaManagerInfo.System.UrlCommands["cid"]));
 							if (dateTimeCID == DateTime.MinValue) return E("Invalid time (date cid)!", result, "");
 						}
 						else return E("Invalid time 2 (date cid)!", result, "");
@@ -507,9 +507,9 @@ namespace A
 					DateTime dateTimeMD = DateTime.MinValue;
 					try
 					{
-						if (g.System.UrlCommands.ContainsKey("moyr"))
+						if (agendaManagerInfo.System.UrlCommands.ContainsKey("moyr"))
 						{
-							dateTimeMD = dt.AddMilliseconds(double.Parse(g.System.UrlCommands["mmd"]));
+							dateTimeMD = dt.AddMilliseconds(double.Parse(agendaManagerInfo.System.UrlCommands["mmd"]));
 							if (dateTimeMD == DateTime.MinValue) return E("Invalid time (date mmd)!", result, "");
 						}
 						else return E("Invalid time 2 (date mmd)!", result, "");
@@ -521,37 +521,37 @@ namespace A
 					}
 
 					string parms = string.Empty;
-					if (g.System.UrlCommands.ContainsKey("relation")) parms = parms + g.System.UrlCommands["relation"] + "{C}"; else parms += "{C}";
-					if (g.System.UrlCommands.ContainsKey("cboagent")) parms = parms + g.System.UrlCommands["cboagent"] + "{C}"; else parms += "{C}";
-					if (g.System.UrlCommands.ContainsKey("defaultnrphone")) parms = parms + g.System.UrlCommands["defaultnrphone"] + "{C}"; else parms += "{C}";
-					if (g.System.UrlCommands.ContainsKey("defaultnrmobile")) parms = parms + g.System.UrlCommands["defaultnrmobile"] + "{C}"; else parms += "{C}";
-					if (g.System.UrlCommands.ContainsKey("relation")) parms = parms + g.System.UrlCommands["relation"] + "{C}"; else parms += "{C}";
-					if (g.System.UrlCommands.ContainsKey("cbo_address8")) parms += g.System.UrlCommands["cbo_address8"];
+					if (agendaManagerInfo.System.UrlCommands.ContainsKey("relation")) parms = parms + agendaManagerInfo.System.UrlCommands["relation"] + "{C}"; else parms += "{C}";
+					if (agendaManagerInfo.System.UrlCommands.ContainsKey("cboagent")) parms = parms + agendaManagerInfo.System.UrlCommands["cboagent"] + "{C}"; else parms += "{C}";
+					if (agendaManagerInfo.System.UrlCommands.ContainsKey("defaultnrphone")) parms = parms + agendaManagerInfo.System.UrlCommands["defaultnrphone"] + "{C}"; else parms += "{C}";
+					if (agendaManagerInfo.System.UrlCommands.ContainsKey("defaultnrmobile")) parms = parms + agendaManagerInfo.System.UrlCommands["defaultnrmobile"] + "{C}"; else parms += "{C}";
+					if (agendaManagerInfo.System.UrlCommands.ContainsKey("relation")) parms = parms + agendaManagerInfo.System.UrlCommands["relation"] + "{C}"; else parms += "{C}";
+					if (agendaManagerInfo.System.UrlCommands.ContainsKey("cbo_address8")) parms += agendaManagerInfo.System.UrlCommands["cbo_address8"];
 
-					if ((object)g.Context == null) return E("ContextId not found!", result, "");
-					if ((object)g.Member == null) return E("Agent not found!", result, "");
+					if ((object)agendaManagerInfo.Context == null) return E("ContextId not found!", result, "");
+					if ((object)agendaManagerInfo.Member == null) return E("Agent not found!", result, "");
 					//Create a new connection do not remove it is used at a a little bit further
-					s = n.CreateConnectionNoInitialCatalog(g.Context.Id);
+					s = connectionProperties.CreateConnectionNoInitialCatalog(agendaManagerInfo.Context.Id);
 					s.MonitorConnection();
 					s.Open();
-					s.ChangeDatabase(n.GetInitialCatalog(g.Context.Id));
+					s.ChangeDatabase(connectionProperties.GetInitialCatalog(agendaManagerInfo.Context.Id));
 
 					SqlCommand c3 = s.CreateCommand();
 					c3.CommandType = CommandType.StoredProcedure;
 					if (unlock) {
 						c3.CommandText = "[void_agendaitems_updstat_01]";
-						SqlParameter p0 = c3.Parameters.AddWithValue("ItemId", this.g.System.AppointmentIds[0]);
+						SqlParameter p0 = c3.Parameters.AddWithValue("ItemId", this.agendaManagerInfo.System.AppointmentIds[0]);
 					}
 					else
 					{
 						c3.CommandText = "[void_agendaitems_updstat_00]";
 						SqlParameter p0 = c3.Parameters.AddWithValue("ItemId", Guid.NewGuid().ToString("D"));
 					}
-					SqlParameter p1 = c3.Parameters.AddWithValue("CampaignId", this.g.Context.Id);
-					SqlParameter p2 = c3.Parameters.AddWithValue("MemberId", this.g.Member.Id);
+					SqlParameter p1 = c3.Parameters.AddWithValue("CampaignId", this.agendaManagerInfo.Context.Id);
+					SqlParameter p2 = c3.Parameters.AddWithValue("MemberId", this.agendaManagerInfo.Member.Id);
 					SqlParameter p3 = c3.Parameters.AddWithValue("CreationDate", dateTimeCID);
 					SqlParameter p4 = c3.Parameters.AddWithValue("LastModifiedDate", dateTimeMD);
-					SqlParameter p5 = c3.Parameters.AddWithValue("LastModifiedAgent", g.System.UrlCommands.ContainsKey("relation") ? g.System.UrlCommands["relation"] : "");
+					SqlParameter p5 = c3.Parameters.AddWithValue("LastModifiedAgent", agendaManagerInfo.System.UrlCommands.ContainsKey("relation") ? agendaManagerInfo.System.UrlCommands["relation"] : "");
 					SqlParameter p6 = c3.Parameters.AddWithValue("Parms", parms);
 					c3.ExecuteNonQuery();
 				}
@@ -578,25 +578,25 @@ namespace A
 			try
 			{
 				bool ok = false;
-				if (g.System.UrlCommands.ContainsKey("force-unlock"))
+				if (agendaManagerInfo.System.UrlCommands.ContainsKey("force-unlock"))
 				{
-					bool.TryParse(g.System.UrlCommands["force-unlock"], out ok);
+					bool.TryParse(agendaManagerInfo.System.UrlCommands["force-unlock"], out ok);
 				}
 				if (ok == true)
 				{
-					if (this.g.System.AppointmentIds.Length == 0) return E("Invalid id (length 0)", result, "");
-					if ((object)g.Context == null) return E("ContextId not found!", result, "");
-					if ((object)g.Member == null) return E("Agent not found!", result, "");
+					if (this.agendaManagerInfo.System.AppointmentIds.Length == 0) return E("Invalid id (length 0)", result, "");
+					if ((object)agendaManagerInfo.Context == null) return E("ContextId not found!", result, "");
+					if ((object)agendaManagerInfo.Member == null) return E("Agent not found!", result, "");
 					//Create a new connection do not remove it is used at a a little bit further
-					s = n.CreateConnectionNoInitialCatalog(g.Context.Id);
+					s = connectionProperties.CreateConnectionNoInitialCatalog(agendaManagerInfo.Context.Id);
 					s.MonitorConnection();
 					s.Open();
-					s.ChangeDatabase(n.GetInitialCatalog(g.Context.Id));
+					s.ChangeDatabase(connectionProperties.GetInitialCatalog(agendaManagerInfo.Context.Id));
 
 					SqlCommand c3 = s.CreateCommand();
 					c3.CommandType = CommandType.StoredProcedure;
 					c3.CommandText = "[void_agendaitems_rem_01]";
-					SqlParameter p0 = c3.Parameters.AddWithValue("ItemId", string.Join(this.h.ToString(), this.g.System.AppointmentIds));
+					SqlParameter p0 = c3.Parameters.AddWithValue("ItemId", string.Join(this.listSeparator.ToString(), this.agendaManagerInfo.System.AppointmentIds));
 					int aa = c3.ExecuteNonQuery();
 				}
 				return J();

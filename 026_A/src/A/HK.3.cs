@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using ZalriRex.AgendaServer;
 using ZalriRex.Admin;
-using ZalriRex.AgentPortal11.Manager;
 using M = ZalriRex.ApplicationServer.BaseApplication;
 using ZalriRex.ApplicationServer;
 using ZalriRex.ApplicationServer.Configuration;
@@ -12,53 +11,52 @@ using ZalriRex.Data;
 using Belnolia.Applications.AgentExtensions;
 using Belnolia.Agenda;
 using System.Net;
-using ZalriRex.ApplicationServer.Notifications;
 
 #pragma warning disable 1591 // xml 주석이 없는 변수 경고 무시
 
 namespace A
 {
-    partial class HK : M
+    partial class AgendaServer : M
     {
-        internal AdminAccess a_ { get { return this.o; } }
+        internal AdminAccess a_ { get { return this.adminAccess; } }
 
         private void OnSettingsChanged(BaseSettings settings)
         {
             if (settings is HttpApplicationSettings)
             {
                 HttpApplicationSettings HttpApplicationSettings = (HttpApplicationSettings)settings;
-                this.n = DBConnectionHelper.GetDBConnectionProperties(t, HttpApplicationSettings, "DBConnection");
+                this.connectionProperties = DBConnectionHelper.GetDBConnectionProperties(httpDomainSettings, HttpApplicationSettings, "DBConnection");
 
-                if (string.IsNullOrEmpty(this.n.GetInitialCatalog(null)))
-                    this.n.Load("Main");
+                if (string.IsNullOrEmpty(this.connectionProperties.GetInitialCatalog(null)))
+                    this.connectionProperties.Load("Main");
 
                 try
                 {
-                    if (HttpApplicationSettings.Settings["VoicemailDir"] != null) this.r = System.IO.Path.GetFullPath(HttpApplicationSettings.Settings["VoicemailDir"]);
+                    if (HttpApplicationSettings.Settings["VoicemailDir"] != null) this.rootPath = System.IO.Path.GetFullPath(HttpApplicationSettings.Settings["VoicemailDir"]);
                 }
                 catch
                 { }
 
-                this.s = HttpApplicationSettings.Settings["FileLocationURI"];
+                this.defaultDocument = HttpApplicationSettings.Settings["FileLocationURI"];
 
                 #region AdminAccess
 
                 if (HttpApplicationSettings.Settings["AdminAccess"] != null)
                 {
-                    M.Monitoring.Log("public applications settings anything changed, Admin access apply to properties...", MonitoringLevel.Information);
-                    AdminAccess adminAccess = new AdminAccess(DBConnectionHelper.GetDBConnectionProperties(t, this.u, "AdminAccess"));
+                    BaseApplication.Monitoring.Log("public applications settings anything changed, Admin access apply to properties...", MonitoringLevel.Information);
+                    AdminAccess adminAccess = new AdminAccess(DBConnectionHelper.GetDBConnectionProperties(httpDomainSettings, this.applicationDefinition, "AdminAccess"));
                     adminAccess.Start(true, false);
-                    this.o = adminAccess;
+                    this.adminAccess = adminAccess;
                 }
                 else
                 {
-                    M.Monitoring.Log("public applications settings anything changed, Admin access not defined in properties use access established at startup...", MonitoringLevel.Information);
-                    this.o = base.Domain["ADM"] as AdminAccess;
+                    BaseApplication.Monitoring.Log("public applications settings anything changed, Admin access not defined in properties use access established at startup...", MonitoringLevel.Information);
+                    this.adminAccess = base.Domain["AdminAccess"] as AdminAccess;
                 }
 
                 #endregion
 
-                lock (this.l)
+                lock (this.agendaLinks)
                 {
                     foreach (string key in HttpApplicationSettings.Settings.AllKeys)
                     {
@@ -93,7 +91,7 @@ namespace A
 
                         // T는 무조건 필요함
                         Type T = null;
-                        try { T = Type.GetType(typeName);  } catch (Exception ex) { M.Monitoring.Log(ex); }
+                        try { T = Type.GetType(typeName);  } catch (Exception ex) { BaseApplication.Monitoring.Log(ex); }
                         if (T == null)
                             continue;
 
@@ -101,9 +99,9 @@ namespace A
 
                         IAgendaLink tt = null;
 
-                        if (l.ContainsKey(id))
+                        if (agendaLinks.ContainsKey(id))
                         {
-                            IDN_AL = l[id];
+                            IDN_AL = agendaLinks[id];
                         }
 
                         try
@@ -112,7 +110,7 @@ namespace A
                         }
                         catch (Exception ex)
                         {
-                            M.Monitoring.Log(ex);
+                            BaseApplication.Monitoring.Log(ex);
 
                         }
 
@@ -128,16 +126,16 @@ namespace A
                                         }
                                         catch (Exception ex)
                                         {
-                                            M.Monitoring.Log(ex);
+                                            BaseApplication.Monitoring.Log(ex);
                                         }
-                                        l.Remove(id);
+                                        agendaLinks.Remove(id);
                                     }
                                     tt.AgendaItemAdded += OnAgendaItemAdded;
                                     tt.AgendaItemUpdated += OnAgendaItemUpdated;
                                     tt.AgendaItemRemoved += OnAgendaItemRemoved;
                                     if (tt.Start())
                                     {
-                                        l.Add(id, tt);
+                                        agendaLinks.Add(id, tt);
                                     }
                                 }
                             
@@ -175,13 +173,13 @@ namespace A
             stringBuilder.AppendLine(", \"Data\":");
             stringBuilder.AppendFormat("          \"{0}\"", data.Replace("\"", "\\\""));
             stringBuilder.AppendLine(", \"Values\": [");
-            stringBuilder.AppendFormat("                      {{\"Name\": \"{0}\", \"Value\": {1}}}", g.Context.Description, g.Context.Id);
+            stringBuilder.AppendFormat("                      {{\"Name\": \"{0}\", \"Value\": {1}}}", agendaManagerInfo.Context.Description, agendaManagerInfo.Context.Id);
             stringBuilder.AppendLine(",");
-            stringBuilder.AppendFormat("                      {{\"Name\": \"{0}\", \"Value\": {1}}}", g.Member.Description, g.Member.Id);
+            stringBuilder.AppendFormat("                      {{\"Name\": \"{0}\", \"Value\": {1}}}", agendaManagerInfo.Member.Description, agendaManagerInfo.Member.Id);
             stringBuilder.AppendLine(", {\"Name\": \"AppointmentId\", \"Value\":");
-            stringBuilder.AppendFormat("          \"{0}\"", g.System.AppointmentIds.Length != 0 ? g.System.AppointmentIds[0] : "-1");
+            stringBuilder.AppendFormat("          \"{0}\"", agendaManagerInfo.System.AppointmentIds.Length != 0 ? agendaManagerInfo.System.AppointmentIds[0] : "-1");
             stringBuilder.AppendLine("}, {\"Name\": \"LastUpdateBy\", \"Value\":");
-            stringBuilder.AppendFormat("          \"{0}\"", g.User.Name);
+            stringBuilder.AppendFormat("          \"{0}\"", agendaManagerInfo.User.Name);
             stringBuilder.AppendLine("}]}}");
 
             return stringBuilder.ToString();
@@ -189,17 +187,17 @@ namespace A
 
         private void OnAppointmentsContextChanged(AppointmentsContext oldContext, AppointmentsContext newContext)
         {
-            ai();
+            InitializeAppointmentsDatabases();
         }
 
         private void OnAppointmentsContextChanged(AppointmentsContext context)
         {
-            ai();
+            InitializeAppointmentsDatabases();
         }
 
         public override bool Load(string appID, IApplicationDefinition appDefinition)
         {
-            this.u = appDefinition;
+            this.applicationDefinition = appDefinition;
             if (base.Load(appID, appDefinition))
             {
                 if (appDefinition is BaseSettings)
@@ -208,7 +206,7 @@ namespace A
                     ((BaseSettings)appDefinition).SettingsChanged += OnSettingsChanged;
                     ((BaseSettings)appDefinition).SettingsRemoved += OnSettingsChanged;
                 }
-                M.Monitoring.Log("HK Loaded");
+                BaseApplication.Monitoring.Log("HK Loaded");
                 return true;
             }
             return false;
@@ -218,53 +216,53 @@ namespace A
         {
             if (base.Start())
             {
-                if (this.o == null)
+                if (this.adminAccess == null)
                 {
-                    M.Monitoring.Log("public applications settings anything changed, Admin access not defined in properties use access established at startup...", MonitoringLevel.Information);
-                    this.o = base.Domain["ADM"] as AdminAccess;
+                    BaseApplication.Monitoring.Log("public applications settings anything changed, Admin access not defined in properties use access established at startup...", MonitoringLevel.Information);
+                    this.adminAccess = base.Domain["AdminAccess"] as AdminAccess;
                 }
-                if (this.o == null)
+                if (this.adminAccess == null)
                 {
-                    M.Monitoring.Log("Failed to start HK, Admin access is not defined...");
+                    BaseApplication.Monitoring.Log("Failed to start HK, Admin access is not defined...");
                     return false;
                 }
-                if (!this.n.SeemsValid)
+                if (!this.connectionProperties.SeemsValid)
                 {
-                    M.Monitoring.Log("Failed to start HK, Private properties DBConnection is not defined...");
+                    BaseApplication.Monitoring.Log("Failed to start HK, Private properties DBConnection is not defined...");
                     return false;
                 }
 
-                this.p = new DispatcherClient(base.Domain["DISPATCHER"] as IDispatcher, DispatcherItemTypes.Source, DispatcherEventTypes.None, DispatcherDataModes.Default);
+                this.dispatcherClient = new DispatcherClient(base.Domain["DISPATCHER"] as IDispatcher, DispatcherItemTypes.Source, DispatcherEventTypes.None, DispatcherDataModes.Default);
 
-                ai();
-                this.o.AppointmentsContextAddedEvent += this.OnAppointmentsContextChanged;
-                this.o.AppointmentsContextUpdatedEvent += this.OnAppointmentsContextChanged;
+                InitializeAppointmentsDatabases();
+                this.adminAccess.AppointmentsContextAddedEvent += this.OnAppointmentsContextChanged;
+                this.adminAccess.AppointmentsContextUpdatedEvent += this.OnAppointmentsContextChanged;
 
                 if (base.Domain["AgentExtensions"] != null)
                 {
                     IAgentExtensionRegistrar IAgentExtensionRegistrar = base.Domain["AgentExtensions"] as IAgentExtensionRegistrar;
                     if (IAgentExtensionRegistrar != null)
                     {
-                        IAgentExtensionRegistrar.RegisterExtensionFunction(new AEF_GetAgendaContacts(this));
-                        IAgentExtensionRegistrar.RegisterExtensionFunction(new AEF_GetAgendaTimes(this));
-                        IAgentExtensionRegistrar.RegisterExtensionFunction(new AEF_SetAppointmentStatus(this));
-                        IAgentExtensionRegistrar.RegisterExtensionFunction(new AEF_GetMailBoxPassword(this));
-                        IAgentExtensionRegistrar.RegisterExtensionFunction(new AEF_SetSNoteData(this));
-                        IAgentExtensionRegistrar.RegisterExtensionFunction(new AEF_AgendaExtension(this));
-                        M.Monitoring.Log("Starting extension agent", "In Start");
+                        IAgentExtensionRegistrar.RegisterExtensionFunction(new JK(this));
+                        IAgentExtensionRegistrar.RegisterExtensionFunction(new KK(this));
+                        IAgentExtensionRegistrar.RegisterExtensionFunction(new LK(this));
+                        IAgentExtensionRegistrar.RegisterExtensionFunction(new MK(this));
+                        IAgentExtensionRegistrar.RegisterExtensionFunction(new NK(this));
+                        IAgentExtensionRegistrar.RegisterExtensionFunction(new PK(this));
+                        BaseApplication.Monitoring.Log("Starting extension agent", "In Start");
                     }
                     else
                     {
-                        M.Monitoring.Log("Impossible to start extension agent, interface not found", "In Start");
+                        BaseApplication.Monitoring.Log("Impossible to start extension agent, interface not found", "In Start");
                     }
                 }
                 else
                 {
-                    M.Monitoring.Log("Impossible to start extension agent, domain not found, you can create it in AllAppSettings.config", "In Start");
+                    BaseApplication.Monitoring.Log("Impossible to start extension agent, domain not found, you can create it in AllAppSettings.config", "In Start");
                 }
 
 
-                M.Monitoring.Log("HK Started ...");
+                BaseApplication.Monitoring.Log("HK Started ...");
                 return true;
             }
             return false;
@@ -274,7 +272,7 @@ namespace A
         {
             if (base.Unload())
             {
-                M.Monitoring.Log("HK Unloaded ...");
+                BaseApplication.Monitoring.Log("HK Unloaded ...");
                 return true;
             }
             return false;
@@ -284,7 +282,7 @@ namespace A
 
         public override NetworkCredential GetCredential(string userName, IHttpSession session)
         {
-            AppointmentsMember[] AppointmentsMembers = this.o.AppointmentsMembers;
+            AppointmentsMember[] AppointmentsMembers = this.adminAccess.AppointmentsMembers;
             for (int i = 0; i < AppointmentsMembers.Length; i++)
             {
                 if (userName.Equals(AppointmentsMembers[i].MailboxId))
@@ -292,11 +290,11 @@ namespace A
                     return new NetworkCredential(userName, AppointmentsMembers[i].Password ?? string.Empty);
                 }
             }
-            for (int i = 0; i < this.o.Agents.Length; i++)
+            for (int i = 0; i < this.adminAccess.Agents.Length; i++)
             {
-                if (userName.Equals(this.o.Agents[i].Account))
+                if (userName.Equals(this.adminAccess.Agents[i].Account))
                 {
-                    return new NetworkCredential(userName, this.o.Agents[i].PassKey);
+                    return new NetworkCredential(userName, this.adminAccess.Agents[i].PassKey);
                 }
             }
             return new NetworkCredential("belnolia", base.Settings["ShareToken"] ?? "<SHARE_TOKEN>");
@@ -311,7 +309,7 @@ namespace A
             {
                 session.Add("UserId", credential.UserName);
             }
-            AppointmentsMember[] AppointmentsMembers = this.o.AppointmentsMembers;
+            AppointmentsMember[] AppointmentsMembers = this.adminAccess.AppointmentsMembers;
             for (int i = 0; i < AppointmentsMembers.Length; i++)
             {
                 if (credential.UserName.Equals(AppointmentsMembers[i].MailboxId))

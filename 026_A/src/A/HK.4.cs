@@ -5,16 +5,13 @@ using CRD = ZalriRex.Data;
 using ZalriRex.Admin;
 using ZalriRex;
 using ZalriRex.ApplicationServer;
-using CAS;
 using Belnolia;
 using Belnolia.Agenda;
-using ZalriRex.ApplicationErrors;
 using ZalriRex.Data;
-using ZalriRex.Data.DataUtils;
 using CRAS = ZalriRex.ApplicationServer;
 namespace A
 {
-    internal partial class HK : BaseApplication
+    internal partial class AgendaServer : BaseApplication
 
     {
         public override void ProcessRequest(IHttpRequest request)
@@ -29,11 +26,11 @@ namespace A
                     sb.AppendLine("<html><body>");
                     sb.AppendFormat("<h1>{0}</h1>", GetType().AssemblyQualifiedName);
                     sb.AppendLine();
-                    lock (l)
+                    lock (agendaLinks)
                     {
-                        foreach (var key in l.Keys)
+                        foreach (var key in agendaLinks.Keys)
                         {
-                            var link = l[key];
+                            var link = agendaLinks[key];
                             sb.AppendLine("<div>");
                             sb.AppendFormat("<div>{0} {1}</div>", key, link.GetType().AssemblyQualifiedName);
                             sb.AppendLine();
@@ -94,7 +91,7 @@ namespace A
                             return; 
                         }
 
-                        ProcessWebService(request, byPass, am, null);
+                        HandleRequest(request, byPass, am, null);
                     }
                 }
 
@@ -102,14 +99,14 @@ namespace A
             else
             {
                 string path2 = request.Url.Query.Substring(1);
-                string[] queryParts = path2.Split(HK.j, StringSplitOptions.RemoveEmptyEntries);
+                string[] queryParts = path2.Split(AgendaServer.ampersandSeparator, StringSplitOptions.RemoveEmptyEntries);
 
                 SortedDictionary<string, string> parameters = new SortedDictionary<string, string>();
                 string[] items = queryParts;
                 for (int index = 0; index < items.Length; index++)
                 {
                     string item = items[index];
-                    string[] pair = item.Split(HK.k, 2);
+                    string[] pair = item.Split(AgendaServer.equalsSeparator, 2);
                     if (pair.Length > 1)
                     {
                         try
@@ -146,7 +143,7 @@ namespace A
                         return;
                     }
 
-                    ProcessWebService(request, byPass, am, parameters);
+                    HandleRequest(request, byPass, am, parameters);
                 }
                 else
                 {
@@ -192,7 +189,7 @@ namespace A
 
                         if (parameters.ContainsKey("appointmentscontext"))
                         {
-                            ctx = o.GetAppointmentsContext(parameters["appointmentscontext"]);
+                            ctx = adminAccess.GetAppointmentsContext(parameters["appointmentscontext"]);
                         }
 
                         if (parameters.ContainsKey("appointmentsmember"))
@@ -200,19 +197,19 @@ namespace A
                             string member = parameters["appointmentsmember"];
                             try
                             {
-                                am = o.GetAppointmentsMember(member);
+                                am = adminAccess.GetAppointmentsMember(member);
                             }
                             catch { }
 
                             if (am != null && ctx == null)
                             {
-                                ctx = o.GetAppointmentsContext(am.Context);
+                                ctx = adminAccess.GetAppointmentsContext(am.Context);
                             }
                         }
 
                         if (parameters.ContainsKey("campaign"))
                         {
-                            campaign = o.GetCampaign(parameters["campaign"]);
+                            campaign = adminAccess.GetCampaign(parameters["campaign"]);
                             if (ctx == null && campaign != null)
                             {
                                 ctx = campaign.AppointmentsContextValue;
@@ -244,12 +241,12 @@ namespace A
 
                                     if (parameters.ContainsKey("activity"))
                                     {
-                                        request.Response.SendText(CheckAvailable(parameters["activity"], dt, duration, timezone, slotType));
+                                        request.Response.SendText(AddActivityAppointment(parameters["activity"], dt, duration, timezone, slotType));
                                     }
                                     else
                                     {
                                         var actid = parameters.ContainsKey("actid") ? parameters["actid"] : null;
-                                        var activity = o.GetActivity(activitySched);
+                                        var activity = adminAccess.GetActivity(activitySched);
                                         request.Response.SendText(CheckAvailable(campaign, activity, actid, ctx, dt, duration, timezone, slotType));
                                     }
                                 }
@@ -283,11 +280,11 @@ namespace A
 
                                 if (parameters.ContainsKey("activity"))
                                 {
-                                    request.Response.SendText(CheckAllAvailables(parameters["activity"], dt, slotType, allSlots));
+                                    request.Response.SendText(GetActivityCalendar(parameters["activity"], dt, slotType, allSlots));
                                 }
                                 else
                                 {
-                                    request.Response.SendText(CheckAllAvailables(ctx, dt, slotType, allSlots));
+                                    request.Response.SendText(GetContextCalendar(ctx, dt, slotType, allSlots));
                                 }
                             }
                             else
@@ -299,7 +296,7 @@ namespace A
                         {
                             if (ctx != null)
                             {
-                                request.Response.SendText(GetAppointmentsMemberInitialization(DateTime.Now, am));
+                                request.Response.SendText(GetMemberCalendar(DateTime.Now, am));
                             }
                             else
                             {

@@ -5,21 +5,21 @@ using ZalriRex.Data;
 
 namespace A
 {
-	internal partial class HK : ZalriRex.ApplicationServer.BaseApplication
+	internal partial class AgendaServer : ZalriRex.ApplicationServer.BaseApplication
 	{
 		private void InitializeAppointmentsDatabases()
 		{
 			// The quota plug-in map is rebuilt from scratch on every call, so plug-ins of removed
 			// contexts do not remain.
-			m.Clear();
-			foreach (var context in o.AppointmentsContexts)
+			infoTargets.Clear();
+			foreach (var context in adminAccess.AppointmentsContexts)
 			{
-				var connection = n.CreateDesignConnectionNoInitialCatalog(context.Id);
+				var connection = connectionProperties.CreateDesignConnectionNoInitialCatalog(context.Id);
 				connection.MonitorConnection();
 				connection.Open();
 				try
 				{
-					var catalog = n.GetDesignInitialCatalog(context.Id);
+					var catalog = connectionProperties.GetDesignInitialCatalog(context.Id);
 					var objectName = AL.A(41122);
 
 					var command = connection.CreateCommand();
@@ -36,18 +36,18 @@ namespace A
 						command.ExecuteNonQuery();
 						// The new catalog name is recorded against the context before switching to
 						// it, so later connections for this context resolve to it.
-						o.UpdateAppointmentContextDatabase(context.Id, catalog);
+						adminAccess.UpdateAppointmentContextDatabase(context.Id, catalog);
 						connection.ChangeDatabase(catalog);
 
 						DataManager.CreateDefaultRoles(connection);
 
-						if (t.DbManagementAddon != null)
+						if (httpDomainSettings.DbManagementAddon != null)
 						{
 							// A failure in the database-management add-on is logged and does not
 							// stop the initialisation of this context.
 							try
 							{
-								t.DbManagementAddon.DatabaseCreated(connection, DatabasePurpose.All);
+								httpDomainSettings.DbManagementAddon.DatabaseCreated(connection, DatabasePurpose.All);
 							}
 							catch (System.Exception ex)
 							{
@@ -57,7 +57,7 @@ namespace A
 						command.Dispose();
 						// Waits up to 10 seconds for the new database to accept connections. A
 						// failure is only logged.
-						if (!n.VerifyConnection(10 * 1000, context.Id))
+						if (!connectionProperties.VerifyConnection(10 * 1000, context.Id))
 							Monitoring.Log(AL.A(46417), AL.A(45209));
 					}
 					else
@@ -113,9 +113,9 @@ namespace A
 									if (target is Belnolia.Agenda.IQuotaManager)
 									{
 										(target as Belnolia.Agenda.IQuotaManager).Load(context, settings);
-										if (!m.ContainsKey(context.Id))
-											m.Add(context.Id, new System.Collections.Generic.List<Belnolia.Agenda.IInfoTarget>());
-										m[context.Id].Add(target);
+										if (!infoTargets.ContainsKey(context.Id))
+											infoTargets.Add(context.Id, new System.Collections.Generic.List<Belnolia.Agenda.IInfoTarget>());
+										infoTargets[context.Id].Add(target);
 									}
 								}
 								catch
@@ -132,7 +132,7 @@ namespace A
 					connection.ChangeDatabase(catalog);
 
 					string applicationCatalog = null;
-					var applicationSettings = t.GetApplicationSettingsByServiceId(AL.A(45575));
+					var applicationSettings = httpDomainSettings.GetApplicationSettingsByServiceId(AL.A(45575));
 					if (applicationSettings != null)
 					{
 						var connectionProperties = DBConnectionHelper.GetDBConnectionProperties(applicationSettings.DomainSettings, applicationSettings.ApplicationID, applicationSettings.Settings[AL.A(48730)]);
@@ -272,13 +272,13 @@ namespace A
 					Monitoring.Log(AL.A(65745), AL.A(45209));
 					return "";
 				}
-				var data = p.GetItemData(ZalriRex.Dispatcher.DispatcherItemTypes.Activity, activityId, new string[] { AL.A(65782), AL.A(65807), AL.A(65844) });
+				var data = dispatcherClient.GetItemData(ZalriRex.Dispatcher.DispatcherItemTypes.Activity, activityId, new string[] { AL.A(65782), AL.A(65807), AL.A(65844) });
 				if (string.IsNullOrEmpty(data[0] as string))
 				{
 					Monitoring.Log(AL.A(65875), AL.A(45209));
 					return "";
 				}
-				var activity = o.GetActivity(data[0] as string) as ZalriRex.Admin.IActivity;
+				var activity = adminAccess.GetActivity(data[0] as string) as ZalriRex.Admin.IActivity;
 				// An explicit areaId takes precedence over the area stored on the activity item.
 				var area = areaId ?? data[1] as string;
 				if (activity == null)
@@ -286,7 +286,7 @@ namespace A
 					Monitoring.Log(AL.A(65914), AL.A(45209));
 					return "";
 				}
-				var campaign = o.GetCampaign(activity.CampaignId);
+				var campaign = adminAccess.GetCampaign(activity.CampaignId);
 				if (campaign == null)
 				{
 					Monitoring.Log(AL.A(65953), AL.A(45209));
@@ -297,7 +297,7 @@ namespace A
 					Monitoring.Log(AL.A(65986), AL.A(45209));
 					return "";
 				}
-				return GetContextCalendar(o.GetCampaign(activity.CampaignId).AppointmentsContextValue, date, area, debug);
+				return GetContextCalendar(adminAccess.GetCampaign(activity.CampaignId).AppointmentsContextValue, date, area, debug);
 			}
 			catch (System.Exception ex)
 			{
@@ -311,7 +311,7 @@ namespace A
 			ZalriRex.Admin.AppointmentsContext context = null;
 			try
 			{
-				context = o.GetAppointmentsContext(member.Context);
+				context = adminAccess.GetAppointmentsContext(member.Context);
 				if (context == null)
 				{
 					return "";
@@ -334,7 +334,7 @@ namespace A
 				if (members != null)
 				{
 					var query = new System.Text.StringBuilder();
-					var planning = o.GetPlanning(context.PlanningId);
+					var planning = adminAccess.GetPlanning(context.PlanningId);
 
 					query.Append(AL.A(66031));
 					for (int memberIndex = 0; memberIndex < members.Length; memberIndex++)
@@ -343,12 +343,12 @@ namespace A
 						query.Append("@member").Append(memberIndex);
 					}
 					query.Append(AL.A(66341));
-					var connection = n.CreateConnectionNoInitialCatalog(context.Id);
+					var connection = connectionProperties.CreateConnectionNoInitialCatalog(context.Id);
 					connection.MonitorConnection();
 					connection.Open();
 					try
 					{
-						connection.ChangeDatabase(n.GetInitialCatalog(context.Id));
+						connection.ChangeDatabase(connectionProperties.GetInitialCatalog(context.Id));
 
 						var command = connection.CreateCommand();
 						command.CommandText = query.ToString();
@@ -367,7 +367,7 @@ namespace A
 							{
 								for (var day = weekStart; day < weekEnd; day = day.AddDays(1d))
 								{
-									var planningMap = new ZalriRex.AgendaServer.PlanningMap(o.GetPlanning(members[memberIndex].PlanningId), day);
+									var planningMap = new ZalriRex.AgendaServer.PlanningMap(adminAccess.GetPlanning(members[memberIndex].PlanningId), day);
 									for (int slotIndex = 0; slotIndex < planningMap.Count; slotIndex++)
 									{
 										// Each non-working period of the member's own planning is
@@ -482,7 +482,7 @@ namespace A
 
 			var areaIsMember = false;
 			ZalriRex.Admin.AppointmentsArea area = null;
-			if (!string.IsNullOrEmpty(areaId)) area = o.GetAppointmentsArea(areaId);
+			if (!string.IsNullOrEmpty(areaId)) area = adminAccess.GetAppointmentsArea(areaId);
 
 			bool areaAsMember;
 			// A missing or unparsable setting leaves the area-as-member behaviour off.
@@ -496,11 +496,11 @@ namespace A
 				ZalriRex.Admin.AppointmentsMember[] members = null;
 				if (string.IsNullOrEmpty(areaId))
 				{
-					members = o.GetAppointmentsMembersFromContext(context.Id);
+					members = adminAccess.GetAppointmentsMembersFromContext(context.Id);
 				}
 				else
 				{
-					members = o.GetAppointmentsMembersFromArea(areaId);
+					members = adminAccess.GetAppointmentsMembersFromArea(areaId);
 				}
 				if (members == null || members.Length == 0)
 				{
@@ -520,7 +520,7 @@ namespace A
 				if (members != null && members.Length > 0)
 				{
 					var query = new System.Text.StringBuilder();
-					var planning = o.GetPlanning(context.PlanningId);
+					var planning = adminAccess.GetPlanning(context.PlanningId);
 
 					query.Append(AL.A(66031));
 					for (int memberIndex = 0; memberIndex < members.Length; memberIndex++)
@@ -532,12 +532,12 @@ namespace A
 					// requested, so appointments booked against the area are counted too.
 					if (!string.IsNullOrEmpty(areaId)) query.Append(',').Append("@area");
 					query.Append(AL.A(66341));
-					var connection = n.CreateConnectionNoInitialCatalog(context.Id);
+					var connection = connectionProperties.CreateConnectionNoInitialCatalog(context.Id);
 					connection.MonitorConnection();
 					connection.Open();
 					try
 					{
-						connection.ChangeDatabase(n.GetInitialCatalog(context.Id));
+						connection.ChangeDatabase(connectionProperties.GetInitialCatalog(context.Id));
 
 						var command = connection.CreateCommand();
 						command.CommandText = query.ToString();
@@ -557,7 +557,7 @@ namespace A
 							{
 								for (var day = weekStart; day < weekEnd; day = day.AddDays(1d))
 								{
-									var planningMap = new ZalriRex.AgendaServer.PlanningMap(o.GetPlanning(members[memberIndex].PlanningId), day);
+									var planningMap = new ZalriRex.AgendaServer.PlanningMap(adminAccess.GetPlanning(members[memberIndex].PlanningId), day);
 									for (int slotIndex = 0; slotIndex < planningMap.Count; slotIndex++)
 									{
 										// Non-working periods of a member's own planning become
@@ -692,19 +692,19 @@ namespace A
 		{
 			try
 			{
-				var data = p.GetItemData(ZalriRex.Dispatcher.DispatcherItemTypes.Activity, activityId, new string[] { AL.A(65782), AL.A(65807), AL.A(65844) });
+				var data = dispatcherClient.GetItemData(ZalriRex.Dispatcher.DispatcherItemTypes.Activity, activityId, new string[] { AL.A(65782), AL.A(65807), AL.A(65844) });
 				if (data == null || data.Length < 3)
 				{
 					Monitoring.Log(string.Format(AL.A(66929), activityId), AL.A(45209));
 					return "";
 				}
-				var activity = o.GetActivity(data[0] as string) as ZalriRex.Admin.IActivity;
+				var activity = adminAccess.GetActivity(data[0] as string) as ZalriRex.Admin.IActivity;
 				if (activity == null)
 				{
 					Monitoring.Log(string.Format(AL.A(66972), data[0], activityId), AL.A(45209));
 					return "";
 				}
-				var campaign = o.GetCampaign(activity.CampaignId);
+				var campaign = adminAccess.GetCampaign(activity.CampaignId);
 				// An explicit areaId takes precedence over the area stored on the activity item.
 				var area = areaId ?? data[1] as string;
 				var context = campaign.AppointmentsContextValue;
@@ -718,7 +718,7 @@ namespace A
 				{
 					duration = context.DefaultAppointmentDuration;
 				}
-				return A(campaign, activity, data[2] as string, context, time, duration, description, area);
+				return CheckAvailable(campaign, activity, data[2] as string, context, time, duration, description, area);
 			}
 			catch (System.Exception ex)
 			{

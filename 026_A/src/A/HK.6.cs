@@ -14,13 +14,13 @@ namespace A
 
     using Belnolia.Agenda;
 
-    internal partial class HK : BaseApplication
+    internal partial class AgendaServer : BaseApplication
     {
         /// <summary>
         /// Result == "" => no error
         /// Result == Appointment => success
         /// </summary>
-        internal string A(Campaign campaign, IActivity activity, string contactId, AppointmentsContext context, DateTime start, int duration, string location, string areaId)
+        internal string CheckAvailable(Campaign campaign, IActivity activity, string contactId, AppointmentsContext context, DateTime start, int duration, string location, string areaId)
         {
             // Collects the reply text; it stays empty when no slot can be booked, and on success
             // holds one line of semicolon-separated fields.
@@ -38,7 +38,7 @@ namespace A
 
             AppointmentsArea area = null;
             if (!string.IsNullOrEmpty(areaId))
-                area = o.GetAppointmentsArea(areaId);
+                area = adminAccess.GetAppointmentsArea(areaId);
 
             // A missing or unparsable setting counts as false, so the area fallback is used only
             // when it is explicitly enabled.
@@ -52,11 +52,11 @@ namespace A
                 {
                     // A null member list from the lookup is treated like an empty one, so the
                     // later Count checks never see null.
-                    members = new List<AppointmentsMember>(o.GetAppointmentsMembersFromContext(context.Id) ?? new AppointmentsMember[0]);
+                    members = new List<AppointmentsMember>(adminAccess.GetAppointmentsMembersFromContext(context.Id) ?? new AppointmentsMember[0]);
                 }
                 else
                 {
-                    members = new List<AppointmentsMember>(o.GetAppointmentsMembersFromArea(areaId) ?? new AppointmentsMember[0]);
+                    members = new List<AppointmentsMember>(adminAccess.GetAppointmentsMembersFromArea(areaId) ?? new AppointmentsMember[0]);
                 }
                 if (members.Count == 0)
                 {
@@ -101,7 +101,7 @@ namespace A
                             {
                                 // A slot that crosses midnight is checked against each calendar
                                 // day it touches, from the start date to the end date.
-                                PlanningMap planning = new PlanningMap(o.GetPlanning(members[i].PlanningId), day);
+                                PlanningMap planning = new PlanningMap(adminAccess.GetPlanning(members[i].PlanningId), day);
                                 // Is Working?
                                 for (int j = 0; j < planning.Count; j++)
                                 {
@@ -157,14 +157,14 @@ namespace A
                         query.Append("@memberId").Append(i);
                     }
                     query.Append(AL.A(67422));
-                    SqlConnection connection = n.CreateConnectionNoInitialCatalog(context.Id);
+                    SqlConnection connection = connectionProperties.CreateConnectionNoInitialCatalog(context.Id);
                     connection.MonitorConnection();
                     connection.Open();
                     try
                     {
                         // The database is chosen after opening, from the context's initial
                         // catalog.
-                        connection.ChangeDatabase(n.GetInitialCatalog(context.Id));
+                        connection.ChangeDatabase(connectionProperties.GetInitialCatalog(context.Id));
                         SqlCommand command = connection.CreateCommand();
                         command.CommandText = query.ToString();
                         for (int i = 0; i < members.Count; ++i)
@@ -341,7 +341,7 @@ namespace A
                                     // break the field split.
                                     if (!string.IsNullOrEmpty(freeUsers[userIndex].UserName))
                                     {
-                                        AppointmentsMember member = o.GetAppointmentsMember(freeUsers[userIndex].UserName);
+                                        AppointmentsMember member = adminAccess.GetAppointmentsMember(freeUsers[userIndex].UserName);
                                         result.Append(';');
                                         result.Append(GlobalObject.escape(member == null ? "" : member.Description)).Append(';');
                                         result.Append(GlobalObject.escape(area == null ? "" : area.Description)).Append(';');
@@ -376,11 +376,11 @@ namespace A
         {
             try
             {
-                object[] record = p.GetItemData(DispatcherItemTypes.Dialing, itemId, new string[] { AL.A(65782), AL.A(65807), AL.A(65844) });
-                IActivity activity = o.GetActivity(record[0] as string);
+                object[] record = dispatcherClient.GetItemData(DispatcherItemTypes.Dialing, itemId, new string[] { AL.A(65782), AL.A(65807), AL.A(65844) });
+                IActivity activity = adminAccess.GetActivity(record[0] as string);
                 // Cancels the booking in the appointments context of the item's campaign; the
                 // result is the count of affected rows.
-                return A(o.GetCampaign(activity.CampaignId).AppointmentsContextValue, appointmentId);
+                return A(adminAccess.GetCampaign(activity.CampaignId).AppointmentsContextValue, appointmentId);
             }
             catch (Exception ex)
             {
@@ -413,13 +413,13 @@ namespace A
                     Monitoring.Log(AL.A(65745), AL.A(45209));
                     return "";
                 }
-                object[] record = p.GetItemData(DispatcherItemTypes.Dialing, itemId, new string[] { AL.A(65782), AL.A(65807), AL.A(65844) });
+                object[] record = dispatcherClient.GetItemData(DispatcherItemTypes.Dialing, itemId, new string[] { AL.A(65782), AL.A(65807), AL.A(65844) });
                 if (string.IsNullOrEmpty(record[0] as string))
                 {
                     Monitoring.Log(AL.A(65875), AL.A(45209));
                     return "";
                 }
-                IActivity activity = o.GetActivity(record[0] as string);
+                IActivity activity = adminAccess.GetActivity(record[0] as string);
                 // An explicit area id takes precedence over the area stored on the dialing item.
                 string zone = areaId != null ? areaId : record[1] as string;
 
@@ -428,7 +428,7 @@ namespace A
                     Monitoring.Log(AL.A(65914), AL.A(45209));
                     return "";
                 }
-                Campaign campaign = o.GetCampaign(activity.CampaignId);
+                Campaign campaign = adminAccess.GetCampaign(activity.CampaignId);
                 if (campaign == null)
                 {
                     Monitoring.Log(AL.A(65953), AL.A(45209));
@@ -442,11 +442,11 @@ namespace A
                 AppointmentsArea area = null;
                 AppointmentsMember[] members = null;
                 if (!string.IsNullOrEmpty(zone))
-                    area = o.GetAppointmentsArea(zone);
+                    area = adminAccess.GetAppointmentsArea(zone);
                 if (String.IsNullOrEmpty(areaId))
-                    members = o.GetAppointmentsMembersFromContext(campaign.AppointmentsContextValue.Id);
+                    members = adminAccess.GetAppointmentsMembersFromContext(campaign.AppointmentsContextValue.Id);
                 else
-                    members = o.GetAppointmentsMembersFromArea(zone);
+                    members = adminAccess.GetAppointmentsMembersFromArea(zone);
             }
             catch (Exception ex)
             {
@@ -460,12 +460,12 @@ namespace A
         {
             try
             {
-                SqlConnection connection = n.CreateConnectionNoInitialCatalog(context.Id);
+                SqlConnection connection = connectionProperties.CreateConnectionNoInitialCatalog(context.Id);
                 connection.MonitorConnection();
                 connection.Open();
                 try
                 {
-                    connection.ChangeDatabase(n.GetInitialCatalog(context.Id));
+                    connection.ChangeDatabase(connectionProperties.GetInitialCatalog(context.Id));
                     SqlCommand command = connection.CreateCommand();
                     command.CommandText = AL.A(68543);
                     SqlParameter paramId = command.Parameters.AddWithValue(AL.A(68371), appointmentId);

@@ -10,7 +10,7 @@ namespace A
 	using ZalriRex.ApplicationServer;
 	using ZalriRex.Data;
 
-	internal partial class HK : BaseApplication
+	internal partial class AgendaServer : BaseApplication
 	{
 		private void D(IHttpRequest request, bool flag, AppointmentsMember member, SortedDictionary<string, string> parameters)
 		{
@@ -33,7 +33,7 @@ namespace A
 					if (member == null)
 					{
 						if (parameters.ContainsKey("refmember"))
-							if ((member = this.o.GetAppointmentsMember(parameters["refmember"])) == null)
+							if ((member = this.adminAccess.GetAppointmentsMember(parameters["refmember"])) == null)
 								request.Reject(404, "invalidmember");
 							else
 								;
@@ -49,7 +49,7 @@ namespace A
 				try
 				{
 					if (parameters.ContainsKey("refcontext"))
-						if ((Entity = this.o.GetAppointmentsContext(parameters["refcontext"])) == null)
+						if ((Entity = this.adminAccess.GetAppointmentsContext(parameters["refcontext"])) == null)
 							request.Reject(404, "invalidcontext");
 						else
 							;
@@ -129,13 +129,13 @@ namespace A
 				request.Reject(404, "invalidrequest");
 			}
 
-			using (SqlConnection connection = n.CreateConnectionNoInitialCatalog(Entity.Id))
+			using (SqlConnection connection = connectionProperties.CreateConnectionNoInitialCatalog(Entity.Id))
 			{
 				connection.MonitorConnection();
 				connection.Open();
 				try
 				{
-					connection.ChangeDatabase(n.GetInitialCatalog(Entity.Id));
+					connection.ChangeDatabase(connectionProperties.GetInitialCatalog(Entity.Id));
 
 					builder
 						.AppendLine("{")
@@ -208,12 +208,12 @@ namespace A
 
 				if (parameters.ContainsKey("refcontext"))
 				{
-					refContext = this.o.GetAppointmentsContext(parameters["refcontext"]);
+					refContext = this.adminAccess.GetAppointmentsContext(parameters["refcontext"]);
 				}
 
 				if (parameters.ContainsKey("refmember"))
 				{
-					refMember = this.o.GetAppointmentsMember(parameters["refmember"]);
+					refMember = this.adminAccess.GetAppointmentsMember(parameters["refmember"]);
 				}
 
 				if (refContext == null && refMember == null)
@@ -227,13 +227,13 @@ namespace A
 				request.Reject(500, "internalerror");
 			}
 			
-			using (SqlConnection connection = n.CreateConnectionNoInitialCatalog(refContext.Id))
+			using (SqlConnection connection = connectionProperties.CreateConnectionNoInitialCatalog(refContext.Id))
 			{
 				connection.MonitorConnection();
 				connection.Open();
 				try
 				{
-					connection.ChangeDatabase(n.GetInitialCatalog(refContext.Id));
+					connection.ChangeDatabase(connectionProperties.GetInitialCatalog(refContext.Id));
 
 					using (SqlCommand command = connection.CreateCommand())
 					{
@@ -362,7 +362,7 @@ namespace A
 					if (member == null)
 					{
 						if (parameters.ContainsKey("refmember"))
-							if ((member = this.o.GetAppointmentsMember(parameters["refmember"])) == null)
+							if ((member = this.adminAccess.GetAppointmentsMember(parameters["refmember"])) == null)
 								request.Reject(404, "invalidmember");
 							else
 								;
@@ -378,7 +378,7 @@ namespace A
 				try
 				{
 					if (parameters.ContainsKey("refcontext"))
-						if ((Entity = this.o.GetAppointmentsContext(parameters["refcontext"])) == null)
+						if ((Entity = this.adminAccess.GetAppointmentsContext(parameters["refcontext"])) == null)
 							request.Reject(404, "invalidcontext");
 						else
 							;
@@ -458,13 +458,13 @@ namespace A
 				request.Reject(404, "invalidrequest");
 			}
 
-			using (SqlConnection connection = n.CreateConnectionNoInitialCatalog(Entity.Id))
+			using (SqlConnection connection = connectionProperties.CreateConnectionNoInitialCatalog(Entity.Id))
 			{
 				connection.MonitorConnection();
 				connection.Open();
 				try
 				{
-					connection.ChangeDatabase(n.GetInitialCatalog(Entity.Id));
+					connection.ChangeDatabase(connectionProperties.GetInitialCatalog(Entity.Id));
 
 					builder
 						.AppendLine("{")
@@ -536,12 +536,12 @@ namespace A
 
 				if (parameters.ContainsKey("refcontext"))
 				{
-					refContext = this.o.GetAppointmentsContext(parameters["refcontext"]);
+					refContext = this.adminAccess.GetAppointmentsContext(parameters["refcontext"]);
 				}
 
 				if (parameters.ContainsKey("refmember"))
 				{
-					refMember = this.o.GetAppointmentsMember(parameters["refmember"]);
+					refMember = this.adminAccess.GetAppointmentsMember(parameters["refmember"]);
 				}
 
 				if (refContext == null && refMember == null)

@@ -11,11 +11,11 @@ namespace A
     /// </summary>
     internal class JK : IK
     {
-        private HK application;
+        private AgendaServer application;
         private JK()
             : base(AL.A(68701))
         { }
-        internal JK(HK application)
+        internal JK(AgendaServer application)
             : this()
         {
             this.application = application;
@@ -25,7 +25,7 @@ namespace A
         {
             base.Invoke(session, agentInfo, parameters);
             // The fourth argument is fixed at false.
-            return this.application.A((string)parameters[0], (DateTime)parameters[1], (string)parameters[2], false);
+            return this.application.GetActivityCalendar((string)parameters[0], (DateTime)parameters[1], (string)parameters[2], false);
         }
 
         public override ExtensionParameter[] Parameters

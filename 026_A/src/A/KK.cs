@@ -11,11 +11,11 @@ namespace A
     /// </summary>
     internal class KK : IK
     {
-        private HK application;
+        private AgendaServer application;
         private KK()
             : base(AL.A(68738))
         { }
-        internal KK(HK application)
+        internal KK(AgendaServer application)
             : this()
         {
             this.application = application;
@@ -25,7 +25,7 @@ namespace A
         {
             base.Invoke(session, agentInfo, parameters);
             // The argument order must match the Parameters definitions below.
-            return this.application.A((string)parameters[0], (DateTime)parameters[1], (int)parameters[2], (string)parameters[3], (string)parameters[4]);
+            return this.application.AddActivityAppointment((string)parameters[0], (DateTime)parameters[1], (int)parameters[2], (string)parameters[3], (string)parameters[4]);
         }
 
         public override ExtensionParameter[] Parameters

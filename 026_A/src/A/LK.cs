@@ -9,11 +9,11 @@ namespace A
     /// </summary>
     internal class LK : IK
     {
-        private HK application;
+        private AgendaServer application;
         private LK()
             : base(AL.A(68812))
         { }
-        internal LK(HK application)
+        internal LK(AgendaServer application)
             : this()
         {
             this.application = application;

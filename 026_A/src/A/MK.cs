@@ -8,11 +8,11 @@ namespace A
     /// </summary>
     internal class MK : IK
     {
-        private HK application;
+        private AgendaServer application;
         private MK()
             : base(AL.A(68876))
         { }
-        internal MK(HK application)
+        internal MK(AgendaServer application)
             : this()
         {
             this.application = application;

@@ -9,11 +9,11 @@ namespace A
     /// </summary>
     internal class NK : IK
     {
-        private HK application;
+        private AgendaServer application;
         private NK()
             : base(AL.A(68913))
         { }
-        internal NK(HK application)
+        internal NK(AgendaServer application)
             : this()
         {
             this.application = application;

@@ -11,11 +11,11 @@ namespace A
     /// </summary>
     internal class PK : IK
     {
-        private HK application;
+        private AgendaServer application;
         private PK()
             : base(AL.A(68974))
         { }
-        internal PK(HK application)
+        internal PK(AgendaServer application)
             : this()
         {
             this.application = application;
@@ -26,7 +26,7 @@ namespace A
             base.Invoke(session, agentInfo, parameters);
             // The parameters are passed in a different order from the one in which they are
             // declared.
-            return this.application.A((DateTime)parameters[1], this.application.a_.GetAppointmentsMember((string)parameters[0]));
+            return this.application.GetMemberCalendar((DateTime)parameters[1], this.application.a_.GetAppointmentsMember((string)parameters[0]));
         }
 
         public override ExtensionParameter[] Parameters

@@ -8,8 +8,8 @@ using ZalriRex.Admin;
 using ZalriRex.Data;
 using System.Data.SqlClient;
 using ZalriRex.AgendaServer;
-namespace GoAgenda {
-    partial class PritaRio : BaseApplication {
+namespace A {
+    partial class AgendaServer : BaseApplication {
         void ProcessAppointment(IHttpRequest request, bool isAdmin, AppointmentsMember member, SortedDictionary<string, string> commands) {
             StringBuilder sb = new StringBuilder();
             AppointmentsContext context = null;
@@ -19,7 +19,7 @@ namespace GoAgenda {
                 try {
                     if (member == null) {
                         if (commands.ContainsKey(AL.A(13091))) {
-                            member = o.GetAppointmentsMember(commands[AL.A(13091)]);
+                            member = adminAccess.GetAppointmentsMember(commands[AL.A(13091)]);
                             if (member == null) request.Reject(404, AL.A(13108));
                         } else request.Reject(404, AL.A(13175));
                     }
@@ -30,7 +30,7 @@ namespace GoAgenda {
                 }
                 try {
                     if (commands.ContainsKey(AL.A(13304))) {
-                        context = o.GetAppointmentsContext(commands[AL.A(13304)]);
+                        context = adminAccess.GetAppointmentsContext(commands[AL.A(13304)]);
                         if (context == null) request.Reject(404, AL.A(13323));
                     } else request.Reject(404, AL.A(13392));
                 }
@@ -53,12 +53,12 @@ namespace GoAgenda {
                 Monitoring.Log(AL.A(19075) + ex);
                 request.Reject(404, AL.A(14514));
             }
-            SqlConnection connection = n.CreateConnectionNoInitialCatalog(context.Id);
+            SqlConnection connection = connectionProperties.CreateConnectionNoInitialCatalog(context.Id);
             connection.MonitorConnection();
             connection.Open();
             try {
                 try {
-                    connection.ChangeDatabase(n.GetInitialCatalog(context.Id));
+                    connection.ChangeDatabase(connectionProperties.GetInitialCatalog(context.Id));
                     sb.AppendLine(AL.A(644));
                     sb.AppendLine(AL.A(769));
                     sb.AppendLine(AL.A(856));
@@ -104,14 +104,14 @@ namespace GoAgenda {
             sb.AppendLine(AL.A(19558));
             if (member == null && isAdmin) {
                 request.Response.SendText(AL.A(19583));
-                foreach (AppointmentsContext context in o.AppointmentsContexts)
+                foreach (AppointmentsContext context in adminAccess.AppointmentsContexts)
                     request.Response.SendText(AL.A(19616) + context.Description);
             } else {
-                SqlConnection connection = n.CreateConnectionNoInitialCatalog(member.Context);
+                SqlConnection connection = connectionProperties.CreateConnectionNoInitialCatalog(member.Context);
                 connection.MonitorConnection();
                 connection.Open();
                 try {
-                    connection.ChangeDatabase(n.GetInitialCatalog(member.Context));
+                    connection.ChangeDatabase(connectionProperties.GetInitialCatalog(member.Context));
                     SqlCommand command = connection.CreateCommand();
                     command.CommandText = AL.A(19629);
                     command.Parameters.AddWithValue(AL.A(19797), member.Id);
@@ -138,95 +138,95 @@ namespace GoAgenda {
             }
         }
         void InitializeAgenda(string template, IHttpRequest request, bool isAdmin, AppointmentsMember member, SortedDictionary<string, string> commands) {
-            g = new AgendaManagerInfo();
+            agendaManagerInfo = new AgendaManagerInfo();
             try {
                 if (commands.ContainsKey(AL.A(609))) {
-                    g.Context = o.GetAppointmentsContext(commands[AL.A(609)]);
+                    agendaManagerInfo.Context = adminAccess.GetAppointmentsContext(commands[AL.A(609)]);
                 }
                 if (commands.ContainsKey(AL.A(624))) {
-                    g.Member = o.GetAppointmentsMember(commands[AL.A(624)]);
+                    agendaManagerInfo.Member = adminAccess.GetAppointmentsMember(commands[AL.A(624)]);
                 }
                 if (commands.ContainsKey(AL.A(15110))) {
                     try {
-                        g.System.AppointmentIds = new string[] { commands[AL.A(15110)] };
+                        agendaManagerInfo.System.AppointmentIds = new string[] { commands[AL.A(15110)] };
                     }
                     catch { }
                 }
                 if (commands.ContainsKey(AL.A(20012))) {
                     try {
-                        g.System.AppointmentIds = commands[AL.A(20012)].Split(h);
+                        agendaManagerInfo.System.AppointmentIds = commands[AL.A(20012)].Split(listSeparator);
                     }
                     catch { }
                 }
             }
             catch { }
-            g.System.UrlCommands = commands;
-            if (g.System.UrlCommands == null) g.System.UrlCommands = new SortedDictionary<string, string>();
-            if (!g.System.UrlCommands.ContainsKey(AL.A(499))) {
-                g.System.UrlCommands.Add(AL.A(499),AL.A(20025));
+            agendaManagerInfo.System.UrlCommands = commands;
+            if (agendaManagerInfo.System.UrlCommands == null) agendaManagerInfo.System.UrlCommands = new SortedDictionary<string, string>();
+            if (!agendaManagerInfo.System.UrlCommands.ContainsKey(AL.A(499))) {
+                agendaManagerInfo.System.UrlCommands.Add(AL.A(499),AL.A(20025));
             }
-            if (g.System.UrlCommands.ContainsKey(AL.A(20038))) {
-                g.System.FilterOnDate = true;
+            if (agendaManagerInfo.System.UrlCommands.ContainsKey(AL.A(20038))) {
+                agendaManagerInfo.System.FilterOnDate = true;
                 DateTime day = DateTime.MinValue;
                 try {
-                    day = i.AddMilliseconds(double.Parse(g.System.UrlCommands[AL.A(20038)]));
+                    day = unixEpoch.AddMilliseconds(double.Parse(agendaManagerInfo.System.UrlCommands[AL.A(20038)]));
                 }
                 catch (Exception ex) {
                     BaseApplication.Monitoring.Log(AL.A(20059) + ex.ToString());
                 }
-                g.System.SelectionFromDate = day.Date;
-                g.System.SelectionToDate = day.Date.AddDays(1);
+                agendaManagerInfo.System.SelectionFromDate = day.Date;
+                agendaManagerInfo.System.SelectionToDate = day.Date.AddDays(1);
             }
-            if (g.System.UrlCommands.ContainsKey(AL.A(20112))) {
-                g.System.FilterOnDate = true;
+            if (agendaManagerInfo.System.UrlCommands.ContainsKey(AL.A(20112))) {
+                agendaManagerInfo.System.FilterOnDate = true;
                 DateTime fromDate = DateTime.MinValue;
                 try {
-                    fromDate = i.AddMilliseconds(double.Parse(g.System.UrlCommands[AL.A(20112)]));
+                    fromDate = unixEpoch.AddMilliseconds(double.Parse(agendaManagerInfo.System.UrlCommands[AL.A(20112)]));
                 }
                 catch (Exception ex) {
                     BaseApplication.Monitoring.Log(AL.A(20141) + ex.ToString());
                 }
-                g.System.SelectionFromDate = fromDate.Date;
+                agendaManagerInfo.System.SelectionFromDate = fromDate.Date;
             }
-            if (g.System.UrlCommands.ContainsKey(AL.A(20204))) {
-                g.System.FilterOnDate = true;
+            if (agendaManagerInfo.System.UrlCommands.ContainsKey(AL.A(20204))) {
+                agendaManagerInfo.System.FilterOnDate = true;
                 DateTime toDate = DateTime.MinValue;
                 try {
-                    toDate = i.AddMilliseconds(double.Parse(g.System.UrlCommands[AL.A(20204)]));
+                    toDate = unixEpoch.AddMilliseconds(double.Parse(agendaManagerInfo.System.UrlCommands[AL.A(20204)]));
                 }
                 catch (Exception ex) {
                     BaseApplication.Monitoring.Log(AL.A(20229) + ex.ToString());
                 }
-                g.System.SelectionToDate = toDate.Date.AddDays(1);
+                agendaManagerInfo.System.SelectionToDate = toDate.Date.AddDays(1);
             }
-            g.User.IsAdmin = isAdmin;
-            if (g.Context == null && !g.User.IsAdmin) {
-                if (g.Member == null) {
-                    g.Member = member;
-                    g.Context = o.GetAppointmentsContext(member.Context);
+            agendaManagerInfo.User.IsAdmin = isAdmin;
+            if (agendaManagerInfo.Context == null && !agendaManagerInfo.User.IsAdmin) {
+                if (agendaManagerInfo.Member == null) {
+                    agendaManagerInfo.Member = member;
+                    agendaManagerInfo.Context = adminAccess.GetAppointmentsContext(member.Context);
                 }
                 else {
-                    g.Context = o.GetAppointmentsContext(member.Context);
+                    agendaManagerInfo.Context = adminAccess.GetAppointmentsContext(member.Context);
                 }
             }
-            string location = g.System.BaseLocation;
-            if (request.Session.ContainsKey(AL.A(20288))) g.User.Name = request.Session[AL.A(20288)].ToString();
-            if (g.Member != null) {
-                if (g.Member != null) location = location + AL.A(20317) + g.Member.Description;
-                if (g.System.UrlCommands[AL.A(499)].ToLower() == AL.A(20025)) {
+            string location = agendaManagerInfo.System.BaseLocation;
+            if (request.Session.ContainsKey(AL.A(20288))) agendaManagerInfo.User.Name = request.Session[AL.A(20288)].ToString();
+            if (agendaManagerInfo.Member != null) {
+                if (agendaManagerInfo.Member != null) location = location + AL.A(20317) + agendaManagerInfo.Member.Description;
+                if (agendaManagerInfo.System.UrlCommands[AL.A(499)].ToLower() == AL.A(20025)) {
                     location += AL.A(20320);
                 }
-                else if (g.System.UrlCommands[AL.A(499)].ToLower() == AL.A(523)) {
+                else if (agendaManagerInfo.System.UrlCommands[AL.A(499)].ToLower() == AL.A(523)) {
                     location += AL.A(20331);
                 }
-                else if (g.System.UrlCommands[AL.A(499)].ToLower() == AL.A(581)) {
+                else if (agendaManagerInfo.System.UrlCommands[AL.A(499)].ToLower() == AL.A(581)) {
                     location += AL.A(20340);
                 }
-                else if (g.System.UrlCommands[AL.A(499)].ToLower() == AL.A(551)) {
+                else if (agendaManagerInfo.System.UrlCommands[AL.A(499)].ToLower() == AL.A(551)) {
                     location += AL.A(20351);
                 }
             }
-            g.System.CurrentLocation = location;
+            agendaManagerInfo.System.CurrentLocation = location;
         }
         void SendAgendaPage(string template, IHttpRequest request, bool isAdmin, AppointmentsMember member, SortedDictionary<string, string> commands) {
             InitializeAgenda(template, request, isAdmin, member, commands);
@@ -243,9 +243,9 @@ namespace GoAgenda {
             string page = template;
             string content = string.Empty;
             try {
-                page = page.Replace(AL.A(20440), g.User.Name);
-                page = page.Replace(AL.A(20469), g.System.CurrentLocation);
-                page = page.Replace(AL.A(20524), g.System.Title);
+                page = page.Replace(AL.A(20440), agendaManagerInfo.User.Name);
+                page = page.Replace(AL.A(20469), agendaManagerInfo.System.CurrentLocation);
+                page = page.Replace(AL.A(20524), agendaManagerInfo.System.Title);
                 page = page.Replace(AL.A(20559), BuildNavigation());
                 page = page.Replace(AL.A(20596), BuildContextScript());
                 page = page.Replace(AL.A(20633), BuildPopupScript((string)null));
@@ -262,8 +262,8 @@ namespace GoAgenda {
                 sb.Append(AL.A(20775));
                 sb.Append(AL.A(21021));
                 sb.Append(AL.A(21074));
-                sb.AppendFormat(AL.A(21378), g.Context == null ? "" : g.Context.Id);
-                sb.AppendFormat(AL.A(21475), g.Member == null ? "" : g.Member.Id);
+                sb.AppendFormat(AL.A(21378), agendaManagerInfo.Context == null ? "" : agendaManagerInfo.Context.Id);
+                sb.AppendFormat(AL.A(21475), agendaManagerInfo.Member == null ? "" : agendaManagerInfo.Member.Id);
                 sb.Append(AL.A(21570));
             }
             catch(Exception ex) { Tools.Log(AL.A(21597) + ex, Tools.LogType.Info); }
@@ -276,8 +276,8 @@ namespace GoAgenda {
                 sb.AppendFormat(AL.A(21640), value);
                 sb.Append(AL.A(21021));
                 sb.AppendFormat(AL.A(21902), value);
-                sb.AppendFormat(AL.A(21378), g.Context == null ? "" : g.Context.Id);
-                sb.AppendFormat(AL.A(21475), g.Member == null ? "" : g.Member.Id);
+                sb.AppendFormat(AL.A(21378), agendaManagerInfo.Context == null ? "" : agendaManagerInfo.Context.Id);
+                sb.AppendFormat(AL.A(21475), agendaManagerInfo.Member == null ? "" : agendaManagerInfo.Member.Id);
                 sb.AppendFormat(AL.A(22224), value);
                 sb.Append(AL.A(21570));
             }
@@ -290,8 +290,8 @@ namespace GoAgenda {
                 sb.Append(AL.A(22358));
                 sb.Append(AL.A(21021));
                 sb.Append(AL.A(22622));
-                sb.AppendFormat(AL.A(21378), g.Context == null ? "" : g.Context.Id);
-                sb.AppendFormat(AL.A(21475), g.Member == null ? "" : g.Member.Id);
+                sb.AppendFormat(AL.A(21378), agendaManagerInfo.Context == null ? "" : agendaManagerInfo.Context.Id);
+                sb.AppendFormat(AL.A(21475), agendaManagerInfo.Member == null ? "" : agendaManagerInfo.Member.Id);
                 sb.AppendFormat(AL.A(22944));
                 sb.Append(AL.A(21570));
             }
@@ -315,8 +315,8 @@ namespace GoAgenda {
                     sb.AppendFormat(AL.A(23255), value);
                     sb.Append(AL.A(21021));
                     sb.AppendFormat(AL.A(21902), value);
-                    sb.AppendFormat(AL.A(21378), g.Context == null ? "" : g.Context.Id);
-                    sb.AppendFormat(AL.A(21475), g.Member == null ? "" : g.Member.Id);
+                    sb.AppendFormat(AL.A(21378), agendaManagerInfo.Context == null ? "" : agendaManagerInfo.Context.Id);
+                    sb.AppendFormat(AL.A(21475), agendaManagerInfo.Member == null ? "" : agendaManagerInfo.Member.Id);
                     sb.AppendFormat(AL.A(22224), value);
                     sb.Append(AL.A(21570));
                 }
@@ -344,8 +344,8 @@ namespace GoAgenda {
                     sb.AppendFormat(AL.A(23840), value);
                     sb.Append(AL.A(21021));
                     sb.AppendFormat(AL.A(24196), value);
-                    sb.AppendFormat(AL.A(21378), g.Context == null ? "" : g.Context.Id);
-                    sb.AppendFormat(AL.A(21475), g.Member == null ? "" : g.Member.Id);
+                    sb.AppendFormat(AL.A(21378), agendaManagerInfo.Context == null ? "" : agendaManagerInfo.Context.Id);
+                    sb.AppendFormat(AL.A(21475), agendaManagerInfo.Member == null ? "" : agendaManagerInfo.Member.Id);
                     sb.AppendFormat(AL.A(22224), value);
                     sb.Append(AL.A(21570));
                 }
@@ -359,7 +359,7 @@ namespace GoAgenda {
         string BuildNavigation() {
             StringBuilder sb = new StringBuilder();
             try {
-                if (g.User.IsAdmin) {
+                if (agendaManagerInfo.User.IsAdmin) {
                     sb.Append(BuildAdminSelection());
                 }
                 sb.Append(BuildDayNavigation());
@@ -391,10 +391,10 @@ namespace GoAgenda {
         string BuildContextOptions() {
             StringBuilder sb = new StringBuilder();
             sb.AppendLine(AL.A(25973));
-            foreach (AppointmentsContext context in o.AppointmentsContexts) {
-                if (g.Context == null) g.Context = context;
+            foreach (AppointmentsContext context in adminAccess.AppointmentsContexts) {
+                if (agendaManagerInfo.Context == null) agendaManagerInfo.Context = context;
                 string selected = "";
-                if (g.Context.Id == context.Id) selected = AL.A(1943);
+                if (agendaManagerInfo.Context.Id == context.Id) selected = AL.A(1943);
                 sb.AppendLine(string.Format(AL.A(1960), context.Id, selected, context.Description));
             }
             sb.AppendLine(AL.A(2041));
@@ -403,13 +403,13 @@ namespace GoAgenda {
         }
         string BuildMemberOptions() {
             StringBuilder sb = new StringBuilder();
-            if (g.Context.Members.Count > 0) {
+            if (agendaManagerInfo.Context.Members.Count > 0) {
                 sb.AppendLine(AL.A(26191));
-                foreach (AppointmentsMember contextMember in g.Context.Members) {
+                foreach (AppointmentsMember contextMember in agendaManagerInfo.Context.Members) {
                     string selected = "";
-                    if (g.Member == null) g.Member = contextMember;
-                    if (g.Member != null)
-                        if (g.Member.Id == contextMember.Id) selected = AL.A(1943);
+                    if (agendaManagerInfo.Member == null) agendaManagerInfo.Member = contextMember;
+                    if (agendaManagerInfo.Member != null)
+                        if (agendaManagerInfo.Member.Id == contextMember.Id) selected = AL.A(1943);
                     sb.AppendLine(string.Format(AL.A(1960), contextMember.Id, selected, contextMember.Description));
                 }
                 sb.AppendLine(AL.A(2041));
@@ -428,9 +428,9 @@ namespace GoAgenda {
                 sb.Append(AL.A(26692));
                 sb.Append(AL.A(26709));
                 sb.Append(AL.A(27051));
-                sb.AppendFormat(AL.A(27142), g.System.SelectionFromDate.Subtract(i).TotalMilliseconds);
-                sb.AppendFormat(AL.A(27286), g.Context == null ? "" : g.Context.Id);
-                sb.AppendFormat(AL.A(27389), g.Member == null ? "" : g.Member.Id);
+                sb.AppendFormat(AL.A(27142), agendaManagerInfo.System.SelectionFromDate.Subtract(unixEpoch).TotalMilliseconds);
+                sb.AppendFormat(AL.A(27286), agendaManagerInfo.Context == null ? "" : agendaManagerInfo.Context.Id);
+                sb.AppendFormat(AL.A(27389), agendaManagerInfo.Member == null ? "" : agendaManagerInfo.Member.Id);
                 sb.Append(AL.A(25755));
                 sb.Append(AL.A(27494));
             }
@@ -444,14 +444,14 @@ namespace GoAgenda {
                 sb.Append(AL.A(27564));
                 sb.Append(AL.A(27679));
                 sb.Append(AL.A(27748));
-                sb.AppendFormat(AL.A(28120), g.System.SelectionFromDate.Subtract(i).TotalMilliseconds);
-                sb.AppendFormat(AL.A(28280), g.System.SelectionToDate.Subtract(i).TotalMilliseconds);
-                sb.AppendFormat(AL.A(27286), g.Context == null ? "" : g.Context.Id);
-                sb.AppendFormat(AL.A(27389), g.Member == null ? "" : g.Member.Id);
+                sb.AppendFormat(AL.A(28120), agendaManagerInfo.System.SelectionFromDate.Subtract(unixEpoch).TotalMilliseconds);
+                sb.AppendFormat(AL.A(28280), agendaManagerInfo.System.SelectionToDate.Subtract(unixEpoch).TotalMilliseconds);
+                sb.AppendFormat(AL.A(27286), agendaManagerInfo.Context == null ? "" : agendaManagerInfo.Context.Id);
+                sb.AppendFormat(AL.A(27389), agendaManagerInfo.Member == null ? "" : agendaManagerInfo.Member.Id);
                 sb.AppendFormat(AL.A(28432));
-                sb.AppendFormat(AL.A(28517), g.System.SelectionFromDate.ToString(AL.A(29039)));
+                sb.AppendFormat(AL.A(28517), agendaManagerInfo.System.SelectionFromDate.ToString(AL.A(29039)));
                 sb.AppendFormat(AL.A(29060));
-                sb.AppendFormat(AL.A(29141), g.System.SelectionToDate.ToString(AL.A(29039)));
+                sb.AppendFormat(AL.A(29141), agendaManagerInfo.System.SelectionToDate.ToString(AL.A(29039)));
                 sb.Append(AL.A(25755));
                 sb.Append(AL.A(27494));
             }
@@ -460,31 +460,31 @@ namespace GoAgenda {
         }
         string BuildContent() {
             StringBuilder sb = new StringBuilder();
-            if (g.System.UrlCommands.ContainsKey(AL.A(499))) {
-                if (g.System.UrlCommands[AL.A(499)].ToLower() == AL.A(20025)) {
+            if (agendaManagerInfo.System.UrlCommands.ContainsKey(AL.A(499))) {
+                if (agendaManagerInfo.System.UrlCommands[AL.A(499)].ToLower() == AL.A(20025)) {
                     sb.Append(J());
                 }
-                else if (g.System.UrlCommands[AL.A(499)].ToLower() == AL.A(523)) {
-                    if (g.System.UrlCommands[AL.A(29647)].ToLower() == AL.A(29654)) {
+                else if (agendaManagerInfo.System.UrlCommands[AL.A(499)].ToLower() == AL.A(523)) {
+                    if (agendaManagerInfo.System.UrlCommands[AL.A(29647)].ToLower() == AL.A(29654)) {
                         sb.Append(K());
                     }
-                    else if (g.System.UrlCommands[AL.A(29647)].ToLower() == AL.A(29669)) {
+                    else if (agendaManagerInfo.System.UrlCommands[AL.A(29647)].ToLower() == AL.A(29669)) {
                         sb.Append(N());
                     }
                 }
-                else if (g.System.UrlCommands[AL.A(499)].ToLower() == AL.A(581)) {
-                    if (g.System.UrlCommands[AL.A(29647)].ToLower() == AL.A(29654)) {
+                else if (agendaManagerInfo.System.UrlCommands[AL.A(499)].ToLower() == AL.A(581)) {
+                    if (agendaManagerInfo.System.UrlCommands[AL.A(29647)].ToLower() == AL.A(29654)) {
                         sb.Append(L());
                     }
-                    else if (g.System.UrlCommands[AL.A(29647)].ToLower() == AL.A(29669)) {
+                    else if (agendaManagerInfo.System.UrlCommands[AL.A(29647)].ToLower() == AL.A(29669)) {
                         sb.Append(N());
                     }
                 }
-                else if (g.System.UrlCommands[AL.A(499)].ToLower() == AL.A(551)) {
-                    if (g.System.UrlCommands[AL.A(29647)].ToLower() == AL.A(29654)) {
+                else if (agendaManagerInfo.System.UrlCommands[AL.A(499)].ToLower() == AL.A(551)) {
+                    if (agendaManagerInfo.System.UrlCommands[AL.A(29647)].ToLower() == AL.A(29654)) {
                         sb.Append(M());
                     }
-                    else if (g.System.UrlCommands[AL.A(29647)].ToLower() == AL.A(29678)) {
+                    else if (agendaManagerInfo.System.UrlCommands[AL.A(29647)].ToLower() == AL.A(29678)) {
                         O();
                         sb.Append(J());
                     }

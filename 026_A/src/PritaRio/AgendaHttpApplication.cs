@@ -12,9 +12,9 @@ using ZalriRex.Dispatcher;
 using ZalriRex.ApplicationServer.Applications;
 using ZalriRex.ApplicationServer.Configuration;
 
-namespace PritaRio
+namespace A
 {
-	internal partial class AgendaHttpApplication : BaseApplication
+	internal partial class AgendaServer : BaseApplication
 	{
 		private ZalriRex.AgendaServer.AgendaManagerInfo agendaManagerInfo = null;
 
@@ -42,7 +42,7 @@ namespace PritaRio
 
 		private ZalriRex.ApplicationServer.IApplicationDefinition applicationDefinition;
 
-		public AgendaHttpApplication(ZalriRex.ApplicationServer.IDomain domain, ZalriRex.ApplicationServer.Configuration.HttpDomainSettings settings)
+		public AgendaServer(ZalriRex.ApplicationServer.IDomain domain, ZalriRex.ApplicationServer.Configuration.HttpDomainSettings settings)
 		{
 			httpDomainSettings = settings;
 		}
@@ -207,7 +207,7 @@ namespace PritaRio
 			if (File.Exists(sRootPath) && (sRootPath.ToLower().EndsWith(AL.A(354)) || sRootPath.ToLower().EndsWith(AL.A(365))))
 			{
 				string sourceCode = File.ReadAllText(sRootPath);
-				B(sourceCode, request, selectMember, member, parameters);
+				SendAgendaPage(sourceCode, request, selectMember, member, parameters);
 			}
 			else if (text.Equals(AL.A(468), StringComparison.OrdinalIgnoreCase))
 			{
@@ -243,7 +243,7 @@ namespace PritaRio
 					}
 					else if (parameters[AL.A(499)].Equals(AL.A(551), StringComparison.OrdinalIgnoreCase))
 					{
-						H(request, selectMember, member, parameters);
+						ProcessAppointment(request, selectMember, member, parameters);
 					}
 					else if (parameters[AL.A(499)].Equals(AL.A(564), StringComparison.OrdinalIgnoreCase))
 					{
@@ -281,7 +281,7 @@ namespace PritaRio
 			{
 				if (text.Equals(AL.A(590), StringComparison.OrdinalIgnoreCase))
 				{
-					I(request, selectMember, member, parameters);
+					ListAppointments(request, selectMember, member, parameters);
 				}
 				else
 				{

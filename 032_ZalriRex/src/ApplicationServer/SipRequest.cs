@@ -385,7 +385,7 @@ namespace ZalriRex.ApplicationServer
                 catch
                 {}
                 m_Port = port;
-                m_Transport = Protocol.UDP;
+                m_Transport = ZalriRex.ApplicationServer.Protocol.UDP;
                 m_Ttl = 1;
                 m_Channel = string.Empty;
             }

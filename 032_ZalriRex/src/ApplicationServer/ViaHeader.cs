@@ -1,4 +1,5 @@
 using System;
+using ZalriRex.ApplicationServer.Diagnostics;
 
 namespace ZalriRex.ApplicationServer
 {

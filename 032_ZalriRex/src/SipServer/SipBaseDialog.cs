@@ -12,7 +12,7 @@ namespace ZalriRex.SipServer
 	public abstract class SipBaseDialog : ZalriRex.ApplicationServer.ISipDialog, IDomainTypeProvider
 	{
 		protected UACore				m_Core						= null;
-		protected		Protocol				m_InitialProtocol			= null;
+		protected		Protocol				m_InitialProtocol			= Protocol.UDP;
 
 		protected		string					m_CallID					= null;
 		protected		string					m_RemoteTag					= null;

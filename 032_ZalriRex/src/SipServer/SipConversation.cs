@@ -8,6 +8,8 @@ using ZalriRex.ApplicationServer.Diagnostics;
 using System.Collections.Specialized;
 using System.Threading;
 using System.Linq;
+using RecordingSettings = ZalriRex.Admin.RecordingSettings;
+using RecorderFileWriteMode = ZalriRex.Admin.RecordingMode;
 
 namespace ZalriRex.SipServer
 {
@@ -2189,7 +2191,7 @@ namespace ZalriRex.SipServer
 									string uri = GetResourceUri(ResourceRole.Announcer);
 									if (!string.IsNullOrEmpty(uri))
 									{
-										reusable.ConnectTo(new SipURI(uri), PartyRole.AnnouncerConnected, false, false, "announcer");
+										reusable.ConnectTo(new SipURI(uri), PartyRole.AnnouncerConnected, false, false, "announcer", false, false, false);
 										return new PartyResult(ResultCode.AppliedRouting);
 									}
 								}

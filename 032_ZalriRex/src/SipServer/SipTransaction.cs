@@ -54,7 +54,7 @@ namespace ZalriRex.SipServer
 			else if (m_InitialRequest.SendParams != null)
 			{
 				// Any transport other than UDP counts as reliable.
-				m_ReliableTransport = (m_InitialRequest.SendParams.Transport != SipTransport.Udp);
+				m_ReliableTransport = (m_InitialRequest.SendParams.Transport != Protocol.UDP);
 			}
 			else
 			{

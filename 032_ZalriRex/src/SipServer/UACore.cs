@@ -3796,7 +3796,7 @@ namespace ZalriRex.SipServer
 				// An agent destination with an existing call on that device may reuse the live
 				// connection. A new conversation is started on it with a re-INVITE instead of
 				// dialing again.
-				if ((destination.Role & RoleType.Agent) == RoleType.Agent)
+				if ((destination.Role & PartyRole.Agent) == PartyRole.Agent)
 				{
 					if (destination.Address == null || destination.Address != @"customer")
 					{
@@ -4576,7 +4576,7 @@ namespace ZalriRex.SipServer
 					if (inActiveTransferer != null)
 						call.Conversation.Clear(inActiveTransferer, 409);
 
-					if ((call.Type & RoleType.BlindTransferTarget) == RoleType.BlindTransferTarget || (call.Type & RoleType.BlindTransferOriginal) == RoleType.BlindTransferOriginal)
+					if ((call.Type & PartyRole.BlindTransferTarget) == PartyRole.BlindTransferTarget || (call.Type & PartyRole.BlindTransferOriginal) == PartyRole.BlindTransferOriginal)
 						return;
 
 					if (sub != null)

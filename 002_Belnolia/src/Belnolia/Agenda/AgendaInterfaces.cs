@@ -99,5 +99,9 @@ namespace Belnolia.Agenda
         Medium = 2,
         Heavy = 3,
         Busy = 4,
+        /// <summary>
+        /// A slot held by a labelled period rather than rated by occupation.
+        /// </summary>
+        Label = 5,
     }
 }

@@ -529,7 +529,7 @@ namespace ZalriRex.ApplicationServer
                             }
                             // A console is only allocated, and later freed, when the process could
                             // not attach to its parent's console.
-                            if (!consoleAttached) AllocConsole();
+                            try { if (!consoleAttached) AllocConsole(); } catch { } // no console API under Mono
                             try
                             {
                                 try
@@ -544,7 +544,7 @@ namespace ZalriRex.ApplicationServer
                             }
                             finally
                             {
-                                if (!consoleAttached) FreeConsole();
+                                try { if (!consoleAttached) FreeConsole(); } catch { }
                             }
 
                             // Ends the process outright once licensing completes instead of
@@ -669,7 +669,7 @@ namespace ZalriRex.ApplicationServer
 
                 // Thread helper classes get plain trace monitoring before the configurable monitor
                 // exists, so their early output is not lost.
-                ZalriRex.Tools.Diagnostics.IMonitoring monMon = new ZalriRex.Tools.Diagnostics.TraceMonitoring();
+                ZalriRex.ApplicationServer.Diagnostics.IMonitoring monMon = new ZalriRex.ApplicationServer.Diagnostics.TraceMonitoring();
                 ControlledThread.Monitoring = monMon;
                 QueueProcessingThread.Monitoring = monMon;
 

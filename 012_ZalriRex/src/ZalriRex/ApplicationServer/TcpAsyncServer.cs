@@ -30,7 +30,7 @@ namespace ZalriRex.ApplicationServer
 			{
 				// Binding fills the static counter fields, so the pool counters are assigned after
 				// it; a failure only gets traced.
-				PerformanceCounters.AsyncChannelCounters.Bind(typeof(TcpAsyncServer));
+				Diagnostics.PerformanceCounters.AsyncChannelCounters.Bind(typeof(TcpAsyncServer));
 
 				m_AsyncBuffersPool.AllocatedItemsCounter = AsyncBufferAllocatedCounter;
 				m_AsyncBuffersPool.FreeItemsCounter = AsyncBufferFreeCounter;
@@ -92,7 +92,7 @@ namespace ZalriRex.ApplicationServer
 						}
 
 				if (service == null)
-					Monitoring.Log(SeldeZa.GetString("NoClientChannelType"));
+					Monitoring.Log(CRAppServer.GetString("NoClientChannelType"));
 				else
 					try
 					{
@@ -290,7 +290,7 @@ namespace ZalriRex.ApplicationServer
 				{
 					if (owner == null || owner.ClientType == null)
 					{
-						Monitoring.Log(SeldeZa.GetString("NoClientChannelType"));
+						Monitoring.Log(CRAppServer.GetString("NoClientChannelType"));
 						accepted.Close();
 					}
 					else

@@ -88,7 +88,7 @@ namespace ZalriRex.ApplicationServer
 						{
 							if (owner == null || owner.ClientType == null)
 							{
-								Monitoring.Log(SeldeZa.GetString("NoClientChannelType"));
+								Monitoring.Log(CRAppServer.GetString("NoClientChannelType"));
 								accepted.Close();
 							}
 							else
@@ -261,7 +261,7 @@ namespace ZalriRex.ApplicationServer
 						}
 
 				if (service == null)
-					Monitoring.Log(SeldeZa.GetString("NoClientChannelType"));
+					Monitoring.Log(CRAppServer.GetString("NoClientChannelType"));
 				else
 					try
 					{

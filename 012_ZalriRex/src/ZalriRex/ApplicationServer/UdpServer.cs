@@ -175,7 +175,7 @@ namespace ZalriRex.ApplicationServer
 
 												if (srv == null || srv.ClientType == null)
 												{
-													Monitoring.Log(SeldeZa.GetString("NoClientChannelType"));
+													Monitoring.Log(CRAppServer.GetString("NoClientChannelType"));
 												}
 												else
 												{
@@ -194,7 +194,7 @@ namespace ZalriRex.ApplicationServer
                                             if (bytes <= m_UdpMaxLoopbackSize)
                                             {
                                                 //NAT keepalive message
-                                                if (SeldeZa.AppSettings.TraceUdpKeepAlives)
+                                                if (CRAppServer.AppSettings.TraceUdpKeepAlives)
                                                 {
                                                     Monitoring.Log("UDP short packet (NAT keepalive)", MonitoringLevel.Hight);
                                                 }
@@ -535,7 +535,7 @@ namespace ZalriRex.ApplicationServer
 
 							if (srvobj == null || srvobj.ClientType == null)
 							{
-								Monitoring.Log(SeldeZa.GetString("NoClientChannelType"));
+								Monitoring.Log(CRAppServer.GetString("NoClientChannelType"));
 							}
 							else
 							{
@@ -555,7 +555,7 @@ namespace ZalriRex.ApplicationServer
 						if (e.BytesTransferred <= 4)
 						{
 							//NAT keepalive message
-							if (SeldeZa.AppSettings.TraceUdpKeepAlives)
+							if (CRAppServer.AppSettings.TraceUdpKeepAlives)
 							{
 								Monitoring.Log("UDP short packet (NAT keepalive)", MonitoringLevel.Hight);
 							}

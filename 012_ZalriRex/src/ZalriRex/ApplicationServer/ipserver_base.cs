@@ -351,7 +351,7 @@ namespace ZalriRex.ApplicationServer
             if(binding != null)
             {
                 this.UnListen(binding.EndPoint);
-                SeldeZa.Running.OnNewChannel(settings);
+                CRAppServer.Running.OnNewChannel(settings);
             }
         }
 
@@ -456,8 +456,8 @@ namespace ZalriRex.ApplicationServer
 
         public void IncrementRequestsReceivedCount()
         {
-            if(SeldeZa.RequestsPerSec != null)
-                SeldeZa.RequestsPerSec.Increment();
+            if(CRAppServer.RequestsPerSec != null)
+                CRAppServer.RequestsPerSec.Increment();
         }
 
         // UDP Packet looping while sending

@@ -76,7 +76,7 @@ namespace ZalriRex.ApplicationServer
 
 		static BasePacket()
 		{
-			try { m_HttpResourceManager = new ResourceManager("SeldeZa.http", Assembly.GetEntryAssembly()); }
+			try { m_HttpResourceManager = new ResourceManager("CRAppServer.http", Assembly.GetEntryAssembly()); }
 			catch { } // Not a big deal
 			m_EventsPool = ObjectPool.Global.RegisterType(typeof(ManualResetEvent),"Reset",false);
 			#pragma warning disable 8603

@@ -10,7 +10,7 @@ using ZalriRex.ApplicationServer.Diagnostics;
 
 namespace ZalriRex.ApplicationServer
 {
-    public class ClientChannel : IClientChannel
+    public class ClientChannel : IClientChannel2
     {
         static ZalriRex.ApplicationServer.Diagnostics.IMonitoring Monitoring;
         static System.Security.Cryptography.MD5CryptoServiceProvider m_MD5;
@@ -70,7 +70,7 @@ namespace ZalriRex.ApplicationServer
             {
                 // setup performance counters for this client channel
 
-                PerformanceCounters.AsyncChannelCounters.Bind(typeof(ClientChannel));
+                Diagnostics.PerformanceCounters.AsyncChannelCounters.Bind(typeof(ClientChannel));
 
                 AsyncSendArgsPool.AllocatedItemsCounter = AsyncSendArgsAllocatedCounter;
                 AsyncSendArgsPool.FreeItemsCounter = AsyncSendArgsFreeCounter;

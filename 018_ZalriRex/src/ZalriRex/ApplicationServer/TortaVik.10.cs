@@ -5,10 +5,6 @@ namespace ZalriRex.ApplicationServer
 {
     public partial class TortaVik : ICtiController
     {
-        internal ICtiSettings m_Settings = null;
-        private ZalriRex.ApplicationServer.Diagnostics.IMonitoring Monitoring;
-        internal ZalriRex.Admin.AdminAccess m_Admin = null;
-        private Dispatcher.DispatcherClient m_DispatcherClient = null;
         /// <summary>
         /// Maps a party's destination to a resource URI by using the conversation's format string
         /// for the first matching role bit. The checks run in a fixed order: Caller, Called,

@@ -7,7 +7,6 @@ namespace ZalriRex.ApplicationServer
   using ZalriRex.ApplicationServer.Diagnostics;
   using ZalriRex.Dispatcher;
   using ZalriRex.Signaling;
-  using ConversationProperties = NCS.Core.EventProperties;
   using ZalriRex.Admin;
 
   /// <summary>

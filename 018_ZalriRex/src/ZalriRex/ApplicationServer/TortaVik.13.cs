@@ -287,8 +287,8 @@ namespace ZalriRex.ApplicationServer
                                 // recording is neither always-at-both-ends nor
                                 // synchronized-pausing. In those two modes "x-cr-rec" is stored
                                 // empty.
-                                if ((m_Admin.RecordingSettings.Mode & RecordingMode.AlwaysAtBothEnd) == 0 &&
-                                    (m_Admin.RecordingSettings.Mode & RecordingMode.SynchronizedPausing_Both) == 0)
+                                if ((m_Admin.RecordingSettings.Mode & Admin.RecordingMode.AlwaysAtBothEnd) == 0 &&
+                                    (m_Admin.RecordingSettings.Mode & Admin.RecordingMode.SynchronizedPausing_Both) == 0)
                                 {
                                     während = m_Admin.RecordingNeeded(activity.Id) ? Guid.NewGuid().ToString("N") : string.Empty;
 
@@ -297,11 +297,11 @@ namespace ZalriRex.ApplicationServer
                                     // that key being removed first.
                                     conversation.Properties.Add("x-cr-rec", während);
 
-                                    destination.RawValue = this.IncludeHeaders(destination.RawValue, m_Settings.AgentSpecialHeader, ("x-cr-ani=" + conversation.Customer.ShortANI), "x-cr-rec=" + während, "x-cr-acc=" + m_Settings.ServerId, ("x-cr-act=" + activity.Id), ("x-cr-con=" + conversation.GetUserData(ConversationExtraData.CallDispatcherLowerLevelAssociation)));
+                                    destination.RawValue = IncludeHeaders(destination.RawValue, m_Settings.AgentSpecialHeader, ("x-cr-ani=" + conversation.Customer.ShortANI), "x-cr-rec=" + während, "x-cr-acc=" + m_Settings.ServerId, ("x-cr-act=" + activity.Id), ("x-cr-con=" + conversation.GetUserData(ConversationExtraData.CallDispatcherLowerLevelAssociation)));
                                 }
                                 else
                                 {
-                                    destination.RawValue = this.IncludeHeaders(destination.RawValue, m_Settings.AgentSpecialHeader, ("x-cr-ani=" + conversation.Customer.ShortANI), "x-cr-acc=" + m_Settings.ServerId, ("x-cr-act=" + activity.Id), ("x-cr-con=" + conversation.GetUserData(ConversationExtraData.CallDispatcherLowerLevelAssociation)));
+                                    destination.RawValue = IncludeHeaders(destination.RawValue, m_Settings.AgentSpecialHeader, ("x-cr-ani=" + conversation.Customer.ShortANI), "x-cr-acc=" + m_Settings.ServerId, ("x-cr-act=" + activity.Id), ("x-cr-con=" + conversation.GetUserData(ConversationExtraData.CallDispatcherLowerLevelAssociation)));
 
                                     conversation.Properties.Add("x-cr-rec", string.Empty);
                                 }
@@ -524,7 +524,7 @@ namespace ZalriRex.ApplicationServer
                             conversation.Properties.Add("x-cr-rec", Guid.NewGuid().ToString("N"));
                             Destination realTarget = InterpretDestination(finalnumber, relatedParty.Location, conversation, (string)null);
                             realTarget.Role = PartyRole.Contact;
-                            realTarget.RawValue = this.IncludeHeaders(realTarget.RawValue, m_Settings.AgentSpecialHeader);
+                            realTarget.RawValue = IncludeHeaders(realTarget.RawValue, m_Settings.AgentSpecialHeader);
                             realTarget.AutoAnswer = false;
 
                             // Only true when the rewritten number resolved to an agent. Under the
@@ -535,7 +535,7 @@ namespace ZalriRex.ApplicationServer
                             // OutboundOriginatorPattern is a format string; {0} takes the caller
                             // identity worked out above, after any source replacement by the rule.
                             if (!string.IsNullOrEmpty(m_Settings.OutboundOriginatorPattern))
-                                realTarget.RawValue = this.IncludeHeaders(
+                                realTarget.RawValue = IncludeHeaders(
                                     realTarget.RawValue,
                                     string.Format(m_Settings.OutboundOriginatorPattern, sourceAddress));
 
@@ -826,7 +826,7 @@ namespace ZalriRex.ApplicationServer
 
                 // In pausing mode, "@@IgnoreNextRecordingSingleFileMode" is used once and then
                 // reset to false, so only the next start is affected.
-                if ((m_Admin.RecordingSettings.Mode & RecordingMode.PausingRecording) != 0)
+                if ((m_Admin.RecordingSettings.Mode & Admin.RecordingMode.PausingRecording) != 0)
                 {
                     bool ignore = false;
 

@@ -15,7 +15,6 @@ using ZalriRex.Services.Contracts.DataFilters;
 using System.Collections.Concurrent;
 using NSServer.Core;
 using NSServer.DispatcherExtensions;
-using CrMessage = ZalriRex.Messages;
 using Renci.SshNet;
 
 namespace ZalriRex.ApplicationServer

@@ -2,7 +2,6 @@ using ZalriRex.ApplicationServer.Diagnostics;
 using ZalriRex.Admin;
 using ZalriRex.Data;
 using ZalriRex.Dispatcher;
-using ZalriRex.Events;
 using ZalriRex.Model;
 using ZalriRex.Telephony.Sip;
 using ZalriRex.Tools.Security;

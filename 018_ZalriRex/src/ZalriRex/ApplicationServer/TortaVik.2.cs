@@ -87,7 +87,7 @@ namespace ZalriRex.ApplicationServer
                 if (!string.IsNullOrEmpty(assocId) && !assocId.Equals(party.Address))
                 {
                     Monitoring.Log(string.Format("Ensuring associationid for agent: party ({0} {1}) -> {2}", party.ANI, party.Address, assocId), "ListenIVR2");
-                    m_Core.EnsureAgent(party, assocId);
+                    m_Core.EnsureAgent(party, assocId, party.MonitorId);
                 }
                 // Prefixes are tested in this order and the first match wins. If settings share a
                 // prefix, Next/Previous take priority over Warn and WaitNext.

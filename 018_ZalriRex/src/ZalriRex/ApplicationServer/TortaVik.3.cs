@@ -3,11 +3,7 @@ using System.Collections;
 using System.Timers;
 using System.Collections.Generic;
 using System.Linq;
-using DisconnectReason = ZalriRex.ApplicationServer.DisconnectReason;
-using MenuErrorLevel = ZalriRex.Data.MenuErrorLevel;
-using MenuListLevel = ZalriRex.Data.MenuListLevel;
 using ResultCode = ZalriRex.ApplicationServer.ResultCode;
-using SpawningType = ZalriRex.Data.SpawningType;
 
 using ZalriRex.Admin;
 using ZalriRex.CommonUtils;
@@ -445,7 +441,7 @@ namespace ZalriRex.ApplicationServer
 							// The enqueue is triggered only when the outbound activity exists, is
 							// not paused and is not closed to dialing. Otherwise the contact waits
 							// without being queued.
-							if( outboundActivity != null && !outboundActivity.Paused && !closing) m_DispatcherClient.TriggerItem(DispatcherItemTypes.CONTACT, newContactId, "@@Enqueue");
+							if( outboundActivity != null && !outboundActivity.Paused && !closing) m_DispatcherClient.TriggerItem(DispatcherItemTypes.CONTACT, newContactId, "@@Enqueue", null);
 						}
 						conversation.SetUserData(ConversationExtraData.CalledParty,calledParty);
 						// je veux soit déclencher le ccbtrigger soit enqueuer le contact

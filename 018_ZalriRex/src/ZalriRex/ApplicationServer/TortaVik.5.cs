@@ -89,14 +89,14 @@ namespace ZalriRex.ApplicationServer
                 else
                 {
                     Monitoring.Log(String.Format("Rejecting call (ANI:{0}, DNIS:{1}) because it is not coming from a gateway and not from a registered phone", party.ANI, party.DNIS), "TortaVik");
-                    conversation.Clear(ResultCode.I__486__Busy_Here);
+                    conversation.Clear((int)ResultCode.I__486__Busy_Here);
                     return;
                 }
             }
             else
             {
                 Monitoring.Log(string.Format("Rejecting call (ANI:{0}, DNIS:{1}) because it is not linked to a location", party.ANI, party.DNIS), "TortaVik");
-                conversation.Clear(ResultCode.I__486__Busy_Here);
+                conversation.Clear((int)ResultCode.I__486__Busy_Here);
                 return;
             }
 
@@ -105,7 +105,7 @@ namespace ZalriRex.ApplicationServer
             {
                 if (!matchingNumberingRule.Allowed)
                 {
-                    conversation.Clear(ResultCode.I__486__Busy_Here);
+                    conversation.Clear((int)ResultCode.I__486__Busy_Here);
                     if (agent != null)
                         WarningDestinationNotAllowed(agent.Id);
                     return;
@@ -126,7 +126,7 @@ namespace ZalriRex.ApplicationServer
             // The blacklist is checked against the original short DNIS, not the replaced one.
             if (CheckBlackList(null, null, party.ShortDNIS, -1) > 0)
             {
-                conversation.Clear(ResultCode.I__486__Busy_Here);
+                conversation.Clear((int)ResultCode.I__486__Busy_Here);
                 if (agent != null)
                     WarningDestinationNotAllowed(agent.Id);
                 return;
@@ -160,7 +160,7 @@ namespace ZalriRex.ApplicationServer
                 // Recording starts here only when neither the ACD nor the Agent mode bit is set
                 // and the activity asks for recording. In those modes recording is left to later
                 // stages.
-                if (((m_Admin.RecordingSettings.Mode & RecordingModes.ACD) == 0) && ((m_Admin.RecordingSettings.Mode & RecordingModes.Agent) == 0) && m_Admin.RecordingNeeded(inboundActivity.Id))
+                if (((m_Admin.RecordingSettings.Mode & RecordingMode.OnDemand) == 0) && ((m_Admin.RecordingSettings.Mode & RecordingMode.Agent) == 0) && m_Admin.RecordingNeeded(inboundActivity.Id))
                 {
                     StatPhoneContactRecordingStart(userData, conversation.Properties["x-cr-rec"], string.Empty);
                 }
@@ -169,7 +169,7 @@ namespace ZalriRex.ApplicationServer
                 if (!m_Core.IsInboundAllowed(party))
                 {
                     EvaluateAndPublishDynamicParameters(userData, party.Location, null, inboundActivity.Id);
-                    conversation.Clear(ResultCode.I__486__Busy_Here);
+                    conversation.Clear((int)ResultCode.I__486__Busy_Here);
                 }else
                 {
                     conversation.SetUserData(ConversationExtraData.Db_Activity, inboundActivity);
@@ -194,7 +194,7 @@ namespace ZalriRex.ApplicationServer
                         if (calls > inboundActivity.Lines)
                         {
                             EvaluateAndPublishDynamicParameters(userData, party.Location, null, inboundActivity.Id);
-                            conversation.Clear(ResultCode.I__486__Busy_Here);
+                            conversation.Clear((int)ResultCode.I__486__Busy_Here);
                             return;
                         }
                     }
@@ -239,7 +239,7 @@ namespace ZalriRex.ApplicationServer
                     if (inboundActivity.Reject)
                     {
                         EvaluateAndPublishDynamicParameters(userData, party.Location, null, inboundActivity.Id);
-                        conversation.Clear(party, ResultCode.I__404__Not_Found);
+                        conversation.Clear(party, (int)ResultCode.I__404__Not_Found);
                     }
                     else
                     {
@@ -326,7 +326,7 @@ namespace ZalriRex.ApplicationServer
                 {
                     StatPhoneContactOffered(userData, contactGuid, relationType, party.DNIS, shortANI, conversation.Properties["x-cr-uui"], string.Empty, string.Empty, conversation.Id, party.Location, conversation.Properties["x-cr-rec"], party.RestrictedShortANI, party.ResourceId, string.Empty);
                     EvaluateAndPublishDynamicParameters(userData, party.Location, null, null);
-                    conversation.Clear(ResultCode.I__486__Busy_Here);
+                    conversation.Clear((int)ResultCode.I__486__Busy_Here);
                 }
                 else
                 {
@@ -375,7 +375,7 @@ namespace ZalriRex.ApplicationServer
                         PartyResult partyResult = conversation.MakeCall(party, new Destination(newDestination, !string.IsNullOrEmpty(assocOut) ? PartyRole.Agent : PartyRole.Customer, assocOut));
                         if (!partyResult.IsSuccess)
                         {
-                            conversation.Clear(ResultCode.I__486__Busy_Here);
+                            conversation.Clear((int)ResultCode.I__486__Busy_Here);
                         }
                     }
                     else
@@ -418,7 +418,7 @@ namespace ZalriRex.ApplicationServer
                                 newContact = false;
                                 if (string.IsNullOrEmpty(userData1))
                                 {
-                                    conversation.Clear(ResultCode.I__486__Busy_Here);
+                                    conversation.Clear((int)ResultCode.I__486__Busy_Here);
                                     return;
                                 }
                                 // This allows inbound calls to agent account
@@ -454,10 +454,10 @@ namespace ZalriRex.ApplicationServer
                                     if (m_Settings.DirectCallsForcePause && !string.IsNullOrEmpty(assocOut))
                                         m_DispatcherClient.TriggerItem(DispatcherItemTypes.Staff, assocOut, "@@ForcePause", new object[] { String.Format("Forced to pause because handling a direct call!"), -23 });
 
-                                    PartyResult partyResult = conversation.MakeCall(party, new Destination(newDestination, !string.IsNullOrEmpty(assocOut) ? PartyRole.Agent : PartyRole.Customer, assocOut));
+                                    partyResult = conversation.MakeCall(party, new Destination(newDestination, !string.IsNullOrEmpty(assocOut) ? PartyRole.Agent : PartyRole.Customer, assocOut));
                                     if (!partyResult.IsSuccess)
                                     {
-                                        conversation.Clear(ResultCode.I__486__Busy_Here);
+                                        conversation.Clear((int)ResultCode.I__486__Busy_Here);
                                     }
                                     return;
                                 }
@@ -478,7 +478,7 @@ namespace ZalriRex.ApplicationServer
                             {
                                 StatPhoneContactOffered(userData, contactGuid, relationType, party.DNIS, shortANI, conversation.Properties["x-cr-uui"], string.Empty, string.Empty, conversation.Id, party.Location, conversation.Properties["x-cr-rec"], party.RestrictedShortANI, party.ResourceId, string.Empty);
                                 EvaluateAndPublishDynamicParameters(userData, party.Location, null, null);
-                                conversation.Clear(party, ResultCode.I__404__Not_Found);
+                                conversation.Clear(party, (int)ResultCode.I__404__Not_Found);
                                 return;
                             }
 
@@ -530,14 +530,14 @@ namespace ZalriRex.ApplicationServer
                             }
                             if (partyResult == null || !partyResult.IsSuccess)
                             {
-                                conversation.Clear(ResultCode.I__486__Busy_Here);
+                                conversation.Clear((int)ResultCode.I__486__Busy_Here);
                             }
                         }
                         else
                         {
                             StatPhoneContactOffered(userData, contactGuid, relationType, party.DNIS, shortANI, conversation.Properties["x-cr-uui"], string.Empty, string.Empty, conversation.Id, party.Location, conversation.Properties["x-cr-rec"], party.RestrictedShortANI, party.ResourceId, string.Empty);
                             EvaluateAndPublishDynamicParameters(userData, party.Location, null, null);
-                            conversation.Clear(party, ResultCode.I__404__Not_Found);
+                            conversation.Clear(party, (int)ResultCode.I__404__Not_Found);
                         }
                     }
                 }

@@ -191,7 +191,7 @@ namespace ZalriRex.ApplicationServer
         if (!string.IsNullOrEmpty(endpoint))
         {
           Agent agent1 = m_Admin.GetAgent(endpoint);
-          Queue queue1 = m_Admin.GetQueue(endpoint);
+          Admin.Queue queue1 = m_Admin.GetQueue(endpoint);
           Destination destination = null;
           if (agent1 != null)
           {

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
-using ZalriRex.Configuration;
 using ZalriRex.Admin;
 using ZalriRex.Dispatcher;
 using ZalriRex.Tools.Collections;

@@ -220,7 +220,6 @@ namespace ZalriRex.Data
         [CategoryAttribute(" Event DB"),
         DescriptionAttribute(" Event Publish Connectiontring"),
         TypeConverter(typeof(DBConnectionPropertiesConverter)),
-        DesignerAttribute(typeof(DBConnectionPropertiesTypeEditor), typeof(System.Drawing.Design.UITypeEditor)),
         EditorAttribute(typeof(DBConnectionPropertiesTypeEditor), typeof(System.Drawing.Design.UITypeEditor))]
         public DBConnectionProperties EventDBConnectionString
         {
@@ -975,7 +974,7 @@ DescriptionAttribute("Time until Zero Handling Notification(QueueTime not update
                     // Each pass adds an entry whatever was found. A connection string that failed
                     // to resolve leaves its DBConnectionProperties null.
                     secDbConnections.Add(new ConnectionInfo(dbType1, dbType,
-                            multiTable, false, timeOut, enabled));
+                            false, multiTable, timeOut, enabled));
                     i++;
                 }
             }

@@ -378,7 +378,7 @@ namespace Belnolia.Links
 							type = parts[0].Trim();
 							for(int i=1;i<parts.Length;i++)
 							{
-								if(parts[i].Trim().StartsWith("filename", StringComparison.OrdinalIgnoreCase))
+								if(parts[i].Trim().StartsWith("name", StringComparison.OrdinalIgnoreCase))
 									filename = parts[i].Trim().Substring(5).Replace("\"", "");
 								else if(parts[i].Trim().StartsWith("charset", StringComparison.OrdinalIgnoreCase))
 									charset = parts[i].Trim().Substring(8).Replace("\"", "");

@@ -119,6 +119,41 @@ namespace Belnolia.Links
             get { return messagesFolder; }
             set { messagesFolder = value; }
         }
+        /// <summary>
+        /// The account id; it is also the context id.
+        /// </summary>
+        public string Id
+        {
+            get { return db; }
+            set { db = value; }
+        }
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        int lastNum;
+        /// <summary>
+        /// Index (0-based) of the last message handed over in the previous poll.
+        /// </summary>
+        public int LastNum
+        {
+            get { return lastNum; }
+            set { lastNum = value; }
+        }
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        string lastUID;
+        public string LastUID
+        {
+            get { return lastUID; }
+            set { lastUID = value; }
+        }
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        int attempts;
+        /// <summary>
+        /// Failed polls in a row on the same message.
+        /// </summary>
+        public int Attempts
+        {
+            get { return attempts; }
+            set { attempts = value; }
+        }
         internal int maxMailsPerLoop;
         internal string callFlag;
         internal int fetchSize;
@@ -188,7 +223,7 @@ namespace Belnolia.Links
                 mailclient.Send(message);
                 // Runs only after Send returns without an exception. If HandleSent throws, the
                 // method still returns false even though the message already went out.
-                provider.HandleSent(this, message);
+                provider.OnMessageItemSent(this, message);
                 return true;
             }
             catch (Exception e)

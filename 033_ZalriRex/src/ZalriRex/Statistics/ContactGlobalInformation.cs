@@ -1,4 +1,5 @@
 using System;
+using ZalriRex.Data;
 
 namespace ZalriRex.Statistics
 {

@@ -7,7 +7,6 @@ namespace ZalriRex.Statistics
     using ZalriRex.ApplicationServer;
     using ZalriRex.ApplicationServer.Diagnostics;
     using ZalriRex.Data;
-    using ZalriRex.AdminAccess;
     using ZalriRex.Admin;
     using ZalriRex.NCS;
     using ZalriRex.SP.NET;

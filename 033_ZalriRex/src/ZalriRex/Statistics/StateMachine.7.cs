@@ -432,9 +432,9 @@ namespace ZalriRex.Statistics {
 
             // The event id is stored in y before C() and D() run, presumably so it is part of the
             // objects that get saved and is later read back through y on load.
-            y = lastEventId;
+            m_LastEventId = lastEventId;
             MonitoringLog(global::A.CO.A(13773), MonitoringLevel.Detail);
-            string[] list = C();
+            string[] list = GetStateMachineFilePaths();
 
             try {
                 Directory.CreateDirectory(m_Config.File_Path);
@@ -448,7 +448,7 @@ namespace ZalriRex.Statistics {
                 foreach (string item in list) {
                     MonitoringLog(string.Format(global::A.CO.A(13861), item), MonitoringLevel.Detail);
                     // A null object is skipped, so its previous files on disk stay unchanged.
-                    object obj = D(item);
+                    object obj = GetObjectFromPath(item);
 
                     if (obj != null) {
                         try {
@@ -495,7 +495,7 @@ namespace ZalriRex.Statistics {
 
 
 
-        internal virtual void SendDispatcher(StateMachineSendDispatcher info) {
+        internal virtual void StateMachineSendDispatcher(StateMachineSendDispatcher info) {
         }
 
 
@@ -526,7 +526,7 @@ namespace ZalriRex.Statistics {
             MonitoringLog(string.Format(global::A.CO.A(14428), m_LastProcessedEvent), MonitoringLevel.Detail);
 
             long num = -1L;
-            string[] array = C();
+            string[] array = GetStateMachineFilePaths();
 
             try {
                 // GetFileSuffix returns "" when every primary file exists, and null when a
@@ -537,13 +537,13 @@ namespace ZalriRex.Statistics {
 
                 foreach (string text in array) {
                     MonitoringLog(string.Format(global::A.CO.A(14535), text), MonitoringLevel.Detail);
-                    E(LoadStateMachineObject(text + arg + m_Config.File_Extention));
+                    RestoreObject(LoadStateMachineObject(text + arg + m_Config.File_Extention));
                     MonitoringLog(string.Format(global::A.CO.A(14546), text + arg + m_Config.File_Extention), MonitoringLevel.Detail);
                 }
 
                 // y is read after E has consumed every file, so it reflects the event id restored
                 // from the files, not lastEventId.
-                num = y;
+                num = m_LastEventId;
                 return num;
             } catch (DirectoryNotFoundException) {
             } catch (FileNotFoundException) {
@@ -561,11 +561,11 @@ namespace ZalriRex.Statistics {
                     // Same loader as above but with the backup extension inserted before the file
                     // extension. It is reached after any failure of the primary set, including a
                     // partial load where some objects were already applied by E.
-                    E(LoadStateMachineObject(item + arg + m_Config.File_ExtentionBackup + m_Config.File_Extention));
+                    RestoreObject(LoadStateMachineObject(item + arg + m_Config.File_ExtentionBackup + m_Config.File_Extention));
                     MonitoringLog(string.Format(global::A.CO.A(14911), item + arg + m_Config.File_ExtentionBackup + m_Config.File_Extention), MonitoringLevel.Detail);
                 }
 
-                num = y;
+                num = m_LastEventId;
                 return num;
             } catch (DirectoryNotFoundException) {
             } catch (FileNotFoundException) {
@@ -574,9 +574,9 @@ namespace ZalriRex.Statistics {
             }
 
             try {
-                long result = F();
+                long result = GetRestoreDate();
 
-                MonitoringLog(string.Format(global::A.CO.A(15188), y, m_LastProcessedEvent), MonitoringLevel.FullInformation);
+                MonitoringLog(string.Format(global::A.CO.A(15188), m_LastEventId, m_LastProcessedEvent), MonitoringLevel.FullInformation);
                 return result;
             } catch {
                 return 0L;

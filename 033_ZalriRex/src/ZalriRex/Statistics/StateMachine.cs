@@ -906,12 +906,12 @@ namespace ZalriRex.Statistics
         protected abstract void AgentEventChanged(AgentDescription agt, AgentStates agtState);
 
         internal abstract void StateMachineReset(StateMachineReset value);
-        internal abstract string[] GetContactsForMetricsCalculation();
+        internal abstract string[] GetStateMachineFilePaths();
 
-        internal abstract object GetPeakValuesForDispatch(string name);   
-        internal abstract void SetPeakValuesFromDispatcher(object file);         
+        internal abstract object GetObjectFromPath(string name);   
+        internal abstract void RestoreObject(object file);         
     
-        internal abstract long GetLastLogonEvent();              
+        internal abstract long GetRestoreDate();              
         
         public abstract void SaveCurrentProgress(object value);
 

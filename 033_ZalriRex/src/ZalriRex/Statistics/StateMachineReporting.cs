@@ -1441,7 +1441,7 @@ namespace ZalriRex.Statistics
 
 		#region Save and load progress code
 		
-		internal override string[] GetSyncFilePostfixes()
+		internal override string[] GetStateMachineFilePaths()
 		{
 			// Full paths for the agent list, contact list and progress value.
 			// DeserialiseSyncObject maps them back by their file name.
@@ -1449,7 +1449,7 @@ namespace ZalriRex.Statistics
 			return filePostFix;
 		}
 
-		internal override object DeserialiseSyncObject(String fileName)
+		internal override object GetObjectFromPath(String fileName)
 		{
 			object syncObject;
 			string[] tmp = fileName.Split('\\');
@@ -1475,7 +1475,7 @@ namespace ZalriRex.Statistics
 			return syncObject;
 		}
 
-		internal override void SerialiseSyncObject(object data)
+		internal override void RestoreObject(object data)
 		{
 			string typeName = data.GetType().ToString();
 
@@ -1504,7 +1504,7 @@ namespace ZalriRex.Statistics
 			}
 		}
 
-		internal override long LoadCurrentProgress()
+		internal override long GetRestoreDate()
 		{
 			// Returns -1 when there is no progress file or it cannot be read.
 			long ret = -1;
@@ -1570,7 +1570,7 @@ namespace ZalriRex.Statistics
     /// Records a state machine reset as a log event with Type 100. Because it goes through
     /// LogEvent, it is written only when WriteLogEvents is enabled.
     /// </summary>
-    internal override void AddSystemReset(StateMachineReset item)
+    internal override void StateMachineReset(StateMachineReset item)
     {
       LogEvent ev = new LogEvent();
       ev.Category = "StateMachineReset";

@@ -126,7 +126,7 @@ namespace ZalriRex.Statistics
         /// Resets all of the counts contained in the state machine
         /// </summary>
         /// <param name="stateMachineReset">StateMachineReset event used for reseting the state machine</param>
-        internal override void ResetAllElements(StateMachineReset stateMachineReset)
+        internal override void StateMachineReset(StateMachineReset stateMachineReset)
         {
             // A null or empty target resets every item of every kind. Otherwise only items whose
             // supervision id equals the target are reset.
@@ -221,9 +221,9 @@ namespace ZalriRex.Statistics
         /// Used to send all values to the dispatcher that are being supervised.
         /// </summary>
         /// <param name="sendDispatcher">StateMachineSendDispatcher event that is used to determine what to send to at the dispatcher</param>
-        internal override void SendAllValuesToDispatcher(StateMachineSendDispatcher sendDispatcher)
+        internal override void StateMachineSendDispatcher(StateMachineSendDispatcher sendDispatcher)
         {
-            base.SendAllValuesToDispatcher(sendDispatcher);
+            base.StateMachineSendDispatcher(sendDispatcher);
             int totalCount = 0;
             SupervisionRefreshType type = SupervisionRefreshType.None;
 

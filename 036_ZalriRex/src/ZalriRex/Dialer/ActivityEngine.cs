@@ -374,13 +374,13 @@ namespace ZalriRex.Dialer
             get
             {
                 // A provider exists only for outbound activities that name one. It is resolved
-                // through the domain's "BlackList Factory" entry on every access.
+                // through the domain's "BlackListProcessor" entry on every access.
                 if (AdminActivity is OutboundActivity)
                 {
                     OutboundActivity oa = (OutboundActivity)AdminActivity;
                     if (oa.BlackListProvider != null)
                     {
-                        ZalriRex.ApplicationServer.IBlackListFactory bl = m_engine.DomainSettings.Domain["BlackList Factory"] as ZalriRex.ApplicationServer.IBlackListFactory;
+                        ZalriRex.ApplicationServer.IBlackListFactory bl = m_engine.DomainSettings.Domain["BlackListProcessor"] as ZalriRex.ApplicationServer.IBlackListFactory;
                         return bl.GetBlackListProvider(oa.BlackListProvider);
                     }
                 }

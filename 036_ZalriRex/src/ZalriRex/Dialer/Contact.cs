@@ -318,11 +318,11 @@ namespace ZalriRex.Dialer
 			{
 				try
 				{
-					var dd = engine.DbInterface.Admin.GetActivity(id);
-					var c = engine.DbInterface.Admin.GetCampaign(dd.CampaignId);
-					var ad = engine.DbInterface.Admin.GetNumberFormat(c.NumberFormat);
-					var l = engine.DbInterface.Admin.GetLocation(engine.LocationId);
-					var ld = engine.DbInterface.Admin.GetNumberFormat(l.NumberFormat);
+					var dd = engine.m_engine.Admin.GetActivity(id);
+					var c = engine.m_engine.Admin.GetCampaign(dd.CampaignId);
+					var ad = engine.m_engine.Admin.GetNumberFormat(c.NumberFormat);
+					var l = engine.m_engine.Admin.GetLocation(engine.LocationId);
+					var ld = engine.m_engine.Admin.GetNumberFormat(l.NumberFormat);
 
 					// When ought is true, converts from the campaign's number format to the
 					// location's format; otherwise the direction is reversed. If conversion is not
@@ -503,7 +503,7 @@ namespace ZalriRex.Dialer
 								// is set to true.
 								if (string.IsNullOrEmpty(ci.TargetHandler))
 								{
-									contactDialer.DispatchAgentInfo(dialingStart, destination, ci.CustomerId, ci.Description, id, engine.DbInterface.GetAgentsInDialingGroup(dialGroup), false);
+									contactDialer.DispatchAgentInfo(dialingStart, destination, ci.CustomerId, ci.Description, id, engine.m_engine.GetAgentsInDialingGroup(dialGroup), false);
 								}
 								else
 								{
@@ -553,7 +553,7 @@ namespace ZalriRex.Dialer
 						{
 							if (string.IsNullOrEmpty(ci.TargetHandler))
 							{
-								contactDialer.DispatchAgentInfo(dialingStart, ci.TargetDestination.Destination, ci.CustomerId, ci.Description, id, engine.DbInterface.GetAgentsInDialingGroup(dialGroup), false);
+								contactDialer.DispatchAgentInfo(dialingStart, ci.TargetDestination.Destination, ci.CustomerId, ci.Description, id, engine.m_engine.GetAgentsInDialingGroup(dialGroup), false);
 							}
 							else
 							{
@@ -604,7 +604,7 @@ namespace ZalriRex.Dialer
 
 						try
 						{
-							contactDialer.DispatchAgentInfo(dialingStart, destination, ci.CustomerId, ci.Description, id, engine.DbInterface.GetAgentsInDialingGroup(dialGroup), false);
+							contactDialer.DispatchAgentInfo(dialingStart, destination, ci.CustomerId, ci.Description, id, engine.m_engine.GetAgentsInDialingGroup(dialGroup), false);
 						}
 						catch (Exception x)
 						{

@@ -472,7 +472,7 @@ namespace ZalriRex.Dialer {
                                                         contact.ContactInformation.TargetDestination.Destination,
                                                         DateTime.Now.AddMinutes(applicableRuleDefinition.StartTime),
                                                         DateTime.Now.AddMinutes(applicableRuleDefinition.EndTime),
-                                                        DialingMode.Direct, null,
+                                                        (int)DialingMode.Direct, null,
                                                         resultContactState != ContactState.AgentUnavailable, null, null);
                             }
                         } // callback on any original targeted handler
@@ -490,7 +490,7 @@ namespace ZalriRex.Dialer {
                                                         contact.ContactInformation.TargetHandler, null, null, null,
                                                         DateTime.Now.AddMinutes(applicableRuleDefinition.StartTime),
                                                         DateTime.Now.AddMinutes(applicableRuleDefinition.EndTime),
-                                                        DialingMode.Direct, null,
+                                                        (int)DialingMode.Direct, null,
                                                         resultContactState != ContactState.AgentUnavailable, null, null);
                             }
                         }

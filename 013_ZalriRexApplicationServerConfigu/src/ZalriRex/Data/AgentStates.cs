@@ -1,0 +1,68 @@
+using System;
+
+namespace ZalriRex.Data
+{
+    /// <summary>
+    /// State of an agent (the spellings of one state share its value)
+    /// </summary>
+    public enum AgentStates
+    {
+        Unknown = 0,
+        Undefined = 1,
+        ASM_Disconnected = 2,
+        ASM_LoggedOut = 3,
+        ASM_Login_Moderation = 4,
+        ActionWaiting = 5,
+        Add = 6,
+        Administrator = 7,
+        AgentDisconnected = 8,
+        AgentLoggedIn = 9,
+        AgentLoggedOut = 10,
+        AgentLoggedOutFailOver = 11,
+        Alerting = 12,
+        Available = 13,
+        Clear = 14,
+        Closing = 15,
+        Coaching = 16,
+        Dialing = 17,
+        Free = 18,
+        Future = 19,
+        InHold = 20,
+        InQueue = 21,
+        InQueueVoice = 22,
+        Interactive = 23,
+        LoggedIn = 24,
+        LoggedOut = 25,
+        LoggedOutTW = 26,
+        Manager = 27,
+        Monitoring = 28,
+        NotReady = 29,
+        Offered = 30,
+        OnACallFromQueue = 31,
+        Online = 32,
+        Pause = 33,
+        Present = 34,
+        Preview = 35,
+        Ready = 36,
+        Reject = 37,
+        Ringing = 38,
+        Supervision = 39,
+        Supervisor = 40,
+        Talking = 41,
+        Waiting = 42,
+        WaitingForAction = 43,
+        Waiting_Others = 44,
+        Waiting_Voice = 45,
+        WrapUp = 46,
+        WrapUp_Busy = 47,
+        axBusy = 48,
+        axDestroyed = 49,
+        axReady = 50,
+        axReserved = 51,
+        axWorkingAfterCall = 52,
+        Wrapup = WrapUp,
+        PreView = Preview,
+        Paused = Pause,
+        Logout = LoggedOut
+    }
+}

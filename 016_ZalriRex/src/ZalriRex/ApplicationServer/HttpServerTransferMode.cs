@@ -1,0 +1,10 @@
+namespace ZalriRex.ApplicationServer
+{
+    /// <summary>
+    /// How the body of an HTTP packet is transferred
+    /// </summary>
+    public enum HttpServerTransferMode
+    {
+        Default = 0
+    }
+}

@@ -1,0 +1,38 @@
+using System.IO;
+
+namespace ZalriRex.ApplicationServer
+{
+    /// <summary>
+    /// The response to an <see cref="IHttpRequest"/>
+    /// </summary>
+    public interface IHttpResponse : IHttpPacket
+    {
+        IHttpRequest Request { get; }
+
+        Stream GetResponseStream();
+
+        Stream GetResponseStream(bool chunked, bool compressed);
+
+        void SendError(int statusCode);
+
+        void SendError(int statusCode, string body);
+
+        void SetContentTypeFromExtension(string fileExtension);
+
+        void SendFile(string fileName, string fileExtension);
+
+        void SendFile(string fileName);
+
+        void SendText(string text, string fileExtension);
+
+        void SendText(string text);
+
+        void SendBuffer(byte[] buffer, int length, string fileExtension);
+
+        void SendBuffer(byte[] buffer, int length);
+
+        void SendBuffer(byte[] buffer, string fileExtension);
+
+        void SendBuffer(byte[] buffer);
+    }
+}

@@ -1,0 +1,10 @@
+namespace ZalriRex.AgendaServer
+{
+    /// <summary>
+    /// How the agenda page picks the appointments it shows.
+    /// </summary>
+    public enum SelectionType
+    {
+        ByMemberContext,
+    }
+}

@@ -1,0 +1,46 @@
+using System;
+using ZalriRex.Data;
+
+namespace ZalriRex.Admin
+{
+    /// <summary>
+    /// A plugin of the agent's client (admin table Plugins)
+    /// </summary>
+    [DBSerializable(Description = "A plugin of the agent's client", TableName = "Plugins")]
+    public class Plugin
+    {
+        private string m_Id;
+        private string m_Description;
+        private string m_Icon;
+        private int m_Capabilities;
+
+        [DBSerializableField(Length = 50, Nullable = false)]
+        [DBPrimaryKeyField()]
+        public string Id
+        {
+            get { return m_Id; }
+            set { m_Id = value; }
+        }
+
+        [DBSerializableField(Length = 500)]
+        public string Description
+        {
+            get { return m_Description; }
+            set { m_Description = value; }
+        }
+
+        [DBSerializableField(Length = 500)]
+        public string Icon
+        {
+            get { return m_Icon; }
+            set { m_Icon = value; }
+        }
+
+        [DBSerializableField()]
+        public int Capabilities
+        {
+            get { return m_Capabilities; }
+            set { m_Capabilities = value; }
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZalriRex.ApplicationServer
+{
+	public enum SubscriptionRole
+	{
+		Subscriber,
+		Publisher,
+	}
+}

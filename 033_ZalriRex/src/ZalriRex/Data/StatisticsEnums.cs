@@ -1,0 +1,128 @@
+using System;
+
+namespace ZalriRex.Data
+{
+    /// <summary>
+    /// What an agent does on a contact, as the state machines keep it per agent and contact and as
+    /// the reporting rows store it (ActionId). The numbered spellings are the reporting codes of
+    /// the same actions.
+    /// </summary>
+    public enum AgentContactAction
+    {
+        Unknown = 0,
+        NotSelected_0 = Unknown,
+        Dialing = 1,
+        Dialing_1 = Dialing,
+        DiallingCustomer = Dialing,
+        Online = 2,
+        OnLine_2 = Online,
+        AgentContactOnline = Online,
+        Active = Online,
+        Connected = Online,
+        Held = 3,
+        OnHold_3 = Held,
+        CallHolded = Held,
+        Wrapup = 4,
+        WrapUp_4 = Wrapup,
+        AfterCallworkStart = Wrapup,
+        Free_5 = 5,
+        Manual_6 = 6,
+        Offered = 7,
+        Alerting = 8,
+        Ringing = Alerting,
+        Accepted = 9,
+        AcceptedInboundInTeam = 10,
+        Assign = 11,
+        Offline = 12,
+        Waiting = 13,
+        Preview = 14,
+        PreviewContect = Preview,
+        PreviewOffered = 15,
+        LeftPreview = 16,
+        RejectedPreview = 17,
+        Timeout = 18,
+        NoResponse = 19,
+        AgentNotFound = 20,
+        OutboundAgentUnresponsive = 21,
+        Unreachable = 22,
+        UnreachableRetryWanted = 23,
+        Pending = 24,
+        InConsult = 25,
+        Consulting = InConsult,
+        Retrieved = 26,
+        Resumed = Retrieved,
+        Detached = 27,
+        Disconnected = 28,
+        Finished = 29,
+        Qualified = 30,
+        OutboundCall = 31,
+        RequestedToParticipate = 32,
+        InitiatedToParticipate = 33,
+        AgentReadyToTake = 34
+    }
+
+    /// <summary>
+    /// The part an agent plays on a contact.
+    /// </summary>
+    public enum AgentContactRole
+    {
+        Master = 0,
+        Handle = 1,
+        Handler = Handle,
+        Supervisor = 2,
+        Observer = 3,
+        Monitor = Observer
+    }
+
+    /// <summary>
+    /// The media an agent waits for (flags), or how the waiting ended.
+    /// </summary>
+    [Flags]
+    public enum AgentWaitingAction
+    {
+        None = 0,
+        Undefined = None,
+        Voice = 0x01,
+        Chat = 0x02,
+        Mail = 0x04,
+        LeaveWaiting = 0x08,
+        StartWaitingNotSpecified = 0x10,
+        Aborted = 0x20
+    }
+
+    public enum ContactDirection
+    {
+        None = 0,
+        Undefined = None,
+        Unknown = None,
+        Inbound = 1,
+        inbound = Inbound,
+        Incoming = Inbound,
+        input = Inbound,
+        Outbound = 2,
+        outbound = Outbound
+    }
+
+    /// <summary>
+    /// Where the dialing of an outbound contact stands.
+    /// </summary>
+    public enum ContactInternalDialingState
+    {
+        Unknown = 0,
+        NoDial = 1,
+        WaitPreview = 2,
+        WaitPreviewAnswer = 3,
+        Accepted = 4,
+        WaitPhoneArinting = 5,
+        DialingAmd = 6
+    }
+
+    /// <summary>
+    /// Kind of an IVR session on a contact: a user IVR or an answering machine detection.
+    /// </summary>
+    public enum IvrType
+    {
+        UlIvr = 0,
+        Amd = 1
+    }
+}

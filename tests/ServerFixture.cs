@@ -1,0 +1,97 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Starts CRAppServer as the README does (mono CRAppServer.exe -console), from a copy of its
+    /// output folder whose channel ports are moved up by 10000, and stops it after the tests.
+    /// </summary>
+    public sealed class ServerFixture : IDisposable
+    {
+        public const int PortOffset = 10000;
+        private readonly Process m_Process;
+        private readonly StringBuilder m_Output = new StringBuilder();
+
+        public string Folder { get; }
+
+        public ServerFixture()
+        {
+            string bin = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(ServerFixture).Assembly.Location), "..", "..", "bin"));
+            Folder = Path.Combine(Path.GetTempPath(), "crappserver-tests-" + Guid.NewGuid().ToString("N"));
+            Copy(bin, Folder);
+            foreach (string config in Directory.GetFiles(Folder, "*.config"))
+            {
+                string text = File.ReadAllText(config);
+                foreach (int port in new[] { 8087, 8088, 8089, 5060 })
+                    text = text.Replace("\"" + port + "\"", "\"" + (port + PortOffset) + "\"").Replace(":" + port + "/", ":" + (port + PortOffset) + "/");
+                if (Path.GetFileName(config) == "CRAppServer.exe.config")
+                    text = text.Replace("<addons>", "<addons><addon name=\"missing\" type=\"No.Such.AddOn, CRAppServer\" />");
+                File.WriteAllText(config, text);
+            }
+            var info = new ProcessStartInfo("mono", "CRAppServer.exe -console")
+            {
+                WorkingDirectory = Folder,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            m_Process = Process.Start(info);
+            m_Process.OutputDataReceived += (s, e) => { lock (m_Output) m_Output.AppendLine(e.Data); };
+            m_Process.ErrorDataReceived += (s, e) => { lock (m_Output) m_Output.AppendLine(e.Data); };
+            m_Process.BeginOutputReadLine();
+            m_Process.BeginErrorReadLine();
+            for (int i = 0; i < 300 && !Listening(8089); i++)
+                Thread.Sleep(100);
+            Thread.Sleep(500);
+        }
+
+        public static int Port(int shippedPort) => shippedPort + PortOffset;
+
+        public string Output
+        {
+            get { lock (m_Output) return m_Output.ToString(); }
+        }
+
+        public bool Running => !m_Process.HasExited;
+
+        private static bool Listening(int shippedPort)
+        {
+            try
+            {
+                using (var c = new TcpClient("127.0.0.1", Port(shippedPort)))
+                    return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        private static void Copy(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string f in Directory.GetFiles(from))
+                File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
+            foreach (string d in Directory.GetDirectories(from))
+                Copy(d, Path.Combine(to, Path.GetFileName(d)));
+        }
+
+        public void Dispose()
+        {
+            try { m_Process.Kill(); m_Process.WaitForExit(5000); } catch { }
+            try { Directory.Delete(Folder, true); } catch { }
+        }
+    }
+
+    [CollectionDefinition("server")]
+    public class ServerCollection : ICollectionFixture<ServerFixture>
+    {
+    }
+}
