@@ -16,7 +16,7 @@ namespace CRReportingServer
 	/// Remotable engine hosted in a separate AppDomain; it loads events from the event database
 	/// into the reporting database.
 	/// </summary>
-	public class CRReportingEngine : MarshalByRefObject, ICrossAppDomainApplication
+	public partial class CRReportingEngine : MarshalByRefObject, ICrossAppDomainApplication
 	{
 
 		public static IMonitoring m_Monitoring;

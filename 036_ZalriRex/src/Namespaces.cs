@@ -3,3 +3,4 @@
 namespace ZalriRex.ApplicationServer.Engines { }
 namespace ZalriRex.ContactsProvider { }
 namespace ZalriRex.DialingStats { }
+namespace ZalriRex.Admin.Primitives { }

@@ -91,6 +91,7 @@ namespace ZalriRex.SipServer
                 m_SettingsFile,
                 AppDomain.CurrentDomain.GetData("ChannelSettings") as ChannelSettingsContainer
             );
+            settings.Reload();
 			AppDomain.CurrentDomain.SetData("SipSettings", settings);
 		}
 

@@ -47,6 +47,8 @@ namespace ZalriRex.ApplicationServer
 		int OverflowDisconnectCode { get; }
 		int AgentQueuesMaxWaitOverflow { get; }
 		int AutoReadyDelay { get; }
+		int InboundQueueMusicDelay { get; }
+		int OutboundQueueMusicDelay { get; }
 
 		bool DialRequestEnqueuedByCarriers { get; }
 		int CarrierOverloadMinimumDelay { get; }

@@ -70,15 +70,14 @@ namespace ZalriRex.ApplicationServer
 					measures.Add(name, stack);
 				}
 				stack.Push(swatch);
-				Stopwatch dropped;
-				while (stack.Count > maxMeasures)
+				if (stack.Count > maxMeasures)
 				{
+					// Only the newest maxMeasures timings are kept.
 					Stopwatch[] kept = new Stopwatch[maxMeasures];
-					stack.TryPopRange(kept);
+					int count = stack.TryPopRange(kept);
 					stack.Clear();
-					Array.Reverse(kept);
-					stack.PushRange(kept);
-					stack.TryPeek(out dropped);
+					Array.Reverse(kept, 0, count);
+					stack.PushRange(kept, 0, count);
 				}
 			}
 		}
@@ -247,6 +246,135 @@ namespace ZalriRex.ApplicationServer
 			ConversationResult result = m_Core.MakeCall(destination, this, properties, userData);
 			if (!result.IsSuccess)
 				Monitoring.Log(string.Format("Dial request {0} to {1} failed: {2}", request.DialId, request.Destination, result.Description), "TortaVik", MonitoringLevel.Warning);
+		}
+	
+		/// <summary>
+		/// Reads the queue data the dispatcher keeps on a contact, in the order of the keys, and
+		/// the conversation named by its lower level information.
+		/// </summary>
+		private object[] GetQueueData(string contactId, out ICtiConversation conversation, params string[] keys)
+		{
+			object[] data = m_DispatcherClient.GetItemData(DispatcherItemTypes.Contact, contactId, keys);
+			string conversationId = data == null ? null : data[data.Length - 1] as string;
+			conversation = string.IsNullOrEmpty(conversationId) ? null : m_Core.GetConversation(conversationId);
+			return data;
+		}
+
+		private static int ToInt(object value)
+		{
+			int result = 0;
+			if (value is int)
+				return (int)value;
+			if (value != null)
+				int.TryParse(value.ToString(), out result);
+			return result;
+		}
+
+		/// <summary>
+		/// The contact entered a queue: stats, and the queue music after the configured delay.
+		/// </summary>
+		private void OnACDEnqueued(DispatcherItemTypes item, string itemId, string triggerId, object parameters)
+		{
+			if (item != DispatcherItemTypes.Contact)
+				return;
+			ICtiConversation conversation;
+			object[] p = GetQueueData(itemId, out conversation, "@@Queue", "@@Position", "@@EstimatedWait", "@@Direction", "@@LowerLevelInfo");
+			if (p == null)
+				return;
+			string queueId = p[0] as string;
+			StatPhoneContactQueueStarted(itemId, queueId, m_Admin.GetAgent(queueId) != null, ToInt(p[1]), ToInt(p[2]));
+			if (conversation != null)
+			{
+				conversation.SetUserData(ConversationExtraData.CREnqueued, queueId);
+				int delay = "O".Equals(p[3]) ? m_Settings.OutboundQueueMusicDelay : m_Settings.InboundQueueMusicDelay;
+				m_Delayer.Add(null, new EnqueuedInfo(itemId, conversation.Id, queueId, ToInt(p[1]), ToInt(p[2])), delay, QueueMusicNeeded);
+			}
+		}
+
+		private void OnACDDequeued(DispatcherItemTypes item, string itemId, string triggerId, object parameters)
+		{
+			if (item != DispatcherItemTypes.Contact)
+				return;
+			ICtiConversation conversation;
+			object[] p = GetQueueData(itemId, out conversation, "@@Queue", "@@Position", "@@EstimatedWait", "@@SecurePosition", "@@SecureEstimatedWait", "@@LowerLevelInfo");
+			if (p == null)
+				return;
+			string queueId = p[0] as string;
+			if (conversation != null)
+				conversation.RemoveUserData(ConversationExtraData.CREnqueued);
+			StatPhoneContactQueueEnded(itemId, queueId, m_Admin.GetAgent(queueId) != null, ToInt(p[1]), ToInt(p[2]), ToInt(p[3]), ToInt(p[4]));
+		}
+
+		private void OnACDQueuePositionChanged(DispatcherItemTypes item, string itemId, string triggerId, object parameters)
+		{
+			if (item != DispatcherItemTypes.Contact)
+				return;
+			object[] p = m_DispatcherClient.GetItemData(item, itemId, new string[] { "@@Queue", "@@Position", "@@EstimatedWait", "@@SecurePosition", "@@SecureEstimatedWait", "@@LowerLevelInfo" });
+			if (p == null)
+				return;
+			InternalQueuePositionChanged(itemId, p[5] as string, p[0] as string, ToInt(p[1]), ToInt(p[2]), ToInt(p[3]), ToInt(p[4]));
+		}
+
+		/// <summary>
+		/// The dispatcher found an agent for a queued contact: its overflow checks stop and the
+		/// customer is connected to the agent's station. A station that cannot be reached fails
+		/// the distribution.
+		/// </summary>
+		private void OnACDDistributionFound(DispatcherItemTypes item, string itemId, string triggerId, object parameters)
+		{
+			if (item != DispatcherItemTypes.Contact)
+				return;
+			ICtiConversation conversation;
+			object[] p = GetQueueData(itemId, out conversation, "@@Agent", "@@Team", "@@LowerLevelInfo");
+			string agentId = p == null ? null : p[0] as string;
+			if (conversation == null || string.IsNullOrEmpty(agentId) || conversation.Customer == null)
+				return;
+			AsyncExecutionTimer.Global.Remove(string.Format("Ovf{0}", itemId));
+			conversation.SetUserData(ConversationExtraData.CRTeam, p[1] as string);
+			string agentUri = m_Core.UriByAssociationId(agentId);
+			if (string.IsNullOrEmpty(agentUri))
+			{
+				DispatchDistributionFailed(agentId, itemId, 404);
+				return;
+			}
+			Destination destination = new Destination(IncludeHeaders(agentUri, m_Settings.AgentSpecialHeader, "x-cr-con=" + itemId), PartyRole.Agent, agentId) { UseCarrier = false };
+			PartyResult result = conversation.MakeCall(conversation.Customer, destination);
+			if (!result.IsSuccess)
+				DispatchDistributionFailed(agentId, itemId, (int)result.Code);
+		}
+
+		/// <summary>
+		/// The dialer asks for a call: the request is read from the dispatcher item and queued for
+		/// the dialer processing thread.
+		/// </summary>
+		private void OnDialerRequestDial(DispatcherItemTypes item, string itemId, string triggerId, object parameters)
+		{
+			object[] p = m_DispatcherClient.GetItemData(item, itemId, new string[] { "@@Destination", "@@Media", "@@TargetQueue", "@@TargetWorker", "@@CustomerDescription",
+				"@@ActivityId", "@@CustomerId", "@@ContactListId", "@@Manual", "@@Preview", "@@Originator", "@@Location", "@@ResourceId" });
+			if (p == null || string.IsNullOrEmpty(p[0] as string))
+				return;
+			MediaType media = MediaType.Voice;
+			if (p[1] is MediaType)
+				media = (MediaType)p[1];
+			OutboundActivity activity = m_Admin.GetActivity(p[5] as string) as OutboundActivity;
+			DialRequestData request = new DialRequestData(itemId, p[6] as string, p[7] as string, p[5] as string, p[0] as string, media, p[2] as string, p[3] as string, p[4] as string,
+				false, true.Equals(p[8]), true.Equals(p[9]), false, p[10] as string, activity == null ? null : activity.CarrierId, (p[11] as string) ?? (activity == null ? null : activity.LocationId), p[12] as string);
+			Monitoring.Log(string.Format("RequestDial {0} {1}", itemId, request.Destination), "DispatcherEvt");
+			m_DialerProcessingThread.Enqueue(request);
+		}
+
+		/// <summary>
+		/// The dialer cancels a call: the conversations already placed for it are cleared.
+		/// </summary>
+		private void OnDialerCancelDial(DispatcherItemTypes item, string itemId, string triggerId, object parameters)
+		{
+			Monitoring.Log(string.Format("CancelDial {0}", itemId), "DispatcherEvt");
+			ICtiConversation[] conversations = m_Core.GetConversations(ConversationExtraData.ContactId, itemId);
+			if (conversations != null)
+			{
+				foreach (ICtiConversation conversation in conversations)
+					conversation.Clear();
+			}
 		}
 	}
 }

@@ -77,7 +77,10 @@ namespace ZalriRex.Admin
                 planning.m_Periods = periods.FindAll(p => string.Equals(p.PlanningId, planning.Id, StringComparison.OrdinalIgnoreCase));
             List<CallbackRuleAction> ruleActions = LoadAll(new List<CallbackRuleAction>());
             foreach (CallbackRule rule in m_CallbackRules.Values)
+            {
                 rule.m_Actions = ruleActions.FindAll(a => string.Equals(a.CallbackRuleId, rule.Id, StringComparison.OrdinalIgnoreCase));
+                rule.m_Actions.Sort((a, b) => a.Rank.CompareTo(b.Rank));
+            }
 
             List<AgentTeam> agentTeams = LoadAll(new List<AgentTeam>());
             foreach (AgentTeam agentTeam in agentTeams)
@@ -113,8 +116,6 @@ namespace ZalriRex.Admin
                 qualification.m_Admin = this;
             foreach (Phone phone in m_Phones.Values)
                 phone.m_Admin = this;
-            foreach (Script script in m_Scripts.Values)
-                script.m_Admin = this;
             foreach (AppointmentsContext context in m_AppointmentsContexts.Values)
                 context.m_Admin = this;
 
@@ -235,10 +236,27 @@ namespace ZalriRex.Admin
             return (inbound != null && inbound.Recorded) || (outbound != null && outbound.Recorded);
         }
 
+        /// <summary>
+        /// Whether the recording of a contact is kept, as its qualification (or the nearest of its
+        /// parents that tells) says; null when none tells
+        /// </summary>
+        public bool? ComputeKeepRecordingFlag(string campaignId, string activityId, string qualificationId)
+        {
+            Qualification qualification = GetQualification(qualificationId);
+            for (int depth = 0; qualification != null && depth < 32; depth++)
+            {
+                if (qualification.KeepRecording.HasValue)
+                    return qualification.KeepRecording;
+                qualification = GetQualification(qualification.ParentId);
+            }
+            return null;
+        }
+
         #endregion
 
         #region Lookups
 
+        public Pause GetPause(string id) { lock (m_Lock) return Get(m_Pauses, id); }
         public Preprocessor GetPreprocessor(string id) { lock (m_Lock) return Get(m_Preprocessors, id); }
         public Location GetLocation(string id) { lock (m_Lock) return Get(m_Locations, id); }
         public Carrier GetCarrier(string id) { lock (m_Lock) return Get(m_Carriers, id); }
@@ -299,20 +317,10 @@ namespace ZalriRex.Admin
         }
 
         /// <summary>
-        /// The pages of a script, in order (admin table ScriptPages)
-        /// </summary>
-        internal List<ScriptPage> GetScriptPages(string scriptId)
-        {
-            List<ScriptPage> pages = LoadAll(new List<ScriptPage>()).FindAll(p => string.Equals(p.ScriptId, scriptId, StringComparison.OrdinalIgnoreCase));
-            pages.Sort((a, b) => a.PageOrder.CompareTo(b.PageOrder));
-            return pages;
-        }
-
-        /// <summary>
         /// The active inbound activity called on a short number for a medium, through a carrier
         /// when the activity names one
         /// </summary>
-        public InboundActivity GetInboundActivity(string shortCode, MediaType media, string carrierCode)
+        public InboundActivity GetInboundActivity(string shortCode, MediaType media, string carrierCode = null)
         {
             foreach (InboundActivity activity in InboundActivities)
             {

@@ -34,7 +34,6 @@ namespace ZalriRex.Admin
         private Dictionary<string, Resource> m_Resources = new Dictionary<string, Resource>(StringComparer.OrdinalIgnoreCase);
         private Dictionary<string, Setting> m_Settings = new Dictionary<string, Setting>(StringComparer.OrdinalIgnoreCase);
         private Dictionary<string, Prompt> m_Prompts = new Dictionary<string, Prompt>(StringComparer.OrdinalIgnoreCase);
-        private Dictionary<string, Script> m_Scripts = new Dictionary<string, Script>(StringComparer.OrdinalIgnoreCase);
 
         public event InitializedDelegate InitializedEvent;
         public event AgentTeamChangedDelegate AgentTeamChangedEvent;
@@ -120,7 +119,6 @@ namespace ZalriRex.Admin
                 Load(m_Settings, notify, a => SettingAddedEvent?.Invoke(a), d => SettingDeletedEvent?.Invoke(d), (p, c) => SettingUpdatedEvent?.Invoke(p, c));
                 Load(m_Pauses, notify, null, null, null);
                 Load(m_Prompts, notify, null, null, null);
-                Load(m_Scripts, notify, null, null, null);
                 LoadDetails(notify);
 
                 if (!m_Initialized)

@@ -23,9 +23,9 @@ namespace ZalriRex.Admin
         private bool m_DropMachine;
         private bool m_DropHuman;
         private bool m_DropUnsure;
-        private string m_PromptMachine;
-        private string m_PromptHuman;
-        private string m_PromptUnsure;
+        private bool m_PromptMachine;
+        private bool m_PromptHuman;
+        private bool m_PromptUnsure;
 
         [DBSerializableField(Length = 50, Nullable = false)]
         [DBPrimaryKeyField()]
@@ -126,22 +126,22 @@ namespace ZalriRex.Admin
             set { m_DropUnsure = value; }
         }
 
-        [DBSerializableField(Length = 200)]
-        public string PromptMachine
+        [DBSerializableField()]
+        public bool PromptMachine
         {
             get { return m_PromptMachine; }
             set { m_PromptMachine = value; }
         }
 
-        [DBSerializableField(Length = 200)]
-        public string PromptHuman
+        [DBSerializableField()]
+        public bool PromptHuman
         {
             get { return m_PromptHuman; }
             set { m_PromptHuman = value; }
         }
 
-        [DBSerializableField(Length = 200)]
-        public string PromptUnsure
+        [DBSerializableField()]
+        public bool PromptUnsure
         {
             get { return m_PromptUnsure; }
             set { m_PromptUnsure = value; }

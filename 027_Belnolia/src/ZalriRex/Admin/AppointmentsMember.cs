@@ -14,6 +14,7 @@ namespace ZalriRex.Admin
         private string m_AreaId;
         private string m_Description;
         private string m_MailboxId;
+        private string m_Password;
         private string m_PlanningId;
 
         [DBSerializableField(Length = 50, Nullable = false)]
@@ -50,6 +51,13 @@ namespace ZalriRex.Admin
         {
             get { return m_MailboxId; }
             set { m_MailboxId = value; }
+        }
+
+        [DBSerializableField(Length = 100)]
+        public string Password
+        {
+            get { return m_Password; }
+            set { m_Password = value; }
         }
 
         [DBSerializableField(Length = 50)]

@@ -47,11 +47,12 @@ namespace ZalriRex.Admin
         internal List<CallbackRuleAction> m_Actions = new List<CallbackRuleAction>();
 
         /// <summary>
-        /// The action of the rule for a dial result, null when none
+        /// The first action, by rank, for a dial ended for a reason (the count of consecutive ends
+        /// for it, of dials in all, and whether the contact is a callback), null when none
         /// </summary>
-        public CallbackRuleAction GetAction(ContactState result)
+        public CallbackRuleAction GetAction(DialDisconnectionReason reason, int consecutiveCount, int totalDialed, bool isCallback)
         {
-            return m_Actions.Find(a => a.ResultValue == result);
+            return m_Actions.Find(a => a.Matches(reason, consecutiveCount, totalDialed, isCallback));
         }
     }
 }

@@ -11,7 +11,11 @@ namespace ZalriRex.Admin
     {
         private string m_Id;
         private string m_CallbackRuleId;
-        private int m_Result;
+        private int m_Rank;
+        private int m_Reason;
+        private int m_MinConsecutive;
+        private int m_MaxTotalDialed;
+        private bool m_ForCallbacks;
         private int m_Action;
         private bool m_LooseTarget;
         private int m_RelativeDelay;
@@ -34,10 +38,38 @@ namespace ZalriRex.Admin
         }
 
         [DBSerializableField()]
-        public int Result
+        public int Rank
         {
-            get { return m_Result; }
-            set { m_Result = value; }
+            get { return m_Rank; }
+            set { m_Rank = value; }
+        }
+
+        [DBSerializableField()]
+        public int Reason
+        {
+            get { return m_Reason; }
+            set { m_Reason = value; }
+        }
+
+        [DBSerializableField()]
+        public int MinConsecutive
+        {
+            get { return m_MinConsecutive; }
+            set { m_MinConsecutive = value; }
+        }
+
+        [DBSerializableField()]
+        public int MaxTotalDialed
+        {
+            get { return m_MaxTotalDialed; }
+            set { m_MaxTotalDialed = value; }
+        }
+
+        [DBSerializableField()]
+        public bool ForCallbacks
+        {
+            get { return m_ForCallbacks; }
+            set { m_ForCallbacks = value; }
         }
 
         [DBSerializableField()]
@@ -75,9 +107,14 @@ namespace ZalriRex.Admin
             set { m_DialingModeOverride = value; }
         }
 
-        public ContactState ResultValue
+        /// <summary>
+        /// True when the action applies to a dial ended for this reason, after this many
+        /// consecutive ends for it and this many dials in all
+        /// </summary>
+        public bool Matches(DialDisconnectionReason reason, int consecutiveCount, int totalDialed, bool isCallback)
         {
-            get { return (ContactState)m_Result; }
+            return m_Reason == (int)reason && consecutiveCount >= m_MinConsecutive
+                && (m_MaxTotalDialed <= 0 || totalDialed < m_MaxTotalDialed) && (!isCallback || m_ForCallbacks);
         }
 
         public QualificationAction ActionValue

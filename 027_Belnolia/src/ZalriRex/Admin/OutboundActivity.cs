@@ -59,8 +59,8 @@ namespace ZalriRex.Admin
         private string m_AmdSettingsId;
         private string m_AmdPrompt;
         private string m_CallbackRuleId;
-        private string m_BlackListProvider;
-        private string m_BlackListCategory;
+        private XmlDocument m_BlackListProvider;
+        private int m_BlackListCategory;
         private string m_BlackListIdentifier;
 
         [DBSerializableField(Length = 50, Nullable = false)]
@@ -407,15 +407,15 @@ namespace ZalriRex.Admin
             set { m_CallbackRuleId = value; }
         }
 
-        [DBSerializableField(Length = 200)]
-        public string BlackListProvider
+        [DBSerializableField()]
+        public XmlDocument BlackListProvider
         {
             get { return m_BlackListProvider; }
             set { m_BlackListProvider = value; }
         }
 
-        [DBSerializableField(Length = 50)]
-        public string BlackListCategory
+        [DBSerializableField()]
+        public int BlackListCategory
         {
             get { return m_BlackListCategory; }
             set { m_BlackListCategory = value; }
@@ -550,9 +550,9 @@ namespace ZalriRex.Admin
             get { return (OutboundMode)m_OutboundModeId; }
         }
 
-        public AbandonRateMode AbandonRateInterpretation
+        public ZalriRex.AbandonRateMode AbandonRateInterpretation
         {
-            get { return (AbandonRateMode)m_AbandonRate; }
+            get { return (ZalriRex.AbandonRateMode)m_AbandonRate; }
         }
 
         public string BestCallbackActivity

@@ -54,13 +54,4 @@ namespace ZalriRex.Admin
         EveryPosition = 2,
         OnceEveryPosition = 3
     }
-
-    /// <summary>
-    /// How an outbound activity's abandon rate is computed
-    /// </summary>
-    public enum AbandonRateMode
-    {
-        AbandonRate = 0,
-        AbandonsOfConnected = 1
-    }
 }

@@ -13,7 +13,7 @@ namespace ZalriRex.Admin
         private string m_ParentId;
         private string m_ShortCode;
         private string m_Description;
-        private bool m_Positive;
+        private int m_Positive;
         private bool m_PositiveUpdatable;
         private bool m_Argued;
         private bool m_Exportable;
@@ -27,6 +27,7 @@ namespace ZalriRex.Admin
         private int m_SystemMapping;
         private string m_CustomValue;
         private bool m_TriggerHangup;
+        private bool? m_KeepRecording;
         private bool m_IgnoreMaxDialAttempts;
         private string m_WorkflowId;
 
@@ -60,7 +61,7 @@ namespace ZalriRex.Admin
         }
 
         [DBSerializableField()]
-        public bool Positive
+        public int Positive
         {
             get { return m_Positive; }
             set { m_Positive = value; }
@@ -158,6 +159,13 @@ namespace ZalriRex.Admin
         }
 
         [DBSerializableField()]
+        public bool? KeepRecording
+        {
+            get { return m_KeepRecording; }
+            set { m_KeepRecording = value; }
+        }
+
+        [DBSerializableField()]
         public bool IgnoreMaxDialAttempts
         {
             get { return m_IgnoreMaxDialAttempts; }
@@ -231,9 +239,12 @@ namespace ZalriRex.Admin
             get { return (QualificationAction)m_Action; }
         }
 
-        public Qualification Parent
+        /// <summary>
+        /// The id of the parent qualification
+        /// </summary>
+        public string Parent
         {
-            get { return m_Admin != null ? m_Admin.GetQualification(m_ParentId) : null; }
+            get { return m_ParentId; }
         }
 
         /// <summary>

@@ -41,7 +41,9 @@ namespace ZalriRex.Admin
         OnDemand = 4,
         Agent = 8,
         AlwaysAtBothEnd = 16,
+        Unmixed = 16,
         SingleFileMode = 32,
+        SingleMixed = 32,
         PausingRecording = 64,
         SynchronizedPausing_Both = 128
     }

@@ -13,6 +13,7 @@ namespace ZalriRex.Admin
         private string m_TeamId;
         private string m_QueueId;
         private int m_BaseLevel;
+        private int m_State;
 
         [DBSerializableField(Length = 50, Nullable = false)]
         [DBPrimaryKeyField()]
@@ -41,6 +42,13 @@ namespace ZalriRex.Admin
         {
             get { return m_BaseLevel; }
             set { m_BaseLevel = value; }
+        }
+
+        [DBSerializableField()]
+        public int State
+        {
+            get { return m_State; }
+            set { m_State = value; }
         }
 
         internal AdminAccess m_Admin;

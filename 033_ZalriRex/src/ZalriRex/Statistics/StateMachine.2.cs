@@ -511,7 +511,7 @@ namespace ZalriRex.Statistics
 
             if (!String.IsNullOrEmpty(contact.Parameters.ActivityId))
             {
-                IActivity activity = aa.GetActivity(contact.Parameters.ActivityId);
+                IActivity activity = m_config_Admin.GetActivity(contact.Parameters.ActivityId);
 
                 if (activity != null)
                 {
@@ -679,7 +679,7 @@ namespace ZalriRex.Statistics
 
                 if (!String.IsNullOrEmpty(contact.Parameters.ActivityId))
                 {
-                    IActivity activity = aa.GetActivity(contact.Parameters.ActivityId);
+                    IActivity activity = m_config_Admin.GetActivity(contact.Parameters.ActivityId);
 
                     if (activity != null)
                     {

@@ -378,7 +378,7 @@ namespace ZalriRex.Statistics
                     }
                     else
                     {
-                        Admin.Pause pause = aa.GetPause(info.PauseReasonId);
+                        Admin.Pause pause = m_config_Admin.GetPause(info.PauseReasonId);
                         if (pause != null)
                             ad.Parameters.CurrentPauseDescription = pause.Description;
                         else

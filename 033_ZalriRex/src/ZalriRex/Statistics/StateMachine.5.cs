@@ -643,7 +643,7 @@ namespace ZalriRex.Statistics
                         }
                         else
                         {
-                            Qualification q = aa.GetQualification(info.ContactQualificationId);
+                            Qualification q = m_config_Admin.GetQualification(info.ContactQualificationId);
                             if (q != null)
                                 topicd.Topic = q.Description;
                         }
@@ -669,7 +669,7 @@ namespace ZalriRex.Statistics
                             }
                             else
                             {
-                                Qualification q = aa.GetQualification(info.ContactQualificationId);
+                                Qualification q = m_config_Admin.GetQualification(info.ContactQualificationId);
                                 if (q != null)
                                     topic.Topic = q.Description;
                             }

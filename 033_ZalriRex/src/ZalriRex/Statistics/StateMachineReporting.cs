@@ -45,7 +45,7 @@ namespace ZalriRex.Statistics
       {
         MonitoringLog("+++ ERROR StateMachineReporting: cannot initialize admin access", MonitoringLevel.Info);
         MonitoringLog(e.ToString(), MonitoringLevel.Info);
-        aa = null;
+        m_config_Admin = null;
       }
     }
 
@@ -603,7 +603,7 @@ namespace ZalriRex.Statistics
           if (m_Config.UseMemoAsTopic && !string.IsNullOrEmpty(description.Parameters.Memo)) { @TopicDataInfo.Topic = description.Parameters.Memo; }
           else
           {
-            Qualification qual = aa.GetQualification (description.ContactQualification.ContactQualificationId);
+            Qualification qual = m_config_Admin.GetQualification (description.ContactQualification.ContactQualificationId);
             if (qual != null) { @TopicDataInfo.Topic = qual.Description; }
           }
                     
@@ -1310,14 +1310,14 @@ namespace ZalriRex.Statistics
         contact.RelationContactId = description.IsRelatedTo.RelationshipId;
 			}
 
-      Nullable<bool> bKeepRecording = aa.ComputeKeepRecordingFlag(contact.CampaignId, contact.ActivityId, contact.ContactQualificationId);
+      Nullable<bool> bKeepRecording = m_config_Admin.ComputeKeepRecordingFlag(contact.CampaignId, contact.ActivityId, contact.ContactQualificationId);
       // KeepRecording is overwritten only when the admin lookup returns a value.
       if (bKeepRecording.HasValue)
       {
         contact.KeepRecording = bKeepRecording.Value;
       }
 			
-			InboundActivity iact = aa.GetActivity(contact.ActivityId) as InboundActivity;            
+			InboundActivity iact = m_config_Admin.GetActivity(contact.ActivityId) as InboundActivity;            
       
       contact.RespectingSLATime = false;           
       // The SLA is checked only for an inbound activity with SlaMode above 0. Every other contact

@@ -90,18 +90,18 @@ namespace ZalriRex.Statistics
                 }
                 else
                 {
-                    ad.Add(agentId, new Queue());
-                    ad[agentId].Id = agentId;
-                    ad[agentId].Description = m_AgentList[agentId].Parameters.AgentAccount +
+                    m_QueueList.Add(agentId, new Queue());
+                    m_QueueList[agentId].Id = agentId;
+                    m_QueueList[agentId].Description = m_AgentList[agentId].Parameters.AgentAccount +
                                                    " : " + m_AgentList[agentId].Parameters.AgentFirstName +
                                                    " " + m_AgentList[agentId].Parameters.AgentLastName;
-                    ad[agentId].GroupKey = "";
-                    ad[agentId].Type = ZalriRex.Data.QueueType.PersonalQueue;
+                    m_QueueList[agentId].GroupKey = "";
+                    m_QueueList[agentId].Type = ZalriRex.Data.QueueType.PersonalQueue;
 
                 }
 
                 // The agent holds the same queue object that is stored under its id, not a copy.
-                m_AgentList[agentId].PersonnelQueue = ad[agentId];
+                m_AgentList[agentId].PersonnelQueue = m_QueueList[agentId];
             }
         }
         // Personal Queue 削除
@@ -128,24 +128,24 @@ namespace ZalriRex.Statistics
             // B carries the new campaign state. An existing campaign that has turned inactive is
             // removed and a Removed event is raised. An inactive campaign that is not listed is
             // ignored.
-            if (ag.ContainsKey(B.Id))
+            if (m_CampaignList.ContainsKey(B.Id))
             {
                 if (B.Active)
                 {
-                    ag[B.Id].Description = B.Description;
-                    ag[B.Id].Group = B.GroupKey;
+                    m_CampaignList[B.Id].Description = B.Description;
+                    m_CampaignList[B.Id].Group = B.GroupKey;
                     // The activity lists are cleared before being refilled, so activities dropped
                     // from the campaign disappear. They are stored as ids only.
-                    ag[B.Id].Inbound.Clear();
+                    m_CampaignList[B.Id].Inbound.Clear();
                     for (int n = 0; n < B.InboundActivities.Count; n++)
                     {
-                        ag[B.Id].Inbound.Add(B.InboundActivities[n].Id);
+                        m_CampaignList[B.Id].Inbound.Add(B.InboundActivities[n].Id);
                     }
 
-                    ag[B.Id].Outbound.Clear();
+                    m_CampaignList[B.Id].Outbound.Clear();
                     for (int i = 0; i < B.OutboundActivities.Count; i++)
                     {
-                        ag[B.Id].Outbound.Add(B.OutboundActivities[i].Id);
+                        m_CampaignList[B.Id].Outbound.Add(B.OutboundActivities[i].Id);
                     }
                     // The skill key is refreshed with the latest description before listeners are
                     // told of the change.
@@ -156,7 +156,7 @@ namespace ZalriRex.Statistics
                 {
                     // Removal goes by index, through IndexOfKey, and is reached only after
                     // ContainsKey has succeeded, so the index is never -1.
-                    ag.RemoveAt(ag.IndexOfKey(B.Id));
+                    m_CampaignList.RemoveAt(m_CampaignList.IndexOfKey(B.Id));
                     OnSupervisionItemRemoved(new SupervisionEventArgs(B.Id, SupervisionDataClass.Campaign));
                 }
             }
@@ -164,18 +164,18 @@ namespace ZalriRex.Statistics
             {
                 if (B.Active)
                 {
-                    ag.Add(B.Id, new CampaignDescription());
-                    ag[B.Id].Id = B.Id;
-                    ag[B.Id].Description = B.Description;
-                    ag[B.Id].Group = B.GroupKey;
+                    m_CampaignList.Add(B.Id, new CampaignDescription());
+                    m_CampaignList[B.Id].Id = B.Id;
+                    m_CampaignList[B.Id].Description = B.Description;
+                    m_CampaignList[B.Id].Group = B.GroupKey;
                     for (int n = 0; n < B.InboundActivities.Count; n++)
                     {
-                        ag[B.Id].Inbound.Add(B.InboundActivities[n].Id);
+                        m_CampaignList[B.Id].Inbound.Add(B.InboundActivities[n].Id);
                     }
 
                     for (int i = 0; i < B.OutboundActivities.Count; i++)
                     {
-                        ag[B.Id].Outbound.Add(B.OutboundActivities[i].Id);
+                        m_CampaignList[B.Id].Outbound.Add(B.OutboundActivities[i].Id);
                     }
                     CreateSkillKeyValue(B.Id, B.Description);
                     OnSupervisionItemAdded(new SupervisionEventArgs(B.Id, SupervisionDataClass.Campaign));
@@ -186,9 +186,9 @@ namespace ZalriRex.Statistics
         {
             MonitoringLog("function (DeleteCampaignControl) A.Id=" + A.Id, MonitoringLevel.Verbose);
             // Deleting an id that is not listed does nothing and raises no event.
-            if (ag.ContainsKey(A.Id))
+            if (m_CampaignList.ContainsKey(A.Id))
             {
-                ag.RemoveAt(ag.IndexOfKey(A.Id));
+                m_CampaignList.RemoveAt(m_CampaignList.IndexOfKey(A.Id));
                 OnSupervisionItemRemoved(new SupervisionEventArgs(A.Id, SupervisionDataClass.Campaign));
             }
 
@@ -200,21 +200,21 @@ namespace ZalriRex.Statistics
 
             // An existing campaign is refreshed here without checking A.Active, unlike
             // UpdateCampaignControl. A new campaign is added only when active.
-            if (ag.ContainsKey(A.Id))
+            if (m_CampaignList.ContainsKey(A.Id))
             {
 
-                ag[A.Id].Description = A.Description;
-                ag[A.Id].Group = A.GroupKey;
-                ag[A.Id].Inbound.Clear();
+                m_CampaignList[A.Id].Description = A.Description;
+                m_CampaignList[A.Id].Group = A.GroupKey;
+                m_CampaignList[A.Id].Inbound.Clear();
                 for (int n = 0; n < A.InboundActivities.Count; n++)
                 {
-                    ag[A.Id].Inbound.Add(A.InboundActivities[n].Id);
+                    m_CampaignList[A.Id].Inbound.Add(A.InboundActivities[n].Id);
                 }
 
-                ag[A.Id].Outbound.Clear();
+                m_CampaignList[A.Id].Outbound.Clear();
                 for (int i = 0; i < A.OutboundActivities.Count; i++)
                 {
-                    ag[A.Id].Outbound.Add(A.OutboundActivities[i].Id);
+                    m_CampaignList[A.Id].Outbound.Add(A.OutboundActivities[i].Id);
                 }
                 CreateSkillKeyValue(A.Id, A.Description);
                 OnSupervisionItemChanged(new SupervisionChangeEventArgs(A.Id, SupervisionDataClass.Campaign, SupervisionRefreshType.Parameter));
@@ -223,18 +223,18 @@ namespace ZalriRex.Statistics
             {
                 if (A.Active)
                 {
-                    ag.Add(A.Id, new CampaignDescription());
-                    ag[A.Id].Id = A.Id;
-                    ag[A.Id].Description = A.Description;
-                    ag[A.Id].Group = A.GroupKey;
+                    m_CampaignList.Add(A.Id, new CampaignDescription());
+                    m_CampaignList[A.Id].Id = A.Id;
+                    m_CampaignList[A.Id].Description = A.Description;
+                    m_CampaignList[A.Id].Group = A.GroupKey;
                     for (int n = 0; n < A.InboundActivities.Count; n++)
                     {
-                        ag[A.Id].Inbound.Add(A.InboundActivities[n].Id);
+                        m_CampaignList[A.Id].Inbound.Add(A.InboundActivities[n].Id);
                     }
 
                     for (int i = 0; i < A.OutboundActivities.Count; i++)
                     {
-                        ag[A.Id].Outbound.Add(A.OutboundActivities[i].Id);
+                        m_CampaignList[A.Id].Outbound.Add(A.OutboundActivities[i].Id);
                     }
                     CreateSkillKeyValue(A.Id, A.Description);
                     OnSupervisionItemAdded(new SupervisionEventArgs(A.Id, SupervisionDataClass.Campaign));
@@ -271,23 +271,23 @@ namespace ZalriRex.Statistics
 
             // Teams have no Active check: a team that is not listed is always added, and an
             // existing one is always updated.
-            if (af.ContainsKey(B.Id))
+            if (m_TeamList.ContainsKey(B.Id))
             {
 
-                af[B.Id].Description = B.Description;
-                af[B.Id].Group = B.GroupKey;
+                m_TeamList[B.Id].Description = B.Description;
+                m_TeamList[B.Id].Group = B.GroupKey;
                 // Queue and agent membership is rebuilt after the description and group are set,
                 // and before the Changed event, so listeners see complete data.
-                UpdateTeamControlQueueAgent(af[B.Id], B);
+                UpdateTeamControlQueueAgent(m_TeamList[B.Id], B);
                 OnSupervisionItemChanged(new SupervisionChangeEventArgs(B.Id, SupervisionDataClass.Team, SupervisionRefreshType.Parameter));
             }
             else
             {
-                af.Add(B.Id, new TeamDescription());
-                af[B.Id].Id = B.Id;
-                af[B.Id].Description = B.Description;
-                af[B.Id].Group = B.GroupKey;
-                UpdateTeamControlQueueAgent(af[B.Id], B);
+                m_TeamList.Add(B.Id, new TeamDescription());
+                m_TeamList[B.Id].Id = B.Id;
+                m_TeamList[B.Id].Description = B.Description;
+                m_TeamList[B.Id].Group = B.GroupKey;
+                UpdateTeamControlQueueAgent(m_TeamList[B.Id], B);
                 OnSupervisionItemAdded(new SupervisionEventArgs(B.Id, SupervisionDataClass.Team));
             }
         }
@@ -295,9 +295,9 @@ namespace ZalriRex.Statistics
         {
             MonitoringLog("function (DeleteTeamControl) A.Id=" + A.Id, MonitoringLevel.Verbose);
             // Deleting an unknown team id does nothing and raises no event.
-            if (af.ContainsKey(A.Id))
+            if (m_TeamList.ContainsKey(A.Id))
             {
-                af.RemoveAt(af.IndexOfKey(A.Id));
+                m_TeamList.RemoveAt(m_TeamList.IndexOfKey(A.Id));
 
                 OnSupervisionItemRemoved(new SupervisionEventArgs(A.Id, SupervisionDataClass.Team));
             }
@@ -307,21 +307,21 @@ namespace ZalriRex.Statistics
             MonitoringLog("function (AddTeamControl) Team.A.Id=" + A.Id, MonitoringLevel.Verbose);
             // Add behaves the same as Update for a team that is already listed: it refreshes the
             // entry and raises Changed rather than Added.
-            if (af.ContainsKey(A.Id))
+            if (m_TeamList.ContainsKey(A.Id))
             {
 
-                af[A.Id].Description = A.Description;
-                af[A.Id].Group = A.GroupKey;
-                UpdateTeamControlQueueAgent(af[A.Id], A);
+                m_TeamList[A.Id].Description = A.Description;
+                m_TeamList[A.Id].Group = A.GroupKey;
+                UpdateTeamControlQueueAgent(m_TeamList[A.Id], A);
                 OnSupervisionItemChanged(new SupervisionChangeEventArgs(A.Id, SupervisionDataClass.Team, SupervisionRefreshType.Parameter));
             }
             else
             {
-                af.Add(A.Id, new TeamDescription());
-                af[A.Id].Id = A.Id;
-                af[A.Id].Description = A.Description;
-                af[A.Id].Group = A.GroupKey;
-                UpdateTeamControlQueueAgent(af[A.Id], A);
+                m_TeamList.Add(A.Id, new TeamDescription());
+                m_TeamList[A.Id].Id = A.Id;
+                m_TeamList[A.Id].Description = A.Description;
+                m_TeamList[A.Id].Group = A.GroupKey;
+                UpdateTeamControlQueueAgent(m_TeamList[A.Id], A);
                 OnSupervisionItemAdded(new SupervisionEventArgs(A.Id, SupervisionDataClass.Team));
             }
         }
@@ -352,7 +352,7 @@ namespace ZalriRex.Statistics
                 if (e.DataClass == SupervisionDataClass.Agent)
                 {
                     //通話中Radioボタン初期化 ----------
-                    al.SetPropertyStateIsCall((SupervisionBaseClass)m_AgentList[e.Identifier]);
+                    m_FileStore.SetPropertyStateIsCall((SupervisionBaseClass)m_AgentList[e.Identifier]);
 
 
                     // RefeshType is a flag set, so one event can carry several refresh kinds. The
@@ -423,7 +423,7 @@ namespace ZalriRex.Statistics
                 else if (e.DataClass == SupervisionDataClass.Queue)
                 {
                     //通話中Radioボタン初期化 ----------
-                    al.SetPropertyStateIsCall((SupervisionBaseClass)ad[e.Identifier]);
+                    m_FileStore.SetPropertyStateIsCall((SupervisionBaseClass)m_QueueList[e.Identifier]);
 
                     // Queue messages cover Parameter, Realtime and History only. A Production flag
                     // on a queue event sends nothing.
@@ -434,8 +434,8 @@ namespace ZalriRex.Statistics
                         disptacharPubArg.Action = DisptacherAction.Update;
                         disptacharPubArg.Identifier = $"変更[{e.DataClass.ToString()}.{e.Identifier}]";
                         disptacharPubArg.DispatcherItemTypes = DispatcherItemTypes.NormalString;
-                        disptacharPubArg.Keys = new string[] { ad[e.Identifier].DispatcherKey };
-                        disptacharPubArg.Values = new object[] { ad[e.Identifier].ToDispatcherValueArray() };
+                        disptacharPubArg.Keys = new string[] { m_QueueList[e.Identifier].DispatcherKey };
+                        disptacharPubArg.Values = new object[] { m_QueueList[e.Identifier].ToDispatcherValueArray() };
 
                         //イベント通知
 
@@ -449,8 +449,8 @@ namespace ZalriRex.Statistics
                         disptacharPubArg.Action = DisptacherAction.Update;
                         disptacharPubArg.Identifier = $"変更[{e.DataClass.ToString()}.{e.Identifier}]";
                         disptacharPubArg.DispatcherItemTypes = DispatcherItemTypes.NormalString;
-                        disptacharPubArg.Keys = new string[] { ad[e.Identifier].RealTime.DispatcherKey };
-                        disptacharPubArg.Values = new object[] { ad[e.Identifier].RealTime.ToDispatcherValueArray() };
+                        disptacharPubArg.Keys = new string[] { m_QueueList[e.Identifier].RealTime.DispatcherKey };
+                        disptacharPubArg.Values = new object[] { m_QueueList[e.Identifier].RealTime.ToDispatcherValueArray() };
 
                         //イベント通知
 
@@ -464,8 +464,8 @@ namespace ZalriRex.Statistics
                         disptacharPubArg.Action = DisptacherAction.Update;
                         disptacharPubArg.Identifier = $"変更[{e.DataClass.ToString()}.{e.Identifier}]";
                         disptacharPubArg.DispatcherItemTypes = DispatcherItemTypes.NormalString;
-                        disptacharPubArg.Keys = new string[] { ad[e.Identifier].History.DispatcherKey };
-                        disptacharPubArg.Values = new object[] { ad[e.Identifier].History.ToDispatcherValueArray() };
+                        disptacharPubArg.Keys = new string[] { m_QueueList[e.Identifier].History.DispatcherKey };
+                        disptacharPubArg.Values = new object[] { m_QueueList[e.Identifier].History.ToDispatcherValueArray() };
                         AddToDispatcherList(disptacharPubArg);
                     }
                 }
@@ -480,7 +480,7 @@ namespace ZalriRex.Statistics
                 else if (e.DataClass == SupervisionDataClass.Inbound)
                 {
                     //通話中Radioボタン初期化 ----------
-                    al.SetPropertyStateIsCall((SupervisionBaseClass)ac[e.Identifier]);
+                    m_FileStore.SetPropertyStateIsCall((SupervisionBaseClass)m_InboundList[e.Identifier]);
 
                     // Inbound handling mirrors the agent case, except that realtime data comes
                     // from the RealTime sub-object.
@@ -491,8 +491,8 @@ namespace ZalriRex.Statistics
                         disptacharPubArg.Action = DisptacherAction.Update;
                         disptacharPubArg.Identifier = $"変更[{e.DataClass.ToString()}.{e.Identifier}]";
                         disptacharPubArg.DispatcherItemTypes = DispatcherItemTypes.NormalString;
-                        disptacharPubArg.Keys = new string[] { ac[e.Identifier].DispatcherKey };
-                        disptacharPubArg.Values = new object[] { ac[e.Identifier].ToDispatcherValueArray() };
+                        disptacharPubArg.Keys = new string[] { m_InboundList[e.Identifier].DispatcherKey };
+                        disptacharPubArg.Values = new object[] { m_InboundList[e.Identifier].ToDispatcherValueArray() };
 
                         //イベント通知
 
@@ -506,8 +506,8 @@ namespace ZalriRex.Statistics
                         disptacharPubArg.Action = DisptacherAction.Update;
                         disptacharPubArg.Identifier = $"変更[{e.DataClass.ToString()}.{e.Identifier}]";
                         disptacharPubArg.DispatcherItemTypes = DispatcherItemTypes.NormalString;
-                        disptacharPubArg.Keys = new string[] { ac[e.Identifier].RealTime.DispatcherKey };
-                        disptacharPubArg.Values = new object[] { ac[e.Identifier].RealTime.ToDispatcherValueArray() };
+                        disptacharPubArg.Keys = new string[] { m_InboundList[e.Identifier].RealTime.DispatcherKey };
+                        disptacharPubArg.Values = new object[] { m_InboundList[e.Identifier].RealTime.ToDispatcherValueArray() };
 
                         //イベント通知
 
@@ -522,8 +522,8 @@ namespace ZalriRex.Statistics
                         disptacharPubArg.Action = DisptacherAction.Update;
                         disptacharPubArg.Identifier = $"変更[{e.DataClass.ToString()}.{e.Identifier}]";
                         disptacharPubArg.DispatcherItemTypes = DispatcherItemTypes.NormalString;
-                        disptacharPubArg.Keys = new string[] { ac[e.Identifier].History.DispatcherKey };
-                        disptacharPubArg.Values = new object[] { ac[e.Identifier].History.ToDispatcherValueArray() };
+                        disptacharPubArg.Keys = new string[] { m_InboundList[e.Identifier].History.DispatcherKey };
+                        disptacharPubArg.Values = new object[] { m_InboundList[e.Identifier].History.ToDispatcherValueArray() };
 
                         //イベント通知
 
@@ -538,8 +538,8 @@ namespace ZalriRex.Statistics
                         disptacharPubArg.Action = DisptacherAction.Update;
                         disptacharPubArg.Identifier = $"変更[{e.DataClass.ToString()}.{e.Identifier}]";
                         disptacharPubArg.DispatcherItemTypes = DispatcherItemTypes.NormalString;
-                        disptacharPubArg.Keys = new string[] { ac[e.Identifier].Production.KeyName };
-                        disptacharPubArg.Values = new object[] { ac[e.Identifier].Production.GetDispatcherValues() };
+                        disptacharPubArg.Keys = new string[] { m_InboundList[e.Identifier].Production.KeyName };
+                        disptacharPubArg.Values = new object[] { m_InboundList[e.Identifier].Production.GetDispatcherValues() };
 
                         //イベント通知
 
@@ -554,7 +554,7 @@ namespace ZalriRex.Statistics
                     if (!string.IsNullOrEmpty(e.Identifier))
                     {
                         //通話中Radioボタン初期化 ----------
-                        al.SetPropertyStateIsCall((SupervisionBaseClass)ae[e.Identifier]);
+                        m_FileStore.SetPropertyStateIsCall((SupervisionBaseClass)m_OutboundList[e.Identifier]);
 
                         if ((e.RefeshType | SupervisionRefreshType.Parameter) == e.RefeshType)
                         {
@@ -563,8 +563,8 @@ namespace ZalriRex.Statistics
                             disptacharPubArg.Action = DisptacherAction.Update;
                             disptacharPubArg.Identifier = $"変更[{e.DataClass.ToString()}.{e.Identifier}]";
                             disptacharPubArg.DispatcherItemTypes = DispatcherItemTypes.NormalString;
-                            disptacharPubArg.Keys = new string[] { ae[e.Identifier].DispatcherKey };
-                            disptacharPubArg.Values = new object[] { ae[e.Identifier].ToDispatcherValueArray() };
+                            disptacharPubArg.Keys = new string[] { m_OutboundList[e.Identifier].DispatcherKey };
+                            disptacharPubArg.Values = new object[] { m_OutboundList[e.Identifier].ToDispatcherValueArray() };
 
                             //イベント通知
 
@@ -578,8 +578,8 @@ namespace ZalriRex.Statistics
                             disptacharPubArg.Action = DisptacherAction.Update;
                             disptacharPubArg.Identifier = $"変更[{e.DataClass.ToString()}.{e.Identifier}]";
                             disptacharPubArg.DispatcherItemTypes = DispatcherItemTypes.NormalString;
-                            disptacharPubArg.Keys = new string[] { ae[e.Identifier].RealTime.DispatcherKey };
-                            disptacharPubArg.Values = new object[] { ae[e.Identifier].RealTime.ToDispatcherValueArray() };
+                            disptacharPubArg.Keys = new string[] { m_OutboundList[e.Identifier].RealTime.DispatcherKey };
+                            disptacharPubArg.Values = new object[] { m_OutboundList[e.Identifier].RealTime.ToDispatcherValueArray() };
 
                             //イベント通知
 
@@ -594,8 +594,8 @@ namespace ZalriRex.Statistics
                             disptacharPubArg.Action = DisptacherAction.Update;
                             disptacharPubArg.Identifier = $"変更[{e.DataClass.ToString()}.{e.Identifier}]";
                             disptacharPubArg.DispatcherItemTypes = DispatcherItemTypes.NormalString;
-                            disptacharPubArg.Keys = new string[] { ae[e.Identifier].History.DispatcherKey };
-                            disptacharPubArg.Values = new object[] { ae[e.Identifier].History.ToDispatcherValueArray() };
+                            disptacharPubArg.Keys = new string[] { m_OutboundList[e.Identifier].History.DispatcherKey };
+                            disptacharPubArg.Values = new object[] { m_OutboundList[e.Identifier].History.ToDispatcherValueArray() };
 
                             //イベント通知
 
@@ -610,8 +610,8 @@ namespace ZalriRex.Statistics
                             disptacharPubArg.Action = DisptacherAction.Update;
                             disptacharPubArg.Identifier = $"変更[{e.DataClass.ToString()}.{e.Identifier}]";
                             disptacharPubArg.DispatcherItemTypes = DispatcherItemTypes.NormalString;
-                            disptacharPubArg.Keys = new string[] { ae[e.Identifier].Production.KeyName };
-                            disptacharPubArg.Values = new object[] { ae[e.Identifier].Production.GetDispatcherValues() };
+                            disptacharPubArg.Keys = new string[] { m_OutboundList[e.Identifier].Production.KeyName };
+                            disptacharPubArg.Values = new object[] { m_OutboundList[e.Identifier].Production.GetDispatcherValues() };
 
                             //イベント通知
 
@@ -623,7 +623,7 @@ namespace ZalriRex.Statistics
                 else if (e.DataClass == SupervisionDataClass.Team)
                 {
                     //通話中Radioボタン初期化 ----------
-                    al.SetPropertyStateIsCall((SupervisionBaseClass)af[e.Identifier]);
+                    m_FileStore.SetPropertyStateIsCall((SupervisionBaseClass)m_TeamList[e.Identifier]);
 
                     if ((e.RefeshType | SupervisionRefreshType.Parameter) == e.RefeshType)
                     {
@@ -632,8 +632,8 @@ namespace ZalriRex.Statistics
                         disptacharPubArg.Action = DisptacherAction.Update;
                         disptacharPubArg.Identifier = $"変更[{e.DataClass.ToString()}.{e.Identifier}]";
                         disptacharPubArg.DispatcherItemTypes = DispatcherItemTypes.NormalString;
-                        disptacharPubArg.Keys = new string[] { af[e.Identifier].DispatcherKey };
-                        disptacharPubArg.Values = new object[] { af[e.Identifier].ToDispatcherValueArray() };
+                        disptacharPubArg.Keys = new string[] { m_TeamList[e.Identifier].DispatcherKey };
+                        disptacharPubArg.Values = new object[] { m_TeamList[e.Identifier].ToDispatcherValueArray() };
 
                         //イベント通知
 
@@ -649,7 +649,7 @@ namespace ZalriRex.Statistics
                     if (!string.IsNullOrEmpty(e.Identifier))
                     {
                         //通話中Radioボタン初期化 ----------
-                        al.SetPropertyStateIsCall((SupervisionBaseClass)ag[e.Identifier]);
+                        m_FileStore.SetPropertyStateIsCall((SupervisionBaseClass)m_CampaignList[e.Identifier]);
 
                         // For campaigns, a Parameter flag or a Production flag both resend the
                         // campaign's own value array. A Production event therefore produces two
@@ -662,8 +662,8 @@ namespace ZalriRex.Statistics
                             disptacharPubArg.Action = DisptacherAction.Update;
                             disptacharPubArg.Identifier = $"変更[{e.DataClass.ToString()}.{e.Identifier}]";
                             disptacharPubArg.DispatcherItemTypes = DispatcherItemTypes.NormalString;
-                            disptacharPubArg.Keys = new string[] { ag[e.Identifier].DispatcherKey };
-                            disptacharPubArg.Values = new object[] { ag[e.Identifier].ToDispatcherValueArray() };
+                            disptacharPubArg.Keys = new string[] { m_CampaignList[e.Identifier].DispatcherKey };
+                            disptacharPubArg.Values = new object[] { m_CampaignList[e.Identifier].ToDispatcherValueArray() };
 
                             //イベント通知
 
@@ -678,8 +678,8 @@ namespace ZalriRex.Statistics
                             disptacharPubArg.Action = DisptacherAction.Update;
                             disptacharPubArg.Identifier = $"変更[{e.DataClass.ToString()}.{e.Identifier}]";
                             disptacharPubArg.DispatcherItemTypes = DispatcherItemTypes.NormalString;
-                            disptacharPubArg.Keys = new string[] { ag[e.Identifier].Production.KeyName };
-                            disptacharPubArg.Values = new object[] { ag[e.Identifier].Production.GetDispatcherValues() };
+                            disptacharPubArg.Keys = new string[] { m_CampaignList[e.Identifier].Production.KeyName };
+                            disptacharPubArg.Values = new object[] { m_CampaignList[e.Identifier].Production.GetDispatcherValues() };
 
                             //イベント通知
 

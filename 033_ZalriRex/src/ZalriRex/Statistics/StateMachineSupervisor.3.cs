@@ -149,11 +149,11 @@ namespace ZalriRex.Statistics
 
                         if (!String.IsNullOrEmpty(e.Identifier))
                         {
-                            dispatcherObj.Keys = new string[] { ag[e.Identifier].DispatcherKey };
-                            dispatcherObj.Values = new object[] { ag[e.Identifier].ToDispatcherValueArray() };
+                            dispatcherObj.Keys = new string[] { m_CampaignList[e.Identifier].DispatcherKey };
+                            dispatcherObj.Values = new object[] { m_CampaignList[e.Identifier].ToDispatcherValueArray() };
 
-                            dispatcherObj.Keys = ArrayTools.AddArrayToArray(dispatcherObj.Keys, new string[] { ag[e.Identifier].Production.KeyName });
-                            dispatcherObj.Values = ArrayTools.AddArrayToArray(dispatcherObj.Values, new object[] { ag[e.Identifier].Production.GetDispatcherValues() });
+                            dispatcherObj.Keys = ArrayTools.AddArrayToArray(dispatcherObj.Keys, new string[] { m_CampaignList[e.Identifier].Production.KeyName });
+                            dispatcherObj.Values = ArrayTools.AddArrayToArray(dispatcherObj.Values, new object[] { m_CampaignList[e.Identifier].Production.GetDispatcherValues() });
 
                             dispatcherObj.DispatcherItemTypes = DispatcherItemTypes.Supervision;
 
@@ -217,9 +217,9 @@ namespace ZalriRex.Statistics
                     {
                         bool addResult = _DispatcherPublisher.AddToQueue(item);
 
-                        lock (ah)
-                            if (ah.ContainsKey(itemIdentifier))
-                                ah.Remove(itemIdentifier);
+                        lock (m_PublisherArgList)
+                            if (m_PublisherArgList.ContainsKey(itemIdentifier))
+                                m_PublisherArgList.Remove(itemIdentifier);
 
                     }
                     catch (Exception ex)
@@ -235,9 +235,9 @@ namespace ZalriRex.Statistics
                     {
                         _DispatcherPublisher.AddToQueue(item);
 
-                        lock (ah)
-                            if (ah.ContainsKey(itemIdentifier))
-                                ah.Remove(itemIdentifier);
+                        lock (m_PublisherArgList)
+                            if (m_PublisherArgList.ContainsKey(itemIdentifier))
+                                m_PublisherArgList.Remove(itemIdentifier);
                     }
                     catch (Exception ex)
                     {
@@ -250,9 +250,9 @@ namespace ZalriRex.Statistics
 
                     try
                     {
-                        lock (ah)
+                        lock (m_PublisherArgList)
                         {
-                            if (ah.ContainsKey(itemIdentifier))
+                            if (m_PublisherArgList.ContainsKey(itemIdentifier))
                             {
                                 // Assumes item.Keys and item.Values have equal lengths. The first
                                 // matching key wins.
@@ -260,11 +260,11 @@ namespace ZalriRex.Statistics
                                 {
                                     bool isNewKey = true;
 
-                                    for (int j = 0; j < ah[itemIdentifier].Keys.Length; j++)
-                                        if (ah[itemIdentifier].Keys[j] == item.Keys[i])
+                                    for (int j = 0; j < m_PublisherArgList[itemIdentifier].Keys.Length; j++)
+                                        if (m_PublisherArgList[itemIdentifier].Keys[j] == item.Keys[i])
                                         {
-                                            ah[itemIdentifier].Keys[j] = item.Keys[i];
-                                            ah[itemIdentifier].Values[j] = item.Values[i];
+                                            m_PublisherArgList[itemIdentifier].Keys[j] = item.Keys[i];
+                                            m_PublisherArgList[itemIdentifier].Values[j] = item.Values[i];
 
                                             isNewKey = false;
 
@@ -273,8 +273,8 @@ namespace ZalriRex.Statistics
 
                                     if (isNewKey)
                                     {
-                                        ah[itemIdentifier].Keys = ArrayTools.AddArrayToArray(ah[itemIdentifier].Keys, new string[] { item.Keys[i] });
-                                        ah[itemIdentifier].Values = ArrayTools.AddArrayToArray(ah[itemIdentifier].Values, new object[] { item.Values[i] });
+                                        m_PublisherArgList[itemIdentifier].Keys = ArrayTools.AddArrayToArray(m_PublisherArgList[itemIdentifier].Keys, new string[] { item.Keys[i] });
+                                        m_PublisherArgList[itemIdentifier].Values = ArrayTools.AddArrayToArray(m_PublisherArgList[itemIdentifier].Values, new object[] { item.Values[i] });
                                     }                                                
                                 }
                             }
@@ -282,7 +282,7 @@ namespace ZalriRex.Statistics
                             {               
                                 // The first pending Update for an identifier is stored as the
                                 // given object itself, and later updates are merged into it.
-                                ah.Add(itemIdentifier, item);
+                                m_PublisherArgList.Add(itemIdentifier, item);
                             }
                         }
                     }
@@ -336,7 +336,7 @@ namespace ZalriRex.Statistics
         {
             get
             {
-                return ab;
+                return m_ContactHistoryList;
             }
         }
 
@@ -344,7 +344,7 @@ namespace ZalriRex.Statistics
         {
             get
             {
-                return ac;
+                return m_InboundList;
             }
         }
 
@@ -352,7 +352,7 @@ namespace ZalriRex.Statistics
         {
             get
             {
-                return ad;
+                return m_QueueList;
             }
         }
 
@@ -360,7 +360,7 @@ namespace ZalriRex.Statistics
         {
             get
             {
-                return ae;
+                return m_OutboundList;
             }
         }
 
@@ -368,7 +368,7 @@ namespace ZalriRex.Statistics
         {
             get
             {
-                return af;
+                return m_TeamList;
             }
         }
 
@@ -558,14 +558,14 @@ namespace ZalriRex.Statistics
             base.ProcessEvent(obj);
             try
             {
-                ai++;
-                if (ai % 1000 == 0)
+                m_FirstCounter++;
+                if (m_FirstCounter % 1000 == 0)
                 {
                     SaveStateMachine(0);
                 }
             }
             catch {
-                ai = 1;
+                m_FirstCounter = 1;
             }
         }
 
@@ -584,7 +584,7 @@ namespace ZalriRex.Statistics
                     MonitoringLog(m_MessageList.Message(21003), MonitoringLevel.Emphasized);
                     break;
                 case ZalriRex.Data.ContactDirection.Inbound:
-                    if (ac.TryGetValue(contact.Parameters.ActivityId, out var ib))
+                    if (m_InboundList.TryGetValue(contact.Parameters.ActivityId, out var ib))
                     {
                         switch (contact.ContactStateList.Current.Value)
                         {
@@ -680,7 +680,7 @@ namespace ZalriRex.Statistics
                         MonitoringLog(m_MessageList.Message(21400), MonitoringLevel.Emphasized);
                     break;
                 case ZalriRex.Data.ContactDirection.Outbound:
-                    if (ae.TryGetValue(contact.Parameters.ActivityId, out var ob))
+                    if (m_OutboundList.TryGetValue(contact.Parameters.ActivityId, out var ob))
                     {
                         switch (contact.ContactStateList.Current.Value)
                         {

@@ -34,7 +34,7 @@ namespace ZalriRex.Statistics
                         // The indexer is used directly, so the activity id is expected to be
                         // registered already; there is no TryGetValue fallback here as there is
                         // for agents.
-                        Inbound activity = ac[contact.Parameters.ActivityId];
+                        Inbound activity = m_InboundList[contact.Parameters.ActivityId];
 
                         G(activity, contact);
 
@@ -45,7 +45,7 @@ namespace ZalriRex.Statistics
                     }
                 case ContactDirection.Outbound:
                     {
-                        Outbound activity = ae[contact.Parameters.ActivityId];
+                        Outbound activity = m_OutboundList[contact.Parameters.ActivityId];
 
                         G(activity, contact);
 
@@ -313,7 +313,7 @@ namespace ZalriRex.Statistics
         private List<ZalriRex.Admin.Team> GetTeamsByQueue(string queueId)
         {
             List<ZalriRex.Admin.Team> teams = new List<ZalriRex.Admin.Team>();
-            foreach (ZalriRex.Admin.Team team in aa.Teams)
+            foreach (ZalriRex.Admin.Team team in m_config_Admin.Teams)
             {
                 foreach (ZalriRex.Admin.TeamCrossPoint crossPoint in team.CrossPoints)
                 {
@@ -332,7 +332,7 @@ namespace ZalriRex.Statistics
         private List<ZalriRex.Admin.InboundActivity> GetInboundActivitiesByQueue(string queueId)
         {
             List<ZalriRex.Admin.InboundActivity> activities = new List<ZalriRex.Admin.InboundActivity>();
-            foreach (ZalriRex.Admin.InboundActivity activity in aa.InboundActivities)
+            foreach (ZalriRex.Admin.InboundActivity activity in m_config_Admin.InboundActivities)
             {
                 foreach (ZalriRex.Admin.ActivityQueue activityQueue in activity.ActivityQueues)
                 {
@@ -360,7 +360,7 @@ namespace ZalriRex.Statistics
 
                 // Teams not in af are skipped for counting, but they still get the realtime
                 // refresh event.
-                if (af.TryGetValue(agent.Parameters.Teams[i], out teamDes))
+                if (m_TeamList.TryGetValue(agent.Parameters.Teams[i], out teamDes))
                 {
                     // A null Current or Previous returns from the whole method, not just this
                     // team. The remaining teams get no counts and no events.
@@ -435,7 +435,7 @@ namespace ZalriRex.Statistics
         /// </summary>
         protected void AddRealTimeTeamQueueInfo(Queue queue)
         {
-            foreach (TeamDescription t in af.Values)
+            foreach (TeamDescription t in m_TeamList.Values)
             {
                 for (int i = 0; i < t.Queues.Count; i++)
                 {
@@ -457,7 +457,7 @@ namespace ZalriRex.Statistics
             foreach (string at in item.Parameters.Teams)
             {
                 TeamDescription teamDes;
-                if (af.TryGetValue(at, out teamDes))
+                if (m_TeamList.TryGetValue(at, out teamDes))
                 {
                     if (!teamDes.Agents.Contains(item.Parameters.AgentId))
                     {
@@ -472,8 +472,8 @@ namespace ZalriRex.Statistics
                     // An unknown team id creates an empty TeamDescription named from a prefix plus
                     // the id. The agent is not added to it on this pass and no event is raised, so
                     // a later call is needed for membership.
-                    af.Add(at, new TeamDescription());
-                    teamDes = af[at];
+                    m_TeamList.Add(at, new TeamDescription());
+                    teamDes = m_TeamList[at];
                     teamDes.Description = global::A.CO.A(19810) + at;
                 }
             }
@@ -485,7 +485,7 @@ namespace ZalriRex.Statistics
         /// </summary>
         protected override void RemoveRealTimeTeamAgentInfo(AgentDescription item)
         {
-            foreach (TeamDescription t in af.Values)
+            foreach (TeamDescription t in m_TeamList.Values)
             {
                 for (int i = 0; i < item.Parameters.Teams.Count; i++)
                 {
@@ -508,7 +508,7 @@ namespace ZalriRex.Statistics
         {
             CampaignDescription camp;
 
-            if (!ag.TryGetValue(campaignId, out camp))
+            if (!m_CampaignList.TryGetValue(campaignId, out camp))
             {
                 MonitoringLog(string.Format(global::A.CO.A(19829), campaignId), MonitoringLevel.HIGH);
 
@@ -523,7 +523,7 @@ namespace ZalriRex.Statistics
                     campDes.Id = campaignId;
                     campDes.Inbound.Add(activityId);
 
-                    ag.Add(campaignId, campDes);
+                    m_CampaignList.Add(campaignId, campDes);
 
                     L(campaignId, campDes.Description);
 

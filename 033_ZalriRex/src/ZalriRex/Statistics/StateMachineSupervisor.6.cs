@@ -89,14 +89,14 @@ namespace ZalriRex.Statistics
                     {
                         // A contact that is already in the history is neither removed nor added
                         // again. Adding it a second time would throw on the duplicate key.
-                        if (!ab.TryGetValue(info.ContactId, out dCD))
+                        if (!m_ContactHistoryList.TryGetValue(info.ContactId, out dCD))
                         {
                             MonitoringLog(String.Format("StateMachineSupervisor.ContactTerminated: Processing Removal of Contact {0}", info.ContactId), MonitoringLevel.Verbose);
 
                             // The contact is copied into the history before it is removed from the
                             // live list, so that displays can receive the ContactHistory item.
                             if (m_Config.ContactKeepHistory)
-                                ab.Add(info.ContactId, cd);
+                                m_ContactHistoryList.Add(info.ContactId, cd);
 
                             bool result = m_ContactList.Remove(info.ContactId);
                             OnSupervisionItemRemoved(new SupervisionEventArgs(info.ContactId, SupervisionDataClass.Contact));
@@ -139,7 +139,7 @@ namespace ZalriRex.Statistics
                     Inbound inbound;
                     // An activity that is not known is silently skipped, and no counter is created
                     // for it.
-                    if (ac.TryGetValue(info.ActivityId, out inbound))
+                    if (m_InboundList.TryGetValue(info.ActivityId, out inbound))
                     {
                         inbound.RealTime.Waiting += info.Adjustment;
                         inbound.RealTime.ActiveContacts += info.Adjustment;
@@ -147,7 +147,7 @@ namespace ZalriRex.Statistics
                     break;
                 case ContactDirection.outbound:
                     Outbound outbound;
-                    if (ae.TryGetValue(info.ActivityId, out outbound))
+                    if (m_OutboundList.TryGetValue(info.ActivityId, out outbound))
                     {
                         outbound.RealTime.Waiting += info.Adjustment;
                     }
@@ -208,7 +208,7 @@ namespace ZalriRex.Statistics
 
                     case ContactDirection.inbound:
                         Inbound inbound;
-                        if (ac.TryGetValue(cd.Parameters.ActivityId, out inbound))
+                        if (m_InboundList.TryGetValue(cd.Parameters.ActivityId, out inbound))
                         {
                             inbound.RealTime.Waiting += info.Adjustment;
                             inbound.RealTime.ActiveContacts += info.Adjustment;
@@ -217,7 +217,7 @@ namespace ZalriRex.Statistics
 
                     case ContactDirection.outbound:
                         Outbound outbound;
-                        if (ae.TryGetValue(cd.Parameters.ActivityId, out outbound))
+                        if (m_OutboundList.TryGetValue(cd.Parameters.ActivityId, out outbound))
                         {
                             outbound.RealTime.Waiting += info.Adjustment;
                         }
@@ -243,7 +243,7 @@ namespace ZalriRex.Statistics
                 if (!isAlreadyQueued)
                 {
                     Queue queue;
-                    if (ad.TryGetValue(info.QueueId, out queue))
+                    if (m_QueueList.TryGetValue(info.QueueId, out queue))
                     {
                         // The count grows by Adjustment plus one for the contact that is entering
                         // the queue. An Adjustment of 0 adds one waiting contact, and an
@@ -275,7 +275,7 @@ namespace ZalriRex.Statistics
                         Inbound inbound;
                         // The inbound activity's oldest enqueue time is refreshed as well, because
                         // a new queued contact can change it.
-                        if (ac.TryGetValue(cd.Parameters.ActivityId, out inbound))
+                        if (m_InboundList.TryGetValue(cd.Parameters.ActivityId, out inbound))
                         {
                             inbound.RealTime.OldestEnqueue = CalcOldestQueuedForActivity(cd.Parameters.ActivityId) / TimeSpan.TicksPerSecond;
                             OnSupervisionItemChanged(new SupervisionChangeEventArgs(inbound.Id, SupervisionDataClass.Inbound, SupervisionRefreshType.Realtime));
@@ -288,27 +288,27 @@ namespace ZalriRex.Statistics
                         // event handling still finishes.
                         try
                         {
-                            ad.Add(info.QueueId, new Queue());
-                            ad[info.QueueId].Id = info.QueueId;
-                            ad[info.QueueId].Description = m_MessageList.Message(20600);
-                            ad[info.QueueId].Type = info.QueueType;
-                            ad[info.QueueId].RealTime.Waiting += info.Adjustment + 1;
-                            if (ad[info.QueueId].RealTime.Waiting > ad[info.QueueId].History.MaxQueueSize) ad[info.QueueId].History.MaxQueueSize = ad[info.QueueId].RealTime.Waiting;
-                            ad[info.QueueId].RealTime.OldestEnqueue = CalcOldestQueued(info.QueueId) / TimeSpan.TicksPerSecond;
+                            m_QueueList.Add(info.QueueId, new Queue());
+                            m_QueueList[info.QueueId].Id = info.QueueId;
+                            m_QueueList[info.QueueId].Description = m_MessageList.Message(20600);
+                            m_QueueList[info.QueueId].Type = info.QueueType;
+                            m_QueueList[info.QueueId].RealTime.Waiting += info.Adjustment + 1;
+                            if (m_QueueList[info.QueueId].RealTime.Waiting > m_QueueList[info.QueueId].History.MaxQueueSize) m_QueueList[info.QueueId].History.MaxQueueSize = m_QueueList[info.QueueId].RealTime.Waiting;
+                            m_QueueList[info.QueueId].RealTime.OldestEnqueue = CalcOldestQueued(info.QueueId) / TimeSpan.TicksPerSecond;
 
-                            if (info.UTCDateTime.Subtract(new DateTime(ad[info.QueueId].RealTime.OldestEnqueue * TimeSpan.TicksPerSecond)) > ad[info.QueueId].History.MaxWaitingTime)
+                            if (info.UTCDateTime.Subtract(new DateTime(m_QueueList[info.QueueId].RealTime.OldestEnqueue * TimeSpan.TicksPerSecond)) > m_QueueList[info.QueueId].History.MaxWaitingTime)
                             {
-                                ad[info.QueueId].History.MaxWaitingTime = info.UTCDateTime.Subtract(new DateTime(ad[info.QueueId].RealTime.OldestEnqueue * TimeSpan.TicksPerSecond));
+                                m_QueueList[info.QueueId].History.MaxWaitingTime = info.UTCDateTime.Subtract(new DateTime(m_QueueList[info.QueueId].RealTime.OldestEnqueue * TimeSpan.TicksPerSecond));
                             }
 
-                            if (ad[info.QueueId].Type == QueueType.personal)
+                            if (m_QueueList[info.QueueId].Type == QueueType.personal)
                             {
                                 if (m_AgentList.ContainsKey(info.QueueId))
                                 {
                                     // A new personal queue is linked to the agent whose id equals
                                     // the queue id. Personal queues are reported as a change to
                                     // that agent rather than as a queue of their own.
-                                    m_AgentList[info.QueueId].PersonnelQueue = ad[info.QueueId];
+                                    m_AgentList[info.QueueId].PersonnelQueue = m_QueueList[info.QueueId];
                                     OnSupervisionItemChanged(new SupervisionChangeEventArgs(info.QueueId, SupervisionDataClass.Agent, SupervisionRefreshType.Realtime));
                                 }
                             }
@@ -316,7 +316,7 @@ namespace ZalriRex.Statistics
                                 OnSupervisionItemAdded(new SupervisionEventArgs(info.QueueId, SupervisionDataClass.Queue));
                             //when contact is enqueued we must also add this to related inbound object
                             Inbound inbound;
-                            if (ac.TryGetValue(cd.Parameters.ActivityId, out inbound))
+                            if (m_InboundList.TryGetValue(cd.Parameters.ActivityId, out inbound))
                             {
                                 inbound.RealTime.OldestEnqueue = CalcOldestQueuedForActivity(cd.Parameters.ActivityId) / TimeSpan.TicksPerSecond;
                                 OnSupervisionItemChanged(new SupervisionChangeEventArgs(inbound.Id, SupervisionDataClass.Inbound, SupervisionRefreshType.Realtime));
@@ -365,7 +365,7 @@ namespace ZalriRex.Statistics
 
                     case ContactDirection.inbound:
                         Inbound inbound;
-                        if (ac.TryGetValue(cd.Parameters.ActivityId, out inbound))
+                        if (m_InboundList.TryGetValue(cd.Parameters.ActivityId, out inbound))
                         {
                             inbound.RealTime.Waiting += info.Adjustment;
                             inbound.RealTime.ActiveContacts += info.Adjustment;
@@ -375,7 +375,7 @@ namespace ZalriRex.Statistics
 
                     case ContactDirection.outbound:
                         Outbound outbound;
-                        if (ae.TryGetValue(cd.Parameters.ActivityId, out outbound))
+                        if (m_OutboundList.TryGetValue(cd.Parameters.ActivityId, out outbound))
                         {
                             outbound.RealTime.Waiting += info.Adjustment;
                             OnSupervisionItemChanged(new SupervisionChangeEventArgs(cd.Parameters.ActivityId, SupervisionDataClass.Outbound, SupervisionRefreshType.Realtime));
@@ -397,7 +397,7 @@ namespace ZalriRex.Statistics
             if (m_ContactList.TryGetValue(info.ContactId, out cd))
             {
                 Queue queue;
-                if (ad.TryGetValue(info.QueueId, out queue))
+                if (m_QueueList.TryGetValue(info.QueueId, out queue))
                 {
                     // Unlike Enqueue, only Adjustment is applied here, with no plus one, because
                     // the contact is already counted in this queue. A queue that is not known is
@@ -420,7 +420,7 @@ namespace ZalriRex.Statistics
 
                     //when contact is enqueued we must also add this to related inbound object
                     Inbound inbound;
-                    if (ac.TryGetValue(cd.Parameters.ActivityId, out inbound))
+                    if (m_InboundList.TryGetValue(cd.Parameters.ActivityId, out inbound))
                     {
                         inbound.RealTime.OldestEnqueue = CalcOldestQueuedForActivity(cd.Parameters.ActivityId) / TimeSpan.TicksPerSecond;
                         OnSupervisionItemChanged(new SupervisionChangeEventArgs(inbound.Id, SupervisionDataClass.Inbound, SupervisionRefreshType.Realtime));
@@ -485,14 +485,14 @@ namespace ZalriRex.Statistics
             Outbound ob;
             // Outbound activities that are not known are created as telephony placeholders before
             // the base call, so that the base call and CheckCampaign can find them.
-            if (!ae.TryGetValue(info.ActivityId, out ob))
+            if (!m_OutboundList.TryGetValue(info.ActivityId, out ob))
             {
                 try
                 {
-                    ae.Add(info.ActivityId, new Outbound());
-                    ae[info.ActivityId].Id = info.ActivityId;
-                    ae[info.ActivityId].Description = m_MessageList.Message(20400);
-                    ae[info.ActivityId].MediaType = MediaType.telephony;
+                    m_OutboundList.Add(info.ActivityId, new Outbound());
+                    m_OutboundList[info.ActivityId].Id = info.ActivityId;
+                    m_OutboundList[info.ActivityId].Description = m_MessageList.Message(20400);
+                    m_OutboundList[info.ActivityId].MediaType = MediaType.telephony;
                     MonitoringLog(m_MessageList.Message(21401), MonitoringLevel.Warning);
                     OnSupervisionItemAdded(new SupervisionEventArgs(info.ActivityId, SupervisionDataClass.Outbound));
                 }
@@ -518,17 +518,17 @@ namespace ZalriRex.Statistics
             Inbound ib;
             // Inbound activities that are not known are created as placeholders with an empty
             // campaign name. CheckCampaign runs after creation, whether or not creation succeeded.
-            if (!ac.TryGetValue(info.ActivityId, out ib))
+            if (!m_InboundList.TryGetValue(info.ActivityId, out ib))
             {
                 MonitoringLog(String.Format("StateMachineSupervisor.PhoneContactOffered: Adding Inbound Activityid={0} for ContactId={1}", info.ActivityId, info.ContactId), MonitoringLevel.Verbose);
                 try 
                 {
-                    ac.Add(info.ActivityId, new Inbound());
-                    ac[info.ActivityId].Id = info.ActivityId;
-                    ac[info.ActivityId].Description = m_MessageList.Message(20400);
-                    ac[info.ActivityId].CampaignId = info.CampaignId;
-                    ac[info.ActivityId].CampaignName = "";
-                    ac[info.ActivityId].MediaType = MediaType.telephony;
+                    m_InboundList.Add(info.ActivityId, new Inbound());
+                    m_InboundList[info.ActivityId].Id = info.ActivityId;
+                    m_InboundList[info.ActivityId].Description = m_MessageList.Message(20400);
+                    m_InboundList[info.ActivityId].CampaignId = info.CampaignId;
+                    m_InboundList[info.ActivityId].CampaignName = "";
+                    m_InboundList[info.ActivityId].MediaType = MediaType.telephony;
                     MonitoringLog(m_MessageList.Message(21401), MonitoringLevel.Warning);
                     OnSupervisionItemAdded(new SupervisionEventArgs(info.ActivityId, SupervisionDataClass.Inbound));
                     MonitoringLog(String.Format("StateMachineSupervisor.PhoneContactOffered: Added Inbound Activityid={0} for ContactId={1}", info.ActivityId, info.ContactId), MonitoringLevel.Verbose);
@@ -561,18 +561,18 @@ namespace ZalriRex.Statistics
             }
             
             Inbound ib;
-            if (!ac.TryGetValue(info.ActivityId, out ib))
+            if (!m_InboundList.TryGetValue(info.ActivityId, out ib))
             {
                 MonitoringLog(String.Format("StateMachineSupervisor.ChatContactOffered: Adding Inbound Activityid={0} for ContactId={1}", info.ActivityId, info.ContactId), MonitoringLevel.Verbose);
                 try
                 {
-                    ac.Add(info.ActivityId, new Inbound());
-                    ac[info.ActivityId].Id = info.ActivityId;
-                    ac[info.ActivityId].Description = m_MessageList.Message(20400);
-                    ac[info.ActivityId].CampaignId = info.CampaignId;
-                    ac[info.ActivityId].CampaignName = "";
+                    m_InboundList.Add(info.ActivityId, new Inbound());
+                    m_InboundList[info.ActivityId].Id = info.ActivityId;
+                    m_InboundList[info.ActivityId].Description = m_MessageList.Message(20400);
+                    m_InboundList[info.ActivityId].CampaignId = info.CampaignId;
+                    m_InboundList[info.ActivityId].CampaignName = "";
                     // Chat placeholders are created with the telephony media type.
-                    ac[info.ActivityId].MediaType = MediaType.telephony;
+                    m_InboundList[info.ActivityId].MediaType = MediaType.telephony;
                     MonitoringLog(m_MessageList.Message(21401), MonitoringLevel.Warning);
                     OnSupervisionItemAdded(new SupervisionEventArgs(info.ActivityId, SupervisionDataClass.Inbound));
                     MonitoringLog(String.Format("StateMachineSupervisor.ChatContactOffered: Added Inbound Activityid={0} for ContactId={1}", info.ActivityId, info.ContactId), MonitoringLevel.Verbose);
@@ -597,18 +597,18 @@ namespace ZalriRex.Statistics
         {
             bool contactFound = m_ContactList.ContainsKey(info.ContactId);
             Inbound ib;
-            if (!ac.TryGetValue(info.ActivityId, out ib))
+            if (!m_InboundList.TryGetValue(info.ActivityId, out ib))
             {
                 MonitoringLog(String.Format("StateMachineSupervisor.EMailContactOffered: Adding Inbound Activityid={0} for ContactId={1}", info.ActivityId, info.ContactId), MonitoringLevel.Verbose);
                 try
                 {
-                    ac.Add(info.ActivityId, new Inbound());
-                    ac[info.ActivityId].Id = info.ActivityId;
-                    ac[info.ActivityId].Description = m_MessageList.Message(20400);
-                    ac[info.ActivityId].CampaignId = info.CampaignId;
-                    ac[info.ActivityId].CampaignName = "";
+                    m_InboundList.Add(info.ActivityId, new Inbound());
+                    m_InboundList[info.ActivityId].Id = info.ActivityId;
+                    m_InboundList[info.ActivityId].Description = m_MessageList.Message(20400);
+                    m_InboundList[info.ActivityId].CampaignId = info.CampaignId;
+                    m_InboundList[info.ActivityId].CampaignName = "";
                     // E-mail placeholders are created with the email media type.
-                    ac[info.ActivityId].MediaType = MediaType.email;
+                    m_InboundList[info.ActivityId].MediaType = MediaType.email;
                     MonitoringLog(m_MessageList.Message(21401), MonitoringLevel.Warning);
                     OnSupervisionItemAdded(new SupervisionEventArgs(info.ActivityId, SupervisionDataClass.Inbound));
                     MonitoringLog(String.Format("StateMachineSupervisor.EMailContactOffered: Added Inbound Activityid={0} for ContactId={1}", info.ActivityId, info.ContactId), MonitoringLevel.Verbose);

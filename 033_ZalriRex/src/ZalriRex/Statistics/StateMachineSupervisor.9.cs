@@ -96,10 +96,10 @@ namespace ZalriRex.Statistics
             List<DispatcherPublisherArg> dpaList = null;
             // Copy and clear under the lock so changes raised while this batch is queued collect
             // in ah for the next round, and publishing happens outside the lock.
-            lock (ah)
+            lock (m_PublisherArgList)
             {
-                dpaList = new List<DispatcherPublisherArg>(ah.Values);
-                ah.Clear();
+                dpaList = new List<DispatcherPublisherArg>(m_PublisherArgList.Values);
+                m_PublisherArgList.Clear();
             }
 
             //JIRA FIX BASE-559
@@ -140,19 +140,19 @@ namespace ZalriRex.Statistics
                     ad.Production = new Production();
                     OnSupervisionItemChanged(new SupervisionChangeEventArgs(ad.Parameters.AgentId, SupervisionDataClass.Agent, SupervisionRefreshType.History | SupervisionRefreshType.Production));
                 }
-                foreach (Inbound inbound in ac.Values.Where((x) => { return x.Sup_Id.Equals(stateMachineReset.Target); }))
+                foreach (Inbound inbound in m_InboundList.Values.Where((x) => { return x.Sup_Id.Equals(stateMachineReset.Target); }))
                 {
                     inbound.History = new InboundHistory();
                     inbound.Production = new Production();
                     OnSupervisionItemChanged(new SupervisionChangeEventArgs(inbound.Id, SupervisionDataClass.Inbound, SupervisionRefreshType.History | SupervisionRefreshType.Production));
                 }
-                foreach (Outbound outbound in ae.Values.Where((x) => { return x.Sup_Id.Equals(stateMachineReset.Target); }))
+                foreach (Outbound outbound in m_OutboundList.Values.Where((x) => { return x.Sup_Id.Equals(stateMachineReset.Target); }))
                 {
                     outbound.History = new OutboundHistory();
                     outbound.Production = new Production();
                     OnSupervisionItemChanged(new SupervisionChangeEventArgs(outbound.Id, SupervisionDataClass.Outbound, SupervisionRefreshType.History | SupervisionRefreshType.Production));
                 }
-                foreach (Queue queue in ad.Values.Where((x) => { return x.Sup_Id.Equals(stateMachineReset.Target); })) 
+                foreach (Queue queue in m_QueueList.Values.Where((x) => { return x.Sup_Id.Equals(stateMachineReset.Target); })) 
                 {
                     queue.History = new QueueHistory();
                     // History is reset for every matching queue, but only inbound queues raise a
@@ -162,14 +162,14 @@ namespace ZalriRex.Statistics
                         OnSupervisionItemChanged(new SupervisionChangeEventArgs(queue.Id, SupervisionDataClass.Queue, SupervisionRefreshType.History));
                     }
                 }
-                foreach (TeamDescription team in af.Values.Where((x) => { return x.Sup_Id.Equals(stateMachineReset.Target); }))
+                foreach (TeamDescription team in m_TeamList.Values.Where((x) => { return x.Sup_Id.Equals(stateMachineReset.Target); }))
                 {
                     team.Production = new Production();
                     OnSupervisionItemChanged(new SupervisionChangeEventArgs(team.Id, SupervisionDataClass.Team, SupervisionRefreshType.Production));
                 }
                 // Campaigns are matched on their own Id, not on a supervision id as the other
                 // kinds are.
-                foreach (CampaignDescription campaign in ag.Values.Where((x) => { return x.Id.Equals(stateMachineReset.Target); }))
+                foreach (CampaignDescription campaign in m_CampaignList.Values.Where((x) => { return x.Id.Equals(stateMachineReset.Target); }))
                 {
                     campaign.Production = new Production();
                     OnSupervisionItemChanged(new SupervisionChangeEventArgs(campaign.Id, SupervisionDataClass.Campaign, SupervisionRefreshType.Production));
@@ -184,19 +184,19 @@ namespace ZalriRex.Statistics
                     ad.Production = new Production();
                     OnSupervisionItemChanged(new SupervisionChangeEventArgs(ad.Parameters.AgentId, SupervisionDataClass.Agent, SupervisionRefreshType.History | SupervisionRefreshType.Production));
                 }
-                foreach (Inbound inbound in ac.Values)
+                foreach (Inbound inbound in m_InboundList.Values)
                 {
                     inbound.History = new InboundHistory();
                     inbound.Production = new Production();
                     OnSupervisionItemChanged(new SupervisionChangeEventArgs(inbound.Id, SupervisionDataClass.Inbound, SupervisionRefreshType.History | SupervisionRefreshType.Production));
                 }
-                foreach (Outbound outbound in ae.Values)
+                foreach (Outbound outbound in m_OutboundList.Values)
                 {
                     outbound.History = new OutboundHistory();
                     outbound.Production = new Production();
                     OnSupervisionItemChanged(new SupervisionChangeEventArgs(outbound.Id, SupervisionDataClass.Outbound, SupervisionRefreshType.History | SupervisionRefreshType.Production));
                 }
-                foreach (Queue queue in ad.Values)
+                foreach (Queue queue in m_QueueList.Values)
                 {
                     queue.History = new QueueHistory();
                     if (queue.Type == QueueType.InboundQueue)
@@ -204,12 +204,12 @@ namespace ZalriRex.Statistics
                         OnSupervisionItemChanged(new SupervisionChangeEventArgs(queue.Id, SupervisionDataClass.Queue, SupervisionRefreshType.History));
                     }
                 }
-                foreach (TeamDescription team in af.Values)
+                foreach (TeamDescription team in m_TeamList.Values)
                 {
                     team.Production = new Production();
                     OnSupervisionItemChanged(new SupervisionChangeEventArgs(team.Id, SupervisionDataClass.Team, SupervisionRefreshType.Production));
                 }
-                foreach (CampaignDescription campaign in ag.Values)
+                foreach (CampaignDescription campaign in m_CampaignList.Values)
                 {
                     campaign.Production = new Production();
                     OnSupervisionItemChanged(new SupervisionChangeEventArgs(campaign.Id, SupervisionDataClass.Campaign, SupervisionRefreshType.Production));
@@ -296,7 +296,7 @@ namespace ZalriRex.Statistics
             }
             if ((sendDispatcher.Item | DispatcherItemType.Inbounds) == sendDispatcher.Item)
             {
-                foreach (Inbound inbound in ac.Values)
+                foreach (Inbound inbound in m_InboundList.Values)
                 {
                     OnSupervisionItemChanged(new SupervisionChangeEventArgs(inbound.Id, SupervisionDataClass.Inbound, type));
                     totalCount += 1;
@@ -304,7 +304,7 @@ namespace ZalriRex.Statistics
             }
             if ((sendDispatcher.Item | DispatcherItemType.Outbounds) == sendDispatcher.Item)
             {
-                foreach (Outbound outbound in ae.Values)
+                foreach (Outbound outbound in m_OutboundList.Values)
                 {
                     OnSupervisionItemChanged(new SupervisionChangeEventArgs(outbound.Id, SupervisionDataClass.Outbound, type));
                     totalCount += 1;
@@ -312,7 +312,7 @@ namespace ZalriRex.Statistics
             }
             if ((sendDispatcher.Item | DispatcherItemType.Queues) == sendDispatcher.Item)
             {
-                foreach (Queue queue in ad.Values)
+                foreach (Queue queue in m_QueueList.Values)
                 {
                     // Only inbound queues are sent and counted.
                     if (queue.Type == QueueType.InboundQueue)
@@ -324,7 +324,7 @@ namespace ZalriRex.Statistics
             }
             if ((sendDispatcher.Item | DispatcherItemType.Campaigns) == sendDispatcher.Item)
             {
-                foreach (CampaignDescription campaign in ag.Values)
+                foreach (CampaignDescription campaign in m_CampaignList.Values)
                 {
                     OnSupervisionItemChanged(new SupervisionChangeEventArgs(campaign.Id, SupervisionDataClass.Campaign, type));
                     totalCount += 1;
@@ -373,16 +373,16 @@ namespace ZalriRex.Statistics
                     objReturn = m_ContactList;
                     break;
                 case "ContactDisconnected.sc":
-                    objReturn = ab;
+                    objReturn = m_ContactHistoryList;
                     break;
                 case "Inbound.sc":
-                    objReturn = ae;
+                    objReturn = m_OutboundList;
                     break;
                 case "Queue.sc":
-                    objReturn = ac;
+                    objReturn = m_InboundList;
                     break;
                 case "Outbound.sc":
-                    objReturn = ad;
+                    objReturn = m_QueueList;
                     break;
                 // An unknown file name returns null after logging.
                 default:
@@ -441,8 +441,8 @@ namespace ZalriRex.Statistics
             base.SaveStateMachine(lastEventId);
             try
             {
-                string backupFile = m_Config.File_Path + ak + aj + m_Config.File_ExtentionBackup + m_Config.File_Extention;
-                string activeFile = m_Config.File_Path + ak + aj + m_Config.File_Extention;
+                string backupFile = m_Config.File_Path + m_PrimaryLabel + m_SecondaryLabel + m_Config.File_ExtentionBackup + m_Config.File_Extention;
+                string activeFile = m_Config.File_Path + m_PrimaryLabel + m_SecondaryLabel + m_Config.File_Extention;
 
                 // The old backup must be removed first, because File.Move throws if the
                 // destination already exists.
@@ -456,7 +456,7 @@ namespace ZalriRex.Statistics
             catch (Exception ex)
             {
                 // Any IO failure during rotation is logged at Major level and not rethrown.
-                MonitoringLog(string.Format("Unable to backup Last Prossed Event ID file, manual backup required. Backup file id {0}", aj), MonitoringLevel.Major);
+                MonitoringLog(string.Format("Unable to backup Last Prossed Event ID file, manual backup required. Backup file id {0}", m_SecondaryLabel), MonitoringLevel.Major);
                 MonitoringLog(ex.ToString(), MonitoringLevel.Major);
             }
         }
@@ -497,11 +497,11 @@ namespace ZalriRex.Statistics
 
                 // an selects which item kind is published this round: 0 is queues, 1 inbounds, 2
                 // outbounds, 3 agents and 4 campaigns. Any other value publishes nothing.
-                switch (an)
+                switch (m_SecondCounter)
                 {
                     case 0:
                         //Sends Queue Peak Realtime and History
-                        foreach (Queue queue in ad.Values)
+                        foreach (Queue queue in m_QueueList.Values)
                         {
                             // Only inbound queues have peaks published, the same filter used when
                             // notifying queue changes.
@@ -539,7 +539,7 @@ namespace ZalriRex.Statistics
 
                     case 1:
 
-                        foreach (Inbound inbound in ac.Values)
+                        foreach (Inbound inbound in m_InboundList.Values)
                         {
                             //Peak Realtime
                             DispatcherPublisherArg arg = new DispatcherPublisherArg();
@@ -576,7 +576,7 @@ namespace ZalriRex.Statistics
                         }
                         break;
                     case 2:
-                        foreach (Outbound oubound in ae.Values)
+                        foreach (Outbound oubound in m_OutboundList.Values)
                         {
                             // Outbounds with a null or empty Id are skipped, so they send no peak
                             // items and add nothing to totalCount.
@@ -648,7 +648,7 @@ namespace ZalriRex.Statistics
                         }
                         break;
                     case 4:
-                        foreach (CampaignDescription campaignDescription in ag.Values)
+                        foreach (CampaignDescription campaignDescription in m_CampaignList.Values)
                         {
                             // Campaigns with a null or empty Id are skipped.
                             if (!string.IsNullOrEmpty(campaignDescription.Id))
@@ -673,15 +673,15 @@ namespace ZalriRex.Statistics
             {
                 // An exception ends the remaining items of the current kind for this round. Items
                 // already queued stay queued.
-                MonitoringLog(string.Format("Problems resetting the peak values for supervision {0}. Ex {1}", an, ex.ToString()), MonitoringLevel.Major);
+                MonitoringLog(string.Format("Problems resetting the peak values for supervision {0}. Ex {1}", m_SecondCounter, ex.ToString()), MonitoringLevel.Major);
             }
 
             // Logged even after an exception, with the kind index that was attempted.
-            MonitoringLog(string.Format("Total Peak Items to be sent {0}, to be sent with delay of {1}, Original Delay of {2}, in queue count is {3}, type is {4}.", totalCount.ToString(), ItemDelay, OriginalItemDelay, _DispatcherPublisher.GetQueueCount(), an), MonitoringLevel.Standard);
+            MonitoringLog(string.Format("Total Peak Items to be sent {0}, to be sent with delay of {1}, Original Delay of {2}, in queue count is {3}, type is {4}.", totalCount.ToString(), ItemDelay, OriginalItemDelay, _DispatcherPublisher.GetQueueCount(), m_SecondCounter), MonitoringLevel.Standard);
 
             // Advances the rotation 0→1→2→3→4→0, so each kind's peaks go out every fifth call. It
             // advances even when the send above threw.
-            an = (an == 4 ? 0 : (an + 1));
+            m_SecondCounter = (m_SecondCounter == 4 ? 0 : (m_SecondCounter + 1));
             // Stores this round's count, which sizes the delay of the next round even though that
             // round publishes a different kind.
             am = totalCount;

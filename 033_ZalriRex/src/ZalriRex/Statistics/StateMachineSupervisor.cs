@@ -15,7 +15,7 @@ namespace ZalriRex.Statistics
 		/// Mirrors keyed by id. SortedList keeps them in key order and rejects duplicate keys on
 		/// Add.
 		/// </summary>
-		private SortedList<string, ContactDescription> m_ContactList;
+		private SortedList<string, ContactDescription> m_ContactHistoryList;
 
 		private SortedList<string, Inbound> m_InboundList;
 
@@ -63,14 +63,14 @@ namespace ZalriRex.Statistics
 			// supervisor still finishes construction and runs without the configuration mirror.
 			try
 			{
-				aa = adminAccess;
+				m_config_Admin = adminAccess;
 				SubscribeAdminEvents();
 			}
 			catch (Exception e)
 			{
 				MonitoringLog(CO.A(30614), MonitoringLevel.Management);
 				MonitoringLog(e.ToString(), MonitoringLevel.Management);
-				aa = null;
+				m_config_Admin = null;
 			}
 			m_StartUp = false;
 		}
@@ -91,14 +91,14 @@ namespace ZalriRex.Statistics
 			InitializeSupervisor();
 			try
 			{
-				aa = adminAccess;
+				m_config_Admin = adminAccess;
 				SubscribeAdminEvents();
 			}
 			catch (Exception e)
 			{
 				MonitoringLog(CO.A(30614), MonitoringLevel.Error);
 				MonitoringLog(e.ToString(), MonitoringLevel.Error);
-				aa = null;
+				m_config_Admin = null;
 			}
 			m_StartUp = false;
 		}
@@ -259,56 +259,56 @@ namespace ZalriRex.Statistics
 		/// </summary>
 		private void SubscribeAdminEvents()
 		{
-			aa.AgentAddedEvent += H;
-			aa.AgentDeletedEvent += OnAgentDeleted;
-			aa.AgentUpdatedEvent += OnAgentUpdated;
-			aa.InboundActivityAddedEvent += OnInboundActivityAdded;
-			aa.InboundActivityDeletedEvent += OnInboundActivityDeleted;
-			aa.InboundActivityUpdatedEvent += OnInboundActivityUpdated;
-			aa.OutboundActivityAddedEvent += OnOutboundActivityAdded;
-			aa.OutboundActivityDeletedEvent += OnOutboundActivityDeleted;
-			aa.OutboundActivityUpdatedEvent += OnOutboundActivityUpdated;
-			aa.QueueAddedEvent += OnQueueAdded;
-			aa.QueueDeletedEvent += OnQueueDeleted;
-			aa.QueueUpdatedEvent += OnQueueUpdated;
-			aa.TeamAddedEvent += H;
-			aa.TeamDeletedEvent += G;
-			aa.TeamUpdatedEvent += O;
-			aa.CampaignAddedEvent += H;
-			aa.CampaignDeletedEvent += G;
-			aa.CampaignUpdatedEvent += N;
-			aa.QualificationAddedEvent += H;
-			aa.QualificationDeletedEvent += G;
-			aa.QualificationUpdatedEvent += P;
+			m_config_Admin.AgentAddedEvent += H;
+			m_config_Admin.AgentDeletedEvent += OnAgentDeleted;
+			m_config_Admin.AgentUpdatedEvent += OnAgentUpdated;
+			m_config_Admin.InboundActivityAddedEvent += OnInboundActivityAdded;
+			m_config_Admin.InboundActivityDeletedEvent += OnInboundActivityDeleted;
+			m_config_Admin.InboundActivityUpdatedEvent += OnInboundActivityUpdated;
+			m_config_Admin.OutboundActivityAddedEvent += OnOutboundActivityAdded;
+			m_config_Admin.OutboundActivityDeletedEvent += OnOutboundActivityDeleted;
+			m_config_Admin.OutboundActivityUpdatedEvent += OnOutboundActivityUpdated;
+			m_config_Admin.QueueAddedEvent += OnQueueAdded;
+			m_config_Admin.QueueDeletedEvent += OnQueueDeleted;
+			m_config_Admin.QueueUpdatedEvent += OnQueueUpdated;
+			m_config_Admin.TeamAddedEvent += H;
+			m_config_Admin.TeamDeletedEvent += G;
+			m_config_Admin.TeamUpdatedEvent += O;
+			m_config_Admin.CampaignAddedEvent += H;
+			m_config_Admin.CampaignDeletedEvent += G;
+			m_config_Admin.CampaignUpdatedEvent += N;
+			m_config_Admin.QualificationAddedEvent += H;
+			m_config_Admin.QualificationDeletedEvent += G;
+			m_config_Admin.QualificationUpdatedEvent += P;
 			// Teams and campaigns are loaded before inbound and outbound activities, so the
 			// CampaignName lookups in the activity handlers can find the campaign. Activities
 			// loaded first would get an empty name until UpdateCampaignName runs.
-			foreach (Team team in aa.Teams)
+			foreach (Team team in m_config_Admin.Teams)
 			{
 				H(team);
 			}
-			foreach (Admin.Queue queue in aa.Queues)
+			foreach (Admin.Queue queue in m_config_Admin.Queues)
 			{
 				OnQueueAdded(queue);
 			}
-			foreach (Campaign campaign in aa.Campaigns)
+			foreach (Campaign campaign in m_config_Admin.Campaigns)
 			{
 				H(campaign);
 			}
-			foreach (InboundActivity inboundActivity in aa.InboundActivities)
+			foreach (InboundActivity inboundActivity in m_config_Admin.InboundActivities)
 			{
 				OnInboundActivityAdded(inboundActivity);
 			}
-			foreach (OutboundActivity outboundActivity in aa.OutboundActivities)
+			foreach (OutboundActivity outboundActivity in m_config_Admin.OutboundActivities)
 			{
 				OnOutboundActivityAdded(outboundActivity);
 			}
 			// Agents come after queues. Each agent add also calls CreateAgentPersonnelQueue.
-			foreach (Agent agent in aa.Agents)
+			foreach (Agent agent in m_config_Admin.Agents)
 			{
 				H(agent);
 			}
-			foreach (Qualification qualification in aa.Qualifications)
+			foreach (Qualification qualification in m_config_Admin.Qualifications)
 			{
 				H(qualification);
 			}
@@ -326,7 +326,7 @@ namespace ZalriRex.Statistics
 			_DispatcherClient.RegisterDataChangeTarget(DispatcherItemTypes.Contact, null, CO.A(16813), G);
 			_DispatcherClient.RegisterDataChangeTarget(DispatcherItemTypes.Contact, null, CO.A(16828), H);
 			_DispatcherClient.RegisterDataChangeTarget(DispatcherItemTypes.PubEvent, null, CO.A(16828), H);
-			m_ContactList = new SortedList<string, ContactDescription>();
+			m_ContactHistoryList = new SortedList<string, ContactDescription>();
 			m_InboundList = new SortedList<string, Inbound>();
 			m_QueueList = new SortedList<string, Queue>();
 			m_OutboundList = new SortedList<string, Outbound>();

@@ -233,6 +233,14 @@ namespace ZalriRex.Dialer
             return false;
         }
 
+        /// <summary>
+        /// Same activities, agents and queues.
+        /// </summary>
+        internal bool IsEqual(AdminDialingGroup that)
+        {
+            return EqualsInTermOfActivities(that) && EqualsInTermOfAgents(that) && EqualsInTermOfQueues(that);
+        }
+
         #endregion
 
         #region Classe AdminDialingGroupAgent

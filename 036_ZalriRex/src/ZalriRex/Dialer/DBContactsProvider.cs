@@ -10,7 +10,7 @@ namespace ZalriRex.Dialer
 {
     /// <summary>
     /// The default contacts provider: one data source per &lt;DataSource&gt; element of the
-    /// activity's data sources definition, e.g.
+    /// activity's data sources definition (XML text), e.g.
     /// &lt;DataSources&gt;&lt;DataSource id="list1" table="Contacts_1"
     /// type="ZalriRex.Dialer.SqlContactsProvider"&gt;...configuration...&lt;/DataSource&gt;&lt;/DataSources&gt;.
     /// The element's children are the source's configuration; a missing type means
@@ -21,16 +21,18 @@ namespace ZalriRex.Dialer
         private IContactsDataSource[] m_DataSources;
         private IMonitoring m_Monitoring;
 
-        public DBContactsProvider(XmlDocument dataSources, MediaType media, IDialerSettings settings, string activityId, NameValueCollection extraData)
+        public DBContactsProvider(string dataSources, MediaType media, IDialerSettings settings, string activityId, NameValueCollection extraData)
             : this(dataSources, media, settings, activityId, extraData, null)
         {
         }
 
-        public DBContactsProvider(XmlDocument dataSources, MediaType media, IDialerSettings settings, string activityId, NameValueCollection extraData, AdminAccess admin)
+        public DBContactsProvider(string dataSources, MediaType media, IDialerSettings settings, string activityId, NameValueCollection extraData, AdminAccess admin)
         {
             List<IContactsDataSource> sources = new List<IContactsDataSource>();
-            if (dataSources != null)
+            if (!string.IsNullOrEmpty(dataSources))
             {
+                XmlDocument definition = new XmlDocument();
+                definition.LoadXml(dataSources);
                 DBConnectionProperties connection = settings.DialerConnection;
                 if (admin != null && extraData["CampaignId"] != null)
                 {
@@ -39,7 +41,7 @@ namespace ZalriRex.Dialer
                         connection = campaign.ConnectionProperties;
                 }
 
-                foreach (XmlNode node in dataSources.SelectNodes("//DataSource"))
+                foreach (XmlNode node in definition.SelectNodes("//DataSource"))
                 {
                     string id = Attribute(node, "id");
                     string typeName = Attribute(node, "type");

@@ -1627,9 +1627,9 @@ namespace ZalriRex.Dialer
                     // starts its own group.
                     foreach (AdminDialingGroup g in res)
                     {
-                        if (g.ContainsSameQueues(ng))
+                        if (g.EqualsInTermOfQueues(ng))
                         {
-                            g.Add(a);
+                            g.AddAgent(a);
                             ng = null;
                             break;
                         }
@@ -1637,7 +1637,7 @@ namespace ZalriRex.Dialer
 
                     if (ng != null)
                     {
-                        ng.Add(a);
+                        ng.AddAgent(a);
                         res.Add(ng);
                     }
                 }
@@ -1651,7 +1651,7 @@ namespace ZalriRex.Dialer
                 {
                     AdminDialingGroup g = res[j];
 
-                    g.Add(activity, admin);
+                    g.AddActivity(activity, admin);
                 }
 
                 // Active, unpaused activities may get a single-activity group. Agentless or
@@ -1672,14 +1672,14 @@ namespace ZalriRex.Dialer
                             if (int.Parse(overriding.Param) == (int)DialingMode.Agentless || int.Parse(overriding.Param) == (int)DialingMode.Progressive)
                             {
                                 AdminDialingGroup adgroup = new AdminDialingGroup();
-                                adgroup.Add(activity);
+                                adgroup.AddActivity(activity);
                                 res.Add(adgroup);
                             }
                         }
                         else
                         {
                             AdminDialingGroup adgroup = new AdminDialingGroup();
-                            adgroup.Add(activity);
+                            adgroup.AddActivity(activity);
                             res.Add(adgroup);
                         }
                     }
@@ -1688,7 +1688,7 @@ namespace ZalriRex.Dialer
                         if (activity.Mode == DialingMode.Agentless || activity.Mode == DialingMode.Progressive)
                         {
                             AdminDialingGroup adgroup = new AdminDialingGroup();
-                            adgroup.Add(activity);
+                            adgroup.AddActivity(activity);
                             res.Add(adgroup);
                         }
                     }
@@ -1696,7 +1696,7 @@ namespace ZalriRex.Dialer
                     if (overriding == null || overriding.OutboundClosingActionValue != OutboundClosingAction.DoNothing)
                     {
                         AdminDialingGroup adgroup = new AdminDialingGroup();
-                        adgroup.Add(activity);
+                        adgroup.AddActivity(activity);
                         res.Add(adgroup);
                     }
                 }
@@ -1746,7 +1746,7 @@ namespace ZalriRex.Dialer
                 {
                     if (res[i].EqualsInTermOfActivities(res[j]))
                     {
-                        res[i].Add(res[j].Agents);
+                        res[i].AddAgents(res[j].Agents);
                         res.RemoveAt(j);
                         j--;
                     }
@@ -2746,7 +2746,7 @@ namespace ZalriRex.Dialer
 
                             foreach (ActivityEngine engine in engines)
                             {
-                                diagnosticsInfo.AppendFormat(Strings.R(15185), engine.Id, engine.dcontacts.Count(), engine.dcantacts.Count());
+                                diagnosticsInfo.AppendFormat(Strings.R(15185), engine.Id, engine.dialing.Count(), engine.previousDialing.Count());
                             }
 
                             lock (dialedContacts)
@@ -4255,7 +4255,7 @@ namespace ZalriRex.Dialer
                 {
                     Guid wfid = Guid.Parse(workflowId);
 
-                    var res = apiManager.WorkflowController.Invoke(wfid, Belnolia.Api.WorkflowEventCodes.DialerContactCreated, new object[] { ContactInformationExtension.ToApiModel(ci, this.ContextData, admin) });
+                    var res = apiManager.WorkflowController.Invoke(wfid, Belnolia.Api.WorkflowEventCodes.Dialer_OutboundBeforeDial, new object[] { ContactInformationExtension.ToApiModel(ci, this.ContextData, admin) });
 
                     string key1 = Belnolia.Api.Models.WorkflowModels.ClassMapping.GetClassMapping(typeof(Belnolia.Api.Models.DialerContactInfo)).Key;
 
