@@ -18,6 +18,8 @@ namespace Belnolia.Client.Admin
         Prompt,
         Queue,
         Activity,
-        Qualification
+        Qualification,
+        Path,
+        Planning
     }
 }

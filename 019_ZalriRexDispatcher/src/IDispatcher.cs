@@ -1,6 +1,5 @@
 using System;
 
-
 namespace ZalriRex.Dispatcher 
 {
 	/// <summary>

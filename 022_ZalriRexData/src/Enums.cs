@@ -10,12 +10,15 @@ namespace ZalriRex.Data
         Say = 0x2,
         Whisper = 0x3,
         Activate = 0x4,
-        Wait = 0x5
+        Wait = 0x5,
+        Notify = 0x6,
+        MessageBroadcast = 0x7
     }
 
     public enum Reaction
     {
         None = 0x0,
+        Unknown = None,
         Disconnect = 0x1,
         Message = 0x2,
         IVR = 0x3,
@@ -35,15 +38,31 @@ namespace ZalriRex.Data
     public enum QueueType
     {
         Undefined = 0,
+        None = Undefined,
         Standard = 1,
-        Personnel = 2
+        InboundQueue = Standard,
+        Personnel = 2,
+        Personal = Personnel,
+        personal = Personnel,
+        PersonalQueue = Personnel,
+        Private = Personnel,
+        Email = 3,
+        System = 4,
+        SuperviseOnly = 5,
+        Overflow = 6,
+        Callback = 7,
+        OUTBOUND = 8,
+        bestagent = 9
     }
 
     public enum QueueReason
     {
         Undefined = 0,
         Queued = 1,
-        QueuePreprocessing = 2
+        General = Queued,
+        QueuePreprocessing = 2,
+        RoutedTo = 3,
+        AfterIvr = 4
     }
 
     /// <summary>
@@ -53,12 +72,18 @@ namespace ZalriRex.Data
     public enum MappedReason
     {
         Undefined = 0,
+        Unknown = Undefined,
         Fax = 1,
         Disturbed = 2,
         NoAnswer = 3,
         AnwseringMachine = 4,
+        AnswerMachine = AnwseringMachine,
         Busy = 5,
         NormalClearing = 8,
-        Congestion = 9
+        Congestion = 9,
+        NoLineFree = Congestion,
+        IvrDetected = 10,
+        Amd = 11,
+        System = 12
     }
 }

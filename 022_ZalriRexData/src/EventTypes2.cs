@@ -63,6 +63,7 @@ namespace ZalriRex.Data
         private int m_BroadcastedEstimatedWaiting;
         private QueueType m_QueueType;
         private int m_RepresentativeCount;
+        private int m_Adjustment;
 
         public string QueueId
         {
@@ -98,6 +99,11 @@ namespace ZalriRex.Data
         {
             get { return m_RepresentativeCount; }
             set { m_RepresentativeCount = value; }
+        }
+        public int Adjustment
+        {
+            get { return m_Adjustment; }
+            set { m_Adjustment = value; }
         }
     }
 
@@ -111,6 +117,9 @@ namespace ZalriRex.Data
         private int m_BroadcastedEstimatedWaiting;
         private QueueType m_QueueType;
         private int m_RepresentativeCount;
+        private int m_Adjustment;
+        private string m_ActivityId;
+        private ContactDirection m_Direction;
 
         public string QueueId
         {
@@ -146,6 +155,21 @@ namespace ZalriRex.Data
         {
             get { return m_RepresentativeCount; }
             set { m_RepresentativeCount = value; }
+        }
+        public int Adjustment
+        {
+            get { return m_Adjustment; }
+            set { m_Adjustment = value; }
+        }
+        public string ActivityId
+        {
+            get { return m_ActivityId; }
+            set { m_ActivityId = value; }
+        }
+        public ContactDirection Direction
+        {
+            get { return m_Direction; }
+            set { m_Direction = value; }
         }
     }
 
@@ -296,6 +320,7 @@ namespace ZalriRex.Data
     [Serializable]
     public class ContactTopic : ContactEvents
     {
+        private string m_TopicId;
         private string m_Topic;
         private string m_Comment;
         private OriginatorType m_OriginatorType;
@@ -303,7 +328,17 @@ namespace ZalriRex.Data
         private int m_Positive;
         private bool m_Argued;
         private bool m_IsContactQualification;
+        private string m_LanguageId;
+        private int m_Logic;
+        private string m_MoneySymbol;
+        private double m_MoneyValue;
+        private int m_Quantity;
 
+        public string TopicId
+        {
+            get { return m_TopicId; }
+            set { m_TopicId = value; }
+        }
         public string Topic
         {
             get { return m_Topic; }
@@ -338,6 +373,31 @@ namespace ZalriRex.Data
         {
             get { return m_IsContactQualification; }
             set { m_IsContactQualification = value; }
+        }
+        public string LanguageId
+        {
+            get { return m_LanguageId; }
+            set { m_LanguageId = value; }
+        }
+        public int Logic
+        {
+            get { return m_Logic; }
+            set { m_Logic = value; }
+        }
+        public string MoneySymbol
+        {
+            get { return m_MoneySymbol; }
+            set { m_MoneySymbol = value; }
+        }
+        public double MoneyValue
+        {
+            get { return m_MoneyValue; }
+            set { m_MoneyValue = value; }
+        }
+        public int Quantity
+        {
+            get { return m_Quantity; }
+            set { m_Quantity = value; }
         }
     }
 

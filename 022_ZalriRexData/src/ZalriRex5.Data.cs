@@ -25,11 +25,23 @@ namespace ZalriRex.Data
     {
         None = 0,
         Agent = 1,
+        User = Agent,
         Supervisor = 2,
         Administrator = 4,
         SysAdmin = 8,
         ReportViewer = 16,
         WallDisplay = 32,
         QualityController = 64,
+        Teleworker = 128,
+        Manager = 256,
+        Alerting = 512,
+        Coaching = 1024,
+        Monitoring = 2048,
+        Interactive = 4096,
+        HistoricalCompact = 8192,
+        HistoricalPico = 16384,
+        HistoricalPicoPersonnal = 32768,
+        HistoricalPersonnal = 65536,
+        AllRoles = 131071,
     }
 }

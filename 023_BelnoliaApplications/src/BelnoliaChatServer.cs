@@ -162,11 +162,6 @@ namespace Belnolia.Applications
 
 namespace A
 {
-	class AssemblyInfoAttribute : Attribute
-	{
-		public AssemblyInfoAttribute(string str) { }
-	}
-
 	abstract class ExtensionFunctionBase : IExtensionFunction
 	{
 		private string _name;
@@ -251,77 +246,6 @@ namespace A
 			{
 				return new ExtensionParameter[1] { new ExtensionParameter(SimpleDataType.String, TI.A(57)) };
 			}
-		}
-	}
-	class EmbeddedAssemblyResolver
-	{
-		private static readonly Assembly _embedded;
-		/// <summary>
-		/// Both handlers are hooked before the Assembly.Load call, so that load can already be
-		/// answered by OnAssemblyResolve.
-		/// </summary>
-		static EmbeddedAssemblyResolver()
-		{
-			AppDomain.CurrentDomain.ResourceResolve += OnResourceResolve;
-			AppDomain.CurrentDomain.AssemblyResolve += OnAssemblyResolve;
-			Assembly executingAssembly = Assembly.GetExecutingAssembly();
-			string text = GetResourceName(executingAssembly);
-			_embedded = Assembly.Load(text);
-		}
-		public EmbeddedAssemblyResolver()
-		{
-		}
-		internal static void Initialize()
-		{
-		}
-		/// <summary>
-		/// Answers only requests whose name starts with this assembly's resource name. For those it
-		/// loads the assembly from the manifest resource stream. Every other request gets null so
-		/// that other handlers can answer it.
-		/// </summary>
-		private static Assembly OnAssemblyResolve(object sender, ResolveEventArgs args)
-		{
-			Assembly executingAssembly = Assembly.GetExecutingAssembly();
-			string resourceName = GetResourceName(executingAssembly);
-			if (!args.Name.StartsWith(resourceName))
-			{
-				return null;
-			}
-			Stream manifestResourceStream = executingAssembly.GetManifestResourceStream(resourceName);
-			byte[] buff = SI.A(97L, manifestResourceStream);
-			return Assembly.Load(buff);
-		}
-		private static string GetResourceName(Assembly assembly)
-		{
-			string fullName;
-			int num;
-			fullName = assembly.FullName;
-			num = fullName.IndexOf(',');
-			if (num >= 0)
-			{
-				fullName = fullName.Substring(0, num);
-			}
-			// The resource name is the simple assembly name, with the version, culture and key
-			// removed, followed by '&'.
-			return fullName + '&';
-		}
-		private static Assembly OnResourceResolve(object sender, ResolveEventArgs args)
-		{
-			// When no embedded assembly was loaded this returns null, because _embedded is null
-			// here.
-			if (_embedded == null)
-			{
-				return _embedded;
-			}
-			string[] manifestResourceNames = _embedded.GetManifestResourceNames();
-			foreach (string resourceName in manifestResourceNames)
-			{
-				if (resourceName == args.Name)
-				{
-					return _embedded;
-				}
-			}
-			return null;
 		}
 	}
 	class ReleaseConversationFunction : ExtensionFunctionBase

@@ -3,6 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Data;
+using ContactState = ZalriRex.ContactState;
+using DialingMode = ZalriRex.Admin.DialingMode;
+using DialDisconnectionReason = ZalriRex.DialDisconnectionReason;
 
 namespace Belnolia.Api.Models
 {

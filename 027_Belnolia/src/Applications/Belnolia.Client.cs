@@ -20,7 +20,6 @@ using ZalriRex.Interactions.Client;
 using ZalriRex.Interactions.Client.Events;
 using ZalriRex.Data;
 using ZalriRex.Tools.Threading;
-using NetChannel=ZalriRex.ApplicationServer.Channels.Net;
 using Belnolia.Events;
 using Belnolia.Client;
 using Belnolia.Client.Events;

@@ -1,16 +1,10 @@
 namespace Belnolia.Applications
 {
-    using ClosedXML.Excel;
     using ZalriRex;
     using ZalriRex.Admin;
     using ZalriRex.ApplicationServer;
     using ZalriRex.Dispatcher;
-    using DocumentFormat.OpenXml;
-    using DocumentFormat.OpenXml.Packaging;
-    using DocumentFormat.OpenXml.Wordprocessing;
-    using Microsoft.Exchange.WebServices.Data;
     using Microsoft.JScript;
-    using Microsoft.JScript.Vsa;
     using Belnolia.Client;
     using Belnolia.Client.Dispatcher;
     using Belnolia.Client.Voice.Dialer;
@@ -37,7 +31,6 @@ namespace Belnolia.Applications
     using System.Collections.Generic;
     using System.Configuration.Install;
     using System.Diagnostics.CodeAnalysis;
-    using System.DirectoryServices;
     using System.Linq;
     using System.Net.Mail;
     using System.Net.Sockets;
@@ -46,7 +39,6 @@ namespace Belnolia.Applications
     using System.Security.Permissions;
     using System.Timers;
     using System.Web;
-    using System.Windows.Forms;
     using System.Xml.Serialization;
 
     public partial class ClientApp : ClientBaseApplication, Belnolia.Applications.AgentExtensions.IAgentExtensionRegistrar

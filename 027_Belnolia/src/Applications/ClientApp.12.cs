@@ -10,7 +10,6 @@ using ZalriRex.Tools.Threading;
 using ZalriRex;
 using ZalriRex.Database;
 using Belnolia.Client;
-using XMLCore=ZalriRex.XML.XML;
 using System.IO.Compression;
 using ZalriRex.ContextData;
 using ZalriRex.Dispatcher;

@@ -189,7 +189,7 @@ namespace Belnolia.Applications
             {
                 ActionInfo info = kvp.Value;
                 BaseSessionEvent se = new BaseSessionEvent(new Object[]{
-                    ((int)Client.HttpCommandCodes.State).ToString(),
+                    ((int)Client.EventCodes.CommandState).ToString(),
                     ((int)kvp.Key).ToString() + (info.Enabled ? ",1" : ",0") + (info.Active.HasValue ? (info.Active.Value ? ",1" : ",0") : ",-1"),
                     });
                 if (sb != null)
@@ -218,7 +218,7 @@ namespace Belnolia.Applications
                 ActionInfo info = kvp.Value;
 
                 BaseSessionEvent se = new BaseSessionEvent(new Object[]{
-                    ((int)Client.HttpCommandCodes.State).ToString(),
+                    ((int)Client.EventCodes.CommandState).ToString(),
                     ((int)kvp.Key).ToString() + (enabled ? ",1" : ",0") + (active.HasValue ? (active.Value ? ",1" : ",0") : ",-1"),
                     });
                 if (sb != null)
@@ -248,7 +248,7 @@ namespace Belnolia.Applications
             {
                 ActionInfo ai = State.StandardActions[code];
                 BaseSessionEvent se = new BaseSessionEvent(new Object[]{
-                    ((int)Client.HttpCommandCodes.State).ToString(),
+                    ((int)Client.EventCodes.CommandState).ToString(),
                     ((int)code).ToString() + (enabled ? ",1" : ",0"),
                     });
 
@@ -277,7 +277,7 @@ namespace Belnolia.Applications
             {
                 ActionInfo ai = State.StandardActions[code];
                 BaseSessionEvent se = new BaseSessionEvent(new Object[]{
-                    ((int)Client.HttpCommandCodes.State).ToString(),
+                    ((int)Client.EventCodes.CommandState).ToString(),
                     ((int)code).ToString() + (enabled ? ",1" : ",0") + (active.HasValue? (active.Value? ",1":",0"):",-1"),
                     });
 

@@ -1,6 +1,6 @@
 using Microsoft.JScript;
 using Belnolia.Applications;
-using Belnolia.ZalriRex.Dispatcher;
+using ZalriRex.Dispatcher;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,7 +11,7 @@ namespace Belnolia.Applications
 {
     public partial class ClientApp : ClientBaseApplication, Belnolia.Applications.AgentExtensions.IAgentExtensionRegistrar
     {
-        private Belnolia.ZalriRex.Admin.Qualification GetQualificationIdByCustomCode(String qualificationCode, Belnolia.ZalriRex.Admin.Qualification parent)
+        private ZalriRex.Admin.Qualification GetQualificationIdByCustomCode(String qualificationCode, ZalriRex.Admin.Qualification parent)
         {
             if (!String.IsNullOrEmpty(parent.CustomValue) && parent.CustomValue.Equals(qualificationCode, StringComparison.InvariantCultureIgnoreCase) && parent.Active)
             {
@@ -23,7 +23,7 @@ namespace Belnolia.Applications
                 {
                     for (int i = 0; i < parent.Children.Length; i++)
                     {
-                        Belnolia.ZalriRex.Admin.Qualification result = GetQualificationIdByCustomCode(qualificationCode, parent.Children[i]);
+                        ZalriRex.Admin.Qualification result = GetQualificationIdByCustomCode(qualificationCode, parent.Children[i]);
                         if (result != null && result.Active)
                         {
                             return result;
@@ -34,7 +34,7 @@ namespace Belnolia.Applications
             }
             return null;
         }
-        private void ProcessActionSetInfo(Belnolia.ZalriRex.ApplicationServer.IHttpRequest request, System.Collections.Generic.SortedDictionary<String, String> commands, String[] parameters)
+        private void ProcessActionSetInfo(ZalriRex.ApplicationServer.IHttpRequest request, System.Collections.Generic.SortedDictionary<String, String> commands, String[] parameters)
         {
             StringBuilder SB = new StringBuilder();
             AgentStateMachine State = null;
@@ -57,7 +57,7 @@ namespace Belnolia.Applications
                     {
                         try
                         {
-                            m_EventShipping = Domain["EventShipping"] as Belnolia.ZalriRex.Data.EventShipping;
+                            m_EventShipping = Domain["EventShipping"] as ZalriRex.Data.EventShipping;
                         }
                         catch { }
                     }
@@ -75,7 +75,7 @@ namespace Belnolia.Applications
                     {
                         try
                         {
-                            m_EventShipping = Domain["EventShipping"] as Belnolia.ZalriRex.Data.EventShipping;
+                            m_EventShipping = Domain["EventShipping"] as ZalriRex.Data.EventShipping;
                         }
                         catch { }
                     }
@@ -119,7 +119,7 @@ namespace Belnolia.Applications
                                 break;
                             }
                         }
-                        if (m_Dispatcher.SetItemData(Belnolia.ZalriRex.Dispatcher.DispatcherItemTypes.Contact, contactId, parameters[2], parameters[3]))
+                        if (m_Dispatcher.SetItemData(ZalriRex.Dispatcher.DispatcherItemTypes.Contact, contactId, parameters[2], parameters[3]))
                         {
                             if (parameters[2].StartsWith("@@"))
                             {
@@ -150,7 +150,7 @@ namespace Belnolia.Applications
                                 return;
                             }
                         }
-                        if (m_Dispatcher.SetItemData(Belnolia.ZalriRex.Dispatcher.DispatcherItemTypes.Agent, agentId, parameters[2], parameters[3]))
+                        if (m_Dispatcher.SetItemData(ZalriRex.Dispatcher.DispatcherItemTypes.Agent, agentId, parameters[2], parameters[3]))
                         {
                             request.Response.SendText("Success");
                         }
@@ -162,7 +162,7 @@ namespace Belnolia.Applications
                 case Belnolia.Client.InfoCodes.AgentSubState:
                     if (State != null && parameters.Length > 1)
                     {
-                        m_Dispatcher.SetItemData(Belnolia.ZalriRex.Dispatcher.DispatcherItemTypes.Agent, State.AgentID, "@@WaitingCodeId", parameters[1]);
+                        m_Dispatcher.SetItemData(ZalriRex.Dispatcher.DispatcherItemTypes.Agent, State.AgentID, "@@WaitingCodeId", parameters[1]);
                     }
                     break;
                 case Belnolia.Client.InfoCodes.ContextData:
@@ -210,7 +210,7 @@ namespace Belnolia.Applications
             request.Reject(200);
         }
 
-        private void ProcessActionSendMessage(Belnolia.ZalriRex.ApplicationServer.IHttpRequest request, System.Collections.Generic.SortedDictionary<String, String> commands, String[] parameters)
+        private void ProcessActionSendMessage(ZalriRex.ApplicationServer.IHttpRequest request, System.Collections.Generic.SortedDictionary<String, String> commands, String[] parameters)
         {
             StringBuilder SB = new StringBuilder();
             AgentStateMachine State = null;
@@ -232,7 +232,7 @@ namespace Belnolia.Applications
                 String destinationAccount = parameters[0];
                 String title = parameters.Length > 1 ? GlobalObject.unescape(parameters[1]) : String.Empty;
                 String[] message = parameters.Length > 2 ? parameters.Skip(2).Select(z => GlobalObject.unescape(z)).ToArray() : new String[0];
-                String senderName = ((Belnolia.ZalriRex.Admin.Agent)State.AdminAgent).DisplayText;
+                String senderName = ((ZalriRex.Admin.Agent)State.AdminAgent).DisplayText;
                 if (parameters[0].StartsWith("~"))
                 {
                     String[] extInfo = parameters[0].Split(new char[] { '~' }, 4);
@@ -263,7 +263,7 @@ namespace Belnolia.Applications
                     {
                         lock (m_IdentifiedSessions)
                         {
-                            Belnolia.ZalriRex.ApplicationServer.IHttpSession session;
+                            ZalriRex.ApplicationServer.IHttpSession session;
                             if (m_IdentifiedSessions.TryGetValue(account.Id, out session))
                             {
                                 int start = 1;
@@ -290,7 +290,7 @@ namespace Belnolia.Applications
             }
         }
 
-        private void ProcessActionWatchMe(Belnolia.ZalriRex.ApplicationServer.IHttpRequest request, System.Collections.Generic.SortedDictionary<String, String> commands, String[] parameters)
+        private void ProcessActionWatchMe(ZalriRex.ApplicationServer.IHttpRequest request, System.Collections.Generic.SortedDictionary<String, String> commands, String[] parameters)
         {
             StringBuilder SB = new StringBuilder();
             AgentStateMachine State = null;
@@ -313,7 +313,7 @@ namespace Belnolia.Applications
             monitoredAgentId = parameters[0];
             String addonChosen = parameters[1];
             String prefixAddon = parameters[2].Split('/')[0];
-            Belnolia.ZalriRex.ApplicationServer.IHttpSession session = null;
+            ZalriRex.ApplicationServer.IHttpSession session = null;
             AgentStateMachine SupState = null;
             lock (m_IdentifiedSessions)
             {
@@ -330,13 +330,13 @@ namespace Belnolia.Applications
                 session.AddEvent(new Watch(true, SupState.ViewClientAddons.Where((s, i) => s.Equals(addonChosen)).ToArray(),
                         parameters.Skip(2).ToArray()));
 
-                m_Dispatcher.SetItemData(Belnolia.ZalriRex.Dispatcher.DispatcherItemTypes.Agent, monitoredAgentId, "@@ViewedAgent", State.AgentID);
-                m_Dispatcher.TriggerItem(Belnolia.ZalriRex.Dispatcher.DispatcherItemTypes.Agent, monitoredAgentId, "@@ViewScreenStart", State.AgentID);
+                m_Dispatcher.SetItemData(ZalriRex.Dispatcher.DispatcherItemTypes.Agent, monitoredAgentId, "@@ViewedAgent", State.AgentID);
+                m_Dispatcher.TriggerItem(ZalriRex.Dispatcher.DispatcherItemTypes.Agent, monitoredAgentId, "@@ViewScreenStart", State.AgentID);
             }
             request.Reject(200);
         }
 
-        private void ProcessActionSendDtmf(Belnolia.ZalriRex.ApplicationServer.IHttpRequest request, System.Collections.Generic.SortedDictionary<String, String> commands, String[] parameters)
+        private void ProcessActionSendDtmf(ZalriRex.ApplicationServer.IHttpRequest request, System.Collections.Generic.SortedDictionary<String, String> commands, String[] parameters)
         {
             StringBuilder SB = new StringBuilder();
             AgentStateMachine State = null;
@@ -361,7 +361,7 @@ namespace Belnolia.Applications
                 }
                 else
                 {
-                    m_Dispatcher.TriggerItem(Belnolia.ZalriRex.Dispatcher.DispatcherItemTypes.Contact, contactId, "@@DoSendDtmf", parameters[0]);
+                    m_Dispatcher.TriggerItem(ZalriRex.Dispatcher.DispatcherItemTypes.Contact, contactId, "@@DoSendDtmf", parameters[0]);
                     request.Reject(200);
                     return;
                 }
@@ -399,7 +399,7 @@ namespace Belnolia.Applications
                 cultureNumberFormat.NumberDecimalSeparator);
         }
 
-        private void ProcessActionServerTime(Belnolia.ZalriRex.ApplicationServer.IHttpRequest request, System.Collections.Generic.SortedDictionary<String, String> commands, String[] parameters)
+        private void ProcessActionServerTime(ZalriRex.ApplicationServer.IHttpRequest request, System.Collections.Generic.SortedDictionary<String, String> commands, String[] parameters)
         {
             DateTime ST = DateTime.Now;
             long UT = (ST.ToUniversalTime().Ticks - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).Ticks) / TimeSpan.TicksPerMillisecond;
@@ -430,7 +430,7 @@ namespace Belnolia.Applications
                 , ".txt");
         }
 
-        private void ProcessActionSupervision(Belnolia.ZalriRex.ApplicationServer.IHttpRequest request, System.Collections.Generic.SortedDictionary<String, String> commands, String[] parameters)
+        private void ProcessActionSupervision(ZalriRex.ApplicationServer.IHttpRequest request, System.Collections.Generic.SortedDictionary<String, String> commands, String[] parameters)
         {
         }
 
@@ -439,10 +439,10 @@ namespace Belnolia.Applications
 			SB.Append("culture=").AppendLine(BuildCultureInfoString("|"));
 			if (State != null)
 			{
-				var agentInternal = State.AdminAgent as Belnolia.ZalriRex.Admin.Agent;
+				var agentInternal = State.AdminAgent as ZalriRex.Admin.Agent;
 				if (agentInternal != null && agentInternal.Active)
 				{
-					Belnolia.ZalriRex.ApplicationServer.BaseApplication.Monitoring.Log(String.Format("Agent {0} connected", State.Account));
+					ZalriRex.ApplicationServer.BaseApplication.Monitoring.Log(String.Format("Agent {0} connected", State.Account));
 					SB.AppendFormat("account=").AppendLine(State.Account);
 					SB.AppendFormat("name=").AppendLine(State.Name);
 					SB.AppendFormat("extension=").AppendLine(State.Extension);
@@ -506,17 +506,17 @@ namespace Belnolia.Applications
 						if (State.SupInfoProgressLevel == 0) State.SupInfoProgressLevel = 1;
 					}
                     State.Teams.Clear();
-                    foreach(Belnolia.ZalriRex.Admin.AgentTeam at in agentInternal.AgentTeams)
+                    foreach(ZalriRex.Admin.AgentTeam at in agentInternal.AgentTeams)
                     {
                         if (at.Team != null) State.Teams.Add(new Belnolia.Client.TeamInfo(at.TeamId, true, at.Team.Description));
                     }
                     if (State.AllowTeamSelection)
                     {
                         SB.Append("event=");
-                        new AgentTeamsChangedEvent(State.Teams).ToStringBuilder(Belnolia.ZalriRex.ApplicationServer.HttpSessionEventFormat.Text, SB);
+                        new AgentTeamsChangedEvent(State.Teams).ToStringBuilder(ZalriRex.ApplicationServer.HttpSessionEventFormat.Text, SB);
                     }
-                    var perso = m_Dispatcher.GetItemData(Belnolia.ZalriRex.Dispatcher.DispatcherItemTypes.Agent, State.AgentID, "@@AgentQueuesInfo");
-					if (perso != null) OnDispatcherDataChanged(Belnolia.ZalriRex.Dispatcher.DispatcherItemTypes.Agent, State.AgentID, "@@AgentQueuesInfo", perso);
+                    var perso = m_Dispatcher.GetItemData(ZalriRex.Dispatcher.DispatcherItemTypes.Agent, State.AgentID, "@@AgentQueuesInfo");
+					if (perso != null) OnDispatcherDataChanged(ZalriRex.Dispatcher.DispatcherItemTypes.Agent, State.AgentID, "@@AgentQueuesInfo", perso);
 				}
 				else
 				{
@@ -539,7 +539,7 @@ namespace Belnolia.Applications
             SB.AppendLine();
 		}
 
-        private void ProcessActionConnect(Belnolia.ZalriRex.ApplicationServer.IHttpRequest request, System.Collections.Generic.SortedDictionary<String, String> commands, String[] parameters)
+        private void ProcessActionConnect(ZalriRex.ApplicationServer.IHttpRequest request, System.Collections.Generic.SortedDictionary<String, String> commands, String[] parameters)
 		{
 			try
 			{
@@ -580,7 +580,7 @@ namespace Belnolia.Applications
 				}
 
 				SB.AppendLine("request=connect");
-				SB.AppendFormat("server=").AppendLine(Belnolia.ZalriRex.ApplicationServer.BasePacket.ServerVersion);
+				SB.AppendFormat("server=").AppendLine(ZalriRex.ApplicationServer.BasePacket.ServerVersion);
 				SB.AppendFormat("version=").AppendLine(SVersion);
 				SB.AppendFormat("session=").AppendLine(request.SessionID);
 				var keys = Settings.AllKeys;
@@ -597,7 +597,7 @@ namespace Belnolia.Applications
 			}
 			catch (Exception e)
 			{
-				Belnolia.ZalriRex.ApplicationServer.BaseApplication.Monitoring.Log(e);
+				ZalriRex.ApplicationServer.BaseApplication.Monitoring.Log(e);
 				throw e;
 			}
 		}

@@ -15,7 +15,6 @@ using DispatcherExtensions;
 using System.Linq;
 using Belnolia.Client.Recording.Entries;
 using Belnolia.Client.Recording;
-using Microsoft.W32;
 using System.Configuration.Install;
 using ContextDataHelpers;
 using ZalriRex.Dispatcher.ComponentInterfaces;

@@ -1,4 +1,3 @@
-using ConfigService = CRAppServerSettings.ServiceSettings;
 using ContextDataHelpers;
 using Microsoft.JScript;
 using NC = Belnolia.Client;
@@ -43,25 +42,12 @@ using CRClientSession.Hooks;
 using System.Runtime.InteropServices;
 using ZalriRex.TaskPlanning;
 using ZalriRex.WorkManager;
-using InboundEmail = ZalriRex.InboundEmail;
 using ZalriRex.Tools.Calendar;
 using ZalriRex.Dispatcher.Routing;
 using System.Collections.Concurrent;
 using Belnolia.Client.Authorization;
 
-using Contact = ContextDataHelpers.ContactDataApi.Contact;
-using DispatcherGetSettingsV2Result = ZalriRex.Dispatcher.GetSettingsV2Result;
-using ALinkRecordStatus = ZalriRex.ALink.RecordStatus;
-using DispatcherRecord = ZalriRex.Dispatcher.Record;
-using DispatcherActivity = ZalriRex.Dispatcher.DispatcherActivity;
-using DispatcherOverflow = ZalriRex.Dispatcher.DispatcherOverflow;
-using DispatcherContact = ZalriRex.Dispatcher.DispatcherContact;
-using ProcessDataCodes = ZalriRex.Proxy.DataCodes;
-using ProcessMessageCodes = ZalriRex.Proxy.MessageCodes;
-using ProcessPacketMessage = ZalriRex.Packets.ProcessPacketMessage;
 using CRClientChannels;
-using ApiIdentityMembershipHelper;
-using DispatcherAnswer = ZalriRex.Dispatcher.DispatcherAnswer;
 
 namespace Belnolia.Applications
 {

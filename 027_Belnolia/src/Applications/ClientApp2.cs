@@ -6,7 +6,6 @@ using System.Xml.Serialization;
 using Belnolia.Client.BusinessContext;
 using Belnolia.Client.Lists;
 using Microsoft.JScript;
-using Microsoft.JScript.Vsa;
 using ZalriRex;
 using ZalriRex.Admin;
 using ZalriRex.Allocator;
@@ -32,16 +31,11 @@ using ZalriRex.TaskScheduling;
 using ZalriRex.VoiceCallRecording;
 using OurPair = System.Collections.Generic.KeyValuePair<int, int>;
 using Belnolia.Client.Providers.Dialer;
-using Appzaar.API.ProviderModel;
-using Appzaar.API.Plugin;
 using ContextDataHelpers;
 using Belnolia.Client.Search;
 using System.Runtime.Remoting.Contexts;
-using NChartSharp;
 using System.Configuration.Install;
 using System.Net.NetworkInformation;
-using Appzaar.API.Providers.Interfaces;
-using ApiBackend.Plugins.Apivox.Checksum;
 using System.Net.Http;
 
 namespace Belnolia.Applications

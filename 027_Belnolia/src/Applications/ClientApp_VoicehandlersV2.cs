@@ -23,7 +23,6 @@ namespace Belnolia.Applications
 {
     using ContextData;
     using IdDictionary = SortedDictionary<string, string>;
-    using Monitoring = ZalriRex.DispatcherExtensions.Monitoring;
 
     public partial class ClientApp
     {

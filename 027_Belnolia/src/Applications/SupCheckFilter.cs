@@ -1,7 +1,6 @@
 using System;
 using ZalriRex.Admin;
 using ZalriRex.ApplicationServer.Diagnostics;
-using ClientApp;
 
 namespace Belnolia.Applications
 {

@@ -31,11 +31,11 @@ namespace ZalriRex.ApplicationServer
 		QueueServer = 0x10000,
 		RecordingServer = 0x20000,
 		MonitoringServer = 0x40000,
-		Ringer = 0x80000,
+		/// <summary>Ringback tone: the ringing resource played to a waiting party.</summary>
+		Ringer = 0x80000 | Ringing,
 		StaticAnnouncer = 0x100000,
 		Consultation = 0x200000,
 		Waiting = 0x400000,
-		CallProgress = 0x800000,
 		MonitoringTarget = 0x1000000,
 		BlindTransferTarget = 0x2000000,
 		BlindTransferOriginal = 0x4000000,
@@ -45,6 +45,7 @@ namespace ZalriRex.ApplicationServer
 		/// <summary>Conference mixer: the supervision point the parties are bridged to.</summary>
 		ConferenceBridge = 0x20000000 | Supervisor | Bridged,
 		SystemHold = HoldServer,
+		CallProgress = Ringer,
 
 		CLIENT = Customer, CTI_ROLE_CUSTOMER = Customer, Contact = Customer, Campaign = Preprocessor,
 		CTI_ROLE_AGENT = Agent, FutureAgent = Agent,

@@ -19,10 +19,10 @@ namespace ZalriRex.ApplicationServer
 		Announcer,
 
 		AmdServer = AnsweringMachineDetector,
-		Bridged = ConferenceMedia,
+		Bridged = ConferenceMedia, SupervisorPoint = ConferenceMedia,
 		Held = HoldMedia,
 		IVR = IvrMedia, Preprocessor = IvrMedia,
-		MonitoringPoint = Monitoring, MonitoringServer = Monitoring, SupervisorPoint = Monitoring,
+		MonitoringPoint = Monitoring, MonitoringServer = Monitoring,
 		Gateway = OutboundGateway, Device = OutboundGateway, SatDevice = OutboundGateway,
 		Calling = OutboundGateway, Called = OutboundGateway, Forward = OutboundGateway,
 		Regular = QueueMedia, Waiting = QueueMedia, QueueServer = QueueMedia, CTI_RESOURCE_PROCESSOR = QueueMedia, Fallback = QueueMedia,

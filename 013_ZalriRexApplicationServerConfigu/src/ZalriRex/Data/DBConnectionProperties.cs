@@ -44,6 +44,14 @@ namespace ZalriRex.Data
     }
 
     /// <summary>
+    /// True when a server is given, so a connection can be attempted
+    /// </summary>
+    public bool SeemsValid
+    {
+      get { return !string.IsNullOrEmpty(m_Properties.DataSource); }
+    }
+
+    /// <summary>
     /// Values replacing {0}, {1}... in the initial catalog, in the order added
     /// </summary>
     public List<string> ReplacementList

@@ -219,7 +219,7 @@ namespace ZalriRex.ApplicationServer
 			Monitoring.Log(string.Format("Session manager is specified for {0} while requesting monitoring login", agent.Id), "TortaVik");
 			// The role is stored as its integer value, which marks this session as listen-only.
 			m_DispatcherClient.SetItemData(DispatcherItemTypes.Agent, agent.Id, new string[] { "@@Account", "@@AutoReady", "@@MonitoringUniqueId", "@@ClientRoles" },
-				new object[] { agent.Account, m_Settings.AutoReadyDelay >= 0 ? true.ToString() : false.ToString(), monitoringUniqueId, (int)ClientRoles.Listen });
+				new object[] { agent.Account, m_Settings.AutoReadyDelay >= 0 ? true.ToString() : false.ToString(), monitoringUniqueId, (int)Belnolia.Client.ClientRoles.Listen });
 			m_DispatcherClient.TriggerItem(DispatcherItemTypes.Agent, agent.Id, "@@SessionState", "Connected");
 			return true;
 		}

@@ -329,7 +329,7 @@ namespace ZalriRex.ApplicationServer
 			string agentId = p == null ? null : p[0] as string;
 			if (conversation == null || string.IsNullOrEmpty(agentId) || conversation.Customer == null)
 				return;
-			AsyncExecutionTimer.Global.Remove(string.Format("Ovf{0}", itemId));
+			ZalriRex.Tools.Collections.AsyncExecutionTimer.Global.Remove(string.Format("Ovf{0}", itemId));
 			conversation.SetUserData(ConversationExtraData.CRTeam, p[1] as string);
 			string agentUri = m_Core.UriByAssociationId(agentId);
 			if (string.IsNullOrEmpty(agentUri))
@@ -356,7 +356,7 @@ namespace ZalriRex.ApplicationServer
 			MediaType media = MediaType.Voice;
 			if (p[1] is MediaType)
 				media = (MediaType)p[1];
-			OutboundActivity activity = m_Admin.GetActivity(p[5] as string) as OutboundActivity;
+			Admin.OutboundActivity activity = m_Admin.GetActivity(p[5] as string) as Admin.OutboundActivity;
 			DialRequestData request = new DialRequestData(itemId, p[6] as string, p[7] as string, p[5] as string, p[0] as string, media, p[2] as string, p[3] as string, p[4] as string,
 				false, true.Equals(p[8]), true.Equals(p[9]), false, p[10] as string, activity == null ? null : activity.CarrierId, (p[11] as string) ?? (activity == null ? null : activity.LocationId), p[12] as string);
 			Monitoring.Log(string.Format("RequestDial {0} {1}", itemId, request.Destination), "DispatcherEvt");

@@ -454,8 +454,8 @@ namespace ZalriRex.ApplicationServer
                                     if (m_Settings.DirectCallsForcePause && !string.IsNullOrEmpty(assocOut))
                                         m_DispatcherClient.TriggerItem(DispatcherItemTypes.Staff, assocOut, "@@ForcePause", new object[] { String.Format("Forced to pause because handling a direct call!"), -23 });
 
-                                    partyResult = conversation.MakeCall(party, new Destination(newDestination, !string.IsNullOrEmpty(assocOut) ? PartyRole.Agent : PartyRole.Customer, assocOut));
-                                    if (!partyResult.IsSuccess)
+                                    PartyResult directCallResult = conversation.MakeCall(party, new Destination(newDestination, !string.IsNullOrEmpty(assocOut) ? PartyRole.Agent : PartyRole.Customer, assocOut));
+                                    if (!directCallResult.IsSuccess)
                                     {
                                         conversation.Clear((int)ResultCode.I__486__Busy_Here);
                                     }

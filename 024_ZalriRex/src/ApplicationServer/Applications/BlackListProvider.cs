@@ -18,7 +18,7 @@ using ZalriRex.Admin;
 
 namespace ZalriRex.ApplicationServer.Applications
 {
-    public class BlackListProvider : BaseApplication, ZalriRex.ApplicationServer.Applications.IBlackListFactory
+    public class BlackListProvider : BaseApplication, ZalriRex.ApplicationServer.IBlackListFactory
     {
         string m_StaticFilesPath;
         string m_StaticFilesSettings;

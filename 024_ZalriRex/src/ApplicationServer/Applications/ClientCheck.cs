@@ -130,8 +130,8 @@ namespace ZalriRex.ApplicationServer.Applications
 
 			private bool IsInsideStaticFilesPath(string folder)
 			{
-				string basePath = Path.GetFullPath(m_StaticFilesPath).TrimEnd('\\') + "\\";
-				string folderPath = Path.GetFullPath(Path.Combine(m_StaticFilesPath, folder)).TrimEnd('\\') + "\\";
+				string basePath = Path.GetFullPath(m_StaticFilesPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+				string folderPath = Path.GetFullPath(Path.Combine(m_StaticFilesPath, folder)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 				return folderPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
 			}
 

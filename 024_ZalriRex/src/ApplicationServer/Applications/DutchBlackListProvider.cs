@@ -84,7 +84,7 @@ namespace ZalriRex.ApplicationServer.Applications
                 // built from empty parts.
                 try
                 {
-                    sdomain = ConfigurationHandler.AttributeValue(settings.SelectSingleNode("Root/Config"), "providerid");
+                    sdomain = ConfigurationHandler.AttributeValue(settings.SelectSingleNode("Root/Config"), "providerid", null);
                     reference = settings.SelectSingleNode("Root/Config/Reference").InnerText;
                 }
                 catch (Exception)

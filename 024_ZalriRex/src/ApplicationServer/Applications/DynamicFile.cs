@@ -14,7 +14,7 @@ using Belnolia.ServerAppUtilities;
 using ZalriRex.ApplicationServer.DbTransactionLogObject;
 
 
-using DataManager;
+using ZalriRex.Data;
 
 
 using ZalriRex.ApplicationServer.ClientSessionObject;

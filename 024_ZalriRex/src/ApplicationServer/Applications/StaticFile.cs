@@ -47,7 +47,7 @@ namespace ZalriRex.ApplicationServer.Applications
                 if (valuesDictionary.ContainsKey("action") && "copy".Equals(valuesDictionary["action"]) && valuesDictionary.ContainsKey("src") && valuesDictionary["src"] != null && valuesDictionary.ContainsKey("dst") && valuesDictionary["dst"] != null)
                 {
                     string source = string.Empty;
-                    source = valuesDictionary["src"].Replace('/', '\\');
+                    source = valuesDictionary["src"].Replace('/', Path.DirectorySeparatorChar);
 
                     if (source.IndexOf("..") >= 0)
                     {
@@ -57,7 +57,7 @@ namespace ZalriRex.ApplicationServer.Applications
                     }
 
                     string destination = string.Empty;
-                    destination = valuesDictionary["dst"].Replace('/', '\\');
+                    destination = valuesDictionary["dst"].Replace('/', Path.DirectorySeparatorChar);
 
                     if (destination.IndexOf("..") >= 0)
                     {
@@ -84,7 +84,7 @@ namespace ZalriRex.ApplicationServer.Applications
             {
                 string fileName = string.Empty;
                 if (m_AppID.Length < request.Url.LocalPath.Length)
-                    fileName = request.Url.LocalPath.Substring(m_AppID.Length + 1).Replace('/', '\\');
+                    fileName = request.Url.LocalPath.Substring(m_AppID.Length + 1).Replace('/', Path.DirectorySeparatorChar);
 
                 if (fileName.IndexOf("..") >= 0)
                 {

@@ -268,7 +268,7 @@ namespace ZalriRex.ApplicationServer.Applications
             {
                 if (request.Url.Segments[n].StartsWith("?")) break;
 
-                localFileName = Path.Combine(localFileName, request.Url.Segments[n].Replace('/', '\\'));
+                localFileName = Path.Combine(localFileName, request.Url.Segments[n].Replace('/', Path.DirectorySeparatorChar));
             }
 
 

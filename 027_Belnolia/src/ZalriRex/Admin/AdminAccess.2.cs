@@ -36,6 +36,7 @@ namespace ZalriRex.Admin
         private List<LocationCost> m_LocationCosts = new List<LocationCost>();
         private List<ViewRestriction> m_ViewRestrictions = new List<ViewRestriction>();
         private List<ClosedAction> m_ClosedActions = new List<ClosedAction>();
+        private List<DynamicParameterRule> m_DynamicParameterRules = new List<DynamicParameterRule>();
         private Dictionary<string, KeyValuePair<DateTime, ClosedAction>> m_PlanningCache = new Dictionary<string, KeyValuePair<DateTime, ClosedAction>>(StringComparer.OrdinalIgnoreCase);
         private static bool s_IsV2 = false;
 
@@ -70,6 +71,7 @@ namespace ZalriRex.Admin
             m_LocationCosts = LoadAll(m_LocationCosts);
             m_ViewRestrictions = LoadAll(m_ViewRestrictions);
             m_ClosedActions = LoadAll(m_ClosedActions);
+            m_DynamicParameterRules = LoadAll(m_DynamicParameterRules);
             m_PlanningCache.Clear();
 
             List<PlanningPeriod> periods = LoadAll(new List<PlanningPeriod>());
@@ -464,10 +466,23 @@ namespace ZalriRex.Admin
         /// <summary>
         /// The closed action in force for an activity at a time: the first of its closed actions
         /// whose planning is closed then, for its reason or for any (no ClosedReasonId); null when
-        /// the activity is open
+        /// the activity is open. Given a planning id instead, the planning's closing (null when
+        /// it is open)
         /// </summary>
         public ClosedAction CheckPlanning(string activityId, DateTime time)
         {
+            if (GetActivity(activityId) == null)
+            {
+                // a planning id: the planning's closing, as a closed action of that planning
+                Planning planning = GetPlanning(activityId);
+                string closed = planning != null ? planning.CheckPlanning(time) : null;
+                if (string.IsNullOrEmpty(closed))
+                    return null;
+                ClosedAction closing = new ClosedAction();
+                closing.PlanningId = planning.Id;
+                closing.ClosedReasonId = closed;
+                return closing;
+            }
             List<ClosedAction> actions;
             lock (m_Lock)
                 actions = m_ClosedActions.FindAll(a => string.Equals(a.ActivityId, activityId, StringComparison.OrdinalIgnoreCase));
@@ -587,14 +602,28 @@ namespace ZalriRex.Admin
         }
 
         /// <summary>
-        /// The dynamic parameters of a contact with the location and the activity added
+        /// The dynamic parameters of a contact evaluated for its location (else its natural
+        /// location) and activity: each parameter takes the value of its best fitting rule
+        /// (location and activity, then activity, then location, then neither); the others keep
+        /// their value
         /// </summary>
         public NameValueCollection EvaluateDynamicParameters(string locationId, string naturalLocationId, string activityId, NameValueCollection parameters)
         {
             NameValueCollection result = parameters != null ? new NameValueCollection(parameters) : new NameValueCollection();
-            result["LocationId"] = locationId;
-            result["NaturalLocationId"] = naturalLocationId;
-            result["ActivityId"] = activityId;
+            string location = !string.IsNullOrEmpty(locationId) ? locationId : naturalLocationId;
+            Dictionary<string, int> fits = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            List<DynamicParameterRule> rules;
+            lock (m_Lock)
+                rules = new List<DynamicParameterRule>(m_DynamicParameterRules);
+            foreach (DynamicParameterRule rule in rules)
+            {
+                int fit = rule.Fit(location, activityId);
+                int best;
+                if (fit < 0 || string.IsNullOrEmpty(rule.ParameterId) || (fits.TryGetValue(rule.ParameterId, out best) && best >= fit))
+                    continue;
+                fits[rule.ParameterId] = fit;
+                result[rule.ParameterId] = rule.Value;
+            }
             return result;
         }
 

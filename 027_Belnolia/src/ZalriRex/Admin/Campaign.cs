@@ -195,7 +195,7 @@ namespace ZalriRex.Admin
         /// </summary>
         public string DatabaseName
         {
-            get { return string.IsNullOrEmpty(m_ConnectionString) ? null : new System.Data.SqlClient.SqlConnectionStringBuilder(m_ConnectionString).InitialCatalog; }
+            get { return string.IsNullOrEmpty(m_ConnectionString) ? null : ConnectionProperties.GetInitialCatalog(); }
         }
 
         /// <summary>

@@ -14,7 +14,6 @@ namespace ZalriRex.Admin
         Preview = 2,
         PersonalPreviewDialing = 2,
         DialingModePreview = 2,
-        callingPreview = 2,
         QueuePreviewDialing = 3,
         Progressive = 4,
         OutboundProgressive = 4,
@@ -37,6 +36,7 @@ namespace ZalriRex.Admin
         RestrictedRouting = 14,
         UnattendedBlending = 15,
         UnattendedRouting = 16,
+        callingPreview = 17,
         All = 255
     }
 }

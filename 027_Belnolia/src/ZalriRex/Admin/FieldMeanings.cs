@@ -25,13 +25,13 @@ namespace ZalriRex.Admin
         EMAIL_BIS = 11,
         DestinationEmailSource = 12,
         ANI = 13,
-        CLI = 13,
         CALLING_PARTY_TELEPHONE_NUMBER = 13,
         DNIS = 14,
         REQUEST_TELEPHONE_NUMBER = 15,
         FLDMEAN_CustomerAllowedContact = 16,
         FLDMEAN_OptinTime = 17,
         DISTRIBUTION_TO_DATE = 18,
-        DISTRIBUTION_ONLY_FOR_OPTIN_OPTOUT9_CATEGORIES = 19
+        DISTRIBUTION_ONLY_FOR_OPTIN_OPTOUT9_CATEGORIES = 19,
+        CLI = 20
     }
 }

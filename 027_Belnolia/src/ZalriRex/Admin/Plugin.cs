@@ -12,7 +12,7 @@ namespace ZalriRex.Admin
         private string m_Id;
         private string m_Description;
         private string m_Icon;
-        private int m_Capabilities;
+        private int m_CapabilityFlags;
 
         [DBSerializableField(Length = 50, Nullable = false)]
         [DBPrimaryKeyField()]
@@ -37,10 +37,15 @@ namespace ZalriRex.Admin
         }
 
         [DBSerializableField()]
-        public int Capabilities
+        public int CapabilityFlags
         {
-            get { return m_Capabilities; }
-            set { m_Capabilities = value; }
+            get { return m_CapabilityFlags; }
+            set { m_CapabilityFlags = value; }
+        }
+
+        public PluginCapabilities Capabilities
+        {
+            get { return (PluginCapabilities)m_CapabilityFlags; }
         }
     }
 }

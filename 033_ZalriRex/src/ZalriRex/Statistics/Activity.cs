@@ -18,6 +18,14 @@ namespace ZalriRex.Statistics
             set { if (m_Id != value) Update = true; m_Id = value; }
             }
 
+        /// <summary>
+        /// The id a targeted state machine reset names.
+        /// </summary>
+        public string Sup_Id
+            {
+            get { return m_Id; }
+            }
+
         private string m_Description;
         [DispatcherSerializableField(UrlEncoding = true)]
         public string Description

@@ -129,11 +129,12 @@ namespace ZalriRex.Statistics
             set { m_ServerId = value; }
             }
 
-        private string m_SupervisionId;
+        /// <summary>
+        /// The id a targeted state machine reset names: the agent id.
+        /// </summary>
         public string SupervisionId
             {
-            get { return m_SupervisionId; }
-            set { m_SupervisionId = value; }
+            get { return m_AgentId; }
             }
 
         private DateTime m_LastLoginTimeUtc;

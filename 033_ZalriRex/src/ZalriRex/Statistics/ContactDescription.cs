@@ -767,7 +767,7 @@ namespace ZalriRex.Statistics
         /// Records a contact state transition; the boolean result is passed through from
         /// ListItems.ValueChange.
         /// </summary>
-        internal bool ContactStateChange(ContactState state, DateTime start, TimeSpan duration)
+        internal bool SetContactState(ContactState state, DateTime start, TimeSpan duration)
         {
             return (m_ContactStateList.ValueChange(state, start, duration));
         }
@@ -775,9 +775,26 @@ namespace ZalriRex.Statistics
         /// The agent must already be in the current agent list, otherwise the dictionary indexer
         /// throws KeyNotFoundException.
         /// </summary>
-        internal bool AgentContactActionChange(string agentId, AgentContactAction action, DateTime start, TimeSpan duration)
+        internal bool SetAgentContactAction(string agentId, AgentContactAction action, DateTime start, TimeSpan duration)
         {
             return m_CurrentAgentList[agentId].ValueChange(action, start, duration);
+        }
+
+        /// <summary>
+        /// Ends the agent's part in the contact: the last action (Disconnected) goes into the
+        /// agent's action list, which the caller then moves to the history.
+        /// </summary>
+        internal bool RemoveAgent(string agentId, AgentContactAction action, DateTime start, TimeSpan timeZone)
+        {
+            return SetAgentContactAction(agentId, action, start, timeZone);
+        }
+
+        /// <summary>
+        /// No agent is active on the contact any more (the agent logged out).
+        /// </summary>
+        internal void ClearActive()
+        {
+            m_ActiveInfo.Clear();
         }
         #endregion
         #region privates 

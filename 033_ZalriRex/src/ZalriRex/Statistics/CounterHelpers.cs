@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using ZalriRex.EventsLink;
 using ZalriRex.Admin;
-using ZalriRex.DispatcherExtensions;
 using ZalriRex.Data;
 using ZalriRex.Database;
 using ZalriRex.Database.Sql;
@@ -193,7 +192,7 @@ namespace ZalriRex.Statistics {
     /// </summary>
     protected override void PopulateStructureFromAdmin(AdminAccess admin, ReadyCounterImpactedDelegate counterImpactDelegate)
     {
-      Queue queue = admin.GetQueue(Id);
+      ZalriRex.Admin.Queue queue = admin.GetQueue(Id);
       InboundActivity[] activities = admin.InboundActivities;
 
       //Set repopulate check

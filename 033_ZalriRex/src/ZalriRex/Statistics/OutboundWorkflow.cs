@@ -2,7 +2,6 @@ using System;
 
 using ZalriRex.Supervision;
 using CREventsLink;
-using DispatcherExtensions;
 
 namespace ZalriRex.Statistics
 {

@@ -820,6 +820,13 @@ namespace ZalriRex.Statistics {
 			}
 		}
 
+		/// <summary>
+		/// The id a targeted state machine reset names.
+		/// </summary>
+		public String Sup_Id {
+			get { return m_Id; }
+		}
+
 		[DispatcherSerializableField]
 		public String Description {
 			get { return m_Description; }

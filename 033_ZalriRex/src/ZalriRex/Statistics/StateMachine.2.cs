@@ -344,7 +344,7 @@ namespace ZalriRex.Statistics
             }
 
             // Update the overall contact state
-            if (contact.ChangeState(ContactState.Completed, date, timeZone)) ContactStateChanged(contact);
+            if (contact.SetContactState(ContactState.Completed, date, timeZone)) ContactStateChanged(contact);
         }
 
         protected virtual void ContactIsDiconnected(ContactDescription contact, DateTime date, TimeSpan timeZone)
@@ -719,7 +719,7 @@ namespace ZalriRex.Statistics
 
                 UpdateQueueHistory(queue, date, timeZone, abandoned, queue.IsToOverflow, inActivity);
 
-                if (contact.ChangeState(CheckContactState(contact), date, timeZone)) ContactStateChanged(contact);
+                if (contact.SetContactState(CheckContactState(contact), date, timeZone)) ContactStateChanged(contact);
             }
             else
             {

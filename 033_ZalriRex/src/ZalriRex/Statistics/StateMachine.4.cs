@@ -232,7 +232,7 @@ namespace ZalriRex.Statistics
 
                 // Every path that does not return early re-evaluates the contact state, so a state
                 // change caused by any branch above is reported once here.
-                if (m_ContactList[info.ContactId].ContactStateChange(CheckContactState(m_ContactList[info.ContactId]), info.UTCDateTime, info.TimezoneOffset))
+                if (m_ContactList[info.ContactId].SetContactState(CheckContactState(m_ContactList[info.ContactId]), info.UTCDateTime, info.TimezoneOffset))
                     ContactStateChanged(m_ContactList[info.ContactId]);
             }
             else
@@ -578,7 +578,7 @@ namespace ZalriRex.Statistics
                 contactDesc.IsTransferd = info.Transfer;
                 if (contactDesc.IsTransferd)
                 {
-                    if (m_ContactList[info.ContactId].ContactStateChange(CheckContactState(m_ContactList[info.ContactId])
+                    if (m_ContactList[info.ContactId].SetContactState(CheckContactState(m_ContactList[info.ContactId])
                        , info.UTCDateTime, info.TimezoneOffset))
                         ContactStateChanged(m_ContactList[info.ContactId]);
                 }

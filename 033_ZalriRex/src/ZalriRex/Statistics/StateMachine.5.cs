@@ -49,7 +49,7 @@ namespace ZalriRex.Statistics
                 {
                     // The contact state is re-evaluated only for a successful transfer; A returns
                     // true when the state actually changed, which is when listeners are notified.
-                    if(m_ContactList[info.ContactId].A(
+                    if(m_ContactList[info.ContactId].SetContactState(
                         CheckContactState(m_ContactList[info.ContactId]),
                         info.UTCDateTime,
                         info.TimezoneOffset))
@@ -265,14 +265,14 @@ namespace ZalriRex.Statistics
 
                 // The state is first set to Offered and then re-derived, so Offered is always
                 // recorded once before any state computed from the contact data.
-                if(m_ContactList[info.ContactId].A(
+                if(m_ContactList[info.ContactId].SetContactState(
                     ContactState.Offered,
                     info.UTCDateTime,
                     info.TimezoneOffset))
                     ContactStateChanged(
                         m_ContactList[info.ContactId]);
 
-                if (m_ContactList[info.ContactId].A(
+                if (m_ContactList[info.ContactId].SetContactState(
                     CheckContactState(
                     m_ContactList[info.ContactId]),
                     info.UTCDateTime,
@@ -371,7 +371,7 @@ namespace ZalriRex.Statistics
                         contact,
                         info.UTCDateTime,
                         info.TimezoneOffset);
-                    if (contact.A(CheckContactState(contact),
+                    if (contact.SetContactState(CheckContactState(contact),
                         info.UTCDateTime,
                         info.TimezoneOffset))
                         ContactStateChanged(
@@ -419,7 +419,7 @@ namespace ZalriRex.Statistics
                 contact.CurrentEventId = info.EventId;
                 if (!contact.IsDisconnected)
                 {
-                    if(m_ContactList[info.ContactId].A(
+                    if(m_ContactList[info.ContactId].SetContactState(
                         CheckContactState(m_ContactList[info.ContactId]),
                         info.UTCDateTime,
                         info.TimezoneOffset))
@@ -430,7 +430,7 @@ namespace ZalriRex.Statistics
                         if (act.Connected &&
                             act.Current.Value == AgentContactAction.Active)
                         {
-                            if (contact.A(act.AgentId,
+                            if (contact.SetContactState(act.AgentId,
                                     AgentContactAction.Held,
                                     info.UTCDateTime,
                                     info.TimezoneOffset))
@@ -549,7 +549,7 @@ namespace ZalriRex.Statistics
                     contact.CurrentAgentList[info.AgentId].AgentId = info.AgentId;
                     contact.CurrentAgentList[info.AgentId].Role = AgentContactRole.Handle;
 
-                    if (contact.A(
+                    if (contact.SetContactState(
                         info.AgentId,
                         AgentContactAction.RequestedToParticipate,
                         info.UTCDateTime,
@@ -731,7 +731,7 @@ namespace ZalriRex.Statistics
                     contact.CurrentAgentList[info.AgentId].ScriptPopup = true;
                     contact.CurrentAgentList[info.AgentId].ScriptId = info.ScriptId;
                     
-                    if (contact.A(
+                    if (contact.SetContactState(
                         info.AgentId,
                         AgentContactAction.InitiatedToParticipate,
                         info.UTCDateTime,

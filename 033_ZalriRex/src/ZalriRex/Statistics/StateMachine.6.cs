@@ -35,7 +35,7 @@ namespace ZalriRex.Statistics
                     // The action is set to Finished before the list is archived, so the history
                     // entry carries the end time and AgentContactActionChanged reports the final
                     // action.
-                    if (cntDescription.SetAgentAction(info.AgentId, AgentContactAction.Finished, info.UTCDateTime, info.TimezoneOffset))
+                    if (cntDescription.SetAgentContactAction(info.AgentId, AgentContactAction.Finished, info.UTCDateTime, info.TimezoneOffset))
                         AgentContactActionChanged(cntDescription, info.AgentId);
                     cntDescription.HistoryAgentList.Add(cntActionList);
                     cntDescription.CurrentAgentList.Remove(info.AgentId);
@@ -154,13 +154,13 @@ namespace ZalriRex.Statistics
                             if (cntActionList.ScriptPopup)
                             {
                                 MonitoringLog(String.Format(m_MessageList.Message(10967)));
-                                if (cntDescription.SetAgentAction(info.AgentId, AgentContactAction.AfterCallworkStart,
+                                if (cntDescription.SetAgentContactAction(info.AgentId, AgentContactAction.AfterCallworkStart,
                                     info.UTCDateTime, info.TimezoneOffset))
                                     AgentContactActionChanged(cntDescription, info.AgentId);
                             }
                             else
                             {
-                                if (cntDescription.SetAgentAction(info.AgentId, AgentContactAction.Finished, info.UTCDateTime, info.TimezoneOffset))
+                                if (cntDescription.SetAgentContactAction(info.AgentId, AgentContactAction.Finished, info.UTCDateTime, info.TimezoneOffset))
                                     AgentContactActionChanged(cntDescription, info.AgentId);
                                 cntDescription.HistoryAgentList.Add(cntActionList);
                                 cntDescription.CurrentAgentList.Remove(info.AgentId);

@@ -689,6 +689,10 @@ namespace ZalriRex.Statistics {
             }
         }
 
+        protected void MonitoringLog(string text) {
+            MonitoringLog(text, MonitoringLevel.Debug);
+        }
+
         /// <summary>
         /// monLevel is ignored. Output depends only on DebugLevelDetail, and it is always logged at
         /// Detail level.

@@ -39,7 +39,7 @@ namespace ZalriRex.Statistics
       m_ContactList = new Dictionary<string, ContactDescription>();
       try
       {
-        this.aa = adminAccess;
+        this.m_config_Admin = adminAccess;
       }
       catch (Exception e)
       {

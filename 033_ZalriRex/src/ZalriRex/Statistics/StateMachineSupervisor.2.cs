@@ -75,18 +75,18 @@ namespace ZalriRex.Statistics
             if (this.m_AgentList.ContainsKey(agentId))
             {
                 MonitoringLog("[CreateAgentPersonnelQueue] agentId=" + agentId, MonitoringLevel.Verbose);
-                if (this.ad.ContainsKey(agentId))
+                if (this.m_QueueList.ContainsKey(agentId))
                 {
                     // The description is built as "account : first last", for example "acc01 : Ann
                     // Lee". An existing queue object is updated in place rather than replaced, so
                     // holders of the reference see the new text.
-                    this.ad[agentId].Description = m_AgentList[agentId].Parameters.AgentAccount +
+                    this.m_QueueList[agentId].Description = m_AgentList[agentId].Parameters.AgentAccount +
                                                         " : " + m_AgentList[agentId].Parameters.AgentFirstName +
                                                         " " + m_AgentList[agentId].Parameters.AgentLastName;
                     // A personal queue always has an empty GroupKey and the PersonalQueue type,
                     // whether it is new or reused.
-                    this.ad[agentId].GroupKey = "";
-                    this.ad[agentId].Type = ZalriRex.Data.QueueType.PersonalQueue;
+                    this.m_QueueList[agentId].GroupKey = "";
+                    this.m_QueueList[agentId].Type = ZalriRex.Data.QueueType.PersonalQueue;
                 }
                 else
                 {

@@ -6,7 +6,7 @@ using ZalriRex.Data;
 namespace ZalriRex.Statistics
     {
     /// <summary>
-    /// A supervised team: its parameters (published under "@@Parameters"), its agents and queues, its real-time counters and its production. Sup_Id is the supervision id a targeted reset names.
+    /// A supervised team: its parameters (published under "@@Parameters"), its agents and queues, its real-time counters and its production. Sup_Id, the id a targeted reset names, is the team id.
     /// </summary>
     [Serializable, DispatcherSerializable(KeyName = "@@Parameters")]
     public class TeamDescription : SupervisionBaseClass
@@ -35,11 +35,9 @@ namespace ZalriRex.Statistics
             set { if (m_Group != value) Update = true; m_Group = value; }
             }
 
-        private string m_Sup_Id;
         public string Sup_Id
             {
-            get { return m_Sup_Id; }
-            set { m_Sup_Id = value; }
+            get { return m_Id; }
             }
 
         private List<string> m_Agents = new List<string>();

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Xml;
 using ZalriRex.ApplicationServer.Diagnostics;
 using ZalriRex.Statistics;
+using A;
 
 namespace ZalriRex.ApplicationServer.Applications
 {

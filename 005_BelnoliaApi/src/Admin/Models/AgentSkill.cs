@@ -1,0 +1,44 @@
+using System;
+using System.ComponentModel;
+using System.Runtime.Serialization;
+
+namespace Belnolia.Api.Admin.Models
+{
+    [Serializable]
+    [DataContract]
+    [Description("Represents an agent skill")]
+    public class AgentSkill
+    {
+        [DataMember(Order = 1, IsRequired = true)]
+        [Description("agent skill's state")]
+        public AdminObjectState State { get; set; }
+
+        [DataMember(Order = 2, IsRequired = true)]
+        [Description("The related skill")]
+        public SkillSummary Skill { get; set; }
+
+        [DataMember(Order = 3, IsRequired = true)]
+        [Description("The agent skill level")]
+        public Single Level { get; set; }
+
+        [DataMember(Order = 100, IsRequired = true)]
+        [Description("The agent skill's timestamp")]
+        public Byte[] TimeStamp { get; set; }
+
+        [DataMember(Order = 200, IsRequired = true)]
+        [Description("The agent skill's creator")]
+        public UserSummary CreatedBy { get; set; }
+
+        [DataMember(Order = 201, IsRequired = true)]
+        [Description("The agent skill's creation time")]
+        public DateTime Created { get; set; }
+
+        [DataMember(Order = 202, IsRequired = true)]
+        [Description("The agent skill's last modificator")]
+        public UserSummary ModifiedBy { get; set; }
+
+        [DataMember(Order = 203, IsRequired = true)]
+        [Description("The agent skill's last modification time")]
+        public DateTime Modified { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+using System.ComponentModel;
+using System.Runtime.Serialization;
+
+namespace Belnolia.Api.Admin.Models
+{
+    [Serializable]
+    [DataContract]
+    public class TeamAgentSummary : Summary
+    {
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace Belnolia.Api.Models.Chat
+{
+    [DataContract]
+    public enum ChatPartyRole
+    {
+        [EnumMember]
+        Customer,
+        [EnumMember]
+        Agent,
+        [EnumMember]
+        Supervisor,
+        [EnumMember]
+        System
+    }
+}
