@@ -7,3 +7,4 @@ namespace Belnolia.Api.Extensions { }
 namespace Belnolia.Api.Models.Extensions { }
 namespace Belnolia.Api.Filters { }
 namespace Belnolia.Application.DirectData { }
+namespace Api.Extensions { }

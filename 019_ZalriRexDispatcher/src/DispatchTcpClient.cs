@@ -6,12 +6,8 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 
-using ZalriRex.ApplicationServer.Log;
-using ZalriRex.ApplicationServer.Settings;
 using ZalriRex.Tools.Communications;
-using ZalriRex.Tools.Text;
 using ZalriRex.Tools.Threading;
-using ZalriRex.Tools.XmlSerialization;
 
 namespace ZalriRex.Dispatcher 
 {

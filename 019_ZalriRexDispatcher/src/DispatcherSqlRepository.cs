@@ -5,6 +5,7 @@ using System.Data.SqlClient;
 using System.Diagnostics;
 
 using ZalriRex.ApplicationServer.Configuration;
+using ZalriRex.ApplicationServer.Formatting;
 using ZalriRex.Data;
 
 namespace ZalriRex.Dispatcher

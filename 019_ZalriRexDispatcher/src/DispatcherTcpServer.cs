@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 
 using ZalriRex.ApplicationServer.Diagnostics;
+using ZalriRex.ApplicationServer.Formatting;
 using ZalriRex.Tools.Communications;
 
 namespace ZalriRex.Dispatcher

@@ -1,3 +1,5 @@
+using System;
+
 namespace ZalriRex.Data
 {
     /// <summary>
@@ -54,28 +56,38 @@ namespace ZalriRex.Data
     }
 
     /// <summary>
-    /// Which supervision items a StateMachineSendDispatcher asks to publish again.
+    /// Which supervision items a StateMachineSendDispatcher asks to publish again (flags), and
+    /// which item a ready-agent counter change concerns: a team, queue or inbound activity counter
+    /// is that item's real-time part.
     /// </summary>
+    [Flags]
     public enum DispatcherRefreshItem
     {
-        Full = 0,
-        Agent = 1,
-        Team = 2,
-        Queue = 3,
-        Activity = 4,
-        TeamRealTime = 5,
-        QueueRealTime = 6,
-        InboundRealTime = 7
+        Agent = 0x01,
+        Agents = Agent,
+        Team = 0x02,
+        Teams = Team,
+        TeamRealTime = Team,
+        Queue = 0x04,
+        Queues = Queue,
+        QueueRealTime = Queue,
+        Activity = 0x08,
+        Inbounds = Activity,
+        InboundRealTime = Activity,
+        Outbounds = 0x10,
+        Campaigns = 0x20,
+        Full = Agent | Team | Queue | Activity | Outbounds | Campaigns
     }
 
     /// <summary>
-    /// Which values of the items a StateMachineSendDispatcher asks to publish.
+    /// Which values of the items a StateMachineSendDispatcher asks to publish (flags).
     /// </summary>
+    [Flags]
     public enum DispatcherRefreshType
     {
-        Production = 0,
-        History = 1,
-        Parameter = 2,
-        Realtime = 3
+        Parameter = 0x01,
+        Realtime = 0x02,
+        History = 0x04,
+        Production = 0x08
     }
 }

@@ -133,7 +133,7 @@ namespace ZalriRex.Dialer
             {
                 ci.TargetDestination.Cost = CInfo.Destinations[0].Cost;
                 ci.TargetDestination.Destination = CInfo.Destinations[0].Address;
-                ci.TargetDestination.Media = CInfo.Destinations[0].Media;
+                ci.TargetDestination.Media = (MediaType)Enum.Parse(typeof(MediaType), CInfo.Destinations[0].Media.ToString(), true);
 
                 if ((CInfo.Destinations[0].AddressType & ContactAddressType.Private) != 0)
                     ci.TargetDestination.Role = ContactDestinationRole.Private;
@@ -169,7 +169,7 @@ namespace ZalriRex.Dialer
                 else if ((CInfo.Destinations[i].AddressType & ContactAddressType.Mobile) != 0)
                     ctyp = ContactDestinationType.Mobile;
 
-                ci.AddDestination(new ContactDestination { Media = CInfo.Destinations[i].Media, Cost = CInfo.Destinations[i].Cost, Role = role, Type = ctyp, Destination = CInfo.Destinations[i].Address });
+                ci.AddDestination(new ContactDestination { Media = (MediaType)Enum.Parse(typeof(MediaType), CInfo.Destinations[i].Media.ToString(), true), Cost = CInfo.Destinations[i].Cost, Role = role, Type = ctyp, Destination = CInfo.Destinations[i].Address });
             }
         }
     }

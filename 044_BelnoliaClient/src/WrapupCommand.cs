@@ -7,7 +7,7 @@ namespace Belnolia.Client
     public class WrapupCommand : BaseCommand
     {
         public WrapupCommand(HttpLink link)
-            : base(link, CommandCodes.ExtendWrapup)
+            : base(link, CommandCodes.Extend)
         {
         }
     }

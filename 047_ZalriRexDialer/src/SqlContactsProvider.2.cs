@@ -4,8 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Data.SqlClient;
 using System.Data.Common;
-using AdminAccess;
-using ZalriRex.Admin.DataFieldsConfiguration;
+using static ZalriRex.Admin.DataFieldsConfiguration;
 using DataFilter = ZalriRex.Admin.DataFilter;
 
 namespace ZalriRex.Dialer
@@ -593,7 +592,7 @@ namespace ZalriRex.Dialer
 
                         for (int j = 0; j < m_OtherMeaningFulFields.Count; j++)
                         {
-                            if (m_OtherMeaningFulFields.Values[j] == ContactField.ContactFieldTypes.QuotaField)
+                            if (m_OtherMeaningFulFields.Values[j] == (int)DBTypes.SqlQuota)
                             {
                                 quotaParam = CreateParam(string.Format("@quota{0}", m_filterParams.Count), DBTypes.Text, m_OtherMeaningFulFields.Keys[j]);
                                 m_filterParams.Add(quotaParam);

@@ -6,8 +6,8 @@ using System.Linq;
 using ZalriRex.Admin;
 using ZalriRex.Admin.Security;
 using ZalriRex.Admin.ModuleHandling;
-using ZalriRex.Admin.DataFieldsConfiguration;
-using ZalriRex.Admin.DataFilter;
+using static ZalriRex.Admin.DataFieldsConfiguration;
+using static ZalriRex.Admin.DataFilter;
 using ZalriRex.Admin.Quotas;
 
 namespace ZalriRex.Dialer

@@ -6,13 +6,8 @@ using System.Data.SqlClient;
 using System.Data;
 using ZalriRex.Db;
 using System.Diagnostics;
-using ZalriRex.Agent;
 using System.Timers;
 using ZalriRex.Dialer.ContactsProvider.Fields;
-using ProviderField = ZalriRex.Dialer.ContactsProvider.Fields.Field;
-using EFieldOperator = ZalriRex.Dialer.EFieldOperator;
-using EUserFieldType = ZalriRex.Dialer.EUserFieldType;
-using IDxlContactsProvider = ZalriRex.Dialer.IDxlContactsProvider;
 using ZalriRex.Data;
 
 namespace ZalriRex.Dialer
@@ -432,7 +427,7 @@ namespace ZalriRex.Dialer
                 iIncreaseRedials = 0;
             m_SetCallbackCommand.Parameters.Add(new SqlParameter("@increaseDialed", iIncreaseRedials));
             SqlParameter p = null;
-			m_SetCallbackCommand.Parameters.Add(new SqlParameter("@state", (int)Fields.ECampaignFields.CampaignContactState.CallbackRequest));
+			m_SetCallbackCommand.Parameters.Add(new SqlParameter("@state", (int)ContactState.InCallback));
 			m_SetCallbackCommand.Parameters.Add(new SqlParameter("@dialStartDate", dialStartDate));
 			m_SetCallbackCommand.Parameters.Add(new SqlParameter("@dialEndDate", dialEndDate));
             if (string.IsNullOrEmpty(targetHandler))
@@ -533,7 +528,7 @@ namespace ZalriRex.Dialer
                 iIncreaseRedials = 0;
             m_SetCallbackCommand.Parameters.Add(new SqlParameter("@increaseDialed", iIncreaseRedials));
             SqlParameter p = null;
-            m_SetCallbackCommand.Parameters.Add(new SqlParameter("@state", (int)Fields.ECampaignFields.CampaignContactState.CallbackRequest));
+            m_SetCallbackCommand.Parameters.Add(new SqlParameter("@state", (int)ContactState.InCallback));
             m_SetCallbackCommand.Parameters.Add(new SqlParameter("@dialStartDate", dialStartDate));
             m_SetCallbackCommand.Parameters.Add(new SqlParameter("@dialEndDate", dialEndDate));
             if (string.IsNullOrEmpty(targetHandler))
@@ -658,7 +653,7 @@ namespace ZalriRex.Dialer
                 iIncreaseRedials = 0;
             m_SetCallbackCommand.Parameters.Add(new SqlParameter("@increaseDialed", iIncreaseRedials));
             SqlParameter p = null;
-            m_SetCallbackCommand.Parameters.Add(new SqlParameter("@state", (int)Fields.ECampaignFields.CampaignContactState.CallbackRequest));
+            m_SetCallbackCommand.Parameters.Add(new SqlParameter("@state", (int)ContactState.InCallback));
             m_SetCallbackCommand.Parameters.Add(new SqlParameter("@dialStartDate", dialStartDate));
             m_SetCallbackCommand.Parameters.Add(new SqlParameter("@dialEndDate", dialEndDate));
             if (string.IsNullOrEmpty(targetHandler))

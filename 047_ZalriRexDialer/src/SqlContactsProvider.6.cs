@@ -5,7 +5,6 @@ using System.Data;
 using System.Data.SqlClient;
 using ZalriRex;
 using ZalriRex.DbSqlProvider;
-using ConfigurationManager;
 
 
 namespace ZalriRex.Dialer

@@ -10,7 +10,6 @@ using Net.Calrinia.ServiceIntegration;
 using SDNDateServices;
 
 using ZalriRex.Dialer.DataLogger;
-using ZalriRex.DataManager;
 using System.Linq;
 
 namespace ZalriRex.Dialer

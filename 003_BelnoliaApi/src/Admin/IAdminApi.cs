@@ -12,7 +12,7 @@ namespace Belnolia.Api.Admin
     public interface IAdminApi
     {
         //GetDynamicParameterDefinition
-        DynamicParameterDefinition GetDynamicParameterDefinition(string id);
+        DynamicParameterDefinition GetDynamicParameterDefinition(string parameterId);
         /// <summary>
         /// Looks a definition up by parent id and short code instead of by its own id.
         /// </summary>

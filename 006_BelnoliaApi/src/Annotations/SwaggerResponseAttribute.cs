@@ -29,6 +29,11 @@ namespace Belnolia.Api.Annotations
             Type = responseType;
         }
 
+        public SwaggerResponseAttribute(HttpStatusCode httpStatusCode)
+            : this(httpStatusCode, null)
+        {
+        }
+
         public SwaggerResponseAttribute(HttpStatusCode httpStatusCode, Type responseType)
         {
             // The enum is converted to its numeric code, e.g. NotFound gives "404".

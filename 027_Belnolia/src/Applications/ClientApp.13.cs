@@ -15,6 +15,7 @@ using Belnolia.Api;
 using Belnolia.Api.Models;
 using Belnolia.Api.Models.WorkflowModels;
 using Belnolia.Applications.AgentExtensions;
+using Belnolia.Client;
 
 namespace Belnolia.Applications
 {

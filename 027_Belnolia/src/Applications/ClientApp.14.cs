@@ -285,7 +285,7 @@ namespace Belnolia.Applications
                 }
             }
             public string SelectedRecording;
-            public SupervisionCategory SupervisionSelectedObjectType;
+            public ZalriRex.SupervisionCategory SupervisionSelectedObjectType;
             public string SupervisionSelectedAgentId;
             public string SupervisionSelectedObjectId;
             public int SupervisionSelectedProperty;

@@ -19,7 +19,7 @@ using ZalriRex.HttpServer;
 namespace Belnolia.Applications
 {
     #region Public classes  
-    public partial class ClientApp : ClientBaseApplication, Belnolia.Applications.AgentExtensions.IAgentExtensionRegistrar
+    public partial class ClientApp : Belnolia.Client.ClientBaseApplication, Belnolia.Applications.AgentExtensions.IAgentExtensionRegistrar
     {
 
         #region Session Management implementation

@@ -38,6 +38,7 @@ using System.ServiceModel.Channels;
 using Belnolia.Client.WebApi;
 using Belnolia.Client.Communications;
 using Belnolia.Applications.AgentExtensions;
+using Belnolia.Client;
 using CRClientSession.Hooks;
 using System.Runtime.InteropServices;
 using ZalriRex.TaskPlanning;
@@ -206,8 +207,8 @@ namespace Belnolia.Applications
                     if (supProp == null || !Int32.TryParse(supProp, out sessionAgent.SupervisionSelectedProperty))
                         sessionAgent.SupervisionSelectedProperty = -1;
 
-                    if (String.IsNullOrEmpty(supCategory) || !Enum.TryParse<SupervisionCategory>(supCategory, out sessionAgent.SupervisionSelectedObjectType))
-                        sessionAgent.SupervisionSelectedObjectType = default(SupervisionCategory);
+                    if (String.IsNullOrEmpty(supCategory) || !Enum.TryParse<ZalriRex.SupervisionCategory>(supCategory, out sessionAgent.SupervisionSelectedObjectType))
+                        sessionAgent.SupervisionSelectedObjectType = default(ZalriRex.SupervisionCategory);
 
                     // Only the Agent category keeps an agent selected. Any other category
                     // deselects the previous agent.
@@ -272,7 +273,7 @@ namespace Belnolia.Applications
             {
                 if (!String.IsNullOrEmpty(sessionAgent.SupervisionSelectedObjectId))
                 {
-                    if (sessionAgent.SupervisionSelectedObjectType == SupervisionCategory.Media)
+                    if (sessionAgent.SupervisionSelectedObjectType == ZalriRex.SupervisionCategory.Media)
                     {
                         SB.Append("event=");
                         new SelectionRelatedCommands(sessionAgent.SupervisionSelectedObjectId, relatedCommands).ToStringBuilder(HttpSessionEventFormat.Text, SB);

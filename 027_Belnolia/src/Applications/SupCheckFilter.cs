@@ -1,6 +1,7 @@
 using System;
 using ZalriRex.Admin;
 using ZalriRex.ApplicationServer.Diagnostics;
+using static Belnolia.Applications.ClientApp;
 
 namespace Belnolia.Applications
 {

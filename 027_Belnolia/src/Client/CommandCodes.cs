@@ -44,7 +44,6 @@ namespace Belnolia.Client
         /// Extends the wrap-up of the active contact
         /// </summary>
         Extend = 34,
-        ExtendWrapup = Extend,
         VoicemailListen = 35,
         RecordingListen = 36,
         LastConversationListen = 37,

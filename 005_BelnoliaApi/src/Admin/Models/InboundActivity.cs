@@ -7,7 +7,7 @@ namespace Belnolia.Api.Admin.Models
     [Serializable]
     [DataContract]
     [Description("Represents an inbound activity")]
-    public class InboundActivity
+    public class InboundActivity : Activity
     {
         [DataMember(Order = 0, IsRequired = true)]
         [Description("inbound activity's identifier")]

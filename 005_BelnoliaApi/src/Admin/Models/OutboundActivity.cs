@@ -7,7 +7,7 @@ namespace Belnolia.Api.Admin.Models
     [Serializable]
     [DataContract]
     [Description("Represents an outbound activity")]
-    public class OutboundActivity
+    public class OutboundActivity : Activity
     {
         [DataMember(Order = 0, IsRequired = true)]
         [Description("outbound activity's identifier")]

@@ -701,7 +701,7 @@ namespace ZalriRex.ApplicationServer
 							m_Headers.Set(new HttpHeader("Content-Length", streamLen.ToString()));
 						}
 					}
-					else
+					else if (m_RawDataBufferPos > 0 || m_Headers["content-length"] == null) // a HEAD reply keeps the length it was given
 					{
 						m_Headers.Set(new HttpHeader("Content-Length", m_RawDataBufferPos.ToString()));
 					}
@@ -886,7 +886,7 @@ namespace ZalriRex.ApplicationServer
 			{
 				if (m_RawDataStream != null)
 				{
-					if (!m_bChunked && m_ClientChannel is IClientChannel2)
+					if (!m_bChunked && m_ClientChannel is IClientChannel2 && ((IClientChannel2)m_ClientChannel).AsyncServer != null)
 					{
 						IClientChannel2 c2 = (IClientChannel2)m_ClientChannel;
 						AsyncBuffer b = c2.PopAsyncBuffer();

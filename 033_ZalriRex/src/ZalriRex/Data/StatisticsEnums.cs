@@ -98,9 +98,9 @@ namespace ZalriRex.Data
         Inbound = 1,
         inbound = Inbound,
         Incoming = Inbound,
-        input = Inbound,
         Outbound = 2,
-        outbound = Outbound
+        outbound = Outbound,
+        input = 3
     }
 
     /// <summary>

@@ -309,7 +309,7 @@ namespace ZalriRex.Statistics
                 }
                 // ToList copies the values first, so the callbacks run over a snapshot of
                 // CurrentContacts.
-                ad.CurrentContacts.Values.ToList().ForEach(contact => AgentRemovedContact(ad, contact));
+                ad.CurrentContacts.Values.ToList().ForEach(contact => ContactRemovedFromAgent(ad, contact, info.TimezoneOffset, info.UTCDateTime));
                 ad.CurrentContacts.Values.ToList().ForEach(contact => contact.ClearActive());
 
                 if (!string.IsNullOrEmpty(info.ContactId))

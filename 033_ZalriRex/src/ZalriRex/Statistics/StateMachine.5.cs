@@ -430,7 +430,7 @@ namespace ZalriRex.Statistics
                         if (act.Connected &&
                             act.Current.Value == AgentContactAction.Active)
                         {
-                            if (contact.SetContactState(act.AgentId,
+                            if (contact.SetAgentContactAction(act.AgentId,
                                     AgentContactAction.Held,
                                     info.UTCDateTime,
                                     info.TimezoneOffset))
@@ -549,7 +549,7 @@ namespace ZalriRex.Statistics
                     contact.CurrentAgentList[info.AgentId].AgentId = info.AgentId;
                     contact.CurrentAgentList[info.AgentId].Role = AgentContactRole.Handle;
 
-                    if (contact.SetContactState(
+                    if (contact.SetAgentContactAction(
                         info.AgentId,
                         AgentContactAction.RequestedToParticipate,
                         info.UTCDateTime,
@@ -731,7 +731,7 @@ namespace ZalriRex.Statistics
                     contact.CurrentAgentList[info.AgentId].ScriptPopup = true;
                     contact.CurrentAgentList[info.AgentId].ScriptId = info.ScriptId;
                     
-                    if (contact.SetContactState(
+                    if (contact.SetAgentContactAction(
                         info.AgentId,
                         AgentContactAction.InitiatedToParticipate,
                         info.UTCDateTime,

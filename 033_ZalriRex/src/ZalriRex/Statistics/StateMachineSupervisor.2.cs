@@ -113,7 +113,7 @@ namespace ZalriRex.Statistics
             // other fields keep their default values.
             ZalriRex.Admin.Queue A = new ZalriRex.Admin.Queue();
             A.Id = agentId;
-            DeleteQueueControl(A);
+            OnQueueDeleted(A);
             if (m_AgentList.ContainsKey(agentId))
             {
                 // The agent entry keeps existing after its personal queue is removed; only the
@@ -149,7 +149,7 @@ namespace ZalriRex.Statistics
                     }
                     // The skill key is refreshed with the latest description before listeners are
                     // told of the change.
-                    CreateSkillKeyValue(B.Id, B.Description);
+                    UpdateCampaignName(B.Id, B.Description);
                     OnSupervisionItemChanged(new SupervisionChangeEventArgs(B.Id, SupervisionDataClass.Campaign, SupervisionRefreshType.Parameter));
                 }
                 else
@@ -177,7 +177,7 @@ namespace ZalriRex.Statistics
                     {
                         m_CampaignList[B.Id].Outbound.Add(B.OutboundActivities[i].Id);
                     }
-                    CreateSkillKeyValue(B.Id, B.Description);
+                    UpdateCampaignName(B.Id, B.Description);
                     OnSupervisionItemAdded(new SupervisionEventArgs(B.Id, SupervisionDataClass.Campaign));
                 }
             }
@@ -216,7 +216,7 @@ namespace ZalriRex.Statistics
                 {
                     m_CampaignList[A.Id].Outbound.Add(A.OutboundActivities[i].Id);
                 }
-                CreateSkillKeyValue(A.Id, A.Description);
+                UpdateCampaignName(A.Id, A.Description);
                 OnSupervisionItemChanged(new SupervisionChangeEventArgs(A.Id, SupervisionDataClass.Campaign, SupervisionRefreshType.Parameter));
             }
             else
@@ -236,7 +236,7 @@ namespace ZalriRex.Statistics
                     {
                         m_CampaignList[A.Id].Outbound.Add(A.OutboundActivities[i].Id);
                     }
-                    CreateSkillKeyValue(A.Id, A.Description);
+                    UpdateCampaignName(A.Id, A.Description);
                     OnSupervisionItemAdded(new SupervisionEventArgs(A.Id, SupervisionDataClass.Campaign));
                 }
 

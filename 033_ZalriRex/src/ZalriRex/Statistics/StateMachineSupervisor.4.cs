@@ -36,7 +36,7 @@ namespace ZalriRex.Statistics
                         // for agents.
                         Inbound activity = m_InboundList[contact.Parameters.ActivityId];
 
-                        G(activity, contact);
+                        CalculateInboundStats(activity, contact);
 
                         // Inbound activities refresh realtime, history and production together.
                         OnSupervisionItemChanged(new SupervisionChangeEventArgs(contact.Parameters.ActivityId, SupervisionDataClass.Inbound, SupervisionRefreshType.Realtime | SupervisionRefreshType.History | SupervisionRefreshType.Production));
@@ -47,7 +47,7 @@ namespace ZalriRex.Statistics
                     {
                         Outbound activity = m_OutboundList[contact.Parameters.ActivityId];
 
-                        G(activity, contact);
+                        CalculateOutboundStats(activity, contact);
 
                         // Outbound activities refresh only history and production here. Realtime
                         // is raised as a separate event, and only when the contact has overflow
@@ -69,7 +69,7 @@ namespace ZalriRex.Statistics
             {
                 // Every timing getter except GetTimeHold is called with false; GetTimeHold takes
                 // no argument.
-                bool value = DispatcherExtensions.SetContactFinished((DispatcherClient)_DispatcherClient, contact.Parameters.ContactId, contact.ComDuration, contact.ContactQualification.ContactQualificationId, contact.EnQueueTime, contact.GetTimeWrapup(false), contact.GetTimePreview(false), contact.GetTimeOnHold(false), contact.GetTimeQueue(false), contact.GetTimeOnline(false), contact.GetTimeHold());
+                bool value = DispatcherExtensions.SetContactFinished((DispatcherClient)_DispatcherClient, contact.Parameters.ContactId, contact.ComDuration, contact.ContactQualification.ContactQualificationId, contact.EnQueueTime);
             }
         }
 
@@ -525,7 +525,7 @@ namespace ZalriRex.Statistics
 
                     m_CampaignList.Add(campaignId, campDes);
 
-                    L(campaignId, campDes.Description);
+                    UpdateCampaignName(campaignId, campDes.Description);
 
                     MonitoringLog(string.Format(global::A.CO.A(19954), campaignId), MonitoringLevel.HIGH);
                 }
@@ -555,7 +555,7 @@ namespace ZalriRex.Statistics
                 {
                     camp.Inbound.Add(activityId);
 
-                    L(campaignId, camp.Description);
+                    UpdateCampaignName(campaignId, camp.Description);
                 }
             }
         }

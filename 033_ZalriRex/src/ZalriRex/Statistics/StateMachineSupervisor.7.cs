@@ -266,7 +266,7 @@ namespace ZalriRex.Statistics
             }
 
             // Now calculate the supervisor statistics for abandons per agent.
-            CalculateStats(contact);
+            OnCallCompleted(contact);
         }
 
         /// <summary>
@@ -439,7 +439,7 @@ namespace ZalriRex.Statistics
             }
 
             // Now calculate the supervisor statistics for abandons per agent.
-            CalculateStats(contact);
+            OnCallCompleted(contact);
         }
 
 

@@ -271,7 +271,7 @@ namespace ZalriRex.Statistics
             #endregion
 
             #region ItemType
-            if ((sendDispatcher.Item | DispatcherItemType.Agents) == sendDispatcher.Item)
+            if ((sendDispatcher.Item | DispatcherRefreshItem.Agents) == sendDispatcher.Item)
             {
                 foreach (AgentDescription agent in m_AgentList.Values)
                 {
@@ -294,7 +294,7 @@ namespace ZalriRex.Statistics
                     }
                 }
             }
-            if ((sendDispatcher.Item | DispatcherItemType.Inbounds) == sendDispatcher.Item)
+            if ((sendDispatcher.Item | DispatcherRefreshItem.Inbounds) == sendDispatcher.Item)
             {
                 foreach (Inbound inbound in m_InboundList.Values)
                 {
@@ -302,7 +302,7 @@ namespace ZalriRex.Statistics
                     totalCount += 1;
                 }
             }
-            if ((sendDispatcher.Item | DispatcherItemType.Outbounds) == sendDispatcher.Item)
+            if ((sendDispatcher.Item | DispatcherRefreshItem.Outbounds) == sendDispatcher.Item)
             {
                 foreach (Outbound outbound in m_OutboundList.Values)
                 {
@@ -310,7 +310,7 @@ namespace ZalriRex.Statistics
                     totalCount += 1;
                 }
             }
-            if ((sendDispatcher.Item | DispatcherItemType.Queues) == sendDispatcher.Item)
+            if ((sendDispatcher.Item | DispatcherRefreshItem.Queues) == sendDispatcher.Item)
             {
                 foreach (Queue queue in m_QueueList.Values)
                 {
@@ -322,7 +322,7 @@ namespace ZalriRex.Statistics
                     }
                 }
             }
-            if ((sendDispatcher.Item | DispatcherItemType.Campaigns) == sendDispatcher.Item)
+            if ((sendDispatcher.Item | DispatcherRefreshItem.Campaigns) == sendDispatcher.Item)
             {
                 foreach (CampaignDescription campaign in m_CampaignList.Values)
                 {

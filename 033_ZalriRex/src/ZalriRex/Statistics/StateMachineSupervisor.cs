@@ -259,7 +259,7 @@ namespace ZalriRex.Statistics
 		/// </summary>
 		private void SubscribeAdminEvents()
 		{
-			m_config_Admin.AgentAddedEvent += H;
+			m_config_Admin.AgentAddedEvent += AddAgentControl;
 			m_config_Admin.AgentDeletedEvent += OnAgentDeleted;
 			m_config_Admin.AgentUpdatedEvent += OnAgentUpdated;
 			m_config_Admin.InboundActivityAddedEvent += OnInboundActivityAdded;
@@ -271,21 +271,21 @@ namespace ZalriRex.Statistics
 			m_config_Admin.QueueAddedEvent += OnQueueAdded;
 			m_config_Admin.QueueDeletedEvent += OnQueueDeleted;
 			m_config_Admin.QueueUpdatedEvent += OnQueueUpdated;
-			m_config_Admin.TeamAddedEvent += H;
-			m_config_Admin.TeamDeletedEvent += G;
-			m_config_Admin.TeamUpdatedEvent += O;
-			m_config_Admin.CampaignAddedEvent += H;
-			m_config_Admin.CampaignDeletedEvent += G;
-			m_config_Admin.CampaignUpdatedEvent += N;
-			m_config_Admin.QualificationAddedEvent += H;
-			m_config_Admin.QualificationDeletedEvent += G;
-			m_config_Admin.QualificationUpdatedEvent += P;
+			m_config_Admin.TeamAddedEvent += AddTeamControl;
+			m_config_Admin.TeamDeletedEvent += DeleteTeamControl;
+			m_config_Admin.TeamUpdatedEvent += UpdateTeamControl;
+			m_config_Admin.CampaignAddedEvent += AddCampaignControl;
+			m_config_Admin.CampaignDeletedEvent += DeleteCampaignControl;
+			m_config_Admin.CampaignUpdatedEvent += UpdateCampaignControl;
+			m_config_Admin.QualificationAddedEvent += AddQualificationControl;
+			m_config_Admin.QualificationDeletedEvent += DeleteQualificationControl;
+			m_config_Admin.QualificationUpdatedEvent += UpdateQualificationControl;
 			// Teams and campaigns are loaded before inbound and outbound activities, so the
 			// CampaignName lookups in the activity handlers can find the campaign. Activities
 			// loaded first would get an empty name until UpdateCampaignName runs.
 			foreach (Team team in m_config_Admin.Teams)
 			{
-				H(team);
+				AddTeamControl(team);
 			}
 			foreach (Admin.Queue queue in m_config_Admin.Queues)
 			{
@@ -293,7 +293,7 @@ namespace ZalriRex.Statistics
 			}
 			foreach (Campaign campaign in m_config_Admin.Campaigns)
 			{
-				H(campaign);
+				AddCampaignControl(campaign);
 			}
 			foreach (InboundActivity inboundActivity in m_config_Admin.InboundActivities)
 			{
@@ -306,11 +306,11 @@ namespace ZalriRex.Statistics
 			// Agents come after queues. Each agent add also calls CreateAgentPersonnelQueue.
 			foreach (Agent agent in m_config_Admin.Agents)
 			{
-				H(agent);
+				AddAgentControl(agent);
 			}
 			foreach (Qualification qualification in m_config_Admin.Qualifications)
 			{
-				H(qualification);
+				AddQualificationControl(qualification);
 			}
 		}
 

@@ -61,6 +61,11 @@ namespace ZalriRex.Tools.Threading
         /// </summary>
         public ZalriRex.Tools.Diagnostics.PerformanceCounter ProcessingCounter { get; set; }
 
+        public void Enqueue(object state)
+        {
+            Enqueue(state, null, null);
+        }
+
         public void Enqueue(object state, object key)
         {
             Enqueue(state, key, null);

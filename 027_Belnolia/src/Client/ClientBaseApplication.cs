@@ -1,0 +1,9 @@
+using System;
+using ZalriRex.ApplicationServer;
+
+namespace Belnolia.Client
+{
+    public abstract class ClientBaseApplication : BaseApplication
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace Belnolia.Client
+{
+    public class ContactInfo : IContactInfo
+    {
+    }
+}

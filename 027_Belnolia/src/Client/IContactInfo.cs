@@ -1,0 +1,6 @@
+namespace Belnolia.Client
+{
+    public interface IContactInfo
+    {
+    }
+}

@@ -1,0 +1,19 @@
+namespace Belnolia.Client
+{
+    /// <summary>
+    /// A team of the logged-in agent and whether the agent works in it now
+    /// </summary>
+    public class TeamInfo
+    {
+        public TeamInfo(string teamId, bool active, string description)
+        {
+            TeamId = teamId;
+            Active = active;
+            Description = description;
+        }
+
+        public string TeamId { get; private set; }
+        public bool Active { get; set; }
+        public string Description { get; private set; }
+    }
+}
