@@ -1,10 +1,14 @@
 using System;
+using System.Collections;
 using System.Linq;
+using System.Net.Http.Formatting;
+using System.Runtime.Serialization;
 using System.Net.Http;
 using System.Threading;
 using System.Web.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Serialization;
 using Belnolia.Api.Admin;
 using Belnolia.Api.Admin.Models;
 using ZalriRex.Admin;
@@ -52,6 +56,7 @@ namespace Belnolia.Api
             m_Configuration = new HttpConfiguration(new HttpRouteCollection("/" + appID));
             m_Configuration.Properties["ApiApplication"] = this;
             m_Configuration.MapHttpAttributeRoutes();
+            m_Configuration.Formatters.JsonFormatter.SerializerSettings.ContractResolver = new DataContractListResolver(m_Configuration.Formatters.JsonFormatter);
             m_Configuration.Formatters.JsonFormatter.SerializerSettings.Converters.Add(new TrackModifiedPropertiesConverter());
             m_Configuration.EnsureInitialized();
             m_Invoker = new HttpMessageInvoker(new HttpServer(m_Configuration));
@@ -136,9 +141,12 @@ namespace Belnolia.Api
             }
 
             HttpResponseMessage response;
+            byte[] responseBody = new byte[0];
             try
             {
                 response = m_Invoker.SendAsync(message, CancellationToken.None).Result;
+                if (response.Content != null)
+                    responseBody = response.Content.ReadAsByteArrayAsync().Result;
             }
             catch (Exception x)
             {
@@ -150,14 +158,31 @@ namespace Belnolia.Api
             request.Response.StatusCode = (int)response.StatusCode;
             foreach (var header in response.Headers)
                 request.Response.Headers.Add(header.Key, string.Join(", ", header.Value));
-            byte[] responseBody = new byte[0];
             if (response.Content != null)
             {
                 foreach (var header in response.Content.Headers.Where(h => !"Content-Length".Equals(h.Key, StringComparison.OrdinalIgnoreCase)))
                     request.Response.Headers.Add(header.Key, string.Join(", ", header.Value));
-                responseBody = response.Content.ReadAsByteArrayAsync().Result;
             }
             request.Response.SendBuffer(responseBody);
+        }
+
+        /// <summary>
+        /// Writes the data contracts that are also sequences (Models.List) as the objects their
+        /// data members describe.
+        /// </summary>
+        private class DataContractListResolver : JsonContractResolver
+        {
+            public DataContractListResolver(MediaTypeFormatter formatter)
+                : base(formatter)
+            {
+            }
+
+            protected override JsonContract CreateContract(Type objectType)
+            {
+                if (objectType.IsDefined(typeof(DataContractAttribute), false) && typeof(IEnumerable).IsAssignableFrom(objectType))
+                    return CreateObjectContract(objectType);
+                return base.CreateContract(objectType);
+            }
         }
 
         /// <summary>

@@ -9,7 +9,6 @@ using System.Xml.XPath;
 using System.Data.SqlClient;
 using System.Data.OleDb;
 using ZalriRex.Data;
-using ZalriRex.Trace;
 using Belnolia.Api.ContextData.Models;
 using System.Data;
 using System.Dynamic;

@@ -16,7 +16,6 @@ using ZalriRex.ApplicationServer.Diagnostics;
 using ZalriRex.ApplicationServer.Configuration;
 using ZalriRex.ApplicationServer.Services;
 using ZalriRex.ApplicationServer;
-using ZalriRex.Api.Modules.LeadData;
 using ZalriRex.Dispatcher;
 using Belnolia.Api.ContextData;
 

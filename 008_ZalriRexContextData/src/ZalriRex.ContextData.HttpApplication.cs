@@ -11,7 +11,6 @@ using Microsoft.JScript;
 using ZalriRex.ApplicationServer;
 using ZalriRex.Admin;
 using ZalriRex.Dispatcher;
-using ZalriRex.Belnolia.Activities;
 using ZalriRex.ContactCenter.ApplicationCore;
 using ZalriRex.ApiBackend;
 using ZalriRex.ApiModel;
@@ -301,23 +300,23 @@ namespace ZalriRex.ContextData
 
                                     List<IActivity> activities = new List<IActivity>();
 
-                                    foreach (IActivity activity in camp.InboundActivities)
-                                        activities.Add(activity);
+                                    foreach (IActivity listedActivity in camp.InboundActivities)
+                                        activities.Add(listedActivity);
 
-                                    foreach (IActivity activity in camp.OutboundActivities)
-                                        activities.Add(activity);
+                                    foreach (IActivity listedActivity in camp.OutboundActivities)
+                                        activities.Add(listedActivity);
 
 
-                                    foreach (IActivity activity in activities)
+                                    foreach (IActivity listedActivity in activities)
                                     {
-                                        if (activity.Active)
+                                        if (listedActivity.Active)
                                         {
                                             writer.WriteStartElement("activity");
 
-                                            writer.WriteAttributeString("type", activity.GetType().Name);
-                                            writer.WriteAttributeString("mediatype", activity.MediaType.ToString());
-                                            writer.WriteAttributeString("id", activity.Id);
-                                            writer.WriteElementString("description", activity.Description);
+                                            writer.WriteAttributeString("type", listedActivity.GetType().Name);
+                                            writer.WriteAttributeString("mediatype", listedActivity.MediaType.ToString());
+                                            writer.WriteAttributeString("id", listedActivity.Id);
+                                            writer.WriteElementString("description", listedActivity.Description);
 
                                             writer.WriteEndElement();
                                         }
@@ -359,23 +358,23 @@ namespace ZalriRex.ContextData
 
                             List<IActivity> activities = new List<IActivity>();
 
-                            foreach (IActivity activity in camp.InboundActivities)
-                                activities.Add(activity);
+                            foreach (IActivity listedActivity in camp.InboundActivities)
+                                activities.Add(listedActivity);
 
-                            foreach (IActivity activity in camp.OutboundActivities)
-                                activities.Add(activity);
+                            foreach (IActivity listedActivity in camp.OutboundActivities)
+                                activities.Add(listedActivity);
 
 
-                            foreach (IActivity activity in activities)
+                            foreach (IActivity listedActivity in activities)
                             {
-                                if (activity.Active)
+                                if (listedActivity.Active)
                                 {
                                     writer.WriteStartElement("activity");
 
-                                    writer.WriteAttributeString("type", activity.GetType().Name);
-                                    writer.WriteAttributeString("mediatype", activity.MediaType.ToString());
-                                    writer.WriteAttributeString("id", activity.Id);
-                                    writer.WriteElementString("description", activity.Description);
+                                    writer.WriteAttributeString("type", listedActivity.GetType().Name);
+                                    writer.WriteAttributeString("mediatype", listedActivity.MediaType.ToString());
+                                    writer.WriteAttributeString("id", listedActivity.Id);
+                                    writer.WriteElementString("description", listedActivity.Description);
 
                                     writer.WriteEndElement();
                                 }
@@ -944,7 +943,7 @@ namespace ZalriRex.ContextData
                             {
                             }
 
-                            CreateCampaignData(campaign, activity, parameterContact, internalId, doc);
+                            CreateCampaignData(campaign, activity, parameterContact, "Internal__Id__", internalId, doc);
 
                             if (dispatch)
                             {

@@ -7,6 +7,7 @@ namespace ZalriRex.ContextData {
 		/// The filter is one name/value pair; historyLength is passed through to the
 		/// implementation.
 		/// </summary>
+		XmlDocument GetContextData(object context, string filterName, string filterValue);
 		XmlDocument GetContextData(object context, string filterName, string filterValue, int historyLength);
 		/// <summary>
 		/// The updated document is returned to the caller.

@@ -46,7 +46,8 @@ namespace ZalriRex.Data
         None = 0,
         NoAgentAvailable = 1,
         EstimateWaitTime = 2,
-        WorkWaitTime = 3
+        WorkWaitTime = 3,
+        NoMatch = 4
     }
 
     public enum ContactHeldReason

@@ -42,7 +42,6 @@ namespace CRClientChannels { }
 namespace CRClientSession.Hooks { }
 namespace CRDispatcherLink { }
 namespace CRHttpServer { }
-namespace DispatcherExtensions { }
 namespace Monitorb { }
 namespace ZalriRex.Admin.Api { }
 namespace ZalriRex.Admin.BelnoliaPackage { }

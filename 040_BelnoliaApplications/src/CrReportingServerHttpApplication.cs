@@ -114,7 +114,7 @@ namespace Belnolia.Applications
                     m_ReportingDomain = AppDomain.CreateDomain("CrReporting", null, AppDomain.CurrentDomain.SetupInformation);
                     // The constructor arguments are passed across the domain boundary, so each
                     // must be serializable or a remotable object.
-                    m_CreportingApp = (ICrossAppDomainApplication)m_ReportingDomain.CreateInstance("CRReportingEngine", "CRReportingServer.CRReportingEngine", false, BindingFlags.Default, null, new object[] { m_DomainSettings, appDefinition, Monitoring }, null, null).Unwrap();
+                    m_CreportingApp = (ICrossAppDomainApplication)m_ReportingDomain.CreateInstance("CRAppServer", "CRReportingServer.CRReportingEngine", false, BindingFlags.Default, null, new object[] { m_DomainSettings, appDefinition, Monitoring }, null, null).Unwrap();
                     MarshalByRefObject proxy = m_CreportingApp as MarshalByRefObject;
                     ILease lease;
                     lease=RemotingServices.GetLifetimeService(proxy) as ILease;

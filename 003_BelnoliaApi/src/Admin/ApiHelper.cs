@@ -28,7 +28,7 @@ namespace Belnolia.Api.Admin
             }
         }
 
-        public static IEnumerable<string> RemoveModifiedProperties(object obj)
+        public static IEnumerable<string> RemoveModifiedProperties(this object obj)
         {
             IEnumerable<string> props;
             // Removing returns the list that was stored, so a caller can read and clear in one

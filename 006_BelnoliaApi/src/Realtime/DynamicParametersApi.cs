@@ -2,6 +2,7 @@ using Belnolia.Api.Admin;
 using Belnolia.Api.Admin.Models;
 using Belnolia.Api.Diagnostics;
 using Belnolia.Api.Realtime.Models;
+using Belnolia.Client.Admin;
 using ZalriRex.Admin;
 using ZalriRex.Dispatcher;
 using System.Collections.Generic;

@@ -874,7 +874,7 @@ namespace Belnolia.Applications
                     else if (autoDialDelay >= 0 && contactInfo != null && !contactInfo.IsSearchMode)
                     {
 
-                        EnableActionIfChanged(session, CommandCodes.Extend, autoDialDelayExtendable, null);
+                        EnableActionIfChanged(session, CommandCodes.Extend, autoDialDelayExtendable, (bool?)null);
                         // The delay is given in milliseconds but shown in whole seconds, for
                         // example 7500 becomes 7.
                         session.AddEvent(new AgentProgressEvent(CommandCodes.Extend.ToString(), "Auto dial", 0, (int)(autoDialDelay / 1000.0), "sec"));

@@ -750,7 +750,7 @@ namespace Belnolia.Applications
                             // actions are updated, and before SetAvailableState publishes the
                             // state.
                             l_sm.Pause = true;
-                            l_sm.PauseCodeId = WellknownPauseIds.Forced;
+                            l_sm.PauseCodeId = ZalriRex.WellknownPauseIds.Forced;
                             SetAvailableState(l_session, l_sm);
 
                             // A negative AutoReadyAfterForcePause means no automatic return to

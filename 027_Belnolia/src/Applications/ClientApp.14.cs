@@ -15,6 +15,7 @@ namespace Belnolia.Applications
     using ZalriRex.Admin;
     using ZalriRex;
     using System.Security.Policy;
+    using QualificationAction = Belnolia.Client.QualificationAction;
 
     public partial class ClientApp : Belnolia.Client.ClientBaseApplication, IAgentExtensionRegistrar
     {
@@ -369,7 +370,7 @@ namespace Belnolia.Applications
             /// value cannot split the list.
             /// </summary>
             public ViewServerOperation(string strSupervisor, bool start, string[] ipAddresses, string[] addons) : base(new object[] {
-                ((int)Sessions.SessionEventType.ViewServerOperation).ToString(),
+                ((int)EventCodes.ViewServerOperation).ToString(),
                 start ? string.Format("1,{0},[{1}],[{2}]", strSupervisor, string.Join(";", ipAddresses.Select(a => GlobalObject.escape(a))), string.Join(";", addons.Select(a => GlobalObject.escape(a)))) : string.Format("0,{0}", strSupervisor)
             })
             {
@@ -383,7 +384,7 @@ namespace Belnolia.Applications
             /// from ViewServerOperation. When stopping it is just "0".
             /// </summary>
             public Watch(bool start, string[] addons, string[] ipAddresses) : base(new object[] {
-                ((int)Sessions.SessionEventType.AgentWatchEvent).ToString(),
+                ((int)EventCodes.AgentWatchEvent).ToString(),
                 start ? string.Format("1,[{0}],[{1}]", string.Join(";", addons.Select(a => GlobalObject.escape(a))), string.Join(";", ipAddresses.Select(a => GlobalObject.escape(a)))) : "0"
             })
             {
@@ -397,7 +398,7 @@ namespace Belnolia.Applications
             /// two commands.
             /// </summary>
             public SelectionRelatedCommands(string objectid, IEnumerable<string> commands) : base(new object[] {
-                ((int)Sessions.SessionEventType.SelectionRelatedCommands).ToString(),
+                ((int)EventCodes.SelectionRelatedCommands).ToString(),
                 string.Format("{0},[{1}]", objectid, string.Join(";", commands))
             })
             {
@@ -407,7 +408,7 @@ namespace Belnolia.Applications
         private class ContactDataEvent : BaseSessionEvent
         {
             public ContactDataEvent(string parameters) : base(new object[] {
-                ((int)Sessions.SessionEventType.AgentInfoEvent).ToString(),
+                ((int)EventCodes.AgentInfoEvent).ToString(),
                 parameters
             })
             {
@@ -417,7 +418,7 @@ namespace Belnolia.Applications
         private class ContactOfferedEvent : BaseSessionEvent
         {
             public ContactOfferedEvent(string parameters) : base(new object[] {
-                ((int)Sessions.SessionEventType.ContactOffered).ToString(),
+                ((int)EventCodes.ContactOffered).ToString(),
                 parameters
             })
             {
@@ -427,7 +428,7 @@ namespace Belnolia.Applications
         private class ContactWithdrawnEvent : BaseSessionEvent
         {
             public ContactWithdrawnEvent(string parameters) : base(new object[] {
-                ((int)Sessions.SessionEventType.ContactWithdrawn).ToString(),
+                ((int)EventCodes.ContactWithdrawn).ToString(),
                 parameters
             })
             {
@@ -441,7 +442,7 @@ namespace Belnolia.Applications
             /// connected and held gives "42,H". Every other state is sent as its own character.
             /// </summary>
             public ContactStateEvent(ContactInfo contactInfo) : base(new object[] {
-                ((int)Sessions.SessionEventType.ContactState).ToString(),
+                ((int)EventCodes.ContactState).ToString(),
                 string.Format("{0},{1}", contactInfo.Id, ((contactInfo.State == 'C') && (contactInfo.OnHold)) ? "H" : contactInfo.State.ToString())
             })
             {
@@ -455,7 +456,7 @@ namespace Belnolia.Applications
             /// detail it becomes "3;detail".
             /// </summary>
             public ClientStateEvent(AgentsStateCode stateCode, string stateDetail = null) : base(new object[] {
-                ((int)Sessions.SessionEventType.ClientState).ToString(),
+                ((int)EventCodes.ClientState).ToString(),
                 string.IsNullOrEmpty(stateDetail) ? ((int)stateCode).ToString() : string.Format("{0};{1}", ((int)stateCode).ToString(), stateDetail)
             })
             {
@@ -465,7 +466,7 @@ namespace Belnolia.Applications
         private class AgentQueueStateEvent : BaseSessionEvent
         {
             public AgentQueueStateEvent(string parameters) : base(new object[] {
-                ((int)Sessions.SessionEventType.AgentQueueStateEvent).ToString(),
+                ((int)EventCodes.AgentQueueStateEvent).ToString(),
                 parameters
             })
             {
@@ -475,7 +476,7 @@ namespace Belnolia.Applications
         private class AgentDialInfoEvent : BaseSessionEvent
         {
             public AgentDialInfoEvent(string parameters) : base(new object[] {
-                ((int)Sessions.SessionEventType.AgentDialInfoEvent).ToString(),
+                ((int)EventCodes.AgentDialInfoEvent).ToString(),
                 parameters
             })
             {
@@ -492,7 +493,7 @@ namespace Belnolia.Applications
             /// are not escaped.
             /// </summary>
             public SupervisionEvent(string sourceId, string dataKey, string[] data) : base(new object[] {
-                ((int)Sessions.SessionEventType.Supervision).ToString(),
+                ((int)EventCodes.Supervision).ToString(),
                 string.Format("{0},{1}{2}", sourceId, dataKey, data == null ? "" : string.Format(",{0}", string.Join(",", data)))
             })
             {
@@ -508,7 +509,7 @@ namespace Belnolia.Applications
             /// Builds a removal event for listed data of a source. No swap key is set.
             /// </summary>
             public SupervisionEvent(string sourceId, string[] parameters) : base(new object[] {
-                ((int)Sessions.SessionEventType.RemoveSupervisionData).ToString(),
+                ((int)EventCodes.RemoveSupervisionData).ToString(),
                 string.Format("{0}{1}", sourceId, parameters == null ? "" : string.Format(",{0}", string.Join(",", parameters)))
             })
             {
@@ -520,7 +521,7 @@ namespace Belnolia.Applications
             /// Builds a removal event for everything under a source. No swap key is set.
             /// </summary>
             public SupervisionEvent(string sourceId) : base(new object[] {
-                ((int)Sessions.SessionEventType.RemoveSupervisionData).ToString(),
+                ((int)EventCodes.RemoveSupervisionData).ToString(),
                 sourceId
             })
             {
@@ -532,7 +533,7 @@ namespace Belnolia.Applications
             /// makes it a Supervision event. The swap key of the source event is carried over.
             /// </summary>
             public SupervisionEvent(SupervisionEvent sourceEvent) : base(new object[] {
-                (sourceEvent.DataKey == null ? ((int)Sessions.SessionEventType.RemoveSupervisionData) : ((int)Sessions.SessionEventType.Supervision)).ToString(),
+                (sourceEvent.DataKey == null ? ((int)EventCodes.RemoveSupervisionData) : ((int)EventCodes.Supervision)).ToString(),
                 string.Format("{0}{1}{2}", sourceEvent.SourceId, sourceEvent.DataKey == null ? "" : string.Format(",{0}", sourceEvent.DataKey), sourceEvent.Data == null ? "" : string.Format(",{0}", string.Join(",", sourceEvent.Data)))
             })
             {
@@ -546,7 +547,7 @@ namespace Belnolia.Applications
         private class AgentProgressEvent : BaseSessionEvent
         {
             public AgentProgressEvent(string relatedCommand, string description, int currentValue, int maxValue, string units) : base(new object[] {
-                ((int)Sessions.SessionEventType.AgentProgress).ToString(),
+                ((int)EventCodes.AgentProgress).ToString(),
                 string.Format("{0},{1},{2},{3},{4}", GlobalObject.escape(relatedCommand), GlobalObject.escape(description), currentValue.ToString(), maxValue.ToString(), GlobalObject.escape(units))
             })
             {
@@ -557,7 +558,7 @@ namespace Belnolia.Applications
             /// instead of five.
             /// </summary>
             public AgentProgressEvent(string relatedCommand, string description, int currentValue) : base(new object[] {
-                ((int)Sessions.SessionEventType.AgentProgress).ToString(),
+                ((int)EventCodes.AgentProgress).ToString(),
                 string.Format("{0},{1},{2}", GlobalObject.escape(relatedCommand), GlobalObject.escape(description), currentValue.ToString())
             })
             {
@@ -571,7 +572,7 @@ namespace Belnolia.Applications
             /// the payload is only the code.
             /// </summary>
             public AgentWarningEvent(WarningCodes warningcode, params String[] warningElements) : base(new object[] {
-                ((int)Sessions.SessionEventType.AgentWarningEvent).ToString(),
+                ((int)EventCodes.AgentWarningEvent).ToString(),
                 string.Join(",", (new [] { ((int)warningcode).ToString() }).Concat(from e in warningElements select GlobalObject.escape(e)))
             })
             {
@@ -584,7 +585,7 @@ namespace Belnolia.Applications
             /// The description is sent as is, without escaping.
             /// </summary>
             public AgentOOBInfoEvent(string description) : base(new object[] {
-                ((int)Sessions.SessionEventType.AgentOOBInfoEvent).ToString(),
+                ((int)EventCodes.AgentOOBInfoEvent).ToString(),
                 description
             })
             {
@@ -597,7 +598,7 @@ namespace Belnolia.Applications
             /// Payload is "description,reason", with the description escaped.
             /// </summary>
             public AgentForcePauseEvent(string description, int reason) : base(new object[] {
-                ((int)Sessions.SessionEventType.AgentForcePauseEvent).ToString(),
+                ((int)EventCodes.AgentForcePauseEvent).ToString(),
                 string.Format("{0},{1}", GlobalObject.escape(description), reason.ToString())
             })
             {
@@ -607,7 +608,7 @@ namespace Belnolia.Applications
         private class AgentTeamsChangedEvent : BaseSessionEvent
         {
             public AgentTeamsChangedEvent(TeamCollection teams) : base(new object[] {
-                ((int)Sessions.SessionEventType.AgentTeamsChangedEvent).ToString(),
+                ((int)EventCodes.AgentTeamsChangedEvent).ToString(),
                 FormatTeamList(teams)
             })
             {
@@ -640,7 +641,7 @@ namespace Belnolia.Applications
             /// fields.
             /// </summary>
             public AgentMessageEvent(MessageType messageType, String from, String fromDescription, String to, String toDescription, String message) : base(new object[] {
-                ((int)Sessions.SessionEventType.AgentMessageEvent).ToString(),
+                ((int)EventCodes.AgentMessageEvent).ToString(),
                 string.Format("{0},{1},{2},{3},{4},{5}", ((int)messageType).ToString(), GlobalObject.escape(from), GlobalObject.escape(fromDescription), GlobalObject.escape(to), GlobalObject.escape(toDescription), GlobalObject.escape(message))
             })
             {
@@ -654,7 +655,7 @@ namespace Belnolia.Applications
             /// escaped.
             /// </summary>
             public ChatSpyMessageEvent(int messageType, string from, string to, int flags, string content) : base(new object[] {
-                ((int)Sessions.SessionEventType.AgentChatSpyEvent).ToString(),
+                ((int)EventCodes.AgentChatSpyEvent).ToString(),
                 string.Format("{0},{1},{2},{3},{4}", messageType.ToString(), GlobalObject.escape(from), GlobalObject.escape(to), flags.ToString(), GlobalObject.escape(content))
             })
             {

@@ -15,6 +15,7 @@ using ZalriRex;
 using ZalriRex.ApplicationServer;
 using ZalriRex.LispStructure;
 using ZalriRex.HttpServer;
+using Belnolia.Client;
 
 namespace Belnolia.Applications
 {
@@ -238,7 +239,7 @@ namespace Belnolia.Applications
 
         private void EnableAction(IHttpSession session, Client.CommandCodes code, Boolean enabled)
         {
-            EnableAction(session, code, enabled, null);
+            EnableAction(session, code, enabled, (StringBuilder)null);
         }
         private void EnableAction(IHttpSession session, Client.CommandCodes code, Boolean enabled, StringBuilder sb)
         {
@@ -300,7 +301,7 @@ namespace Belnolia.Applications
 
         private void EnableActionIfChanged(IHttpSession session, Client.CommandCodes code, Boolean enabled)
         {
-            EnableActionIfChanged(session, code, enabled, null);
+            EnableActionIfChanged(session, code, enabled, (StringBuilder)null);
         }
         private void EnableActionIfChanged(IHttpSession session, Client.CommandCodes code, Boolean enabled, StringBuilder sb)
         {

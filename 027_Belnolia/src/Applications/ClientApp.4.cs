@@ -1,5 +1,6 @@
 using Microsoft.JScript;
 using Belnolia.Applications;
+using Belnolia.Client;
 using ZalriRex.Dispatcher;
 using System;
 using System.Collections.Generic;

@@ -11,7 +11,6 @@ using Belnolia.Client;
 using Belnolia.Applications.AgentExtensions;
 using ZalriRex.Admin.BelnoliaPackage;
 using ZalriRex.ApplicationServer.Configuration;
-using DispatcherExtensions;
 using System.Linq;
 using Belnolia.Client.Recording.Entries;
 using Belnolia.Client.Recording;
@@ -312,7 +311,7 @@ namespace Belnolia.Applications
                     && reconnectedAgentState.Contacts.Count == 0
                     && reconnectedAgentState.PauseCodeId == null)
                 {
-                    reconnectedAgentState.PauseCodeId = WellknownPauseIds.Initial;
+                    reconnectedAgentState.PauseCodeId = ZalriRex.WellknownPauseIds.Initial;
                 }
 
                 SetAvailableState(request.Session, reconnectedAgentState);
@@ -434,7 +433,7 @@ namespace Belnolia.Applications
                     && !reconnectedAgentState.AvailableMail && !reconnectedAgentState.AvailableChat
                     && reconnectedAgentState.Contacts.Count == 0)
                 {
-                    reconnectedAgentState.PauseCodeId = WellknownPauseIds.Initial;
+                    reconnectedAgentState.PauseCodeId = ZalriRex.WellknownPauseIds.Initial;
                 }
 
                 SetAvailableState(request.Session, reconnectedAgentState, false, buffer);

@@ -488,7 +488,7 @@ namespace Belnolia.Applications
 							}
 							if (postWrapupTimer > 200)
 							{
-								EnableActionIfChanged(request.Session, Belnolia.Client.CommandCodes.Extend, autoClose, null);
+								EnableActionIfChanged(request.Session, Belnolia.Client.CommandCodes.Extend, autoClose, (bool?)null);
 								WrapupClose(request.Session, contact, autoAccept, qualifyCanClose, postWrapupTimer.Value, postWrapup);
 							}
 							else

@@ -757,7 +757,7 @@ namespace Belnolia.Applications
             var sessionAgent = session["agent"] as AgentStateMachine;
             if (sessionAgent != null && sessionAgent.Valid && sessionAgent.DelayedAutoReady)
             {
-                if (sessionAgent.PauseCodeId == WellknownPauseIds.AutoReadyDelay)
+                if (sessionAgent.PauseCodeId == ZalriRex.WellknownPauseIds.AutoReadyDelay)
                     sessionAgent.PauseCodeId = null;
 
                 sessionAgent.DelayedAutoReady = false;
@@ -780,7 +780,7 @@ namespace Belnolia.Applications
                 sessionAgent.DelayedAutoReady = false;
                 // The pause code is cleared only when it is the auto-ready-delay pause. A pause
                 // the agent chose in the meantime is kept.
-                if (sessionAgent.PauseCodeId == WellknownPauseIds.AutoReadyDelay)
+                if (sessionAgent.PauseCodeId == ZalriRex.WellknownPauseIds.AutoReadyDelay)
                     sessionAgent.PauseCodeId = null;
 
                 SetReady(session, sessionAgent, false);

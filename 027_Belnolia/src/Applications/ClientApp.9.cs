@@ -65,7 +65,7 @@ namespace Belnolia.Applications
 
                     // Only the pause code set for the auto-ready delay is removed. Any other pause
                     // code the agent picked stays in place.
-                    if (state2.PauseCodeId == WellknownPauseIds.AutoReadyDelay)
+                    if (state2.PauseCodeId == ZalriRex.WellknownPauseIds.AutoReadyDelay)
                         state2.PauseCodeId = null;
 
                     SetReady(session, state2, login, logoff, workgroup);

@@ -21,6 +21,7 @@ using Belnolia.Client;
 using Belnolia.Applications.AgentExtensions;
 
 using AgtExtensions = Belnolia.Applications.AgentExtensions;
+using PostWrapupOptions = ZalriRex.Admin.PostWrapupOption;
 
 #endregion
 

@@ -5,6 +5,7 @@ namespace Belnolia.Applications
     [Flags]
     internal enum DebugFlags
     {
+        NONE = 0,
         SystemDataUpdates = 256
     }
 }

@@ -44,7 +44,21 @@ namespace Belnolia.Client
         AgentProgress = 17,
 
         ContactOffered = 18,
-        ContactWithdrawn = 19
+        ContactWithdrawn = 19,
+
+        // The names ClientApp's session events use for the same codes
+        AgentInfoEvent = ContactData,
+        Supervision = SupervisionData,
+        RemoveSupervisionData = SupervisionItem,
+        AgentQueueStateEvent = AgentQueueState,
+        AgentWarningEvent = AgentWarning,
+        AgentTeamsChangedEvent = TeamsChanged,
+        AgentMessageEvent = AgentMessage,
+        AgentChatSpyEvent = ChatSpyMessage,
+        AgentDialInfoEvent = AgentDialInfoState,
+        AgentWatchEvent = Watch,
+        AgentOOBInfoEvent = OOBInfo,
+        AgentForcePauseEvent = ForcePause
     }
 
     /// <summary>

@@ -12,6 +12,15 @@ namespace Belnolia.Client
             Description = description;
         }
 
+        /// <summary>
+        /// Takes the activity and description chosen for the team
+        /// </summary>
+        public void InternalRefresh(bool active, string description)
+        {
+            Active = active;
+            Description = description;
+        }
+
         public string TeamId { get; private set; }
         public bool Active { get; set; }
         public string Description { get; private set; }

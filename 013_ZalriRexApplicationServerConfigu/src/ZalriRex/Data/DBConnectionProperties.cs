@@ -60,13 +60,17 @@ namespace ZalriRex.Data
     }
 
     /// <summary>
-    /// Loads the keys of a connection string over the current ones; a malformed string or an
-    /// unknown key throws the ArgumentException of the connection string builder
+    /// Loads the keys of a connection string (or a database name) over the current ones; a
+    /// malformed string or an unknown key throws the ArgumentException of the connection string
+    /// builder
     /// </summary>
     public void Load(string connectionString)
     {
       if (string.IsNullOrEmpty(connectionString))
         return;
+      // a bare name is the initial catalog (the agenda loads "Main" when none is set)
+      if (connectionString.IndexOf('=') < 0)
+        connectionString = InitialCatalogKey + "=" + connectionString;
 
       DbConnectionStringBuilder b = new DbConnectionStringBuilder();
       b.ConnectionString = connectionString;

@@ -29,36 +29,9 @@ namespace ZalriRex.Data
 			_EventsProcessing.DebugActive = _configuration.Debug_Global && _configuration.Debug_EventServer;
 			_EventsProcessing.DebugDatabaseActive = _configuration.Debug_Global && _configuration.Debug_Database;
 
-			_SupervisionProcessing = new StateMachineSupervisor(_dispClient, _adminAccess, _configuration.StateMachineFolder);
-			ConfigParameters config = _SupervisionProcessing.Config;
-			config.DebugActive = _configuration.Debug_Global && _configuration.Debug_StateMachine;
-			config.DebugLevelDetail = _configuration.Debug_LevelDetail;
-			config.AutoLoginAgent = _configuration.Supervision_AgentAutoLogin;
-			config.ContactKeepHistory = _configuration.Supervision_ContactKeepHistory;
-			config.ContactKeepHistoryParameters = _configuration.Supervision_ContactKeepHistoryParameters;
-			config.SendPeakValues = _configuration.Supervision_DispatchPeakValue;
-			config.SaveStateMachine = _configuration.Supervision_SaveStateMachine;
-			config.OnLogOutDeleteAgent = _configuration.Supervision_OnLogOutDeleteAgent;
-			config.OnLogOutDeleteAgentHistory = _configuration.Supervision_OnLogOutDeleteAgentHistory;
-			config.MinQueueDuration = new TimeSpan(0, 0, 0, 0, _configuration.Supervision_NotInQueueTime);
-			config.Global_LoginEventDelay = new TimeSpan(0, 0, 0, 0, _configuration.Supervision_LoginEventDelay);
-			config.PriorityContactStateList = _configuration.Supervision_PriorityContactStateList;
-			config.IvrInfoPositive = _configuration.Supervision_IvrInfoPositive;
-			config.DisplayPauseState = (ConfigParameters.StateInfoDisplay)_configuration.SupPauseStateInfo;
-			config.DisplayWaitingState = (ConfigParameters.StateInfoDisplay)_configuration.SupWaitingStateInfo;
-			config.AutoStopQueueIvrAfterAgentProcessing = _configuration.AutoStopQueueIvrAfterAgentProcessing;
-			config.SystemProcessingTimeOut = _configuration.SystemProcessingTimeOut;
-			_SupervisionProcessing.DispatcherPublisher.DispatchEvents = _configuration.Supervision_DispatchItems;
-			_SupervisionProcessing.DispatcherPublisher.DebugActive = _configuration.Debug_Global && _configuration.Debug_DispatcherPublisher;
-
 			_EventShipping.AddCallbackQueue("EventQueue", new WaitCallback(_EventsProcessing.Enqueue));
-			_EventShipping.AddCallbackQueue("InternalQueue", new WaitCallback(_SupervisionProcessing.ProcessEvent));
 			_EventShipping.QueuePool("EventQueue").QueueCounter = EventQueueCounter;
 			_EventShipping.QueuePool("EventQueue").ProcessingCounter = EventProcessingPerSec;
-			_EventShipping.QueuePool("InternalQueue").QueueCounter = SupQueueCounter;
-			_EventShipping.QueuePool("InternalQueue").ProcessingCounter = SupProcessingPerSec;
-			_SupervisionProcessing.DispatcherPublisher.QueueProcessing.QueueCounter = DispatcherPublisherQueueCounter;
-			_SupervisionProcessing.DispatcherPublisher.QueueProcessing.ProcessingCounter = DispatcherPublisherProcessingPerSec;
 
 			_eventsDispatcher = new EventsDispatcher(_dispClient, _EventShipping);
 			_eventsDispatcher.DebugActive = _configuration.Debug_Global && _configuration.Debug_DispatcherClientTriggers;
@@ -81,6 +54,44 @@ namespace ZalriRex.Data
 			_dispClient.RegisterTriggerTarget("@@StatEvent", new DispatcherEventDelegate(_eventsDispatcher.OnStateEvent));
 			_dispClient.RegisterTriggerTarget("@@ContactInitiated", new DispatcherEventDelegate(_eventsDispatcher.OnContactInitiated));
 			_dispClient.RegisterTriggerTarget("@@VoiceConference", new DispatcherEventDelegate(_eventsDispatcher.OnVoiceConference));
+
+			// The supervision state machine reads its texts from the part's string table; when it
+			// cannot be built the events are still shipped and stored, without supervision.
+			try
+			{
+				_SupervisionProcessing = new StateMachineSupervisor(_dispClient, _adminAccess, _configuration.StateMachineFolder);
+				ConfigParameters config = _SupervisionProcessing.Config;
+				config.DebugActive = _configuration.Debug_Global && _configuration.Debug_StateMachine;
+				config.DebugLevelDetail = _configuration.Debug_LevelDetail;
+				config.AutoLoginAgent = _configuration.Supervision_AgentAutoLogin;
+				config.ContactKeepHistory = _configuration.Supervision_ContactKeepHistory;
+				config.ContactKeepHistoryParameters = _configuration.Supervision_ContactKeepHistoryParameters;
+				config.SendPeakValues = _configuration.Supervision_DispatchPeakValue;
+				config.SaveStateMachine = _configuration.Supervision_SaveStateMachine;
+				config.OnLogOutDeleteAgent = _configuration.Supervision_OnLogOutDeleteAgent;
+				config.OnLogOutDeleteAgentHistory = _configuration.Supervision_OnLogOutDeleteAgentHistory;
+				config.MinQueueDuration = new TimeSpan(0, 0, 0, 0, _configuration.Supervision_NotInQueueTime);
+				config.Global_LoginEventDelay = new TimeSpan(0, 0, 0, 0, _configuration.Supervision_LoginEventDelay);
+				config.PriorityContactStateList = _configuration.Supervision_PriorityContactStateList;
+				config.IvrInfoPositive = _configuration.Supervision_IvrInfoPositive;
+				config.DisplayPauseState = (ConfigParameters.StateInfoDisplay)_configuration.SupPauseStateInfo;
+				config.DisplayWaitingState = (ConfigParameters.StateInfoDisplay)_configuration.SupWaitingStateInfo;
+				config.AutoStopQueueIvrAfterAgentProcessing = _configuration.AutoStopQueueIvrAfterAgentProcessing;
+				config.SystemProcessingTimeOut = _configuration.SystemProcessingTimeOut;
+				_SupervisionProcessing.DispatcherPublisher.DispatchEvents = _configuration.Supervision_DispatchItems;
+				_SupervisionProcessing.DispatcherPublisher.DebugActive = _configuration.Debug_Global && _configuration.Debug_DispatcherPublisher;
+
+				_EventShipping.AddCallbackQueue("InternalQueue", new WaitCallback(_SupervisionProcessing.ProcessEvent));
+				_EventShipping.QueuePool("InternalQueue").QueueCounter = SupQueueCounter;
+				_EventShipping.QueuePool("InternalQueue").ProcessingCounter = SupProcessingPerSec;
+				_SupervisionProcessing.DispatcherPublisher.QueueProcessing.QueueCounter = DispatcherPublisherQueueCounter;
+				_SupervisionProcessing.DispatcherPublisher.QueueProcessing.ProcessingCounter = DispatcherPublisherProcessingPerSec;
+			}
+			catch (Exception e)
+			{
+				_SupervisionProcessing = null;
+				Monitoring.Log("Supervision not available: " + e.ToString(), "ElmeVex", MonitoringLevel.Error);
+			}
 
 			_processing = new ControlledThread(new ControlledThreadStart(ThreadCycle), "ElmeVex").Start();
 			Monitoring.Log("Data activity system started", "ElmeVex", MonitoringLevel.Information);

@@ -37,6 +37,15 @@ namespace ZalriRex.Admin
         private List<ViewRestriction> m_ViewRestrictions = new List<ViewRestriction>();
         private List<ClosedAction> m_ClosedActions = new List<ClosedAction>();
         private List<DynamicParameterRule> m_DynamicParameterRules = new List<DynamicParameterRule>();
+        // the rows read last, kept when a read fails
+        private List<PlanningPeriod> m_PlanningPeriods = new List<PlanningPeriod>();
+        private List<CallbackRuleAction> m_CallbackRuleActions = new List<CallbackRuleAction>();
+        private List<AgentTeam> m_AgentTeams = new List<AgentTeam>();
+        private List<TeamCrossPoint> m_TeamCrossPoints = new List<TeamCrossPoint>();
+        private List<ResourceCarrier> m_ResourceCarriers = new List<ResourceCarrier>();
+        private List<ActivityQueue> m_ActivityQueues = new List<ActivityQueue>();
+        private List<ActivitySkill> m_ActivitySkills = new List<ActivitySkill>();
+        private List<ActivityLanguage> m_ActivityLanguages = new List<ActivityLanguage>();
         private Dictionary<string, KeyValuePair<DateTime, ClosedAction>> m_PlanningCache = new Dictionary<string, KeyValuePair<DateTime, ClosedAction>>(StringComparer.OrdinalIgnoreCase);
         private static bool s_IsV2 = false;
 
@@ -74,33 +83,33 @@ namespace ZalriRex.Admin
             m_DynamicParameterRules = LoadAll(m_DynamicParameterRules);
             m_PlanningCache.Clear();
 
-            List<PlanningPeriod> periods = LoadAll(new List<PlanningPeriod>());
+            List<PlanningPeriod> periods = m_PlanningPeriods = LoadAll(m_PlanningPeriods);
             foreach (Planning planning in m_Plannings.Values)
                 planning.m_Periods = periods.FindAll(p => string.Equals(p.PlanningId, planning.Id, StringComparison.OrdinalIgnoreCase));
-            List<CallbackRuleAction> ruleActions = LoadAll(new List<CallbackRuleAction>());
+            List<CallbackRuleAction> ruleActions = m_CallbackRuleActions = LoadAll(m_CallbackRuleActions);
             foreach (CallbackRule rule in m_CallbackRules.Values)
             {
                 rule.m_Actions = ruleActions.FindAll(a => string.Equals(a.CallbackRuleId, rule.Id, StringComparison.OrdinalIgnoreCase));
                 rule.m_Actions.Sort((a, b) => a.Rank.CompareTo(b.Rank));
             }
 
-            List<AgentTeam> agentTeams = LoadAll(new List<AgentTeam>());
+            List<AgentTeam> agentTeams = m_AgentTeams = LoadAll(m_AgentTeams);
             foreach (AgentTeam agentTeam in agentTeams)
                 agentTeam.m_Admin = this;
             foreach (Agent agent in m_Agents.Values)
                 agent.AgentTeams = agentTeams.FindAll(t => string.Equals(t.AgentId, agent.Id, StringComparison.OrdinalIgnoreCase));
-            List<TeamCrossPoint> crossPoints = LoadAll(new List<TeamCrossPoint>());
+            List<TeamCrossPoint> crossPoints = m_TeamCrossPoints = LoadAll(m_TeamCrossPoints);
             foreach (TeamCrossPoint crossPoint in crossPoints)
                 crossPoint.m_Admin = this;
             foreach (Team team in m_Teams.Values)
                 team.CrossPoints = crossPoints.FindAll(c => string.Equals(c.TeamId, team.Id, StringComparison.OrdinalIgnoreCase));
-            List<ResourceCarrier> resourceCarriers = LoadAll(new List<ResourceCarrier>());
+            List<ResourceCarrier> resourceCarriers = m_ResourceCarriers = LoadAll(m_ResourceCarriers);
             foreach (Resource resource in m_Resources.Values)
                 resource.Carriers = resourceCarriers.FindAll(c => string.Equals(c.ResourceId, resource.Id, StringComparison.OrdinalIgnoreCase));
 
-            List<ActivityQueue> activityQueues = LoadAll(new List<ActivityQueue>());
-            List<ActivitySkill> activitySkills = LoadAll(new List<ActivitySkill>());
-            List<ActivityLanguage> activityLanguages = LoadAll(new List<ActivityLanguage>());
+            List<ActivityQueue> activityQueues = m_ActivityQueues = LoadAll(m_ActivityQueues);
+            List<ActivitySkill> activitySkills = m_ActivitySkills = LoadAll(m_ActivitySkills);
+            List<ActivityLanguage> activityLanguages = m_ActivityLanguages = LoadAll(m_ActivityLanguages);
             foreach (InboundActivity activity in m_InboundActivities.Values)
             {
                 activity.m_Admin = this;

@@ -125,4 +125,58 @@ namespace ZalriRex.Data
         UlIvr = 0,
         Amd = 1
     }
+
+    /// <summary>
+    /// Result of a contact qualification: Success counts the contact as a success.
+    /// </summary>
+    public enum ZalriRexAction
+    {
+        None = 0,
+        Success = 1
+    }
+
+    /// <summary>
+    /// How a qualification maps onto the system's own results; Default is no particular mapping.
+    /// </summary>
+    public enum MappingType
+    {
+        Default = 0
+    }
+
+    /// <summary>
+    /// Conversions between the admin and the statistics spellings of the same values.
+    /// </summary>
+    public static class ConvertList
+    {
+        /// <summary>
+        /// The outbound mode of an activity's dialing mode name (any spelling of Admin.DialingMode):
+        /// manual dialing is ManualClosingOnly, the preview modes Preview, power dialing Power,
+        /// search OutboundSearch, the other automatic modes OutboundPowerDialing; Closed is None.
+        /// </summary>
+        public static OutboundMode DialingModeToOutboundMode(string dialingMode)
+        {
+            switch (dialingMode)
+            {
+                case "Closed":
+                    return OutboundMode.None;
+                case "Manual":
+                case "ManualDialing":
+                case "ManualDial":
+                    return OutboundMode.ManualClosingOnly;
+                case "Preview":
+                case "PersonalPreviewDialing":
+                case "DialingModePreview":
+                case "QueuePreviewDialing":
+                case "callingPreview":
+                    return OutboundMode.Preview;
+                case "Power":
+                case "PowerDialing":
+                    return OutboundMode.Power;
+                case "Search":
+                    return OutboundMode.OutboundSearch;
+                default:
+                    return OutboundMode.OutboundPowerDialing;
+            }
+        }
+    }
 }

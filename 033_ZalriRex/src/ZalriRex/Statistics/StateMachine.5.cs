@@ -296,7 +296,7 @@ namespace ZalriRex.Statistics
                 contact.IsDisconnected = true;
                 contact.DialingState = ContactInternalDialingState.NoDial;
                 contact.Parameters.DisconnectReasons = info.EndReason;
-                if (info.DisconnectParty != DisconnectingParty.notset)
+                if (info.DisconnectParty != DisconnectParty.notset)
                     contact.Parameters.DisconnectParty = info.DisconnectParty;
                 contact.Parameters.MappedReason = info.MappedReason;
                 // A contact that got through dialling ends its communication time; one still

@@ -510,7 +510,7 @@ namespace ZalriRex.Statistics
                 // Closing an e-mail activity is recorded as an overflow row with the NoMatch
                 // condition and the activity as originator, so closing reactions appear together
                 // with real overflows.
-                cntDescription.OverflowList.Add(new db_Overflow(info.ContactId, info.UTCDateTime, info.TimezoneOffset, (int)OriginatorType.email, cntDescription.Parameters.ActivityId, (int)Condition.NoMatch, string.Empty, (int)info.Reaction, info.ReactionValue));
+                cntDescription.OverflowList.Add(new db_Overflow(info.ContactId, info.UTCDateTime, info.TimezoneOffset, (int)OriginatorType.email, cntDescription.Parameters.ActivityId, (int)OverflowCondition.NoMatch, string.Empty, (int)info.Reaction, info.ReactionValue));
                 if (m_ContactList[info.ContactId].SetContactState(CheckContactState(m_ContactList[info.ContactId]), info.UTCDateTime, info.TimezoneOffset))
                     ContactStateChanged(m_ContactList[info.ContactId]);
             }

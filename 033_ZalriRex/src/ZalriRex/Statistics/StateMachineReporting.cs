@@ -16,6 +16,7 @@ namespace ZalriRex.Statistics
 	public class StateMachineReporting : StateMachine
 	{
 		private ReportingDatabase ao;
+		private long m_ProgressValue;
     
 		/// <summary>
 		/// Leaves ao null. The handlers that check ao then return without writing.
@@ -1516,7 +1517,7 @@ namespace ZalriRex.Statistics
 			  // The unbox to long succeeds only for a boxed Int64. A boxed Int32 or any other type
 			  // throws InvalidCastException, and the method returns -1. SaveCurrentProgress writes
 			  // Convert.ToInt64(value) to match this.
-			  m_ProgressValue = (long) DeserialiseObject(m_Config.File_Path + @"\progress.tmp");
+			  m_ProgressValue = (long) LoadStateMachineObject(m_Config.File_Path + @"\progress.tmp");
 				return m_ProgressValue;
 			}
 			catch (Exception E)
@@ -1535,7 +1536,7 @@ namespace ZalriRex.Statistics
 				// left half-written. File.Replace then swaps it in and keeps the previous file as
 				// progress.bak. Replace needs an existing destination, so the first save copies
 				// instead.
-				SerialiseObject(Convert.ToInt64(value), m_Config.File_Path + @"\progress_new.tmp");
+				SaveStateMachineObject(Convert.ToInt64(value), m_Config.File_Path + @"\progress_new.tmp");
 				try
 				{
 					if (System.IO.File.Exists(m_Config.File_Path + @"\progress.tmp"))

@@ -259,7 +259,7 @@ namespace ZalriRex.Statistics
 
             // Agent
             B.Agents.Clear();
-            Agents agents = aList.GetAgentsInTeam(A.Id);
+            ZalriRex.Admin.Agent[] agents = m_config_Admin.GetAgentsInTeam(A.Id);
             foreach (ZalriRex.Admin.Agent drRec in agents)
             {
                 B.Agents.Add(drRec.Id);

@@ -420,7 +420,7 @@ namespace ZalriRex.Statistics
                     q.History.MaxWaitingTime = date.Subtract(new DateTime(q.RealTime.OldestEnqueue*TimeSpan.TicksPerSecond));
                 // Recomputes the oldest enqueue time from the contacts still waiting, converting
                 // ticks to whole seconds. For example, 630,000,000 ticks becomes 63 seconds.
-                q.RealTime.OldestEnqueue = FindOldestQueueEnqueue(queue.Id)/TimeSpan.TicksPerSecond;
+                q.RealTime.OldestEnqueue = CalcOldestQueued(queue.Id)/TimeSpan.TicksPerSecond;
                 // The same check runs again against the new oldest contact, so MaxWaitingTime also
                 // covers the longest wait still in progress.
                 if (date.Subtract(new DateTime(q.RealTime.OldestEnqueue * TimeSpan.TicksPerSecond)) > q.History.MaxWaitingTime)
@@ -428,7 +428,7 @@ namespace ZalriRex.Statistics
 
                 if (inact != null && Inbound.TryGetValue(inact.Id, out var ib))
                 {
-                    ib.RealTime.OldestEnqueue = FindOldestInboundQueueEnqueue(inact.Id)/TimeSpan.TicksPerSecond;
+                    ib.RealTime.OldestEnqueue = CalcOldestQueuedForActivity(inact.Id)/TimeSpan.TicksPerSecond;
                     OnSupervisionItemChanged(new SupervisionChangeEventArgs(ib.Id, SupervisionDataClass.Inbound,
                         SupervisionRefreshType.Realtime));
                 }

@@ -69,7 +69,7 @@ namespace ZalriRex.Statistics
             {
                 // Every timing getter except GetTimeHold is called with false; GetTimeHold takes
                 // no argument.
-                bool value = DispatcherExtensions.SetContactFinished((DispatcherClient)_DispatcherClient, contact.Parameters.ContactId, contact.ComDuration, contact.ContactQualification.ContactQualificationId, contact.EnQueueTime);
+                bool value = DispatcherExtensions.SetContactFinished((DispatcherClient)_DispatcherClient, contact.Parameters.ContactId, contact.ComDuration, contact.ContactQualification.ContactQualificationId, contact.EnQueueTime, contact.GetTimeWrapup(false), contact.GetTimePreview(false), contact.GetTimeOnHold(false), contact.GetTimeQueue(false), contact.GetTimeOnline(false), contact.GetTimeHold());
             }
         }
 

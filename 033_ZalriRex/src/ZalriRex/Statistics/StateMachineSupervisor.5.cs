@@ -102,7 +102,7 @@ namespace ZalriRex.Statistics
 											// SetReadyState reports each impacted team, queue or
 											// inbound through DispatcherCounterUpdated with a +1
 											// or -1 delta.
-											agentObject.AgtCounterHelper.SetReadyState(m_RealTimeDeltas,Media,true,new BaseCounterHelper.ReadyCounterImpactedDelegate(DispatcherCounterUpdated));
+											agentObject.AgtCounterHelper.SetReadyState(m_config_Admin,Media,true,new BaseCounterHelper.ReadyCounterImpactedDelegate(DispatcherCounterUpdated));
 										}
 										catch (Exception e)
 										{
@@ -257,7 +257,7 @@ namespace ZalriRex.Statistics
 											// Failures are logged and the loop continues; the
 											// ready counters for that media may then stay one too
 											// high.
-											agentObject.AgtCounterHelper.SetReadyState(m_RealTimeDeltas,Media,false,new BaseCounterHelper.ReadyCounterImpactedDelegate(DispatcherCounterUpdated));
+											agentObject.AgtCounterHelper.SetReadyState(m_config_Admin,Media,false,new BaseCounterHelper.ReadyCounterImpactedDelegate(DispatcherCounterUpdated));
 										}
 										catch (Exception e)
 										{
@@ -315,7 +315,7 @@ namespace ZalriRex.Statistics
 				// {A,B}, new {B,C} adds C and leaves {A} to remove.
 				foreach ( string Team in agentObject.Parameters.Teams )
 					if ( ! oldTeams.Contains(Team) )
-						agentObject.AgtCounterHelper.SetTeamState(m_RealTimeDeltas,Team,true,new BaseCounterHelper.ReadyCounterImpactedDelegate(DispatcherCounterUpdated));
+						agentObject.AgtCounterHelper.SetTeamState(m_config_Admin,Team,true,new BaseCounterHelper.ReadyCounterImpactedDelegate(DispatcherCounterUpdated));
 					else
 						oldTeams.Remove(Team); // This is the way to know which Removed team to process afterwards
 				#endregion // Identify newly associated teams
@@ -324,7 +324,7 @@ namespace ZalriRex.Statistics
 				// Whatever remains in oldTeams is a team the agent no longer belongs to and gets a
 				// negative team-state change.
 				foreach ( string Team in oldTeams)
-					agentObject.AgtCounterHelper.SetTeamState(m_RealTimeDeltas,Team,false,new BaseCounterHelper.ReadyCounterImpactedDelegate(DispatcherCounterUpdated));
+					agentObject.AgtCounterHelper.SetTeamState(m_config_Admin,Team,false,new BaseCounterHelper.ReadyCounterImpactedDelegate(DispatcherCounterUpdated));
 				#endregion // Identify removed teams
 			}
 		}

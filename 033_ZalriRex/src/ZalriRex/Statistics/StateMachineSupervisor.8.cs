@@ -37,7 +37,7 @@ namespace ZalriRex.Statistics
                         // Success and the system mapping is Default. Its total contact time is
                         // added to the completed time at the same moment, so the average completed
                         // time stays consistent.
-                        if ((contact.ContactQualification.Action == ZalriRexAction.Success) && (contact.ContactQualification.SystemMapping == Data.MappingType.Default))
+                        if (((ZalriRexAction)contact.ContactQualification.Action == ZalriRexAction.Success) && ((Data.MappingType)contact.ContactQualification.SystemMapping == Data.MappingType.Default))
                         {
                             campaign.Production.AddOneToValue(SupProduction.CompletedContacts);
                             campaign.Production.AddToValue(contact.TimeTotalContact, SupProduction.CompletedContactsTime);
@@ -109,7 +109,7 @@ namespace ZalriRex.Statistics
                                     {
                                         if (inbound != null)
                                         {
-                                            if ((contact.ContactQualification.Action == ZalriRexAction.Success) && (contact.ContactQualification.SystemMapping == Data.MappingType.Default))
+                                            if (((ZalriRexAction)contact.ContactQualification.Action == ZalriRexAction.Success) && ((Data.MappingType)contact.ContactQualification.SystemMapping == Data.MappingType.Default))
                                             {
                                                 inbound.Production.AddOneToValue(SupProduction.CompletedContacts);
                                                 inbound.Production.AddToValue(contact.TimeTotalContact, SupProduction.CompletedContactsTime);
@@ -160,7 +160,7 @@ namespace ZalriRex.Statistics
                                     {
                                         if (outbound != null)
                                         {
-                                            if ((contact.ContactQualification.Action == ZalriRexAction.Success) && (contact.ContactQualification.SystemMapping == Data.MappingType.Default))
+                                            if (((ZalriRexAction)contact.ContactQualification.Action == ZalriRexAction.Success) && ((Data.MappingType)contact.ContactQualification.SystemMapping == Data.MappingType.Default))
                                             {
                                                 outbound.Production.AddOneToValue(SupProduction.CompletedContacts);
                                                 outbound.Production.AddToValue(contact.TimeTotalContact, SupProduction.CompletedContactsTime);
@@ -221,7 +221,7 @@ namespace ZalriRex.Statistics
                 {
                     if (contact.IsQualified)
                     {
-                        if ((contact.ContactQualification.Action == ZalriRexAction.Success) && (contact.ContactQualification.SystemMapping == Data.MappingType.Default))
+                        if (((ZalriRexAction)contact.ContactQualification.Action == ZalriRexAction.Success) && ((Data.MappingType)contact.ContactQualification.SystemMapping == Data.MappingType.Default))
                         {
                             agent.Production.AddOneToValue(SupProduction.CompletedContacts);
                             agent.Production.AddToValue(contact.TimeTotalContact, SupProduction.CompletedContactsTime);
@@ -246,7 +246,7 @@ namespace ZalriRex.Statistics
                         {
                             if (m_TeamList.TryGetValue(agent.Parameters.Teams[k], out TeamDescription team))
                             {
-                                if ((contact.ContactQualification.Action == ZalriRexAction.Success) && (contact.ContactQualification.SystemMapping == Data.MappingType.Default))
+                                if (((ZalriRexAction)contact.ContactQualification.Action == ZalriRexAction.Success) && ((Data.MappingType)contact.ContactQualification.SystemMapping == Data.MappingType.Default))
                                 {
                                     team.Production.AddOneToValue(SupProduction.CompletedContacts);
                                     team.Production.AddToValue(contact.TimeTotalContact, SupProduction.CompletedContactsTime);

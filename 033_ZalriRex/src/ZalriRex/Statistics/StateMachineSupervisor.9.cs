@@ -484,7 +484,7 @@ namespace ZalriRex.Statistics
             int totalCount = 0;
             // am holds the item count from the previous peak round, so the delay comes from the
             // previous batch size. For example, am = 50 gives 500. am = 0 gives 0.
-            int ItemDelay = (am == 0 ? 0 : 25000 / am);
+            int ItemDelay = (m_LastPeakItemCount == 0 ? 0 : 25000 / m_LastPeakItemCount);
             int OriginalItemDelay = ItemDelay;
             // The two clamps share the same bound, so ItemDelay is always 500 ms whatever am is.
             // OriginalItemDelay keeps the computed value for the log.
@@ -684,7 +684,7 @@ namespace ZalriRex.Statistics
             m_SecondCounter = (m_SecondCounter == 4 ? 0 : (m_SecondCounter + 1));
             // Stores this round's count, which sizes the delay of the next round even though that
             // round publishes a different kind.
-            am = totalCount;
+            m_LastPeakItemCount = totalCount;
 
 
         }

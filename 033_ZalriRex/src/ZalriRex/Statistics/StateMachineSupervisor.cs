@@ -323,9 +323,9 @@ namespace ZalriRex.Statistics
 		private void InitializeSupervisor()
 		{
 			MonitoringLog(string.Format(m_MessageList.Message(20800), CO.A(16792)), MonitoringLevel.Management);
-			_DispatcherClient.RegisterDataChangeTarget(DispatcherItemTypes.Contact, null, CO.A(16813), G);
-			_DispatcherClient.RegisterDataChangeTarget(DispatcherItemTypes.Contact, null, CO.A(16828), H);
-			_DispatcherClient.RegisterDataChangeTarget(DispatcherItemTypes.PubEvent, null, CO.A(16828), H);
+			_DispatcherClient.RegisterDataChangeTarget(DispatcherItemTypes.Contact, null, CO.A(16813), DispatcherObjectCallback);
+			_DispatcherClient.RegisterDataChangeTarget(DispatcherItemTypes.Contact, null, CO.A(16828), ProcessTargetedCallbackReportChange);
+			_DispatcherClient.RegisterDataChangeTarget(DispatcherItemTypes.PubEvent, null, CO.A(16828), ProcessTargetedCallbackReportChange);
 			m_ContactHistoryList = new SortedList<string, ContactDescription>();
 			m_InboundList = new SortedList<string, Inbound>();
 			m_QueueList = new SortedList<string, Queue>();

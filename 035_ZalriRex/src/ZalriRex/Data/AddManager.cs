@@ -54,8 +54,10 @@ namespace ZalriRex.Data
                 List<string> ignore = new List<string>();
                 if (!m_AllFields)
                 {
+                    // the server fills identity and computed columns
                     foreach (Field fld in m_Table.m_Fields)
-                        ignore.Add(fld.PropertyInfo.Name);
+                        if (fld.IsIdentity || fld.IsComputed)
+                            ignore.Add(fld.PropertyInfo.Name);
                 }
                 m_Table.PrepareAddCommand(command, m_Object, ignore.ToArray(), true);
                 if (m_CheckPKBeforeInsert && m_Table.m_PrimaryKey != null && m_Table.m_PrimaryKey.Fields.Length > 0)

@@ -458,7 +458,7 @@ namespace ZalriRex.Data
                         }
                     }
                     if (ignore)
-                        break;
+                        continue;
                     objValue = fld.PropertyInfo.GetValue(obj, null);
 
                     paramName = "@" + fld.Name;

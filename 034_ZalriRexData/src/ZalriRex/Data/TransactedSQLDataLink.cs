@@ -3,15 +3,14 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 
-using ZalriRex.Data;
-
-namespace NCSDatalink
+namespace ZalriRex.Data
 {
     /// <summary>
-    /// IDatalink on SQL Server: each call sends one INSERT or UPDATE with its values as
-    /// parameters, inside the transaction opened by BeginTransaction when there is one.
+    /// IDatalink on SQL Server (the reporting database's default type): each call sends one
+    /// INSERT or UPDATE with its values as parameters, inside the transaction opened by
+    /// BeginTransaction when there is one.
     /// </summary>
-    public class NCSSQLDatalink : IDatalink
+    public class TransactedSQLDataLink : IDatalink
     {
         private string m_ConnectionString;
         private bool m_DebugActive;
@@ -120,7 +119,7 @@ namespace NCSDatalink
                 if (m_Transaction == null)
                     connection.Open();
                 if (m_DebugActive)
-                    System.Diagnostics.Trace.WriteLine(command.CommandText, "NCSSQLDatalink");
+                    System.Diagnostics.Trace.WriteLine(command.CommandText, "TransactedSQLDataLink");
                 return scalar ? Convert.ToInt32(command.ExecuteScalar()) : command.ExecuteNonQuery();
             }
             catch (Exception e)

@@ -1,0 +1,10 @@
+namespace Belnolia.Client.Admin
+{
+    public class Campaign : AdminObject
+    {
+        internal Campaign(AdminObject parent)
+            : base(parent)
+        {
+        }
+    }
+}

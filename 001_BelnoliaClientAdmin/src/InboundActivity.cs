@@ -1,0 +1,10 @@
+namespace Belnolia.Client.Admin
+{
+    public class InboundActivity : AdminObject
+    {
+        internal InboundActivity(AdminObject parent)
+            : base(parent)
+        {
+        }
+    }
+}

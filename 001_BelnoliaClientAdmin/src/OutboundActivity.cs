@@ -1,0 +1,10 @@
+namespace Belnolia.Client.Admin
+{
+    public class OutboundActivity : AdminObject
+    {
+        internal OutboundActivity(AdminObject parent)
+            : base(parent)
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Belnolia.Client.Admin
+{
+    public class Qualification : AdminObject
+    {
+        internal Qualification(AdminObject parent)
+            : base(parent)
+        {
+        }
+    }
+}
