@@ -104,6 +104,14 @@ namespace Belnolia.Api
             }
         }
 
+        /// <summary>
+        /// The admin database ("adminConnection"), which the administration API writes to.
+        /// </summary>
+        public DBConnectionProperties AdminConnectionProperties
+        {
+            get { return DBConnectionHelper.GetDBConnectionProperties(m_DomainSettings, m_ApplicationDefinition, "adminConnection"); }
+        }
+
         public IDispatcher Dispatcher
         {
             get

@@ -567,13 +567,13 @@ namespace ZalriRex.ApplicationServer
 				// Only mail and chat contacts get the default agent connection. Every other media
 				// type is logged and nothing more.
 				switch ( m_ControllerMessages.Contacts.GetMediaType(args.ContactId) ) {
-					case ZalriRex.Data.MediaType.Mail:
+					case ZalriRex.MediaType.Mail:
 						// Availability is updated before the connect call for the same agent.
 						m_ControllerMessages.Agents.AvailableMail(args.AgentId, false, true, 1);
 						m_ControllerMessages.Agents.MailConnected(args.AgentId, args.ContactId);
 						break;
 
-					case ZalriRex.Data.MediaType.Chat:
+					case ZalriRex.MediaType.Chat:
 						m_ControllerMessages.Agents.AvailableChat(args.AgentId, false, true, 1);
 						m_ControllerMessages.Agents.ChatConnected(args.AgentId, args.ContactId);
 						break;

@@ -123,7 +123,7 @@ namespace ZalriRex.Dispatcher
 			}
 			else
 			{
-				parameters = request.Url.Query.Substring(1).Split(QuerySeparator, StringSplitOptions.RemoveEmptyEntries);
+				parameters = request.Url.OriginalString.Substring(request.Url.OriginalString.IndexOf('?') + 1).Split(QuerySeparator, StringSplitOptions.RemoveEmptyEntries);
 			}
 			SortedDictionary<string, string> urlValues = new SortedDictionary<string, string>();
 			foreach (string par in parameters)
@@ -519,7 +519,7 @@ namespace ZalriRex.Dispatcher
 					try
 					{
 						DispatcherItemTypes items = DispatcherItemTypes.None;
-						string[] strItems = urlValues["items"].Split('|');
+						string[] strItems = Uri.UnescapeDataString(urlValues["items"]).Split('|');
 						foreach (string verb in strItems)
 							items |= (DispatcherItemTypes)Enum.Parse(typeof(DispatcherItemTypes), verb, true);
 						if (m_Dispatcher.AddItem(items, urlValues["id"], sinkId) == false)
@@ -543,7 +543,7 @@ namespace ZalriRex.Dispatcher
 					{
 						// Get item types to list
 						DispatcherItemTypes items = DispatcherItemTypes.None;
-						string[] strItems = urlValues["items"].Split('|');
+						string[] strItems = Uri.UnescapeDataString(urlValues["items"]).Split('|');
 						foreach (string verb in strItems)
 							items |= (DispatcherItemTypes)Enum.Parse(typeof(DispatcherItemTypes), verb, true);
 						// Get listing

@@ -1,6 +1,8 @@
 // Namespaces that this part names in using directives but from which it uses no type: declared
 // here so that those directives resolve.
 namespace Belnolia.Admin { }
+namespace Belnolia.Applications.ApiBackend { }
+namespace Belnolia.Applications.ApiModel { }
 namespace Belnolia.Client.Adherences { }
 namespace Belnolia.Client.Authorization { }
 namespace Belnolia.Client.BusinessContext { }
@@ -79,6 +81,7 @@ namespace ZalriRex.Interactions.Client.Events { }
 namespace ZalriRex.Link.Events { }
 namespace ZalriRex.LispStructure { }
 namespace ZalriRex.MQ.Client.Events { }
+namespace ZalriRex.Notifier { }
 namespace ZalriRex.Packets { }
 namespace ZalriRex.Providers { }
 namespace ZalriRex.Proxy { }

@@ -401,7 +401,7 @@ namespace ZalriRex.ApplicationServer
                         }
                         else
                         {
-                            Type modelType = Type.GetType("Belnolia.Api.Supervision.Models." + parts[0] + ", ApiModel");
+                            Type modelType = Type.GetType("Belnolia.Api.Supervision.Models." + parts[0] + ", CRAppServer");
 
                             if (modelType != null)
                             {

@@ -3,6 +3,7 @@ using ZalriRex.Data;
 using ZalriRex.Dispatcher;
 using ZalriRex.Tools.Threading;
 using Belnolia.Api.Supervision.Models;
+using Queue = Belnolia.Api.Supervision.Models.Queue;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Belnolia.Api.Admin.Models;
+using ZalriRex.Data;
 using AdminAccess = ZalriRex.Admin.AdminAccess;
 using TeamCrossPoint = ZalriRex.Admin.TeamCrossPoint;
 
@@ -9,9 +10,11 @@ namespace Belnolia.Api.Admin
 {
     /// <summary>
     /// The administration API over the application's AdminAccess: the objects it holds (agents,
-    /// teams, queues, campaigns and their fields, activities, pauses, team links) are read from it.
+    /// teams, queues, campaigns and their fields, activities, pauses, team links) are read from it
+    /// and written to the admin database. Users, skills, languages, pause groups and dynamic
+    /// parameter definitions have no administration object in the server.
     /// </summary>
-    public class AdminApi : IAdminApi
+    public partial class AdminApi : IAdminApi
     {
         private ApiApplication m_ApiApp;
         private IApiUriBuilder m_UriBuilder;
@@ -45,6 +48,7 @@ namespace Belnolia.Api.Admin
         private TeamSummary TeamSummary(string id) { return Summary<TeamSummary>(id, Describe(id == null ? null : Admin.GetTeam(id)), b => b.BuildTeamUri(id)); }
         private QueueSummary QueueSummary(string id) { return Summary<QueueSummary>(id, Describe(id == null ? null : Admin.GetQueue(id)), b => b.BuildQueueUri(id)); }
         private CampaignSummary CampaignSummary(string id) { return Summary<CampaignSummary>(id, Describe(id == null ? null : Admin.GetCampaign(id)), b => b.BuildCampaignUri(id)); }
+        private PauseSummary PauseSummary(string id) { return Summary<PauseSummary>(id, Describe(id == null ? null : Admin.GetPause(id)), b => b.BuildPauseUri(id)); }
 
         private ActivitySummary ActivitySummary(string id, string campaignId, string description, bool inbound)
         {
@@ -54,14 +58,108 @@ namespace Belnolia.Api.Admin
             return summary;
         }
 
+        private void CheckCampaign(string campaignId)
+        {
+            if (Admin.GetCampaign(campaignId) == null)
+                throw new ArgumentException("Unknown campaign " + campaignId, "campaignId");
+        }
+
+        private ZalriRex.Admin.InboundActivity CurrentInboundActivity(string campaignId, string activityId)
+        {
+            ZalriRex.Admin.InboundActivity a = Admin.GetInboundActivity(activityId);
+            return a != null && a.CampaignId == campaignId ? a : null;
+        }
+
+        private ZalriRex.Admin.OutboundActivity CurrentOutboundActivity(string campaignId, string activityId)
+        {
+            ZalriRex.Admin.OutboundActivity a = Admin.GetOutboundActivity(activityId);
+            return a != null && a.CampaignId == campaignId ? a : null;
+        }
+
+        #region Links
+        private ZalriRex.Admin.AgentTeam AgentTeamLink(string agentId, string teamId)
+        {
+            ZalriRex.Admin.Agent a = Admin.GetAgent(agentId);
+            return a == null || a.AgentTeams == null ? null : a.AgentTeams.FirstOrDefault(t => t.TeamId == teamId);
+        }
+
+        private AgentTeam ToAgentTeam(ZalriRex.Admin.AgentTeam link) { return new AgentTeam { State = AdminObjectState.Active, Team = TeamSummary(link.TeamId), Level = link.BaseLevel }; }
+        private TeamAgent ToTeamAgent(ZalriRex.Admin.AgentTeam link) { return new TeamAgent { State = AdminObjectState.Active, Agent = AgentSummary(link.AgentId), Level = link.BaseLevel }; }
+
+        private T SetAgentTeam<T>(string transactionId, string agentId, string teamId, float level, Func<ZalriRex.Admin.AgentTeam, T> toModel, Func<T, bool> validate) where T : class
+        {
+            ZalriRex.Admin.AgentTeam current = AgentTeamLink(agentId, teamId);
+            if (!validate(current == null ? null : toModel(current)))
+                return null;
+            if (Admin.GetAgent(agentId) == null || Admin.GetTeam(teamId) == null)
+                throw new ArgumentException("Unknown agent or team");
+            ZalriRex.Admin.AgentTeam link = current == null ? new ZalriRex.Admin.AgentTeam { Id = NewId(), AgentId = agentId, TeamId = teamId } : Clone(current);
+            link.BaseLevel = (int)level;
+            Run(transactionId, () => Save(link, current == null));
+            return toModel(link);
+        }
+
+        private bool DeleteAgentTeamLink<T>(string transactionId, string agentId, string teamId, Func<ZalriRex.Admin.AgentTeam, T> toModel, Func<T, bool> validate) where T : class
+        {
+            ZalriRex.Admin.AgentTeam current = AgentTeamLink(agentId, teamId);
+            if (current == null || !validate(toModel(current)))
+                return false;
+            Run(transactionId, () => Remove<ZalriRex.Admin.AgentTeam>(By("AgentId", agentId), By("TeamId", teamId)));
+            return true;
+        }
+
+        private TeamCrossPoint CrossPoint(string teamId, string queueId)
+        {
+            ZalriRex.Admin.Team t = Admin.GetTeam(teamId);
+            return t == null || t.CrossPoints == null ? null : t.CrossPoints.FirstOrDefault(x => x.QueueId == queueId);
+        }
+
+        private TeamQueue ToTeamQueue(TeamCrossPoint c) { return new TeamQueue { Queue = QueueSummary(c.QueueId), State = c.State == 0 ? AdminObjectState.Inactive : AdminObjectState.Active, Level = c.BaseLevel, MinWaitTime = -1, MaxWaitTime = -1 }; }
+        private QueueTeam ToQueueTeam(TeamCrossPoint c) { return new QueueTeam { Team = TeamSummary(c.TeamId), State = c.State == 0 ? AdminObjectState.Inactive : AdminObjectState.Active, Level = c.BaseLevel, MinWaitTime = -1, MaxWaitTime = -1 }; }
+
+        private T UpdateCrossPoint<T>(string transactionId, string teamId, string queueId, float? level, Func<TeamCrossPoint, T> toModel, Func<T, bool> validate) where T : class
+        {
+            TeamCrossPoint current = CrossPoint(teamId, queueId);
+            T model = current == null ? null : toModel(current);
+            if (!validate(model) || current == null)
+                return model;
+            TeamCrossPoint link = Clone(current);
+            link.BaseLevel = level.HasValue ? (int)level.Value : link.BaseLevel;
+            Run(transactionId, () => Save(link, false));
+            return toModel(link);
+        }
+
+        private T SetCrossPoint<T>(string transactionId, string teamId, string queueId, float level, Func<TeamCrossPoint, T> toModel, Func<T, bool> validate) where T : class
+        {
+            TeamCrossPoint current = CrossPoint(teamId, queueId);
+            if (!validate(current == null ? null : toModel(current)))
+                return null;
+            if (Admin.GetTeam(teamId) == null || Admin.GetQueue(queueId) == null)
+                throw new ArgumentException("Unknown team or queue");
+            TeamCrossPoint link = current == null ? new TeamCrossPoint { Id = NewId(), TeamId = teamId, QueueId = queueId, State = 1 } : Clone(current);
+            link.BaseLevel = (int)level;
+            Run(transactionId, () => Save(link, current == null));
+            return toModel(link);
+        }
+
+        private bool DeleteCrossPoint<T>(string transactionId, string teamId, string queueId, Func<TeamCrossPoint, T> toModel, Func<T, bool> validate) where T : class
+        {
+            TeamCrossPoint current = CrossPoint(teamId, queueId);
+            if (current == null || !validate(toModel(current)))
+                return false;
+            Run(transactionId, () => Remove<TeamCrossPoint>(By("TeamId", teamId), By("QueueId", queueId)));
+            return true;
+        }
+        #endregion
+
         public DynamicParameterDefinition GetDynamicParameterDefinition(string parameterId)
         {
-            throw new NotSupportedException("GetDynamicParameterDefinition: the admin database is not joined to the Web API");
+            throw new NotSupportedException("GetDynamicParameterDefinition: no administration object of the server holds it");
         }
 
         public DynamicParameterDefinition GetDynamicParameterDefinition(string parentId, string shortCode)
         {
-            throw new NotSupportedException("GetDynamicParameterDefinition: the admin database is not joined to the Web API");
+            throw new NotSupportedException("GetDynamicParameterDefinition: no administration object of the server holds it");
         }
 
         public void SetUriBuilder(IApiUriBuilder uriBuilder)
@@ -69,514 +167,477 @@ namespace Belnolia.Api.Admin
             m_UriBuilder = uriBuilder;
         }
 
-        public IEnumerable<TransactionSummary> GetTransactionsList(string authenticatedUser)
-        {
-            throw new NotSupportedException("GetTransactionsList: the admin database is not joined to the Web API");
-        }
-
-        public Transaction GetTransaction(string authenticatedUser, string tranactionId)
-        {
-            throw new NotSupportedException("GetTransaction: the admin database is not joined to the Web API");
-        }
-
-        public Transaction CreateTransaction(string authenticatedUser)
-        {
-            throw new NotSupportedException("CreateTransaction: the admin database is not joined to the Web API");
-        }
-
-        public bool RollbackTransaction(string authenticatedUser, string transactionId)
-        {
-            throw new NotSupportedException("RollbackTransaction: the admin database is not joined to the Web API");
-        }
-
-        public bool CommitTransaction(string authenticatedUser, string transactionId)
-        {
-            throw new NotSupportedException("CommitTransaction: the admin database is not joined to the Web API");
-        }
-
         public IEnumerable<UserSummary> GetUsersList(string authenticatedUser)
         {
-            throw new NotSupportedException("GetUsersList: the admin database is not joined to the Web API");
+            throw new NotSupportedException("GetUsersList: no administration object of the server holds it");
         }
 
         public User GetUser(string authenticatedUser, string userId)
         {
-            throw new NotSupportedException("GetUser: the admin database is not joined to the Web API");
+            throw new NotSupportedException("GetUser: no administration object of the server holds it");
         }
 
         public User CreateUser(string authenticatedUser, string transactionId, UserCreationData data)
         {
-            throw new NotSupportedException("CreateUser: the admin database is not joined to the Web API");
+            throw new NotSupportedException("CreateUser: no administration object of the server holds it");
         }
 
         public User UpdateUser(string authenticatedUser, string transactionId, string userId, UserData data, Func<Models.User, bool> validate)
         {
-            throw new NotSupportedException("UpdateUser: the admin database is not joined to the Web API");
+            throw new NotSupportedException("UpdateUser: no administration object of the server holds it");
         }
 
         public User CreateOrReplaceUser(string authenticatedUser, string transactionId, string userId, UserCreationData data, Func<Models.User, bool> validate)
         {
-            throw new NotSupportedException("CreateOrReplaceUser: the admin database is not joined to the Web API");
+            throw new NotSupportedException("CreateOrReplaceUser: no administration object of the server holds it");
         }
 
         public bool DeleteUser(string authenticatedUser, string transactionId, string userId, Func<Models.User, bool> validate, bool cascade)
         {
-            throw new NotSupportedException("DeleteUser: the admin database is not joined to the Web API");
+            throw new NotSupportedException("DeleteUser: no administration object of the server holds it");
         }
 
         public IEnumerable<AgentSummary> GetAgentsList(string authenticatedUser)
         {
-            return Admin.Agents.Select(a => AgentSummary(a.Id)).ToList();
+            return Admin.Agents.Select(x => AgentSummary(x.Id)).ToList();
         }
 
         public Agent GetAgent(string authenticatedUser, string agentId)
         {
-            ZalriRex.Admin.Agent a = Admin.GetAgent(agentId);
-            if (a == null) return null;
-            return new Models.Agent { Id = a.Id, State = State(a.Active), Account = a.Account, FirstName = a.FirstName, LastName = a.LastName, Description = a.Description, GroupKey = a.GroupKey, Team = TeamSummary(a.TeamId) };
+            ZalriRex.Admin.Agent x = Admin.GetAgent(agentId);
+            return x == null ? null : ToModel(x);
         }
 
         public Agent CreateAgent(string authenticatedUser, string transactionId, AgentCreationData data)
         {
-            throw new NotSupportedException("CreateAgent: the admin database is not joined to the Web API");
+            return Create(transactionId, new ZalriRex.Admin.Agent { Id = NewId(), State = 1 }, ToModel, x => Apply(x, data));
         }
 
         public Agent UpdateAgent(string authenticatedUser, string transactionId, string agentId, AgentData data, Func<Models.Agent, bool> validate)
         {
-            throw new NotSupportedException("UpdateAgent: the admin database is not joined to the Web API");
+            return Update(transactionId, Admin.GetAgent(agentId), ToModel, x => Apply(x, data), validate);
         }
 
         public Agent CreateOrReplaceAgent(string authenticatedUser, string transactionId, string agentId, AgentCreationData data, Func<Models.Agent, bool> validate)
         {
-            throw new NotSupportedException("CreateOrReplaceAgent: the admin database is not joined to the Web API");
+            return CreateOrReplace(transactionId, Admin.GetAgent(agentId), new ZalriRex.Admin.Agent { Id = agentId, State = 1 }, ToModel, x => Apply(x, data), validate);
         }
 
         public bool DeleteAgent(string authenticatedUser, string transactionId, string agentId, Func<Models.Agent, bool> validate, bool cascade)
         {
-            throw new NotSupportedException("DeleteAgent: the admin database is not joined to the Web API");
+            return Delete(transactionId, Admin.GetAgent(agentId), ToModel, validate, agentId);
         }
 
         public IEnumerable<SkillSummary> GetSkillsList(string authenticatedUser)
         {
-            throw new NotSupportedException("GetSkillsList: the admin database is not joined to the Web API");
+            throw new NotSupportedException("GetSkillsList: no administration object of the server holds it");
         }
 
         public Skill GetSkill(string authenticatedUser, string skillId)
         {
-            throw new NotSupportedException("GetSkill: the admin database is not joined to the Web API");
+            throw new NotSupportedException("GetSkill: no administration object of the server holds it");
         }
 
         public Skill CreateSkill(string authenticatedUser, string transactionId, SkillCreationData data)
         {
-            throw new NotSupportedException("CreateSkill: the admin database is not joined to the Web API");
+            throw new NotSupportedException("CreateSkill: no administration object of the server holds it");
         }
 
         public Skill UpdateSkill(string authenticatedUser, string transactionId, string skillId, SkillData data, Func<Models.Skill, bool> validate)
         {
-            throw new NotSupportedException("UpdateSkill: the admin database is not joined to the Web API");
+            throw new NotSupportedException("UpdateSkill: no administration object of the server holds it");
         }
 
         public Skill CreateOrReplaceSkill(string authenticatedUser, string transactionId, string skillId, SkillCreationData data, Func<Models.Skill, bool> validate)
         {
-            throw new NotSupportedException("CreateOrReplaceSkill: the admin database is not joined to the Web API");
+            throw new NotSupportedException("CreateOrReplaceSkill: no administration object of the server holds it");
         }
 
         public bool DeleteSkill(string authenticatedUser, string transactionId, string skillId, Func<Models.Skill, bool> validate, bool cascade)
         {
-            throw new NotSupportedException("DeleteSkill: the admin database is not joined to the Web API");
+            throw new NotSupportedException("DeleteSkill: no administration object of the server holds it");
         }
 
         public IEnumerable<AgentSkillSummary> GetAgentSkillsList(string authenticatedUser, string agentId)
         {
-            throw new NotSupportedException("GetAgentSkillsList: the admin database is not joined to the Web API");
+            throw new NotSupportedException("GetAgentSkillsList: no administration object of the server holds it");
         }
 
         public AgentSkill GetAgentSkill(string authenticatedUser, string agentId, string skillId)
         {
-            throw new NotSupportedException("GetAgentSkill: the admin database is not joined to the Web API");
+            throw new NotSupportedException("GetAgentSkill: no administration object of the server holds it");
         }
 
         public AgentSkill CreateOrUpdateAgentSkill(string authenticatedUser, string transactionId, string agentId, string skillId, AgentSkillData data, Func<Models.AgentSkill, bool> validate)
         {
-            throw new NotSupportedException("CreateOrUpdateAgentSkill: the admin database is not joined to the Web API");
+            throw new NotSupportedException("CreateOrUpdateAgentSkill: no administration object of the server holds it");
         }
 
         public AgentSkill CreateOrReplaceAgentSkill(string authenticatedUser, string transactionId, string agentId, string skillId, AgentSkillData data, Func<Models.AgentSkill, bool> validate)
         {
-            throw new NotSupportedException("CreateOrReplaceAgentSkill: the admin database is not joined to the Web API");
+            throw new NotSupportedException("CreateOrReplaceAgentSkill: no administration object of the server holds it");
         }
 
         public bool DeleteAgentSkill(string authenticatedUser, string transactionId, string agentId, string skillId, Func<Models.AgentSkill, bool> validate)
         {
-            throw new NotSupportedException("DeleteAgentSkill: the admin database is not joined to the Web API");
+            throw new NotSupportedException("DeleteAgentSkill: no administration object of the server holds it");
         }
 
         public IEnumerable<SkillAgentSummary> GetSkillAgentsList(string authenticatedUser, string skillId)
         {
-            throw new NotSupportedException("GetSkillAgentsList: the admin database is not joined to the Web API");
+            throw new NotSupportedException("GetSkillAgentsList: no administration object of the server holds it");
         }
 
         public SkillAgent GetSkillAgent(string authenticatedUser, string skillId, string agentId)
         {
-            throw new NotSupportedException("GetSkillAgent: the admin database is not joined to the Web API");
+            throw new NotSupportedException("GetSkillAgent: no administration object of the server holds it");
         }
 
         public SkillAgent CreateOrUpdateSkillAgent(string authenticatedUser, string transactionId, string skillId, string agentId, SkillAgentData data, Func<Models.SkillAgent, bool> validate)
         {
-            throw new NotSupportedException("CreateOrUpdateSkillAgent: the admin database is not joined to the Web API");
+            throw new NotSupportedException("CreateOrUpdateSkillAgent: no administration object of the server holds it");
         }
 
         public SkillAgent CreateOrReplaceSkillAgent(string authenticatedUser, string transactionId, string skillId, string agentId, SkillAgentData data, Func<Models.SkillAgent, bool> validate)
         {
-            throw new NotSupportedException("CreateOrReplaceSkillAgent: the admin database is not joined to the Web API");
+            throw new NotSupportedException("CreateOrReplaceSkillAgent: no administration object of the server holds it");
         }
 
         public bool DeleteSkillAgent(string authenticatedUser, string skillId, string transactionId, string agentId, Func<Models.SkillAgent, bool> validate)
         {
-            throw new NotSupportedException("DeleteSkillAgent: the admin database is not joined to the Web API");
+            throw new NotSupportedException("DeleteSkillAgent: no administration object of the server holds it");
         }
 
         public IEnumerable<LanguageSummary> GetLanguagesList(string authenticatedUser)
         {
-            throw new NotSupportedException("GetLanguagesList: the admin database is not joined to the Web API");
+            throw new NotSupportedException("GetLanguagesList: no administration object of the server holds it");
         }
 
         public Language GetLanguage(string authenticatedUser, string languageId)
         {
-            throw new NotSupportedException("GetLanguage: the admin database is not joined to the Web API");
+            throw new NotSupportedException("GetLanguage: no administration object of the server holds it");
         }
 
         public Language CreateLanguage(string authenticatedUser, string transactionId, LanguageCreationData data)
         {
-            throw new NotSupportedException("CreateLanguage: the admin database is not joined to the Web API");
+            throw new NotSupportedException("CreateLanguage: no administration object of the server holds it");
         }
 
         public Language UpdateLanguage(string authenticatedUser, string transactionId, string languageId, LanguageData data, Func<Models.Language, bool> validate)
         {
-            throw new NotSupportedException("UpdateLanguage: the admin database is not joined to the Web API");
+            throw new NotSupportedException("UpdateLanguage: no administration object of the server holds it");
         }
 
         public Language CreateOrReplaceLanguage(string authenticatedUser, string transactionId, string languageId, LanguageReplacementData data, Func<Models.Language, bool> validate)
         {
-            throw new NotSupportedException("CreateOrReplaceLanguage: the admin database is not joined to the Web API");
+            throw new NotSupportedException("CreateOrReplaceLanguage: no administration object of the server holds it");
         }
 
         public bool DeleteLanguage(string authenticatedUser, string transactionId, string languageId, Func<Models.Language, bool> validate, bool cascade)
         {
-            throw new NotSupportedException("DeleteLanguage: the admin database is not joined to the Web API");
+            throw new NotSupportedException("DeleteLanguage: no administration object of the server holds it");
         }
 
         public IEnumerable<AgentLanguageSummary> GetAgentLanguagesList(string authenticatedUser, string agentId)
         {
-            throw new NotSupportedException("GetAgentLanguagesList: the admin database is not joined to the Web API");
+            throw new NotSupportedException("GetAgentLanguagesList: no administration object of the server holds it");
         }
 
         public AgentLanguage GetAgentLanguage(string authenticatedUser, string agentId, string languageId)
         {
-            throw new NotSupportedException("GetAgentLanguage: the admin database is not joined to the Web API");
+            throw new NotSupportedException("GetAgentLanguage: no administration object of the server holds it");
         }
 
         public AgentLanguage CreateOrUpdateAgentLanguage(string authenticatedUser, string transactionId, string agentId, string languageId, AgentLanguageData data, Func<Models.AgentLanguage, bool> validate)
         {
-            throw new NotSupportedException("CreateOrUpdateAgentLanguage: the admin database is not joined to the Web API");
+            throw new NotSupportedException("CreateOrUpdateAgentLanguage: no administration object of the server holds it");
         }
 
         public AgentLanguage CreateOrReplaceAgentLanguage(string authenticatedUser, string transactionId, string agentId, string languageId, AgentLanguageData data, Func<Models.AgentLanguage, bool> validate)
         {
-            throw new NotSupportedException("CreateOrReplaceAgentLanguage: the admin database is not joined to the Web API");
+            throw new NotSupportedException("CreateOrReplaceAgentLanguage: no administration object of the server holds it");
         }
 
         public bool DeleteAgentLanguage(string authenticatedUser, string transactionId, string agentId, string languageId, Func<Models.AgentLanguage, bool> validate)
         {
-            throw new NotSupportedException("DeleteAgentLanguage: the admin database is not joined to the Web API");
+            throw new NotSupportedException("DeleteAgentLanguage: no administration object of the server holds it");
         }
 
         public IEnumerable<LanguageAgentSummary> GetLanguageAgentsList(string authenticatedUser, string languageId)
         {
-            throw new NotSupportedException("GetLanguageAgentsList: the admin database is not joined to the Web API");
+            throw new NotSupportedException("GetLanguageAgentsList: no administration object of the server holds it");
         }
 
         public LanguageAgent GetLanguageAgent(string authenticatedUser, string languageId, string agentId)
         {
-            throw new NotSupportedException("GetLanguageAgent: the admin database is not joined to the Web API");
+            throw new NotSupportedException("GetLanguageAgent: no administration object of the server holds it");
         }
 
         public LanguageAgent CreateOrUpdateLanguageAgent(string authenticatedUser, string transactionId, string languageId, string agentId, LanguageAgentData data, Func<Models.LanguageAgent, bool> validate)
         {
-            throw new NotSupportedException("CreateOrUpdateLanguageAgent: the admin database is not joined to the Web API");
+            throw new NotSupportedException("CreateOrUpdateLanguageAgent: no administration object of the server holds it");
         }
 
         public LanguageAgent CreateOrReplaceLanguageAgent(string authenticatedUser, string transactionId, string languageId, string agentId, LanguageAgentData data, Func<Models.LanguageAgent, bool> validate)
         {
-            throw new NotSupportedException("CreateOrReplaceLanguageAgent: the admin database is not joined to the Web API");
+            throw new NotSupportedException("CreateOrReplaceLanguageAgent: no administration object of the server holds it");
         }
 
         public bool DeleteLanguageAgent(string authenticatedUser, string languageId, string transactionId, string agentId, Func<Models.LanguageAgent, bool> validate)
         {
-            throw new NotSupportedException("DeleteLanguageAgent: the admin database is not joined to the Web API");
+            throw new NotSupportedException("DeleteLanguageAgent: no administration object of the server holds it");
         }
 
         public IEnumerable<PauseGroupSummary> GetPauseGroupsList(string authenticatedUser)
         {
-            throw new NotSupportedException("GetPauseGroupsList: the admin database is not joined to the Web API");
+            throw new NotSupportedException("GetPauseGroupsList: no administration object of the server holds it");
         }
 
         public PauseGroup GetPauseGroup(string authenticatedUser, string pauseGroupId)
         {
-            throw new NotSupportedException("GetPauseGroup: the admin database is not joined to the Web API");
+            throw new NotSupportedException("GetPauseGroup: no administration object of the server holds it");
         }
 
         public IEnumerable<PauseSummary> GetPauseGroupMembers(string authenticatedUser, string pauseGroupId)
         {
-            throw new NotSupportedException("GetPauseGroupMembers: the admin database is not joined to the Web API");
+            throw new NotSupportedException("GetPauseGroupMembers: no administration object of the server holds it");
         }
 
         public IEnumerable<PauseSummary> GetPausesList(string authenticatedUser)
         {
-            throw new NotSupportedException("GetPausesList: the admin database is not joined to the Web API");
+            DataManager manager = new DataManager(DatabasePurpose.All, null, m_ApiApp.AdminConnectionProperties, typeof(ZalriRex.Admin.Pause));
+            object[] rows = manager.CreateRetrieveManager().Execute();
+            if (manager.ErrorHasOccured) return null;
+            return rows.Cast<ZalriRex.Admin.Pause>().Select(p => Summary<PauseSummary>(p.Id, p.Description, b => b.BuildPauseUri(p.Id))).ToList();
         }
 
         public Pause GetPause(string authenticatedUser, string pauseId)
         {
-            ZalriRex.Admin.Pause p = Admin.GetPause(pauseId);
-            if (p == null) return null;
-            return new Models.Pause { Id = p.Id, State = State(p.Active), Description = p.Description, GroupKey = p.GroupKey, Team = TeamSummary(p.TeamId) };
+            ZalriRex.Admin.Pause x = Admin.GetPause(pauseId);
+            return x == null ? null : ToModel(x);
         }
 
         public Pause CreatePause(string authenticatedUser, string transactionId, PauseCreationData data)
         {
-            throw new NotSupportedException("CreatePause: the admin database is not joined to the Web API");
+            return Create(transactionId, new ZalriRex.Admin.Pause { Id = NewId(), Active = true }, ToModel, x => Apply(x, data));
         }
 
         public Pause UpdatePause(string authenticatedUser, string transactionId, string pauseId, PauseData data, Func<Pause, bool> validate)
         {
-            throw new NotSupportedException("UpdatePause: the admin database is not joined to the Web API");
+            return Update(transactionId, Admin.GetPause(pauseId), ToModel, x => Apply(x, data), validate);
         }
 
         public Pause CreateOrReplacePause(string authenticatedUser, string transactionId, string pauseId, PauseCreationData data, Func<Pause, bool> validate)
         {
-            throw new NotSupportedException("CreateOrReplacePause: the admin database is not joined to the Web API");
+            return CreateOrReplace(transactionId, Admin.GetPause(pauseId), new ZalriRex.Admin.Pause { Id = pauseId, Active = true }, ToModel, x => Apply(x, data), validate);
         }
 
         public bool DeletePause(string authenticatedUser, string transactionId, string pauseId, Func<Pause, bool> validate, bool cascade)
         {
-            throw new NotSupportedException("DeletePause: the admin database is not joined to the Web API");
+            return Delete(transactionId, Admin.GetPause(pauseId), ToModel, validate, pauseId);
         }
 
         public IEnumerable<TeamSummary> GetTeamsList(string authenticatedUser)
         {
-            return Admin.Teams.Select(t => TeamSummary(t.Id)).ToList();
+            return Admin.Teams.Select(x => TeamSummary(x.Id)).ToList();
         }
 
         public Team GetTeam(string authenticatedUser, string teamId)
         {
-            ZalriRex.Admin.Team t = Admin.GetTeam(teamId);
-            if (t == null) return null;
-            return new Models.Team { Id = t.Id, State = State(t.Active), Description = t.Description, GroupKey = t.GroupKey, WrapupTime = t.WrapupTime, AutoReadyDelay = t.AutoReadyDelay };
+            ZalriRex.Admin.Team x = Admin.GetTeam(teamId);
+            return x == null ? null : ToModel(x);
         }
 
         public Team CreateTeam(string authenticatedUser, string transactionId, TeamCreationData data)
         {
-            throw new NotSupportedException("CreateTeam: the admin database is not joined to the Web API");
+            return Create(transactionId, new ZalriRex.Admin.Team { Id = NewId(), State = 1 }, ToModel, x => Apply(x, data));
         }
 
         public Team UpdateTeam(string authenticatedUser, string transactionId, string teamId, TeamData data, Func<Models.Team, bool> validate)
         {
-            throw new NotSupportedException("UpdateTeam: the admin database is not joined to the Web API");
+            return Update(transactionId, Admin.GetTeam(teamId), ToModel, x => Apply(x, data), validate);
         }
 
         public Team CreateOrReplaceTeam(string authenticatedUser, string transactionId, string teamId, TeamCreationData data, Func<Models.Team, bool> validate)
         {
-            throw new NotSupportedException("CreateOrReplaceTeam: the admin database is not joined to the Web API");
+            return CreateOrReplace(transactionId, Admin.GetTeam(teamId), new ZalriRex.Admin.Team { Id = teamId, State = 1 }, ToModel, x => Apply(x, data), validate);
         }
 
         public bool DeleteTeam(string authenticatedUser, string transactionId, string teamId, Func<Models.Team, bool> validate, bool cascade)
         {
-            throw new NotSupportedException("DeleteTeam: the admin database is not joined to the Web API");
+            return Delete(transactionId, Admin.GetTeam(teamId), ToModel, validate, teamId);
         }
 
         public IEnumerable<AgentTeamSummary> GetAgentTeamsList(string authenticatedUser, string agentId)
         {
             ZalriRex.Admin.Agent a = Admin.GetAgent(agentId);
             if (a == null) return null;
-            return (a.AgentTeams ?? new List<ZalriRex.Admin.AgentTeam>()).Select(t => new AgentTeamSummary { Id = t.TeamId, Description = Describe(Admin.GetTeam(t.TeamId)), Uri = m_UriBuilder == null ? null : m_UriBuilder.BuildAgentTeamUri(agentId, t.TeamId) }).ToList();
+            return (a.AgentTeams ?? new List<ZalriRex.Admin.AgentTeam>()).Select(t => Summary<AgentTeamSummary>(t.TeamId, Describe(Admin.GetTeam(t.TeamId)), b => b.BuildAgentTeamUri(agentId, t.TeamId))).ToList();
         }
 
         public AgentTeam GetAgentTeam(string authenticatedUser, string agentId, string teamId)
         {
-            ZalriRex.Admin.Agent a = Admin.GetAgent(agentId);
-            var link = a == null || a.AgentTeams == null ? null : a.AgentTeams.FirstOrDefault(t => t.TeamId == teamId);
-            if (link == null) return null;
-            return new AgentTeam { State = AdminObjectState.Active, Team = TeamSummary(teamId), Level = link.BaseLevel };
+            ZalriRex.Admin.AgentTeam link = AgentTeamLink(agentId, teamId);
+            return link == null ? null : ToAgentTeam(link);
         }
 
         public AgentTeam CreateOrUpdateAgentTeam(string authenticatedUser, string transactionId, string agentId, string teamId, AgentTeamData data, Func<Models.AgentTeam, bool> validate)
         {
-            throw new NotSupportedException("CreateOrUpdateAgentTeam: the admin database is not joined to the Web API");
+            return SetAgentTeam(transactionId, agentId, teamId, data.Level, ToAgentTeam, validate);
         }
 
         public AgentTeam CreateOrReplaceAgentTeam(string authenticatedUser, string transactionId, string agentId, string teamId, AgentTeamData data, Func<Models.AgentTeam, bool> validate)
         {
-            throw new NotSupportedException("CreateOrReplaceAgentTeam: the admin database is not joined to the Web API");
+            return SetAgentTeam(transactionId, agentId, teamId, data.Level, ToAgentTeam, validate);
         }
 
         public bool DeleteAgentTeam(string authenticatedUser, string transactionId, string agentId, string teamId, Func<Models.AgentTeam, bool> validate)
         {
-            throw new NotSupportedException("DeleteAgentTeam: the admin database is not joined to the Web API");
+            return DeleteAgentTeamLink(transactionId, agentId, teamId, ToAgentTeam, validate);
         }
 
         public IEnumerable<TeamAgentSummary> GetTeamAgentsList(string authenticatedUser, string teamId)
         {
             if (Admin.GetTeam(teamId) == null) return null;
-            return Admin.Agents.Where(a => a.AgentTeams != null && a.AgentTeams.Any(t => t.TeamId == teamId)).Select(a => new TeamAgentSummary { Id = a.Id, Description = a.Description, Uri = m_UriBuilder == null ? null : m_UriBuilder.BuildAgentUri(a.Id) }).ToList();
+            return Admin.Agents.Where(a => a.AgentTeams != null && a.AgentTeams.Any(t => t.TeamId == teamId)).Select(a => Summary<TeamAgentSummary>(a.Id, a.Description, b => b.BuildAgentUri(a.Id))).ToList();
         }
 
         public TeamAgent GetTeamAgent(string authenticatedUser, string teamId, string agentId)
         {
-            ZalriRex.Admin.Agent a = Admin.GetAgent(agentId);
-            var link = a == null || a.AgentTeams == null ? null : a.AgentTeams.FirstOrDefault(t => t.TeamId == teamId);
-            if (link == null) return null;
-            return new TeamAgent { State = AdminObjectState.Active, Agent = AgentSummary(agentId), Level = link.BaseLevel };
+            ZalriRex.Admin.AgentTeam link = AgentTeamLink(agentId, teamId);
+            return link == null ? null : ToTeamAgent(link);
         }
 
         public TeamAgent CreateOrUpdateTeamAgent(string authenticatedUser, string transactionId, string teamId, string agentId, TeamAgentData data, Func<Models.TeamAgent, bool> validate)
         {
-            throw new NotSupportedException("CreateOrUpdateTeamAgent: the admin database is not joined to the Web API");
+            return SetAgentTeam(transactionId, agentId, teamId, data.Level, ToTeamAgent, validate);
         }
 
         public TeamAgent CreateOrReplaceTeamAgent(string authenticatedUser, string transactionId, string teamId, string agentId, TeamAgentData data, Func<Models.TeamAgent, bool> validate)
         {
-            throw new NotSupportedException("CreateOrReplaceTeamAgent: the admin database is not joined to the Web API");
+            return SetAgentTeam(transactionId, agentId, teamId, data.Level, ToTeamAgent, validate);
         }
 
         public bool DeleteTeamAgent(string authenticatedUser, string teamId, string transactionId, string agentId, Func<Models.TeamAgent, bool> validate)
         {
-            throw new NotSupportedException("DeleteTeamAgent: the admin database is not joined to the Web API");
+            return DeleteAgentTeamLink(transactionId, agentId, teamId, ToTeamAgent, validate);
         }
 
         public IEnumerable<QueueSummary> GetQueuesList(string authenticatedUser)
         {
-            return Admin.Queues.Select(q => QueueSummary(q.Id)).ToList();
+            return Admin.Queues.Select(x => QueueSummary(x.Id)).ToList();
         }
 
         public Queue GetQueue(string authenticatedUser, string queueId)
         {
-            ZalriRex.Admin.Queue q = Admin.GetQueue(queueId);
-            if (q == null) return null;
-            return new Models.Queue { Id = q.Id, State = State(q.Active), Description = q.Description, GroupKey = q.GroupKey, ShortCode = q.ShortCode, Campaign = CampaignSummary(q.CampaignId), WaitResource = q.WaitResource };
+            ZalriRex.Admin.Queue x = Admin.GetQueue(queueId);
+            return x == null ? null : ToModel(x);
         }
 
         public Queue CreateQueue(string authenticatedUser, string transactionId, QueueCreationData data)
         {
-            throw new NotSupportedException("CreateQueue: the admin database is not joined to the Web API");
+            return Create(transactionId, new ZalriRex.Admin.Queue { Id = NewId(), State = 1 }, ToModel, x => Apply(x, data));
         }
 
         public Queue UpdateQueue(string authenticatedUser, string transactionId, string queueId, QueueData data, Func<Models.Queue, bool> validate)
         {
-            throw new NotSupportedException("UpdateQueue: the admin database is not joined to the Web API");
+            return Update(transactionId, Admin.GetQueue(queueId), ToModel, x => Apply(x, data), validate);
         }
 
         public Queue CreateOrReplaceQueue(string authenticatedUser, string transactionId, string queueId, QueueCreationData data, Func<Models.Queue, bool> validate)
         {
-            throw new NotSupportedException("CreateOrReplaceQueue: the admin database is not joined to the Web API");
+            return CreateOrReplace(transactionId, Admin.GetQueue(queueId), new ZalriRex.Admin.Queue { Id = queueId, State = 1 }, ToModel, x => Apply(x, data), validate);
         }
 
         public bool DeleteQueue(string authenticatedUser, string transactionId, string queueId, Func<Models.Queue, bool> validate, bool cascade)
         {
-            throw new NotSupportedException("DeleteQueue: the admin database is not joined to the Web API");
+            return Delete(transactionId, Admin.GetQueue(queueId), ToModel, validate, queueId);
         }
 
         public IEnumerable<QueueTeamSummary> GetQueueTeamsList(string authenticatedUser, string queueId)
         {
             if (Admin.GetQueue(queueId) == null) return null;
-            return Admin.Teams.Where(t => t.CrossPoints != null && t.CrossPoints.Any(c => c.QueueId == queueId)).Select(t => new QueueTeamSummary { Id = t.Id, Description = t.Description, Uri = m_UriBuilder == null ? null : m_UriBuilder.BuildQueueTeamUri(queueId, t.Id) }).ToList();
+            return Admin.Teams.Where(t => t.CrossPoints != null && t.CrossPoints.Any(c => c.QueueId == queueId)).Select(t => Summary<QueueTeamSummary>(t.Id, t.Description, b => b.BuildQueueTeamUri(queueId, t.Id))).ToList();
         }
 
         public QueueTeam GetQueueTeam(string authenticatedUser, string queueId, string teamId)
         {
-            ZalriRex.Admin.Team t = Admin.GetTeam(teamId);
-            var c = t == null || t.CrossPoints == null ? null : t.CrossPoints.FirstOrDefault(x => x.QueueId == queueId);
-            if (c == null) return null;
-            return new QueueTeam { Team = TeamSummary(teamId), State = c.State == 0 ? AdminObjectState.Inactive : AdminObjectState.Active, Level = c.BaseLevel, MinWaitTime = -1, MaxWaitTime = -1 };
+            TeamCrossPoint link = CrossPoint(teamId, queueId);
+            return link == null ? null : ToQueueTeam(link);
         }
 
         public QueueTeam UpdateQueueTeam(string authenticatedUser, string transactionId, string queueId, string teamId, QueueTeamData data, Func<Models.QueueTeam, bool> validate)
         {
-            throw new NotSupportedException("UpdateQueueTeam: the admin database is not joined to the Web API");
+            return UpdateCrossPoint(transactionId, teamId, queueId, data.Level, ToQueueTeam, validate);
         }
 
         public QueueTeam CreateOrReplaceQueueTeam(string authenticatedUser, string transactionId, string queueId, string teamId, QueueTeamCreationData data, Func<Models.QueueTeam, bool> validate)
         {
-            throw new NotSupportedException("CreateOrReplaceQueueTeam: the admin database is not joined to the Web API");
+            return SetCrossPoint(transactionId, teamId, queueId, data.Level, ToQueueTeam, validate);
         }
 
         public bool DeleteQueueTeam(string authenticatedUser, string transactionId, string queueId, string teamId, Func<Models.QueueTeam, bool> validate)
         {
-            throw new NotSupportedException("DeleteQueueTeam: the admin database is not joined to the Web API");
+            return DeleteCrossPoint(transactionId, teamId, queueId, ToQueueTeam, validate);
         }
 
         public IEnumerable<TeamQueueSummary> GetTeamQueuesList(string authenticatedUser, string teamId)
         {
             ZalriRex.Admin.Team t = Admin.GetTeam(teamId);
             if (t == null) return null;
-            return (t.CrossPoints ?? new List<TeamCrossPoint>()).Select(c => new TeamQueueSummary { Id = c.QueueId, Description = Describe(Admin.GetQueue(c.QueueId)), Uri = m_UriBuilder == null ? null : m_UriBuilder.BuildQueueUri(c.QueueId) }).ToList();
+            return (t.CrossPoints ?? new List<TeamCrossPoint>()).Select(c => Summary<TeamQueueSummary>(c.QueueId, Describe(Admin.GetQueue(c.QueueId)), b => b.BuildQueueUri(c.QueueId))).ToList();
         }
 
         public TeamQueue GetTeamQueue(string authenticatedUser, string teamId, string queueId)
         {
-            ZalriRex.Admin.Team t = Admin.GetTeam(teamId);
-            var c = t == null || t.CrossPoints == null ? null : t.CrossPoints.FirstOrDefault(x => x.QueueId == queueId);
-            if (c == null) return null;
-            return new TeamQueue { Queue = QueueSummary(queueId), State = c.State == 0 ? AdminObjectState.Inactive : AdminObjectState.Active, Level = c.BaseLevel, MinWaitTime = -1, MaxWaitTime = -1 };
+            TeamCrossPoint link = CrossPoint(teamId, queueId);
+            return link == null ? null : ToTeamQueue(link);
         }
 
         public TeamQueue UpdateTeamQueue(string authenticatedUser, string transactionId, string teamId, string queueId, TeamQueueData data, Func<Models.TeamQueue, bool> validate)
         {
-            throw new NotSupportedException("UpdateTeamQueue: the admin database is not joined to the Web API");
+            return UpdateCrossPoint(transactionId, teamId, queueId, data.Level, ToTeamQueue, validate);
         }
 
         public TeamQueue CreateOrReplaceTeamQueue(string authenticatedUser, string transactionId, string teamId, string queueId, TeamQueueCreationData data, Func<Models.TeamQueue, bool> validate)
         {
-            throw new NotSupportedException("CreateOrReplaceTeamQueue: the admin database is not joined to the Web API");
+            return SetCrossPoint(transactionId, teamId, queueId, data.Level, ToTeamQueue, validate);
         }
 
         public bool DeleteTeamQueue(string authenticatedUser, string teamId, string transactionId, string queueId, Func<Models.TeamQueue, bool> validate)
         {
-            throw new NotSupportedException("DeleteTeamQueue: the admin database is not joined to the Web API");
+            return DeleteCrossPoint(transactionId, teamId, queueId, ToTeamQueue, validate);
         }
 
         public IEnumerable<CampaignSummary> GetCampaignsList(string authenticatedUser)
         {
-            return Admin.Campaigns.Select(c => CampaignSummary(c.Id)).ToList();
+            return Admin.Campaigns.Select(x => CampaignSummary(x.Id)).ToList();
         }
 
         public Campaign GetCampaign(string authenticatedUser, string campaignId)
         {
-            ZalriRex.Admin.Campaign c = Admin.GetCampaign(campaignId);
-            if (c == null) return null;
-            return new Models.Campaign { Id = c.Id, State = State(c.Active), Description = c.Description, GroupKey = c.GroupKey, DatabaseName = c.DatabaseName, UserTable = c.UserTable, SystemTable = c.SystemTable, QuotasTable = c.QuotasTable,
-                QuotasGranularity = c.QuotasGranularity, QuotasMinimumDelay = c.QuotasMinimumDelay, QuotasMaximumDelay = c.QuotasMaximumDelay, QuotasTimeRelatedField = c.QuotasTimeRelatedField, QuotasTimeRelatedFieldIsNow = c.QuotasTimeRelatedFieldIsNow,
-                ExternalData = c.ExternalData == null || m_UriBuilder == null ? null : m_UriBuilder.ToObject(c.ExternalData.OuterXml) };
+            ZalriRex.Admin.Campaign x = Admin.GetCampaign(campaignId);
+            return x == null ? null : ToModel(x);
         }
 
         public Campaign CreateCampaign(string authenticatedUser, string transactionId, CampaignCreationData data)
         {
-            throw new NotSupportedException("CreateCampaign: the admin database is not joined to the Web API");
+            return Create(transactionId, new ZalriRex.Admin.Campaign { Id = NewId(), State = 1 }, ToModel, x => Apply(x, data));
         }
 
         public Campaign UpdateCampaign(string authenticatedUser, string transactionId, string campaignId, CampaignData data, Func<Models.Campaign, bool> validate)
         {
-            throw new NotSupportedException("UpdateCampaign: the admin database is not joined to the Web API");
+            return Update(transactionId, Admin.GetCampaign(campaignId), ToModel, x => Apply(x, data), validate);
         }
 
         public Campaign CreateOrReplaceCampaign(string authenticatedUser, string transactionId, string campaignId, CampaignCreationData data, Func<Models.Campaign, bool> validate)
         {
-            throw new NotSupportedException("CreateOrReplaceCampaign: the admin database is not joined to the Web API");
+            return CreateOrReplace(transactionId, Admin.GetCampaign(campaignId), new ZalriRex.Admin.Campaign { Id = campaignId, State = 1 }, ToModel, x => Apply(x, data), validate);
         }
 
         public bool DeleteCampaign(string authenticatedUser, string transactionId, string campaignId, Func<Models.Campaign, bool> validate, bool cascade)
         {
-            throw new NotSupportedException("DeleteCampaign: the admin database is not joined to the Web API");
+            return Delete(transactionId, Admin.GetCampaign(campaignId), ToModel, validate, campaignId);
         }
 
         public IEnumerable<CampaignFieldSummary> GetCampaignFieldsList(string authenticatedUser, string campaignId)
@@ -584,7 +645,7 @@ namespace Belnolia.Api.Admin
             ZalriRex.Admin.Campaign c = Admin.GetCampaign(campaignId);
             if (c == null) return null;
             if (c.DataFieldsConfiguration == null) return new List<CampaignFieldSummary>();
-            return c.DataFieldsConfiguration.Fields.Select(f => new CampaignFieldSummary { Id = f.Name, Description = f.Name, Uri = m_UriBuilder == null ? null : m_UriBuilder.BuildCampaignFieldUri(campaignId, f.Name) }).ToList();
+            return c.DataFieldsConfiguration.Fields.Select(f => Summary<CampaignFieldSummary>(f.Name, f.Name, b => b.BuildCampaignFieldUri(campaignId, f.Name))).ToList();
         }
 
         public CampaignField GetCampaignField(string authenticatedUser, string campaignId, string fieldId)
@@ -597,17 +658,17 @@ namespace Belnolia.Api.Admin
 
         public CampaignField UpdateCampaignField(string authenticatedUser, string transactionId, string campaignId, string fieldId, CampaignFieldData data, Func<Models.CampaignField, bool> validate)
         {
-            throw new NotSupportedException("UpdateCampaignField: the admin database is not joined to the Web API");
+            throw new NotSupportedException("UpdateCampaignField: no administration object of the server holds it");
         }
 
         public CampaignField CreateCampaignField(string authenticatedUser, string transactionId, string campaignId, CampaignFieldCreationData data, Func<Models.Campaign, bool> validate)
         {
-            throw new NotSupportedException("CreateCampaignField: the admin database is not joined to the Web API");
+            throw new NotSupportedException("CreateCampaignField: no administration object of the server holds it");
         }
 
         public bool DeleteCampaignField(string authenticatedUser, string transactionId, string campaignId, string fieldId, Func<Models.CampaignField, bool> validate)
         {
-            throw new NotSupportedException("DeleteCampaignField: the admin database is not joined to the Web API");
+            throw new NotSupportedException("DeleteCampaignField: no administration object of the server holds it");
         }
 
         public IEnumerable<ActivitySummary> GetCampaignActivitiesList(string authenticatedUser, string campaignId)
@@ -628,56 +689,58 @@ namespace Belnolia.Api.Admin
 
         public OutboundActivity GetOutboundActivity(string authenticatedUser, string campaignId, string activityId)
         {
-            ZalriRex.Admin.OutboundActivity a = Admin.GetOutboundActivity(activityId);
-            if (a == null || a.CampaignId != campaignId) return null;
-            return new Models.OutboundActivity { Id = a.Id, State = State(a.Active), Campaign = CampaignSummary(a.CampaignId), Description = a.Description, GroupKey = a.GroupKey, Queue = QueueSummary(a.QueueId), DialingMode = a.Mode.ToString() };
+            ZalriRex.Admin.OutboundActivity x = CurrentOutboundActivity(campaignId, activityId);
+            return x == null ? null : ToModel(x);
         }
 
         public OutboundActivity CreateOutboundActivity(string authenticatedUser, string transactionId, string campaignId, OutboundActivityCreationData data)
         {
-            throw new NotSupportedException("CreateOutboundActivity: the admin database is not joined to the Web API");
+            CheckCampaign(campaignId);
+            return Create(transactionId, new ZalriRex.Admin.OutboundActivity { Id = NewId(), CampaignId = campaignId, State = 1 }, ToModel, x => Apply(x, data));
         }
 
         public OutboundActivity UpdateOutboundActivity(string authenticatedUser, string transactionId, string campaignId, string activityId, OutboundActivityData data, Func<Models.OutboundActivity, bool> validate)
         {
-            throw new NotSupportedException("UpdateOutboundActivity: the admin database is not joined to the Web API");
+            return Update(transactionId, CurrentOutboundActivity(campaignId, activityId), ToModel, x => Apply(x, data), validate);
         }
 
         public OutboundActivity CreateOrReplaceOutboundActivity(string authenticatedUser, string transactionId, string campaignId, string activityId, OutboundActivityCreationData data, Func<Models.OutboundActivity, bool> validate)
         {
-            throw new NotSupportedException("CreateOrReplaceOutboundActivity: the admin database is not joined to the Web API");
+            CheckCampaign(campaignId);
+            return CreateOrReplace(transactionId, CurrentOutboundActivity(campaignId, activityId), new ZalriRex.Admin.OutboundActivity { Id = activityId, CampaignId = campaignId, State = 1 }, ToModel, x => Apply(x, data), validate);
         }
 
         public bool DeleteOutboundActivity(string authenticatedUser, string transactionId, string campaignId, string activityId, Func<Models.OutboundActivity, bool> validate, bool cascade)
         {
-            throw new NotSupportedException("DeleteOutboundActivity: the admin database is not joined to the Web API");
+            return Delete(transactionId, CurrentOutboundActivity(campaignId, activityId), ToModel, validate, activityId);
         }
 
         public InboundActivity GetInboundActivity(string authenticatedUser, string campaignId, string activityId)
         {
-            ZalriRex.Admin.InboundActivity a = Admin.GetInboundActivity(activityId);
-            if (a == null || a.CampaignId != campaignId) return null;
-            return new Models.InboundActivity { Id = a.Id, State = State(a.Active), Campaign = CampaignSummary(a.CampaignId), Description = a.Description, GroupKey = a.GroupKey, ShortCode = a.ShortCode, Queue = QueueSummary(a.QueueId) };
+            ZalriRex.Admin.InboundActivity x = CurrentInboundActivity(campaignId, activityId);
+            return x == null ? null : ToModel(x);
         }
 
         public InboundActivity CreateInboundActivity(string authenticatedUser, string transactionId, string campaignId, InboundActivityCreationData data)
         {
-            throw new NotSupportedException("CreateInboundActivity: the admin database is not joined to the Web API");
+            CheckCampaign(campaignId);
+            return Create(transactionId, new ZalriRex.Admin.InboundActivity { Id = NewId(), CampaignId = campaignId, State = 1 }, ToModel, x => Apply(x, data));
         }
 
         public InboundActivity UpdateInboundActivity(string authenticatedUser, string transactionId, string campaignId, string activityId, InboundActivityData data, Func<Models.InboundActivity, bool> validate)
         {
-            throw new NotSupportedException("UpdateInboundActivity: the admin database is not joined to the Web API");
+            return Update(transactionId, CurrentInboundActivity(campaignId, activityId), ToModel, x => Apply(x, data), validate);
         }
 
         public InboundActivity CreateOrReplaceInboundActivity(string authenticatedUser, string transactionId, string campaignId, string activityId, InboundActivityCreationData data, Func<Models.InboundActivity, bool> validate)
         {
-            throw new NotSupportedException("CreateOrReplaceInboundActivity: the admin database is not joined to the Web API");
+            CheckCampaign(campaignId);
+            return CreateOrReplace(transactionId, CurrentInboundActivity(campaignId, activityId), new ZalriRex.Admin.InboundActivity { Id = activityId, CampaignId = campaignId, State = 1 }, ToModel, x => Apply(x, data), validate);
         }
 
         public bool DeleteInboundActivity(string authenticatedUser, string transactionId, string campaignId, string activityId, Func<Models.InboundActivity, bool> validate, bool cascade)
         {
-            throw new NotSupportedException("DeleteInboundActivity: the admin database is not joined to the Web API");
+            return Delete(transactionId, CurrentInboundActivity(campaignId, activityId), ToModel, validate, activityId);
         }
     }
 }

@@ -20,7 +20,7 @@ using Belnolia.Client;
 namespace Belnolia.Applications
 {
     #region Public classes  
-    public partial class ClientApp : Belnolia.Client.ClientBaseApplication, Belnolia.Applications.AgentExtensions.IAgentExtensionRegistrar
+    public partial class ClientApp : ClientBaseApplication, Belnolia.Applications.AgentExtensions.IAgentExtensionRegistrar
     {
 
         #region Session Management implementation

@@ -10,7 +10,7 @@ using System.Xml;
 
 namespace Belnolia.Applications
 {
-    public partial class ClientApp : Belnolia.Client.ClientBaseApplication, Belnolia.Applications.AgentExtensions.IAgentExtensionRegistrar
+    public partial class ClientApp : ClientBaseApplication, Belnolia.Applications.AgentExtensions.IAgentExtensionRegistrar
     {
         private ZalriRex.Admin.Qualification GetQualificationIdByCustomCode(String qualificationCode, ZalriRex.Admin.Qualification parent)
         {

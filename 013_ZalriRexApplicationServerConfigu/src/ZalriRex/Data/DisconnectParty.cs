@@ -8,6 +8,7 @@ namespace ZalriRex.Data
     public enum DisconnectParty
     {
         Unknown = 0,
+        notset = Unknown,
         Customer = 1,
         Agent = 2,
         System = 3,

@@ -757,7 +757,7 @@ namespace ZalriRex.ApplicationServer
                   {
                     if (((m_Settings.MinimumRingDuration > 0) &&
                       (DateTime.Now.Subtract(party.LastProgress).TotalMilliseconds < m_Settings.MinimumRingDuration)) &&
-                      ((string.IsNullOrEmpty(m_Settings.RingTimeAmd)) || m_Settings.RingTimeAmd.Contains(outbAct.Activity.Id)))
+                      ((string.IsNullOrEmpty(m_Settings.RingTimeAmd)) || m_Settings.RingTimeAmd.Contains(outbAct.Id)))
                     {
                       // Ring demasiado corto, llamada descartada
                       StatPhoneContactAmdResult(conversation.GetUserData(ConversationExtraData.CRContact) as string, conversation.GetUserData(ConversationExtraData.CRAMDSettings) as string, AmdResult.CustomerFastHangup, "Ring too short");

@@ -9,7 +9,9 @@ namespace Belnolia.Applications.AgentExtensions
         String,
         Int,
         Float,
-        DateTime
+        DateTime,
+        Text = String,
+        Number = Int
     }
 
     public class ExtensionParameter

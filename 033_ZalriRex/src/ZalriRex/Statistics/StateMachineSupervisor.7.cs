@@ -45,12 +45,12 @@ namespace ZalriRex.Statistics
 
             // While processing, determine where the contact ended, and update the statistics.
             // based on that.
-            Data.ContactState endState = ContactEndState(contact);
+            ZalriRex.ContactState endState = ContactEndState(contact);
             switch (endState)
             {
                 #region If the contact was not finished processing, do not count it.
 
-                case Data.ContactState.None:
+                case ZalriRex.ContactState.None:
 
                     this.MonitoringLog(
                         string.Format(A.CO.A(26208), contact.Parameters.ContactId, endState),
@@ -61,8 +61,8 @@ namespace ZalriRex.Statistics
                 #endregion
                 #region End in System Pre-IVR - either by the ctrl-d to finish, or the connection is not established.
 
-                case Data.ContactState.Terminating:
-                case Data.ContactState.EstablishingConnection:
+                case ZalriRex.ContactState.Terminating:
+                case ZalriRex.ContactState.EstablishingConnection:
 
                     history.EndInSystemProcessing++;
                     skill.History.EndInSystemProcessingTime += contact.TimeTotalContact;
@@ -72,7 +72,7 @@ namespace ZalriRex.Statistics
                     #endregion
                 #region End in IVR - either by the someone hanging up, Finishing, or the Javascript saying Transfer, which means handled.
 
-                case Data.ContactState.PromptProcessing:
+                case ZalriRex.ContactState.PromptProcessing:
 
                     history.EndInIvr++;
                     skill.History.EndInIvrTime += contact.TimeTotalContact;
@@ -92,7 +92,7 @@ namespace ZalriRex.Statistics
 
                     break;
 
-                case Data.ContactState.JavascriptIvrTransfer:
+                case ZalriRex.ContactState.JavascriptIvrTransfer:
 
                     history.EndInIvr++;
                     skill.History.EndInIvrTime += contact.TimeTotalContact;
@@ -105,7 +105,7 @@ namespace ZalriRex.Statistics
                 #endregion
                 #region The contact is Abandoned anywhere between Outbound Dial and System Pre-IVR.
 
-                case Data.ContactState.Abandoned:
+                case ZalriRex.ContactState.Abandoned:
 
                     history.Abandoned++;
                     skill.History.AbandonedTime += contact.TimeTotalContact;
@@ -116,8 +116,8 @@ namespace ZalriRex.Statistics
                 #region The contact is Handled by an Agent.
 
                 // Referring is counted exactly like Handled.
-                case Data.ContactState.Referring:
-                case Data.ContactState.Handled:
+                case ZalriRex.ContactState.Referring:
+                case ZalriRex.ContactState.Handled:
 
                     history.HandledByAgent++;
                     handled = true;
@@ -139,7 +139,7 @@ namespace ZalriRex.Statistics
                 #endregion
                 #region Transfer - by user
 
-                case Data.ContactState.Transfer:
+                case ZalriRex.ContactState.Transfer:
 
                     handled = true;
 
@@ -148,7 +148,7 @@ namespace ZalriRex.Statistics
 
                     break;
 
-                case Data.ContactState.JavascriptTransfer:
+                case ZalriRex.ContactState.JavascriptTransfer:
 
                     handled = true;
 
@@ -162,7 +162,7 @@ namespace ZalriRex.Statistics
 
                 // On inbound skills a contact left on hold counts as closed. The outbound method
                 // only logs this state.
-                case Data.ContactState.OnHold:
+                case ZalriRex.ContactState.OnHold:
 
                     history.Closed++;
                     skill.History.ClosedTime += contact.TimeTotalContact;
@@ -173,7 +173,7 @@ namespace ZalriRex.Statistics
 
                 #region If the contact Overflowed into the other skill
 
-                case Data.ContactState.Overflowed:
+                case ZalriRex.ContactState.Overflowed:
 
                     // No time is added for an overflowed contact, so totals of time and counts
                     // differ for this category.
@@ -184,7 +184,7 @@ namespace ZalriRex.Statistics
                 #endregion
 
                 #region If the contact is still being set up, do nohting with it
-                case Data.ContactState.PreConnect:
+                case ZalriRex.ContactState.PreConnect:
                     this.MonitoringLog(
                         string.Format(A.CO.A(26208), contact.Parameters.ContactId, endState),
                         MonitoringLevel.Warning);
@@ -285,11 +285,11 @@ namespace ZalriRex.Statistics
 
             // While processing, determine where the contac ended and update the statistics
             // based on that.
-            Data.ContactState endState = ContactEndState(contact);
+            ZalriRex.ContactState endState = ContactEndState(contact);
             switch (endState)
             {
                 #region If the contact was not finished processing, only count it as dialed.
-                case Data.ContactState.None:
+                case ZalriRex.ContactState.None:
 
                     this.MonitoringLog(
                         string.Format(A.CO.A(26344), contact.Parameters.ContactId, endState),
@@ -300,8 +300,8 @@ namespace ZalriRex.Statistics
                 #endregion
 
                 #region The contact was abandoned from the System before IVR
-                case Data.ContactState.Terminating:
-                case Data.ContactState.EstablishingConnection:
+                case ZalriRex.ContactState.Terminating:
+                case ZalriRex.ContactState.EstablishingConnection:
                     skill.History.EndInSystemProcessing++;
                     skill.History.EndInSystemProcessingTime += contact.TimeTotalContact;
                     break;
@@ -311,14 +311,14 @@ namespace ZalriRex.Statistics
 
                 // Outbound IVR endings always count as IVR abandons. Unlike inbound, the
                 // disconnect reason is not checked.
-                case Data.ContactState.PromptProcessing:
+                case ZalriRex.ContactState.PromptProcessing:
                     skill.History.EndInIvr++;
                     skill.History.EndInIvrTime += contact.TimeTotalContact;
                     skill.History.IvrAbandon++;
                     skill.History.IvrAbandonTime += contact.TimeTotalContact;
                     break;
 
-                case Data.ContactState.JavascriptIvrTransfer:
+                case ZalriRex.ContactState.JavascriptIvrTransfer:
 
                     skill.History.EndInIvr++;
                     skill.History.EndInIvrTime += contact.TimeTotalContact;
@@ -331,7 +331,7 @@ namespace ZalriRex.Statistics
 
                 #region The contact was Abandoned in the Queue or Direct
 
-                case Data.ContactState.Abandoned:
+                case ZalriRex.ContactState.Abandoned:
 
                     skill.History.Abandoned++;
                     skill.History.AbandonedTime += contact.TimeTotalContact;
@@ -342,8 +342,8 @@ namespace ZalriRex.Statistics
 
                 #region The contact was Successful to the Agent.
 
-                case Data.ContactState.Referring:
-                case Data.ContactState.Handled:
+                case ZalriRex.ContactState.Referring:
+                case ZalriRex.ContactState.Handled:
 
                     // Outbound agent contacts go to ToAgent. No handled flag or service-level
                     // calculation exists for outbound skills.
@@ -367,14 +367,14 @@ namespace ZalriRex.Statistics
 
                 // Outbound transfers add to the transfer counts only and take no part in any
                 // ratio.
-                case Data.ContactState.Transfer:
+                case ZalriRex.ContactState.Transfer:
 
                     skill.History.Transfer++;
                     skill.History.TransferTime += contact.TimeTotalContact;
 
                     break;
 
-                case Data.ContactState.JavascriptTransfer:
+                case ZalriRex.ContactState.JavascriptTransfer:
 
                     skill.History.Transfer++;
                     skill.History.TransferTime += contact.TimeTotalContact;
@@ -382,7 +382,7 @@ namespace ZalriRex.Statistics
                     break;
 
                 #region The Contact was Overflowed into another skill.
-                case Data.ContactState.Overflowed:
+                case ZalriRex.ContactState.Overflowed:
 
                     // Do not count this contact anywhere.  Except thats its been overflowed.
                     skill.History.OverflowedContact++;
@@ -395,7 +395,7 @@ namespace ZalriRex.Statistics
 
                 // An auto-closed outbound contact is logged but adds to no ending category, only
                 // to Dialed.
-                case Data.ContactState.AutoClosed:
+                case ZalriRex.ContactState.AutoClosed:
                     this.MonitoringLog(
                         string.Format(A.CO.A(26482), contact.Parameters.ContactId, endState),
                         MonitoringLevel.Warning);
@@ -406,14 +406,14 @@ namespace ZalriRex.Statistics
 
                 #region The contact is on hold or still being set up, do nohting with it
 
-                case Data.ContactState.OnHold:
+                case ZalriRex.ContactState.OnHold:
                     this.MonitoringLog(
                         string.Format(A.CO.A(26344), contact.Parameters.ContactId, endState),
                         MonitoringLevel.Warning);
 
                     break;
 
-                case Data.ContactState.PreConnect:
+                case ZalriRex.ContactState.PreConnect:
                     this.MonitoringLog(
                         string.Format(A.CO.A(26344), contact.Parameters.ContactId, endState),
                         MonitoringLevel.Warning);

@@ -57,6 +57,7 @@ namespace ZalriRex.ApplicationServer.Diagnostics
         Trace = 0x40,
         AgentTrace = Trace,
         Dump = Trace,
+        Dump1 = Trace,
         Writedown = Trace,
         Data = Trace,
 
@@ -65,6 +66,7 @@ namespace ZalriRex.ApplicationServer.Diagnostics
         Hight = High,
         Important = High,
         IMPORTANT = High,
+        IMPORTANT_INFORMATION = High,
         Major = High,
         MAJOR = High,
         Emphasized = High,

@@ -1,0 +1,20 @@
+using System.ComponentModel.DataAnnotations;
+using System.Runtime.Serialization;
+
+namespace Belnolia.Api.Supervision.Models
+{
+    /// <summary>
+    /// A team's parameters, as published under "@@Parameters". DataMember Order is the position of
+    /// the value in the published array.
+    /// </summary>
+    [DataContract]
+    public class Team
+    {
+        [DataMember(Order = 0), StringLength(32)]
+        public string Id { get; set; }
+        [DataMember(Order = 1)]
+        public string Description { get; set; }
+        [DataMember(Order = 2)]
+        public string Group { get; set; }
+    }
+}
