@@ -17,7 +17,15 @@ namespace ZalriRex.ApplicationServer.Configuration {
     ReferTransferPrefered             = 8,
     HolderNoSendOnly                  = 16,
     NoCustomHeaderAllowed             = 32,
-    HttpInformationExchange           = 64
+    HttpInformationExchange           = 64,
+    SoftPhone                         = 128,
+
+    SendRecvReinvite                  = NeedSendRcvReInvite,
+    ReInvite                          = AllowReinviteTransfer,
+    Refer                             = AllowReferTransfer,
+    UseConferenceBridgeToRedirect     = ReferTransferPrefered,
+    NoSendOnly                        = HolderNoSendOnly,
+    SlimIvr                           = HttpInformationExchange
   }
 
   public delegate void SettingsChangedDelegate(BaseSettings settings);
