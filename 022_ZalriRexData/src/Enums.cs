@@ -22,7 +22,12 @@ namespace ZalriRex.Data
         Disconnect = 0x1,
         Message = 0x2,
         IVR = 0x3,
-        Rerout = 0x4
+        Rerout = 0x4,
+        // The overflow actions of the admin objects, under their own names
+        OvfDisconnect = Disconnect,
+        OvfRing = Message,
+        OvfParam = IVR,
+        OvfTransfer = Rerout
     }
 
     public enum RelationTypes
@@ -32,7 +37,9 @@ namespace ZalriRex.Data
         OutboundCallback = 2,
         CallInContext = 3,
         ActivityChange = 4,
-        ActivityConsultation = 5
+        ActivityConsultation = 5,
+        CallbackRequest = InboundCallback,
+        CallbackRequestSchedule = OutboundCallback
     }
 
     public enum QueueType
@@ -73,17 +80,27 @@ namespace ZalriRex.Data
     {
         Undefined = 0,
         Unknown = Undefined,
+        None = Undefined,
+        NONE = Undefined,
         Fax = 1,
         Disturbed = 2,
+        BadNumber = Disturbed,
         NoAnswer = 3,
+        RingNoAnswer = NoAnswer,
         AnwseringMachine = 4,
         AnswerMachine = AnwseringMachine,
+        AnsweringMachine = AnwseringMachine,
         Busy = 5,
+        LineBusy = Busy,
         NormalClearing = 8,
+        NormalCall = NormalClearing,
         Congestion = 9,
         NoLineFree = Congestion,
         IvrDetected = 10,
         Amd = 11,
-        System = 12
+        System = 12,
+        LogoutRequested = 13,
+        AssociatedAgentIsOffline = 14,
+        ERROR_CONV = 15
     }
 }

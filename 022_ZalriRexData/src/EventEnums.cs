@@ -47,7 +47,11 @@ namespace ZalriRex.Data
         NoAgentAvailable = 1,
         EstimateWaitTime = 2,
         WorkWaitTime = 3,
-        NoMatch = 4
+        NoMatch = 4,
+        WaittingCount = 5,
+        EstimateTakeover = 6,
+        Realtime = 7,
+        Never = 8
     }
 
     public enum ContactHeldReason

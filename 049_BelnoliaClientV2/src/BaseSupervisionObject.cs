@@ -63,13 +63,9 @@ namespace Belnolia.ClientV2
     public abstract class BaseSupervisionObjectList : BaseSupervisionRawRow
     {
         protected SumTypes m_SumType = SumTypes.Sum;
-        private Type m_ObjectType;
-        private Type m_ArrayType;
 
         protected BaseSupervisionObjectList(Type objectType, Type arrayType)
         {
-            m_ObjectType = objectType;
-            m_ArrayType = arrayType;
             m_RawValues = new string[Enum.GetNames(arrayType).Length];
         }
     }

@@ -152,14 +152,18 @@ namespace Belnolia.Api.Admin
         }
         #endregion
 
+        /// <summary>
+        /// The server keeps the values of the dynamic parameters (DynamicParameterRules) but no
+        /// definition of them, so none is found; callers then use the parameter as it comes.
+        /// </summary>
         public DynamicParameterDefinition GetDynamicParameterDefinition(string parameterId)
         {
-            throw new NotSupportedException("GetDynamicParameterDefinition: no administration object of the server holds it");
+            return null;
         }
 
         public DynamicParameterDefinition GetDynamicParameterDefinition(string parentId, string shortCode)
         {
-            throw new NotSupportedException("GetDynamicParameterDefinition: no administration object of the server holds it");
+            return null;
         }
 
         public void SetUriBuilder(IApiUriBuilder uriBuilder)

@@ -12,6 +12,7 @@ namespace Belnolia.Client
         SysAdmin = 8,
         ReportViewer = 16,
         WallDisplay = 32,
-        QualityController = 64
+        QualityController = 64,
+        Listen = 128
     }
 }

@@ -20,7 +20,7 @@ namespace ZalriRex.ApplicationServer
         }
 
         protected string m_AppID;
-        private IDomain m_Domain;
+        protected IDomain m_Domain;
         protected NameValueCollection m_Settings = new NameValueCollection();
 
         public static IMonitoring Monitoring

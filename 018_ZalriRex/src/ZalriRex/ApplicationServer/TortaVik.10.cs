@@ -103,7 +103,7 @@ namespace ZalriRex.ApplicationServer
         /// Every Stat* builder below returns early on a null or empty contact id. No record is
         /// logged or dispatched without a key to route it by.
         /// </summary>
-        private void StatActivityClosed(string contactId, Admin.OverflowAction action, string overflowActionParam)
+        private void StatActivityClosed(string contactId, Data.Reaction action, string overflowActionParam)
         {
             if (string.IsNullOrEmpty(contactId))
                 return;
@@ -115,7 +115,7 @@ namespace ZalriRex.ApplicationServer
             StatActivityClosed(obj);
         }
 
-        private void StatPhoneContactOverflow(string contactId, Data.OriginatorType originatorType, string originatorId, Admin.OverflowCondition condition, string conditionParameter, string conditionValue, Admin.OverflowAction action, string actionParam)
+        private void StatPhoneContactOverflow(string contactId, Data.OriginatorType originatorType, string originatorId, Data.OverflowCondition condition, string conditionParameter, string conditionValue, Data.Reaction action, string actionParam)
         {
             if (string.IsNullOrEmpty(contactId))
                 return;
@@ -242,7 +242,7 @@ namespace ZalriRex.ApplicationServer
                 obj.PluginId = pluginId;
                 if (((m_Admin.RecordingSettings.Mode & Admin.RecordingMode.OnDemand) == 0) && ((m_Admin.RecordingSettings.Mode & Admin.RecordingMode.Agent) == 0) && m_Admin.RecordingNeeded(activityId))
                     obj.RecordingId = recordingId;
-                obj.DialingMode = outmode;
+                obj.DialingMode = Data.ConvertList.DialingModeToOutboundMode(outmode.ToString());
                 obj.LockedDialing = lockedDialing;
                 // Always false on this path, whatever the callback value is. The callback value
                 // goes into DialReason instead.

@@ -570,7 +570,7 @@ namespace ZalriRex.Admin
         /// <summary>
         /// The prompt of an id or short code in a language, else in any language
         /// </summary>
-        private Prompt FindPrompt(string idOrShortCode, string language)
+        public Prompt CheckPrompt(string idOrShortCode, string language)
         {
             Prompt any = null;
             lock (m_Lock)
@@ -595,7 +595,7 @@ namespace ZalriRex.Admin
         {
             if (string.IsNullOrEmpty(promptOrPath))
                 return promptOrPath;
-            Prompt prompt = FindPrompt(promptOrPath, language);
+            Prompt prompt = CheckPrompt(promptOrPath, language);
             return prompt != null ? prompt.Path : promptOrPath;
         }
 
@@ -606,7 +606,7 @@ namespace ZalriRex.Admin
         {
             if (string.IsNullOrEmpty(prompt))
                 return null;
-            Prompt found = FindPrompt(prompt, language);
+            Prompt found = CheckPrompt(prompt, language);
             return found != null ? found.MohClass : null;
         }
 

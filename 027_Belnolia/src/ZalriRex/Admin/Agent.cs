@@ -226,5 +226,17 @@ namespace ZalriRex.Admin
                 return m_Description.Replace("{FirstName}", m_FirstName).Replace("{LastName}", m_LastName).Replace("{Account}", m_Account);
             }
         }
+
+        /// <summary>
+        /// The first and last names, the account when both are empty
+        /// </summary>
+        public string ShortDisplayText
+        {
+            get
+            {
+                string names = string.Format("{0} {1}", m_FirstName, m_LastName).Trim();
+                return names.Length == 0 ? m_Account : names;
+            }
+        }
     }
 }

@@ -221,6 +221,16 @@ namespace ZalriRex.Admin
             get { return m_Admin != null ? new List<InboundActivity>(m_Admin.InboundActivities).FindAll(a => string.Equals(a.CampaignId, m_Id, StringComparison.OrdinalIgnoreCase)) : new List<InboundActivity>(); }
         }
 
+        public List<Attachment> Attachments
+        {
+            get { return m_Admin != null ? m_Admin.GetCampaignItems(m_Admin.m_Attachments, a => a.CampaignId, m_Id) : new List<Attachment>(); }
+        }
+
+        public List<PredefinedText> PredefinedTexts
+        {
+            get { return m_Admin != null ? m_Admin.GetCampaignItems(m_Admin.m_PredefinedTexts, t => t.CampaignId, m_Id) : new List<PredefinedText>(); }
+        }
+
         public List<OutboundActivity> OutboundActivities
         {
             get { return m_Admin != null ? new List<OutboundActivity>(m_Admin.OutboundActivities).FindAll(a => string.Equals(a.CampaignId, m_Id, StringComparison.OrdinalIgnoreCase)) : new List<OutboundActivity>(); }

@@ -66,6 +66,7 @@ namespace ZalriRex.Admin
         private int m_SlaPercentageToHandle;
         private int m_SlaPercentageHandledInTime;
         private bool m_SlaIncludeOverflow;
+        private string m_Destination;
 
         [DBSerializableField(Length = 50, Nullable = false)]
         [DBPrimaryKeyField()]
@@ -451,6 +452,16 @@ namespace ZalriRex.Admin
         {
             get { return m_SlaIncludeOverflow; }
             set { m_SlaIncludeOverflow = value; }
+        }
+
+        /// <summary>
+        /// The numbering plan entry the activity is reached on
+        /// </summary>
+        [DBSerializableField(Length = 50)]
+        public string Destination
+        {
+            get { return m_Destination; }
+            set { m_Destination = value; }
         }
 
         private int m_AllowedPostWrapup;

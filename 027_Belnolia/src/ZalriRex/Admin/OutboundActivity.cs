@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using ZalriRex.Data;
 using System.Xml;
 
@@ -62,6 +63,7 @@ namespace ZalriRex.Admin
         private XmlDocument m_BlackListProvider;
         private int m_BlackListCategory;
         private string m_BlackListIdentifier;
+        private bool m_PreviewDestinationRestrictedToList;
 
         [DBSerializableField(Length = 50, Nullable = false)]
         [DBPrimaryKeyField()]
@@ -428,6 +430,16 @@ namespace ZalriRex.Admin
             set { m_BlackListIdentifier = value; }
         }
 
+        /// <summary>
+        /// In preview, the agent may only dial the destinations listed for the contact
+        /// </summary>
+        [DBSerializableField()]
+        public bool PreviewDestinationRestrictedToList
+        {
+            get { return m_PreviewDestinationRestrictedToList; }
+            set { m_PreviewDestinationRestrictedToList = value; }
+        }
+
         private int m_AllowedPostWrapup;
         private int m_DeniedPostWrapup;
         private int m_WrapupTime;
@@ -490,6 +502,17 @@ namespace ZalriRex.Admin
         }
 
         internal AdminAccess m_Admin;
+        private List<ClosedAction> m_ClosedActions = new List<ClosedAction>();
+
+        /// <summary>
+        /// What to do when a planning of the activity is closed (admin table ClosedActions), set by
+        /// AdminAccess
+        /// </summary>
+        public List<ClosedAction> ClosedActions
+        {
+            get { return m_ClosedActions; }
+            internal set { m_ClosedActions = value; }
+        }
 
         /// <summary>
         /// The queue of QueueId

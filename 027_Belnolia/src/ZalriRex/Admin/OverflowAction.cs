@@ -1,34 +1,10 @@
+// The overflow action of the admin objects is the reaction the statistics record (one enum, the
+// Ovf* spellings are its members); their overflow condition is ZalriRex.Data.OverflowCondition.
+global using OverflowAction = ZalriRex.Data.Reaction;
 using System;
 
 namespace ZalriRex.Admin
 {
-    /// <summary>
-    /// Action taken on an overflow or a closed planning
-    /// </summary>
-    public enum OverflowAction
-    {
-        None = 0,
-        OvfDisconnect = 1,
-        OvfTransfer = 2,
-        OvfParam = 3,
-        OvfRing = 4
-    }
-
-    /// <summary>
-    /// Condition that makes a queue overflow
-    /// </summary>
-    public enum OverflowCondition
-    {
-        None = 0,
-        Never = 0,
-        WaittingCount = 1,
-        NoAgentAvailable = 2,
-        EstimateWaitTime = 3,
-        WorkWaitTime = 4,
-        EstimateTakeover = 5,
-        Realtime = 6
-    }
-
     /// <summary>
     /// What a planning closing does to an outbound activity
     /// </summary>

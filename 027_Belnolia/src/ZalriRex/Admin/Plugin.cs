@@ -1,5 +1,6 @@
 using System;
 using ZalriRex.Data;
+using System.Data;
 
 namespace ZalriRex.Admin
 {
@@ -11,7 +12,7 @@ namespace ZalriRex.Admin
     {
         private string m_Id;
         private string m_Description;
-        private string m_Icon;
+        private byte[] m_Icon;
         private int m_CapabilityFlags;
 
         [DBSerializableField(Length = 50, Nullable = false)]
@@ -29,8 +30,8 @@ namespace ZalriRex.Admin
             set { m_Description = value; }
         }
 
-        [DBSerializableField(Length = 500)]
-        public string Icon
+        [DBSerializableField(FieldType = SqlDbType.VarBinary, Length = -1)]
+        public byte[] Icon
         {
             get { return m_Icon; }
             set { m_Icon = value; }

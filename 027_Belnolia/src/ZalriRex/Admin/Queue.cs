@@ -22,6 +22,7 @@ namespace ZalriRex.Admin
         private string m_OverflowParam;
         private string m_OverflowRerouteParam;
         private int m_State;
+        private bool m_PickupAllowed;
 
         [DBSerializableField(Length = 50, Nullable = false)]
         [DBPrimaryKeyField()]
@@ -106,6 +107,13 @@ namespace ZalriRex.Admin
         {
             get { return m_State; }
             set { m_State = value; }
+        }
+
+        [DBSerializableField()]
+        public bool PickupAllowed
+        {
+            get { return m_PickupAllowed; }
+            set { m_PickupAllowed = value; }
         }
 
         /// <summary>

@@ -60,12 +60,15 @@ namespace ZalriRex.Tools.Mail
                 }
                 ContentTypeField type = null;
                 ContentDispositionField disposition = null;
+                string contentId = null;
                 foreach (Field field in part.Fields)
                 {
                     if (field is ContentTypeField)
                         type = (ContentTypeField)field;
                     else if (field is ContentDispositionField)
                         disposition = (ContentDispositionField)field;
+                    else if (field.Name.Equals("Content-ID", StringComparison.OrdinalIgnoreCase))
+                        contentId = field.Body;
                 }
                 bool isAttachment = disposition != null && disposition.Disposition.Equals("attachment", StringComparison.OrdinalIgnoreCase);
                 bool isText = type == null || type.Type.Equals("text", StringComparison.OrdinalIgnoreCase);
@@ -87,7 +90,8 @@ namespace ZalriRex.Tools.Mail
                 else
                 {
                     BaseMailAttachment attachment = new BaseMailAttachment(Guid.NewGuid().ToString("N"));
-                    attachment.Name = (disposition != null ? disposition.Parameters["filename"] : null) ?? (type != null ? type.Parameters["name"] : null);
+                    // a nameless inline part is named by its Content-ID, as the html body refers to it (cid:)
+                    attachment.Name = (disposition != null ? disposition.Parameters["filename"] : null) ?? (type != null ? type.Parameters["name"] : null) ?? contentId;
                     attachment.ContentType = type != null ? type.Type + "/" + type.SubType : "text/plain";
                     attachment.Disposition = isAttachment ? MailAttachmentDispositionType.Attachment : MailAttachmentDispositionType.Inline;
                     attachment.ContentLink = Path.GetTempFileName();
