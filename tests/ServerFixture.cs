@@ -29,7 +29,8 @@ namespace Tests
             {
                 string text = File.ReadAllText(config);
                 foreach (int port in new[] { 8087, 8088, 8089, 5060 })
-                    text = text.Replace("\"" + port + "\"", "\"" + (port + PortOffset) + "\"").Replace(":" + port + "/", ":" + (port + PortOffset) + "/");
+                    text = text.Replace("\"" + port + "\"", "\"" + (port + PortOffset) + "\"").Replace(":" + port + "/", ":" + (port + PortOffset) + "/")
+                        .Replace("localhost:" + port + "\"", "localhost:" + port + ";127.0.0.1:" + (port + PortOffset) + "\"");
                 if (Path.GetFileName(config) == "CRAppServer.exe.config")
                     text = text.Replace("<addons>", "<addons><addon name=\"missing\" type=\"No.Such.AddOn, CRAppServer\" />");
                 File.WriteAllText(config, text);

@@ -880,6 +880,11 @@ namespace ZalriRex.Dispatcher
             return m_Dispatcher.ExecuteItem(item, itemId, triggerId, parameters);
         }
 
+        public object ExecuteItem(DispatcherItemTypes item, string itemId, string triggerId)
+        {
+            return ExecuteItem(item, itemId, triggerId, null);
+        }
+
         public bool LockItem(
             DispatcherItemTypes item, string itemId)
         {

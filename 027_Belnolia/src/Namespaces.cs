@@ -21,7 +21,6 @@ namespace Belnolia.Client.WebApi { }
 namespace Belnolia.Common { }
 namespace Belnolia.Core.Common { }
 namespace Belnolia.Engines.Voice.Dialer { }
-namespace Belnolia.Events { }
 namespace Belnolia.Globalization { }
 namespace Belnolia.Interactions.Client.Events { }
 namespace Belnolia.Persistence { }
@@ -89,6 +88,7 @@ namespace ZalriRex.Resources { }
 namespace ZalriRex.Scripting { }
 namespace ZalriRex.Search { }
 namespace ZalriRex.Server { }
+namespace ZalriRex.Telephony { }
 namespace ZalriRex.SessionServer { }
 namespace ZalriRex.TaskPlanning { }
 namespace ZalriRex.TaskScheduling { }

@@ -19,6 +19,17 @@ namespace ZalriRex.ApplicationServer
             m_EventData = eventData ?? new object[0];
         }
 
+        /// <summary>
+        /// Key of the event in its session's queue: a later event of the same key takes the place
+        /// of this one while it is not yet sent. Null: never replaced.
+        /// </summary>
+        public string SwapKey { get; private set; }
+
+        public void SetSwapKey(string swapKey)
+        {
+            SwapKey = swapKey;
+        }
+
         public void ToStringBuilder(HttpSessionEventFormat format, StringBuilder sb)
         {
             switch (format)

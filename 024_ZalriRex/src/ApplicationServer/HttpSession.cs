@@ -84,6 +84,13 @@ namespace ZalriRex.ApplicationServer
             lock (m_Events)
             {
                 if (m_Closed) return;
+                string swapKey = sessionEvent is BaseSessionEvent ? ((BaseSessionEvent)sessionEvent).SwapKey : null;
+                int queued = swapKey == null ? -1 : m_Events.FindIndex(e => e is BaseSessionEvent && ((BaseSessionEvent)e).SwapKey == swapKey);
+                if (queued >= 0)
+                {
+                    m_Events[queued] = sessionEvent;
+                    return;
+                }
                 m_Events.Add(sessionEvent);
                 if (m_MaxEventsQueueLength > 0 && m_Events.Count > m_MaxEventsQueueLength)
                 {

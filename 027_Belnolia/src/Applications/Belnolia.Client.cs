@@ -20,7 +20,6 @@ using ZalriRex.Interactions.Client;
 using ZalriRex.Interactions.Client.Events;
 using ZalriRex.Data;
 using ZalriRex.Tools.Threading;
-using Belnolia.Events;
 using Belnolia.Client;
 using Belnolia.Client.Events;
 using Belnolia.Interactions.Client.Events;

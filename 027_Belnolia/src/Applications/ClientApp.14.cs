@@ -281,7 +281,7 @@ namespace Belnolia.Applications
                     Phone ph = ca.m_AdminAccess.GetPhoneByCode(Extension);
                     // A phone counts only when its State is at or beyond Ready in the ObjectState
                     // ordering.
-                    if (ph == null || ph.State < ObjectState.Ready) return null;
+                    if (ph == null || ph.State < (int)ObjectState.Ready) return null;
                     return ph;
                 }
             }

@@ -13,6 +13,6 @@ namespace ZalriRex.ApplicationServer
 
 		None = Auto, Undefined = Auto, Authorized = Auto, Allowed = Auto, Enabled = Auto,
 		Forbid = Stop, Forbidden = Stop, RecordingForbidden = Stop, forbidden = Stop, Administrator = Stop, Agent = Stop,
-		Suspension = Suspend, SuspendRecording = Suspend, RecordingSuspended = Suspend, suspended = Suspend,
+		Suspension = Suspend, SuspendRecording = Suspend, RecordingSuspended = Suspend, suspended = Suspend, Suspended = Suspend, ForbiddenSuspend = Suspend,
 	}
 }

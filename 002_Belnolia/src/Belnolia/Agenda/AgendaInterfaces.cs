@@ -103,5 +103,9 @@ namespace Belnolia.Agenda
         /// A slot held by a labelled period rather than rated by occupation.
         /// </summary>
         Label = 5,
+        /// <summary>
+        /// A lightly occupied slot, the one to fill first.
+        /// </summary>
+        UnderOccupied = Light,
     }
 }

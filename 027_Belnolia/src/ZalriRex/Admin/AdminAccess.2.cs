@@ -81,6 +81,7 @@ namespace ZalriRex.Admin
             m_ViewRestrictions = LoadAll(m_ViewRestrictions);
             m_ClosedActions = LoadAll(m_ClosedActions);
             m_DynamicParameterRules = LoadAll(m_DynamicParameterRules);
+            LoadClientItems(notify);
             m_PlanningCache.Clear();
 
             List<PlanningPeriod> periods = m_PlanningPeriods = LoadAll(m_PlanningPeriods);
@@ -120,7 +121,11 @@ namespace ZalriRex.Admin
                 activity.ActivityLanguages = activityLanguages.FindAll(a => string.Equals(a.ActivityId, id, StringComparison.OrdinalIgnoreCase));
             }
             foreach (OutboundActivity activity in m_OutboundActivities.Values)
+            {
                 activity.m_Admin = this;
+                string id = activity.Id;
+                activity.ClosedActions = m_ClosedActions.FindAll(a => string.Equals(a.ActivityId, id, StringComparison.OrdinalIgnoreCase));
+            }
             foreach (Campaign campaign in m_Campaigns.Values)
                 campaign.m_Admin = this;
             foreach (Qualification qualification in m_Qualifications.Values)
