@@ -8,7 +8,6 @@ namespace NCS.Core.Sip.Configuration { }
 namespace NCS.Server { }
 namespace NCS.Security { }
 namespace ZalriRex.ApplicationServer.Classification { }
-namespace ZalriRex.ApplicationServer.Agents { }
 namespace ZalriRex.ApplicationServer.Archive { }
 namespace ZalriRex.ApplicationServer.DbTransactionLogObject { }
 namespace ZalriRex.ApplicationServer.ClientSessionObject { }

@@ -153,6 +153,8 @@ namespace Belnolia.Applications
 						Monitoring.Log("\tStatic files location: " + m_StaticFilesPath, MonitoringLevel.Essential);
 
 						Domain.Add("AgentSessionManager", this);
+						if (m_AdminAccess != null && Domain["AdminAccess"] == null)
+							Domain.Add("AdminAccess", m_AdminAccess);
 					}
 				}
 			}
@@ -184,7 +186,7 @@ namespace Belnolia.Applications
 				catch { }
 				m_StaticFilesSettings = has.Settings["filesSettings"];
 				if (has.Settings["adminConnection"] != null) {
-					if (has.Settings["adminConnection"] != m_AdminConnectionProperties.GetConnectionString(null, null)) {
+					if (has.Settings["adminConnection"] != m_AdminConnectionProperties?.GetConnectionString(null, null)) {
 						m_AdminConnectionProperties = DBConnectionHelper.GetDBConnectionProperties(m_DomainSettings, m_ApplicationDefinition, "adminConnection");
 						Monitoring.Log("\tUsing private admin access", MonitoringLevel.Essential);
 						m_AdminAccess = new AdminAccess(m_AdminConnectionProperties);

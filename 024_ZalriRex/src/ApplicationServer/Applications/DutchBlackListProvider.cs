@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Xml;
 using ZalriRex.Admin;
-using ZalriRex.ApplicationServer.Agents;
 using ZalriRex.ApplicationServer.Archive;
 using ZalriRex.ApplicationServer.Configuration;
 using ZalriRex.Data;

@@ -14,7 +14,7 @@ namespace ZalriRex.Statistics
         private object[] _PeakValues;
 
 
-        private string _KeyName = "Production";
+        private string _KeyName = "@@Production";
         private string _Prefix = "pro";
         /// <summary>
         /// The array size follows the enum's member count; Reset writes indexes 0 to 52, so the
