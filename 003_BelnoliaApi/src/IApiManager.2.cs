@@ -21,6 +21,7 @@ namespace Belnolia.Api
         Admin_ImportRecord = 0,
         Dialer_OutboundBeforeDial = 1,
         Agent_Qualification = 2,
+        QualificationEvaluated = Agent_Qualification,
         Dialer_WorkflowActivity = 3
     }
 }

@@ -138,7 +138,7 @@ namespace Belnolia.Api
         public override void ProcessRequest(IHttpRequest request)
         {
             HttpRequestMessage message = new HttpRequestMessage(new HttpMethod(request.Verb), request.Url);
-            byte[] body = request.RawData;
+            byte[] body = request.WaitForCompletion(10000) ? request.RawData : null;
             if (body != null && body.Length > 0)
                 message.Content = new ByteArrayContent(body);
             for (int i = 0; i < request.Headers.Count; i++)

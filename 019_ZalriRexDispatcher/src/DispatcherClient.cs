@@ -26,6 +26,11 @@ namespace ZalriRex.Dispatcher
             : this(null, DispatcherItemTypes.None, DispatcherEventTypes.None, DispatcherDataModes.NoData)
         { }
 
+        // Data access only (get/set item data): the sink takes no items and no events.
+        public DispatcherClient(IDispatcher dispatcher)
+            : this(dispatcher, DispatcherItemTypes.None, DispatcherEventTypes.None, DispatcherDataModes.NoData)
+        { }
+
         // 析构函数
         ~DispatcherClient()
         {

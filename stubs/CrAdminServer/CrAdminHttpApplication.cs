@@ -1,11 +1,37 @@
-// Stands in for the admin server's HTTP application (CRAdminServer, outside this tree), which a
-// domain may share as Domain["AdminServer"]: the call controller only reads the public path of
-// uploaded prompts from it. Nothing here registers one, so that header is left out.
+// Stands in for the admin server's HTTP application (CRAdminServer, outside this tree). Preloaded in
+// a domain, it shares there what the other applications read from that server: the admin objects
+// as Domain["AdminAccess"] (loaded from its "adminConnection" setting) and itself as
+// Domain["AdminServer"], whose public path of uploaded prompts the call controller sends to the
+// IVR as x-cr-upp. It serves no pages.
+using ZalriRex.Admin;
+using ZalriRex.ApplicationServer;
+using ZalriRex.ApplicationServer.Configuration;
+using ZalriRex.Data;
+
 namespace Belnolia.Applications
 {
-	public class CrAdminHttpApplication
+	public class CrAdminHttpApplication : BaseApplication
 	{
+		private HttpDomainSettings m_DomainSettings;
+
+		public CrAdminHttpApplication(IDomain domain, HttpDomainSettings domainSettings)
+		{
+			m_DomainSettings = domainSettings;
+		}
+
 		/// <summary>The public URL path of uploaded files, sent to the IVR as x-cr-upp.</summary>
 		public string UploadPublicPath { get; set; }
+
+		public override bool Load(string appID, IApplicationDefinition appDefinition)
+		{
+			if (!base.Load(appID, appDefinition))
+				return false;
+			UploadPublicPath = m_Settings["uploadPublicPath"];
+			AdminAccess admin = new AdminAccess(DBConnectionHelper.GetDBConnectionProperties(m_DomainSettings, appDefinition, "adminConnection"));
+			admin.Start(true);
+			Domain.Add("AdminAccess", admin);
+			Domain.Add("AdminServer", this);
+			return true;
+		}
 	}
 }

@@ -417,7 +417,8 @@ namespace SFContactsProvider.SFS
                     }
                     string subField = field.Substring(dot + 1);
                     string value = Related(store, record, relation, subField);
-                    if (value != null)
+                    // A related record's empty field is still sent (nil), as Salesforce does.
+                    if (value != null || related != null)
                         group.AppendChild(Element(doc, related == null ? Capitalize(subField) : Name(related, subField), value));
                 }
                 result.Add(new sObject { type = m_Type, Id = SalesforceStore.Get(record, "Id"), Any = any.ToArray() });

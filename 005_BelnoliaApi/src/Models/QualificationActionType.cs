@@ -33,6 +33,7 @@ namespace Belnolia.Api.Models
         ChangeActivity = 10,
         [EnumMember]
         Black = 11,
+        Blacklist = Black,
         [EnumMember]
         Preview = 12,
         [EnumMember]

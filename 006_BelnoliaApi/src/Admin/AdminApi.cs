@@ -11,8 +11,9 @@ namespace Belnolia.Api.Admin
     /// <summary>
     /// The administration API over the application's AdminAccess: the objects it holds (agents,
     /// teams, queues, campaigns and their fields, activities, pauses, team links) are read from it
-    /// and written to the admin database. Users, skills, languages, pause groups and dynamic
-    /// parameter definitions have no administration object in the server.
+    /// and written to the admin database; skills and languages are read from its Skills table.
+    /// Users, pause groups, skill writes and dynamic parameter definitions have no administration
+    /// object in the server.
     /// </summary>
     public partial class AdminApi : IAdminApi
     {
@@ -234,12 +235,13 @@ namespace Belnolia.Api.Admin
 
         public IEnumerable<SkillSummary> GetSkillsList(string authenticatedUser)
         {
-            throw new NotSupportedException("GetSkillsList: no administration object of the server holds it");
+            return AdminSkills()?.Select(x => Summary<SkillSummary>(x.Id, x.Description, b => b.BuildSkillUri(x.Id))).ToList();
         }
 
         public Skill GetSkill(string authenticatedUser, string skillId)
         {
-            throw new NotSupportedException("GetSkill: no administration object of the server holds it");
+            ZalriRex.Admin.Skill x = Admin.GetSkill(skillId);
+            return x == null ? null : new Skill { Id = x.Id, State = AdminObjectState.Active, Description = x.Description };
         }
 
         public Skill CreateSkill(string authenticatedUser, string transactionId, SkillCreationData data)
@@ -314,12 +316,13 @@ namespace Belnolia.Api.Admin
 
         public IEnumerable<LanguageSummary> GetLanguagesList(string authenticatedUser)
         {
-            throw new NotSupportedException("GetLanguagesList: no administration object of the server holds it");
+            return AdminSkills()?.Select(x => Summary<LanguageSummary>(x.Id, x.Description, b => b.BuildLanguageUri(x.Id))).ToList();
         }
 
         public Language GetLanguage(string authenticatedUser, string languageId)
         {
-            throw new NotSupportedException("GetLanguage: no administration object of the server holds it");
+            ZalriRex.Admin.Skill x = Admin.GetSkill(languageId);
+            return x == null ? null : new Language { Id = x.Id, State = AdminObjectState.Active, Description = x.Description };
         }
 
         public Language CreateLanguage(string authenticatedUser, string transactionId, LanguageCreationData data)
@@ -405,6 +408,16 @@ namespace Belnolia.Api.Admin
         public IEnumerable<PauseSummary> GetPauseGroupMembers(string authenticatedUser, string pauseGroupId)
         {
             throw new NotSupportedException("GetPauseGroupMembers: no administration object of the server holds it");
+        }
+
+        /// <summary>
+        /// The skills table, which holds the languages too; null when it can't be read.
+        /// </summary>
+        private IEnumerable<ZalriRex.Admin.Skill> AdminSkills()
+        {
+            DataManager manager = new DataManager(DatabasePurpose.All, null, m_ApiApp.AdminConnectionProperties, typeof(ZalriRex.Admin.Skill));
+            object[] rows = manager.CreateRetrieveManager().Execute();
+            return manager.ErrorHasOccured ? null : rows.Cast<ZalriRex.Admin.Skill>();
         }
 
         public IEnumerable<PauseSummary> GetPausesList(string authenticatedUser)

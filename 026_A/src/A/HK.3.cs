@@ -205,6 +205,7 @@ namespace A
                     ((BaseSettings)appDefinition).SettingsAdded += OnSettingsChanged;
                     ((BaseSettings)appDefinition).SettingsChanged += OnSettingsChanged;
                     ((BaseSettings)appDefinition).SettingsRemoved += OnSettingsChanged;
+                    OnSettingsChanged((BaseSettings)appDefinition);
                 }
                 BaseApplication.Monitoring.Log("HK Loaded");
                 return true;

@@ -1,4 +1,3 @@
-#if NIXXISCLIENT
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -881,4 +880,3 @@ namespace Belnolia.Applications
 
     }
 }
-#endif

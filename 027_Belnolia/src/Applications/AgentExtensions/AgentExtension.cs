@@ -11,6 +11,7 @@ namespace Belnolia.Applications.AgentExtensions
         Float,
         DateTime,
         Text = String,
+        DataString = String,
         Number = Int
     }
 

@@ -6,10 +6,10 @@ namespace ZalriRex.Admin
 {
     /// <summary>
     /// A filter on the contacts of a campaign, read from its configuration: one child element per
-    /// part, with the attributes FieldName, Operator, Operand, DBType, And, OperandIsField and
-    /// Aggregator
+    /// part, with the attributes FieldName, Operator, Operand, DBType, And, OperandIsField,
+    /// Aggregator and AppointmentFunction
     /// </summary>
-    public class DataFilter
+    public partial class DataFilter
     {
         /// <summary>
         /// How a quota field aggregates its values
@@ -77,6 +77,11 @@ namespace ZalriRex.Admin
                 OperatorNotLike = 20,
                 OperatorOr = 21,
                 OperatorOut = 22,
+                OperatorChecked1 = 23,
+                OperatorNotChecked1 = 24,
+                OperatorMore1 = 25,
+                OperatorLess1 = 26,
+                OperatorLess2 = 27,
                 OP_BEGINS_WITH = 100,
                 OP_DEFAULT = 101,
                 OP_EQUAL = 102,
@@ -97,6 +102,7 @@ namespace ZalriRex.Admin
             private bool m_And = true;
             private bool m_OperandIsField;
             private Aggregator m_Aggregator;
+            private bool m_AppointmentFunction;
 
             internal Part(XmlElement element)
             {
@@ -108,6 +114,7 @@ namespace ZalriRex.Admin
                     m_And = !string.Equals(element.GetAttribute("And"), "false", StringComparison.OrdinalIgnoreCase);
                 m_OperandIsField = string.Equals(element.GetAttribute("OperandIsField"), "true", StringComparison.OrdinalIgnoreCase);
                 m_Aggregator = ParseEnum(element.GetAttribute("Aggregator"), Aggregator.None);
+                m_AppointmentFunction = string.Equals(element.GetAttribute("AppointmentFunction"), "true", StringComparison.OrdinalIgnoreCase);
             }
 
             public string FieldName { get { return m_FieldName; } }
@@ -117,6 +124,10 @@ namespace ZalriRex.Admin
             public bool And { get { return m_And; } }
             public bool OperandIsField { get { return m_OperandIsField; } }
             public Aggregator Aggregator { get { return m_Aggregator; } }
+            /// <summary>
+            /// The field names a function of the appointments database, applied to the contact's appointment area
+            /// </summary>
+            public bool AppointmentFunction { get { return m_AppointmentFunction; } }
         }
 
         private List<Part> m_Parts = new List<Part>();

@@ -16,6 +16,16 @@ namespace ZalriRex.Data
             connection.StateChange += Connection_StateChange;
         }
 
+        /// <summary>
+        /// The same for a connection known by its interface; only SQL connections report their state
+        /// </summary>
+        public static void MonitorConnection(this IDbConnection connection)
+        {
+            SqlConnection sqlConnection = connection as SqlConnection;
+            if (sqlConnection != null)
+                sqlConnection.MonitorConnection();
+        }
+
         private static void Connection_StateChange(object sender, StateChangeEventArgs e)
         {
             SqlConnection connection = sender as SqlConnection;

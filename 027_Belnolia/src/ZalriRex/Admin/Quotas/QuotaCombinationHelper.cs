@@ -1,28 +1,36 @@
 using System;
 
-namespace ZalriRex.Admin.Quotas
+namespace ZalriRex.Admin
 {
-    /// <summary>
-    /// Reads the quota combination a sort field names
-    /// </summary>
-    public static class QuotaCombinationHelper
+    public partial class DataFilter
     {
         /// <summary>
-        /// True when the field name is the name of a quota combination
+        /// Reads the quota combination a sort field names
         /// </summary>
-        public static bool IsValid(string fieldName)
+        public static class QuotaCombinationHelper
         {
-            DataFilter.QuotaCombination combination;
-            return !string.IsNullOrEmpty(fieldName) && Enum.TryParse(fieldName, true, out combination) && combination != DataFilter.QuotaCombination.None
-                && Enum.IsDefined(typeof(DataFilter.QuotaCombination), combination);
-        }
+            /// <summary>
+            /// True when the field name is the name of a quota combination
+            /// </summary>
+            public static bool IsValid(string fieldName)
+            {
+                DataFilter.QuotaCombination combination;
+                return !string.IsNullOrEmpty(fieldName) && Enum.TryParse(fieldName, true, out combination) && combination != DataFilter.QuotaCombination.None
+                    && Enum.IsDefined(typeof(DataFilter.QuotaCombination), combination);
+            }
 
-        /// <summary>
-        /// The quota combination a field names; None when it names none
-        /// </summary>
-        public static DataFilter.QuotaCombination GetCombination(string fieldName)
-        {
-            return IsValid(fieldName) ? DataFilter.ParseEnum(fieldName, DataFilter.QuotaCombination.None) : DataFilter.QuotaCombination.None;
+            /// <summary>
+            /// The quota combination a field names; None when it names none
+            /// </summary>
+            public static DataFilter.QuotaCombination GetCombination(string fieldName)
+            {
+                return IsValid(fieldName) ? DataFilter.ParseEnum(fieldName, DataFilter.QuotaCombination.None) : DataFilter.QuotaCombination.None;
+            }
         }
     }
+}
+
+namespace ZalriRex.Admin.Quotas
+{
+    // The quota helpers live in DataFilter; files name this namespace in their usings.
 }
