@@ -106,9 +106,9 @@ namespace ZalriRex.Data
 
         void Init_Database()
         {
-            // Monitoring comes from AppDomain data stored under "IMonitoring". If it is missing,
+            // Monitoring comes from AppDomain data stored under "Monitoring". If it is missing,
             // this is null and every later Log call throws.
-            this._monitoringClass = System.AppDomain.CurrentDomain.GetData("IMonitoring") as ApplicationServer.Diagnostics.IMonitoring;
+            this._monitoringClass = System.AppDomain.CurrentDomain.GetData("Monitoring") as ApplicationServer.Diagnostics.IMonitoring;
             DataManager.Monitoring = this._monitoringClass;
 
             // Prepare the tables

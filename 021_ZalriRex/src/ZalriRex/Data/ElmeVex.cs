@@ -43,13 +43,13 @@ namespace ZalriRex.Data
 				AgentStates.Clear();
 				foreach(AgentStates state in Enum.GetValues(typeof(AgentStates)))
 				{
-					AgentStates.Add(state, 0);
+					AgentStates[state] = 0;
 				}
 
 				AgentWaitingMedia.Clear();
 				foreach(MediaType type in Enum.GetValues(typeof(MediaType)))
 				{
-					AgentWaitingMedia.Add(type, 0);
+					AgentWaitingMedia[type] = 0;
 				}
 			}
 
@@ -401,7 +401,7 @@ namespace ZalriRex.Data
 			{
 				if(_monitoring == null)
 				{
-					_monitoring = AppDomain.CurrentDomain.GetData("AppDomainMonitoring") as IMonitoring;
+					_monitoring = AppDomain.CurrentDomain.GetData("Monitoring") as IMonitoring;
 					DebugMonitoringCheck();
 				}
 				if(_monitoring == null)
@@ -1094,7 +1094,7 @@ namespace ZalriRex.Data
 				{
 					if(type != AgentStates.Undefined && type != AgentStates.LoggedOut)
 					{
-						totals.Add(type, 0);
+						totals[type] = 0;
 					}
 				}
 

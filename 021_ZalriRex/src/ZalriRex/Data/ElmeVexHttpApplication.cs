@@ -71,7 +71,7 @@ namespace ZalriRex.Data
                 return;
             }
             SortedDictionary<string, string> command = new SortedDictionary<string, string>();
-            string query = request.Query;
+            string query = request.Url.Query;
             if (!string.IsNullOrEmpty(query))
             {
                 foreach (string pair in query.TrimStart('?').Split('&'))

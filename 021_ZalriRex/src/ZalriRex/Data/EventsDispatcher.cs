@@ -21,7 +21,7 @@ namespace ZalriRex.Data
     {
         /// <summary>
         /// The monitor is resolved lazily. An IMonitoring stored in the AppDomain under
-        /// "monitoring" is used when present. Otherwise a TraceSourceMonitoring is created by
+        /// "Monitoring" is used when present. Otherwise a TraceSourceMonitoring is created by
         /// reflection and set to log variable, warning, information and exception levels.
         /// </summary>
         public IMonitoring Monitoring
@@ -30,7 +30,7 @@ namespace ZalriRex.Data
             {
                 if (monitoring == null)
                 {
-                    monitoring = AppDomain.CurrentDomain.GetData("monitoring") as IMonitoring;
+                    monitoring = AppDomain.CurrentDomain.GetData("Monitoring") as IMonitoring;
                 }
 
                 if (monitoring == null)

@@ -15,7 +15,7 @@ namespace ZalriRex.Admin
         private string m_Address;
         private string m_DeviceDescription;
         private bool m_SendDtmf;
-        private int m_DropAfter;
+        private bool m_DropAfter;
         private string m_EditorUrl;
         private string m_EditorParams;
         private bool m_Active;
@@ -64,7 +64,7 @@ namespace ZalriRex.Admin
         }
 
         [DBSerializableField()]
-        public int DropAfter
+        public bool DropAfter
         {
             get { return m_DropAfter; }
             set { m_DropAfter = value; }

@@ -44,7 +44,6 @@ namespace ZalriRex.ApplicationServer.Diagnostics
         Verbose = 0x10,
         Detail = Verbose,
         Detailed = Verbose,
-        FullInformation = Verbose,
         Advanced = Verbose,
         Low = Verbose,
 
@@ -83,6 +82,8 @@ namespace ZalriRex.ApplicationServer.Diagnostics
         ContactOperation = 0x8000,
         Cleaning = 0x10000,
         Cwe = 0x20000,
+        // the state machine writes these even with its debug off (Verbose only with it on)
+        FullInformation = 0x40000,
 
         MajorWarning = Warning | High,
         WarningInformation = Warning | Information,

@@ -12,7 +12,7 @@ namespace ZalriRex.ApplicationServer.Diagnostics
     /// LogLevel; alert levels (Critical, Error) are always written, and alerts are written whatever
     /// their level.
     /// </summary>
-    public class TraceMonitoring : IMonitoring
+    public class TraceMonitoring : MarshalByRefObject, IMonitoring
     {
         #region Private members
 

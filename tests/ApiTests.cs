@@ -1,0 +1,227 @@
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml;
+using Belnolia.Api;
+using Belnolia.Api.Admin;
+using Xunit;
+using ZalriRex.ApplicationServer;
+using ZalriRex.ContextData;
+
+namespace Tests
+{
+    /// <summary>Runs in the server as the compiled workflow of the test engine (Dialer.OutboundBeforeDial).</summary>
+    public class GreetActivity : System.Activities.CodeActivity<string>
+    {
+        public System.Activities.InArgument<string> Name { get; set; }
+
+        protected override string Execute(System.Activities.CodeActivityContext context)
+        {
+            return "Hello " + Name.Get(context);
+        }
+    }
+
+    /// <summary>
+    /// The Belnolia Web API (application "api") and the context data application through the
+    /// running server; no SQL Server here, so the admin objects are empty and SQL reads fail.
+    /// </summary>
+    [Collection("server")]
+    public class ApiJobTests
+    {
+        internal const string Admin = "Authorization: Bearer local-admin-token\r\n";
+        internal const string DirectDataKey = "Authorization: Bearer local-directdata-key\r\n";
+        private const string Json = "Content-Type: application/json\r\n";
+        private readonly ServerFixture m_Server;
+
+        public ApiJobTests(ServerFixture server)
+        {
+            m_Server = server;
+        }
+
+        internal static string Http(string verb, string path, string headers = "", string body = null)
+        {
+            string request = verb + " " + path + " HTTP/1.0\r\nHost: 127.0.0.1:8088\r\n" + headers
+                + (body == null ? "" : "Content-Length: " + Encoding.UTF8.GetByteCount(body) + "\r\n") + "\r\n" + body;
+            return Net.Tcp(ServerFixture.Port(8088), request, 10000);
+        }
+
+        internal static int Status(string reply) => int.Parse(reply.Substring(9, 3));
+
+        [Fact]
+        public void AdminListsUnknownIdsAndBadBodies()
+        {
+            foreach (string items in new[] { "agents", "teams", "queues", "campaigns", "activities" })
+                Assert.EndsWith("{\"HasMore\":false,\"NextMarker\":null,\"Items\":[]}", Http("GET", "/api/admin/" + items, Admin));
+            Assert.Equal(404, Status(Http("GET", "/api/admin/agents/nobody", Admin)));
+            Assert.Equal(404, Status(Http("GET", "/api/admin/campaigns/none/inboundactivities/a1", Admin)));
+            Assert.Equal(404, Status(Http("DELETE", "/api/admin/agents/nobody", Admin)));
+            // Pauses, skills and languages are read from the admin database: none here.
+            Assert.Equal(404, Status(Http("GET", "/api/admin/pauses", Admin)));
+            Assert.Equal(404, Status(Http("GET", "/api/admin/skills", Admin)));
+            Assert.Equal(400, Status(Http("POST", "/api/admin/agents", Admin + Json, "{bad")));
+            // Account and User are required members.
+            string missing = Http("POST", "/api/admin/agents", Admin + Json, "{\"Account\":\"ann\"}");
+            Assert.Equal(400, Status(missing));
+            Assert.Contains("\"ModelState\":{\"data\":", missing);
+        }
+
+        [Fact]
+        public void RealtimeContactDynamicParametersPromptsAndHistory()
+        {
+            string id = "k" + Guid.NewGuid().ToString("N");
+            var parameters = new NameValueCollection { { "color", "blue" }, { "size", "42" } };
+            var ms = new MemoryStream();
+            new BinaryFormatter().Serialize(ms, parameters);
+            Http("GET", "/dispatcher?action=add&items=Call&id=" + id);
+            Http("GET", "/dispatcher?action=set&items=Call&id=" + id + "&key=@@Language&value=fr-FR");
+            Assert.Equal(200, Status(Http("POST", "/dispatcher?action=set&items=Call&id=" + id + "&key=@@DynamicParameters", "", Convert.ToBase64String(ms.ToArray()))));
+
+            Assert.EndsWith("{\"ContactId\":\"" + id + "\",\"Language\":\"fr-FR\"}", Http("GET", "/api/realtime/contacts/" + id, Admin));
+            string list = Http("GET", "/api/realtime/contacts/" + id + "/dynamicparameters", Admin);
+            Assert.Contains("\"ParameterId\":\"color\"", list);
+            Assert.Contains("\"ParameterValue\":\"42\"", list);
+            Assert.Contains("\"ParameterRawValue\":\"blue\"", Http("GET", "/api/realtime/contacts/" + id + "/dynamicparameters/color", Admin));
+            Assert.Equal(404, Status(Http("GET", "/api/realtime/contacts/" + id + "/dynamicparameters/nope", Admin)));
+            Assert.Equal(404, Status(Http("GET", "/api/realtime/contacts/nobody", Admin)));
+            Assert.Equal(404, Status(Http("GET", "/api/realtime/prompts/welcome", Admin)));
+            Assert.Contains("\"HasMore\":false", Http("GET", "/api/history/contacts", Admin));
+            Assert.Equal(404, Status(Http("GET", "/api/history/contacts/c1", Admin)));
+        }
+
+        [Fact]
+        public void DirectDataSourcesWithTheApiKey()
+        {
+            string sources = Http("GET", "/api/directdata", DirectDataKey);
+            Assert.Equal(200, Status(sources));
+            Assert.EndsWith("[]", sources);
+            Assert.Equal(404, Status(Http("GET", "/api/directdata/nocampaign", DirectDataKey)));
+        }
+
+        [Fact]
+        public void WorkflowManifestAndCompiledWorkflowRun()
+        {
+            string engine = Path.Combine(m_Server.Folder, "workflows", "greeter");
+            Directory.CreateDirectory(engine);
+            File.Copy(typeof(GreetActivity).Assembly.Location, Path.Combine(m_Server.Folder, "Tests.dll"), true);
+            File.WriteAllText(Path.Combine(engine, "manifest.xml"), "<workflow id=\"6f1c2a5e-1b7d-4c1e-9a52-0c3d8e7f4a10\">"
+                + "<handler for=\"Dialer.OutboundBeforeDial\" type=\"Compiled\" source=\"Tests.GreetActivity, Tests\" />"
+                + "<handler for=\"Agent.Qualification\" type=\"XamlSource\" source=\"q.xaml\" /></workflow>");
+
+            Assert.EndsWith("{\"Id\":\"6f1c2a5e-1b7d-4c1e-9a52-0c3d8e7f4a10\",\"Name\":\"greeter\",\"Handlers\":[\"Dialer_OutboundBeforeDial\",\"Agent_Qualification\"]}",
+                Http("GET", "/api/workflow/greeter", Admin));
+            Assert.Equal(404, Status(Http("GET", "/api/workflow/nosuch", Admin)));
+            Assert.EndsWith("{\"Result\":\"Hello world\"}", Http("POST", "/api/workflow/greeter/Dialer.OutboundBeforeDial/invoke", Admin + Json, "\"world\""));
+            Assert.EndsWith("null", Http("POST", "/api/workflow/6f1c2a5e-1b7d-4c1e-9a52-0c3d8e7f4a10/Admin.ImportRecord/invoke", Admin + Json, "\"x\""));
+            // XAML needs the real System.Activities: the stand-in refuses it.
+            Assert.Equal(500, Status(Http("POST", "/api/workflow/greeter/Agent.Qualification/invoke", Admin + Json, "\"x\"")));
+        }
+
+        [Fact]
+        public void ContextDataActions()
+        {
+            Assert.EndsWith("<contexts />", Http("GET", "/contextdata/?action=listcontexts"));
+            Assert.EndsWith("<contexts />", Http("GET", "/contextdata/?action=getcontext&context=c1"));
+            Assert.EndsWith("<contextfields />", Http("GET", "/contextdata/?action=listcontextfields&context=c1"));
+            Assert.EndsWith("<contextdata />", Http("GET", "/contextdata/?action=getcontextdata&context=c1&id=1"));
+            Assert.EndsWith("<qualifications />", Http("GET", "/contextdata/?action=getqualifications&context=c1"));
+            string unknown = Http("GET", "/contextdata/?action=nope");
+            Assert.Equal(404, Status(unknown));
+            Assert.EndsWith("nope", unknown);
+            // Identities and helper assemblies read the database: the SQL error comes back as 404.
+            Assert.Equal(404, Status(Http("GET", "/contextdata/?action=getinternalidentity&xapp=crm&xkey=7")));
+            // Its agent extension functions, registered with the agent application (ClientApp).
+            string state = Http("GET", "/agent/?action=~systemstate");
+            Assert.Contains("<td>ContextDataExecute</td>", state);
+            Assert.Contains("<td>ContextDataListMatching</td>", state);
+            Http("GET", "/agent/?action=contextdataexecute&__p1=k1&__p2=exec%3Dproc");
+            Assert.Contains("Invoke ContextDataExecute contact=k1, params=exec%3Dproc", m_Server.Output);
+        }
+    }
+
+    /// <summary>The rules: BelnoliaAuthorize, routing and versions, context-data digest, and the helpers.</summary>
+    [Collection("server")]
+    public class ApiRuleTests
+    {
+        private static string Http(string verb, string path, string headers = "", string body = null) => ApiJobTests.Http(verb, path, headers, body);
+
+        private static int Status(string reply) => ApiJobTests.Status(reply);
+
+        [Fact]
+        public void BearerTokensAndApiKeys()
+        {
+            Assert.Equal(401, Status(Http("GET", "/api/admin/agents")));
+            Assert.Equal(401, Status(Http("GET", "/api/admin/agents", "Authorization: Basic YTpi\r\n")));
+            Assert.Equal(401, Status(Http("GET", "/api/admin/agents", "Authorization: Bearer wrong\r\n")));
+            // An API key opens only the controllers that name it.
+            Assert.Equal(401, Status(Http("GET", "/api/admin/agents", ApiJobTests.DirectDataKey)));
+            Assert.Equal(200, Status(Http("GET", "/api/directdata", ApiJobTests.DirectDataKey)));
+            Assert.Equal(200, Status(Http("GET", "/api/directdata", ApiJobTests.Admin)));
+            Assert.Equal(401, Status(Http("GET", "/api/workflow/greeter", ApiJobTests.DirectDataKey)));
+        }
+
+        [Fact]
+        public void RoutingAndVersions()
+        {
+            Assert.Contains("No HTTP resource was found", Http("GET", "/api/admin/nothing", ApiJobTests.Admin));
+            Assert.Contains("does not support http method 'PATCH'", Http("PATCH", "/api/admin/agents/a1", ApiJobTests.Admin));
+            // As CoreApiInfo lists the modules (it needs the server's entry assembly).
+            var modules = typeof(ApiApplication).Assembly.GetExportedTypes().Where(t => (t.GetCustomAttributes(typeof(VersionAttribute), false).FirstOrDefault() as VersionAttribute)?.VersionString == "2016.230")
+                .Select(t => t.Name.Replace("Controller", "").ToLower()).ToList();
+            foreach (string id in new[] { "admin", "contacts", "prompts", "directdata", "historycontacts", "workflow" })
+                Assert.Contains(id, modules);
+        }
+
+        [Fact]
+        public void ContextDataRestFormNeedsDigest()
+        {
+            string challenge = Http("GET", "/contextdata/src/proc?a=1");
+            Assert.Equal(401, Status(challenge));
+            string sid = Regex.Match(challenge, "sessionid=([0-9a-f]+)").Groups[1].Value;
+            string digest = Regex.Match(challenge, "www-authenticate: (Digest [^\r\n]*)").Groups[1].Value;
+            string cookie = "Cookie: zalrirexhttpserversessionid=" + sid + "\r\n";
+            string wrong = DigestAuthentication.GetClientAuthentication("GET", "/contextdata/src/proc?a=1", digest, new NetworkCredential("contextdata", "nope"));
+            Assert.Equal(401, Status(Http("GET", "/contextdata/src/proc?a=1", cookie + "Authorization: " + wrong + "\r\n")));
+            challenge = Http("GET", "/contextdata/src/proc?a=1", cookie);
+            digest = Regex.Match(challenge, "www-authenticate: (Digest [^\r\n]*)").Groups[1].Value;
+            string answer = DigestAuthentication.GetClientAuthentication("GET", "/contextdata/src/proc?a=1", digest, new NetworkCredential("contextdata", "secret"));
+            // Let in: the stored procedure then needs SQL Server (500).
+            Assert.Equal(500, Status(Http("GET", "/contextdata/src/proc?a=1", cookie + "Authorization: " + answer + "\r\n")));
+            Assert.Equal(400, Status(Http("GET", "/contextdata/a/b/c/d", cookie + "Authorization: " + answer + "\r\n")));
+        }
+
+        [Fact]
+        public void ModifiedPropertiesManifestAndXmlPacking()
+        {
+            object data = new object();
+            ApiHelper.AddModifiedProperties(data, new[] { "Description" });
+            ApiHelper.AddModifiedProperties(data, new[] { "Other" });
+            Assert.Equal(new[] { "Description" }, ApiHelper.GetModifiedProperties(data));
+            Assert.Equal(new[] { "Description" }, data.RemoveModifiedProperties());
+            Assert.Null(ApiHelper.GetModifiedProperties(data));
+
+            string folder = Path.Combine(Path.GetTempPath(), "wf-" + Guid.NewGuid().ToString("N"), "billing");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "manifest.xml"), "<workflow id=\"0b5e1c53-57a4-4f1d-8c2a-1f2e3d4c5b6a\"><handler for=\"agent.qualification\" type=\"code\" source=\"X\" /></workflow>");
+            var manifest = new WorkflowManifest(Path.Combine(folder, "manifest.xml"));
+            Assert.Equal("billing", manifest.Name);
+            Assert.Equal(WorkflowEventCodes.Agent_Qualification, manifest.Handlers.Single().EventCode);
+            Assert.Equal(WorkflowExecutionModes.Code, manifest.Handlers.Single().ExecutionMode);
+            File.WriteAllText(Path.Combine(folder, "manifest.xml"), "<workflow />");
+            Assert.Throws<InvalidCastException>(() => new WorkflowManifest(Path.Combine(folder, "manifest.xml")));
+
+            var doc = new XmlDocument();
+            XmlNode root = doc.AppendChild(doc.CreateElement("data"));
+            XmlPacking.AddValue(root, "count", (object)3);
+            XmlPacking.AddValue(root, "a b", (object)null, XmlPackingFormat.Value);
+            Assert.Equal(3, XmlPacking.GetValue(root.ChildNodes[0]));
+            Assert.Equal(typeof(int), XmlPacking.GetValueType(root.ChildNodes[0]));
+            Assert.Equal("a b", XmlPacking.GetName(root.ChildNodes[1]));
+            Assert.Null(XmlPacking.GetValue(root.ChildNodes[1]));
+        }
+    }
+}
