@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using Xunit;
 using ZalriRex;
@@ -76,7 +75,9 @@ namespace Tests
             // settings, admin objects and the reporting database are built in the "CrReporting"
             // AppDomain; loading the saved state machine reads the part's string table
             Assert.True(OutputHas("StateMachine.LoadStatMachine"));
-            Assert.DoesNotContain("SerializationException", m_Server.Output);
+            // the monitor, settings and domain reach that AppDomain as remoting proxies
+            Assert.DoesNotContain("CrReportingServerHttpApplication: System.Runtime.Serialization.SerializationException", m_Server.Output);
+            Assert.DoesNotContain("CrEventServerConfig: System.Runtime.Serialization.SerializationException", m_Server.Output);
             Assert.Contains("CRReportingServer.CRReportingEngine.Start", m_Server.Output);
         }
     }

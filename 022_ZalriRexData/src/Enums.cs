@@ -101,6 +101,8 @@ namespace ZalriRex.Data
         System = 12,
         LogoutRequested = 13,
         AssociatedAgentIsOffline = 14,
-        ERROR_CONV = 15
+        ERROR_CONV = 15,
+        AnsweredTransferred = 16,
+        TicketsControllerNoResponseWithUnit = 17
     }
 }

@@ -48,7 +48,7 @@ namespace ZalriRex.ApplicationServer
         /// <summary>
         /// A domain holding its shared objects by name
         /// </summary>
-        private class Domain : IDomain
+        private class Domain : MarshalByRefObject, IDomain
         {
             private readonly string m_DomainId;
             private readonly Dictionary<string, object> m_Objects = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);

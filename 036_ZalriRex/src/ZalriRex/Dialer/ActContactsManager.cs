@@ -151,7 +151,10 @@ namespace ZalriRex.Dialer
                     continue;
                 foreach (ContactInformation retrieved in cis)
                 {
+                    // Lists return an array of the asked size, filled from the start.
                     ContactInformation ci = retrieved;
+                    if (ci == null)
+                        break;
                     if (ci.ContactListId == null)
                         ci.ContactListId = ds.Id;
                     if (ci.ActivityId == null)
