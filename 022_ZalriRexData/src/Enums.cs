@@ -53,6 +53,8 @@ namespace ZalriRex.Data
         personal = Personnel,
         PersonalQueue = Personnel,
         Private = Personnel,
+        AgentQueue = Personnel,
+        VirtualQueue = Standard,
         Email = 3,
         System = 4,
         SuperviseOnly = 5,

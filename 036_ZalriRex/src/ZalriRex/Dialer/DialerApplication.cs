@@ -6,7 +6,6 @@ using ZalriRex.ApplicationServer;
 using ZalriRex.ApplicationServer.Configuration;
 using ZalriRex.ApplicationServer.Diagnostics;
 using ZalriRex.ContextData;
-using ZalriRex.Data;
 using ZalriRex.Dispatcher;
 
 namespace ZalriRex.Dialer
@@ -15,8 +14,7 @@ namespace ZalriRex.Dialer
     /// Hosts the outbound dialer in an HTTP domain: on Start it builds the DialerEngine from the
     /// objects the domain shares (AdminAccess, Dispatcher, ApiManager) and starts it.
     /// Settings: "configFile" names the dialer's settings file (without it the dialer settings
-    /// are this application's own &lt;add&gt; entries); "adminConnection" is the admin database read
-    /// when the domain shares no AdminAccess; "contextDataApplication" names the id of
+    /// are this application's own &lt;add&gt; entries); "contextDataApplication" names the id of
     /// the domain's context data application, which supplies contacts' context data.
     /// </summary>
     public class DialerApplication : BaseApplication
@@ -39,12 +37,6 @@ namespace ZalriRex.Dialer
         public override bool Start()
         {
             AdminAccess admin = Domain["AdminAccess"] as AdminAccess;
-            if (admin == null && !string.IsNullOrEmpty(Settings["adminConnection"]))
-            {
-                // No admin server in the domain: the dialer reads the admin database itself.
-                admin = new AdminAccess(DBConnectionHelper.GetDBConnectionProperties(m_DomainSettings, m_ApplicationDefinition, "adminConnection"));
-                admin.Start(true);
-            }
             IDispatcher dispatcher = Domain["Dispatcher"] as IDispatcher;
             if (admin == null || dispatcher == null)
             {
