@@ -2,15 +2,17 @@
 // a domain, it shares there what the other applications read from that server: the admin objects
 // as Domain["AdminAccess"] (loaded from its "adminConnection" setting) and itself as
 // Domain["AdminServer"], whose public path of uploaded prompts the call controller sends to the
-// IVR as x-cr-upp. It serves no pages.
+// IVR as x-cr-upp. As the domain's plugin handler ("admin") it is handed the application server.
+// It serves no pages.
 using ZalriRex.Admin;
 using ZalriRex.ApplicationServer;
 using ZalriRex.ApplicationServer.Configuration;
 using ZalriRex.Data;
+using NCS.Configuration;
 
 namespace Belnolia.Applications
 {
-	public class CrAdminHttpApplication : BaseApplication
+	public class CrAdminHttpApplication : BaseApplication, IPluginHandler
 	{
 		private HttpDomainSettings m_DomainSettings;
 
@@ -18,6 +20,9 @@ namespace Belnolia.Applications
 		{
 			m_DomainSettings = domainSettings;
 		}
+
+		/// <summary>The application server, handed to the domain's plugin handler once loaded.</summary>
+		public IApplicationServer CrAppServer { get; set; }
 
 		/// <summary>The public URL path of uploaded files, sent to the IVR as x-cr-upp.</summary>
 		public string UploadPublicPath { get; set; }
