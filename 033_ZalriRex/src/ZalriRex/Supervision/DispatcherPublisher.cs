@@ -101,7 +101,8 @@ namespace ZalriRex.Supervision
                             result = SetData(arg) && result;
                         break;
                     case DisptacherAction.Update:
-                        result = SetData(arg);
+                        // a keyless update (the supervisor's timer item, queued last in each round) marks the end of the buffer
+                        result = arg.Keys == null ? m_DispatcherClient.TriggerItem(arg.DispatcherItemTypes, arg.Identifier, "@@BufferDispatched", null) : SetData(arg);
                         break;
                     case DisptacherAction.Remove:
                         result = m_DispatcherClient.RemoveItem(arg.DispatcherItemTypes, arg.Identifier);
