@@ -282,6 +282,24 @@ namespace Tests
             Assert.False(allowed("Agent_A1"));
         }
 
+        [Fact]
+        public void AKeylessUpdateOfTheSupervisorsTimerItemEndsTheBuffer()
+        {
+            const string timer = "033746BA3B754C63ABDF4E872BAED03C";
+            var dispatcher = new MainDispatcher();
+            var triggers = new List<string>();
+            var sink = new DispatcherClient(dispatcher, DispatcherItemTypes.Supervision, DispatcherEventTypes.All, DispatcherDataModes.Buffered);
+            sink.ItemTriggered += (type, id, trigger, p) => { lock (triggers) triggers.Add(id + " " + trigger); };
+            var publisher = new ZalriRex.Supervision.DispatcherPublisher(new DispatcherClient(dispatcher));
+            publisher.StartProcessing();
+            publisher.AddToQueue(new ZalriRex.Supervision.DispatcherPublisherArg(timer, DispatcherItemTypes.Supervision, ZalriRex.Supervision.DisptacherAction.Add));
+            publisher.AddToQueue(new ZalriRex.Supervision.DispatcherPublisherArg(timer, DispatcherItemTypes.Supervision, ZalriRex.Supervision.DisptacherAction.Update));
+            for (int i = 0; i < 50 && triggers.Count == 0; i++)
+                Thread.Sleep(20);
+            lock (triggers)
+                Assert.Equal(new[] { timer + " @@BufferDispatched" }, triggers.ToArray());
+        }
+
         // ---- tickets ----
 
         [Fact]
