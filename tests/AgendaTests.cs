@@ -34,7 +34,7 @@ namespace Tests
 
         private static string Http(string path, string headers = "")
         {
-            return Net.Tcp(ServerFixture.Port(8088), "GET " + path + " HTTP/1.0\r\nHost: 127.0.0.1:8088\r\n" + headers + "\r\n", 10000);
+            return Net.Http("GET", path, headers, null, 10000);
         }
 
         private static void AssertStopsAtAL(Action action)

@@ -45,9 +45,7 @@ namespace Tests
 
         internal static string Http(string verb, string path, string headers = "", string body = null)
         {
-            string request = verb + " " + path + " HTTP/1.0\r\nHost: 127.0.0.1:8088\r\n" + headers
-                + (body == null ? "" : "Content-Length: " + Encoding.UTF8.GetByteCount(body) + "\r\n") + "\r\n" + body;
-            return Net.Tcp(ServerFixture.Port(8088), request, 10000);
+            return Net.Http(verb, path, headers, body, 10000);
         }
 
         internal static int Status(string reply) => int.Parse(reply.Substring(9, 3));

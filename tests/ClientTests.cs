@@ -35,20 +35,17 @@ namespace Tests
 
         private static string Http(string path, string sid = null, string body = null)
         {
-            string request = (body == null ? "GET " : "POST ") + (sid == null ? "" : "/~" + sid) + path + " HTTP/1.0\r\nHost: 127.0.0.1:8088\r\n"
-                + (body == null ? "" : "Content-Type: application/x-www-form-urlencoded\r\nContent-Length: " + Encoding.UTF8.GetByteCount(body) + "\r\n") + "\r\n" + body;
-            return Net.Tcp(ServerFixture.Port(8088), request, 5000);
+            return Net.Http(body == null ? "GET" : "POST", (sid == null ? "" : "/~" + sid) + path,
+                body == null ? "" : "Content-Type: application/x-www-form-urlencoded\r\n", body);
         }
 
-        private static string Body(string reply) => reply.Substring(reply.IndexOf("\r\n\r\n") + 4);
 
-        private static string Sid(string reply) => System.Text.RegularExpressions.Regex.Match(reply, "sessionid=([0-9a-f]+)").Groups[1].Value;
 
         [Fact]
         public void SignOnGivesSettingsAndSaltButNoAgentWithoutAdminData()
         {
-            Assert.Equal("<settings options=\"None\"><sendpassword /></settings>", Body(Http("/signon/?action=settings")));
-            Assert.Matches("^<Crypto><Salt>[A-Za-z0-9+/=]{24}</Salt></Crypto>$", Body(Http("/signon/?action=authenticate&account=agent1")));
+            Assert.Equal("<settings options=\"None\"><sendpassword /></settings>", Net.Body(Http("/signon/?action=settings")));
+            Assert.Matches("^<Crypto><Salt>[A-Za-z0-9+/=]{24}</Salt></Crypto>$", Net.Body(Http("/signon/?action=authenticate&account=agent1")));
             Assert.StartsWith("HTTP/1.0 403", Http("/signon/?action=authenticate&account=agent1&password=secret"));
             Assert.StartsWith("HTTP/1.0 403", Http("/signon/?action=changePassword&account=agent1&oldPassword=secret&newPassword=new"));
             Assert.StartsWith("HTTP/1.0 400", Http("/signon/?action=bogus"));
@@ -67,13 +64,13 @@ namespace Tests
         public void SystemActionsAnswerWithoutALogin()
         {
             string connect = Http("/agent/?action=~connect");
-            string sid = Sid(connect);
+            string sid = Net.Sid(connect);
             Assert.Matches("request=connect\r?\nserver=NCS [0-9.]+\r?\nversion=[0-9.]+\r?\nsession=" + sid + "\r?\nculture=", connect);
             Assert.Matches("state=none\r?\nactions=0,0,0 1,0,0", connect);
-            Assert.Matches("^\\d{4}-\\d\\d-\\d\\dT[^\r]+\r\n\\d+\r\n\\d+\r\n0\r\n", Body(Http("/agent/?action=~servertime")));
-            Assert.Matches("^[0-9a-f]{32}$", Body(Http("/agent/?action=~newguid")));
-            Assert.Equal("k1", Body(Http("/agent/?action=~savedata&key=k1&value=a%20b")));
-            Assert.Equal("a b", Body(Http("/agent/?action=~loaddata&key=k1")));
+            Assert.Matches("^\\d{4}-\\d\\d-\\d\\dT[^\r]+\r\n\\d+\r\n\\d+\r\n0\r\n", Net.Body(Http("/agent/?action=~servertime")));
+            Assert.Matches("^[0-9a-f]{32}$", Net.Body(Http("/agent/?action=~newguid")));
+            Assert.Equal("k1", Net.Body(Http("/agent/?action=~savedata&key=k1&value=a%20b")));
+            Assert.Equal("a b", Net.Body(Http("/agent/?action=~loaddata&key=k1")));
             // no add-on function: the chat's take their names from TI.A, the agenda's from AL.A
             Assert.Contains("<h2>Add-on functions</h2>", Http("/agent/?action=~systemstate"));
             Assert.StartsWith("HTTP/1.0 404", Http("/agent/?action=~getstate", sid));
@@ -87,11 +84,11 @@ namespace Tests
         public void ChatConversationReachesItsMembersAndItsTranscript()
         {
             string started = Http("/chat/?action=new&name=Ann&text=hi");
-            string ann = Sid(started), conversation = Body(started).Substring("conversation=".Length);
-            string bob = Sid(Http("/chat/?action=join&conversation=" + conversation + "&name=Bob&agent=agent1&text=hello"));
+            string ann = Net.Sid(started), conversation = Net.Body(started).Substring("conversation=".Length);
+            string bob = Net.Sid(Http("/chat/?action=join&conversation=" + conversation + "&name=Bob&agent=agent1&text=hello"));
             Assert.StartsWith("HTTP/1.0 409", Http("/chat/?action=join&conversation=" + conversation, bob));
             Http("/chat/?action=say&conversation=" + conversation + "&text=how%20are%20you", ann);
-            Assert.Equal("1\t2\t0\tAnn\thi\r\n2\t2\t3\tBob\thello\r\n3\t2\t0\tAnn\thow are you\r\n", Body(Http("/chat/?action=history&conversation=" + conversation, bob)));
+            Assert.Equal("1\t2\t0\tAnn\thi\r\n2\t2\t3\tBob\thello\r\n3\t2\t0\tAnn\thow are you\r\n", Net.Body(Http("/chat/?action=history&conversation=" + conversation, bob)));
             Assert.Contains("[\"chat\",\"" + conversation + "\",\"3\",\"2\",\"Ann\",\"how are you\"]", Http("/chat/__events?fmt=json&to=1", bob));
             Http("/chat/?action=leave&conversation=" + conversation + "&text=bye", bob);
             Assert.StartsWith("HTTP/1.0 404", Http("/chat/?action=say&conversation=" + conversation + "&text=x", bob));
@@ -206,7 +203,6 @@ namespace Tests
             lock (channel.Sent) return Encoding.UTF8.GetString(channel.Sent.ToArray());
         }
 
-        private static string Body(string reply) => reply.Substring(reply.IndexOf("\r\n\r\n") + 4);
 
         private static string Events(IHttpSession session)
         {
@@ -298,7 +294,7 @@ namespace Tests
             HttpSession session = Login(app, "local\\agent1:secret");
             var echo = new Echo();
             app.RegisterExtensionFunction(echo);
-            Assert.Equal(string.Join(Environment.NewLine, "A1", "hi", "42", "1000"), Body(Http(app, session, "/agent/?action=EchoTwice", "hi\r\n21")));
+            Assert.Equal(string.Join(Environment.NewLine, "A1", "hi", "42", "1000"), Net.Body(Http(app, session, "/agent/?action=EchoTwice", "hi\r\n21")));
             app.UnregisterExtensionFunction(echo);
             Assert.Contains("Requested value 'echotwice' was not found.", Http(app, session, "/agent/?action=echotwice"));
 
@@ -352,7 +348,7 @@ namespace Tests
             IDomain domain = NewDomain(admin, new MainDispatcher());
             var app = Start(new LdapAuthenticationApp(domain, null), domain, "authMode", "DS", "contextType", "Domain", "domain", "local");
             var session = new HttpSession("s1", "signon", null, 100);
-            Assert.Equal("<AgentLogin><agent id=\"A1\" account=\"agent1\" /></AgentLogin>", Body(Http(app, session, "/signon/?action=authenticate&account=agent1&password=secret")));
+            Assert.Equal("<AgentLogin><agent id=\"A1\" account=\"agent1\" /></AgentLogin>", Net.Body(Http(app, session, "/signon/?action=authenticate&account=agent1&password=secret")));
             Assert.StartsWith("HTTP/1.0 403", Http(app, session, "/signon/?action=authenticate&account=agent1&password=bad"));
             // agent2 is not in ldapaccounts.txt
             Assert.StartsWith("HTTP/1.0 403", Http(app, session, "/signon/?action=authenticate&account=agent2&password=two"));

@@ -40,27 +40,24 @@ namespace Tests
         /// <summary>GET (POST with a body) of /dispatcher?query, in the session sid when given.</summary>
         private static string Disp(string query, string body = null, string sid = null, string app = "/dispatcher?")
         {
-            string request = (body == null ? "GET " : "POST ") + (sid == null ? "" : "/~" + sid) + app + query + " HTTP/1.0\r\nHost: 127.0.0.1:8088\r\n"
-                + (body == null ? "" : "Content-Length: " + Encoding.UTF8.GetByteCount(body) + "\r\n") + "\r\n" + body;
-            return Net.Tcp(ServerFixture.Port(8088), request, 5000);
+            return Net.Http(body == null ? "GET" : "POST", (sid == null ? "" : "/~" + sid) + app + query, "", body);
         }
 
-        private static string Body(string reply) => reply.Substring(reply.IndexOf("\r\n\r\n") + 4);
 
         [Fact]
         public void HelloSinkNotifiesTheSessionUntilUnsink()
         {
             string hello = Disp("action=hello");
             string sid = Regex.Match(hello, "sessionid=([0-9a-f]+)").Groups[1].Value;
-            Assert.Matches("^[0-9a-f]{32}$", Body(hello));
+            Assert.Matches("^[0-9a-f]{32}$", Net.Body(hello));
             // the sink takes the session's hello id
-            Assert.Equal(Body(hello), Body(Disp("action=sink&items=Contact&types=AddItem,ChangeData,Trigger&mode=Data", sid: sid)));
+            Assert.Equal(Net.Body(hello), Net.Body(Disp("action=sink&items=Contact&types=AddItem,ChangeData,Trigger&mode=Data", sid: sid)));
             string c = NewId("c");
             Disp("action=add&items=Contact&id=" + c);
             Disp("action=set&items=Contact&id=" + c + "&key=state&value=ready");
             Disp("action=trigger&items=Contact&id=" + c + "&key=go&value=a%20b%u00e9%E9+c");
             Thread.Sleep(300);
-            string events = Body(Disp("fmt=json&to=1", sid: sid, app: "/dispatcher/__events?"));
+            string events = Net.Body(Disp("fmt=json&to=1", sid: sid, app: "/dispatcher/__events?"));
             Assert.Contains("\":1:2:" + c + ":", events);
             Assert.Matches(":4:2:" + c + ":[^\"]*\",\"state\",\"ready\"]", events);
             Assert.Contains("\",\"go\",\"a b\u00e9\u00e9+c\"]", events);   // JScript unescape
@@ -75,10 +72,10 @@ namespace Tests
             string a = NewId("a"), ad = NewId("ad");
             Assert.StartsWith("HTTP/1.0 200", Disp("action=add&items=Agent&id=" + a));
             Assert.StartsWith("HTTP/1.0 200", Disp("action=add&items=Agent|Data&id=" + ad));
-            string agents = Body(Disp("action=lst&items=Agent"));
+            string agents = Net.Body(Disp("action=lst&items=Agent"));
             Assert.Contains(a + "\r\n", agents);
             Assert.DoesNotContain(ad, agents);
-            Assert.Contains(ad + "\r\n", Body(Disp("action=lst&items=Agent%7CData")));
+            Assert.Contains(ad + "\r\n", Net.Body(Disp("action=lst&items=Agent%7CData")));
             Assert.StartsWith("HTTP/1.0 200", Disp("action=del&items=Agent&id=" + a));
             Assert.StartsWith("HTTP/1.0 404", Disp("action=del&items=Agent&id=" + NewId("none")));
         }
@@ -90,15 +87,15 @@ namespace Tests
             Disp("action=add&items=Data&id=" + d);
             Assert.StartsWith("HTTP/1.0 200", Disp("action=set&items=Data&id=" + d + "&key=state&value=ready"));
             Assert.StartsWith("HTTP/1.0 200", Disp("action=set&items=Data&id=" + d, "n " + B64(42) + "\r\nempty\r\n"));
-            Assert.Equal("=" + B64("ready"), Body(Disp("action=get&items=Data&id=" + d + "&key=state")));
-            Assert.Equal("ready", Body(Disp("action=get&items=Data&id=" + d + "&key=state&fmt=text")));
-            string all = Body(Disp("action=get&items=Data&id=" + d));
+            Assert.Equal("=" + B64("ready"), Net.Body(Disp("action=get&items=Data&id=" + d + "&key=state")));
+            Assert.Equal("ready", Net.Body(Disp("action=get&items=Data&id=" + d + "&key=state&fmt=text")));
+            string all = Net.Body(Disp("action=get&items=Data&id=" + d));
             Assert.Contains("n =" + B64(42) + "\r\n", all);
             Assert.Contains("empty\r\n", all);
-            string text = Body(Disp("action=get&items=Data&id=" + d + "&fmt=text"));
+            string text = Net.Body(Disp("action=get&items=Data&id=" + d + "&fmt=text"));
             Assert.Contains("state=ready", text);
             Assert.Contains("n=42", text);
-            Assert.Equal("=" + B64(42) + "\r\n=" + B64("ready") + "\r\n", Body(Disp("action=get&items=Data&id=" + d, "n\r\nstate\r\n")));
+            Assert.Equal("=" + B64(42) + "\r\n=" + B64("ready") + "\r\n", Net.Body(Disp("action=get&items=Data&id=" + d, "n\r\nstate\r\n")));
         }
 
         [Fact]
@@ -114,8 +111,8 @@ namespace Tests
             // no owner sink answers: empty text; an unknown item: the dispatcher's boxed false
             string exec = Disp("action=execute&items=Contact&id=" + c + "&key=go&value=x");
             Assert.StartsWith("HTTP/1.0 200", exec);
-            Assert.Equal("", Body(exec));
-            Assert.Equal("False", Body(Disp("action=execute&items=Contact&id=" + NewId("none") + "&key=go")));
+            Assert.Equal("", Net.Body(exec));
+            Assert.Equal("False", Net.Body(Disp("action=execute&items=Contact&id=" + NewId("none") + "&key=go")));
             Assert.StartsWith("HTTP/1.0 200", Disp("action=measures"));
             Assert.Equal("Period,ItemType,EventType,Key,Count", File.ReadLines(Path.Combine(m_Server.Folder, "DispatcherMeasures.csv")).First());
         }
@@ -125,10 +122,10 @@ namespace Tests
         {
             string bad = Disp("action=lst&items=Bogus");
             Assert.StartsWith("HTTP/1.0 400", bad);
-            Assert.Contains("Bogus", Body(bad));
+            Assert.Contains("Bogus", Net.Body(bad));
             string noId = Disp("action=add&items=Agent");
             Assert.StartsWith("HTTP/1.0 500", noId);
-            Assert.Contains("id", Body(noId));
+            Assert.Contains("id", Net.Body(noId));
             Assert.StartsWith("HTTP/1.0 404", Disp("action=get&items=Agent&id=" + NewId("none") + "&key=k"));
             Assert.StartsWith("HTTP/1.0 404", Disp("action=nosuch"));
         }

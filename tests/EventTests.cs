@@ -32,8 +32,7 @@ namespace Tests
 
         private static string Get(string path)
         {
-            string reply = Net.Tcp(ServerFixture.Port(8088), "GET " + path + " HTTP/1.0\r\nHost: 127.0.0.1:8088\r\n\r\n", 5000);
-            return reply.Substring(reply.IndexOf("\r\n\r\n") + 4);
+            return Net.Body(Net.Http("GET", path));
         }
 
         private bool OutputHas(string text, int timeout = 10000)

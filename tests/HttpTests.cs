@@ -27,12 +27,9 @@ namespace Tests
         /// <summary>Sends one HTTP/1.0 request (the server closes after the reply).</summary>
         private static string Http(string verb, string path, string body = null, string headers = "")
         {
-            string request = verb + " " + path + " HTTP/1.0\r\nHost: 127.0.0.1:8088\r\n" + headers
-                + (body == null ? "" : "Content-Length: " + Encoding.UTF8.GetByteCount(body) + "\r\n") + "\r\n" + body;
-            return Net.Tcp(ServerFixture.Port(8088), request, 5000);
+            return Net.Http(verb, path, headers, body);
         }
 
-        private static string Sid(string reply) => Regex.Match(reply, "sessionid=([0-9a-f]+)").Groups[1].Value;
 
         [Fact]
         public void ServiceListServerTimeLaunchAndDefaultApp()
@@ -48,11 +45,11 @@ namespace Tests
         [Fact]
         public void SessionEventsLongPollAnswersInTheSameSession()
         {
-            string sid = Sid(Http("GET", "/clientcheck/"));
+            string sid = Net.Sid(Http("GET", "/clientcheck/"));
             string events = Http("GET", "/~" + sid + "/clientcheck/__events?fmt=json&to=1");
             Assert.StartsWith("HTTP/1.0 200", events);
             Assert.Contains("Cache-Control: no-cache", events);
-            Assert.Equal(sid, Sid(events));
+            Assert.Equal(sid, Net.Sid(events));
         }
 
         [Fact]

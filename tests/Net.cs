@@ -35,6 +35,23 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// Sends one HTTP/1.0 request to the server's HTTP channel, with the shipped host name and
+        /// the body's Content-Length, and returns the whole reply.
+        /// </summary>
+        public static string Http(string verb, string path, string headers = "", string body = null, int timeout = 5000)
+        {
+            string request = verb + " " + path + " HTTP/1.0\r\nHost: 127.0.0.1:8088\r\n" + headers
+                + (body == null ? "" : "Content-Length: " + Encoding.UTF8.GetByteCount(body) + "\r\n") + "\r\n" + body;
+            return Tcp(ServerFixture.Port(8088), request, timeout);
+        }
+
+        /// <summary>The body of an HTTP reply.</summary>
+        public static string Body(string reply) => reply.Substring(reply.IndexOf("\r\n\r\n") + 4);
+
+        /// <summary>The session id an HTTP reply sets.</summary>
+        public static string Sid(string reply) => System.Text.RegularExpressions.Regex.Match(reply, "sessionid=([0-9a-f]+)").Groups[1].Value;
+
         public static byte[] Udp(int port, byte[] data, int timeout = 3000)
         {
             using (var client = new UdpClient("127.0.0.1", port))

@@ -55,7 +55,7 @@ namespace Tests
         private static string Server => "sip:127.0.0.1:" + ServerFixture.Port(5060);
 
         private static string Http(string path) =>
-            Net.Tcp(ServerFixture.Port(8088), "GET " + path + " HTTP/1.0\r\nHost: 127.0.0.1:8088\r\n\r\n", 5000);
+            Net.Http("GET", path);
 
         [Fact]
         public void OptionsAnswers200WithAllow()

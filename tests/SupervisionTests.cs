@@ -38,11 +38,10 @@ namespace Tests
 
         internal static string Http(string pathAndQuery, string body = null)
         {
-            return Net.Tcp(ServerFixture.Port(8088), (body == null ? "GET " : "POST ") + pathAndQuery + " HTTP/1.0\r\nHost: 127.0.0.1:8088\r\n"
-                + (body == null ? "" : "Content-Length: " + Encoding.UTF8.GetByteCount(body) + "\r\n") + "\r\n" + body, 15000);
+            return Net.Http(body == null ? "GET" : "POST", pathAndQuery, "", body, 15000);
         }
 
-        private static string Body(string reply) => reply.Substring(reply.IndexOf("\r\n\r\n") + 4).Replace("\r\n", "\n");
+        private static string Body(string reply) => Net.Body(reply).Replace("\r\n", "\n");
 
         /// <summary>Publishes a supervision item's value array as 033 does (item Supervision, key @@…).</summary>
         private static void Publish(string id, string key, params string[] values)
