@@ -158,14 +158,10 @@ namespace Tests
             typeof(BasePacket).GetField("m_HttpResourceManager", Any).SetValue(null, new System.Resources.ResourceManager("CRAppServer.http", typeof(BasePacket).Assembly));
         }
 
-        /// <summary>An AdminAccess holding the rows given to its own Load, linked by Refresh (DataTests' helper).</summary>
-        private static AdminAccess Admin(params object[] rows) =>
-            (AdminAccess)typeof(DataTests).GetMethod("Admin", Any).Invoke(null, new object[] { rows });
-
         private static AdminAccess Agents()
         {
             var encrypt = new AdminAccess(new DBConnectionProperties(""));
-            return Admin(
+            return DataTests.Admin(
                 new Agent { Id = "A1", Account = "agent1", Password = encrypt.EncryptPassword("secret"), State = 1, TeamId = "T1" },
                 new Agent { Id = "A2", Account = "agent2", Password = encrypt.EncryptPassword("two"), State = 1, TeamId = "T1" },
                 new Team { Id = "T1" },
@@ -308,7 +304,7 @@ namespace Tests
         {
             var dispatcher = new MainDispatcher();
             var encrypt = new AdminAccess(new DBConnectionProperties(""));
-            AdminAccess admin = Admin(
+            AdminAccess admin = DataTests.Admin(
                 new Agent { Id = "S1", Account = "sup1", Password = encrypt.EncryptPassword("s"), State = 1, SupervisorRights = 1, SupGroupKey = "G1" },
                 new Agent { Id = "A1", Account = "agent1", State = 1, GroupKey = "G1.T1" },
                 new Agent { Id = "A2", Account = "agent2", State = 1, GroupKey = "G2.T1" });

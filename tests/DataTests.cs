@@ -264,7 +264,7 @@ namespace Tests
         /// An AdminAccess over a database that can't be reached, holding rows given to its own
         /// Load (main objects) or kept lists (details); Refresh then links them as after a read
         /// </summary>
-        private static AdminAccess Admin(params object[] rows)
+        internal static AdminAccess Admin(params object[] rows)
         {
             AdminAccess admin = new AdminAccess(new DBConnectionProperties(""));
             FieldInfo[] fields = typeof(AdminAccess).GetFields(Any);

@@ -68,24 +68,6 @@ namespace Tests
             }
         }
 
-        private static AdminAccess Admin(params object[] rows)
-        {
-            AdminAccess admin = new AdminAccess(new DBConnectionProperties(""));
-            MethodInfo load = typeof(AdminAccess).GetMethods(Any).Single(m => m.Name == "Load" && m.IsStatic);
-            foreach (IGrouping<Type, object> group in rows.GroupBy(r => r.GetType()))
-            {
-                FieldInfo field = typeof(AdminAccess).GetFields(Any).First(f => f.FieldType == typeof(Dictionary<,>).MakeGenericType(typeof(string), group.Key) || f.FieldType == typeof(List<>).MakeGenericType(group.Key));
-                Array typed = Array.CreateInstance(group.Key, group.Count());
-                Array.Copy(group.ToArray(), typed, typed.Length);
-                if (field.FieldType.GetGenericTypeDefinition() == typeof(List<>))
-                    field.SetValue(admin, Activator.CreateInstance(field.FieldType, typed));
-                else
-                    load.MakeGenericMethod(group.Key).Invoke(null, new object[] { field.GetValue(admin), typed, false, null, null, null });
-            }
-            admin.Refresh();
-            return admin;
-        }
-
         private static DialerEngine Engine(AdminAccess admin, DialerSettings settings)
         {
             DialerEngine engine = new DialerEngine(null, admin, null, null, null, null, null);
@@ -98,7 +80,7 @@ namespace Tests
         private static DialerActivity Activity(Log log, out DialerEngine engine, params string[] settings)
         {
             OutboundActivity act = new OutboundActivity { Id = "OUT1", CampaignId = "CAMP", QueueId = "Q1", State = 1, DataSources = "<DataSources><DataSource id=\"L1\" table=\"Contacts_1\" /></DataSources>" };
-            engine = Engine(Admin(act, new Campaign { Id = "CAMP", ConnectionString = NoServer, SystemTable = "Sys_1" }), new Settings(settings));
+            engine = Engine(DataTests.Admin(act, new Campaign { Id = "CAMP", ConnectionString = NoServer, SystemTable = "Sys_1" }), new Settings(settings));
             return new DialerActivity(engine, act, log);
         }
 
@@ -167,7 +149,7 @@ namespace Tests
         [Fact]
         public void DialingGroupsJoinAgentsAndActivitiesThroughTheirQueues()
         {
-            AdminAccess admin = Admin(
+            AdminAccess admin = DataTests.Admin(
                 new ZalriRex.Admin.Agent { Id = "A1", State = 1 }, new ZalriRex.Admin.Agent { Id = "A2", State = 1 }, new ZalriRex.Admin.Agent { Id = "A3", State = 1 },
                 new Team { Id = "T1" }, new Queue { Id = "Q1", State = 1 },
                 new AgentTeam { Id = "AT1", AgentId = "A1", TeamId = "T1", BaseLevel = 1 }, new AgentTeam { Id = "AT2", AgentId = "A2", TeamId = "T1", BaseLevel = 1 },
@@ -191,7 +173,7 @@ namespace Tests
             foreach (bool predictive in new[] { true, false })
             {
                 OutboundActivity out1 = new OutboundActivity { Id = "OUT1", CampaignId = "CAMP", QueueId = "Q1", State = 1, Lines = 1, DialMode = (int)DialingMode.Predictive, DataSources = "<DataSources><DataSource id=\"L1\" table=\"Contacts_1\" /></DataSources>" };
-                AdminAccess admin = Admin(out1, new Campaign { Id = "CAMP", ConnectionString = NoServer }, new Queue { Id = "Q1", State = 1 }, new Team { Id = "T1" },
+                AdminAccess admin = DataTests.Admin(out1, new Campaign { Id = "CAMP", ConnectionString = NoServer }, new Queue { Id = "Q1", State = 1 }, new Team { Id = "T1" },
                     new ZalriRex.Admin.Agent { Id = "A1", State = 1 }, new ZalriRex.Admin.Agent { Id = "A2", State = 1 },
                     new AgentTeam { Id = "AT1", AgentId = "A1", TeamId = "T1", BaseLevel = 1 }, new AgentTeam { Id = "AT2", AgentId = "A2", TeamId = "T1", BaseLevel = 1 },
                     new TeamCrossPoint { Id = "X1", TeamId = "T1", QueueId = "Q1", BaseLevel = 1 });
@@ -271,7 +253,7 @@ namespace Tests
         [Fact]
         public void ManualDialsAreCountedPerLocationAndStopAtTheHiddenStrings()
         {
-            ManualEngine manual = new ManualEngine(Engine(Admin(), new Settings()));
+            ManualEngine manual = new ManualEngine(Engine(DataTests.Admin(), new Settings()));
             var client = (DialerEngine.DialerClient)FormatterServices.GetUninitializedObject(typeof(DialerEngine.DialerClient));
             manual.RequestDial("D1", client, "0102", MediaType.Phone, "Q1", null, "manual", null, "CUST", null, "LOC", false, "agent1");
 
@@ -286,7 +268,7 @@ namespace Tests
             // (a destination's media is converted by name; under Mono ZalriRex.MediaType's three
             // zero names spoil that name, so the contact goes out without destinations here)
             ContactInformation ci = new ContactInformation { ContactId = "C1", CustomerId = "CUST", ActivityId = "OUT1", ExpectedProfit = 3 };
-            var model = ci.ToApiModel(null, Admin(new OutboundActivity { Id = "OUT1", CampaignId = "CAMP" }));
+            var model = ci.ToApiModel(null, DataTests.Admin(new OutboundActivity { Id = "OUT1", CampaignId = "CAMP" }));
             Assert.Equal(new object[] { "C1", "CUST", "CAMP", 3 }, new object[] { model.InternalId, model.CustomerId, model.CampaignId, model.ExpectedProfit });
 
             model.Destinations.Add(new Belnolia.Api.Models.ContactDestination { Address = "021", Media = Belnolia.Api.Models.MediaType.Phone, Cost = 2,
@@ -337,7 +319,7 @@ namespace Tests
         {
             XmlDocument fields = new XmlDocument();
             fields.LoadXml("<FieldsConfig><FieldConfig Name=\"Name\" /></FieldsConfig>");
-            AdminAccess admin = Admin(new OutboundActivity { Id = "OUT1", CampaignId = "CAMP", State = 1 }, new Campaign { Id = "CAMP", ConnectionString = NoServer, FieldsConfig = fields });
+            AdminAccess admin = DataTests.Admin(new OutboundActivity { Id = "OUT1", CampaignId = "CAMP", State = 1 }, new Campaign { Id = "CAMP", ConnectionString = NoServer, FieldsConfig = fields });
             StringWriter trace = new StringWriter();
             var listener = new System.Diagnostics.TextWriterTraceListener(trace);
             System.Diagnostics.Trace.Listeners.Add(listener);

@@ -220,7 +220,7 @@ namespace Tests
         public void IxlaVelSendsTheFullRowOnInitThenOnlyChangedColumns()
         {
             var app = new IxlaVelHttpApplication(null, null);
-            app.GetType().GetField("m_AdminAccess", Any).SetValue(app, Admin(
+            app.GetType().GetField("m_AdminAccess", Any).SetValue(app, DataTests.Admin(
                 new ZalriRex.Admin.Agent { Id = "S1", SupervisorRights = 1, State = 1 }, new ZalriRex.Admin.Agent { Id = "A1", State = 1 }));
             app.GetType().GetField("m_ConfigFile", Any).SetValue(app, Path.Combine(Path.GetDirectoryName(typeof(SupervisionRuleTests).Assembly.Location), "..", "..", "config", "IxlaVel.config"));
             Call(app, app.GetType(), "LoadConfigFile");
@@ -254,13 +254,10 @@ namespace Tests
             Assert.Equal("a b,\"c\";d", Call(null, typeof(IxlaVelHttpApplication), "DecapsulateInQuotes", "\"a%20b%2C%22c%22%3Bd\""));
         }
 
-        private static AdminAccess Admin(params object[] rows) =>
-            (AdminAccess)typeof(DataTests).GetMethod("Admin", Any).Invoke(null, new object[] { rows });
-
         [Fact]
         public void SupCheckFilterShowsWhatTheSupervisorsGroupReaches()
         {
-            AdminAccess admin = Admin(
+            AdminAccess admin = DataTests.Admin(
                 new ZalriRex.Admin.Agent { Id = "S1", SupervisorRights = 1, SupGroupKey = "G1", State = 1 },
                 new ZalriRex.Admin.Agent { Id = "A1", GroupKey = "G1.x", State = 1 },
                 new ZalriRex.Admin.Agent { Id = "A2", GroupKey = "G2", State = 1 },
@@ -305,7 +302,7 @@ namespace Tests
         public void TicketsAreEnqueuedThroughTheAcdAndDequeuedWhenRemoved()
         {
             TicketsController.Monitoring = new ZalriRex.ApplicationServer.Diagnostics.NullMonitoring();
-            AdminAccess admin = Admin(new ZalriRex.Admin.InboundActivity { Id = "T1", Media = (int)MediaType.Ticket, QueueId = "Q1", CampaignId = "C1", State = 1 });
+            AdminAccess admin = DataTests.Admin(new ZalriRex.Admin.InboundActivity { Id = "T1", Media = (int)MediaType.Ticket, QueueId = "Q1", CampaignId = "C1", State = 1 });
             var dispatcher = new MainDispatcher();
             var triggers = new List<string>();
             var sink = new DispatcherClient(dispatcher, DispatcherItemTypes.Contact, DispatcherEventTypes.All, DispatcherDataModes.Data);

@@ -14,7 +14,6 @@ namespace ZalriRex.CTISettings { }
 namespace ZalriRex.CheckService { }
 namespace ZalriRex.ClientChannels { }
 namespace ZalriRex.CommonUtils { }
-namespace ZalriRex.DataAccess { }
 namespace ZalriRex.EventManagerClient { }
 namespace ZalriRex.Interaction { }
 namespace ZalriRex.Model { }

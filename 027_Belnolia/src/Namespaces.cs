@@ -44,10 +44,6 @@ namespace CRClientSession.Hooks { }
 namespace CRDispatcherLink { }
 namespace CRHttpServer { }
 namespace Monitorb { }
-namespace ZalriRex.Admin.Api { }
-namespace ZalriRex.Admin.BelnoliaPackage { }
-namespace ZalriRex.Admin.Events.Modules { }
-namespace ZalriRex.Admin.SearchCriterias { }
 namespace ZalriRex.AgentServer { }
 namespace ZalriRex.ALink { }
 namespace ZalriRex.Allocator { }
@@ -61,7 +57,6 @@ namespace ZalriRex.CallControl { }
 namespace ZalriRex.CommandServer { }
 namespace ZalriRex.CSTA { }
 namespace ZalriRex.Data2.Providers { }
-namespace ZalriRex.Database { }
 namespace ZalriRex.Dispatcher.ComponentInterfaces { }
 namespace ZalriRex.Dispatcher.ComponentModel { }
 namespace ZalriRex.Dispatcher.DB { }

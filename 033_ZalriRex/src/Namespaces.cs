@@ -15,7 +15,6 @@ namespace ZalriRex.Configuration { }
 namespace ZalriRex.Connector { }
 namespace ZalriRex.ControlInterfaces.NCSFrameworks { }
 namespace ZalriRex.DataAccess { }
-namespace ZalriRex.Database { }
 namespace ZalriRex.Database.Access.ReportingConfig { }
 namespace ZalriRex.Database.Sql { }
 namespace ZalriRex.DatabaseAdapter.DataTransferClass { }

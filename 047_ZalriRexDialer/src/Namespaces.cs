@@ -3,7 +3,6 @@
 namespace Net.Calrinia.WCF.ServiceCatalogs { }
 namespace Net.Calrinia.ServiceIntegration { }
 namespace SDNDateServices { }
-namespace ZalriRex.DataAccess { }
 namespace ZalriRex.Db { }
 namespace ZalriRex.DbSqlProvider { }
 namespace ZalriRex.Dialer.DataLogger { }
