@@ -689,24 +689,6 @@ namespace ZalriRex.Statistics {
             }
         }
 
-        /// <summary>
-        /// Writes a state object to the file with the binary formatter.
-        /// </summary>
-        internal void SaveStateMachineObject(object obj, string fileName) {
-            using (FileStream stream = new FileStream(fileName, FileMode.Create, FileAccess.Write)) {
-                new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(stream, obj);
-            }
-        }
-
-        /// <summary>
-        /// Reads back a state object written by SaveStateMachineObject.
-        /// </summary>
-        internal object LoadStateMachineObject(string fileName) {
-            using (FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read)) {
-                return new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Deserialize(stream);
-            }
-        }
-
         protected void MonitoringLog(string text) {
             MonitoringLog(text, MonitoringLevel.Debug);
         }

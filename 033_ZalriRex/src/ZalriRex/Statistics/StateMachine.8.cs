@@ -8,7 +8,7 @@ namespace ZalriRex.Statistics
 {
     public abstract partial class StateMachine
     {
-        internal void Save( object ob ,string filename)
+        internal void SaveStateMachineObject( object ob ,string filename)
         {
             Stream stream = null;
 
@@ -31,7 +31,7 @@ namespace ZalriRex.Statistics
             }
         }
 
-        internal object Load(string filename)
+        internal object LoadStateMachineObject(string filename)
         {
             BinaryFormatter bf = null;
             Stream stream = null;
