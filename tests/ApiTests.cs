@@ -28,7 +28,7 @@ namespace Tests
 
     /// <summary>
     /// The Belnolia Web API (application "api") and the context data application through the
-    /// running server; no SQL Server here, so the admin objects are empty and SQL reads fail.
+    /// running server, with the SQL Server stand-in behind it.
     /// </summary>
     [Collection("server")]
     public class ApiJobTests
@@ -54,18 +54,39 @@ namespace Tests
         public void AdminListsUnknownIdsAndBadBodies()
         {
             foreach (string items in new[] { "agents", "teams", "queues", "campaigns", "activities" })
-                Assert.EndsWith("{\"HasMore\":false,\"NextMarker\":null,\"Items\":[]}", Http("GET", "/api/admin/" + items, Admin));
+                Assert.Contains("{\"HasMore\":false,\"NextMarker\":null,\"Items\":[", Http("GET", "/api/admin/" + items, Admin));
             Assert.Equal(404, Status(Http("GET", "/api/admin/agents/nobody", Admin)));
             Assert.Equal(404, Status(Http("GET", "/api/admin/campaigns/none/inboundactivities/a1", Admin)));
             Assert.Equal(404, Status(Http("DELETE", "/api/admin/agents/nobody", Admin)));
-            // Pauses, skills and languages are read from the admin database: none here.
-            Assert.Equal(404, Status(Http("GET", "/api/admin/pauses", Admin)));
-            Assert.Equal(404, Status(Http("GET", "/api/admin/skills", Admin)));
+            // Pauses, skills and languages are read from the admin database: no route writes them.
+            Assert.EndsWith("\"Items\":[]}", Http("GET", "/api/admin/pauses", Admin));
+            Assert.EndsWith("\"Items\":[]}", Http("GET", "/api/admin/skills", Admin));
             Assert.Equal(400, Status(Http("POST", "/api/admin/agents", Admin + Json, "{bad")));
             // Account and User are required members.
             string missing = Http("POST", "/api/admin/agents", Admin + Json, "{\"Account\":\"ann\"}");
             Assert.Equal(400, Status(missing));
             Assert.Contains("\"ModelState\":{\"data\":", missing);
+        }
+
+        internal static string Id(string reply) => Regex.Match(reply, "\"Id\":\"([^\"]+)\"").Groups[1].Value;
+
+        [Fact]
+        public void AdminCreatesAgentTeamAndQueueThenLinksAndUnlinksThem()
+        {
+            string team = Id(Http("POST", "/api/admin/teams", Admin + Json, "{\"Description\":\"Sales\"}"));
+            string queue = Id(Http("POST", "/api/admin/queues", Admin + Json, "{\"Description\":\"Support\"}"));
+            string agent = Id(Http("POST", "/api/admin/agents", Admin + Json, "{\"Account\":\"ann\",\"User\":{\"Id\":\"ann\"}}"));
+            // each write reloads the admin objects from the admin database
+            Assert.Contains("{\"Id\":\"" + agent + "\"", Http("GET", "/api/admin/agents", Admin));
+            Assert.Contains("{\"Id\":\"" + queue + "\"", Http("GET", "/api/admin/queues", Admin));
+            Assert.Equal(201, Status(Http("PUT", "/api/admin/teams/" + team + "/agents/" + agent, Admin + Json, "{\"Level\":1}")));
+            Assert.Equal(201, Status(Http("PUT", "/api/admin/teams/" + team + "/queues/" + queue, Admin + Json, "{\"Level\":1}")));
+            Assert.Contains(agent, Http("GET", "/api/admin/teams/" + team + "/agents", Admin));
+            // two-filter removes: WHERE AgentId=@p0 AND TeamId=@p1
+            Assert.Equal(204, Status(Http("DELETE", "/api/admin/teams/" + team + "/agents/" + agent, Admin)));
+            Assert.Equal(204, Status(Http("DELETE", "/api/admin/teams/" + team + "/queues/" + queue, Admin)));
+            Assert.EndsWith("\"Items\":[]}", Http("GET", "/api/admin/teams/" + team + "/agents", Admin));
+            Assert.EndsWith("\"Items\":[]}", Http("GET", "/api/admin/teams/" + team + "/queues", Admin));
         }
 
         [Fact]
@@ -139,6 +160,26 @@ namespace Tests
             Http("GET", "/agent/?action=contextdataexecute&__p1=k1&__p2=exec%3Dproc");
             Assert.Contains("Invoke ContextDataExecute contact=k1, params=exec%3Dproc", m_Server.Output);
         }
+
+        [Fact]
+        public void ContextDataCreatesUpdatesAndReadsACampaignRecord()
+        {
+            // The campaign's database and tables are the user's own: nothing in the tree creates them.
+            SupervisionJobTests.Sql("master", "CREATE DATABASE CampaignData");
+            SupervisionJobTests.Sql("CampaignData", "CREATE TABLE Users (Internal__Id__ char(32) NOT NULL PRIMARY KEY, Name nvarchar(50) NULL)");
+            SupervisionJobTests.Sql("CampaignData", "CREATE TABLE SystemData (Internal__Id__ char(32) NOT NULL PRIMARY KEY, CurrentActivity nvarchar(50) NULL, LastContactId nvarchar(50) NULL)");
+            // (inactive, so that no context or data source list shows it)
+            SupervisionJobTests.Sql("Admin", "INSERT INTO Campaigns (Id, Description, ConnectionString, UserTable, SystemTable, State, FieldsConfig) VALUES ('cd1', 'context', @p0, 'Users', 'SystemData', 0, @p1)",
+                ServerFixture.SqlConnection("CampaignData"), "<FieldsConfig><FieldConfig><NewFieldName>Name</NewFieldName><DBType>STRING</DBType><Meaning>LastName</Meaning></FieldConfig></FieldsConfig>");
+            Http("POST", "/api/admin/teams", Admin + Json, "{\"Description\":\"reload\"}");     // an admin write reloads the admin objects
+            string created = Http("POST", "/contextdata/?action=createcontextdata&context=cd1", "", "<contextdata><campaigndata><Name>Ann</Name></campaigndata></contextdata>");
+            Assert.EndsWith("><campaigndata><Name>Ann</Name></campaigndata></contextdata>", created);
+            string id = Regex.Match(created, "internalId=\"([0-9a-f]{32})\"").Groups[1].Value;
+            Assert.Equal("_CTX", SupervisionJobTests.Sql("CampaignData", "SELECT CurrentActivity FROM SystemData WHERE Internal__Id__=@p0", id));
+            Assert.EndsWith("><campaigndata><Name>Bob</Name></campaigndata></contextdata>",
+                Http("POST", "/contextdata/?action=updatecontextdata&context=cd1&id=" + id, "", "<contextdata><campaigndata><Name>Bob</Name></campaigndata></contextdata>"));
+            Assert.EndsWith("<contextdata context=\"cd1\" internalId=\"" + id + "\"><campaigndata><Name>Bob</Name></campaigndata></contextdata>", Http("GET", "/contextdata/?action=getcontextdata&context=cd1&id=" + id));
+        }
     }
 
     /// <summary>The rules: BelnoliaAuthorize, routing and versions, context-data digest, and the helpers.</summary>
@@ -187,9 +228,33 @@ namespace Tests
             challenge = Http("GET", "/contextdata/src/proc?a=1", cookie);
             digest = Regex.Match(challenge, "www-authenticate: (Digest [^\r\n]*)").Groups[1].Value;
             string answer = DigestAuthentication.GetClientAuthentication("GET", "/contextdata/src/proc?a=1", digest, new NetworkCredential("contextdata", "secret"));
-            // Let in: the stored procedure then needs SQL Server (500).
-            Assert.Equal(500, Status(Http("GET", "/contextdata/src/proc?a=1", cookie + "Authorization: " + answer + "\r\n")));
+            // Let in: no file in the tree defines the procedure (SQL Server error 2812), answered 400.
+            Assert.Equal(400, Status(Http("GET", "/contextdata/src/proc?a=1", cookie + "Authorization: " + answer + "\r\n")));
             Assert.Equal(400, Status(Http("GET", "/contextdata/a/b/c/d", cookie + "Authorization: " + answer + "\r\n")));
+        }
+
+        /// <summary>A request that keeps the status it is rejected with.</summary>
+        private sealed class Rejected : System.Runtime.Remoting.Proxies.RealProxy
+        {
+            public int Status;
+            public Rejected() : base(typeof(IHttpRequest)) { }
+            public override System.Runtime.Remoting.Messaging.IMessage Invoke(System.Runtime.Remoting.Messaging.IMessage msg)
+            {
+                var call = (System.Runtime.Remoting.Messaging.IMethodCallMessage)msg;
+                if (call.MethodName == "Reject") Status = (int)call.Args[0];
+                return new System.Runtime.Remoting.Messaging.ReturnMessage(null, null, 0, call.LogicalCallContext, call);
+            }
+        }
+
+        [Fact]
+        public void ContextDataRefusesAnotherDatabaseThanItsCatalogAndStops()
+        {
+            var request = new Rejected();
+            // nothing listens on port 1: going on to open the connection would throw
+            var campaign = new ZalriRex.Admin.Campaign { ConnectionString = "Data Source=127.0.0.1,1;Initial Catalog=C1;Connect Timeout=1" };
+            new ZalriRex.ContextData.HttpApplication(null, null).ProcessRemoteDataRequest((IHttpRequest)request.GetTransparentProxy(),
+                new System.Collections.Generic.SortedDictionary<string, string> { { "exec", "proc" }, { "db", "Other" } }, campaign, null, null);
+            Assert.Equal(406, request.Status);
         }
 
         [Fact]

@@ -61,6 +61,31 @@ namespace Tests
         }
 
         [Fact]
+        public void AgentOfTheWebApiLogsInGoesReadyPausesLogsOutAndSignsOn()
+        {
+            string account = "a" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            // the shipped sign-on checks passwords with the directory stand-in (ldapaccounts.txt)
+            File.AppendAllText(Path.Combine(m_Server.Folder, "ldapaccounts.txt"), "\n" + account + "=pw\n");
+            ApiJobTests.Http("POST", "/api/admin/agents", ApiJobTests.Admin + "Content-Type: application/json\r\n", "{\"Account\":\"" + account + "\",\"Password\":\"pw\",\"User\":{\"Id\":\"u\"}}");
+            // a client of version 2 (User-Agent NCS/2) has the ready command
+            string login = Net.Http("POST", "/agent/login.htm", "User-Agent: NCS/2.0\r\nContent-Type: application/x-www-form-urlencoded\r\n", "useraccount=" + account + "&password=pw");
+            Assert.Contains("location: http://127.0.0.1:8088/agent/agent.htm", login);
+            string sid = Net.Sid(login);
+            Assert.StartsWith("HTTP/1.0 200", Http("/agent/?action=~getstate", sid));
+            Assert.StartsWith("HTTP/1.0 200", Http("/agent/?action=ready", sid));
+            Assert.StartsWith("HTTP/1.0 200", Http("/agent/?action=pause&__p1=lunch", sid));
+            // the client states come back as session events (1: 4 waiting, 3 pause), as they arrive
+            string events = "";
+            for (int i = 0; i < 5 && !events.Contains("3;lunch"); i++)
+                events += Http("/agent/__events?fmt=json&to=1", sid);
+            Assert.Contains("[\"1\",\"4\"]", events);
+            Assert.Contains("[\"1\",\"3;lunch\"]", events);
+            Assert.StartsWith("HTTP/1.0 200", Http("/agent/?action=~logout", sid));
+            Assert.StartsWith("HTTP/1.0 404", Http("/agent/?action=~getstate", sid));
+            Assert.Contains(" account=\"" + account + "\" />", Http("/signon/?action=authenticate&account=" + account + "&password=pw"));
+        }
+
+        [Fact]
         public void SystemActionsAnswerWithoutALogin()
         {
             string connect = Http("/agent/?action=~connect");

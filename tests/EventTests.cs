@@ -57,15 +57,20 @@ namespace Tests
         }
 
         [Fact]
-        public void AnAgentAddedToTheDispatcherIsWrittenAsAnAgentLoginEvent()
+        public void AnAgentAddedToAndRemovedFromTheDispatcherGivesAgentLoginAndLogoutRows()
         {
             string agent = "ev" + Guid.NewGuid().ToString("N").Substring(0, 8);
             Get("/dispatcher?action=add&items=Agent&id=" + agent);
-            // EventsDispatcher -> EventShipping "EventQueue" -> EventProcessing -> EventsDatabase (SQL Server)
-            Assert.True(OutputHas("Write AgentLogin: "));
-            Assert.True(OutputHas((int)EventClassData.AgentId + "=" + agent));
             Get("/dispatcher?action=del&items=Agent&id=" + agent);
-            Assert.True(OutputHas("Write AgentLogout: " + (int)EventClassData.AgentId + "=" + agent));
+            // EventsDispatcher -> EventShipping "EventQueue" -> EventProcessing -> EventsDatabase, into the
+            // table Events that DataManager's structure check created at the start
+            string rows = "FROM Events WHERE Parameters LIKE @p0", like = "%" + (int)EventClassData.AgentId + "=" + agent;
+            object count = null;
+            for (int i = 0; i < 50 && !2.Equals(count); i++, Thread.Sleep(200))
+                count = SupervisionJobTests.Sql("Events", "SELECT COUNT(*) " + rows, like);
+            Assert.Equal(2, count);
+            Assert.Equal((int)EventClassNames.AgentLogin, SupervisionJobTests.Sql("Events", "SELECT MIN(EventId) " + rows, like));
+            Assert.Equal((int)EventClassNames.AgentLogout, SupervisionJobTests.Sql("Events", "SELECT MAX(EventId) " + rows, like));
         }
 
         [Fact]

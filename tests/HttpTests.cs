@@ -76,6 +76,14 @@ namespace Tests
         }
 
         [Fact]
+        public void ClientCheckServesAClientFile()
+        {
+            string page = Http("GET", "/clientcheck/agent/login.htm");
+            Assert.StartsWith("HTTP/1.0 200", page);
+            Assert.EndsWith(System.IO.File.ReadAllText(System.IO.Path.Combine(m_Server.Folder, "clients", "agent", "login.htm")), page);
+        }
+
+        [Fact]
         public void TraceLogsQueryAndBody()
         {
             Assert.StartsWith("HTTP/1.0 200", Http("GET", "/trace/?probe-query"));
@@ -86,14 +94,21 @@ namespace Tests
         }
 
         [Fact]
-        public void BlackListFormAndActionsReachTheProvider()
+        public void BlackListAddCheckAndRemoveGoThroughTheDatabaseItCreates()
         {
             Assert.Contains("<form enctype=\"multipart/form-data\" method=\"post\">", Http("GET", "/blacklist/"));
             Assert.EndsWith("\r\n\r\n0612345678", Http("GET", "/blacklist/?action=identity&number=0612345678"));
-            // no SQL Server here: the provider logs its connection error, its empty cache blocks nothing
+            // the first request builds provider BL1, which creates BlackList_BL1 and its table
             Assert.EndsWith("\r\n\r\n-1", Http("GET", "/blacklist/?action=check&number=0612345678"));
             Assert.StartsWith("HTTP/1.0 200", Http("GET", "/blacklist/?action=add&id=BL1&number=0612345678&level=1"));
-            Assert.Contains("DutchBlackListProvider: System.Data.SqlClient.SqlException", m_Server.Output);
+            Assert.EndsWith("\r\n\r\n1", Http("GET", "/blacklist/?action=check&number=0612345678"));
+            // level 2 on a level 1 number: the table and the check both hold 3
+            Http("GET", "/blacklist/?action=add&number=0612345678&level=2");
+            Assert.Equal(3, SupervisionJobTests.Sql("BlackList_BL1", "SELECT LEVEL FROM BlackList WHERE TEL=@p0", "0612345678"));
+            Assert.EndsWith("\r\n\r\n3", Http("GET", "/blacklist/?action=check&number=0612345678"));
+            Assert.StartsWith("HTTP/1.0 200", Http("GET", "/blacklist/?action=remove&number=0612345678"));
+            Assert.EndsWith("\r\n\r\n-1", Http("GET", "/blacklist/?action=check&number=0612345678"));
+            Assert.Null(SupervisionJobTests.Sql("BlackList_BL1", "SELECT LEVEL FROM BlackList WHERE TEL=@p0", "0612345678"));
             Assert.StartsWith("HTTP/1.0 404", Http("GET", "/blacklist/?action=check&id=BL9"));
         }
 

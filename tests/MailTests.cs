@@ -160,6 +160,22 @@ namespace Tests
         }
 
         [Fact]
+        public void Pop3_DeletionModeWithMessageInIdTrueKeepsTheMailOnTheServer()
+        {
+            string file = WriteEml(m_Server.Mailbox, "k1", Multipart("keep1"));
+            // global mode 10 (delete once handed over); MessageInID true takes the 10 off
+            Pop3 pop3 = LoadProvider("10", "<MessageInID>true</MessageInID>");
+            var added = new List<string>();
+            pop3.MailIdExists += (context, id) => false;
+            pop3.MailItemAdded += (context, item) => added.Add(item.LinkId);
+            for (int i = 0; i < 10; i++)
+                pop3.Poll();
+            Assert.Equal(new[] { "<keep1@example.com>" + Date }, added);
+            Assert.True(File.Exists(file));
+            File.Delete(file);
+        }
+
+        [Fact]
         public void Pop3_SendMessageGoesOutThroughSmtp()
         {
             Pop3 pop3 = LoadProvider();

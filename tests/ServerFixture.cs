@@ -9,33 +9,52 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Starts CRAppServer as the README does (mono CRAppServer.exe -console), from a copy of its
-    /// output folder whose channel ports are moved up by 10000, and stops it after the tests.
+    /// Starts the SQL Server stand-in with the shipped admin schema and CRAppServer as the README does
+    /// (mono CRAppServer.exe -console), from a copy of its output folder whose ports are moved up by 10000,
+    /// and stops both after the tests.
     /// </summary>
     public sealed class ServerFixture : IDisposable
     {
         public const int PortOffset = 10000;
         private readonly Process m_Process;
+        private readonly Process m_SqlServer;
         private readonly StringBuilder m_Output = new StringBuilder();
 
         public string Folder { get; }
+
+        /// <summary>The SQL Server stand-in (stubs/SqlServer) the server's connection strings point at.</summary>
+        public static string SqlConnection(string catalog) => "Data Source=127.0.0.1," + Port(1433) + ";User ID=sa;Password=;Initial Catalog=" + catalog;
 
         public ServerFixture()
         {
             string bin = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(ServerFixture).Assembly.Location), "..", "..", "bin"));
             Folder = Path.Combine(Path.GetTempPath(), "crappserver-tests-" + Guid.NewGuid().ToString("N"));
             Copy(bin, Folder);
+            string repo = Path.GetDirectoryName(bin);
+            m_SqlServer = Start("python3", Quote(Path.Combine(repo, "stubs", "SqlServer", "sqlserver.py")) + " --port " + Port(1433) + " --data " + Quote(Path.Combine(Folder, "sqldata"))
+                + " " + Quote(Path.Combine(repo, "config", "Admin.sql")));
+            for (int i = 0; i < 100 && !Listening(1433); i++)
+                Thread.Sleep(100);
             foreach (string config in Directory.GetFiles(Folder, "*.config"))
             {
                 string text = File.ReadAllText(config);
                 foreach (int port in new[] { 8087, 8088, 8089, 5060 })
                     text = text.Replace("\"" + port + "\"", "\"" + (port + PortOffset) + "\"").Replace(":" + port + "/", ":" + (port + PortOffset) + "/")
                         .Replace("localhost:" + port + "\"", "localhost:" + port + ";127.0.0.1:" + (port + PortOffset) + "\"");
+                text = text.Replace("Data Source=127.0.0.1;", "Data Source=127.0.0.1," + Port(1433) + ";");
                 if (Path.GetFileName(config) == "CRAppServer.exe.config")
                     text = text.Replace("<addons>", "<addons><addon name=\"missing\" type=\"No.Such.AddOn, CRAppServer\" />");
                 File.WriteAllText(config, text);
             }
-            var info = new ProcessStartInfo("mono", "CRAppServer.exe -console")
+            m_Process = Start("mono", "CRAppServer.exe -console");
+            for (int i = 0; i < 300 && !Listening(8089); i++)
+                Thread.Sleep(100);
+            Thread.Sleep(500);
+        }
+
+        private Process Start(string file, string arguments)
+        {
+            var info = new ProcessStartInfo(file, arguments)
             {
                 WorkingDirectory = Folder,
                 UseShellExecute = false,
@@ -43,15 +62,15 @@ namespace Tests
                 RedirectStandardError = true,
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            m_Process = Process.Start(info);
-            m_Process.OutputDataReceived += (s, e) => { lock (m_Output) m_Output.AppendLine(e.Data); };
-            m_Process.ErrorDataReceived += (s, e) => { lock (m_Output) m_Output.AppendLine(e.Data); };
-            m_Process.BeginOutputReadLine();
-            m_Process.BeginErrorReadLine();
-            for (int i = 0; i < 300 && !Listening(8089); i++)
-                Thread.Sleep(100);
-            Thread.Sleep(500);
+            Process process = Process.Start(info);
+            process.OutputDataReceived += (s, e) => { lock (m_Output) m_Output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (s, e) => { lock (m_Output) m_Output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
         }
+
+        private static string Quote(string path) => "\"" + path + "\"";
 
         public static int Port(int shippedPort) => shippedPort + PortOffset;
 
@@ -87,6 +106,7 @@ namespace Tests
         public void Dispose()
         {
             try { m_Process.Kill(); m_Process.WaitForExit(5000); } catch { }
+            try { m_SqlServer.Kill(); m_SqlServer.WaitForExit(5000); } catch { }
             try { Directory.Delete(Folder, true); } catch { }
         }
     }

@@ -12,8 +12,8 @@ namespace Tests
 {
     /// <summary>
     /// The SIP add-on (032) and its controller TortaVik (018) through the running server: the
-    /// shipped sip.config domain "local" on the UDP channel sip-udp. There is no SQL Server, so the
-    /// admin objects (phones, agents, locations) are empty and the controller refuses what needs them.
+    /// shipped sip.config domain "local" on the UDP channel sip-udp; phones and agents come from the
+    /// admin database in the SQL Server stand-in.
     /// </summary>
     [Collection("server")]
     public class SipJobTests
@@ -109,6 +109,46 @@ namespace Tests
             Assert.StartsWith("SIP/2.0 100 Trying", replies[0]);
             Assert.StartsWith("SIP/2.0 486", replies[1]);
             Assert.Matches("To: <sip:200@127.0.0.1>;tag=\\w+", replies[1]);
+        }
+
+        /// <summary>Sends a request from the socket as phone <paramref name="user"/>; the next datagram the socket receives.</summary>
+        private static string Send(UdpClient udp, string method, string user, string target, string headers, string body = "")
+        {
+            int port = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
+            byte[] data = Encoding.UTF8.GetBytes(method + " " + target + " SIP/2.0\r\nVia: SIP/2.0/UDP 127.0.0.1:" + port + ";branch=z9hG4bK" + Guid.NewGuid().ToString("N") + ";rport\r\n"
+                + "Max-Forwards: 70\r\nFrom: <sip:" + user + "@127.0.0.1>;tag=" + port + "\r\nTo: <" + target + ">\r\nCall-ID: " + Guid.NewGuid().ToString("N") + "@127.0.0.1\r\nCSeq: 1 " + method
+                + "\r\nContact: <sip:" + user + "@127.0.0.1:" + port + ">\r\n" + headers + "Content-Length: " + Encoding.UTF8.GetByteCount(body) + "\r\n\r\n" + body);
+            udp.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, ServerFixture.Port(5060)));
+            return Receive(udp);
+        }
+
+        private static string Receive(UdpClient udp)
+        {
+            udp.Client.ReceiveTimeout = 3000;
+            IPEndPoint from = null;
+            return Encoding.UTF8.GetString(udp.Receive(ref from));
+        }
+
+        [Fact]
+        public void PhonesOfTheAdminDatabaseRegisterAndCallEachOtherPresenceLogsAnAgentIn()
+        {
+            // phones are the user's own rows (no Web API route writes them); a phone needs its address, Register and a location
+            SupervisionJobTests.Sql("Admin", "INSERT INTO Phones (Id, Address, LocationId, Register) VALUES ('P300', 'sip:300@127.0.0.1', 'L1', 1), ('P301', 'sip:301@127.0.0.1', 'L1', 1)");
+            string account = "s" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            // the Web API write reloads the admin objects
+            string agent = ApiJobTests.Id(ApiJobTests.Http("POST", "/api/admin/agents", ApiJobTests.Admin + "Content-Type: application/json\r\n", "{\"Account\":\"" + account + "\",\"User\":{\"Id\":\"u\"}}"));
+            using (var caller = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            using (var callee = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                Assert.StartsWith("SIP/2.0 200 OK", Send(callee, "REGISTER", "301", "sip:301@127.0.0.1", "Expires: 60\r\n"));
+                Assert.StartsWith("SIP/2.0 200 OK", Send(caller, "REGISTER", "300", "sip:300@127.0.0.1", "Expires: 60\r\n"));
+                Assert.StartsWith("SIP/2.0 200 OK", Send(caller, "SUBSCRIBE", "300", "sip:" + account + "@127.0.0.1", "Event: presence\r\nExpires: 60\r\n"));
+                Assert.StartsWith("NOTIFY sip:300@127.0.0.1:", Receive(caller));
+                Assert.Contains(agent, Http("/dispatcher/?action=lst&items=Agent"));
+                string sdp = "v=0\r\no=- 1 1 IN IP4 127.0.0.1\r\ns=-\r\nc=IN IP4 127.0.0.1\r\nt=0 0\r\nm=audio 40000 RTP/AVP 0\r\n";
+                Assert.StartsWith("SIP/2.0 100 Trying", Send(caller, "INVITE", "300", "sip:301@127.0.0.1", "Content-Type: application/sdp\r\n", sdp));
+                Assert.StartsWith("INVITE sip:301@127.0.0.1:" + ((IPEndPoint)callee.Client.LocalEndPoint).Port + " SIP/2.0", Receive(callee));
+            }
         }
 
         [Fact]

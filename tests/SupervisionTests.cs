@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -23,8 +24,8 @@ namespace Tests
 {
     /// <summary>
     /// Supervision (048), historical supervision (041), the IxlaVel feed (042) and the tickets
-    /// controller (050, 011) as the shipped http.config joins them. No SQL Server here: the admin
-    /// objects are empty, so IxlaVel lists are empty and its rows are denied by SupCheckFilter.
+    /// controller (050, 011) as the shipped http.config joins them, on the SQL Server stand-in: an
+    /// unknown user's IxlaVel lists are empty and its rows are denied by SupCheckFilter.
     /// </summary>
     [Collection("server")]
     public class SupervisionJobTests
@@ -48,13 +49,6 @@ namespace Tests
         {
             Http("/dispatcher?action=add&items=Supervision&id=" + id);
             Http("/dispatcher?action=set&items=Supervision&id=" + id, key + " " + DispatcherJobTests.B64(values) + "\r\n");
-        }
-
-        private void WaitFor(string text)
-        {
-            for (int i = 0; i < 50 && !m_Server.Output.Contains(text); i++)
-                Thread.Sleep(200);
-            Assert.Contains(text, m_Server.Output);
         }
 
         [Fact]
@@ -89,23 +83,77 @@ namespace Tests
             Assert.Equal("-\n", Body(Http("/~" + sid + "/ixlavel/?filter=team&headers=false")));
         }
 
-        [Fact]
-        public void SupervisionAppUpsertsABufferedDispatchUpToSql()
+        /// <summary>Runs a statement on the SQL Server stand-in the server uses (@p0, @p1… the arguments); its first value.</summary>
+        internal static object Sql(string catalog, string statement, params object[] args)
         {
-            Assert.StartsWith("HTTP/1.0 200", Http("/supervision/"));
-            Publish("Agent_" + DispatcherJobTests.NewId("s"), "@@Parameters", "x", "jdoe", "John", "Doe", "100", "", "", "", "", "True", "", "", "");
-            // the end of a buffer, as the supervisor's timer item announces it
-            Http("/dispatcher?action=trigger&items=Supervision&id=033746BA3B754C63ABDF4E872BAED03C&key=@@BufferDispatched");
-            WaitFor("SupervisionHttpApplication.InsertOrUpdate");
+            using (var connection = new SqlConnection(ServerFixture.SqlConnection(catalog)))
+            using (var command = new SqlCommand(statement, connection))
+            {
+                for (int i = 0; i < args.Length; i++)
+                    command.Parameters.AddWithValue("@p" + i, args[i]);
+                connection.Open();
+                return command.ExecuteScalar();
+            }
         }
 
         [Fact]
-        public void HistoricalSupervisionReloadsAndQueriesSql()
+        public void SupervisionUpsertsABufferedDispatchAndIxlaVelShowsItToASupervisorWithRights()
+        {
+            string sup = Guid.NewGuid().ToString("N"), agent = Guid.NewGuid().ToString("N");
+            Sql("Admin", "INSERT INTO Agents (Id, Account, SupervisorRights, State) VALUES (@p0, 'sup', 1, 1)", sup);
+            Sql("Admin", "INSERT INTO Agents (Id, Account, FirstName, LastName, SupervisorRights, State) VALUES (@p0, 'jdoe', 'John', 'Doe', 0, 1)", agent);
+            // a Web API admin write reloads the admin objects (else AdminAccess reloads every 60 s)
+            Net.Http("POST", "/api/admin/teams", ApiJobTests.Admin + "Content-Type: application/json\r\n", "{\"Description\":\"reload\"}");
+            Assert.Contains("{\"id\":\"" + agent + "\",\"entryId\":\"jdoe\",\"description\":\"John Doe\"}", Body(Http("/ixlavel/?action=getAgentList&userid=" + sup)));
+            Assert.Equal("[]", Body(Http("/ixlavel/?action=getAgentList&userid=" + agent)));     // no supervisor rights
+
+            Assert.StartsWith("HTTP/1.0 200", Http("/supervision/"));
+            Publish("Agent_" + agent, "@@Parameters", agent, "jdoe", "John", "Doe", "100", "", "", "", "", "True", "", "", "");
+            string dump = "";
+            for (int i = 0; i < 25 && !dump.Contains(agent); i++, Thread.Sleep(200))
+                dump = Body(Http("/ixlavel/?mode=init&filter=agent&headers=false&userid=" + sup));
+            Assert.StartsWith("\"" + agent + "\",\"jdoe\",\"John\",\"Doe\",", dump);
+            object account = null;
+            for (int i = 0; i < 10 && account == null; i++, Thread.Sleep(500))
+            {
+                // the end of a buffer, as the supervisor's timer item announces it
+                Http("/dispatcher?action=trigger&items=Supervision&id=033746BA3B754C63ABDF4E872BAED03C&key=@@BufferDispatched");
+                account = Sql("Supervision", "SELECT Account FROM Agents WHERE Id=@p0", agent);
+            }
+            Assert.Equal("jdoe", account);
+            Assert.Equal(true, Sql("Supervision", "SELECT Active FROM Agents WHERE Id=@p0", agent));
+        }
+
+        [Fact]
+        public void HistoricalSupervisionFillsTheRangeTablesFromReportingUpToTheLastReset()
         {
             Assert.Equal("'TELBEVEXHistoricalSupervision.config' file reloaded.", Body(Http("/historicalsupervision/?action=reload")));
-            Assert.Equal("", Body(Http("/historicalsupervision/?action=getrange")));
-            Assert.Equal("", Body(Http("/historicalsupervision/?from=20261201000000")));
-            WaitFor("TELBEVEXHistoricalSupervisionHttpApplication.ProcessRequest");
+            // Nothing in the tree creates the reporting tables: the test makes those the shipped queries read.
+            string agent = Guid.NewGuid().ToString("N");
+            Sql("master", "CREATE DATABASE Reporting");
+            Sql("Reporting", "CREATE TABLE LogEvent (LogId nvarchar(50) NULL, DateTimeValue datetime NULL)");
+            Sql("Reporting", "CREATE TABLE AgentState (AgentId char(32) NULL, DateTimeValue datetime NULL, Duration int NULL)");
+            Sql("Reporting", "CREATE TABLE [Queue] (QueueId char(32) NULL, DateTimeValue datetime NULL, Abandoned bit NULL, Duration int NULL)");
+            Sql("Reporting", "CREATE TABLE Contacts (ActivityId char(32) NULL, CampaignId char(32) NULL, DateTimeValue datetime NULL, Duration int NULL)");
+            Sql("Reporting", "INSERT INTO LogEvent (LogId, DateTimeValue) VALUES ('StateMachineReset', @p0)", new DateTime(2026, 12, 1, 12, 0, 0));
+            foreach (string[] state in new[] { new[] { "08", "10" }, new[] { "09", "20" }, new[] { "13", "40" } })
+                Sql("Reporting", "INSERT INTO AgentState (AgentId, DateTimeValue, Duration) VALUES (@p0, @p1, @p2)", agent, new DateTime(2026, 12, 1, int.Parse(state[0]), 0, 0), int.Parse(state[1]));
+            // no reset after the start: no range
+            Assert.Equal("-", Body(Http("/historicalsupervision/?from=20261201130000")));
+            string range = Body(Http("/historicalsupervision/?from=20261201000000"));
+            Assert.Equal("\"AgentId\",\"States\",\"Duration\"\n\"" + agent + "\",2,30\n-\n\"QueueId\",\"Received\",\"Abandoned\",\"Duration\"\n-\n"
+                + "\"ActivityId\",\"Contacts\",\"Duration\"\n-\n\"ActivityId\",\"Contacts\",\"Duration\"\n-\n\"CampaignId\",\"Contacts\",\"Duration\"\n-\n", range);
+            // the same range again: read from the tables its TimeKeys row numbers
+            Assert.Equal(range, Body(Http("/historicalsupervision/?from=20261201000000")));
+            Assert.Equal(1, Sql("HistoricalSupervision", "SELECT COUNT(*) FROM TimeKeys"));
+        }
+
+        [Fact]
+        public void SupervisionAppListensFromTheStart()
+        {
+            // preloaded: started before the channels open, so items published before any request reach it
+            string output = m_Server.Output;
+            Assert.InRange(output.IndexOf("Supervision: Starting..."), 0, output.IndexOf("TcpServer initializing at 127.0.0.1:" + ServerFixture.Port(8088)));
         }
 
         [Fact]
@@ -276,6 +324,21 @@ namespace Tests
             session["AgentID"] = "N1";
             session.Remove("AllowedViews");
             Assert.False(allowed("Agent_A1"));
+        }
+
+        [Fact]
+        public void SupCheckFilterReachesActivitiesByTheirPrefixes()
+        {
+            AdminAccess admin = DataTests.Admin(
+                new ZalriRex.Admin.Agent { Id = "S1", SupervisorRights = 1, SupGroupKey = "G1", State = 1 },
+                new ZalriRex.Admin.InboundActivity { Id = "I1", GroupKey = "G1", State = 1 },
+                new ZalriRex.Admin.OutboundActivity { Id = "O1", GroupKey = "G1", State = 1 });
+            var session = new HttpSession("s1", "app", null, 10);
+            session["AgentID"] = "S1";
+            Type filter = Server.GetType("ZalriRex.ApplicationServer.SupCheckFilter", true);
+            // IxlaVel's lists and the supervision item ids
+            foreach (string id in new[] { "INBOUND_I1", "OUTBOUND_O1", "Inbound_I1", "Outbound_O1" })
+                Assert.True((bool)Call(null, filter, "IsAllowed", admin, session, id), id);
         }
 
         [Fact]

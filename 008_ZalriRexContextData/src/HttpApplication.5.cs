@@ -410,6 +410,7 @@ namespace ZalriRex.ContextData
             if (!string.IsNullOrEmpty(svDb) && !string.IsNullOrEmpty(svDbConnection.Database))
             {
                 request.Reject(406);
+                return;
             }        
 
             svDbConnection.MonitorConnection();

@@ -73,7 +73,9 @@ namespace ZalriRex.ApplicationServer
                 m_SettingsFile = appDefinition.Settings["settingsFile"];
 
                 var connectionProp = DBConnectionHelper.GetDBConnectionProperties(m_DomainSettings, appDefinition, "connectionString");
-                var cnn = connectionProp.CreateDesignConnection();
+                // Not pooled: a failed open below (no database yet) would otherwise block, for some
+                // seconds, the pool the runtime connection of SupervisionLoop shares.
+                var cnn = connectionProp.CreateDesignConnection(null, false);
 
                 // If the connection string names a database, that name is used. Otherwise the name
                 // stays "Supervision".

@@ -82,8 +82,12 @@ namespace Belnolia.Api.Admin
         {
             DataManager manager = new DataManager(DatabasePurpose.All, null, m_ApiApp.AdminConnectionProperties, typeof(T));
             RetrieveAndDeleteManager delete = manager.CreateRetrieveAndDeleteManager();
-            foreach (KeyValuePair<string, object> filter in filters)
-                delete.AddFilter(filter.Key, filter.Value);
+            for (int i = 0; i < filters.Length; i++)
+            {
+                if (i > 0)
+                    delete.AddBoolOperation(BoolOperation.And);
+                delete.AddFilter(filters[i].Key, filters[i].Value);
+            }
             delete.Execute();
             if (manager.ErrorHasOccured)
                 throw new InvalidOperationException(typeof(T).Name + " could not be deleted from the admin database");

@@ -535,7 +535,8 @@ namespace Belnolia.Api.Admin
             return SetAgentTeam(transactionId, agentId, teamId, data.Level, ToTeamAgent, validate);
         }
 
-        public bool DeleteTeamAgent(string authenticatedUser, string teamId, string transactionId, string agentId, Func<Models.TeamAgent, bool> validate)
+        // the controller passes transactionId before teamId (the interface names them the other way)
+        public bool DeleteTeamAgent(string authenticatedUser, string transactionId, string teamId, string agentId, Func<Models.TeamAgent, bool> validate)
         {
             return DeleteAgentTeamLink(transactionId, agentId, teamId, ToTeamAgent, validate);
         }
@@ -621,7 +622,8 @@ namespace Belnolia.Api.Admin
             return SetCrossPoint(transactionId, teamId, queueId, data.Level, ToTeamQueue, validate);
         }
 
-        public bool DeleteTeamQueue(string authenticatedUser, string teamId, string transactionId, string queueId, Func<Models.TeamQueue, bool> validate)
+        // the controller passes transactionId before teamId (the interface names them the other way)
+        public bool DeleteTeamQueue(string authenticatedUser, string transactionId, string teamId, string queueId, Func<Models.TeamQueue, bool> validate)
         {
             return DeleteCrossPoint(transactionId, teamId, queueId, ToTeamQueue, validate);
         }

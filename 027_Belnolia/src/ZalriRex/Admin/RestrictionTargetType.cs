@@ -15,6 +15,8 @@ namespace ZalriRex.Admin
         Activity = 5,
         InboundActivity = 6,
         OutboundActivity = 7,
+        Inbound = 6,
+        Outbound = 7,
         Dialing = 8,
         Supervisors = 9
     }

@@ -249,7 +249,7 @@ namespace Belnolia.Links
 				// MessageInID set to false adds 10, which turns on the deletion flag. The mode is
 				// first brought back below 10 so the flag is never added twice. Example: global 2
 				// with false gives 12.
-				if(msgIdMode > 10) msgIdMode -= 10;
+				if(msgIdMode >= 10) msgIdMode -= 10;
 				if(!bool.Parse(mnode.InnerText)) msgIdMode += 10;
 			}
 			pc.MessageIdMode = msgIdMode;

@@ -11,7 +11,7 @@ namespace Belnolia.Api.Supervision.Models
     public class Agent
     {
         [DataMember(Order = 0), StringLength(32)]
-        public string Id { get; set; }
+        public string AgentId { get; set; }
         [DataMember(Order = 1)]
         public string Account { get; set; }
         [DataMember(Order = 2)]

@@ -11,7 +11,7 @@ namespace Belnolia.Api.Supervision.Models
     public class Campaign
     {
         [DataMember(Order = 0), StringLength(32)]
-        public string Id { get; set; }
+        public string CampaignId { get; set; }
         [DataMember(Order = 1)]
         public string Description { get; set; }
         [DataMember(Order = 2)]
