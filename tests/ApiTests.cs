@@ -165,17 +165,17 @@ namespace Tests
         public void ContextDataCreatesUpdatesAndReadsACampaignRecord()
         {
             // The campaign's database and tables are the user's own: nothing in the tree creates them.
-            SupervisionJobTests.Sql("master", "CREATE DATABASE CampaignData");
-            SupervisionJobTests.Sql("CampaignData", "CREATE TABLE Users (Internal__Id__ char(32) NOT NULL PRIMARY KEY, Name nvarchar(50) NULL)");
-            SupervisionJobTests.Sql("CampaignData", "CREATE TABLE SystemData (Internal__Id__ char(32) NOT NULL PRIMARY KEY, CurrentActivity nvarchar(50) NULL, LastContactId nvarchar(50) NULL)");
+            ServerFixture.Sql("master", "CREATE DATABASE CampaignData");
+            ServerFixture.Sql("CampaignData", "CREATE TABLE Users (Internal__Id__ char(32) NOT NULL PRIMARY KEY, Name nvarchar(50) NULL)");
+            ServerFixture.Sql("CampaignData", "CREATE TABLE SystemData (Internal__Id__ char(32) NOT NULL PRIMARY KEY, CurrentActivity nvarchar(50) NULL, LastContactId nvarchar(50) NULL)");
             // (inactive, so that no context or data source list shows it)
-            SupervisionJobTests.Sql("Admin", "INSERT INTO Campaigns (Id, Description, ConnectionString, UserTable, SystemTable, State, FieldsConfig) VALUES ('cd1', 'context', @p0, 'Users', 'SystemData', 0, @p1)",
+            ServerFixture.Sql("Admin", "INSERT INTO Campaigns (Id, Description, ConnectionString, UserTable, SystemTable, State, FieldsConfig) VALUES ('cd1', 'context', @p0, 'Users', 'SystemData', 0, @p1)",
                 ServerFixture.SqlConnection("CampaignData"), "<FieldsConfig><FieldConfig><NewFieldName>Name</NewFieldName><DBType>STRING</DBType><Meaning>LastName</Meaning></FieldConfig></FieldsConfig>");
             Http("POST", "/api/admin/teams", Admin + Json, "{\"Description\":\"reload\"}");     // an admin write reloads the admin objects
             string created = Http("POST", "/contextdata/?action=createcontextdata&context=cd1", "", "<contextdata><campaigndata><Name>Ann</Name></campaigndata></contextdata>");
             Assert.EndsWith("><campaigndata><Name>Ann</Name></campaigndata></contextdata>", created);
             string id = Regex.Match(created, "internalId=\"([0-9a-f]{32})\"").Groups[1].Value;
-            Assert.Equal("_CTX", SupervisionJobTests.Sql("CampaignData", "SELECT CurrentActivity FROM SystemData WHERE Internal__Id__=@p0", id));
+            Assert.Equal("_CTX", ServerFixture.Sql("CampaignData", "SELECT CurrentActivity FROM SystemData WHERE Internal__Id__=@p0", id));
             Assert.EndsWith("><campaigndata><Name>Bob</Name></campaigndata></contextdata>",
                 Http("POST", "/contextdata/?action=updatecontextdata&context=cd1&id=" + id, "", "<contextdata><campaigndata><Name>Bob</Name></campaigndata></contextdata>"));
             Assert.EndsWith("<contextdata context=\"cd1\" internalId=\"" + id + "\"><campaigndata><Name>Bob</Name></campaigndata></contextdata>", Http("GET", "/contextdata/?action=getcontextdata&context=cd1&id=" + id));

@@ -67,10 +67,10 @@ namespace Tests
             string rows = "FROM Events WHERE Parameters LIKE @p0", like = "%" + (int)EventClassData.AgentId + "=" + agent;
             object count = null;
             for (int i = 0; i < 50 && !2.Equals(count); i++, Thread.Sleep(200))
-                count = SupervisionJobTests.Sql("Events", "SELECT COUNT(*) " + rows, like);
+                count = ServerFixture.Sql("Events", "SELECT COUNT(*) " + rows, like);
             Assert.Equal(2, count);
-            Assert.Equal((int)EventClassNames.AgentLogin, SupervisionJobTests.Sql("Events", "SELECT MIN(EventId) " + rows, like));
-            Assert.Equal((int)EventClassNames.AgentLogout, SupervisionJobTests.Sql("Events", "SELECT MAX(EventId) " + rows, like));
+            Assert.Equal((int)EventClassNames.AgentLogin, ServerFixture.Sql("Events", "SELECT MIN(EventId) " + rows, like));
+            Assert.Equal((int)EventClassNames.AgentLogout, ServerFixture.Sql("Events", "SELECT MAX(EventId) " + rows, like));
         }
 
         [Fact]

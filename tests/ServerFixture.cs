@@ -25,6 +25,19 @@ namespace Tests
         /// <summary>The SQL Server stand-in (stubs/SqlServer) the server's connection strings point at.</summary>
         public static string SqlConnection(string catalog) => "Data Source=127.0.0.1," + Port(1433) + ";User ID=sa;Password=;Initial Catalog=" + catalog;
 
+        /// <summary>Runs a statement on the SQL Server stand-in (@p0, @p1… the arguments); its first value.</summary>
+        public static object Sql(string catalog, string statement, params object[] args)
+        {
+            using (var connection = new System.Data.SqlClient.SqlConnection(SqlConnection(catalog)))
+            using (var command = new System.Data.SqlClient.SqlCommand(statement, connection))
+            {
+                for (int i = 0; i < args.Length; i++)
+                    command.Parameters.AddWithValue("@p" + i, args[i]);
+                connection.Open();
+                return command.ExecuteScalar();
+            }
+        }
+
         public ServerFixture()
         {
             string bin = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(ServerFixture).Assembly.Location), "..", "..", "bin"));

@@ -133,7 +133,7 @@ namespace Tests
         public void PhonesOfTheAdminDatabaseRegisterAndCallEachOtherPresenceLogsAnAgentIn()
         {
             // phones are the user's own rows (no Web API route writes them); a phone needs its address, Register and a location
-            SupervisionJobTests.Sql("Admin", "INSERT INTO Phones (Id, Address, LocationId, Register) VALUES ('P300', 'sip:300@127.0.0.1', 'L1', 1), ('P301', 'sip:301@127.0.0.1', 'L1', 1)");
+            ServerFixture.Sql("Admin", "INSERT INTO Phones (Id, Address, LocationId, Register) VALUES ('P300', 'sip:300@127.0.0.1', 'L1', 1), ('P301', 'sip:301@127.0.0.1', 'L1', 1)");
             string account = "s" + Guid.NewGuid().ToString("N").Substring(0, 8);
             // the Web API write reloads the admin objects
             string agent = ApiJobTests.Id(ApiJobTests.Http("POST", "/api/admin/agents", ApiJobTests.Admin + "Content-Type: application/json\r\n", "{\"Account\":\"" + account + "\",\"User\":{\"Id\":\"u\"}}"));

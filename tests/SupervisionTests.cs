@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -83,25 +82,12 @@ namespace Tests
             Assert.Equal("-\n", Body(Http("/~" + sid + "/ixlavel/?filter=team&headers=false")));
         }
 
-        /// <summary>Runs a statement on the SQL Server stand-in the server uses (@p0, @p1… the arguments); its first value.</summary>
-        internal static object Sql(string catalog, string statement, params object[] args)
-        {
-            using (var connection = new SqlConnection(ServerFixture.SqlConnection(catalog)))
-            using (var command = new SqlCommand(statement, connection))
-            {
-                for (int i = 0; i < args.Length; i++)
-                    command.Parameters.AddWithValue("@p" + i, args[i]);
-                connection.Open();
-                return command.ExecuteScalar();
-            }
-        }
-
         [Fact]
         public void SupervisionUpsertsABufferedDispatchAndIxlaVelShowsItToASupervisorWithRights()
         {
             string sup = Guid.NewGuid().ToString("N"), agent = Guid.NewGuid().ToString("N");
-            Sql("Admin", "INSERT INTO Agents (Id, Account, SupervisorRights, State) VALUES (@p0, 'sup', 1, 1)", sup);
-            Sql("Admin", "INSERT INTO Agents (Id, Account, FirstName, LastName, SupervisorRights, State) VALUES (@p0, 'jdoe', 'John', 'Doe', 0, 1)", agent);
+            ServerFixture.Sql("Admin", "INSERT INTO Agents (Id, Account, SupervisorRights, State) VALUES (@p0, 'sup', 1, 1)", sup);
+            ServerFixture.Sql("Admin", "INSERT INTO Agents (Id, Account, FirstName, LastName, SupervisorRights, State) VALUES (@p0, 'jdoe', 'John', 'Doe', 0, 1)", agent);
             // a Web API admin write reloads the admin objects (else AdminAccess reloads every 60 s)
             Net.Http("POST", "/api/admin/teams", ApiJobTests.Admin + "Content-Type: application/json\r\n", "{\"Description\":\"reload\"}");
             Assert.Contains("{\"id\":\"" + agent + "\",\"entryId\":\"jdoe\",\"description\":\"John Doe\"}", Body(Http("/ixlavel/?action=getAgentList&userid=" + sup)));
@@ -118,10 +104,10 @@ namespace Tests
             {
                 // the end of a buffer, as the supervisor's timer item announces it
                 Http("/dispatcher?action=trigger&items=Supervision&id=033746BA3B754C63ABDF4E872BAED03C&key=@@BufferDispatched");
-                account = Sql("Supervision", "SELECT Account FROM Agents WHERE Id=@p0", agent);
+                account = ServerFixture.Sql("Supervision", "SELECT Account FROM Agents WHERE Id=@p0", agent);
             }
             Assert.Equal("jdoe", account);
-            Assert.Equal(true, Sql("Supervision", "SELECT Active FROM Agents WHERE Id=@p0", agent));
+            Assert.Equal(true, ServerFixture.Sql("Supervision", "SELECT Active FROM Agents WHERE Id=@p0", agent));
         }
 
         [Fact]
@@ -130,14 +116,14 @@ namespace Tests
             Assert.Equal("'TELBEVEXHistoricalSupervision.config' file reloaded.", Body(Http("/historicalsupervision/?action=reload")));
             // Nothing in the tree creates the reporting tables: the test makes those the shipped queries read.
             string agent = Guid.NewGuid().ToString("N");
-            Sql("master", "CREATE DATABASE Reporting");
-            Sql("Reporting", "CREATE TABLE LogEvent (LogId nvarchar(50) NULL, DateTimeValue datetime NULL)");
-            Sql("Reporting", "CREATE TABLE AgentState (AgentId char(32) NULL, DateTimeValue datetime NULL, Duration int NULL)");
-            Sql("Reporting", "CREATE TABLE [Queue] (QueueId char(32) NULL, DateTimeValue datetime NULL, Abandoned bit NULL, Duration int NULL)");
-            Sql("Reporting", "CREATE TABLE Contacts (ActivityId char(32) NULL, CampaignId char(32) NULL, DateTimeValue datetime NULL, Duration int NULL)");
-            Sql("Reporting", "INSERT INTO LogEvent (LogId, DateTimeValue) VALUES ('StateMachineReset', @p0)", new DateTime(2026, 12, 1, 12, 0, 0));
+            ServerFixture.Sql("master", "CREATE DATABASE Reporting");
+            ServerFixture.Sql("Reporting", "CREATE TABLE LogEvent (LogId nvarchar(50) NULL, DateTimeValue datetime NULL)");
+            ServerFixture.Sql("Reporting", "CREATE TABLE AgentState (AgentId char(32) NULL, DateTimeValue datetime NULL, Duration int NULL)");
+            ServerFixture.Sql("Reporting", "CREATE TABLE [Queue] (QueueId char(32) NULL, DateTimeValue datetime NULL, Abandoned bit NULL, Duration int NULL)");
+            ServerFixture.Sql("Reporting", "CREATE TABLE Contacts (ActivityId char(32) NULL, CampaignId char(32) NULL, DateTimeValue datetime NULL, Duration int NULL)");
+            ServerFixture.Sql("Reporting", "INSERT INTO LogEvent (LogId, DateTimeValue) VALUES ('StateMachineReset', @p0)", new DateTime(2026, 12, 1, 12, 0, 0));
             foreach (string[] state in new[] { new[] { "08", "10" }, new[] { "09", "20" }, new[] { "13", "40" } })
-                Sql("Reporting", "INSERT INTO AgentState (AgentId, DateTimeValue, Duration) VALUES (@p0, @p1, @p2)", agent, new DateTime(2026, 12, 1, int.Parse(state[0]), 0, 0), int.Parse(state[1]));
+                ServerFixture.Sql("Reporting", "INSERT INTO AgentState (AgentId, DateTimeValue, Duration) VALUES (@p0, @p1, @p2)", agent, new DateTime(2026, 12, 1, int.Parse(state[0]), 0, 0), int.Parse(state[1]));
             // no reset after the start: no range
             Assert.Equal("-", Body(Http("/historicalsupervision/?from=20261201130000")));
             string range = Body(Http("/historicalsupervision/?from=20261201000000"));
@@ -145,7 +131,7 @@ namespace Tests
                 + "\"ActivityId\",\"Contacts\",\"Duration\"\n-\n\"ActivityId\",\"Contacts\",\"Duration\"\n-\n\"CampaignId\",\"Contacts\",\"Duration\"\n-\n", range);
             // the same range again: read from the tables its TimeKeys row numbers
             Assert.Equal(range, Body(Http("/historicalsupervision/?from=20261201000000")));
-            Assert.Equal(1, Sql("HistoricalSupervision", "SELECT COUNT(*) FROM TimeKeys"));
+            Assert.Equal(1, ServerFixture.Sql("HistoricalSupervision", "SELECT COUNT(*) FROM TimeKeys"));
         }
 
         [Fact]

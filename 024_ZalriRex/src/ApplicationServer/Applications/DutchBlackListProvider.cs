@@ -480,13 +480,12 @@ namespace ZalriRex.ApplicationServer.Applications
 
             lock (m_Entries)
             {
-                DucthBlackListEntry old = (DucthBlackListEntry)m_Entries[number];
                 if (m_Entries.ContainsKey(number))
                     m_Entries.Remove(number);
 
-                // The cache receives the level the database stores (the UPDATEs below): level 1
-                // or 2 added to a number that holds the other one or 3 becomes 3.
-                m_Entries.Add(number, new DucthBlackListEntry(old != null && (level == 1 || level == 2) && (Math.Abs(old.Level) | level) == 3 ? 3 : level, categories));
+                // The cache receives the requested level as it is, not the combined level the
+                // database stores, so the two can differ until the next reload.
+                m_Entries.Add(number, new DucthBlackListEntry(level, categories));
             }
 
             System.Data.SqlClient.SqlConnection con = m_ConnectionProperties.CreateConnectionNoInitialCatalog();
