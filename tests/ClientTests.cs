@@ -225,6 +225,15 @@ namespace Tests
         }
 
 
+        /// <summary>The session's events up to the one that holds <paramref name="expected"/> (they come asynchronously).</summary>
+        private static string Events(IHttpSession session, string expected)
+        {
+            string events = "";
+            for (int i = 0; i < 50 && !events.Contains(expected); i++, Thread.Sleep(100))
+                events += Events(session);
+            return events;
+        }
+
         private static string Events(IHttpSession session)
         {
             IHttpSessionEvent[] got = null;
@@ -283,14 +292,14 @@ namespace Tests
             // ready and pause go to the dispatcher and come back as the session's client state (1: 4 waiting, 3 pause)
             Assert.StartsWith("HTTP/1.0 200", Http(app, session, "/agent/?action=ready"));
             Assert.Equal("A1:True,True,True", available.Take());
-            Assert.Contains("[\"1\",\"4\"]", Events(session));
+            Assert.Contains("[\"1\",\"4\"]", Events(session, "[\"1\",\"4\"]"));
             Assert.StartsWith("HTTP/1.0 200", Http(app, session, "/agent/?action=PAUSE&__p1=lunch"));
             Assert.Equal("A1:False,False,False", available.Take());
-            Assert.Contains("[\"1\",\"3;lunch\"]", Events(session));
+            Assert.Contains("[\"1\",\"3;lunch\"]", Events(session, "[\"1\",\"3;lunch\"]"));
 
             // a message to another agent's session
             Assert.StartsWith("HTTP/1.0 200", Http(app, session, "/agent/?action=~sendmessage", "agent2\r\nhello"));
-            Assert.Equal("[\"9\",\"0,A1,,A2,,hello\"]\r\n", Events(other));
+            Assert.Equal("[\"9\",\"0,A1,,A2,,hello\"]\r\n", Events(other, "hello"));
             Assert.StartsWith("HTTP/1.0 404", Http(app, session, "/agent/?action=~sendmessage", "nobody\r\nhello"));
 
             Assert.StartsWith("HTTP/1.0 200", Http(app, session, "/agent/?action=~logout"));

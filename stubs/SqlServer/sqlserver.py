@@ -3,16 +3,17 @@
 
 Listens on 127.0.0.1 only and speaks TDS 7.4 as Mono's SqlClient does: PRELOGIN (answered "encryption
 not supported", so no TLS), LOGIN7 (any login is accepted; its database is used), SQL batches, RPC
-requests (sp_executesql, sp_prepexec/sp_execute, named procedures, output parameters), transaction
-manager requests (begin, commit, rollback), attention and pooled-connection reset. The catalogs live in
-SQLite files under --data; tsql.py (the engine, beside this file) translates and runs the T-SQL.
-It reports server version 9.00 (SQL Server 2005): SqlConnection.GetSchema("Columns") therefore sends a
+requests (sp_executesql with typed and output parameters, named procedures), transaction manager
+requests (begin, commit, rollback), attention and pooled-connection reset; values of the types the
+program's tables and parameters use (int, bit, float, datetime, char/varchar, nvarchar, varbinary, xml).
+The catalogs live in SQLite files under --data; tsql.py (the engine, beside this file) translates and
+runs the T-SQL. It reports server version 9.00 (SQL Server 2005): SqlConnection.GetSchema("Columns") therefore sends a
 SELECT from INFORMATION_SCHEMA.COLUMNS. The .sql files named on the command line are run at start
 (batches split on lines that are just GO). --log prints each batch, RPC and error to stderr.
 
   python3 sqlserver.py [--port 1433] [--data DIR] [--log] [file.sql ...]
 """
-import argparse, datetime, decimal, os, socketserver, struct, sys, traceback, uuid
+import argparse, datetime, os, socketserver, struct, sys, traceback
 
 sys.path.insert(0, os.path.dirname(os.path.abspath(__file__)))
 import tsql
@@ -31,30 +32,17 @@ DONE, DONEPROC, DONEINPROC = 0xFD, 0xFE, 0xFF
 MORE, ERR, COUNT, ATTN = 0x01, 0x02, 0x10, 0x20
 SELECT_CMD = 0xC1
 CURCMD = {"select": SELECT_CMD, "insert": 0xC3, "delete": 0xC4, "update": 0xC5}
-# data types
-INTN, BITN, FLTN, MONEYN, DATETIMN, DECIMALN, NUMERICN, GUIDT = 0x26, 0x68, 0x6D, 0x6E, 0x6F, 0x6A, 0x6C, 0x24
-DATEN, TIMEN, DT2N, DTON = 0x28, 0x29, 0x2A, 0x2B
-BIGVARBIN, BIGVARCHR, BIGBINARY, BIGCHAR, NVARCHAR, NCHAR = 0xA5, 0xA7, 0xAD, 0xAF, 0xE7, 0xEF
-XML, UDT, TEXT, IMAGE, NTEXT, VARIANT, NULLT = 0xF1, 0xF0, 0x23, 0x22, 0x63, 0x62, 0x1F
-OLD_BYTELEN = {0x25: BIGVARBIN, 0x27: BIGVARCHR, 0x2D: BIGBINARY, 0x2F: BIGCHAR, 0x37: DECIMALN, 0x3F: NUMERICN}
-FIXED = {0x30: (INTN, 1), 0x34: (INTN, 2), 0x38: (INTN, 4), 0x7F: (INTN, 8), 0x32: (BITN, 1), 0x3B: (FLTN, 4),
-         0x3E: (FLTN, 8), 0x7A: (MONEYN, 4), 0x3C: (MONEYN, 8), 0x3A: (DATETIMN, 4), 0x3D: (DATETIMN, 8)}
+# data types (those the program's columns and parameters use); FIXED: the NOT NULL forms SQL Server sends
+INTN, BITN, FLTN, DATETIMN = 0x26, 0x68, 0x6D, 0x6F
+BIGVARBIN, BIGVARCHR, NVARCHAR, NTEXT, XML = 0xA5, 0xA7, 0xE7, 0x63, 0xF1
+FIXED = {0x30: (INTN, 1), 0x34: (INTN, 2), 0x38: (INTN, 4), 0x7F: (INTN, 8), 0x32: (BITN, 1), 0x3E: (FLTN, 8),
+         0x3D: (DATETIMN, 8)}
 FIXED_OF = {v: k for k, v in FIXED.items()}
-BYTELEN = {INTN, BITN, FLTN, MONEYN, DATETIMN, DECIMALN, NUMERICN, GUIDT, DATEN, TIMEN, DT2N, DTON}
-USHORTLEN = {BIGVARBIN, BIGVARCHR, BIGBINARY, BIGCHAR, NVARCHAR, NCHAR}
-UNICODE = {NVARCHAR, NCHAR, NTEXT, XML}
-ANSI = {BIGVARCHR, BIGCHAR, TEXT}
-NAMES = {BITN: "bit", DECIMALN: "decimal", NUMERICN: "numeric", GUIDT: "uniqueidentifier", DATEN: "date",
-         TIMEN: "time", DT2N: "datetime2", DTON: "datetimeoffset", BIGVARBIN: "varbinary", BIGBINARY: "binary",
-         BIGVARCHR: "varchar", BIGCHAR: "char", NVARCHAR: "nvarchar", NCHAR: "nchar", XML: "xml", TEXT: "text",
-         NTEXT: "ntext", IMAGE: "image", VARIANT: "sql_variant", UDT: "udt", NULLT: "int"}
-SIZED_NAMES = {INTN: {1: "tinyint", 2: "smallint", 4: "int", 8: "bigint"}, FLTN: {4: "real", 8: "float"},
-               MONEYN: {4: "smallmoney", 8: "money"}, DATETIMN: {4: "smalldatetime", 8: "datetime"}}
-PROCS = {1: "sp_cursor", 2: "sp_cursoropen", 3: "sp_cursorprepare", 4: "sp_cursorexecute",
-         5: "sp_cursorprepexec", 6: "sp_cursorunprepare", 7: "sp_cursorfetch", 8: "sp_cursoroption",
-         9: "sp_cursorclose", 10: "sp_executesql", 11: "sp_prepare", 12: "sp_execute", 13: "sp_prepexec",
-         14: "sp_prepexecrpc", 15: "sp_unprepare"}
-EPOCH1900, EPOCH1 = datetime.datetime(1900, 1, 1), datetime.date(1, 1, 1)
+USHORTLEN = {BIGVARBIN, BIGVARCHR, NVARCHAR}
+NAMES = {BITN: "bit", DATETIMN: "datetime", BIGVARBIN: "varbinary", BIGVARCHR: "varchar", NVARCHAR: "nvarchar",
+         NTEXT: "ntext", XML: "xml"}
+SIZED_NAMES = {INTN: {1: "tinyint", 2: "smallint", 4: "int", 8: "bigint"}, FLTN: {4: "real", 8: "float"}}
+EPOCH1900 = datetime.datetime(1900, 1, 1)
 
 
 def log(text):
@@ -126,168 +114,73 @@ def done_bytes(token, status, curcmd=0, count=0):
     return bytes([token]) + struct.pack("<HHQ", status, curcmd, count)
 
 
-# ---- types: SQL Server type name -> wire type spec (code, length, precision, scale); length -1 = max ------
+# ---- types: SQL Server type name -> wire type spec (code, length); length -1 = max -------------------
 
-def spec_of(sqltype, size=None, precision=None, scale=None):
-    t = (sqltype or "").lower().strip()
-    if "(" in t:                            # "nvarchar(50)", "decimal(18,2)", "varchar(max)"
-        t, args = t.split("(", 1)
-        args = [a.strip() for a in args.rstrip(")").split(",")]
-        t = t.strip()
-        if args[0] == "max":
-            size = -1
-        elif args[0].isdigit():
-            if t in ("decimal", "numeric"):
-                precision, scale = int(args[0]), int(args[1]) if len(args) > 1 else 0
-            else:
-                size = int(args[0])
+def spec_of(sqltype, size=None):
+    t = sqltype.lower()
     ints = {"tinyint": 1, "smallint": 2, "int": 4, "bigint": 8}
     if t in ints:
-        return (INTN, ints[t], 0, 0)
+        return (INTN, ints[t])
     if t == "bit":
-        return (BITN, 1, 0, 0)
+        return (BITN, 1)
     if t in ("float", "real"):
-        return (FLTN, 4 if t == "real" else 8, 0, 0)
-    if t in ("decimal", "numeric"):
-        p = precision or 18
-        return (DECIMALN, 5 if p <= 9 else 9 if p <= 19 else 13 if p <= 28 else 17, p, scale or 0)
-    if t in ("money", "smallmoney"):
-        return (MONEYN, 8, 0, 0)
-    if t in ("datetime", "smalldatetime"):
-        return (DATETIMN, 8, 0, 0)
-    if t == "date":
-        return (DATEN, 3, 0, 0)
-    if t in ("time", "datetime2", "datetimeoffset"):
-        return ({"time": TIMEN, "datetime2": DT2N}.get(t, DTON), {"time": 5, "datetime2": 8}.get(t, 10), 0, 7)
-    if t == "uniqueidentifier":
-        return (GUIDT, 16, 0, 0)
+        return (FLTN, 4 if t == "real" else 8)
+    if t == "datetime":
+        return (DATETIMN, 8)
     if t == "xml":
-        return (XML, -1, 0, 0)
-    sized = size if size and 0 < size else None
-    if t in ("varbinary", "binary", "image", "timestamp", "rowversion"):
-        return (BIGVARBIN, sized if sized and sized <= 8000 and t != "image" else (8 if t[0] in "tr" else -1), 0, 0)
-    if t in ("varchar", "char", "text"):
-        return (BIGVARCHR, sized if sized and sized <= 8000 and t != "text" else -1, 0, 0)
-    return (NVARCHAR, 2 * sized if sized and sized <= 4000 and t != "ntext" else -1, 0, 0)   # nvarchar, nchar, ntext, ...
-
-
-def infer_type(values):
-    """SQL Server type name for a column the engine left untyped, from its python values"""
-    vs = [v for v in values if v is not None]
-    if not vs:
-        return "int"
-    v = vs[0]
-    if isinstance(v, bool):
-        return "bit"
-    if isinstance(v, int):
-        return "int" if all(isinstance(x, int) and -2**31 <= x < 2**31 for x in vs) else "bigint"
-    for kind, name in ((float, "float"), (decimal.Decimal, "decimal(38,10)"), (datetime.datetime, "datetime"),
-                       (datetime.date, "date"), (datetime.time, "time"), (uuid.UUID, "uniqueidentifier"),
-                       ((bytes, bytearray, memoryview), "varbinary(max)")):
-        if isinstance(v, kind):
-            return name
-    return "nvarchar(4000)" if all(len(str(x)) <= 4000 for x in vs) else "nvarchar(max)"
+        return (XML, -1)
+    sized = size if size and 0 < size <= 8000 else None
+    if t == "varbinary":
+        return (BIGVARBIN, sized or -1)
+    if t in ("varchar", "char"):
+        return (BIGVARCHR, sized or -1)
+    return (NVARCHAR, 2 * sized if sized and sized <= 4000 else -1)      # nvarchar, ntext
 
 
 def type_info(sp):
-    code, length, precision, scale = sp
+    code, length = sp
     if code in FIXED:
         return bytes([code])
-    if code in (INTN, BITN, FLTN, MONEYN, DATETIMN, GUIDT):
+    if code in (INTN, BITN, FLTN, DATETIMN):
         return bytes([code, length])
-    if code == DECIMALN:
-        return bytes([code, length, precision, scale])
-    if code == DATEN:
-        return bytes([code])
-    if code in (TIMEN, DT2N, DTON):
-        return bytes([code, scale])
     if code == XML:
         return bytes([code, 0])             # no schema collection
     b = bytes([code]) + struct.pack("<H", 0xFFFF if length < 0 else length)
-    return b + COLLATION if code in (BIGVARCHR, NVARCHAR) else b
-
-
-def to_datetime(v):
-    if isinstance(v, datetime.datetime):
-        return v
-    if isinstance(v, datetime.date):
-        return datetime.datetime(v.year, v.month, v.day)
-    if isinstance(v, datetime.time):
-        return datetime.datetime.combine(EPOCH1900.date(), v)
-    if isinstance(v, (int, float)):         # a number of days since 1900-01-01, as SQL Server casts it
-        return EPOCH1900 + datetime.timedelta(days=v)
-    s = str(v).strip().replace("Z", "+00:00")
-    try:
-        return datetime.datetime.fromisoformat(s)
-    except ValueError:                      # a time of day alone
-        return datetime.datetime.combine(EPOCH1900.date(), datetime.time.fromisoformat(s))
-
-
-def to_text(v):
-    if isinstance(v, (bytes, bytearray, memoryview)):
-        return bytes(v).decode("utf-8", "replace")
-    return str(v)
-
-
-def time_units(dt, scale):                  # time of day in 10^-scale seconds
-    secs = dt.hour * 3600 + dt.minute * 60 + dt.second
-    return (secs * 10**6 + dt.microsecond) * 10**scale // 10**6
+    return b if code == BIGVARBIN else b + COLLATION
 
 
 def encode(sp, v):
-    """a python value as the wire value of type spec sp"""
-    code, length, precision, scale = sp
+    """a python value (of the column's type, see tsql.to_py) as the wire value of type spec sp"""
+    code, length = sp
     if code in FIXED:                       # NOT NULL column of a fixed-length type: no length byte
-        return encode(FIXED[code] + (0, 0), v)[1:]
+        return encode(FIXED[code], v)[1:]
     plp = length < 0
     if v is None:
         return b"\xff" * 8 if plp else b"\xff\xff" if code in USHORTLEN else b"\x00"
     if code == INTN:
         data = int(v).to_bytes(length, "little", signed=length > 1)
     elif code == BITN:
-        data = bytes([0 if str(v).strip().lower() in ("0", "false", "") else 1])
+        data = bytes([1 if v else 0])
     elif code == FLTN:
         data = struct.pack("<d" if length == 8 else "<f", float(v))
-    elif code in (MONEYN, DECIMALN):
-        d = decimal.Decimal(str(v)) if not isinstance(v, decimal.Decimal) else v
-        n = int((d.scaleb(4 if code == MONEYN else scale)).to_integral_value(decimal.ROUND_HALF_UP))
-        if code == MONEYN:
-            data = struct.pack("<iI", n >> 32, n & 0xFFFFFFFF)
-        else:
-            data = bytes([1 if n >= 0 else 0]) + abs(n).to_bytes(length - 1, "little")
-    elif code == DATETIMN:
-        dt = to_datetime(v).replace(tzinfo=None)
-        days = (dt.date() - EPOCH1900.date()).days
-        ticks = (time_units(dt, 6) * 300 + 500000) // 10**6
+    elif code == DATETIMN:                  # days since 1900-01-01, 1/300 s since midnight
+        days = (v.date() - EPOCH1900.date()).days
+        ticks = (((v.hour * 3600 + v.minute * 60 + v.second) * 10**6 + v.microsecond) * 300 + 500000) // 10**6
         if ticks >= 300 * 86400:
             days, ticks = days + 1, 0
         data = struct.pack("<iI", days, ticks)
-    elif code in (DATEN, TIMEN, DT2N, DTON):
-        dt = to_datetime(v)
-        if code == DTON and dt.tzinfo is not None:
-            offset = int(dt.utcoffset().total_seconds() // 60)
-            dt = (dt - dt.utcoffset()).replace(tzinfo=None)
-        else:
-            offset, dt = 0, dt.replace(tzinfo=None)
-        days = (dt.date() - EPOCH1).days.to_bytes(3, "little")
-        tlen = 3 if scale <= 2 else 4 if scale <= 4 else 5
-        t = time_units(dt, scale).to_bytes(tlen, "little")
-        data = {DATEN: days, TIMEN: t, DT2N: t + days}.get(code, t + days + struct.pack("<h", offset))
-    elif code == GUIDT:
-        data = (v if isinstance(v, uuid.UUID) else uuid.UUID(bytes=bytes(v)) if isinstance(v, (bytes, bytearray))
-                else uuid.UUID(str(v))).bytes_le
     elif code in (NVARCHAR, XML):
-        data = to_text(v).encode("utf-16-le")
+        data = str(v).encode("utf-16-le")
     elif code == BIGVARCHR:
-        data = to_text(v).encode("cp1252", "replace")
+        data = str(v).encode("cp1252", "replace")
     else:
-        data = bytes(v) if isinstance(v, (bytes, bytearray, memoryview)) else str(v).encode("utf-8")
+        data = bytes(v)
     if plp:
         return struct.pack("<Q", len(data)) + (struct.pack("<I", len(data)) + data if data else b"") + b"\0\0\0\0"
     return (struct.pack("<H", len(data)) if code in USHORTLEN else bytes([len(data)])) + data
 
 
-def decode(code, data, scale=0):
+def decode(code, data):
     """a wire value (without its length) as a python value"""
     if data is None:
         return None
@@ -297,37 +190,12 @@ def decode(code, data, scale=0):
         return data[0] != 0
     if code == FLTN:
         return struct.unpack("<d" if len(data) == 8 else "<f", data)[0]
-    if code == MONEYN:
-        n = struct.unpack("<i", data)[0] if len(data) == 4 else (struct.unpack("<i", data[:4])[0] << 32) | \
-            struct.unpack("<I", data[4:])[0]
-        return decimal.Decimal(n).scaleb(-4)
-    if code in (DECIMALN, NUMERICN):
-        n = int.from_bytes(data[1:], "little")
-        return decimal.Decimal(n if data[0] else -n).scaleb(-scale)
     if code == DATETIMN:
-        if len(data) == 4:
-            days, minutes = struct.unpack("<HH", data)
-            return EPOCH1900 + datetime.timedelta(days=days, minutes=minutes)
         days, ticks = struct.unpack("<iI", data)
         return EPOCH1900 + datetime.timedelta(days=days, microseconds=(ticks * 10**6 + 150) // 300)
-    if code == GUIDT:
-        return uuid.UUID(bytes_le=bytes(data))
-    if code in (DATEN, TIMEN, DT2N, DTON):
-        tlen = 0 if code == DATEN else (3 if scale <= 2 else 4 if scale <= 4 else 5)
-        t = datetime.timedelta(microseconds=int.from_bytes(data[:tlen], "little") * 10**6 // 10**scale)
-        if code == TIMEN:
-            return (EPOCH1900 + t).time()
-        date = EPOCH1 + datetime.timedelta(days=int.from_bytes(data[tlen:tlen + 3], "little"))
-        if code == DATEN:
-            return date
-        dt = datetime.datetime.combine(date, datetime.time()) + t
-        if code == DT2N:
-            return dt
-        offset = datetime.timedelta(minutes=struct.unpack("<h", data[tlen + 3:tlen + 5])[0])
-        return (dt + offset).replace(tzinfo=datetime.timezone(offset))
-    if code in UNICODE:
+    if code in (NVARCHAR, NTEXT, XML):
         return bytes(data).decode("utf-16-le").lstrip("\ufeff")
-    if code in ANSI:
+    if code == BIGVARCHR:
         return bytes(data).decode("cp1252", "replace")
     return bytes(data)
 
@@ -335,62 +203,32 @@ def decode(code, data, scale=0):
 def read_param(r):
     """one RPC parameter: name, status, TYPE_INFO, value -> tsql.Param"""
     name, status, code = r.bvar(), r.u8(), r.u8()
-    length, precision, scale, size = 0, None, 0, None
-    code = OLD_BYTELEN.get(code, code)
-    if code in FIXED:
-        code, length = FIXED[code]
-        value = decode(code, r.take(length))
-    else:
-        if code in (TIMEN, DT2N, DTON):
-            scale = r.u8()
-        elif code in BYTELEN:
-            length = r.u8() if code != DATEN else 3
-            if code in (DECIMALN, NUMERICN):
-                precision, scale = r.u8(), r.u8()
-        elif code in USHORTLEN:
-            length = r.num("H")
-            if code in (BIGVARCHR, BIGCHAR, NVARCHAR, NCHAR):
-                r.take(5)
-            size = -1 if length == 0xFFFF else length // 2 if code in (NVARCHAR, NCHAR) else length
-        elif code in (TEXT, NTEXT, IMAGE, VARIANT):
-            length, size = r.num("I"), -1
-            if code != IMAGE and code != VARIANT:
-                r.take(5)
-        elif code == XML:
-            size = -1
-            if r.u8():
-                r.bvar(), r.bvar(), r.take(r.num("H") * 2)
-        elif code == UDT:
-            r.num("H"), r.bvar(), r.bvar(), r.bvar()
-        elif code != NULLT:
-            raise SqlError(8016, "The incoming RPC has an unsupported data type 0x%02X (parameter %s)." % (code, name))
-        if code in BYTELEN:
-            n = r.u8()
-            value = decode(code, r.take(n), scale) if n else None
-        elif code in USHORTLEN and length != 0xFFFF:
+    length, size = 0, None
+    if code in (INTN, BITN, FLTN, DATETIMN):
+        length, n = r.u8(), r.u8()
+        value = decode(code, r.take(n)) if n else None
+    elif code in USHORTLEN:
+        length = r.num("H")
+        if code != BIGVARBIN:
+            r.take(5)                       # collation
+        size = -1 if length == 0xFFFF else length // 2 if code == NVARCHAR else length
+        if length == 0xFFFF:
+            value = decode(code, r.plp())
+        else:
             n = r.num("H")
             value = None if n == 0xFFFF else decode(code, r.take(n))
-        elif code in (TEXT, NTEXT, IMAGE):
-            n = r.num("i")
-            value = None if n < 0 else decode(code, r.take(n))
-        elif code == VARIANT:
-            n = r.num("I")
-            value, code = (None, code) if n == 0 else read_variant(Reader(r.take(n)))
-        elif code == NULLT:
-            value = None
-        else:
-            value = decode(code, r.plp())
-    sqltype = SIZED_NAMES[code].get(length, "int") if code in SIZED_NAMES else NAMES.get(code, "sql_variant")
-    return Param(name, sqltype, value, bool(status & 1), size, precision, scale)
-
-
-def read_variant(r):
-    code, props = r.u8(), r.u8()
-    code = OLD_BYTELEN.get(code, code)
-    prop = r.take(props)
-    scale = prop[1] if code in (DECIMALN, NUMERICN) else prop[0] if code in (TIMEN, DT2N, DTON) else 0
-    code = FIXED.get(code, (code,))[0]
-    return decode(code, r.take(len(r.b) - r.pos), scale), code
+    elif code == NTEXT:                     # sp_executesql's statement when longer than 4000 characters
+        r.num("I"), r.take(5)
+        n = r.num("i")
+        size, value = -1, None if n < 0 else decode(code, r.take(n))
+    elif code == XML:
+        if r.u8():                          # schema collection
+            r.bvar(), r.bvar(), r.take(r.num("H") * 2)
+        size, value = -1, decode(code, r.plp())
+    else:
+        raise SqlError(8016, "The incoming RPC has an unsupported data type 0x%02X (parameter %s)." % (code, name))
+    sqltype = SIZED_NAMES[code].get(length, "int") if code in SIZED_NAMES else NAMES[code]
+    return Param(name, sqltype, value, bool(status & 1), size)
 
 
 # ---- results -> tokens ------------------------------------------------------------------------------
@@ -399,14 +237,13 @@ def result_set(rs):
     cols = list(rs.columns)
     specs, nullable = [], []
     for i, c in enumerate(cols):
-        sqltype = c.sqltype or infer_type(row[i] for row in rs.rows)
-        sp = spec_of(sqltype, c.size, c.precision, c.scale)
+        sp = spec_of(c.sqltype, c.size)
         if sp[0] in USHORTLEN and sp[1] > 0 and any(len(encode(sp, row[i])) - 2 > sp[1] for row in rs.rows
                                                    if row[i] is not None):
-            sp = (sp[0], -1, 0, 0)          # a value longer than declared: send as (max)
+            sp = (sp[0], -1)                # a value longer than declared: send as (max)
         nullable.append(c.nullable or any(row[i] is None for row in rs.rows))
-        if not nullable[-1] and (sp[0], sp[1]) in FIXED_OF:
-            sp = (FIXED_OF[sp[0], sp[1]], sp[1], 0, 0)   # SqlClient reads NOT NULL columns as fixed-length types
+        if not nullable[-1] and sp in FIXED_OF:
+            sp = (FIXED_OF[sp], sp[1])      # SqlClient reads NOT NULL columns as fixed-length types
         specs.append(sp)
     out = [b"\x81" + struct.pack("<H", len(cols)) + b"".join(
         struct.pack("<IH", 0, int(n)) + type_info(sp) + bvar(c.name) for c, sp, n in zip(cols, specs, nullable))]
@@ -486,8 +323,7 @@ def fail(reply, e, proc=""):
 
 class TdsHandler(socketserver.BaseRequestHandler):
     def setup(self):
-        self.size, self.session, self.db, self.packet_id, self.greeted = 4096, None, None, 1, False
-        self.prepared, self.next_handle, self.tran = {}, 1, 0
+        self.size, self.session, self.db, self.packet_id, self.greeted, self.tran = 4096, None, None, 1, False, 0
 
     def recv(self, n):
         parts = []
@@ -549,7 +385,7 @@ class TdsHandler(socketserver.BaseRequestHandler):
         finally:
             if self.session is not None:
                 try:
-                    getattr(self.session, "close", self.session.reset)()
+                    self.session.close()
                 except Exception:
                     log(traceback.format_exc())
 
@@ -595,7 +431,7 @@ class TdsHandler(socketserver.BaseRequestHandler):
         try:
             if status & RESET:              # a pooled connection taken again: no ENVCHANGE for this
                 self.session.reset()
-                self.db, self.prepared = self.session.database or "master", {}
+                self.db = self.session.database or "master"
             if kind == BATCH:
                 sql = data[Reader(data).skip_headers().pos:].decode("utf-16-le")
                 log("batch [%s]: %s" % (self.db, sql))
@@ -620,8 +456,8 @@ class TdsHandler(socketserver.BaseRequestHandler):
         while r.pos < len(r.b):
             n = r.num("H")
             if n == 0xFFFF:
-                n = r.num("H")
-                name = PROCS.get(n, "procedure id %d" % n)
+                n = r.num("H")                  # a well-known procedure's id: SqlClient sends 10, sp_executesql
+                name = "sp_executesql" if n == 10 else "procedure id %d" % n
             else:
                 name = r.take(2 * n).decode("utf-16-le")
             r.num("H")                      # option flags
@@ -640,20 +476,6 @@ class TdsHandler(socketserver.BaseRequestHandler):
         try:
             if short == "sp_executesql":
                 status, outputs = reply.results(self.session.execute(params[0].value, params[2:]), DONEINPROC)
-            elif short in ("sp_prepexec", "sp_prepare"):
-                handle, self.next_handle = self.next_handle, self.next_handle + 1
-                self.prepared[handle] = params[2].value
-                params[0].output, params[0].value = True, handle
-                if short == "sp_prepexec":
-                    status, more = reply.results(self.session.execute(params[2].value, params[3:]), DONEINPROC)
-                    outputs.update(more)
-            elif short == "sp_execute":
-                if params[0].value not in self.prepared:
-                    raise SqlError(8179, "Could not find prepared statement with handle %s." % params[0].value)
-                status, outputs = reply.results(self.session.execute(self.prepared[params[0].value], params[1:]),
-                                                DONEINPROC)
-            elif short == "sp_unprepare":
-                self.prepared.pop(params[0].value, None)
             else:
                 status, outputs = reply.results(self.session.call(name, params), DONEINPROC)
         except Exception as e:
@@ -665,8 +487,7 @@ class TdsHandler(socketserver.BaseRequestHandler):
             out = outputs.get(p.name.lower()) if p.name else None
             if p.output or out is not None:
                 value = p.value if out is None else out.value
-                sqltype = out.sqltype if out is not None and p.sqltype == "sql_variant" else p.sqltype
-                sp = spec_of(sqltype, p.size, p.precision, p.scale)
+                sp = spec_of(p.sqltype, p.size)
                 reply.add(b"\xac" + struct.pack("<H", i) + bvar(p.name) + b"\x01" + struct.pack("<IH", 0, 1) +
                           type_info(sp) + encode(sp, value))
         reply.done(DONEPROC)
@@ -676,19 +497,12 @@ class TdsHandler(socketserver.BaseRequestHandler):
         names = {5: "begin", 7: "commit", 8: "rollback"}
         log("transaction %s [%s]" % (names.get(kind, kind), self.db))
         if kind == 5:
-            r.u8()                          # isolation level
             self.session.begin()
             self.tran += 1
             reply.add(envchange(8, b"\x08" + struct.pack("<Q", self.tran), b"\x00"))
         elif kind in (7, 8):
-            r.bvar()
-            again = r.u8() if r.pos < len(r.b) else 0
             self.session.commit() if kind == 7 else self.session.rollback()
             reply.add(envchange(kind + 2, b"\x00", b"\x08" + struct.pack("<Q", self.tran)))
-            if again & 1:
-                self.session.begin()
-                self.tran += 1
-                reply.add(envchange(8, b"\x08" + struct.pack("<Q", self.tran), b"\x00"))
         else:
             raise SqlError(8509, "Transaction manager request %d (distributed transaction, savepoint) is not "
                                  "supported." % kind)
@@ -715,14 +529,14 @@ def run_file(path):
             errors = [e]
         for e in errors:
             sys.stderr.write("%s: error %d: %s\n" % (path, e.number, e.message))
-    getattr(session, "close", session.reset)()
+    session.close()
 
 
 class Server(socketserver.ThreadingTCPServer):
     daemon_threads, allow_reuse_address = True, True
 
 
-def main(argv=None, engine=None):
+def main(argv=None):
     global ARGS, ENGINE
     p = argparse.ArgumentParser(description="SQL Server stand-in (TDS on 127.0.0.1, catalogs in SQLite)")
     p.add_argument("--port", type=int, default=1433)
@@ -731,7 +545,7 @@ def main(argv=None, engine=None):
     p.add_argument("files", nargs="*", help=".sql files run at start")
     ARGS = p.parse_args(argv)
     os.makedirs(ARGS.data, exist_ok=True)
-    ENGINE = (engine or tsql.Server)(ARGS.data)
+    ENGINE = tsql.Server(ARGS.data)
     for path in ARGS.files:
         run_file(path)
     with Server(("127.0.0.1", ARGS.port), TdsHandler) as server:
