@@ -35,7 +35,7 @@ namespace Tests
     {
         internal const string Admin = "Authorization: Bearer local-admin-token\r\n";
         internal const string DirectDataKey = "Authorization: Bearer local-directdata-key\r\n";
-        private const string Json = "Content-Type: application/json\r\n";
+        internal const string Json = "Content-Type: application/json\r\n";
         private readonly ServerFixture m_Server;
 
         public ApiJobTests(ServerFixture server)

@@ -66,7 +66,7 @@ namespace Tests
             string account = "a" + Guid.NewGuid().ToString("N").Substring(0, 8);
             // the shipped sign-on checks passwords with the directory stand-in (ldapaccounts.txt)
             File.AppendAllText(Path.Combine(m_Server.Folder, "ldapaccounts.txt"), "\n" + account + "=pw\n");
-            ApiJobTests.Http("POST", "/api/admin/agents", ApiJobTests.Admin + "Content-Type: application/json\r\n", "{\"Account\":\"" + account + "\",\"Password\":\"pw\",\"User\":{\"Id\":\"u\"}}");
+            ApiJobTests.Http("POST", "/api/admin/agents", ApiJobTests.Admin + ApiJobTests.Json, "{\"Account\":\"" + account + "\",\"Password\":\"pw\",\"User\":{\"Id\":\"u\"}}");
             // a client of version 2 (User-Agent NCS/2) has the ready command
             string login = Net.Http("POST", "/agent/login.htm", "User-Agent: NCS/2.0\r\nContent-Type: application/x-www-form-urlencoded\r\n", "useraccount=" + account + "&password=pw");
             Assert.Contains("location: http://127.0.0.1:8088/agent/agent.htm", login);

@@ -31,19 +31,11 @@ namespace Tests
             var result = new List<string>();
             using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             {
-                int port = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
-                string to = Regex.Replace(uri, ":\\d+$", "");
-                string request = method + " " + uri + " SIP/2.0\r\nVia: SIP/2.0/UDP 127.0.0.1:" + port + ";branch=z9hG4bK" + Guid.NewGuid().ToString("N") + ";rport\r\n"
-                    + "Max-Forwards: 70\r\nFrom: <sip:100@127.0.0.1>;tag=" + port + "\r\nTo: <" + to + ">\r\nCall-ID: " + Guid.NewGuid().ToString("N") + "@127.0.0.1\r\n"
-                    + "CSeq: 1 " + method + "\r\nContact: <sip:100@127.0.0.1:" + port + ">\r\n" + headers + "Content-Length: " + Encoding.UTF8.GetByteCount(body) + "\r\n\r\n" + body;
-                byte[] data = Encoding.UTF8.GetBytes(request);
-                udp.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, ServerFixture.Port(5060)));
-                udp.Client.ReceiveTimeout = 3000;
+                Request(udp, method, "100", uri, headers, body);
                 try
                 {
-                    IPEndPoint from = null;
                     while (result.Count < replies)
-                        result.Add(Encoding.UTF8.GetString(udp.Receive(ref from)));
+                        result.Add(Receive(udp));
                 }
                 catch (SocketException)
                 {
@@ -111,14 +103,21 @@ namespace Tests
             Assert.Matches("To: <sip:200@127.0.0.1>;tag=\\w+", replies[1]);
         }
 
+        /// <summary>Sends a request from the socket as phone <paramref name="user"/> (Call-ID and branch new).</summary>
+        private static void Request(UdpClient udp, string method, string user, string uri, string headers, string body)
+        {
+            int port = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
+            string to = Regex.Replace(uri, ":\\d+$", "");
+            byte[] data = Encoding.UTF8.GetBytes(method + " " + uri + " SIP/2.0\r\nVia: SIP/2.0/UDP 127.0.0.1:" + port + ";branch=z9hG4bK" + Guid.NewGuid().ToString("N") + ";rport\r\n"
+                + "Max-Forwards: 70\r\nFrom: <sip:" + user + "@127.0.0.1>;tag=" + port + "\r\nTo: <" + to + ">\r\nCall-ID: " + Guid.NewGuid().ToString("N") + "@127.0.0.1\r\n"
+                + "CSeq: 1 " + method + "\r\nContact: <sip:" + user + "@127.0.0.1:" + port + ">\r\n" + headers + "Content-Length: " + Encoding.UTF8.GetByteCount(body) + "\r\n\r\n" + body);
+            udp.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, ServerFixture.Port(5060)));
+        }
+
         /// <summary>Sends a request from the socket as phone <paramref name="user"/>; the next datagram the socket receives.</summary>
         private static string Send(UdpClient udp, string method, string user, string target, string headers, string body = "")
         {
-            int port = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
-            byte[] data = Encoding.UTF8.GetBytes(method + " " + target + " SIP/2.0\r\nVia: SIP/2.0/UDP 127.0.0.1:" + port + ";branch=z9hG4bK" + Guid.NewGuid().ToString("N") + ";rport\r\n"
-                + "Max-Forwards: 70\r\nFrom: <sip:" + user + "@127.0.0.1>;tag=" + port + "\r\nTo: <" + target + ">\r\nCall-ID: " + Guid.NewGuid().ToString("N") + "@127.0.0.1\r\nCSeq: 1 " + method
-                + "\r\nContact: <sip:" + user + "@127.0.0.1:" + port + ">\r\n" + headers + "Content-Length: " + Encoding.UTF8.GetByteCount(body) + "\r\n\r\n" + body);
-            udp.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, ServerFixture.Port(5060)));
+            Request(udp, method, user, target, headers, body);
             return Receive(udp);
         }
 
@@ -136,7 +135,7 @@ namespace Tests
             ServerFixture.Sql("Admin", "INSERT INTO Phones (Id, Address, LocationId, Register) VALUES ('P300', 'sip:300@127.0.0.1', 'L1', 1), ('P301', 'sip:301@127.0.0.1', 'L1', 1)");
             string account = "s" + Guid.NewGuid().ToString("N").Substring(0, 8);
             // the Web API write reloads the admin objects
-            string agent = ApiJobTests.Id(ApiJobTests.Http("POST", "/api/admin/agents", ApiJobTests.Admin + "Content-Type: application/json\r\n", "{\"Account\":\"" + account + "\",\"User\":{\"Id\":\"u\"}}"));
+            string agent = ApiJobTests.Id(ApiJobTests.Http("POST", "/api/admin/agents", ApiJobTests.Admin + ApiJobTests.Json, "{\"Account\":\"" + account + "\",\"User\":{\"Id\":\"u\"}}"));
             using (var caller = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             using (var callee = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             {

@@ -89,7 +89,7 @@ namespace Tests
             ServerFixture.Sql("Admin", "INSERT INTO Agents (Id, Account, SupervisorRights, State) VALUES (@p0, 'sup', 1, 1)", sup);
             ServerFixture.Sql("Admin", "INSERT INTO Agents (Id, Account, FirstName, LastName, SupervisorRights, State) VALUES (@p0, 'jdoe', 'John', 'Doe', 0, 1)", agent);
             // a Web API admin write reloads the admin objects (else AdminAccess reloads every 60 s)
-            Net.Http("POST", "/api/admin/teams", ApiJobTests.Admin + "Content-Type: application/json\r\n", "{\"Description\":\"reload\"}");
+            Net.Http("POST", "/api/admin/teams", ApiJobTests.Admin + ApiJobTests.Json, "{\"Description\":\"reload\"}");
             Assert.Contains("{\"id\":\"" + agent + "\",\"entryId\":\"jdoe\",\"description\":\"John Doe\"}", Body(Http("/ixlavel/?action=getAgentList&userid=" + sup)));
             Assert.Equal("[]", Body(Http("/ixlavel/?action=getAgentList&userid=" + agent)));     // no supervisor rights
 
