@@ -216,8 +216,11 @@ namespace Tests
         }
 
         [Fact]
-        public void ContextDataRestFormNeedsDigest()
+        public void ContextDataRestFormNeedsDigestAndAnswersTheProcedureRows()
         {
+            ServerFixture.Sql("Admin", "CREATE TABLE RestRows (Id int NOT NULL, Name nvarchar(20) NULL)");
+            ServerFixture.Sql("Admin", "INSERT INTO RestRows (Id, Name) VALUES (1, 'Ann'), (2, 'Bob')");
+            ServerFixture.Sql("Admin", "CREATE PROCEDURE GetRestRows @id int AS SELECT Id, Name FROM RestRows WHERE Id = @id");
             string challenge = Http("GET", "/contextdata/src/proc?a=1");
             Assert.Equal(401, Status(challenge));
             string sid = Regex.Match(challenge, "sessionid=([0-9a-f]+)").Groups[1].Value;
@@ -231,6 +234,13 @@ namespace Tests
             // Let in: no file in the tree defines the procedure (SQL Server error 2812), answered 400.
             Assert.Equal(400, Status(Http("GET", "/contextdata/src/proc?a=1", cookie + "Authorization: " + answer + "\r\n")));
             Assert.Equal(400, Status(Http("GET", "/contextdata/a/b/c/d", cookie + "Authorization: " + answer + "\r\n")));
+            // the source names a connection setting of the application; the rows come back chunked
+            string rows = "/contextdata/adminConnection/GetRestRows?@id=i,2&schema=false&encoding=utf-8";
+            answer = DigestAuthentication.GetClientAuthentication("GET", rows, digest, new NetworkCredential("contextdata", "secret"));
+            Assert.Contains("<NewDataSet xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"><Table1><Id>2</Id><Name>Bob</Name></Table1></NewDataSet>",
+                Http("GET", rows, cookie + "Authorization: " + answer + "\r\n"));
+            answer = DigestAuthentication.GetClientAuthentication("GET", rows + "&output=csv", digest, new NetworkCredential("contextdata", "secret"));
+            Assert.Contains("2,\"Bob\"", Http("GET", rows + "&output=csv", cookie + "Authorization: " + answer + "\r\n"));
         }
 
         /// <summary>A request that keeps the status it is rejected with.</summary>

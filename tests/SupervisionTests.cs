@@ -139,7 +139,7 @@ namespace Tests
         {
             // preloaded: started before the channels open, so items published before any request reach it
             string output = m_Server.Output;
-            Assert.InRange(output.IndexOf("Supervision: Starting..."), 0, output.IndexOf("TcpServer initializing at 127.0.0.1:" + ServerFixture.Port(8088)));
+            Assert.InRange(output.IndexOf("Supervision: Starting..."), 0, output.IndexOf(" initializing at 127.0.0.1:" + ServerFixture.Port(8088)));
         }
 
         [Fact]
