@@ -180,6 +180,23 @@ namespace Tests
                 Http("POST", "/contextdata/?action=updatecontextdata&context=cd1&id=" + id, "", "<contextdata><campaigndata><Name>Bob</Name></campaigndata></contextdata>"));
             Assert.EndsWith("<contextdata context=\"cd1\" internalId=\"" + id + "\"><campaigndata><Name>Bob</Name></campaigndata></contextdata>", Http("GET", "/contextdata/?action=getcontextdata&context=cd1&id=" + id));
         }
+
+        [Fact]
+        public void ContextDataAndDirectDataSearchFindACampaignRecord()
+        {
+            ServerFixture.Sql("master", "CREATE DATABASE SearchData");
+            ServerFixture.Sql("SearchData", "CREATE TABLE Users (Internal__Id__ char(32) NOT NULL PRIMARY KEY, Name nvarchar(50) NULL)");
+            ServerFixture.Sql("SearchData", "CREATE TABLE SystemData (Internal__Id__ char(32) NOT NULL PRIMARY KEY, CurrentActivity nvarchar(50) NULL, LastContactId nvarchar(50) NULL)");
+            ServerFixture.Sql("Admin", "INSERT INTO Campaigns (Id, Description, ConnectionString, UserTable, SystemTable, State, FieldsConfig) VALUES ('cd2', 'search', @p0, 'Users', 'SystemData', 0, @p1)",
+                ServerFixture.SqlConnection("SearchData"), "<FieldsConfig><FieldConfig><NewFieldName>Name</NewFieldName><DBType>1</DBType><Meaning>LastName</Meaning></FieldConfig></FieldsConfig>");
+            Http("POST", "/api/admin/teams", Admin + Json, "{\"Description\":\"reload\"}");
+            string id = Regex.Match(Http("POST", "/contextdata/?action=createcontextdata&context=cd2", "", "<contextdata><campaigndata><Name>Bob</Name></campaigndata></contextdata>"), "internalId=\"([0-9a-f]{32})\"").Groups[1].Value;
+            // SELECT ... FOR XML PATH ('Element'), ELEMENTS XSINIL, read with ExecuteXmlReader
+            Assert.EndsWith("<ResultSet><Element xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" internalId=\"" + id + "\"><Name>Bob</Name></Element></ResultSet>",
+                Http("GET", "/contextdata/?action=listmatchingdata&context=cd2&__Name=Bob"));
+            Assert.EndsWith("[{\"key\":\"" + id + "\",\"data\":{\"Name\":\"Bob\"}}]",
+                Http("POST", "/api/directdata", DirectDataKey + Json, "{\"campaignId\":\"cd2\",\"filter\":{\"Name\":\"Bob\"},\"columns\":[\"Name\"]}"));
+        }
     }
 
     /// <summary>The rules: BelnoliaAuthorize, routing and versions, context-data digest, and the helpers.</summary>

@@ -26,8 +26,8 @@ the tables __procs, __extprops, __roles of each catalog. The system views the pr
 (sysobjects, syscolumns, systypes, syscomments, sysdatabases, sys.database_principals,
 INFORMATION_SCHEMA.COLUMNS) are temporary tables filled from the catalog when a statement names
 them. Statements are split the T-SQL way (';' optional) with IF/ELSE, BEGIN...END and SET @var;
-taken: SELECT (TOP, WITH (NOLOCK)), INSERT, UPDATE, DELETE, USE, CREATE DATABASE/ROLE/TABLE,
-ALTER TABLE (ADD, ALTER COLUMN, DROP CONSTRAINT), CREATE/ALTER PROCEDURE, GRANT (nothing is
+taken: SELECT (TOP, WITH (NOLOCK), FOR XML PATH [, ELEMENTS XSINIL]), INSERT, UPDATE, DELETE, USE,
+CREATE DATABASE/ROLE/TABLE, ALTER TABLE (ADD, ALTER COLUMN, DROP CONSTRAINT), CREATE/ALTER PROCEDURE, GRANT (nothing is
 enforced) and procedure calls: the catalog's own procedures and sp_addextendedproperty; any other
 procedure answers 2812. Types: tinyint, smallint, int, bigint, bit, float, datetime, char, varchar,
 nvarchar, varbinary, xml (others are read as nvarchar). Functions are SQLite's, plus OBJECT_ID,
@@ -620,11 +620,14 @@ class Session:
             raise self.sqlerr(e)
 
     def select(self, toks, frame):
+        x = next((i for i in range(len(toks) - 1) if kw(toks[i]) == 'FOR' and kw(toks[i + 1]) == 'XML'), len(toks))
         b = {}
-        cur = self.run_sql(self.tr(toks, frame, b), b)
+        cur = self.run_sql(self.tr(toks[:x], frame, b), b)
         rows = cur.fetchall()
-        cols = self.describe(toks, cur.description, rows)
+        cols = self.describe(toks[:x], cur.description, rows)
         rows = [tuple(to_py(c.sqltype, v) for c, v in zip(cols, r)) for r in rows]
+        if x < len(toks):
+            cols, rows = for_xml(cols, rows, toks[x + 2:])
         frame.results.append(ResultSet(cols, rows))
         frame.results.append(Done(len(rows), 'select'))
         self.rowcount = len(rows)
@@ -1176,3 +1179,33 @@ def add_extprop(s, a):
     if s.con.execute('SELECT 1 FROM "__extprops" WHERE name=? AND tbl IS ? AND col IS ?', (name, tbl, col)).fetchone():
         raise SqlError(15233, "Property cannot be added. Property '%s' already exists for '%s'." % (name, col or tbl))
     s.con.execute('INSERT INTO "__extprops" VALUES (?,?,?,?)', (name, tbl, col, a.get('@value')))
+
+
+XML_COLUMN = 'XML_F52E2B61-18A1-11d1-B105-00805F49916B'
+
+
+def xml_text(v, attr=False):
+    if isinstance(v, datetime.datetime):
+        v = v.isoformat(timespec='milliseconds').replace('.000', '')
+    s = str(int(v) if isinstance(v, bool) else v).replace('&', '&amp;').replace('<', '&lt;').replace('>', '&gt;')
+    return s.replace('"', '&quot;') if attr else s
+
+
+def for_xml(cols, rows, opts):
+    """FOR XML PATH ('name') [, ELEMENTS XSINIL] over the rows: an element per row, a column named "@x" as its
+    attribute x, the others as its child elements (a NULL left out, or xsi:nil="true" under XSINIL); the text in
+    the one column SQL Server names so (nvarchar(max) here, ntext there), in rows of 2033 characters."""
+    if kw(opts[0]) != 'PATH':
+        raise SqlError(102, "Incorrect syntax near '%s'." % opts[0].v)
+    tag = opts[2].v if len(opts) > 2 and opts[1].v == '(' else 'row'
+    nil = any(kw(t) == 'XSINIL' for t in opts)
+    out = []
+    for r in rows:
+        attrs = ''.join(' %s="%s"' % (c.name[1:], xml_text(v, True)) for c, v in zip(cols, r)
+                        if c.name.startswith('@') and v is not None)
+        body = ''.join('<%s xsi:nil="true"/>' % c.name if v is None else '<%s>%s</%s>' % (c.name, xml_text(v), c.name)
+                       for c, v in zip(cols, r) if not c.name.startswith('@') and (v is not None or nil))
+        out.append('<%s%s%s>%s</%s>' % (tag, ' xmlns:xsi="http://www.w3.org/2001/XMLSchema-instance"' if nil else '',
+                                         attrs, body, tag))
+    text = ''.join(out)
+    return [Column(XML_COLUMN, 'nvarchar', -1)], [(text[i:i + 2033],) for i in range(0, len(text), 2033)]
