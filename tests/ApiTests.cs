@@ -162,7 +162,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ContextDataCreatesUpdatesAndReadsACampaignRecord()
+        public void ContextDataCreatesUpdatesReadsAndFindsACampaignRecord()
         {
             // The campaign's database and tables are the user's own: nothing in the tree creates them.
             ServerFixture.Sql("master", "CREATE DATABASE CampaignData");
@@ -170,7 +170,7 @@ namespace Tests
             ServerFixture.Sql("CampaignData", "CREATE TABLE SystemData (Internal__Id__ char(32) NOT NULL PRIMARY KEY, CurrentActivity nvarchar(50) NULL, LastContactId nvarchar(50) NULL)");
             // (inactive, so that no context or data source list shows it)
             ServerFixture.Sql("Admin", "INSERT INTO Campaigns (Id, Description, ConnectionString, UserTable, SystemTable, State, FieldsConfig) VALUES ('cd1', 'context', @p0, 'Users', 'SystemData', 0, @p1)",
-                ServerFixture.SqlConnection("CampaignData"), "<FieldsConfig><FieldConfig><NewFieldName>Name</NewFieldName><DBType>STRING</DBType><Meaning>LastName</Meaning></FieldConfig></FieldsConfig>");
+                ServerFixture.SqlConnection("CampaignData"), "<FieldsConfig><FieldConfig><NewFieldName>Name</NewFieldName><DBType>1</DBType><Meaning>LastName</Meaning></FieldConfig></FieldsConfig>");
             Http("POST", "/api/admin/teams", Admin + Json, "{\"Description\":\"reload\"}");     // an admin write reloads the admin objects
             string created = Http("POST", "/contextdata/?action=createcontextdata&context=cd1", "", "<contextdata><campaigndata><Name>Ann</Name></campaigndata></contextdata>");
             Assert.EndsWith("><campaigndata><Name>Ann</Name></campaigndata></contextdata>", created);
@@ -179,6 +179,11 @@ namespace Tests
             Assert.EndsWith("><campaigndata><Name>Bob</Name></campaigndata></contextdata>",
                 Http("POST", "/contextdata/?action=updatecontextdata&context=cd1&id=" + id, "", "<contextdata><campaigndata><Name>Bob</Name></campaigndata></contextdata>"));
             Assert.EndsWith("<contextdata context=\"cd1\" internalId=\"" + id + "\"><campaigndata><Name>Bob</Name></campaigndata></contextdata>", Http("GET", "/contextdata/?action=getcontextdata&context=cd1&id=" + id));
+            // the record search: SELECT ... FOR XML PATH ('Element'), ELEMENTS XSINIL, read with ExecuteXmlReader
+            Assert.EndsWith("<ResultSet><Element xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" internalId=\"" + id + "\"><Name>Bob</Name></Element></ResultSet>",
+                Http("GET", "/contextdata/?action=listmatchingdata&context=cd1&__Name=Bob"));
+            Assert.EndsWith("[{\"key\":\"" + id + "\",\"data\":{\"Name\":\"Bob\"}}]",
+                Http("POST", "/api/directdata", DirectDataKey + Json, "{\"campaignId\":\"cd1\",\"filter\":{\"Name\":\"Bob\"},\"columns\":[\"Name\"]}"));
         }
     }
 

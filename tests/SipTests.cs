@@ -76,6 +76,8 @@ namespace Tests
         public void SubscribePresenceGets200AndANotifyOtherPackagesAreRefused()
         {
             List<string> presence = Sip("SUBSCRIBE", Server, "Event: presence\r\nExpires: 60\r\n", replies: 2);
+            // over UDP the NOTIFY may come before the 200
+            presence.Sort((a, b) => b.StartsWith("SIP/2.0").CompareTo(a.StartsWith("SIP/2.0")));
             Assert.StartsWith("SIP/2.0 200 OK", presence[0]);
             Assert.StartsWith("NOTIFY sip:100@127.0.0.1:", presence[1]);
             Assert.Contains("Subscription-State: active", presence[1]);
