@@ -31,6 +31,17 @@ CREATE TABLE Agents (
 )
 GO
 
+CREATE TABLE Users (
+    Id NVarChar(50) NOT NULL PRIMARY KEY,
+    Login NVarChar(50) NULL,
+    Password NVarChar(50) NULL,
+    FirstName NVarChar(50) NULL,
+    LastName NVarChar(50) NULL,
+    ProfileId NVarChar(50) NULL,
+    State Int NULL
+)
+GO
+
 CREATE TABLE Teams (
     Id NVarChar(50) NOT NULL PRIMARY KEY,
     Description NVarChar(500) NULL,
@@ -300,6 +311,15 @@ CREATE TABLE Pauses (
     Id NVarChar(50) NOT NULL PRIMARY KEY,
     Description NVarChar(500) NULL,
     TeamId NVarChar(50) NULL,
+    PauseGroupId NVarChar(50) NULL,
+    GroupKey NVarChar(50) NULL,
+    Active Bit NULL
+)
+GO
+
+CREATE TABLE PauseGroups (
+    Id NVarChar(50) NOT NULL PRIMARY KEY,
+    Description NVarChar(500) NULL,
     GroupKey NVarChar(50) NULL,
     Active Bit NULL
 )
@@ -527,6 +547,14 @@ CREATE TABLE AgentTeams (
     AgentId NVarChar(50) NULL,
     TeamId NVarChar(50) NULL,
     BaseLevel Int NULL
+)
+GO
+
+CREATE TABLE AgentSkills (
+    Id NVarChar(50) NOT NULL PRIMARY KEY,
+    AgentId NVarChar(50) NULL,
+    SkillId NVarChar(50) NULL,
+    Level Int NULL
 )
 GO
 

@@ -90,6 +90,79 @@ namespace Tests
         }
 
         [Fact]
+        public void AdminCreatesReadsAndDeletesAUser()
+        {
+            string user = Id(Http("POST", "/api/admin/users", Admin + Json, "{\"Login\":\"jdoe\",\"LastName\":\"Doe\",\"Password\":\"pw\",\"Profile\":{\"Id\":\"p1\"}}"));
+            Assert.Contains("\"Login\":\"jdoe\",\"FirstName\":null,\"LastName\":\"Doe\",\"Profile\":{\"Id\":\"p1\"", Http("GET", "/api/admin/users/" + user, Admin));
+            Assert.Contains("{\"Id\":\"" + user + "\"", Http("GET", "/api/admin/users", Admin));
+            Assert.Equal(204, Status(Http("DELETE", "/api/admin/users/" + user, Admin)));
+            Assert.Equal(404, Status(Http("GET", "/api/admin/users/" + user, Admin)));
+        }
+
+        [Fact]
+        public void AdminCreatesUpdatesAndDeletesALanguage()
+        {
+            string code = "l" + Guid.NewGuid().ToString("N");
+            Assert.Equal(201, Status(Http("POST", "/api/admin/languages", Admin + Json, "{\"LanguageCode\":\"" + code + "\",\"Description\":\"French\"}")));
+            // the update is read back from AdminAccess, reloaded by the write
+            Assert.Equal(200, Status(Http("POST", "/api/admin/languages/" + code, Admin + Json, "{\"Description\":\"Francais\"}")));
+            Assert.Contains("\"LanguageCode\":\"" + code + "\",\"Description\":\"Francais\"", Http("GET", "/api/admin/languages/" + code, Admin));
+            Assert.Equal(204, Status(Http("DELETE", "/api/admin/languages/" + code, Admin)));
+            Assert.Equal(404, Status(Http("GET", "/api/admin/languages/" + code, Admin)));
+        }
+
+        [Fact]
+        public void AdminLinksAnAgentToASkillAndUnlinksIt()
+        {
+            string skill = "s" + Guid.NewGuid().ToString("N");
+            Http("PUT", "/api/admin/languages/" + skill, Admin + Json, "{\"Description\":\"Sales\"}");     // skills and languages share the Skills table
+            string agent = Id(Http("POST", "/api/admin/agents", Admin + Json, "{\"Account\":\"sam\",\"User\":{\"Id\":\"sam\"}}"));
+            Assert.Equal(201, Status(Http("PUT", "/api/admin/agents/" + agent + "/skills/" + skill, Admin + Json, "{\"Level\":3}")));
+            Assert.Contains("\"Level\":3.0", Http("GET", "/api/admin/agents/" + agent + "/skills/" + skill, Admin));
+            Assert.Equal(204, Status(Http("DELETE", "/api/admin/agents/" + agent + "/skills/" + skill, Admin)));
+            Assert.EndsWith("\"Items\":[]}", Http("GET", "/api/admin/agents/" + agent + "/skills", Admin));
+            Assert.Equal(404, Status(Http("PUT", "/api/admin/agents/nobody/skills/" + skill, Admin + Json, "{\"Level\":3}")));
+            Http("DELETE", "/api/admin/languages/" + skill, Admin);
+        }
+
+        [Fact]
+        public void AdminLinksAnAgentToALanguageAndUnlinksItFromTheLanguage()
+        {
+            string language = "l" + Guid.NewGuid().ToString("N");
+            Http("PUT", "/api/admin/languages/" + language, Admin + Json, "{\"Description\":\"German\"}");
+            string agent = Id(Http("POST", "/api/admin/agents", Admin + Json, "{\"Account\":\"lea\",\"User\":{\"Id\":\"lea\"}}"));
+            Assert.Equal(201, Status(Http("PUT", "/api/admin/agents/" + agent + "/languages/" + language, Admin + Json, "{\"Level\":2}")));
+            Assert.Contains("{\"Id\":\"" + agent + "\"", Http("GET", "/api/admin/languages/" + language + "/agents", Admin));
+            // the controller passes transactionId before languageId
+            Assert.Equal(204, Status(Http("DELETE", "/api/admin/languages/" + language + "/agents/" + agent, Admin)));
+            Assert.EndsWith("\"Items\":[]}", Http("GET", "/api/admin/agents/" + agent + "/languages", Admin));
+            Http("DELETE", "/api/admin/languages/" + language, Admin);
+        }
+
+        [Fact]
+        public void AdminReadsAPauseGroupAndItsPauses()
+        {
+            // pause groups are the user's own rows
+            ServerFixture.Sql("Admin", "INSERT INTO PauseGroups (Id, Description, Active) VALUES ('pg1', 'Breaks', 1)");
+            ServerFixture.Sql("Admin", "INSERT INTO Pauses (Id, Description, PauseGroupId, Active) VALUES ('pg1lunch', 'Lunch', 'pg1', 1)");
+            Assert.Contains("{\"Id\":\"pg1\",\"State\":1,\"Description\":\"Breaks\"", Http("GET", "/api/admin/pausegroups/pg1", Admin));
+            Assert.Contains("{\"Id\":\"pg1lunch\"", Http("GET", "/api/admin/pausegroups/pg1/pauses", Admin));
+            ServerFixture.Sql("Admin", "DELETE FROM Pauses WHERE Id='pg1lunch'");
+            Assert.Equal(404, Status(Http("GET", "/api/admin/pausegroups/pg1/pauses", Admin)));
+        }
+
+        [Fact]
+        public void AdminCreatesReadsAndDeletesACampaignField()
+        {
+            string campaign = Id(Http("POST", "/api/admin/campaigns", Admin + Json, "{\"Description\":\"Fields\"}"));
+            Assert.Equal(201, Status(Http("POST", "/api/admin/campaigns/" + campaign + "/fields", Admin + Json, "{\"Name\":\"Age\",\"DataType\":\"Int\",\"Length\":4}")));
+            Assert.Contains("<NewFieldName>Age</NewFieldName><DBType>2</DBType><Length>4</Length>", (string)ServerFixture.Sql("Admin", "SELECT FieldsConfig FROM Campaigns WHERE Id=@p0", campaign));
+            Assert.Contains("\"Name\":\"Age\"", Http("GET", "/api/admin/campaigns/" + campaign + "/fields/Age", Admin));
+            Assert.Equal(204, Status(Http("DELETE", "/api/admin/campaigns/" + campaign + "/fields/Age", Admin)));
+            Assert.Equal(404, Status(Http("GET", "/api/admin/campaigns/" + campaign + "/fields/Age", Admin)));
+        }
+
+        [Fact]
         public void RealtimeContactDynamicParametersPromptsAndHistory()
         {
             string id = "k" + Guid.NewGuid().ToString("N");

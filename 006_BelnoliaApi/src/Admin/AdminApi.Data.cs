@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Xml;
 using Belnolia.Api.Admin.Models;
 using ZalriRex.Data;
 
@@ -158,6 +159,62 @@ namespace Belnolia.Api.Admin
         }
 
         #region Mapping
+        private Models.User ToModel(ZalriRex.Admin.AdminUser u)
+        {
+            return new Models.User { Id = u.Id, State = State(u.State > 0), Login = u.Login, FirstName = u.FirstName, LastName = u.LastName, Profile = Summary<UserProfileSummary>(u.ProfileId, u.ProfileId, b => b.BuildUserProfileUri(u.ProfileId)) };
+        }
+
+        private static void Apply(ZalriRex.Admin.AdminUser u, dynamic d)
+        {
+            u.Login = d.Login ?? u.Login;
+            u.Password = d.Password ?? u.Password;
+            u.FirstName = d.FirstName ?? u.FirstName;
+            u.LastName = d.LastName ?? u.LastName;
+            u.ProfileId = Ref(d.Profile) ?? u.ProfileId;
+        }
+
+        private static Models.Language ToLanguage(ZalriRex.Admin.Skill x)
+        {
+            return new Models.Language { Id = x.Id, State = AdminObjectState.Active, LanguageCode = x.Id, Description = x.Description };
+        }
+
+        private CampaignField ToModel(string campaignId, ZalriRex.Admin.DataFieldsConfiguration.FieldConfig f)
+        {
+            return new CampaignField { Id = f.Name, State = AdminObjectState.Active, Campaign = CampaignSummary(campaignId), Name = f.Name, Description = f.Name, DataType = f.DBType.ToString(), Length = f.Length, Unique = f.UniqueConstraint };
+        }
+
+        /// <summary>
+        /// Writes a field into a copy of the campaign's FieldsConfig and saves the campaign: the field
+        /// named fieldId (a new one when null) takes the values given, or goes when data is null.
+        /// DBType is written as its number.
+        /// </summary>
+        private CampaignField WriteCampaignField(string transactionId, ZalriRex.Admin.Campaign campaign, string fieldId, dynamic data)
+        {
+            ZalriRex.Admin.Campaign c = Clone(campaign);
+            XmlDocument doc = c.FieldsConfig == null ? new XmlDocument() : (XmlDocument)c.FieldsConfig.CloneNode(true);
+            XmlNode root = doc.SelectSingleNode("FieldsConfig") ?? doc.AppendChild(doc.CreateElement("FieldsConfig"));
+            XmlNode field = fieldId == null ? root.AppendChild(doc.CreateElement("FieldConfig"))
+                : root.SelectNodes("FieldConfig").Cast<XmlNode>().First(n => n.SelectSingleNode("NewFieldName")?.InnerText == fieldId);
+            if (data == null)
+                root.RemoveChild(field);
+            else
+            {
+                SetText(field, "NewFieldName", data.Name);
+                SetText(field, "DBType", data.DataType == null ? null : (object)(int)Enum.Parse(typeof(ZalriRex.Admin.DataFieldsConfiguration.DBTypes), (string)data.DataType, true));
+                SetText(field, "Length", data.Length);
+                SetText(field, "UniqueConstraint", data.Unique);
+            }
+            c.FieldsConfig = doc;
+            Run(transactionId, () => Save(c, false));
+            return data == null ? null : ToModel(c.Id, new ZalriRex.Admin.DataFieldsConfiguration.FieldConfig(field));
+        }
+
+        private static void SetText(XmlNode node, string name, object value)
+        {
+            if (value != null)
+                (node.SelectSingleNode(name) ?? node.AppendChild(node.OwnerDocument.CreateElement(name))).InnerText = value.ToString();
+        }
+
         private Models.Agent ToModel(ZalriRex.Admin.Agent a)
         {
             return new Models.Agent { Id = a.Id, State = State(a.Active), Account = a.Account, FirstName = a.FirstName, LastName = a.LastName, Description = a.Description, GroupKey = a.GroupKey, Team = TeamSummary(a.TeamId) };

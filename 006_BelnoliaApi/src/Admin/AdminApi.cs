@@ -10,10 +10,12 @@ namespace Belnolia.Api.Admin
 {
     /// <summary>
     /// The administration API over the application's AdminAccess: the objects it holds (agents,
-    /// teams, queues, campaigns and their fields, activities, pauses, team links) are read from it
-    /// and written to the admin database; skills and languages are read from its Skills table.
-    /// Users, pause groups, skill writes and dynamic parameter definitions have no administration
-    /// object in the server.
+    /// teams, queues, campaigns and their fields, activities, pauses, team links, skills and
+    /// languages) are read from it and written to the admin database; the tables it does not hold
+    /// (users, agent skills and languages, pause groups) are read from the admin database directly.
+    /// Skill writes, the skill-to-agents direction and the CreateOrReplace variants of the skill and
+    /// language links are not served (no controller calls them); dynamic parameter definitions have
+    /// no administration object in the server.
     /// </summary>
     public partial class AdminApi : IAdminApi
     {
@@ -143,6 +145,42 @@ namespace Belnolia.Api.Admin
             return toModel(link);
         }
 
+        private ZalriRex.Admin.AgentSkill AgentSkillLink(string agentId, string skillId)
+        {
+            return Rows<ZalriRex.Admin.AgentSkill>()?.FirstOrDefault(l => l.AgentId == agentId && l.SkillId == skillId);
+        }
+
+        /// <summary>
+        /// The skills (or languages) of an agent, or the agents of a skill (agentId null); null when that one is unknown.
+        /// </summary>
+        private IEnumerable<T> AgentSkillLinks<T>(string agentId, string skillId, Func<ZalriRex.Admin.AgentSkill, T> select)
+        {
+            if (agentId != null ? Admin.GetAgent(agentId) == null : Admin.GetSkill(skillId) == null) return null;
+            return Rows<ZalriRex.Admin.AgentSkill>()?.Where(l => agentId != null ? l.AgentId == agentId : l.SkillId == skillId).Select(select).ToList();
+        }
+
+        private AgentSkill ToAgentSkill(ZalriRex.Admin.AgentSkill l) { return new AgentSkill { State = AdminObjectState.Active, Skill = Summary<SkillSummary>(l.SkillId, Describe(Admin.GetSkill(l.SkillId)), b => b.BuildSkillUri(l.SkillId)), Level = l.Level }; }
+        private AgentLanguage ToAgentLanguage(ZalriRex.Admin.AgentSkill l) { return new AgentLanguage { State = AdminObjectState.Active, Language = Summary<LanguageSummary>(l.SkillId, Describe(Admin.GetSkill(l.SkillId)), b => b.BuildLanguageUri(l.SkillId)), Level = l.Level }; }
+        private LanguageAgent ToLanguageAgent(ZalriRex.Admin.AgentSkill l) { return new LanguageAgent { State = AdminObjectState.Active, Agent = AgentSummary(l.AgentId), Level = l.Level }; }
+
+        /// <summary>
+        /// Creates or updates the level of an agent in a skill or language; null when either is unknown.
+        /// </summary>
+        private T SetAgentSkill<T>(string transactionId, string agentId, string skillId, float level, Func<ZalriRex.Admin.AgentSkill, T> toModel, Func<T, bool> validate) where T : class
+        {
+            if (Admin.GetAgent(agentId) == null || Admin.GetSkill(skillId) == null)
+                return null;
+            ZalriRex.Admin.AgentSkill current = AgentSkillLink(agentId, skillId);
+            ZalriRex.Admin.AgentSkill link = current == null ? new ZalriRex.Admin.AgentSkill { Id = NewId(), AgentId = agentId, SkillId = skillId } : Clone(current);
+            return CreateOrReplace(transactionId, current, link, toModel, x => x.Level = (int)level, validate);
+        }
+
+        private bool DeleteAgentSkillLink<T>(string transactionId, string agentId, string skillId, Func<ZalriRex.Admin.AgentSkill, T> toModel, Func<T, bool> validate) where T : class
+        {
+            ZalriRex.Admin.AgentSkill current = AgentSkillLink(agentId, skillId);
+            return Delete(transactionId, current, toModel, validate, current?.Id);
+        }
+
         private bool DeleteCrossPoint<T>(string transactionId, string teamId, string queueId, Func<TeamCrossPoint, T> toModel, Func<T, bool> validate) where T : class
         {
             TeamCrossPoint current = CrossPoint(teamId, queueId);
@@ -174,32 +212,33 @@ namespace Belnolia.Api.Admin
 
         public IEnumerable<UserSummary> GetUsersList(string authenticatedUser)
         {
-            throw new NotSupportedException("GetUsersList: no administration object of the server holds it");
+            return Rows<ZalriRex.Admin.AdminUser>()?.Select(u => Summary<UserSummary>(u.Id, u.Login, b => b.BuildUserUri(u.Id))).ToList();
         }
 
         public User GetUser(string authenticatedUser, string userId)
         {
-            throw new NotSupportedException("GetUser: no administration object of the server holds it");
+            ZalriRex.Admin.AdminUser x = UserRow(userId);
+            return x == null ? null : ToModel(x);
         }
 
         public User CreateUser(string authenticatedUser, string transactionId, UserCreationData data)
         {
-            throw new NotSupportedException("CreateUser: no administration object of the server holds it");
+            return Create(transactionId, new ZalriRex.Admin.AdminUser { Id = NewId(), State = 1 }, ToModel, x => Apply(x, data));
         }
 
         public User UpdateUser(string authenticatedUser, string transactionId, string userId, UserData data, Func<Models.User, bool> validate)
         {
-            throw new NotSupportedException("UpdateUser: no administration object of the server holds it");
+            return Update(transactionId, UserRow(userId), ToModel, x => Apply(x, data), validate);
         }
 
         public User CreateOrReplaceUser(string authenticatedUser, string transactionId, string userId, UserCreationData data, Func<Models.User, bool> validate)
         {
-            throw new NotSupportedException("CreateOrReplaceUser: no administration object of the server holds it");
+            return CreateOrReplace(transactionId, UserRow(userId), new ZalriRex.Admin.AdminUser { Id = userId, State = 1 }, ToModel, x => Apply(x, data), validate);
         }
 
         public bool DeleteUser(string authenticatedUser, string transactionId, string userId, Func<Models.User, bool> validate, bool cascade)
         {
-            throw new NotSupportedException("DeleteUser: no administration object of the server holds it");
+            return Delete(transactionId, UserRow(userId), ToModel, validate, userId);
         }
 
         public IEnumerable<AgentSummary> GetAgentsList(string authenticatedUser)
@@ -235,7 +274,7 @@ namespace Belnolia.Api.Admin
 
         public IEnumerable<SkillSummary> GetSkillsList(string authenticatedUser)
         {
-            return AdminSkills()?.Select(x => Summary<SkillSummary>(x.Id, x.Description, b => b.BuildSkillUri(x.Id))).ToList();
+            return Rows<ZalriRex.Admin.Skill>()?.Select(x => Summary<SkillSummary>(x.Id, x.Description, b => b.BuildSkillUri(x.Id))).ToList();
         }
 
         public Skill GetSkill(string authenticatedUser, string skillId)
@@ -266,17 +305,18 @@ namespace Belnolia.Api.Admin
 
         public IEnumerable<AgentSkillSummary> GetAgentSkillsList(string authenticatedUser, string agentId)
         {
-            throw new NotSupportedException("GetAgentSkillsList: no administration object of the server holds it");
+            return AgentSkillLinks(agentId, null, l => Summary<AgentSkillSummary>(l.SkillId, Describe(Admin.GetSkill(l.SkillId)), b => b.BuildAgentSkillUri(agentId, l.SkillId)));
         }
 
         public AgentSkill GetAgentSkill(string authenticatedUser, string agentId, string skillId)
         {
-            throw new NotSupportedException("GetAgentSkill: no administration object of the server holds it");
+            ZalriRex.Admin.AgentSkill link = AgentSkillLink(agentId, skillId);
+            return link == null ? null : ToAgentSkill(link);
         }
 
         public AgentSkill CreateOrUpdateAgentSkill(string authenticatedUser, string transactionId, string agentId, string skillId, AgentSkillData data, Func<Models.AgentSkill, bool> validate)
         {
-            throw new NotSupportedException("CreateOrUpdateAgentSkill: no administration object of the server holds it");
+            return SetAgentSkill(transactionId, agentId, skillId, data.Level, ToAgentSkill, validate);
         }
 
         public AgentSkill CreateOrReplaceAgentSkill(string authenticatedUser, string transactionId, string agentId, string skillId, AgentSkillData data, Func<Models.AgentSkill, bool> validate)
@@ -286,7 +326,7 @@ namespace Belnolia.Api.Admin
 
         public bool DeleteAgentSkill(string authenticatedUser, string transactionId, string agentId, string skillId, Func<Models.AgentSkill, bool> validate)
         {
-            throw new NotSupportedException("DeleteAgentSkill: no administration object of the server holds it");
+            return DeleteAgentSkillLink(transactionId, agentId, skillId, ToAgentSkill, validate);
         }
 
         public IEnumerable<SkillAgentSummary> GetSkillAgentsList(string authenticatedUser, string skillId)
@@ -316,48 +356,51 @@ namespace Belnolia.Api.Admin
 
         public IEnumerable<LanguageSummary> GetLanguagesList(string authenticatedUser)
         {
-            return AdminSkills()?.Select(x => Summary<LanguageSummary>(x.Id, x.Description, b => b.BuildLanguageUri(x.Id))).ToList();
+            return Rows<ZalriRex.Admin.Skill>()?.Select(x => Summary<LanguageSummary>(x.Id, x.Description, b => b.BuildLanguageUri(x.Id))).ToList();
         }
 
         public Language GetLanguage(string authenticatedUser, string languageId)
         {
             ZalriRex.Admin.Skill x = Admin.GetSkill(languageId);
-            return x == null ? null : new Language { Id = x.Id, State = AdminObjectState.Active, Description = x.Description };
+            return x == null ? null : ToLanguage(x);
         }
 
         public Language CreateLanguage(string authenticatedUser, string transactionId, LanguageCreationData data)
         {
-            throw new NotSupportedException("CreateLanguage: no administration object of the server holds it");
+            if (Admin.GetSkill(data.LanguageCode) != null)
+                throw new ArgumentException("Language " + data.LanguageCode + " exists", "data");
+            return Create(transactionId, new ZalriRex.Admin.Skill { Id = data.LanguageCode }, ToLanguage, x => x.Description = data.Description);
         }
 
         public Language UpdateLanguage(string authenticatedUser, string transactionId, string languageId, LanguageData data, Func<Models.Language, bool> validate)
         {
-            throw new NotSupportedException("UpdateLanguage: no administration object of the server holds it");
+            return Update(transactionId, Admin.GetSkill(languageId), ToLanguage, x => x.Description = data.Description ?? x.Description, validate);
         }
 
         public Language CreateOrReplaceLanguage(string authenticatedUser, string transactionId, string languageId, LanguageReplacementData data, Func<Models.Language, bool> validate)
         {
-            throw new NotSupportedException("CreateOrReplaceLanguage: no administration object of the server holds it");
+            return CreateOrReplace(transactionId, Admin.GetSkill(languageId), new ZalriRex.Admin.Skill { Id = languageId }, ToLanguage, x => x.Description = data.Description, validate);
         }
 
         public bool DeleteLanguage(string authenticatedUser, string transactionId, string languageId, Func<Models.Language, bool> validate, bool cascade)
         {
-            throw new NotSupportedException("DeleteLanguage: no administration object of the server holds it");
+            return Delete(transactionId, Admin.GetSkill(languageId), ToLanguage, validate, languageId);
         }
 
         public IEnumerable<AgentLanguageSummary> GetAgentLanguagesList(string authenticatedUser, string agentId)
         {
-            throw new NotSupportedException("GetAgentLanguagesList: no administration object of the server holds it");
+            return AgentSkillLinks(agentId, null, l => Summary<AgentLanguageSummary>(l.SkillId, Describe(Admin.GetSkill(l.SkillId)), b => b.BuildAgentLanguageUri(agentId, l.SkillId)));
         }
 
         public AgentLanguage GetAgentLanguage(string authenticatedUser, string agentId, string languageId)
         {
-            throw new NotSupportedException("GetAgentLanguage: no administration object of the server holds it");
+            ZalriRex.Admin.AgentSkill link = AgentSkillLink(agentId, languageId);
+            return link == null ? null : ToAgentLanguage(link);
         }
 
         public AgentLanguage CreateOrUpdateAgentLanguage(string authenticatedUser, string transactionId, string agentId, string languageId, AgentLanguageData data, Func<Models.AgentLanguage, bool> validate)
         {
-            throw new NotSupportedException("CreateOrUpdateAgentLanguage: no administration object of the server holds it");
+            return SetAgentSkill(transactionId, agentId, languageId, data.Level, ToAgentLanguage, validate);
         }
 
         public AgentLanguage CreateOrReplaceAgentLanguage(string authenticatedUser, string transactionId, string agentId, string languageId, AgentLanguageData data, Func<Models.AgentLanguage, bool> validate)
@@ -367,22 +410,23 @@ namespace Belnolia.Api.Admin
 
         public bool DeleteAgentLanguage(string authenticatedUser, string transactionId, string agentId, string languageId, Func<Models.AgentLanguage, bool> validate)
         {
-            throw new NotSupportedException("DeleteAgentLanguage: no administration object of the server holds it");
+            return DeleteAgentSkillLink(transactionId, agentId, languageId, ToAgentLanguage, validate);
         }
 
         public IEnumerable<LanguageAgentSummary> GetLanguageAgentsList(string authenticatedUser, string languageId)
         {
-            throw new NotSupportedException("GetLanguageAgentsList: no administration object of the server holds it");
+            return AgentSkillLinks(null, languageId, l => Summary<LanguageAgentSummary>(l.AgentId, Describe(Admin.GetAgent(l.AgentId)), b => b.BuildAgentUri(l.AgentId)));
         }
 
         public LanguageAgent GetLanguageAgent(string authenticatedUser, string languageId, string agentId)
         {
-            throw new NotSupportedException("GetLanguageAgent: no administration object of the server holds it");
+            ZalriRex.Admin.AgentSkill link = AgentSkillLink(agentId, languageId);
+            return link == null ? null : ToLanguageAgent(link);
         }
 
         public LanguageAgent CreateOrUpdateLanguageAgent(string authenticatedUser, string transactionId, string languageId, string agentId, LanguageAgentData data, Func<Models.LanguageAgent, bool> validate)
         {
-            throw new NotSupportedException("CreateOrUpdateLanguageAgent: no administration object of the server holds it");
+            return SetAgentSkill(transactionId, agentId, languageId, data.Level, ToLanguageAgent, validate);
         }
 
         public LanguageAgent CreateOrReplaceLanguageAgent(string authenticatedUser, string transactionId, string languageId, string agentId, LanguageAgentData data, Func<Models.LanguageAgent, bool> validate)
@@ -390,42 +434,47 @@ namespace Belnolia.Api.Admin
             throw new NotSupportedException("CreateOrReplaceLanguageAgent: no administration object of the server holds it");
         }
 
-        public bool DeleteLanguageAgent(string authenticatedUser, string languageId, string transactionId, string agentId, Func<Models.LanguageAgent, bool> validate)
+        // the controller passes transactionId before languageId (the interface names them the other way)
+        public bool DeleteLanguageAgent(string authenticatedUser, string transactionId, string languageId, string agentId, Func<Models.LanguageAgent, bool> validate)
         {
-            throw new NotSupportedException("DeleteLanguageAgent: no administration object of the server holds it");
+            return DeleteAgentSkillLink(transactionId, agentId, languageId, ToLanguageAgent, validate);
         }
 
         public IEnumerable<PauseGroupSummary> GetPauseGroupsList(string authenticatedUser)
         {
-            throw new NotSupportedException("GetPauseGroupsList: no administration object of the server holds it");
+            return Rows<ZalriRex.Admin.PauseGroup>()?.Select(g => Summary<PauseGroupSummary>(g.Id, g.Description, b => b.BuildPauseGroupUri(g.Id))).ToList();
         }
 
         public PauseGroup GetPauseGroup(string authenticatedUser, string pauseGroupId)
         {
-            throw new NotSupportedException("GetPauseGroup: no administration object of the server holds it");
+            ZalriRex.Admin.PauseGroup x = Rows<ZalriRex.Admin.PauseGroup>()?.FirstOrDefault(g => g.Id == pauseGroupId);
+            return x == null ? null : new PauseGroup { Id = x.Id, State = State(x.Active), Description = x.Description, GroupKey = x.GroupKey };
         }
 
         public IEnumerable<PauseSummary> GetPauseGroupMembers(string authenticatedUser, string pauseGroupId)
         {
-            throw new NotSupportedException("GetPauseGroupMembers: no administration object of the server holds it");
+            if (GetPauseGroup(authenticatedUser, pauseGroupId) == null) return null;
+            return Rows<ZalriRex.Admin.Pause>()?.Where(p => p.PauseGroupId == pauseGroupId).Select(p => Summary<PauseSummary>(p.Id, p.Description, b => b.BuildPauseUri(p.Id))).ToList();
         }
 
         /// <summary>
-        /// The skills table, which holds the languages too; null when it can't be read.
+        /// The rows of an admin table read now (the skills table holds the languages too); null when it can't be read.
         /// </summary>
-        private IEnumerable<ZalriRex.Admin.Skill> AdminSkills()
+        private List<T> Rows<T>()
         {
-            DataManager manager = new DataManager(DatabasePurpose.All, null, m_ApiApp.AdminConnectionProperties, typeof(ZalriRex.Admin.Skill));
+            DataManager manager = new DataManager(DatabasePurpose.All, null, m_ApiApp.AdminConnectionProperties, typeof(T));
             object[] rows = manager.CreateRetrieveManager().Execute();
-            return manager.ErrorHasOccured ? null : rows.Cast<ZalriRex.Admin.Skill>();
+            return manager.ErrorHasOccured ? null : rows.Cast<T>().ToList();
+        }
+
+        private ZalriRex.Admin.AdminUser UserRow(string userId)
+        {
+            return Rows<ZalriRex.Admin.AdminUser>()?.FirstOrDefault(u => u.Id == userId);
         }
 
         public IEnumerable<PauseSummary> GetPausesList(string authenticatedUser)
         {
-            DataManager manager = new DataManager(DatabasePurpose.All, null, m_ApiApp.AdminConnectionProperties, typeof(ZalriRex.Admin.Pause));
-            object[] rows = manager.CreateRetrieveManager().Execute();
-            if (manager.ErrorHasOccured) return null;
-            return rows.Cast<ZalriRex.Admin.Pause>().Select(p => Summary<PauseSummary>(p.Id, p.Description, b => b.BuildPauseUri(p.Id))).ToList();
+            return Rows<ZalriRex.Admin.Pause>()?.Select(p => Summary<PauseSummary>(p.Id, p.Description, b => b.BuildPauseUri(p.Id))).ToList();
         }
 
         public Pause GetPause(string authenticatedUser, string pauseId)
@@ -671,23 +720,34 @@ namespace Belnolia.Api.Admin
         {
             ZalriRex.Admin.Campaign c = Admin.GetCampaign(campaignId);
             var f = c == null || c.DataFieldsConfiguration == null ? null : c.DataFieldsConfiguration.Fields.FirstOrDefault(x => x.Name == fieldId);
-            if (f == null) return null;
-            return new CampaignField { Id = f.Name, State = AdminObjectState.Active, Campaign = CampaignSummary(campaignId), Name = f.Name, Description = f.Name, DataType = f.DBType.ToString(), Length = f.Length, Unique = f.UniqueConstraint };
+            return f == null ? null : ToModel(campaignId, f);
         }
 
         public CampaignField UpdateCampaignField(string authenticatedUser, string transactionId, string campaignId, string fieldId, CampaignFieldData data, Func<Models.CampaignField, bool> validate)
         {
-            throw new NotSupportedException("UpdateCampaignField: no administration object of the server holds it");
+            CampaignField current = GetCampaignField(authenticatedUser, campaignId, fieldId);
+            if (!validate(current) || current == null)
+                return current;
+            return WriteCampaignField(transactionId, Admin.GetCampaign(campaignId), fieldId, data);
         }
 
         public CampaignField CreateCampaignField(string authenticatedUser, string transactionId, string campaignId, CampaignFieldCreationData data, Func<Models.Campaign, bool> validate)
         {
-            throw new NotSupportedException("CreateCampaignField: no administration object of the server holds it");
+            ZalriRex.Admin.Campaign c = Admin.GetCampaign(campaignId);
+            if (!validate(c == null ? null : ToModel(c)) || c == null)
+                return null;
+            if (string.IsNullOrEmpty(data.Name) || GetCampaignField(authenticatedUser, campaignId, data.Name) != null)
+                throw new ArgumentException("A new field needs a name of its own", "data");
+            return WriteCampaignField(transactionId, c, null, data);
         }
 
         public bool DeleteCampaignField(string authenticatedUser, string transactionId, string campaignId, string fieldId, Func<Models.CampaignField, bool> validate)
         {
-            throw new NotSupportedException("DeleteCampaignField: no administration object of the server holds it");
+            CampaignField current = GetCampaignField(authenticatedUser, campaignId, fieldId);
+            if (current == null || !validate(current))
+                return false;
+            WriteCampaignField(transactionId, Admin.GetCampaign(campaignId), fieldId, null);
+            return true;
         }
 
         public IEnumerable<ActivitySummary> GetCampaignActivitiesList(string authenticatedUser, string campaignId)

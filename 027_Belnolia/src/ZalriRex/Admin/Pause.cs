@@ -12,6 +12,7 @@ namespace ZalriRex.Admin
         private string m_Id;
         private string m_Description;
         private string m_TeamId;
+        private string m_PauseGroupId;
         private string m_GroupKey;
         private bool m_Active;
 
@@ -35,6 +36,13 @@ namespace ZalriRex.Admin
         {
             get { return m_TeamId; }
             set { m_TeamId = value; }
+        }
+
+        [DBSerializableField(Length = 50)]
+        public string PauseGroupId
+        {
+            get { return m_PauseGroupId; }
+            set { m_PauseGroupId = value; }
         }
 
         [DBSerializableField(Length = 50)]
