@@ -58,7 +58,7 @@ namespace Tests
             Assert.Equal(404, Status(Http("GET", "/api/admin/agents/nobody", Admin)));
             Assert.Equal(404, Status(Http("GET", "/api/admin/campaigns/none/inboundactivities/a1", Admin)));
             Assert.Equal(404, Status(Http("DELETE", "/api/admin/agents/nobody", Admin)));
-            // Pauses, skills and languages are read from the admin database: no route writes them.
+            // Pauses and skills are read from the admin database: none in the shipped schema (the tests that write them delete them).
             Assert.EndsWith("\"Items\":[]}", Http("GET", "/api/admin/pauses", Admin));
             Assert.EndsWith("\"Items\":[]}", Http("GET", "/api/admin/skills", Admin));
             Assert.Equal(400, Status(Http("POST", "/api/admin/agents", Admin + Json, "{bad")));
