@@ -83,15 +83,33 @@ namespace Belnolia.Api.Admin
         {
             DataManager manager = new DataManager(DatabasePurpose.All, null, m_ApiApp.AdminConnectionProperties, typeof(T));
             RetrieveAndDeleteManager delete = manager.CreateRetrieveAndDeleteManager();
-            for (int i = 0; i < filters.Length; i++)
-            {
-                if (i > 0)
-                    delete.AddBoolOperation(BoolOperation.And);
-                delete.AddFilter(filters[i].Key, filters[i].Value);
-            }
+            Filter(delete, filters);
             delete.Execute();
             if (manager.ErrorHasOccured)
                 throw new InvalidOperationException(typeof(T).Name + " could not be deleted from the admin database");
+        }
+
+        /// <summary>
+        /// The rows of an admin table read now, those whose properties have the values given (all
+        /// rows without filters; the skills table holds the languages too); null when it can't be read.
+        /// </summary>
+        private List<T> Rows<T>(params KeyValuePair<string, object>[] filters)
+        {
+            DataManager manager = new DataManager(DatabasePurpose.All, null, m_ApiApp.AdminConnectionProperties, typeof(T));
+            RetrieveManager retrieve = manager.CreateRetrieveManager();
+            Filter(retrieve, filters);
+            object[] rows = retrieve.Execute();
+            return manager.ErrorHasOccured ? null : rows.Cast<T>().ToList();
+        }
+
+        private static void Filter(RetrieveManager manager, KeyValuePair<string, object>[] filters)
+        {
+            for (int i = 0; i < filters.Length; i++)
+            {
+                if (i > 0)
+                    manager.AddBoolOperation(BoolOperation.And);
+                manager.AddFilter(filters[i].Key, filters[i].Value);
+            }
         }
 
         private static KeyValuePair<string, object> By(string propertyName, object value)

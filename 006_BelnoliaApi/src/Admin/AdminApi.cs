@@ -147,7 +147,7 @@ namespace Belnolia.Api.Admin
 
         private ZalriRex.Admin.AgentSkill AgentSkillLink(string agentId, string skillId)
         {
-            return Rows<ZalriRex.Admin.AgentSkill>()?.FirstOrDefault(l => l.AgentId == agentId && l.SkillId == skillId);
+            return Rows<ZalriRex.Admin.AgentSkill>(By("AgentId", agentId), By("SkillId", skillId))?.FirstOrDefault();
         }
 
         /// <summary>
@@ -156,7 +156,7 @@ namespace Belnolia.Api.Admin
         private IEnumerable<T> AgentSkillLinks<T>(string agentId, string skillId, Func<ZalriRex.Admin.AgentSkill, T> select)
         {
             if (agentId != null ? Admin.GetAgent(agentId) == null : Admin.GetSkill(skillId) == null) return null;
-            return Rows<ZalriRex.Admin.AgentSkill>()?.Where(l => agentId != null ? l.AgentId == agentId : l.SkillId == skillId).Select(select).ToList();
+            return Rows<ZalriRex.Admin.AgentSkill>(agentId != null ? By("AgentId", agentId) : By("SkillId", skillId))?.Select(select).ToList();
         }
 
         private AgentSkill ToAgentSkill(ZalriRex.Admin.AgentSkill l) { return new AgentSkill { State = AdminObjectState.Active, Skill = Summary<SkillSummary>(l.SkillId, Describe(Admin.GetSkill(l.SkillId)), b => b.BuildSkillUri(l.SkillId)), Level = l.Level }; }
@@ -447,29 +447,19 @@ namespace Belnolia.Api.Admin
 
         public PauseGroup GetPauseGroup(string authenticatedUser, string pauseGroupId)
         {
-            ZalriRex.Admin.PauseGroup x = Rows<ZalriRex.Admin.PauseGroup>()?.FirstOrDefault(g => g.Id == pauseGroupId);
+            ZalriRex.Admin.PauseGroup x = Rows<ZalriRex.Admin.PauseGroup>(By("Id", pauseGroupId))?.FirstOrDefault();
             return x == null ? null : new PauseGroup { Id = x.Id, State = State(x.Active), Description = x.Description, GroupKey = x.GroupKey };
         }
 
         public IEnumerable<PauseSummary> GetPauseGroupMembers(string authenticatedUser, string pauseGroupId)
         {
             if (GetPauseGroup(authenticatedUser, pauseGroupId) == null) return null;
-            return Rows<ZalriRex.Admin.Pause>()?.Where(p => p.PauseGroupId == pauseGroupId).Select(p => Summary<PauseSummary>(p.Id, p.Description, b => b.BuildPauseUri(p.Id))).ToList();
-        }
-
-        /// <summary>
-        /// The rows of an admin table read now (the skills table holds the languages too); null when it can't be read.
-        /// </summary>
-        private List<T> Rows<T>()
-        {
-            DataManager manager = new DataManager(DatabasePurpose.All, null, m_ApiApp.AdminConnectionProperties, typeof(T));
-            object[] rows = manager.CreateRetrieveManager().Execute();
-            return manager.ErrorHasOccured ? null : rows.Cast<T>().ToList();
+            return Rows<ZalriRex.Admin.Pause>(By("PauseGroupId", pauseGroupId))?.Select(p => Summary<PauseSummary>(p.Id, p.Description, b => b.BuildPauseUri(p.Id))).ToList();
         }
 
         private ZalriRex.Admin.AdminUser UserRow(string userId)
         {
-            return Rows<ZalriRex.Admin.AdminUser>()?.FirstOrDefault(u => u.Id == userId);
+            return Rows<ZalriRex.Admin.AdminUser>(By("Id", userId))?.FirstOrDefault();
         }
 
         public IEnumerable<PauseSummary> GetPausesList(string authenticatedUser)
