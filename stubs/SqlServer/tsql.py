@@ -34,6 +34,7 @@ nvarchar, varbinary, xml (others are read as nvarchar). Functions are SQLite's, 
 DB_ID, SCOPE_IDENTITY and fn_listextendedproperty.
 """
 import copy, datetime, json, os, re, sqlite3, threading, zlib
+from xml.sax.saxutils import escape
 
 
 class SqlError(Exception):
@@ -1187,8 +1188,7 @@ XML_COLUMN = 'XML_F52E2B61-18A1-11d1-B105-00805F49916B'
 def xml_text(v, attr=False):
     if isinstance(v, datetime.datetime):
         v = v.isoformat(timespec='milliseconds').replace('.000', '')
-    s = str(int(v) if isinstance(v, bool) else v).replace('&', '&amp;').replace('<', '&lt;').replace('>', '&gt;')
-    return s.replace('"', '&quot;') if attr else s
+    return escape(str(int(v) if isinstance(v, bool) else v), {'"': '&quot;'} if attr else {})
 
 
 def for_xml(cols, rows, opts):
