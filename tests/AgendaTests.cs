@@ -193,6 +193,16 @@ namespace Tests
         }
 
         [Fact]
+        public void ScheduleWithoutMembersAndNoItemLimit()
+        {
+            Group team = Team("a");
+            team["a"].Calendar.Add(new Appointment("a", Day.AddHours(9), 30, "x", null, null));
+            team["a"].Calendar.Add(new Appointment("a", Day.AddHours(9), 30, "y", null, null));
+            // a zero item limit is no limit, also without members
+            Assert.Equal("09:00=Medium/50 09:30=Free/0", Levels(new Schedule(30, team, 0, 4, true)[Day.AddHours(9), Day.AddHours(10)]));
+        }
+
+        [Fact]
         public void CalendarsAppointmentsAndLocations()
         {
             var calendar = new PersonalCalendar();

@@ -289,7 +289,7 @@ namespace Belnolia.Agenda
                                             "end \n "+
                                             "else \n "+
                                             "begin \n "+
-                                            "insert into [{0}](AppointmentId,ContextId,MemberId,StartTime,EndTime,Title,Description) values (@AppointmentId,@ContextId,@MemberId,@StartTime,@EndTime,@Title,@Description) \n "+
+                                            "insert into {0}(AppointmentId,ContextId,MemberId,StartTime,EndTime,Title,Description) values (@AppointmentId,@ContextId,@MemberId,@StartTime,@EndTime,@Title,@Description) \n "+
                                             "end",
                                             table
                                         );
@@ -670,7 +670,7 @@ namespace Belnolia.Agenda
                         maxConcurrentApps = m_MaxConcurrentItems;
                     else
                         maxConcurrentApps = m_MaxItems;
-                    maxItems = m_MaxItems;
+                    maxItems = m_MaxItems == 0 ? int.MaxValue : m_MaxItems;
                     if(Debug)
                         Trace.WriteLine(string.Format("Schedule without members, MCI={0}, MI={1}, RMI={2}, TC={3}",m_MaxConcurrentItems,m_MaxItems,maxItems, maxConcurrentApps),"Agenda trace");
                 } else {
