@@ -214,6 +214,18 @@ namespace Tests
         }
 
         [Fact]
+        public void WorkflowHandlerOfTypeCodeAnswersNoResult()
+        {
+            string engine = Path.Combine(m_Server.Folder, "workflows", "coded");
+            Directory.CreateDirectory(engine);
+            File.WriteAllText(Path.Combine(engine, "manifest.xml"), "<workflow id=\"2d7e0c4a-8b1f-4e3a-9c5d-6f7a8b9c0d1e\">"
+                + "<handler for=\"Agent.Qualification\" type=\"Code\" source=\"X\" /></workflow>");
+            string reply = Http("POST", "/api/workflow/coded/Agent.Qualification/invoke", Admin + Json, "\"x\"");
+            Assert.Equal(200, Status(reply));
+            Assert.EndsWith("null", reply);
+        }
+
+        [Fact]
         public void ContextDataActions()
         {
             Assert.EndsWith("<contexts />", Http("GET", "/contextdata/?action=listcontexts"));

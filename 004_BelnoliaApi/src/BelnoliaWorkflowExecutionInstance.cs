@@ -39,6 +39,8 @@ namespace Belnolia.Api
                 a = Activator.CreateInstance(Type.GetType(handler.Target)) as Activity;
             }
 
+            if (a == null) return null;
+
             foreach (var p in a.GetType().GetProperties())
             {
                 // Only In and InOut arguments are filled; Out values come back in the result
