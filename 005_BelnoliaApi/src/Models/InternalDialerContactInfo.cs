@@ -15,16 +15,20 @@ namespace Belnolia.Api.Models
     {
         public ContactDestination() { }
 
+        [DataMember]
         public MediaType Media { get; set; }
 
+        [DataMember]
         public ContactAddressType AddressType { get; set; }
 
+        [DataMember]
         public string Address { get; set; }
 
         /// <summary>
-        /// Cost is a field without DataMember, so it and every property here are left out of the
-        /// data contract because the class is marked DataContract.
+        /// Cost is a field marked DataMember, so it is part of the data contract like the
+        /// properties here.
         /// </summary>
+        [DataMember]
         public int Cost;
     }
 
