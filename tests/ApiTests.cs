@@ -186,6 +186,20 @@ namespace Tests
         }
 
         [Fact]
+        public void DynamicParametersOfALaterContactWithAnotherKey()
+        {
+            foreach (string key in new[] { "color", "k" + Guid.NewGuid().ToString("N") })
+            {
+                string id = "k" + Guid.NewGuid().ToString("N");
+                var ms = new MemoryStream();
+                new BinaryFormatter().Serialize(ms, new NameValueCollection { { key, "v" } });
+                Http("GET", "/dispatcher?action=add&items=Call&id=" + id);
+                Http("POST", "/dispatcher?action=set&items=Call&id=" + id + "&key=@@DynamicParameters", "", Convert.ToBase64String(ms.ToArray()));
+                Assert.Contains("\"ParameterId\":\"" + key + "\"", Http("GET", "/api/realtime/contacts/" + id + "/dynamicparameters", Admin));
+            }
+        }
+
+        [Fact]
         public void DirectDataSourcesWithTheApiKey()
         {
             string sources = Http("GET", "/api/directdata", DirectDataKey);

@@ -22,8 +22,8 @@ namespace Belnolia.Api.Realtime
 
         protected ApiApplication m_ApiApp;
         /// <summary>
-        /// Cache filled on the first call and then reused by every later call on this instance,
-        /// even for other contacts.
+        /// Cache filled on the first call, extended with new keys on later calls, and reused by
+        /// every later call on this instance, even for other contacts.
         /// </summary>
         protected Dictionary<string, DynamicParameterDefinition> Definitions;
 
@@ -33,35 +33,37 @@ namespace Belnolia.Api.Realtime
         }
 
         /// <summary>
-        /// Builds the definition cache only once, from the keys of the first parameter set seen.
+        /// Builds the definition cache on first use and adds any keys of later parameter sets not yet cached.
         /// Keys unknown to the admin API get a placeholder definition holding just the id.
         /// </summary>
         private void LoadDefinitions(NameValueCollection parameters)
         {
 
+            IAdminApi __api = m_ApiApp.ApiManager.AdminApi;
+
             if (Definitions == null)
             {
-                IAdminApi __api = m_ApiApp.ApiManager.AdminApi;
-
                 // Capacity hint only.
                 Definitions = new Dictionary<string, DynamicParameterDefinition>(parameters.Count);
+            }
 
-                foreach (string key in parameters.AllKeys)
+            foreach (string key in parameters.AllKeys)
+            {
+                if (Definitions.ContainsKey(key))
+                    continue;
+                System.Diagnostics.Trace.WriteLine("Loading defintion " + key, "API trace");
+                DynamicParameterDefinition def = __api.GetDynamicParameterDefinition(key);
+                if (def == null)
                 {
-                    System.Diagnostics.Trace.WriteLine("Loading defintion " + key, "API trace");
-                    DynamicParameterDefinition def = __api.GetDynamicParameterDefinition(key);
-                    if (def == null)
-                    {
-                        
-                        System.Diagnostics.Trace.WriteLine("Defintion is null", "API trace");
-                        def = new DynamicParameterDefinition();
-                        def.Id = key;
-                    }
-                    System.Diagnostics.Trace.WriteLine("Definition code " + def.ShortCode, "API trace");
-                    // Add throws on a duplicate key; NameValueCollection.AllKeys holds each key
-                    // once, so this pass has no duplicates.
-                    Definitions.Add(key, def);
+                    
+                    System.Diagnostics.Trace.WriteLine("Defintion is null", "API trace");
+                    def = new DynamicParameterDefinition();
+                    def.Id = key;
                 }
+                System.Diagnostics.Trace.WriteLine("Definition code " + def.ShortCode, "API trace");
+                // Add throws on a duplicate key; cached keys are skipped and
+                // NameValueCollection.AllKeys holds each key once, so this pass has no duplicates.
+                Definitions.Add(key, def);
             }
         }
 
@@ -98,7 +100,6 @@ namespace Belnolia.Api.Realtime
             if (parameters[parameterId] != null)
             {
                 AdminAccess accessApi = m_ApiApp.AdminAccess;
-                // A key found in the contact data but not cached throws KeyNotFoundException here.
                 DynamicParameterDefinition definitions = Definitions[parameterId];
                 string parameterValue = (parameters[parameterId] ?? "").ToString();
 
