@@ -328,9 +328,9 @@ namespace ZalriRex.Dialer
         #region IContactsDataSource Implementation
 
         /// <summary>
-        /// The getter reads the current slot of m_LastExpectedProfits. The setter writes into that
-        /// slot. When the index sits on the last slot, the setter first wraps it to 0 and marks the
-        /// buffer as full.
+        /// The getter reads the current slot of m_LastExpectedProfits. The setter moves to the next
+        /// slot and writes there, so slot 0 is first written by the fifth value. When the index sits
+        /// on the last slot, the setter wraps it to 0 and marks the buffer as full.
         /// </summary>
         public int LastProfit
         {
@@ -345,6 +345,10 @@ namespace ZalriRex.Dialer
                     m_LastExpectedProfitsInitialized = true;
                     m_LastExpectedProfitIndex = 0;
                 }
+                else
+                {
+                    m_LastExpectedProfitIndex++;
+                }
                 m_LastExpectedProfits[m_LastExpectedProfitIndex] = value;
             }
         }
@@ -356,8 +360,8 @@ namespace ZalriRex.Dialer
 
         /// <summary>
         /// Integer mean of the profit buffer, truncated. Once the buffer is full, the sum is
-        /// divided by all 5 slots: 10, 20, 30, 40, 50 gives 150 / 5 = 30. Before that, the sum is
-        /// divided by index + 1, so slots not yet written still count as 0 in the sum.
+        /// divided by all 5 slots: 10, 20, 30, 40, 50 gives 150 / 5 = 30. Before that, slots 1 to
+        /// index hold the values so far, so the sum is divided by index (by 1 before any value).
         /// </summary>
         public int ExpectedProfit
         {
@@ -373,7 +377,7 @@ namespace ZalriRex.Dialer
                 if (m_LastExpectedProfitsInitialized)
                     return result / m_LastExpectedProfits.Length;
                 else
-                    return result / (m_LastExpectedProfitIndex + 1);
+                    return result / Math.Max(m_LastExpectedProfitIndex, 1);
             }
         }
 
