@@ -32,7 +32,8 @@ namespace ZalriRex.ContextData
                 // Read once before both updates; each FieldConfig node must have a NewFieldName
                 // child, or the lookup below throws NullReferenceException.
                 var NodesList = campaign.FieldsConfig.SelectNodes("FieldsConfig/FieldConfig");
-                var connection = OpenConnection(campaign.ConnectionProperties);
+                using (var connection = OpenConnection(campaign.ConnectionProperties))
+                {
                 if (systemData != null)
                 {
                     StringBuilder cmdText = new StringBuilder();
@@ -120,6 +121,7 @@ namespace ZalriRex.ContextData
                 // The record is read back even when nothing was written, so the caller always gets
                 // the current stored state. sysRecs and userRecs are not used for the result.
                 return LoadRecord(connection, campaign, internalId);
+                }
 
             }
             return null;

@@ -361,9 +361,7 @@ namespace ZalriRex.ContextData
 			{
 				var nodeList = campaign.FieldsConfig.SelectNodes("FieldsConfig/FieldConfig");
 
-				// The connection from OpenConnection is not disposed here; only the command and
-				// the reader are scoped.
-				var conn = OpenConnection(campaign.ConnectionProperties);
+				using (var conn = OpenConnection(campaign.ConnectionProperties))
 				using (var cmd = conn.CreateCommand())
 				{
 					if (filter.FilterType == FilterTypes.IdOrNameOrFirstnameOrPhone)
@@ -488,8 +486,8 @@ namespace ZalriRex.ContextData
 			if(campaign != null)
 			{
 				var nodeList = campaign.FieldsConfig.SelectNodes("FieldsConfig/FieldConfig");
-				var conn = OpenConnection(campaign.ConnectionProperties);
 				var query = new System.Text.StringBuilder();
+				using (var conn = OpenConnection(campaign.ConnectionProperties))
 				using (var cmd = conn.CreateCommand())
 				{
 					int counter = 0;
