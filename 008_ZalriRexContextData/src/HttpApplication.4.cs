@@ -136,9 +136,8 @@ namespace ZalriRex.ContextData
                             {
                                 // This loop matches fields the same way as the column loop above
                                 // but stops at the first match. If one element matches two
-                                // configured fields, or a value fails to convert, the column count
-                                // and the value count will no longer agree and the INSERT will
-                                // fail.
+                                // configured fields, the column count and the value count will no
+                                // longer agree and the INSERT will fail.
                                 if (campaignStructure[i]["NewFieldName"].InnerText.Equals(fnode.Name, StringComparison.OrdinalIgnoreCase))
                                 {
 									// The value stays DBNull for an empty element of any
@@ -203,9 +202,11 @@ namespace ZalriRex.ContextData
 									}
 									catch(Exception)
 									{
-										// A value that cannot be converted is logged and skipped,
-										// so neither its parameter nor its placeholder is added.
+										// A value that cannot be converted is logged and stored as
+										// NULL, so its placeholder still matches its column.
 										Monitoring.Log("Invalid value parameter @" + campaignStructure[i]["NewFieldName"].InnerText, "CreateContextData", MonitoringLevel.Detailed);
+										sb.Append(",@").Append(campaignStructure[i]["NewFieldName"].InnerText);
+										cmd.Parameters.AddWithValue("@" + campaignStructure[i]["NewFieldName"].InnerText, DBNull.Value);
 									}
 									break;
 								}
