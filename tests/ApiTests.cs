@@ -283,6 +283,8 @@ namespace Tests
                 Http("GET", "/contextdata/?action=listmatchingdata&context=cd1&__Name=Bob"));
             Assert.EndsWith("[{\"key\":\"" + id + "\",\"data\":{\"Name\":\"Bob\"}}]",
                 Http("POST", "/api/directdata", DirectDataKey + Json, "{\"campaignId\":\"cd1\",\"filter\":{\"Name\":\"Bob\"},\"columns\":[\"Name\"]}"));
+            // without columns
+            Assert.Contains("{\"key\":\"" + id + "\"", Http("POST", "/api/directdata", DirectDataKey + Json, "{\"campaignId\":\"cd1\",\"filter\":{\"Name\":\"Bob\"}}"));
         }
     }
 

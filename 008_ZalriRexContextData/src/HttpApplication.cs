@@ -284,9 +284,9 @@ namespace ZalriRex.ContextData
 				{
 					using (var streamWriter = new XmlTextWriter(stream, Encoding.UTF8))
 					{
-						// string.Join throws on a null array, so this call needs columns to be
-						// non-null. Results are capped at 100.
-						ListCampaignData(m_AdminAccess.GetCampaign(campaignId), fields.ToArray(), values.ToArray(), string.Join(",", columns), 100, streamWriter);
+						// When no columns are given, null is passed on as the column list.
+						// Results are capped at 100.
+						ListCampaignData(m_AdminAccess.GetCampaign(campaignId), fields.ToArray(), values.ToArray(), columns == null ? null : string.Join(",", columns), 100, streamWriter);
 						var campaignData = new XmlDocument();
 						streamWriter.Flush();
 						stream.Seek(0, SeekOrigin.Begin);
