@@ -390,6 +390,9 @@ namespace ZalriRex.ContextData
                     }
                     else if (task.Equals("getcontextinternal", StringComparison.OrdinalIgnoreCase))
                     {
+                        if (!IsAuthorized(request))
+                            return;
+
                         request.Response.AddHeader("content-type", "text/xml");
 
                         XmlTextWriter writer = new XmlTextWriter(request.Response.GetResponseStream(), Encoding.UTF8);
