@@ -204,7 +204,8 @@ namespace ZalriRex.ContextData
                                 status.PrimaryID = reader.GetGuid(reader.GetOrdinal("primary_id"));
                                 status.PrimaryLocalPath = reader.GetString(reader.GetOrdinal("backup_directory"));
                                 status.PrimaryNetworkPath = reader.GetString(reader.GetOrdinal("backup_share"));
-                                status.LastBackupTime = reader.GetDateTime(reader.GetOrdinal("last_backup_date"));
+                                if (!reader.IsDBNull(reader.GetOrdinal("last_backup_date")))
+                                    status.LastBackupTime = reader.GetDateTime(reader.GetOrdinal("last_backup_date"));
                             }
                         }
                     }
@@ -221,7 +222,8 @@ namespace ZalriRex.ContextData
                             {
                                 status.SecondaryID = reader.GetGuid(reader.GetOrdinal("secondary_id"));
                                 status.SecondaryLocalPath = reader.GetString(reader.GetOrdinal("backup_destination_directory"));
-                                status.LastRestoreTime = reader.GetDateTime(reader.GetOrdinal("last_restored_date"));
+                                if (!reader.IsDBNull(reader.GetOrdinal("last_restored_date")))
+                                    status.LastRestoreTime = reader.GetDateTime(reader.GetOrdinal("last_restored_date"));
                             }
                         }
                     }
