@@ -51,15 +51,15 @@ namespace ZalriRex.ContextData.ComponentModel {
 					// are skipped.
 					if( de.Value is XmlSchemaElement ) {
 						XmlSchemaElement elem = (XmlSchemaElement)de.Value;
-						// This assumes the schema is compiled, so ElementSchemaType and its
-						// Datatype are set; a complex-typed element has a null Datatype and fails
-						// here.
+						// This assumes the schema is compiled, so ElementSchemaType is set; a
+						// complex-typed element has a null Datatype and is exposed as text.
+						Type valueType = elem.ElementSchemaType.Datatype != null ? elem.ElementSchemaType.Datatype.ValueType : null;
 						Trace.WriteLine(elem.Name + " " + elem.ElementSchemaType.Name 
-							+ " " + elem.ElementSchemaType.Datatype.ValueType.FullName
+							+ " " + (valueType != null ? valueType.FullName : "")
 							);
 						// Every property is created writable; the CLR value type from the schema
 						// drives conversion in GetValue.
-						m_ListAccessors.Add(new ElementDataPropertyDescriptor(elem.ElementSchemaType.Datatype.ValueType, elem.Name, false));
+						m_ListAccessors.Add(new ElementDataPropertyDescriptor(valueType, elem.Name, false));
 					}
 				}
 			}
@@ -156,7 +156,16 @@ namespace ZalriRex.ContextData.ComponentModel {
 				if( m_PropertyType != null) {
 					// The conversion uses the current culture, so "1.5" for a Double property
 					// parses only where the decimal separator is a dot; an empty element text
-					// throws for numeric types.
+					// yields null for non-string types.
+					if( node.InnerText.Length == 0 && m_PropertyType != typeof(string))
+						return null;
+					if( m_PropertyType == typeof(bool)) {
+						string text = node.InnerText.Trim();
+						if( text == "1")
+							return true;
+						if( text == "0")
+							return false;
+					}
 					return Convert.ChangeType(node.InnerText, m_PropertyType);
 				}
 				return node.InnerText;
