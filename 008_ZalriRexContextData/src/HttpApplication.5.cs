@@ -450,7 +450,7 @@ namespace ZalriRex.ContextData
                                 case "n": parameter = new SqlParameter(key, DBNull.Value); break;
                                 case "s": parameter = new SqlParameter(key, value); break;
                                 case "i": parameter = new SqlParameter(key, int.Parse(value)); break;
-                                case "f": parameter = new SqlParameter(key, double.Parse(value)); break;
+                                case "f": parameter = new SqlParameter(key, double.Parse(value, System.Globalization.CultureInfo.InvariantCulture)); break;
                                 case "b": parameter = new SqlParameter(key, bool.Parse(value)); break;
                                 case "d":
                                     {

@@ -62,7 +62,7 @@ namespace ZalriRex.ContextData
                 case DataParameterType.Integer:
                     return Name + "=i," + Value.ToString();
                 case DataParameterType.Double:
-                    return Name + "=f," + Value.ToString();
+                    return Name + "=f," + Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture);
                 case DataParameterType.DateTime:
                     // A date goes out as 14 digits with no separators or zone; for example 5 March
                     // 2024 at 14:07:09 becomes "20240305140709".
