@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 using System.Reflection;
 using System.Data;
+using System.Globalization;
 
 namespace ZalriRex.ContextData
 {
@@ -324,20 +325,21 @@ namespace ZalriRex.ContextData
                 if (includeTime)
                 {
                     node = CreateChildNode(parent, "datetime", name, format);
-                    // The offset comes from the DateTime's Kind, so a UTC value prints its local
-                    // offset instead of "Z".
-                    node.AppendChild(node.OwnerDocument.CreateTextNode(value.ToString("yyyy-MM-ddTHH:mm:sszzzzzz")));
+                    // A UTC value is converted to local time first, so the printed local offset
+                    // matches the clock time.
+                    DateTime written = value.Kind == DateTimeKind.Utc ? value.ToLocalTime() : value;
+                    node.AppendChild(node.OwnerDocument.CreateTextNode(written.ToString("yyyy-MM-ddTHH:mm:sszzzzzz", CultureInfo.InvariantCulture)));
                 }
                 else
                 {
                     node = CreateChildNode(parent, "date", name, format);
-                    node.AppendChild(node.OwnerDocument.CreateTextNode(value.ToString("yyyy-MM-dd")));
+                    node.AppendChild(node.OwnerDocument.CreateTextNode(value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
                 }
             }
             else if (includeTime)
             {
                 node = CreateChildNode(parent, "time", name, format);
-                node.AppendChild (node.OwnerDocument.CreateTextNode (value.ToString ("HH:mm:sszzzzzz")));
+                node.AppendChild (node.OwnerDocument.CreateTextNode ((value.Kind == DateTimeKind.Utc ? value.ToLocalTime() : value).ToString ("HH:mm:sszzzzzz", CultureInfo.InvariantCulture)));
             }
         }
 
