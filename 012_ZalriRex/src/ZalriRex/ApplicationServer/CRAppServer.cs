@@ -830,11 +830,11 @@ namespace ZalriRex.ApplicationServer
                         }
                         IApplicationServerAddOn3 addOn3 = addOn as IApplicationServerAddOn3;
                         IApplicationServerAddOn2 addOn2 = addOn as IApplicationServerAddOn2;
-                        // The newest interface wins. Version 3 gets null for the last argument
-                        // while version 2 gets ExtraSettings; the two orders must not be swapped,
+                        // The newest interface wins. Version 3 and version 2 both get ExtraSettings
+                        // for the last argument; the two orders must not be swapped,
                         // because a type implementing both would then take the older path.
                         if (addOn3 != null)
-                            addOn3.OnLoad(this, args, a.Settings, null);
+                            addOn3.OnLoad(this, args, a.Settings, a.ExtraSettings);
                         else if (addOn2 != null)
                             addOn2.OnLoad(this, args, a.Settings, a.ExtraSettings);
                         else
