@@ -119,7 +119,9 @@ namespace ZalriRex.ApplicationServer
 						Socket.Select(list, null, null, 10000);
 					}
 					catch
-					{ }
+					{
+						list.Clear();
+					}
 
 					foreach (Socket sock in list)
 					{
@@ -159,7 +161,10 @@ namespace ZalriRex.ApplicationServer
 									{
 										IpService srv = null;
 
-										IClientChannel client = m_Clients[remoteEndPoint.ToString()] as IClientChannel;
+										IClientChannel client;
+										lock (m_Clients)
+										{
+										client = m_Clients[remoteEndPoint.ToString()] as IClientChannel;
 										if (client == null)
 										{
 											lock (m_Services)
@@ -187,6 +192,7 @@ namespace ZalriRex.ApplicationServer
 										else
 										{
 											srv = client.ServerState as IpService;
+										}
 										}
 
                                         try
@@ -315,6 +321,7 @@ namespace ZalriRex.ApplicationServer
 		{
 			IClientChannel cli = null;
 
+			lock (m_Clients)
 			lock (m_Services)
 			{
 				cli = m_Clients[clientEndPoint.ToString()] as IClientChannel;
@@ -351,6 +358,7 @@ namespace ZalriRex.ApplicationServer
 		{
 			IClientChannel cli = null;
 
+			lock (m_Clients)
 			lock (m_Services)
 			{
 				cli = m_Clients[source.ClientEndPoint.ToString()] as IClientChannel;
@@ -511,15 +519,37 @@ namespace ZalriRex.ApplicationServer
 			AsyncBuffer asyncBuff = (AsyncBuffer)e.UserToken;
 			UdpAsyncServer srv = (UdpAsyncServer)asyncBuff.Owner;
 
-			while(e.BytesTransferred > 0 && e.SocketError == SocketError.Success)
+			while(true)
 			{
+				if (e.BytesTransferred == 0 || e.SocketError != SocketError.Success)
+				{
+					try
+					{
+						if (sock.ReceiveFromAsync(e))
+							break;
+					}
+					catch(ObjectDisposedException)
+					{
+						break;
+					}
+					catch(Exception ex)
+					{
+						Monitoring.Log(ex);
+						break;
+					}
+					continue;
+				}
+
 				asyncBuff.Count = e.BytesTransferred;
 				try
 				{
 					EndPoint remoteEndPoint = e.RemoteEndPoint;
 					IpService srvobj = null;
 
-					IClientChannel client = srv.m_Clients[remoteEndPoint.ToString()] as IClientChannel;
+					IClientChannel client;
+					lock (srv.m_Clients)
+					{
+					client = srv.m_Clients[remoteEndPoint.ToString()] as IClientChannel;
 					if (client == null)
 					{
 						lock (srv.m_Services)
@@ -547,6 +577,7 @@ namespace ZalriRex.ApplicationServer
 					else
 					{
 						srvobj = client.ServerState as IpService;
+					}
 					}
 
 
@@ -632,6 +663,15 @@ namespace ZalriRex.ApplicationServer
 				catch(Exception ex)
 				{
 					Monitoring.Log(ex);
+					try
+					{
+						if (sock.ReceiveFromAsync(e))
+							break;
+					}
+					catch
+					{
+						break;
+					}
 				}
 			}
 
