@@ -201,6 +201,7 @@ namespace ZalriRex.ApplicationServer
             binding.Key = settings.Key;
             binding.EndPoint = new IPEndPoint(settings.PrivateAddress, settings.PrivatePort);
             binding.ChannelSettings = settings;
+            settings.State = binding;
 
             m_ClientsPerThread = settings.ClientsPerThread;
 
@@ -351,6 +352,7 @@ namespace ZalriRex.ApplicationServer
             if(binding != null)
             {
                 this.UnListen(binding.EndPoint);
+                settings.SettingsChanged -= this.OnSettingsChanged;
                 CRAppServer.Running.OnNewChannel(settings);
             }
         }
