@@ -154,7 +154,7 @@ namespace ZalriRex.ApplicationServer.Configuration
         if (child.NodeType == XmlNodeType.Element)
         {
           string key=ConfigurationHandler.AttributeValue(child, "id", null);
-          string mkey=ConfigurationHandler.AttributeValue(masterNode, "key", null);
+          string mkey=ConfigurationHandler.AttributeValue(child, "key", null);
           if (key!=null)
           {
             // Override elements with an id replace the master element with the same id rather than
@@ -163,8 +163,8 @@ namespace ZalriRex.ApplicationServer.Configuration
           }
           else if (mkey!=null)
           {
-            // Under a master node that has a key attribute, children are matched on their own key.
-            match="[@key = \""+ConfigurationHandler.AttributeValue(child, "key", null)+"\"]";
+            // Children that have a key attribute are matched on their own key.
+            match="[@key = \""+mkey+"\"]";
           }
           // With no id or key the first child of that name is merged, so repeated unkeyed elements
           // all fold into one.
@@ -238,8 +238,9 @@ namespace ZalriRex.ApplicationServer.Configuration
               repvar.Set(child.Name, child.InnerText);
             }
           }
-          catch
+          catch (Exception x)
           {
+            BaseSettings.Monitoring.Log(x, "CrAppServer", MonitoringLevel.Serious);
           }
         }
       for (int ix=0; ix<xnMainDocument.DocumentElement.Attributes.Count; ix++)
