@@ -336,8 +336,7 @@ namespace ZalriRex.ApplicationServer.Configuration
         catch {}
       }
 
-      if ( ConfigurationHandler.AttributeValue( xmlNode, "connection", "tcp" ).ToLower() == "udp" )
-        m_Udp = true;
+      m_Udp = ConfigurationHandler.AttributeValue( xmlNode, "connection", "tcp" ).ToLower() == "udp";
 
       m_Port = ConfigurationHandler.AttributeValue( xmlNode, "port", 0 );
       address = ConfigurationHandler.AttributeValue( xmlNode, "publicaddress", (string)null );
