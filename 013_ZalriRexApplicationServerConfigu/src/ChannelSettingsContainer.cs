@@ -85,6 +85,12 @@ namespace ZalriRex.ApplicationServer.Configuration
         {
           channel.Unload();
           m_Channels.RemoveAt( i-- );
+          if ( RemoveChannel != null )
+            try
+            {
+              RemoveChannel( channel );
+            }
+            catch {}
         }
       }
     }
