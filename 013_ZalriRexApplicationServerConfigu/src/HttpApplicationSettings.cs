@@ -691,6 +691,7 @@ namespace ZalriRex.ApplicationServer.Configuration
 								}
 							}
 						}
+						m_Services.Add(serviceDescription);
 					}
 				}
 				else if (node.NodeType == XmlNodeType.Element) // backward compatible with custom plugin settings
@@ -818,6 +819,7 @@ namespace ZalriRex.ApplicationServer.Configuration
 			{
 			}
 			m_Application = null;
+			m_ApplicationStarted = false;
 		}
 	}
 }
