@@ -229,7 +229,7 @@ namespace ZalriRex.ApplicationServer.Configuration
 								m_Applications.Add(setting);
 							}
 							setting.Load(node, (i < 0));
-							if (!setting.Valid)
+							if (!setting.Valid && i < 0)
 							{
 								// An application that is both new and invalid is dropped without
 								// Unload, since it was never started.
