@@ -45,8 +45,8 @@ public class ProtocolSettings : BaseSettings, IDomainTypeProvider
       {
         OriginValidation ov=(OriginValidation)m_Origins[ix];
 
-        // Assumes an IP endpoint and a non-null range on every origin.
-        if (ov.Range.IsInRange(((IPEndPoint)source).Address))
+        // Assumes an IP endpoint; an origin without a range is skipped.
+        if (ov.Range!=null && ov.Range.IsInRange(((IPEndPoint)source).Address))
         {
           originValidation=ov;
           return true;
