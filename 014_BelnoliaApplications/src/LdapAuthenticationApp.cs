@@ -33,6 +33,8 @@ namespace Belnolia.Applications
 			// The password arrives URI-escaped and is unescaped before use, so "a%20b" is checked
 			// as "a b".
 			string pwd = Uri.UnescapeDataString(password);
+			if (string.IsNullOrEmpty(pwd))
+				return false;
 			// A missing authMode selects the account-store path. Any value other than DS or LDAP
 			// falls through to return false.
 			if (this.Settings["authMode"] == null || this.Settings["authMode"].Equals("DS", StringComparison.OrdinalIgnoreCase))
@@ -64,7 +66,7 @@ namespace Belnolia.Applications
 				{
 					// The account name is tried first. The external employee number is tried only
 					// if that is rejected.
-					if (context.ValidateCredentials(agent.Account, pwd))
+					if (context.ValidateCredentials(agent.Account, pwd, outcontextOptions))
 						return true;
 					return context.ValidateCredentials(agent.ExternalEmployeeId, pwd, outcontextOptions);
 				}
@@ -91,9 +93,9 @@ namespace Belnolia.Applications
 
 				using (LdapConnection connection = new LdapConnection(directoryIdentifier, cred, outcontextOptions))
 				{
-					// For Kerberos, sealing and signing are set on the session before Bind is
-					// called.
-					if ((outcontextOptions & AuthType.Kerberos) != 0)
+					// For Kerberos and Negotiate, sealing and signing are set on the session before
+					// Bind is called.
+					if (outcontextOptions == AuthType.Kerberos || outcontextOptions == AuthType.Negotiate)
 					{
 						connection.SessionOptions.Sealing = true;
 						connection.SessionOptions.Signing = true;
