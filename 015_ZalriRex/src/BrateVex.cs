@@ -579,7 +579,7 @@ namespace ZalriRex
           }
 
           // update history
-          if (!redir && !m_NoHistoryHere)
+          if (!redir && !m_NoHistoryHere && lst != null)
           {
             // add to history
             lst.Add(uri.ToString());
@@ -809,7 +809,7 @@ namespace ZalriRex
               if (ci.Data.Count > 0)
               {
                 toreplace = toreplace.Substring("Data.".Length);
-                obToReplace = ci.Data[0][toreplace];
+                obToReplace = disableHtmlEncode ? ci.Data[0][toreplace] : HttpUtility.HtmlEncode(ci.Data[0][toreplace]);
               }
               else Monitoring.Log("No Data available in contact information", "BrateVex");
             }
