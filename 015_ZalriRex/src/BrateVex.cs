@@ -209,7 +209,7 @@ namespace ZalriRex
       Uri uri = request.Url;
       for (int i = 2; i < uri.Segments.Length; i++)
       {
-        filePath = Path.Combine(filePath, uri.Segments[i].Replace('/', '\\'));
+        filePath = Path.Combine(filePath, uri.Segments[i].Replace('/', '\\').TrimStart('\\'));
       }
       if (Path.GetFileName(filePath).IndexOf('.') < 0)
       {

@@ -93,7 +93,7 @@ namespace ZalriRex
 			UpdateHelper uh = new UpdateHelper(m_AdminAccess);
 			for(int i=2;i<requestPath.Segments.Length;i++)
 			{
-				oApplicationPath = Path.Combine(oApplicationPath,requestPath.Segments[i].Replace('/','\\'));
+				oApplicationPath = Path.Combine(oApplicationPath,requestPath.Segments[i].Replace('/','\\').TrimStart('\\'));
 			}
 			if(Path.GetFileName(oApplicationPath).IndexOf('.') < 0)
 			{
@@ -412,6 +412,10 @@ namespace ZalriRex
 											if(reader != null)
 												reader.Close();	
 										}
+									}
+									else
+									{
+										content = ReplaceTags(content,null,iActivity.Qualification,strAutoExec,requestPath.Query,strPostQualifUrl,strPostQualifCallbackUrl,strQualifLabel);
 									}
 								}
 								else
