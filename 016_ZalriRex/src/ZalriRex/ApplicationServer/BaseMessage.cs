@@ -55,9 +55,8 @@ namespace ZalriRex.ApplicationServer
                 return;
             }
 
-            // The match is case-sensitive, so a header named "Host" is not caught here and goes to
-            // the base header list, leaving Host empty.
-            if (headerName == "host")
+            // The match ignores case, so a header named "Host" is caught here as well.
+            if (string.Equals(headerName, "host", StringComparison.OrdinalIgnoreCase))
             {
                 // Host is kept trimmed and lowercase; a null value throws here.
                 m_Host = headerValue.Trim().ToLower();
