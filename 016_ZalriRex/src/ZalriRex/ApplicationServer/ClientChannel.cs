@@ -444,7 +444,10 @@ namespace ZalriRex.ApplicationServer
             {
                 // perform a hash code test for this 
 
-                m_ActiveHashCode = m_MD5.ComputeHash(buffer, offset, count);
+                lock (m_MD5)
+                {
+                    m_ActiveHashCode = m_MD5.ComputeHash(buffer, offset, count);
+                }
 
                 if (!m_Server.AddHashCode(m_ActiveHashCode))
                 {
@@ -861,12 +864,11 @@ namespace ZalriRex.ApplicationServer
                 {
                     // note that the last item to send may be null - this is a signal to disconnect the remaining queue contents and anything remaining to send
 
-                    c.m_AsyncServer.AsyncBuffersPool.Push(a);
-                    a = null;
-
                     try
                     {
                         c.m_AsyncSendQueue.Dequeue();
+                        c.m_AsyncServer.AsyncBuffersPool.Push(a);
+                        a = null;
                         if (ClientQueueLengthCounter != null)
                         {
                             // assume no performance counter increment
