@@ -104,10 +104,11 @@ namespace ZalriRex.ApplicationServer
         /// <returns></returns>
         public int CompareTo(object obj)
         {
-            // This compares the raw unquoted value with the other object's string form, so a
-            // quoted StringValue compares with its quotes included. Case is ignored unless
+            // This compares the raw unquoted value with the other StringValue's raw value, or with
+            // the string form of any other object. Case is ignored unless
             // CaseSensitive is set.
-            return String.Compare(m_Value, obj.ToString(), !m_CaseSensitive);
+            StringValue other = obj as StringValue;
+            return String.Compare(m_Value, other != null ? other.m_Value : obj.ToString(), !m_CaseSensitive);
         }
     }
 	/// <summary>
