@@ -905,7 +905,7 @@ namespace ZalriRex.ApplicationServer
                 if (value == System.DateTime.MaxValue)
                     Remove("expires");
                 else
-                    Set("expires", value.ToUniversalTime().ToString());
+                    Set("expires", value.ToUniversalTime().ToString("r", System.Globalization.CultureInfo.InvariantCulture));
             }
         }
 
@@ -968,6 +968,7 @@ namespace ZalriRex.ApplicationServer
 					}
                     System.Buffer.BlockCopy(buffer, offset, m_ReadBuffer, m_ReadPos, count);
                     m_ReadPos += count;
+                    System.Threading.Monitor.PulseAll(this);
                     // The first stored bytes create the encrypted stream over this object, so the
                     // handshake reads from the buffer that was just filled. The bytes must be
                     // copied in before this point, or the handshake would start with nothing to
@@ -977,11 +978,25 @@ namespace ZalriRex.ApplicationServer
                         // disposed.
                         m_SslStream = new System.Net.Security.SslStream(this, true);
                         m_SslCertificate = System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromCertFile(@"C:\Certificates\tempcert.cer");
-                        // The handshake runs synchronously inside the lock, and this stream's Read
-                        // takes the same lock. This works because a thread can re-enter a lock it
-                        // already holds.
-                        m_SslStream.AuthenticateAsServer(m_SslCertificate, false, SslProtocols.None, true);
+                        // The handshake runs asynchronously, so the receiving thread can keep
+                        // storing further client data while this stream's Read waits for it.
+                        m_SslStream.BeginAuthenticateAsServer(m_SslCertificate, false, SslProtocols.None, true, new AsyncCallback(OnAuthenticated), this);
                     }
+                }
+            }
+
+            private void OnAuthenticated(System.IAsyncResult asyncResult)
+            {
+                try {
+                    m_SslStream.EndAuthenticateAsServer(asyncResult);
+                }
+                catch (Exception ex) {
+                    Trace.WriteLine("SecureChannel: Authentication failed\r\n" + ex.ToString());
+                    return;
+                }
+                lock (this) {
+                    m_SslStream.BeginRead(m_SslBuffer, 0, 1, new AsyncCallback(OnSslRead), this);
+                    m_SslBusy = true;
                 }
             }
 
@@ -992,6 +1007,8 @@ namespace ZalriRex.ApplicationServer
             private void OnSslRead(System.IAsyncResult asyncResult)
             {
                 int bytesRead = m_SslStream.EndRead(asyncResult);
+                if (bytesRead > 0)
+                    m_Channel.ProcessData(m_SslBuffer, 0, bytesRead);
                 lock (this) {
                     m_SslBusy = false;
                     if (bytesRead>0) {
@@ -1035,11 +1052,13 @@ namespace ZalriRex.ApplicationServer
             /// <summary>
             /// Read hands out at most what is buffered, and the rest is shifted down to index 0.
             /// For example, with 10 bytes buffered and a count of 4, it returns 4 bytes, moves 6 to
-            /// the front, and sets m_ReadPos to 6. It returns 0 when nothing is buffered.
+            /// the front, and sets m_ReadPos to 6. It waits when nothing is buffered.
             /// </summary>
             public override int Read(byte[] buffer, int offset, int count)
             {
                 lock (this) {
+                    while (m_ReadPos == 0)
+                        System.Threading.Monitor.Wait(this);
                     int sizeToSend = count;
                     if (sizeToSend > m_ReadPos)
                         sizeToSend = m_ReadPos;
