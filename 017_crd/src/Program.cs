@@ -116,7 +116,7 @@ namespace crd
 												Console.WriteLine();
 
 											Type t = obj.GetType();
-											if( t.IsArray )
+											if( t.IsArray && ( (Array)obj ).Rank == 1 )
 											{
 												Array array = (Array)obj;
 												// Bounds come from the array itself because a
@@ -125,7 +125,7 @@ namespace crd
 												for( int j = array.GetLowerBound( 0 ); j <= array.GetUpperBound( 0 ); j++ )
 												{
 													Console.Write( "\t{0}: ", j );
-													Console.WriteLine( array.GetValue( j ).ToString() );
+													Console.WriteLine( array.GetValue( j ) );
 												}
 											}
 											else
