@@ -658,7 +658,7 @@ namespace ZalriRex.ApplicationServer
                         string trunkStid = null;
                         m_LocationAgentLookup.TryGetValue(agentId, out trunkStid);
                         Destination dd = InterpretDestination(tempOriginator, trunkStid, null);
-                        tempOriginator = IncludeHeaders(dd.RawValue, m_Settings.AgentSpecialHeader);
+                        tempOriginator = IncludeHeaders(null != dd ? dd.RawValue : tempOriginator, m_Settings.AgentSpecialHeader);
                         if (null == dd || dd.UseCarrier)
                             tempOriginator = IncludeHeaders(tempOriginator, "x-cr-prov=" + m_Admin.GetCarrier("defaultcarrier++++++++++++++++++").Code);
 
