@@ -424,8 +424,15 @@ namespace ZalriRex.ApplicationServer
             {
               Monitoring.Log(String.Format("Consulted conversation id {0}", replacedConversationId), "ActivityTransfer");
               ICtiConversation target = m_Core.GetConversation(replacedConversationId);
-              target.Replace(target.Customer, conversation.Customer);
-              conversation.Clear(conversation.ConsultedAgent, 487);
+              if (target != null)
+              {
+                target.Replace(target.Customer, conversation.Customer);
+                conversation.Clear(conversation.ConsultedAgent, 487);
+              }
+              else
+              {
+                conversation.Transfer(toBeTransfered);
+              }
             }
             else
             {
