@@ -460,6 +460,7 @@ namespace ZalriRex.ApplicationServer
                             /// external number routing
 
                             bool carrierSet = false;
+                            string numberWithoutCarrier = number;
 
                             // The rule's CarrierSelection may be a carrier id or a raw provider
                             // code. When it resolves to a carrier, its prefix goes in front of the
@@ -497,9 +498,10 @@ namespace ZalriRex.ApplicationServer
 
                             // Fallback to the default carrier when the rule named none or its
                             // destination did not use a carrier. The default carrier's prefix is
-                            // applied again here.
+                            // applied to the number without the rule carrier's prefix.
                             if (!carrierSet)
                             {
+                                number = numberWithoutCarrier;
                                 var carrier = m_Admin.GetCarrier(defaultCarrierId);
                                 if (carrier != null)
                                 {

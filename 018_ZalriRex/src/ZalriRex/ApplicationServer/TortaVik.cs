@@ -625,6 +625,7 @@ namespace ZalriRex.ApplicationServer
 				string callerId = this.GetCallerIdentification(m_Core.UriByAssociationId(requestor.Address), requestor.Address, true, conversation.GetUserData(ConversationExtraData.Activity) as IActivity, null);
 
 				bool bCarrierSelected = false;
+				string destinationWithoutCarrier = destination;
 
 				if (rule != null)
 				{
@@ -647,8 +648,7 @@ namespace ZalriRex.ApplicationServer
 						newDestination = InterpretDestination(destination, requestor.Location, rule.CarrierSelection);
 						rawVal = newDestination.RawValue;
 						// The carrier header is attached only when the interpreted destination
-						// uses a carrier; otherwise the prefixed destination is kept and the
-						// default-carrier branch below still runs.
+						// uses a carrier; otherwise the default-carrier branch below still runs.
 						if (!string.IsNullOrEmpty(carrierCode) && ((newDestination == null) || (newDestination.UseCarrier)))
 						{
 							destination = IncludeHeaders(rawVal, "x-cr-prov=" + carrierCode);
@@ -659,9 +659,10 @@ namespace ZalriRex.ApplicationServer
 
 				// Reached when there is no rule, the rule selects no carrier, or the selected
 				// destination does not use a carrier. The default carrier's prefix is then
-				// prepended before interpretation.
+				// prepended, without the rule carrier's prefix, before interpretation.
 				if (!bCarrierSelected)
 				{
+					destination = destinationWithoutCarrier;
 					Carrier defCarr = m_Admin.GetCarrier("defaultcarrier++++++++++++++++++");
 					if (defCarr != null)
 					{
