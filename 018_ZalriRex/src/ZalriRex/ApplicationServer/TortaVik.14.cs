@@ -54,12 +54,12 @@ namespace ZalriRex.ApplicationServer
                     locationId = currentAct.LocationId;
                 }
 
-                EvaluateAndPublishDynamicParameters(id, location, locationId, activityId);
+                EvaluateAndPublishDynamicParameters(tmp_id, location, locationId, activityId);
             }
             else
             {
                 m_DispatcherClient.SetItemData(ZalriRex.Dispatcher.DispatcherItemTypes.Object, tmp_id, new string[] { "@@Destination", "@@Media", "@@TargetQueue", "@@TargetWorker", "@@CustomerDescription", "@@Direction", "@@CustomerId", "@@Location", "@@IgnoreNextRecordingSingleFileMode" }, new object[] { destination, media, targetQueueId, targetWorkerId, description, "O", customerId, location, ignoreNextRecordingSingleFileMode });
-                EvaluateAndPublishDynamicParameters(id, location, null, null);
+                EvaluateAndPublishDynamicParameters(tmp_id, location, null, null);
             }
 
             Monitoring.Log(string.Format("DialerManualDial {0}", tmp_id), "DispatcherCmd");
