@@ -827,6 +827,7 @@ namespace ZalriRex.ApplicationServer
 									closeAction.ClosedReasonId = "ovfprompt";
 									closeAction.ActionType = curActivity.OverflowActionType;
 									closeAction.Param = curActivity.OverflowParam;
+									closeAction.RerouteParam = curActivity.OverflowRerouteParam;
 									if(closeAction.ActionTypeValue != 0)
 									{
 										DispatchACDContactDequeue(cid);
