@@ -488,7 +488,12 @@ namespace ZalriRex.ApplicationServer
                             key = GetCallerIdentification(party.ANI, m_Core.GetAssociationId(party.ANI), false);
 
                             Destination dest = InterpretDestination(userData1, party.Location, null);
-                            if (dest == null || dest.UseCarrier)
+                            if (dest == null)
+                            {
+                                conversation.Clear(party, (int)ResultCode.I__486__Busy_Here);
+                                return;
+                            }
+                            if (dest.UseCarrier)
                                 dest.RawValue = IncludeHeaders(dest.RawValue, "x-cr-prov=" + m_Admin.GetCarrier("defaultcarrier++++++++++++++++++").Code);
                             if (!string.IsNullOrEmpty(key))
                             {
