@@ -492,10 +492,9 @@ namespace ZalriRex.ApplicationServer
                             {
                                 if (!conversation.Properties.Contains("x-cr-mongroup"))
                                 {
-                                    // This test needs conversation.Agent to be null, but it sits
-                                    // inside a branch that needs the agent to be connected, so
-                                    // this part never runs here.
-                                    if (conversation.Customer != null && conversation.Properties["x-cr-act"] != null && conversation.Agent == null)
+                                    // This test needs a customer and an activity; the agent is
+                                    // already known to be connected in this branch.
+                                    if (conversation.Customer != null && conversation.Properties["x-cr-act"] != null)
                                     {
                                         conversation.Properties.Add("x-cr-mongroup", conversation.Properties["x-cr-act"]);
                                         if (m_Settings.SendMonGroupDelay > 0)
