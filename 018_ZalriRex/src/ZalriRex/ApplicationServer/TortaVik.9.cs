@@ -533,7 +533,7 @@ namespace ZalriRex.ApplicationServer
 
             // Add more information for inter-cluster calls
             if (destination == null || destination.UseCarrier)
-                strSrcMonitorUri = IncludeHeaders(destination.RawValue, new string[] {
+                strSrcMonitorUri = IncludeHeaders(destination != null ? destination.RawValue : strSrcMonitorUri, new string[] {
                     m_Settings.AgentSpecialHeader,
                     "x-cr-acc=" + m_Settings.ServerId,
                     "x-cr-prov=" + m_Admin.GetCarrier("defaultcarrier++++++++++++++++++").Code, // Default ingress carrier
@@ -722,7 +722,7 @@ namespace ZalriRex.ApplicationServer
             m_LocationAgentLookup.TryGetValue(agentId, out strFromData);
             Destination destination = InterpretDestination(strSrcAgentUri, strFromData, null);
             // Add more information for inter-cluster calls
-            strSrcAgentUri = IncludeHeaders(destination.RawValue, new string[] {
+            strSrcAgentUri = IncludeHeaders(destination != null ? destination.RawValue : strSrcAgentUri, new string[] {
                 m_Settings.AgentSpecialHeader
             });
             if (destination == null || destination.UseCarrier)
