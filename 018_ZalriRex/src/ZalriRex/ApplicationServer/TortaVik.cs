@@ -571,7 +571,7 @@ namespace ZalriRex.ApplicationServer
 					{
 						// Extension-to-agent mapping for blind transfers: a bare number is turned
 						// into a URI with the default suffix, e.g. "1234" becomes "sip:1234@" plus
-						// that suffix; a value already starting with "sip:" leaves the URI null.
+						// that suffix; a value already starting with "sip:" is used as it is.
 						if (m_Settings.MapExtToAgtForBlind)
 						{
 							string destUri = null;
@@ -579,6 +579,8 @@ namespace ZalriRex.ApplicationServer
 							{
 								if (!destination.StartsWith("sip:"))
 									destUri = "sip:" + destination;
+								else
+									destUri = destination;
 							}
 							else
 							{
