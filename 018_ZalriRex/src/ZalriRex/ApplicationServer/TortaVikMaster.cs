@@ -39,6 +39,7 @@ namespace ZalriRex.ApplicationServer {
                         m_TheDefaultController = new TortaVik(value);
                     } catch (Exception t) {
                         Trace.WriteLine(t.ToString(), "TortaVikMaster");
+                        throw;
 
                     }
                 }
