@@ -280,7 +280,17 @@ namespace ZalriRex.Dispatcher
 			{
 				// Events go to a separate thread so the socket reader never blocks in user sink
 				// code.
-				if(tokens.Length>1) m_EventThread.Enqueue(tokens[1]);
+				if(tokens.Length>1)
+				{
+					// Raw bytes are announced here on the reader thread, before the next line is read.
+					string[] parms = tokens[1].Split(new char[] { ' ' },5);
+					int rawLength;
+					if(parms.Length>4 && parms[4].Length>0 && parms[4][0]=='+' && Int32.TryParse(parms[4].Substring(1),out rawLength))
+					{
+						m_Client.ExpectRawData(rawLength);
+					}
+					m_EventThread.Enqueue(tokens[1]);
+				}
 			}
 
 		}
@@ -315,8 +325,7 @@ namespace ZalriRex.Dispatcher
 					{
 						// A value such as "+42" means 42 raw bytes follow on the socket; dataValue
 						// stays null, so the cache is not updated for it.
-						int rawLength = Convert.ToInt32(parms[4].Substring(1));
-						m_Client.ExpectRawData(rawLength);
+						// The reader thread has already announced the raw bytes.
 					}
 					else
 					{
@@ -442,6 +451,7 @@ namespace ZalriRex.Dispatcher
 			m_SinkItems = items;
 			m_SinkTypes = types;
 			m_SinkDataMode = dataMode;
+			m_SinkId = sinkId;
 
 			// The sink id is passed as a fourth argument but the format string has only three
 			// placeholders, so it is never sent.
@@ -452,6 +462,7 @@ namespace ZalriRex.Dispatcher
 			// A reply looks like "True <sinkId>"; an empty reply makes tokens empty and tokens[0]
 			// throws.
 			if(!Boolean.Parse(tokens[0]) || tokens.Length<2) return null;
+			m_SinkId = tokens[1];
 			return tokens[1];
 		}
 
@@ -533,13 +544,14 @@ namespace ZalriRex.Dispatcher
 
 		public bool SetItemData(DispatcherItemTypes item, string itemId, string[] key, object[] value, bool persistent)
 		{
-			// Each pair is sent as its own request; failures are ignored and the method still
-			// returns true. The key and value arrays must be the same length.
+			// Each pair is sent as its own request; any failure makes the method return false.
+			// The key and value arrays must be the same length.
+			bool result = true;
 			for(int i=0; i<key.Length; i++)
 			{
-				SetItemData(item,itemId,key[i],value[i]);
+				if(!SetItemData(item,itemId,key[i],value[i])) result = false;
 			}
-			return true;
+			return result;
 		}
 
 		public bool SetItemOpaqueData(DispatcherItemTypes item, string itemId, string key, byte[] value)
