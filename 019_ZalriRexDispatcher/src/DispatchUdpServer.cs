@@ -36,8 +36,7 @@ namespace ZalriRex.Dispatcher
 			m_UdpServer.ClientAccepted +=new ClientAcceptedDelegate(OnClientAccepted);
 			m_UdpServer.ClientRemoved +=new ClientNotificationDelegate(OnClientRemoved);
 			m_UdpServer.ClientDataReady+=new ClientNotificationDelegate(OnClientDataReady);
-			// An end point that fails to bind is skipped, so the server may end up listening on
-			// only some of them, or on none.
+			// An end point that fails to bind raises its error to the caller.
 			foreach(IPEndPoint endPoint in endPoints)
 			{
 				try
@@ -46,6 +45,7 @@ namespace ZalriRex.Dispatcher
 				}
 				catch
 				{
+					throw;
 				}
 			}
 		}
