@@ -129,6 +129,14 @@ namespace Tests
             Assert.StartsWith("HTTP/1.0 404", Disp("action=get&items=Agent&id=" + NewId("none") + "&key=k"));
             Assert.StartsWith("HTTP/1.0 404", Disp("action=nosuch"));
         }
+
+        [Fact]
+        public void AParameterWithoutValueOrGivenTwiceIsServed()
+        {
+            string a = NewId("a");
+            Assert.StartsWith("HTTP/1.0 200", Disp("action=add&items=Agent&id=" + a + "&id=" + a));
+            Assert.Contains(a + "\r\n", Net.Body(Disp("action=lst&items=Agent&verbose")));
+        }
     }
 
     /// <summary>crd (017) against the running server.</summary>

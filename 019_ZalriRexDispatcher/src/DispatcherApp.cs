@@ -129,7 +129,7 @@ namespace ZalriRex.Dispatcher
 			foreach (string par in parameters)
 			{
 				string[] tokens = par.Split(ValueSeparator, 2);
-				urlValues.Add(tokens[0].ToLowerInvariant(), tokens[1]); // All keys lower case
+				urlValues[tokens[0].ToLowerInvariant()] = tokens.Length > 1 ? tokens[1] : string.Empty; // All keys lower case
 			}
 
 			// Common http headers
@@ -360,9 +360,9 @@ namespace ZalriRex.Dispatcher
 											object dataValue = buffer.Deserialize();
 											object response = null;
 											if (m_Dispatcher is IMasterDispatcher)
-												response = ((IMasterDispatcher)m_Dispatcher).TriggerItem(new DispatcherEventInfo(sinkId, DispatcherEventTypes.Trigger, itemType, itemId, timeStamp, transactionId), dataKey, dataValue);
+												response = ((IMasterDispatcher)m_Dispatcher).ExecuteItem(new DispatcherEventInfo(sinkId, DispatcherEventTypes.Execute, itemType, itemId, timeStamp, transactionId), dataKey, dataValue);
 											else
-												response = m_Dispatcher.TriggerItem(itemType, itemId, dataKey, dataValue);
+												response = m_Dispatcher.ExecuteItem(itemType, itemId, dataKey, dataValue);
 											if(response != null)
 											{
 												DataFormatter formatter = DataFormatter.GetFromPool();
@@ -1096,13 +1096,16 @@ namespace ZalriRex.Dispatcher
 
 		private void OnSessionClosed(IHttpSession session)
 		{
-			if (((IDictionary<string, object>)session).ContainsKey("sink"))
+			foreach (KeyValuePair<string, object> entry in new List<KeyValuePair<string, object>>((IDictionary<string, object>)session))
 			{
-				m_Dispatcher.UnregisterEventSink(((IDictionary<string, object>)session)["sink"] as string);
+				string sink = entry.Value as string;
+				if (!entry.Key.StartsWith("sink", StringComparison.Ordinal) || sink == null)
+					continue;
+				m_Dispatcher.UnregisterEventSink(sink);
 				lock (m_SinkSessions)
 				{
-					if (m_SinkSessions.ContainsKey(((IDictionary<string, object>)session)["sink"] as string))
-						m_SinkSessions.Remove(((IDictionary<string, object>)session)["sink"] as string);
+					if (m_SinkSessions.ContainsKey(sink))
+						m_SinkSessions.Remove(sink);
 				}
 			}
 		}
