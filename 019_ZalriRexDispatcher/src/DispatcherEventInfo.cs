@@ -26,10 +26,11 @@ namespace ZalriRex.Dispatcher
       m_EventType = eventType;
       m_SourceType = sourceType;
       m_SourceId = sourceId;
-      DateTime now = DateTime.Now;
+      DateTime utcNow = DateTime.UtcNow;
+      DateTime now = m_TimeZone.ToLocalTime(utcNow);
       // The offset is in whole minutes, e.g. a two-hour-ahead zone gives 120.
       m_EventUtcOffset = Convert.ToInt32(m_TimeZone.GetUtcOffset(now).TotalMinutes);
-      m_EventUtcTime = m_TimeZone.ToUniversalTime(now);
+      m_EventUtcTime = utcNow;
     }
     public DispatcherEventInfo(string originatorSinkId, DispatcherEventTypes eventType, DispatcherItemTypes sourceType, string sourceId, DateTime eventTime)
     {
