@@ -248,7 +248,7 @@ END", m_TableName), DbRole.NodeLowPrivilege, DbPermission.ProcedureExecution);
 		public object Retrieve(DispatcherItemTypes item, string itemId, string key)
 		{
 			if (string.IsNullOrEmpty(key))
-				return false;
+				return null;
 
 			SqlConnection connection = m_ConnectionProperties.CreateConnection();
 			SqlCommand cmd = connection.CreateCommand();
@@ -284,7 +284,7 @@ END", m_TableName), DbRole.NodeLowPrivilege, DbPermission.ProcedureExecution);
 				connection.Dispose();
 			}
 
-			return false;
+			return null;
 		}
 
 		public IDispatcherData[] Retrieve(DispatcherItemTypes item, string itemId)
