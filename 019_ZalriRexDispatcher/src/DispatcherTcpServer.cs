@@ -22,7 +22,7 @@ namespace ZalriRex.Dispatcher
 		public void OnDataReady(IDispatcher dispatcher)
 		{
 			string ln = ReadLine();
-			if (!string.IsNullOrEmpty(ln))
+			if (!string.IsNullOrEmpty(ln) && ln.Trim(' ').Length > 0)
 			{
 				string[] arg = ln.Split(new char[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
 
