@@ -137,6 +137,14 @@ namespace Tests
             Assert.StartsWith("HTTP/1.0 200", Disp("action=add&items=Agent&id=" + a + "&id=" + a));
             Assert.Contains(a + "\r\n", Net.Body(Disp("action=lst&items=Agent&verbose")));
         }
+
+        [Fact]
+        public void APrivateItemIsAddedAndListed()
+        {
+            string p = NewId("p");
+            Assert.StartsWith("HTTP/1.0 200", Disp("action=add&items=Contact|Private&id=" + p));
+            Assert.Contains(p + "\r\n", Net.Body(Disp("action=lst&items=Contact%7CPrivate")));
+        }
     }
 
     /// <summary>crd (017) against the running server.</summary>
@@ -239,6 +247,18 @@ namespace Tests
             Assert.Null(sink.Next(300));
             Assert.True(d.UnlockItem(DispatcherItemTypes.Contact, "c1"));
             Assert.Equal("2:c1:=", sink.Next());
+        }
+
+        [Fact]
+        public void SinksHearOfAnAssemblyLoadedAfterThem()
+        {
+            var d = new MainDispatcher();
+            var sink = new Sink();
+            d.RegisterEventSink(DispatcherItemTypes.Contact, DispatcherEventTypes.LoadAssembly, DispatcherDataModes.NoData, null, sink.On);
+            Thread.Sleep(200);
+            string name = typeof(MainDispatcher).Assembly.FullName;
+            Assert.True(d.LoadDynamicAssembly(name));
+            Assert.Equal((int)DispatcherEventTypes.LoadAssembly + "::" + name + "=", sink.Next());
         }
 
         [Fact]

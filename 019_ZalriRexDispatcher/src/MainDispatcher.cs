@@ -158,7 +158,7 @@ namespace ZalriRex.Dispatcher
 
             static public void Increment(DispatcherItemTypes itemType)
             {
-                PerformanceCounter perf = MapPerf[(int) itemType];
+                PerformanceCounter perf = MapPerf[(int) (itemType & DispatcherItemTypes.All)];
 
                 if (perf != null)
                 {
@@ -174,7 +174,7 @@ namespace ZalriRex.Dispatcher
 
             static public void Decrement(DispatcherItemTypes itemType)
             {
-                PerformanceCounter perf = MapPerf[(int) itemType];
+                PerformanceCounter perf = MapPerf[(int) (itemType & DispatcherItemTypes.All)];
 
                 if (perf != null)
                 {
@@ -194,7 +194,7 @@ namespace ZalriRex.Dispatcher
             /// </summary>
             static public int Get(DispatcherItemTypes itemType)
             {
-                PerformanceCounter perf = MapPerf[(int) itemType];
+                PerformanceCounter perf = MapPerf[(int) (itemType & DispatcherItemTypes.All)];
 
                 if (perf != null)
                 {
@@ -551,9 +551,17 @@ namespace ZalriRex.Dispatcher
                         }
 
                         // Add throws on a duplicate id, which stops the constructor.
-                        m_Items.Add(key.ItemId, item);
-                        m_ItemsKeys.Add(key.ItemId);
-                        ItemsCounter.Increment(item.Item);
+                        m_ReaderWriterLock.EnterWriteLock();
+                        try
+                        {
+                            m_Items.Add(key.ItemId, item);
+                            m_ItemsKeys.Add(key.ItemId);
+                            ItemsCounter.Increment(item.Item);
+                        }
+                        finally
+                        {
+                            m_ReaderWriterLock.ExitWriteLock();
+                        }
                     }
                 }
             }
@@ -800,7 +808,7 @@ namespace ZalriRex.Dispatcher
 
                             // Those guards should be strong enough to avoid sink execution under an administrative lock
                             // especially in the notification sink, since it tells the config the server is up
-                            if ( ((sink.Items & info.EventInfo.SourceType) == 0 || (sink.Types & info.EventInfo.EventType) == 0)
+                            if ( ((info.EventInfo.SourceType != DispatcherItemTypes.None && (sink.Items & info.EventInfo.SourceType) == 0) || (sink.Types & info.EventInfo.EventType) == 0)
                                 || ((info.Info != null && info.Info.OwnerSink != null && info.Info.OwnerSink.Sink != null && sink.Id == info.Info.OwnerSink.Id)) )
                             { 
                                 i++;
@@ -978,7 +986,7 @@ namespace ZalriRex.Dispatcher
                         {
                             if ((item.Item & DispatcherItemTypes.Private) != DispatcherItemTypes.Private)
                             {
-                                sink.Sink(sink.Id, new DispatcherEventInfo(info.EventInfo, DispatcherEventTypes.AddItem), null, null);
+                                sink.Sink(sink.Id, new DispatcherEventInfo((item.OwnerSink == null) ? "" : item.OwnerSink.Id, DispatcherEventTypes.AddItem, item.Item, item.ItemId), null, null);
                                 if (NotificationsPerSec != null)
 #pragma warning disable CS0618 // Type or member is obsolete
                                     NotificationsPerSec.Increment();
