@@ -118,10 +118,13 @@ namespace ZalriRex.Data
                         {                            
                             // Logged at High level, once per unmatched property each time the
                             // event is encoded.
-                            m_Monitoring.Log("WRN: converting property name " + propname + " to enum",
-                                "Events.EncodeParameter", MonitoringLevel.High);
-                            m_Monitoring.Log(ex.ToString()
-                            , "Events.EncodeParameter", MonitoringLevel.High);                           
+                            if (m_Monitoring != null)
+                            {
+                                m_Monitoring.Log("WRN: converting property name " + propname + " to enum",
+                                    "Events.EncodeParameter", MonitoringLevel.High);
+                                m_Monitoring.Log(ex.ToString()
+                                , "Events.EncodeParameter", MonitoringLevel.High);
+                            }
                         }
 
 
@@ -144,7 +147,8 @@ namespace ZalriRex.Data
                 // Any failure while reading properties, such as a getter throwing, is logged and
                 // the whole result becomes "". An event with no encodable properties also gives
                 // "".
-                m_Monitoring.Log(ex.ToString(), "Events.EncodeParameter", MonitoringLevel.Error);
+                if (m_Monitoring != null)
+                    m_Monitoring.Log(ex.ToString(), "Events.EncodeParameter", MonitoringLevel.Error);
                 return "";
             }
         }
@@ -171,7 +175,7 @@ namespace ZalriRex.Data
             m_UTCDateTime = DateTime.UtcNow;
             // The offset is the server's local offset at the moment of creation, so it reflects
             // daylight saving in effect at that instant.
-            m_TimezoneOffset = TimeZone.CurrentTimeZone.GetUtcOffset(m_UTCDateTime);
+            m_TimezoneOffset = TimeZoneInfo.Local.GetUtcOffset(m_UTCDateTime);
         }
         public DateTime UTCDateTime
         {
