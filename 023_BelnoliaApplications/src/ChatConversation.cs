@@ -167,8 +167,11 @@ namespace Belnolia.Applications
 						}
 					}
 					ChatEvent ev = new ChatEvent(ChatEventType.Say, memberInfo, null, welcomeMessage);
-					_history.Add(ev);
-					ev.EventIndex = _history.Count;
+					lock (_history)
+					{
+						_history.Add(ev);
+						ev.EventIndex = _history.Count;
+					}
                     if (_application != null)
 						_application.DispatchChatEvent(this,ev);
 					List<ConversationMemberInfo> eventHandlers = new List<ConversationMemberInfo>();
@@ -240,6 +243,7 @@ namespace Belnolia.Applications
 			}
 
 			List<ConversationMemberInfo> eventHandlers = new List<ConversationMemberInfo>();
+			lock (_members)
 			foreach (ConversationMemberInfo m in _members.Values)
 			{
 				if (m.EventHandler != null)
@@ -281,6 +285,7 @@ namespace Belnolia.Applications
 
 			set
 			{
+				lock (_history)
 				if (_isWaiting != value)
 				{
 					_isWaiting = value;
@@ -344,6 +349,7 @@ namespace Belnolia.Applications
 				member.LastTransmit = sequence;
 				if (!string.IsNullOrEmpty(content))
 				{
+					lock (_members)
 					lock (_history)
 					{
 						if (_logFile != null)
