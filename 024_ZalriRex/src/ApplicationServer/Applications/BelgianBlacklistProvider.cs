@@ -332,16 +332,22 @@ namespace ZalriRex.ApplicationServer.Applications
 		public int CheckNumber( string number, FieldMeanings numberType, int? category, DialingMode dialingMode, IList<Tuple<FieldMeanings,object>> meanings )
 		{
 			BelgianBlackListEntry entry = null;
+			bool reload = false;
 			lock( m_Entries )
 			{
-				// The check runs under the cache lock and starts a reload asynchronously, so the
+				// The check runs under the cache lock and a reload is started after it, so the
 				// lookup below still sees the old entries. m_LastLoad is set when the reload is
 				// started, which keeps further calls from starting another one.
 				if( (DateTime.Now-m_LastLoad).TotalMinutes>=30 ) // reload entries every 30 minutes
-					LoadFromDB( false );
+				{
+					m_LastLoad = DateTime.Now;
+					reload = true;
+				}
 
 				entry = (BelgianBlackListEntry)m_Entries[number];
 			}
+			if( reload )
+				LoadFromDB( false );
 			if( entry==null )
 			{
 				return (int)BlackListCheckResult.NotBlacklisted;
