@@ -381,10 +381,14 @@ namespace ZalriRex.ApplicationServer.Applications
             lock (m_Entries)
             {
                 // When the cache is 30 minutes or older, a background reload is started while the
-                // lock is held. m_LastLoad is updated once the reader has been started, not when
-                // the rows are loaded, so later checks do not start a second reload.
+                // lock is held. m_LastLoad is set before the reload is attempted, not when the rows
+                // are loaded, so later checks do not start a second reload, and a failed attempt is
+                // only retried after another 30 minutes.
                 if ((DateTime.Now - m_LastLoad).TotalMinutes >= 30)
+                {
+                    m_LastLoad = DateTime.Now;
                     LoadFromDB(false);
+                }
 
                 entry = (DucthBlackListEntry)m_Entries[number];
             }
@@ -518,7 +522,7 @@ namespace ZalriRex.ApplicationServer.Applications
                     cmd.Parameters.AddWithValue("@TEL", number);
                     cmd.Parameters.AddWithValue("@LEVEL", level);
                     cmd.Parameters.AddWithValue("@CATEGORIES", categories ?? "");
-                    cmd.Parameters.AddWithValue("@ADDEDDATE", addedDate);
+                    cmd.Parameters.AddWithValue("@ADDEDDATE", addedDate ?? DateTime.Now);
                     cmd.Parameters.AddWithValue("@SOURCE", source);
                     if (contactId != null) cmd.Parameters.AddWithValue("@CONTACTID", contactId); else cmd.Parameters.AddWithValue("@CONTACTID", DBNull.Value);
                     if (description != null) cmd.Parameters.AddWithValue("@COMMENT", description); else cmd.Parameters.AddWithValue("@COMMENT", DBNull.Value);
@@ -531,7 +535,7 @@ namespace ZalriRex.ApplicationServer.Applications
                     cmd.Parameters.AddWithValue("@TEL", number);
                     cmd.Parameters.AddWithValue("@LEVEL", level);
                     cmd.Parameters.AddWithValue("@CATEGORIES", categories ?? "");
-                    cmd.Parameters.AddWithValue("@ADDEDDATE", addedDate);
+                    cmd.Parameters.AddWithValue("@ADDEDDATE", addedDate ?? DateTime.Now);
                     cmd.Parameters.AddWithValue("@SOURCE", source);
                     if (contactId != null) cmd.Parameters.AddWithValue("@CONTACTID", contactId); else cmd.Parameters.AddWithValue("@CONTACTID", DBNull.Value);
                     if (description != null) cmd.Parameters.AddWithValue("@COMMENT", description); else cmd.Parameters.AddWithValue("@COMMENT", DBNull.Value);
@@ -543,7 +547,7 @@ namespace ZalriRex.ApplicationServer.Applications
                     cmd.Parameters.AddWithValue("@TEL", number);
                     cmd.Parameters.AddWithValue("@LEVEL", level);
                     cmd.Parameters.AddWithValue("@CATEGORIES", categories ?? "");
-                    cmd.Parameters.AddWithValue("@ADDEDDATE", addedDate);
+                    cmd.Parameters.AddWithValue("@ADDEDDATE", addedDate ?? DateTime.Now);
                     cmd.Parameters.AddWithValue("@SOURCE", source);
                     if (contactId != null) cmd.Parameters.AddWithValue("@CONTACTID", contactId); else cmd.Parameters.AddWithValue("@CONTACTID", DBNull.Value);
                     if (description != null) cmd.Parameters.AddWithValue("@COMMENT", description); else cmd.Parameters.AddWithValue("@COMMENT", DBNull.Value);
