@@ -19,7 +19,7 @@ namespace ZalriRex.ApplicationServer.Applications
 
     private void ParseElementMaps(XmlNode node)
     {
-      foreach (XmlElement e in node.ChildNodes) ParseElementMaps(e);
+      foreach (XmlNode e in node.ChildNodes) if (e is XmlElement) ParseElementMaps(e);
     }
 
     private void ParseDocumentMaps()
