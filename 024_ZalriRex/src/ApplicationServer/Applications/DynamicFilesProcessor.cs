@@ -265,6 +265,11 @@ namespace ZalriRex.ApplicationServer.Applications
       return fullName.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
     }
 
+    private static string EncodeValue(string value)
+    {
+      return value.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&#39;");
+    }
+
     public void ProcessRequest(IHttpRequest request)
     {
 			ProcessRequest(request, null);
@@ -336,7 +341,7 @@ namespace ZalriRex.ApplicationServer.Applications
 					}
 					string key = content.Substring( index + 3, end - (index + 3) );
 					content = content.Remove( index, end + 3 - index );
-					if (values.ContainsKey( key )) content = content.Insert( index, values[ key ] );
+					if (values.ContainsKey( key )) content = content.Insert( index, EncodeValue( values[ key ] ) );
 				}
 				while ((index = content.IndexOf( "<!--[" )) >= 0) {
 					int end = content.IndexOf( "]-->", index );
@@ -345,7 +350,7 @@ namespace ZalriRex.ApplicationServer.Applications
 					}
 					string key = content.Substring( index + 5, end - (index + 5) );
 					content = content.Remove( index, end + 4 - index );
-					if (values.ContainsKey( key )) content = content.Insert( index, values[ key ] );
+					if (values.ContainsKey( key )) content = content.Insert( index, EncodeValue( values[ key ] ) );
 				}
 				request.Response.SendText( content, Path.GetExtension(specificFileName));
 			} else {
