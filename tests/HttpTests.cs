@@ -65,6 +65,13 @@ namespace Tests
         }
 
         [Fact]
+        public void StaticFileGetWithAQueryStringServesTheFile()
+        {
+            Http("PUT", "/static/t/q.txt", "query");
+            Assert.EndsWith("\r\n\r\nquery", Http("GET", "/static/t/q.txt?v=2"));
+        }
+
+        [Fact]
         public void ClientCheckPageAndVersionSettings()
         {
             string page = Http("GET", "/clientcheck/", headers: "X-Probe: 42\r\n");

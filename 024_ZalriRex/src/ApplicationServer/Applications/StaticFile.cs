@@ -73,14 +73,23 @@ namespace ZalriRex.ApplicationServer.Applications
                     if (!Directory.Exists(Path.GetDirectoryName(realDestination)))
                         Directory.CreateDirectory(Path.GetDirectoryName(realDestination));
 
-                    File.Copy(realSource, realDestination);
+                    try
+                    {
+                        File.Copy(realSource, realDestination);
+                    }
+                    catch (Exception ex)
+                    {
+                        Monitoring.Log(ex.ToString(), "StaticFileApp");
+                        request.Reject(500);
+                        return;
+                    }
 
                     request.Reject(200);
 
                     Monitoring.Log(string.Format("File copy sucessfully executed from {0} to {1}", realSource, realDestination), "StaticFileApp");
+                    return;
                 }
             }
-            else
             {
                 string fileName = string.Empty;
                 if (m_AppID.Length < request.Url.LocalPath.Length)
@@ -188,6 +197,10 @@ namespace ZalriRex.ApplicationServer.Applications
                                 {
                                     request.Response.SendFile(completeFileName);
                                 }
+                            }
+                            else
+                            {
+                                request.Response.SendFile(completeFileName);
                             }
                         }
                         else
