@@ -331,9 +331,12 @@ namespace ZalriRex.ApplicationServer.Applications
                     specificFileName = Path.Combine(m_TempFolder, Path.GetDirectoryName(forcedFileName).Replace(':', '_').Replace('\\', '_') + "__" + Path.GetFileNameWithoutExtension(forcedFileName) + "." + session.Browser.Family + "." + session.Browser.Variant + Path.GetExtension(forcedFileName));
                 }
 
-                if (File.Exists(forcedFileName) && (!File.Exists(specificFileName) || File.GetLastWriteTime(forcedFileName) > File.GetLastWriteTime(specificFileName) || m_LastStartupTime>File.GetLastWriteTime(specificFileName)))
+                lock (m_StaticFilesLock)
                 {
-                    this.MakeSpecificFile(forcedFileName, specificFileName, session.Browser, "");
+                    if (File.Exists(forcedFileName) && (!File.Exists(specificFileName) || File.GetLastWriteTime(forcedFileName) > File.GetLastWriteTime(specificFileName) || m_LastStartupTime>File.GetLastWriteTime(specificFileName)))
+                    {
+                        this.MakeSpecificFile(forcedFileName, specificFileName, session.Browser, "");
+                    }
                 }
             }
             else
@@ -348,7 +351,11 @@ namespace ZalriRex.ApplicationServer.Applications
             else if (specificExt && (unsortedValues.Count > 0 || m_ReplaceValues.Count > 0))
             {
                 // Read again content from file
-                string fileContent = File.ReadAllText(specificFileName);
+                string fileContent;
+                lock (m_StaticFilesLock)
+                {
+                    fileContent = File.ReadAllText(specificFileName);
+                }
 
                 int position;
 
@@ -360,7 +367,8 @@ namespace ZalriRex.ApplicationServer.Applications
                 request.Response.Headers.Add("Expires", expirationValue);
 
                 // Remove /*[ ... ]*/ block and replace with key value
-                while ((position = fileContent.IndexOf("/*[")) >= 0)
+                int searchFrom = 0;
+                while ((position = fileContent.IndexOf("/*[", searchFrom)) >= 0)
                 {
                     int position2 = fileContent.IndexOf("]*/", position);
                     if (position2 < 0)
@@ -369,14 +377,17 @@ namespace ZalriRex.ApplicationServer.Applications
                     }
                     string key = fileContent.Substring(position + 3, position2 - (position + 3));
                     fileContent = fileContent.Remove(position, position2 + 3 - position);
+                    int lengthBefore = fileContent.Length;
                     if (unsortedValues.ContainsKey(key))
                         fileContent = fileContent.Insert(position, unsortedValues[key]);
                     else if (m_ReplaceValues[key] != null)
                         fileContent = fileContent.Insert(position, m_ReplaceValues[key]);
+                    searchFrom = position + fileContent.Length - lengthBefore;
                 }
 
                 // Remove <!--[ ... ]--> block and replace with key value
-                while ((position = fileContent.IndexOf("<!--[")) >= 0)
+                searchFrom = 0;
+                while ((position = fileContent.IndexOf("<!--[", searchFrom)) >= 0)
                 {
                     int position2 = fileContent.IndexOf("]-->", position);
                     if (position2 < 0)
@@ -385,10 +396,12 @@ namespace ZalriRex.ApplicationServer.Applications
                     }
                     string key = fileContent.Substring(position + 5, position2 - (position + 5));
                     fileContent = fileContent.Remove(position, position2 + 4 - position);
+                    int lengthBefore = fileContent.Length;
                     if (unsortedValues.ContainsKey(key))
                         fileContent = fileContent.Insert(position, unsortedValues[key]);
                     else if (m_ReplaceValues[key] != null)
                         fileContent = fileContent.Insert(position, m_ReplaceValues[key]);
+                    searchFrom = position + fileContent.Length - lengthBefore;
                 }
 
                 request.Response.SendText(fileContent, Path.GetExtension(specificFileName));
