@@ -109,10 +109,10 @@ namespace Tests
             Assert.EndsWith("\r\n\r\n-1", Http("GET", "/blacklist/?action=check&number=0612345678"));
             Assert.StartsWith("HTTP/1.0 200", Http("GET", "/blacklist/?action=add&id=BL1&number=0612345678&level=1"));
             Assert.EndsWith("\r\n\r\n1", Http("GET", "/blacklist/?action=check&number=0612345678"));
-            // level 2 on a level 1 number: the table combines them into 3, the cache keeps the requested level
+            // level 2 on a level 1 number: the table and the cache combine them into 3
             Http("GET", "/blacklist/?action=add&number=0612345678&level=2");
             Assert.Equal(3, ServerFixture.Sql("BlackList_BL1", "SELECT LEVEL FROM BlackList WHERE TEL=@p0", "0612345678"));
-            Assert.EndsWith("\r\n\r\n2", Http("GET", "/blacklist/?action=check&number=0612345678"));
+            Assert.EndsWith("\r\n\r\n3", Http("GET", "/blacklist/?action=check&number=0612345678"));
             Assert.StartsWith("HTTP/1.0 200", Http("GET", "/blacklist/?action=remove&number=0612345678"));
             Assert.EndsWith("\r\n\r\n-1", Http("GET", "/blacklist/?action=check&number=0612345678"));
             Assert.Null(ServerFixture.Sql("BlackList_BL1", "SELECT LEVEL FROM BlackList WHERE TEL=@p0", "0612345678"));

@@ -491,15 +491,22 @@ namespace ZalriRex.ApplicationServer.Applications
 					{
 						lock( m_Entries )
 						{
+							// The cache merges levels 1 and 2 into 3 the same way the database does.
+							int cachedLevel = levels[i];
 							if( m_Entries.ContainsKey( numbers[i] ) )
+							{
+								int oldLevel = ((BelgianBlackListEntry)m_Entries[numbers[i]]).Level;
+								if( (levels[i]==2 && (oldLevel==1 || oldLevel==3)) || (levels[i]==1 && (oldLevel==2 || oldLevel==3)) )
+									cachedLevel = 3;
 								m_Entries.Remove( numbers[i] );
+							}
 
 							// Without an added date the cache uses the current time, matching the
 							// @ADDEDDATE value written by AddNumber.
 							if( !addedDates[i].HasValue )
-								m_Entries.Add( numbers[i], new BelgianBlackListEntry( levels[i], categories[i], System.DateTime.Now ) );
+								m_Entries.Add( numbers[i], new BelgianBlackListEntry( cachedLevel, categories[i], System.DateTime.Now ) );
 							else
-								m_Entries.Add( numbers[i], new BelgianBlackListEntry( levels[i], categories[i], addedDates[i].Value ) );
+								m_Entries.Add( numbers[i], new BelgianBlackListEntry( cachedLevel, categories[i], addedDates[i].Value ) );
 						}
 
 						try
@@ -531,13 +538,20 @@ namespace ZalriRex.ApplicationServer.Applications
 			// fails; a failure here is only logged.
 			lock( m_Entries )
 			{
+				// The cache merges levels 1 and 2 into 3 the same way the database does.
+				int cachedLevel = level;
 				if( m_Entries.ContainsKey( number ) )
+				{
+					int oldLevel = ((BelgianBlackListEntry)m_Entries[number]).Level;
+					if( (level==2 && (oldLevel==1 || oldLevel==3)) || (level==1 && (oldLevel==2 || oldLevel==3)) )
+						cachedLevel = 3;
 					m_Entries.Remove( number );
+				}
 
 				if( !addedDate.HasValue )
-					m_Entries.Add( number, new BelgianBlackListEntry( level, optin, System.DateTime.Now ) );
+					m_Entries.Add( number, new BelgianBlackListEntry( cachedLevel, optin, System.DateTime.Now ) );
 				else
-					m_Entries.Add( number, new BelgianBlackListEntry( level, optin, addedDate.Value ) );
+					m_Entries.Add( number, new BelgianBlackListEntry( cachedLevel, optin, addedDate.Value ) );
 			}
 
 			SqlConnection connection = this.m_ConnectionProperties.CreateConnectionNoInitialCatalog();
@@ -654,8 +668,7 @@ namespace ZalriRex.ApplicationServer.Applications
 
         /// <summary>
         /// Commands are chosen by index from PrepareAdd, so this mapping depends on the array order
-        /// cmd1..cmd6. The cache entry written by the callers holds the raw level, not the merged
-        /// one stored in the table, until the next reload.
+        /// cmd1..cmd6. The callers merge the cached level the same way as the table.
         /// </summary>
         private void AddNumber(SqlCommand[] commands, int level, DateTime? addedDate, string number, string optin, int source, string contactId, string description)
 		{

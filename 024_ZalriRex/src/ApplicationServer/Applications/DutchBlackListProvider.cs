@@ -484,12 +484,17 @@ namespace ZalriRex.ApplicationServer.Applications
 
             lock (m_Entries)
             {
+                // Cache merges levels 1 and 2 into 3 the same way the database does.
+                int cachedLevel = level;
                 if (m_Entries.ContainsKey(number))
+                {
+                    int oldLevel = ((DucthBlackListEntry)m_Entries[number]).Level;
+                    if ((level == 2 && (oldLevel == 1 || oldLevel == 3)) || (level == 1 && (oldLevel == 2 || oldLevel == 3)))
+                        cachedLevel = 3;
                     m_Entries.Remove(number);
+                }
 
-                // The cache receives the requested level as it is, not the combined level the
-                // database stores, so the two can differ until the next reload.
-                m_Entries.Add(number, new DucthBlackListEntry(level, categories));
+                m_Entries.Add(number, new DucthBlackListEntry(cachedLevel, categories));
             }
 
             System.Data.SqlClient.SqlConnection con = m_ConnectionProperties.CreateConnectionNoInitialCatalog();

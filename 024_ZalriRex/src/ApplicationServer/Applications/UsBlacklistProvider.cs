@@ -486,7 +486,10 @@ namespace ZalriRex.ApplicationServer.Applications
 				// The 30-minute reload runs asynchronously, so this lookup still sees the previous
 				// contents.
 				if ((DateTime.Now - m_LastLoad).TotalMinutes >= 30)
+				{
+					m_LastLoad = DateTime.Now;
 					LoadFromDB(false);
+				}
 
 				entry = (UsBlackListEntry)m_Entries[number];
 			}
@@ -505,15 +508,20 @@ namespace ZalriRex.ApplicationServer.Applications
 		{
 			lock (m_Entries)
 			{
-				// Cache gets the caller's level unmerged, while the database merges levels 1 and 2
-				// into 3; the two agree again after the next reload.
+				// Cache merges levels 1 and 2 into 3 the same way the database does.
+				int cachedLevel = level;
 				if (m_Entries.ContainsKey(number))
+				{
+					int oldLevel = ((UsBlackListEntry)m_Entries[number]).Level;
+					if ((level == 2 && (oldLevel == 1 || oldLevel == 3)) || (level == 1 && (oldLevel == 2 || oldLevel == 3)))
+						cachedLevel = 3;
 					m_Entries.Remove(number);
+				}
 
 				if (!addedDate.HasValue)
-					m_Entries.Add(number, new UsBlackListEntry(level, optin, DateTime.Now));
+					m_Entries.Add(number, new UsBlackListEntry(cachedLevel, optin, DateTime.Now));
 				else
-					m_Entries.Add(number, new UsBlackListEntry(level, optin, (DateTime)addedDate));
+					m_Entries.Add(number, new UsBlackListEntry(cachedLevel, optin, (DateTime)addedDate));
 			}
 
 			SqlConnection conn = m_ConnectionProperties.CreateConnectionNoInitialCatalog(null);
