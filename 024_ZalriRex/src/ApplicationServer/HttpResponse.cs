@@ -522,15 +522,14 @@ namespace ZalriRex.ApplicationServer
                                 }
                                 else if (pendingRequest.IsEventRequest)
                                 {
-                                    // If clearing the event request throws, the request is not
-                                    // removed. The loop then retries the same head, and it will
-                                    // keep retrying while ClearEventRequest continues to throw.
+                                    // The event request is removed even if clearing it throws,
+                                    // so the loop always moves on to the next head.
                                     try
                                     {
                                         pendingRequest.Session.ClearEventRequest();
-                                        state.Requests.RemoveAt(0);
                                     }
                                     catch { }
+                                    state.Requests.RemoveAt(0);
                                 }
                                 else
                                 {
