@@ -43,6 +43,13 @@ namespace Tests
         }
 
         [Fact]
+        public void ServiceListBehindAProxyThatForwardsOnlyTheHost()
+        {
+            string services = Http("GET", "/?service", headers: "Forwarded: host=proxy.example.org\r\n");
+            Assert.Contains("<service id=\"files\">http://proxy.example.org/static/</service>", services);
+        }
+
+        [Fact]
         public void SessionEventsLongPollAnswersInTheSameSession()
         {
             string sid = Net.Sid(Http("GET", "/clientcheck/"));

@@ -414,7 +414,7 @@ namespace ZalriRex.HttpServer {
 									}
 
 									if(!string.IsNullOrEmpty(forwarded)) {
-										string proto = request.Url.Scheme;
+										string proto = request.Url.Scheme + "://";
 										string host = request.Url.Authority;
 
 										string[] pairs = forwarded.Replace(" ", "").Replace("\t", "").Split(';');
