@@ -78,12 +78,13 @@ namespace ZalriRex.HttpServer
 						{
 							// Reading Application is what loads a preloaded application; null
 							// means it failed and raises a critical alert.
-							if ( null == test.Application )
+							if ( null == test.Application && null != Monitoring )
 								Monitoring.Alert( string.Format( "Error starting application {0}", test.ApplicationID ), MonitoringLevel.Critical );
 						}
 						catch ( System.Exception e )
 						{
-							Monitoring.Log( e );
+							if ( null != Monitoring )
+								Monitoring.Log( e );
 						}
 		}
 
