@@ -22,6 +22,27 @@ namespace A
                 int indexOfArg = path.IndexOf('?');
                 if (indexOfArg > 0)
                 {
+                    var dumpHeader = request.Headers["Authorization"];
+                    string dumpNegociate = null;
+                    if (!ZalriRex.ApplicationServer.DigestAuthentication.ValidateAuthentication(this,
+                        request.Session,
+                        request.Verb,
+                        request.Url.PathAndQuery,
+                        dumpHeader != null ? dumpHeader.Value : null,
+                        out dumpNegociate))
+                    {
+                        if (!String.IsNullOrEmpty(dumpNegociate))
+                        {
+                            request.Response.AddHeader("www-authenticate", dumpNegociate);
+                            request.Response.SendError(401);
+                        }
+                        else
+                        {
+                            request.Response.SendError(403);
+                        }
+                        return;
+                    }
+
                     StringBuilder sb = new StringBuilder();
                     sb.AppendLine("<html><body>");
                     sb.AppendFormat("<h1>{0}</h1>", GetType().AssemblyQualifiedName);
