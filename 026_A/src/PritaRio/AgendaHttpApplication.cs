@@ -327,8 +327,8 @@ namespace A
 					// below swallows it.
 					appointmentsMember = ((!parameters[AL.A(624)].Equals(AL.A(637), StringComparison.OrdinalIgnoreCase)) ? adminAccess.GetAppointmentsMember(parameters[AL.A(624)]) : appointmentsContext.Members[0]);
 				}
-				// When both a context and a member are resolved, the slot page is sent here, yet
-				// the picker page below is still built and sent on the same response afterwards.
+				// When both a context and a member are resolved, the slot page is sent here and
+				// the method returns without building the picker page below.
 				if (appointmentsMember != null && appointmentsContext != null)
 				{
 					if (parameters[AL.A(624)].Equals(AL.A(637), StringComparison.OrdinalIgnoreCase))
@@ -342,6 +342,7 @@ namespace A
 							appointmentsMember
 						}, parameters);
 					}
+					return;
 				}
 			}
 			catch
