@@ -371,8 +371,8 @@ namespace Belnolia.Applications
                 {
                     // Without an activity, the context shows the other party's number, which is
                     // the origin for direction "O" and otherwise the destination. A null direction
-                    // throws here.
-                    description = valueDirection.Equals("O", StringComparison.OrdinalIgnoreCase) ? valueOrigin : valueDestination;
+                    // gives the destination.
+                    description = string.Equals(valueDirection, "O", StringComparison.OrdinalIgnoreCase) ? valueOrigin : valueDestination;
                     contactInfo.DisableManualQualification = true;
                 }
 
@@ -743,7 +743,7 @@ namespace Belnolia.Applications
 
                                 // The dispatcher may return the recording mode as the enum, an int
                                 // or its name. Any other type leaves the default value.
-                                if (values[0] != null)
+                                if (values != null && values[0] != null)
                                 {
                                     if (values[0] is RecordingAuthorizationMode)
                                         contactInfo.RecordingForbidden = (RecordingAuthorizationMode)values[0];
@@ -843,10 +843,9 @@ namespace Belnolia.Applications
                     EnableAction(session, CommandCodes.VoiceForward, false);
                     EnableAction(session, CommandCodes.VoiceHangup, true);
                     EnableAction(session, CommandCodes.VoiceRecord, false, false);
-                    // contactInfo is read here without a null check, unlike in the other calls of
-                    // this method.
-                    EnableAction(session, CommandCodes.ForbidRecording, RecordingForbiddenAllowed(contactInfo, state), contactInfo.RecordingForbidden == RecordingAuthorizationMode.RecordingForbidden);
-                    EnableAction(session, CommandCodes.SuspendRecording, RecordingSuspendedAllowed(contactInfo, state), contactInfo.RecordingForbidden == RecordingAuthorizationMode.SuspendRecording);
+                    // contactInfo may be null here, so it is checked before each read.
+                    EnableAction(session, CommandCodes.ForbidRecording, contactInfo != null && RecordingForbiddenAllowed(contactInfo, state), contactInfo != null && contactInfo.RecordingForbidden == RecordingAuthorizationMode.RecordingForbidden);
+                    EnableAction(session, CommandCodes.SuspendRecording, contactInfo != null && RecordingSuspendedAllowed(contactInfo, state), contactInfo != null && contactInfo.RecordingForbidden == RecordingAuthorizationMode.SuspendRecording);
                     EnableAction(session, CommandCodes.VoicemailListen, !String.IsNullOrEmpty(state.SelectedRecording) || !String.IsNullOrEmpty(voicemailRecordingId));
                     EnableAction(session, CommandCodes.LastConversationListen, !String.IsNullOrEmpty(contactLastRecordingId));
 
