@@ -141,7 +141,7 @@ namespace Belnolia.Applications
 
                 // Recording commands are reset only for non-supervisors; supervisor recording
                 // controls are left as they are.
-                if ((agent.Roles & ClientRoles.Supervisor) != ClientRoles.Supervisor)
+                if ((agent.Roles & ClientRoles.Supervisor) != ClientRoles.Supervisor && call != null)
                 {
                     this.EnableAction(session, CommandCodes.VoiceRecord, false, false);
                     this.EnableAction(session, CommandCodes.ForbidRecording, RecordingForbiddenAllowed(call, agent), call.RecordingForbidden == RecordingAuthorizationMode.forbidden);
@@ -274,7 +274,7 @@ namespace Belnolia.Applications
                     this.EnableAction(session, CommandCodes.LastConversationListen, false);
                     this.EnableAction(session, CommandCodes.VoiceHangup, true);
 
-                    if ((agent.Roles & ClientRoles.Supervisor) != ClientRoles.Supervisor)
+                    if ((agent.Roles & ClientRoles.Supervisor) != ClientRoles.Supervisor && call != null)
                     {
                         this.EnableAction(session, CommandCodes.VoiceRecord, this.AgentRecordingAllowed(call, agent), this.AgentRecordingFeedback(call, agent));
                         this.EnableAction(session, CommandCodes.ForbidRecording, RecordingForbiddenAllowed(call, agent), call.RecordingForbidden == RecordingAuthorizationMode.forbidden);
@@ -432,7 +432,7 @@ namespace Belnolia.Applications
                 }
 
                 // Bit 4 of ContentType disables both reply commands, leaving only forwarding.
-                if ((call.ContentType & 4) == 4)
+                if (call != null && (call.ContentType & 4) == 4)
                 {
                     this.EnableAction(session, CommandCodes.MailReply, false);
                     this.EnableAction(session, CommandCodes.MailReplySender, false);
@@ -584,7 +584,7 @@ namespace Belnolia.Applications
                     }
                 }
 
-                if (call.Id == agent.ActiveContactId)
+                if (call != null && call.Id == agent.ActiveContactId)
                 {
                     this.EnableAction(session, CommandCodes.ChatNewCall, false);
                     this.EnableAction(session, CommandCodes.ChatHangup, false);
