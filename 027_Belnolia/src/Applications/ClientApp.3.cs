@@ -704,7 +704,7 @@ namespace Belnolia.Applications
                 case InfoCodes.SaveABHistory:
                     if (parameters.Length > 1)
                     {
-                        string[] oldhist = parameters[0].Split(ProtocolOptions.LineSeparator, StringSplitOptions.RemoveEmptyEntries);
+                        string[] oldhist = ((m_Dispatcher.GetItemData(DispatcherItemTypes.Storage, "BelnoliaClientPersistentData", string.Format("{0}_ABH", agent.AgentID)) as string) ?? string.Empty).Split(ProtocolOptions.LineSeparator, StringSplitOptions.RemoveEmptyEntries);
                         List<string> newhistory = new List<string>(oldhist);
                         newhistory.Add(parameters[1]);
                         while (newhistory.Count > m_MaxHistorySize)
@@ -770,8 +770,8 @@ namespace Belnolia.Applications
                             }
                         }
                         // get qualification
-                        q = m_AdminAccess.GetQualification(parameters[2]);
-                        if (!string.IsNullOrEmpty(q.NewActivity))
+                        q = parameters.Length > 2 ? m_AdminAccess.GetQualification(parameters[2]) : null;
+                        if (q != null && !string.IsNullOrEmpty(q.NewActivity))
                         {
                             OutboundActivity a = m_AdminAccess.GetActivity(q.NewActivity) as OutboundActivity;
                             if (a != null)
