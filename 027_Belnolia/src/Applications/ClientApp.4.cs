@@ -117,7 +117,7 @@ namespace Belnolia.Applications
                             if (info != null && !String.IsNullOrEmpty(info.ContactListId))
                             {
                                 request.Reject(409, "ContactListId cannot be set twice");
-                                break;
+                                return;
                             }
                         }
                         if (m_Dispatcher.SetItemData(ZalriRex.Dispatcher.DispatcherItemTypes.Contact, contactId, parameters[2], parameters[3]))
@@ -268,7 +268,7 @@ namespace Belnolia.Applications
                             if (m_IdentifiedSessions.TryGetValue(account.Id, out session))
                             {
                                 int start = 1;
-                                if (parameters[1].StartsWith("~") && parameters.Length > 2) start = 2;
+                                if (parameters.Length > 2 && parameters[1].StartsWith("~")) start = 2;
 
                                 AgentStateMachine sessionAgent = null; if(session.ContainsKey("agent")) sessionAgent = session["agent"] as AgentStateMachine;
                                 if (sessionAgent != null)
