@@ -200,6 +200,7 @@ namespace Belnolia.Applications
                     string supProp = (parameters.Length > 2 ? parameters[2] : null);
 
                     string prevAgentId = null;
+                    bool selectionChanged = false;
 
                     sessionAgent.SupervisionSelectedObjectId = supObjId;
                     // A missing or non-numeric property becomes -1. An unknown or empty category
@@ -218,6 +219,7 @@ namespace Belnolia.Applications
                         {
                             prevAgentId = sessionAgent.SupervisionSelectedAgentId;
                             sessionAgent.SupervisionSelectedAgentId = supObjId;
+                            selectionChanged = true;
                         }
                     }
                     else
@@ -226,10 +228,11 @@ namespace Belnolia.Applications
                         {
                             prevAgentId = sessionAgent.SupervisionSelectedAgentId;
                             sessionAgent.SupervisionSelectedAgentId = null;
+                            selectionChanged = true;
                         }
                     }
 
-                    if (!String.IsNullOrEmpty(sessionAgent.SupervisionSelectedAgentId) || !String.IsNullOrEmpty(prevAgentId))
+                    if (selectionChanged && (!String.IsNullOrEmpty(sessionAgent.SupervisionSelectedAgentId) || !String.IsNullOrEmpty(prevAgentId)))
                     {
                         // SupervisorsSelecting on each agent counts the supervisors that have it
                         // selected. The new selection is incremented and the old one decremented
