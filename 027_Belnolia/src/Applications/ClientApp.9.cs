@@ -309,14 +309,13 @@ namespace Belnolia.Applications
                 EnableActionIfChanged(session, CommandCodes.Extend, false, false);
                 session.AddEvent(new AgentProgressEvent(CommandCodes.Extend.ToString(), string.Empty, -1, -1, "sec"));
 
-                // cInfo is null-checked here but cInfo.Id is still read in the trigger below. A
-                // null contact throws at that point.
+                // cInfo may be null. The trigger below then passes a null contact id.
                 if (cInfo != null)
                     cInfo.ResetProgressStart();
 
                 // The new call is requested through the dispatcher as an agent item trigger. The
                 // argument order is contact id, then destination, then three unused slots.
-                m_Dispatcher.TriggerItem(DispatcherItemTypes.Agent, state2.AgentID, "@@DoNewCall", new string[] { cInfo.Id, autoDialDestination, null, null, null });
+                m_Dispatcher.TriggerItem(DispatcherItemTypes.Agent, state2.AgentID, "@@DoNewCall", new string[] { cInfo != null ? cInfo.Id : null, autoDialDestination, null, null, null });
             }
         }
         #endregion
