@@ -213,8 +213,7 @@ namespace Belnolia.Applications
             #region Static Files
             if (request.Url.Segments.Length == 3 && request.Url.Segments[2].StartsWith("salesforce", StringComparison.OrdinalIgnoreCase))
             {
-                if (m_StaticFilesProcessor == null)
-                    m_StaticFilesProcessor = new StaticFilesProcessor(m_StaticFilesPath, m_StaticFilesSettings + ";sessionid='" + request.SessionID + "'");
+                StaticFilesProcessor sfProcessor = new StaticFilesProcessor(m_StaticFilesPath, m_StaticFilesSettings + ";sessionid='" + request.SessionID + "'");
 
                 if (!request.Session.ContainsKey("agent") || request.Session["agent"] == null || !((AgentStateMachine)request.Session["agent"]).Valid)
                 {
@@ -294,18 +293,18 @@ namespace Belnolia.Applications
 
                             request.Session.ClearEvents();
 
-                            m_StaticFilesProcessor.ProcessRequest(request, m_Settings, m_Settings["sfAgtFile"]);
+                            sfProcessor.ProcessRequest(request, m_Settings, m_Settings["sfAgtFile"]);
 
                             return;
                         }
 
                     }
 
-                    m_StaticFilesProcessor.ProcessRequest(request, m_Settings, m_Settings["sfLoginFile"]);
+                    sfProcessor.ProcessRequest(request, m_Settings, m_Settings["sfLoginFile"]);
                 }
                 else
                 {
-                    m_StaticFilesProcessor.ProcessRequest(request, m_Settings, m_Settings["sfAgtFile"]);
+                    sfProcessor.ProcessRequest(request, m_Settings, m_Settings["sfAgtFile"]);
                 }
                 return;
             }
