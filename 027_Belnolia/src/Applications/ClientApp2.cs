@@ -125,7 +125,7 @@ namespace Belnolia.Applications
                         {
                             ci.State = 'X';
                             st.Contacts.Remove(ci);
-                            GenerateClientStateEvent(session, state);
+                            GenerateClientStateEvent(evtSession, st);
 
                             if (cid == st.ActiveContactId)
                             {
