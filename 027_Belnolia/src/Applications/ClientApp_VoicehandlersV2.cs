@@ -78,8 +78,11 @@ namespace Belnolia.Applications
                         EnableAction(session, CommandCodes.VoiceRecord, false, false);
                         // cInfo may be null here, since only the session and agent were checked
                         // above.
-                        EnableAction(session, CommandCodes.ForbidRecording, RecordingForbiddenAllowed(cInfo, agent), cInfo.RecordingForbidden == RecordingAuthorizationMode.Forbidden);
-                        EnableAction(session, CommandCodes.SuspendRecording, RecordingSuspendedAllowed(cInfo, agent), cInfo.RecordingForbidden == RecordingAuthorizationMode.Suspended);
+                        if (cInfo != null)
+                        {
+                            EnableAction(session, CommandCodes.ForbidRecording, RecordingForbiddenAllowed(cInfo, agent), cInfo.RecordingForbidden == RecordingAuthorizationMode.Forbidden);
+                            EnableAction(session, CommandCodes.SuspendRecording, RecordingSuspendedAllowed(cInfo, agent), cInfo.RecordingForbidden == RecordingAuthorizationMode.Suspended);
+                        }
                     }
 
                     SetAvailableVoice(session, agent, agent.AvailableVoice);
@@ -285,8 +288,10 @@ namespace Belnolia.Applications
                         }
                         cInfo.RealContact = true;
                     }
-                    // cInfo is dereferenced here even when the contact was not identified, and any
-                    // exception from this point goes up to the caller.
+                    // The call actions below depend on the contact, so they are set only when the
+                    // contact was identified.
+                    if (cInfo != null)
+                    {
                     if (cInfo.OnHold)
                     {
                         cInfo.OnHold = false;
@@ -308,6 +313,7 @@ namespace Belnolia.Applications
                         EnableAction(session, CommandCodes.VoiceRecord, AgentRecordingAllowed(cInfo, agent), AgentRecordingFeedback(cInfo, agent));
                         EnableAction(session, CommandCodes.ForbidRecording, RecordingForbiddenAllowed(cInfo, agent), cInfo.RecordingForbidden == RecordingAuthorizationMode.Forbidden);
                         EnableAction(session, CommandCodes.SuspendRecording, RecordingSuspendedAllowed(cInfo, agent), cInfo.RecordingForbidden == RecordingAuthorizationMode.Suspended);
+                    }
                     }
 
                     SetAvailableVoice(session, agent, agent.AvailableVoice);
