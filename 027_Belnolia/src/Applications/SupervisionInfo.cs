@@ -98,8 +98,8 @@ namespace Belnolia.Applications
             }
             else
             {
-                data[(int)SupProduction.cal_AvgArgComTime] = data[(int)SupProduction.cal_CommunicationActionArgTime] / (data[(int)SupProduction.ArguedCount] / 100000);
-                data[(int)SupProduction.cal_AvgArgWorkTime] = data[(int)SupProduction.cal_WorkActionArgTime] / (data[(int)SupProduction.ArguedCount] / 100000);
+                data[(int)SupProduction.cal_AvgArgComTime] = (int)((long)data[(int)SupProduction.cal_CommunicationActionArgTime] * 100000 / data[(int)SupProduction.ArguedCount]);
+                data[(int)SupProduction.cal_AvgArgWorkTime] = (int)((long)data[(int)SupProduction.cal_WorkActionArgTime] * 100000 / data[(int)SupProduction.ArguedCount]);
             }
 
             //Calculation of avg Talk Time (AHT)
@@ -109,7 +109,7 @@ namespace Belnolia.Applications
             }
             else
             {
-                data[(int)SupProduction.cal_AvgComTime] = data[(int)SupProduction.cal_CommunicationActionTime] / (data[(int)SupProduction.AgentHandledCount] / 100000);
+                data[(int)SupProduction.cal_AvgComTime] = (int)((long)data[(int)SupProduction.cal_CommunicationActionTime] * 100000 / data[(int)SupProduction.AgentHandledCount]);
             }
 
             //cal_AvgPosComTimeDay, cal_AvgPosWorkTimeDay
@@ -120,8 +120,8 @@ namespace Belnolia.Applications
             }
             else
             {
-                data[(int)SupProduction.cal_AvgPosComTime] = data[(int)SupProduction.cal_CommunicationActionPosTime] / (data[(int)SupProduction.PositiveCount] / 100000);
-                data[(int)SupProduction.cal_AvgPosWorkTime] = data[(int)SupProduction.cal_WorkActionPosTime] / (data[(int)SupProduction.PositiveCount] / 100000);
+                data[(int)SupProduction.cal_AvgPosComTime] = (int)((long)data[(int)SupProduction.cal_CommunicationActionPosTime] * 100000 / data[(int)SupProduction.PositiveCount]);
+                data[(int)SupProduction.cal_AvgPosWorkTime] = (int)((long)data[(int)SupProduction.cal_WorkActionPosTime] * 100000 / data[(int)SupProduction.PositiveCount]);
             }
 
             //cal_AvgNegComTimeDay, cal_AvgNegWorkTimeDay
@@ -132,8 +132,8 @@ namespace Belnolia.Applications
             }
             else
             {
-                data[(int)SupProduction.cal_AvgNegComTime] = data[(int)SupProduction.cal_CommunicationActionNegTime] / (data[(int)SupProduction.NegativeCount] / 100000);
-                data[(int)SupProduction.cal_AvgNegWorkTime] = data[(int)SupProduction.cal_WorkActionNegTime] / (data[(int)SupProduction.NegativeCount] / 100000);
+                data[(int)SupProduction.cal_AvgNegComTime] = (int)((long)data[(int)SupProduction.cal_CommunicationActionNegTime] * 100000 / data[(int)SupProduction.NegativeCount]);
+                data[(int)SupProduction.cal_AvgNegWorkTime] = (int)((long)data[(int)SupProduction.cal_WorkActionNegTime] * 100000 / data[(int)SupProduction.NegativeCount]);
             }
 
             //Quality Ratio Count
@@ -292,6 +292,7 @@ namespace Belnolia.Applications
                     {
                         for (int i = 0; i < (int)SupProduction.cal_CommunicationActionTime; i++)
                             au.LastReferenceValues[i] = 0;
+                        au.LastReferenceValues[(int)SupProduction.AgentHandledCount] = 0;
                     }
                 }
 
