@@ -16,6 +16,7 @@ namespace CRReportingServer
     {
         private HttpDomainSettings m_DomainSettings;
         private IApplicationDefinition m_AppDefinition;
+        private bool m_Loaded;
 
         /// <summary>
         /// An empty string counts the same as a missing key and yields the default.
@@ -116,8 +117,9 @@ namespace CRReportingServer
         #region Public Interfaces
         /// <summary>
         /// Re-reads every setting. Only HttpApplicationSettings is handled; any other definition is
-        /// silently ignored. Any exception is traced and stops the reload part-way, leaving later
-        /// properties with their earlier values.
+        /// silently ignored. During the first load from the constructor any exception is rethrown;
+        /// on a later reload it is traced and stops the reload part-way, leaving later properties
+        /// with their earlier values.
         /// </summary>
         public void SettingsChanged(IApplicationDefinition settings)
         {
@@ -266,6 +268,8 @@ namespace CRReportingServer
             catch (Exception e)
             {
                 Trace.WriteLine(e.ToString(), "CrEventServerConfig");
+                if (!m_Loaded)
+                    throw;
             }
         }
         #endregion
@@ -278,6 +282,7 @@ namespace CRReportingServer
             m_AppDefinition = appDefinition;
             m_DomainSettings = domainSettings;
             SettingsChanged(appDefinition);
+            m_Loaded = true;
         }
 
         #region  Public Properties
