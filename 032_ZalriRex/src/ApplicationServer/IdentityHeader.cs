@@ -111,9 +111,13 @@ namespace ZalriRex.ApplicationServer
             }
             catch (Exception _e)
             {
-                // Fields assigned before the failure keep their values. The rest keep whatever
-                // value they had before.
+                // On failure every field but the URI returns to the value the default constructor
+                // sets. The URI stays null, which callers read as a target that is not a URI.
                 SipHeaders.Monitoring.Log(_e);
+                m_DisplayName = String.Empty;
+                m_strParams = String.Empty;
+                m_isStar = false;
+                m_isQuoted = false;
             }
         }
         /// <summary>
