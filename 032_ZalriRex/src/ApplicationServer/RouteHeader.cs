@@ -59,8 +59,7 @@ namespace ZalriRex.ApplicationServer {
       m_strParams = String.Empty;
     }
     /// <summary>
-    /// Any exception is logged and swallowed, which can leave the display name or URI null and make
-    /// ToString throw later.
+    /// Any exception is logged and then rethrown to the caller.
     /// </summary>
     public RouteHeader(String rawstring) {
       try {
@@ -124,6 +123,7 @@ namespace ZalriRex.ApplicationServer {
       }
       catch (Exception e) {
         SipHeaders.Monitoring.Log(e);
+        throw;
       }
     }
     #endregion
