@@ -216,6 +216,14 @@ namespace Tests
             Assert.True(new ContactHeader("*").IsStar);
         }
 
+        [Fact]
+        public void SdpKeepsAFinalMediaLineWithoutCrlf()
+        {
+            var sdp = new SessionDescription("v=0\r\no=- 1 1 IN IP4 127.0.0.1\r\ns=-\r\nc=IN IP4 127.0.0.1\r\nt=0 0\r\nm=audio 40000 RTP/AVP 0");
+            Assert.Single(sdp.MediaDescriptions);
+            Assert.Contains("m=audio 40000 RTP/AVP 0", sdp.ToString());
+        }
+
         /// <summary>An application expecting user 100, password secret, realm 127.0.0.1 (as SipProcessor).</summary>
         private sealed class Realm : IApplication
         {

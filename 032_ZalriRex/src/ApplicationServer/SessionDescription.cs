@@ -277,9 +277,9 @@ namespace ZalriRex.ApplicationServer
                 // that set ends this media block.
                 following = "icbka";
                 index++;
-                // When the m= line is the last line, break leaves the loop before the media block
-                // is added, so a final media line with no following lines is dropped.
-                if (index >= lines.Length) break;
+                // When the m= line is the last line, the media block is added before break leaves
+                // the loop, so a final media line with no following lines is kept.
+                if (index >= lines.Length) { m_MediaDescriptions.Add(md); break; }
                 SplitLine(lines[index], out prefix, out suffix);
 
                 while (index < lines.Length && following.IndexOf(prefix) >= 0)
@@ -323,9 +323,9 @@ namespace ZalriRex.ApplicationServer
 
             // The description counts as well-formed only if every line was consumed; any line out
             // of the expected order stops parsing early and leaves IsMalformed true. A trailing
-            // empty element after a final CRLF also counts as unconsumed, so input ending in
-            // "\r\n" is reported as malformed.
-            if (index < lines.Length) m_Malformed = true;
+            // empty element after a final CRLF counts as consumed, so input ending in "\r\n" is
+            // accepted.
+            if (index < lines.Length && !(index == lines.Length - 1 && lines[index].Length == 0)) m_Malformed = true;
             else m_Malformed = false;
         }
 
