@@ -741,7 +741,8 @@ namespace ZalriRex.ApplicationServer
 			base.SetHeadersReceived ();
 
 			m_Request = new RequestLineInfo(m_RawQuery);
-			m_Host    = m_Request.URI.Host;
+			if (m_Request.URI != null)
+				m_Host = m_Request.URI.Host;
 
 			SetEndHeadersReceived();
 
@@ -899,11 +900,11 @@ namespace ZalriRex.ApplicationServer
 				request.SipHeaders.Others.Add("Call-Info", uri.Headers["Call-Info"].Value );
 			}
 
-			if ( uri.Headers["P-Asserted-Identity"] != null )
+			if ( uri.Headers["P-Asserted-Identity"] != null && chanset != null )
 			{
 				// The header value is a format string: {1} and {2} take the channel's private
-				// address and port, and {0} takes an empty string. chanset is still unchecked at
-				// this point.
+				// address and port, and {0} takes an empty string. It is skipped when chanset is
+				// null.
 				request.SipHeaders.Others.Add("P-Asserted-Identity", string.Format(uri.Headers["P-Asserted-Identity"].Value, string.Empty, chanset.PrivateAddress.ToString(), chanset.PrivatePort));
 			}
 
@@ -912,7 +913,7 @@ namespace ZalriRex.ApplicationServer
 				request.SipHeaders.Others.Add("Privacy", uri.Headers["Privacy"].Value);
 			}
 
-			if ( uri.Headers["Remote-Party-ID"] != null )
+			if ( uri.Headers["Remote-Party-ID"] != null && chanset != null )
 			{
 				request.SipHeaders.Others.Add("Remote-Party-ID", string.Format(uri.Headers["Remote-Party-ID"].Value, string.Empty, chanset.PrivateAddress.ToString(), chanset.PrivatePort));
 			}
