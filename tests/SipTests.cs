@@ -224,6 +224,15 @@ namespace Tests
             Assert.Contains("m=audio 40000 RTP/AVP 0", sdp.ToString());
         }
 
+        [Fact]
+        public void BareUserAtHostWithPortKeepsUserAndHost()
+        {
+            var uri = new SipURI("alice@example.com:5070");
+            Assert.Equal("alice", uri.User);
+            Assert.Equal("example.com", uri.Host);
+            Assert.Equal(5070, uri.Port);
+        }
+
         /// <summary>An application expecting user 100, password secret, realm 127.0.0.1 (as SipProcessor).</summary>
         private sealed class Realm : IApplication
         {

@@ -115,7 +115,10 @@ namespace ZalriRex.ApplicationServer
 						// before that colon. In "alice@host:5070" the colon belongs to the host
 						// and port.
 						if (rawstring.Substring(0, colon).Contains("@"))
+						{
 							m_Secure = false;
+							colon = -1;
+						}
 						else
 						{
 							m_InvalidReason = string.Format("Found invalid uri scheme: {0}", scheme);
@@ -249,9 +252,8 @@ namespace ZalriRex.ApplicationServer
 			else
 				ret.Append("sip:");
 
-			// Values from the parameterless constructor are empty strings, not null, so the output
-			// contains "@" even when the user is empty.
-			if (m_User != null)
+			// An empty user, as from the parameterless constructor, is left out like a null one.
+			if (!string.IsNullOrEmpty(m_User))
 			{
 				ret.Append(m_User);
 				if (m_Password != null)
@@ -470,8 +472,8 @@ namespace ZalriRex.ApplicationServer
 			if (ret != 0)
 				return ret;
 
-			// This assumes the host is non-null on both sides.
-			ret = m_Host.ToLower().CompareTo(other.m_Host.ToLower());
+			// A null host sorts before a non-null one.
+			ret = string.Compare(m_Host == null ? null : m_Host.ToLower(), other.m_Host == null ? null : other.m_Host.ToLower());
 			if (ret != 0)
 				return ret;
 
@@ -479,11 +481,17 @@ namespace ZalriRex.ApplicationServer
 			if (ret != 0)
 				return ret;
 
-			ret = m_Parameters.CompareTo(other.m_Parameters);
+			if (m_Parameters == null || other.m_Parameters == null)
+				ret = (m_Parameters == null ? 0 : 1) - (other.m_Parameters == null ? 0 : 1);
+			else
+				ret = m_Parameters.CompareTo(other.m_Parameters);
 			if (ret != 0)
 				return ret;
 
-			ret = m_Headers.CompareTo(other.m_Headers);
+			if (m_Headers == null || other.m_Headers == null)
+				ret = (m_Headers == null ? 0 : 1) - (other.m_Headers == null ? 0 : 1);
+			else
+				ret = m_Headers.CompareTo(other.m_Headers);
 			if (ret != 0)
 				return ret;
 
@@ -902,7 +910,7 @@ namespace ZalriRex.ApplicationServer
 				int thispos = 0;
 				int otherpos = 0;
 				// Walks both sorted key lists together. Where a ttl, user, method or maddr
-				// parameter appears on only one side, the result is -1 whichever side holds it.
+				// parameter appears on only one side, the side that holds it sorts first.
 				// Other unmatched parameters are ignored.
 				while (thispos < m_Params.Count && otherpos < other.m_Params.Count)
 				{
@@ -931,7 +939,7 @@ namespace ZalriRex.ApplicationServer
 							other.m_Params.Values[otherpos] is UserUriParameter ||
 							other.m_Params.Values[otherpos] is MethodUriParameter ||
 							other.m_Params.Values[otherpos] is MaddrUriParameter)
-							return -1;
+							return 1;
 						otherpos++;
 						continue;
 					}
@@ -953,7 +961,7 @@ namespace ZalriRex.ApplicationServer
 						other.m_Params.Values[otherpos] is UserUriParameter || 
 						other.m_Params.Values[otherpos] is MethodUriParameter ||
 						other.m_Params.Values[otherpos] is MaddrUriParameter)
-						return -1;
+						return 1;
 					otherpos++;
 				}
 
