@@ -47,6 +47,7 @@ namespace ZalriRex.ApplicationServer {
       }
       catch (Exception e) {
         SipHeaders.Monitoring.Log(e);
+        m_Params = new IdentityHeaderParametersCollection();
       }
     }
     public ToHeader(String rawString) : base(rawString) {
@@ -55,6 +56,7 @@ namespace ZalriRex.ApplicationServer {
       }
       catch (Exception e) {
         SipHeaders.Monitoring.Log(e);
+        m_Params = new IdentityHeaderParametersCollection();
       }
     }
     #endregion
