@@ -233,6 +233,15 @@ namespace Tests
             Assert.Equal(5070, uri.Port);
         }
 
+        [Fact]
+        public void ViaWithAHostAloneParses()
+        {
+            var headers = new SipHeaders();
+            headers.AddHeader("Via", "SIP/2.0/UDP proxy.example");
+            Assert.Equal("proxy.example", headers.Via[0].Host);
+            Assert.Null(headers.Via[0].Parameters.Branch);
+        }
+
         /// <summary>An application expecting user 100, password secret, realm 127.0.0.1 (as SipProcessor).</summary>
         private sealed class Realm : IApplication
         {

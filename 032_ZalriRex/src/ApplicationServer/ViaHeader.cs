@@ -79,11 +79,18 @@ namespace ZalriRex.ApplicationServer
                 }
                 else
                 {
-                    // Without a ';', the sent-by must contain ':'. A bare host makes index [1]
-                    // throw, and the catch logs it.
-                    m_Host = _tmpstr.Split(new char[] { ':' })[0].Trim();
-                    m_Port = int.Parse(_tmpstr.Split(new char[] { ':' })[1]);
-                    m_sentBy = m_Host + ":" + m_Port;
+                    // Without a ';', the sent-by is the host with an optional ':' and port.
+                    string[] _hostport = _tmpstr.Split(new char[] { ':' });
+                    m_Host = _hostport[0].Trim();
+                    if (_hostport.Length > 1)
+                    {
+                        m_Port = int.Parse(_hostport[1]);
+                        m_sentBy = m_Host + ":" + m_Port;
+                    }
+                    else
+                    {
+                        m_sentBy = m_Host;
+                    }
                     m_strParams = String.Empty;
                 }
 
@@ -92,6 +99,10 @@ namespace ZalriRex.ApplicationServer
             catch (Exception _e)
             {
                 SipHeaders.Monitoring.Log(_e);
+                if (m_Host == null) m_Host = String.Empty;
+                if (m_sentBy == null) m_sentBy = String.Empty;
+                if (m_strParams == null) m_strParams = String.Empty;
+                if (m_Params == null) m_Params = new ViaHeaderParametersCollection();
             }
         }
         #endregion
