@@ -135,11 +135,10 @@ namespace ZalriRex.SipServer
                     }
                     else if (m_Calls[i].State == PartyState.Terminated)
                     {
-                        // This is an assignment, not a decrement, so several terminated inbound
-                        // calls still contribute only -1 in total. A new inbound call added below
-                        // then brings the inbound delta to 0.
+                        // Each terminated inbound call contributes -1. A new inbound call added
+                        // below then adds +1 to the inbound delta.
                         if(m_Calls[i].Direction == PartyDirection.In)
-                            newInbound = -1;
+                            newInbound--;
                         m_Calls.RemoveAt(i--); // correctly update the counter
                     }
                 }
@@ -280,10 +279,10 @@ namespace ZalriRex.SipServer
                     if (!m_AssociationIdIsDynamic)
                         m_StaticAssociationId = AssociationId;
                 }
-                else
+                else if (m_AssociationIdIsDynamic)
                 {
-                    // Restoring can set a null ID if the device was never dynamic, and the setter
-                    // then logs it as a removal.
+                    // Restoring happens only when the device was dynamic, so a device that was
+                    // never dynamic keeps its current ID.
                     AssociationId = m_StaticAssociationId;
                 }
 
