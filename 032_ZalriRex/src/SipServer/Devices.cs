@@ -89,11 +89,11 @@ namespace ZalriRex.SipServer
             {
                 m_DeviceIDs.Remove(dev.ID);
             }
-            if (!string.IsNullOrEmpty(dev.AssociationId))
+            if (!string.IsNullOrEmpty(dev.AssociationId) && m_DeviceAssociationIDs.TryGetValue(dev.AssociationId, out Device assoDev) && assoDev == dev)
             {
                 m_DeviceAssociationIDs.Remove(dev.AssociationId);
             }
-            if (!string.IsNullOrEmpty(dev.RegistrationId))
+            if (!string.IsNullOrEmpty(dev.RegistrationId) && m_DeviceRegistrationIDs.TryGetValue(dev.RegistrationId, out Device regDev) && regDev == dev)
             {
                 m_DeviceRegistrationIDs.Remove(dev.RegistrationId);
             }
@@ -631,6 +631,7 @@ namespace ZalriRex.SipServer
             try
             {
                 Device result;
+                if (!string.IsNullOrEmpty(dev.RegistrationId) && m_DeviceRegistrationIDs.TryGetValue(dev.RegistrationId, out Device previous) && previous == dev) m_DeviceRegistrationIDs.Remove(dev.RegistrationId);
                 m_DeviceRegistrationIDs.TryGetValue(newRegistrationId, out result);
                 // A registration id belongs to one device only, so any previous holder loses it.
                 if (result != null)
@@ -1315,7 +1316,7 @@ namespace ZalriRex.SipServer
             ResourceSettings res = m_Resources.GetResourceSettingsByKey(resourceId);
             if (res != null)
             {
-                return res.GetResourceRole(ResourceRole.RecordingServer).Uri;
+                return res.GetResourceRole(ResourceRole.RecordingServer)?.Uri;
             }
             return null;
         }
@@ -1575,7 +1576,7 @@ namespace ZalriRex.SipServer
 
                             if (ipValue != 0)
                             {
-                                cost += (ulong)(Math.Abs(ipValue - r.UriValue));
+                                cost += (ulong)(Math.Abs(ipValue - p.UriValue));
                             }
                             if (cost < min)
                             {
