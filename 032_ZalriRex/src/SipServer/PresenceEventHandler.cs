@@ -15,12 +15,9 @@ namespace ZalriRex.SipServer
         public PresenceEventHandler( Subscription sub, SipRequest subscribeRequest )
             : base( sub )
         {
-            // This value is overwritten at once by the full document on the next line.
+            // The state starts as closed until a NOTIFY has been processed. It is held as a plain
+            // value, since PrepareNotification puts State inside the basic element.
             this.m_State = "closed";
-            // The state is then held as a whole PIDF document. PrepareNotification puts State
-            // inside the basic element, so until ProcessNotification sets "open" or "closed" the
-            // NOTIFY body would contain a document nested inside a document.
-            this.m_State = string.Format( "<?xml version=\"1.0\" encoding=\"UTF-8\"?><presence xmlns=\"urn:ietf:params:xml:ns:pidf\" entity=\"{0}\"><tuple id=\"1\"><status><basic>{1}</basic></status></tuple></presence>", sub.SubscribeUri, "closed" );
             // The station is the canonical form of the From URI of the SUBSCRIBE request that
             // created this handler.
             this.m_Station = subscribeRequest.SipHeaders.From.Uri.CanonicalForm;
