@@ -343,7 +343,7 @@ namespace ZalriRex.SipServer
                         if (currentUri.Contains("@"))
                         {
                             //Buscamos sip:600@host == 600@host
-                            if (deviceId.EndsWith(currentUri) && !string.IsNullOrEmpty(currentUri))
+                            if (devCompare.Equals(currentUri) && !string.IsNullOrEmpty(currentUri))
                                 return settings[i].Key;
                         }
                         else
