@@ -1014,7 +1014,7 @@ namespace ZalriRex.SipServer
 		{
 			get
 			{
-				return Role.HasFlag(PartyRole.None);
+				return Role.HasFlag(PartyRole.Unknown);
 			}
 		}
 
