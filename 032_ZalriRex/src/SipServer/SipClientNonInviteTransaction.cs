@@ -52,14 +52,15 @@ namespace ZalriRex.SipServer
 						// Over a reliable transport Timer K fires at once, so Completed moves
 						// straight on to Terminated. Over an unreliable one it waits T4 to absorb
 						// retransmitted final responses.
+						// Completion is signaled only when entering Completed, so a caller sees
+						// the final response before Terminated is reached.
+						TransactionCompleted(m_LastReceived);
+						m_TransactionState = value;
 						if (ReliableTransport)
 							m_Core.m_AsyncClientNonInviteTransactionTimer.Add(null, null, 0, new AsyncExecutionTimeoutDelegate(KEllapsed));
 						else
 							m_Core.m_AsyncClientNonInviteTransactionTimer.Add(null, null, m_Core.Settings.T4, new AsyncExecutionTimeoutDelegate(KEllapsed));
-						// Completion is signaled only when entering Completed, so a caller sees
-						// the final response before Terminated is reached.
-						TransactionCompleted(m_LastReceived);
-						break;
+						return;
 					case NonInviteTransactionState.Terminated:
 						TransactionTerminated(m_LastReceived);
 						break;
@@ -81,9 +82,9 @@ namespace ZalriRex.SipServer
 							TransactionState = NonInviteTransactionState.Proceeding;
 							break;
 						case NonInviteTransactionState.Proceeding:
-							// A provisional response in Proceeding re-enters the state, which
-							// starts one more T2 retransmission timer over unreliable transports.
-							TransactionState = NonInviteTransactionState.Proceeding;
+							// A provisional response in Proceeding keeps the state without
+							// starting another T2 retransmission timer.
+							m_TransactionState = NonInviteTransactionState.Proceeding;
 							break;
 						// Responses that arrive after a final response change nothing. Only
 						// m_LastReceived is updated, and it is what the later termination reports.
