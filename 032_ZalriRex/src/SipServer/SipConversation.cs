@@ -469,7 +469,7 @@ namespace ZalriRex.SipServer
 								// Pads the argument list to at least five entries before the mode
 								// and command lists are appended, so those always start at the
 								// same position; longer lists are not trimmed.
-								if (args.Count < 5)
+								while (args.Count < 5)
 									args.Add(null);
 								args.Add((int)settings.Mode);
 								// Unmixed mode uses separate start and stop command templates from
