@@ -323,11 +323,11 @@ namespace ZalriRex.SipServer
                                         truth.AppendFormat("<TR><TD>MonitorId party</TD><TD> {0}</TD></TR>", conversation.MonitorId == null ? "Null" : conversation.MonitorId.DeviceDescription);
                                         truth.AppendFormat("<TR><TH colspan=2>Properties({0})</TH></TR>", conversation.Properties.Count);
                                         for (int i = 0; i < conversation.Properties.Count; i++)
-                                            truth.AppendFormat("<TR><TD>{0}</TD><TD>{1}</TD></TR>", conversation.Properties.PropertyName(i), conversation.Properties[i]);
+                                            truth.AppendFormat("<TR><TD>{0}</TD><TD>{1}</TD></TR>", System.Web.HttpUtility.HtmlEncode(Convert.ToString(conversation.Properties.PropertyName(i))), System.Web.HttpUtility.HtmlEncode(Convert.ToString(conversation.Properties[i])));
 
                                         truth.AppendFormat("<TR><TH colspan=2>User data({0})</TH></TR>", conversation.GetUserDataCollection().Count);
                                         foreach (KeyValuePair<ConversationExtraData, object> data in conversation.GetUserDataCollection())
-                                            truth.AppendFormat("<TR><TD>{0}</TD><TD>{1}</TD></TR>", data.Key, data.Value);
+                                            truth.AppendFormat("<TR><TD>{0}</TD><TD>{1}</TD></TR>", System.Web.HttpUtility.HtmlEncode(Convert.ToString(data.Key)), System.Web.HttpUtility.HtmlEncode(Convert.ToString(data.Value)));
 
                                         truth.Append("</BODY></HTML>");
                                         request.Response.SendText(truth.ToString(), ".html");
