@@ -83,9 +83,9 @@ namespace ZalriRex.SipServer
             m_CtiParties.Add(sipCall.Device, new SipParty(sipCall.Device, sipCall, sequence, sipCall.Address, sipCall.Location));
           return true;
         }
-        // The device already has a party, so this call joins it; the reference is added after the
-        // write lock is released.
-        mParty = m_CtiParties[sipCall.Device];
+        // The device already has a party, so this call joins it; the reference is added while the
+        // write lock is held.
+        m_CtiParties[sipCall.Device].AddRef(sipCall);
       }
       finally
       {
@@ -102,7 +102,8 @@ namespace ZalriRex.SipServer
       UACore.LockWrite(m_SyncObject, "5DB32F8B-8F5F-4631-A2EB-ZB53E4D9654F", "ZalriRex.SipServer.SipParties");
       try
       {
-        if (indexCall != null && m_CtiParties.ContainsKey(indexCall.Device))
+        if (indexCall != null && m_CtiParties.ContainsKey(indexCall.Device)
+            && (m_CtiParties.Comparer.Equals(indexCall.Device, device) || !m_CtiParties.ContainsKey(device)))
         {
           SipParty mParty = m_CtiParties[indexCall.Device];
           // The entry is removed before the device changes and added again after, because the
