@@ -58,7 +58,8 @@ namespace ZalriRex.SipServer {
                 key = string.Format("{0}:{1}", sendPrm.Address, sendPrm.Port);
                 if (m_Core.Devices.IsResource(key))
                 {
-                    m_Mappings.TryGetValue(key, out newEndpoint);
+                    lock (m_Mappings)
+                        m_Mappings.TryGetValue(key, out newEndpoint);
                     if (!string.IsNullOrEmpty(newEndpoint))
                     {
                         sendPrm.FromString(newEndpoint);
@@ -68,7 +69,8 @@ namespace ZalriRex.SipServer {
             else if (m_Core.Settings.NatMappingMode == 2)
             {
                 key = string.Format("{0}:{1}", sendPrm.Address, sendPrm.Port);
-                m_Mappings.TryGetValue(key, out newEndpoint);
+                lock (m_Mappings)
+                    m_Mappings.TryGetValue(key, out newEndpoint);
                 if (!string.IsNullOrEmpty(newEndpoint))
                 {
                     sendPrm.FromString(newEndpoint);
@@ -132,14 +134,17 @@ namespace ZalriRex.SipServer {
 
                     if (natOldEndpoint != null && natNewEndpoint != null)
                     {
-                        if (m_Mappings.ContainsKey(natOldEndpoint))
+                        lock (m_Mappings)
                         {
-                            m_Mappings[natOldEndpoint] = natNewEndpoint;
-                        }
-                        else
-                        {
-                            if (!natOldEndpoint.Equals(natNewEndpoint))
-                                m_Mappings.Add(natOldEndpoint, natNewEndpoint);
+                            if (m_Mappings.ContainsKey(natOldEndpoint))
+                            {
+                                m_Mappings[natOldEndpoint] = natNewEndpoint;
+                            }
+                            else
+                            {
+                                if (!natOldEndpoint.Equals(natNewEndpoint))
+                                    m_Mappings.Add(natOldEndpoint, natNewEndpoint);
+                            }
                         }
                     }
 
@@ -486,9 +491,12 @@ namespace ZalriRex.SipServer {
                 StringBuilder sb = new StringBuilder();
                 sb.AppendFormat("<H2>NAT mode:{0}</H2>", m_Core.Settings.NatMappingMode);
                 sb.Append("<TABLE>");
-                for (int i = 0; i < m_Mappings.Count; i++)
+                lock (m_Mappings)
                 {
-                    sb.AppendFormat("<TR><TD>{0}</TD><TD>{1}</TD></TR>", m_Mappings.Keys[i], m_Mappings.Values[i]);
+                    for (int i = 0; i < m_Mappings.Count; i++)
+                    {
+                        sb.AppendFormat("<TR><TD>{0}</TD><TD>{1}</TD></TR>", m_Mappings.Keys[i], m_Mappings.Values[i]);
+                    }
                 }
                 sb.Append("</TABLE>");
                 return sb.ToString();
