@@ -34,8 +34,8 @@ namespace ZalriRex.SipServer {
                     case ServerInviteTransactionState.Proceeding: {
                             break;
                         }
-                    // Completed is entered again by every Timer G firing and every INVITE
-                    // retransmission, so each entry schedules the next resend on unreliable
+                    // Completed is entered again by every Timer G firing, so each entry
+                    // schedules the next resend on unreliable
                     // transport, then doubles the interval up to T2. Example: T1=500 and T2=4000
                     // give 500, 1000, 2000, 4000, 4000.
                     case ServerInviteTransactionState.Completed: {
@@ -100,8 +100,9 @@ namespace ZalriRex.SipServer {
                             m_Core.Transport.Process(m_Response);
                         }
                         else if (TransactionState == ServerInviteTransactionState.Completed) {
-                            // Setting Completed again schedules another Timer G but not Timer H.
-                            TransactionState = ServerInviteTransactionState.Completed;
+                            // The state stays Completed without scheduling another Timer G; the
+                            // last response is resent.
+                            m_TransactionState = ServerInviteTransactionState.Completed;
                             m_Core.Transport.Process(m_Response);
                         }
                         else if (TransactionState != ServerInviteTransactionState.Accepted)
@@ -212,13 +213,12 @@ namespace ZalriRex.SipServer {
         private void Ringing(SipDialog dialog, bool isSessionProgress) {
             UACore.Lock(this, "C5A8C098-4988-4480-8617-95F1740D0D8B", "ZalriRex.SipServer.SipServerInviteTransaction");
             try {
-                // Both flags start false, so the first ringing report calls the core twice with
-                // the same arguments; later calls do not call it.
-                if (!m_RingingSignaled) {
+                // Ringing and session progress are each reported to the core at most once.
+                if (!isSessionProgress && !m_RingingSignaled) {
                     m_Core.ServerTransactionRinging(dialog, isSessionProgress);
                     m_RingingSignaled = true;
                 }
-                if (!m_ProgressingSignaled) {
+                if (isSessionProgress && !m_ProgressingSignaled) {
                     m_Core.ServerTransactionRinging(dialog, isSessionProgress);
                     m_ProgressingSignaled = true;
                 }
