@@ -100,7 +100,7 @@ namespace ZalriRex.SipServer
                 else
                 {
                     CallId = SubscribeRequest.SipHeaders.CallID.ToString();
-                    FromTag = ResponseOrNotify.SipHeaders.To.Parameters.Tag;
+                    FromTag = (ResponseOrNotify is SipRequest) ? ResponseOrNotify.SipHeaders.From.Parameters.Tag : ResponseOrNotify.SipHeaders.To.Parameters.Tag;
                     ToTag = SubscribeRequest.SipHeaders.From.Parameters.Tag;
                 }
 
@@ -350,8 +350,8 @@ namespace ZalriRex.SipServer
 
         /// <summary>
         /// BinarySearch returns the bitwise complement of the insert point when there is no match.
-        /// If an equal entry exists the result is non-negative, and ~ then gives a negative index,
-        /// which makes Insert throw.
+        /// If an equal entry exists the result is non-negative and is used as the insert point
+        /// directly.
         /// </summary>
         private static void AddSubscriptionToGlobal(Subscription sub)
         {
@@ -359,7 +359,8 @@ namespace ZalriRex.SipServer
             try
             {
                 int CompImpIdx = m_AllSubscriptions.BinarySearch(sub);
-                m_AllSubscriptions.Insert(~CompImpIdx,sub);
+                if (CompImpIdx < 0) CompImpIdx = ~CompImpIdx;
+                m_AllSubscriptions.Insert(CompImpIdx,sub);
             }
             finally
             {
@@ -368,15 +369,14 @@ namespace ZalriRex.SipServer
         }
 
         /// <summary>
-        /// Starts at the BinarySearch hit and scans forward to find entries with the same Key.
+        /// Scans the whole list from the end to find entries with the same Key.
         /// </summary>
         private static void RemoveSubscriptionFromGlobal(Subscription sub)
         {
             UACore.Lock(m_AllSubscriptions, "6C770BE5-A62A-4218-A56B-CA7289FCA5DF", "ZalriRex.SipServer.SipSubscribeDialog.m_AllSubscriptions");
             try
             {
-                int i = m_AllSubscriptions.BinarySearch(sub);
-                for (int index = i; index < m_AllSubscriptions.Count; index++)
+                for (int index = m_AllSubscriptions.Count - 1; index >= 0; index--)
                 {
                     if (m_AllSubscriptions[index].Key.Equals(sub.Key))
                     {
