@@ -98,6 +98,7 @@ namespace ZalriRex.SipServer
 		private SortedList<string, HttpHeader> m_CredentialCache = new SortedList<string, HttpHeader>();
 		private string m_DefaultOriginator = null;
 		private DispatcherClient m_DispatcherClient = null;
+		private HashSet<SipRequest> m_AuthenticatedResends = new HashSet<SipRequest>();
 
 		/// <summary>
 		/// Builds the comma-joined event package list that is advertised in Allow-Events and
@@ -204,7 +205,7 @@ namespace ZalriRex.SipServer
 			m_Cleaner.Start();
 
 			IDispatcher dispatcher = Settings.Domain["Dispatcher"] as IDispatcher;
-			if (dispatcher != null)
+			if (dispatcher is MainDispatcher)
 			{
 				if (dispatcher is MainDispatcher)
 				{
@@ -956,7 +957,8 @@ namespace ZalriRex.SipServer
 			if (m_Settings.CacheCredentials)
 			{
 				HttpHeader header = null;
-				m_CredentialCache.TryGetValue(request.RawURL, out header);
+				lock (m_CredentialCache)
+					m_CredentialCache.TryGetValue(request.RawURL, out header);
 				if (header != null)
 				{
 					if (request.Headers[header.Name] == null)
@@ -2267,7 +2269,7 @@ namespace ZalriRex.SipServer
 								SipConversation conversation = call.Conversation;
 								if (conversation != null)
 								{
-									if (header.Uri != null)
+									if (header.Uri != null && sip != null)
 									{
 										// sip is non-null here only when the 2xx matched a
 										// subscribe dialog.
@@ -2381,13 +2383,17 @@ namespace ZalriRex.SipServer
 					break;
 				case SipRequest.Method.INVITE:
 					SipDialog dialog = null;
+					bool authenticatedResend;
+					lock (m_AuthenticatedResends)
+						authenticatedResend = m_AuthenticatedResends.Remove(transaction.InitialRequest);
 					if (result == null || result.IsFailure || result.Is1xx)
 					{
 						// 401/407 on our INVITE: the request is cloned, the call is repointed to
 						// the clone, credentials are added and the clone is sent. The old
 						// transaction is marked invalid so its later completion does nothing more.
-						// This happens only once per transaction, because Valid is then false.
-						if (result != null && (result.StatusCode == 401 || result.StatusCode == 407) && transaction.Valid)
+						// This happens only once per transaction, because Valid is then false, and
+						// not again for the authenticated clone.
+						if (result != null && (result.StatusCode == 401 || result.StatusCode == 407) && transaction.Valid && !authenticatedResend)
 						{
 							string authentication;
 							string realm = string.Empty;
@@ -2413,6 +2419,8 @@ namespace ZalriRex.SipServer
 								if (HandleAuthentication(challengedInvite, authentication, realm, headerName))
 								{
                                     transaction.Valid = false;
+                                    lock (m_AuthenticatedResends)
+                                        m_AuthenticatedResends.Add(challengedInvite);
                                     ProcessSend(challengedInvite);
 									break;
 								}
@@ -2694,9 +2702,12 @@ namespace ZalriRex.SipServer
 		{
 			SipClientNonInviteTransaction transaction = (SipClientNonInviteTransaction)((Object[])obj)[0];
 			SipResponse result = (SipResponse)((Object[])obj)[1];
+			bool authenticatedResend;
+			lock (m_AuthenticatedResends)
+				authenticatedResend = m_AuthenticatedResends.Remove(transaction.InitialRequest);
 			// 401/407 on any non-INVITE except ACK and CANCEL is retried once with credentials.
 			// Unlike the INVITE path, no call substitution is needed.
-			if (result != null && (result.StatusCode == 401 || result.StatusCode == 407) && transaction.InitialRequest.RequestLine.Method != SipRequest.Method.ACK && transaction.InitialRequest.RequestLine.Method != SipRequest.Method.CANCEL)
+			if (result != null && (result.StatusCode == 401 || result.StatusCode == 407) && !authenticatedResend && transaction.InitialRequest.RequestLine.Method != SipRequest.Method.ACK && transaction.InitialRequest.RequestLine.Method != SipRequest.Method.CANCEL)
 			{
 				string authentication;
 				string realm = string.Empty;
@@ -2715,7 +2726,11 @@ namespace ZalriRex.SipServer
 				}
 				SipRequest challengedRequest = SipRequest.FromOther(transaction.InitialRequest);
 				if (HandleAuthentication(challengedRequest, authentication, realm, headerName))
+				{
+					lock (m_AuthenticatedResends)
+						m_AuthenticatedResends.Add(challengedRequest);
 					ProcessSend(challengedRequest);
+				}
 				else
 					Monitoring.Log(@"Authentication failed in non invite transaction!", @"UACore");
 			}
@@ -2737,7 +2752,8 @@ namespace ZalriRex.SipServer
 							int sec = 3600;
 							try
 							{
-								sec = result.SipHeaders.Expires;
+								if (result.SipHeaders.Expires >= 0)
+									sec = result.SipHeaders.Expires;
 							}
 							catch { }
 							sec -= 20;
@@ -3142,10 +3158,13 @@ namespace ZalriRex.SipServer
 					header = new HttpHeader(headerName, request.SipHeaders.ProxyAuthorization.ToString());
 				// The cache is keyed by request URI and the newest credentials replace the older
 				// ones. ProcessSend then reuses them on later requests to the same URI.
-				if (m_CredentialCache.ContainsKey(request.RawURL))
-					m_CredentialCache[request.RawURL] = header;
-				else
-					m_CredentialCache.Add(request.RawURL, header);
+				lock (m_CredentialCache)
+				{
+					if (m_CredentialCache.ContainsKey(request.RawURL))
+						m_CredentialCache[request.RawURL] = header;
+					else
+						m_CredentialCache.Add(request.RawURL, header);
+				}
 			}
 			// Marks the request for re-serialization, so the new CSeq and header are included when
 			// it is sent.
@@ -3454,7 +3473,8 @@ namespace ZalriRex.SipServer
 			try
 			{
 				m_Calls.Add(call);
-				SipCallsCounter.Increment();
+				if (SipCallsCounter != null)
+					SipCallsCounter.Increment();
 				SipServer.SipCallsCounter.Increment();
 			}
 			finally
@@ -3469,7 +3489,8 @@ namespace ZalriRex.SipServer
 			try
 			{
 				m_Calls.Remove(call);
-				SipCallsCounter.Decrement();
+				if (SipCallsCounter != null)
+					SipCallsCounter.Decrement();
 				SipServer.SipCallsCounter.Decrement();
 			}
 			finally
@@ -3487,7 +3508,8 @@ namespace ZalriRex.SipServer
 			try
 			{
 				m_Conversations.Add(conversation);
-				SipConversationsCounter.Increment();
+				if (SipConversationsCounter != null)
+					SipConversationsCounter.Increment();
 				SipServer.SipConversationsCounter.Increment();
 			}
 			finally
@@ -3505,7 +3527,8 @@ namespace ZalriRex.SipServer
 				// remove does not drive them negative.
 				if (m_Conversations.Remove(conversation))
 				{
-					SipConversationsCounter.Decrement();
+					if (SipConversationsCounter != null)
+						SipConversationsCounter.Decrement();
 					SipServer.SipConversationsCounter.Decrement();
 				}
 			}
