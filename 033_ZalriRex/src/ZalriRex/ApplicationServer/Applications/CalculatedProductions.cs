@@ -253,9 +253,9 @@ namespace ZalriRex.ApplicationServer.Applications
                         GenerateInMemory = true
                     };
                 
-                // Only the file name of this assembly is referenced, so the compiler must find it
-                // by that name, which holds when the working folder holds it.
-                string clsAssemblyPath = Path.GetFileName(Assembly.GetExecutingAssembly().CodeBase);
+                // The full path of this assembly is referenced, so the compiler finds it whatever
+                // the working folder is.
+                string clsAssemblyPath = Assembly.GetExecutingAssembly().Location;
                 compilerParameters.ReferencedAssemblies.Add(clsAssemblyPath);
                 
                 CompilerResults compilerResults = codeDomProvider.CompileAssemblyFromSource(compilerParameters, new string[] { stringBuilder.ToString() });
