@@ -839,7 +839,7 @@ namespace ZalriRex.Statistics
         #region on deserialized
         /// <summary>
         /// After deserialization these lists can be null, so they are recreated empty to keep the
-        /// Add and Remove helpers from throwing. ListeningSupervisors is not covered here.
+        /// Add and Remove helpers from throwing.
         /// </summary>
         [OnDeserialized()]
         private void InternalSetingStaticVar(StreamingContext contxt)
@@ -850,6 +850,8 @@ namespace ZalriRex.Statistics
 				m_RecordingSupervisors = new List<string>();
 			if(m_ViewingSupervisors == null)
 				m_ViewingSupervisors = new List<string>();
+			if(m_ListeningSupervisors == null)
+				m_ListeningSupervisors = new List<string>();
 		}
 		#endregion
 
