@@ -84,6 +84,8 @@ namespace ZalriRex.Statistics {
       {
         // Remove runs before the dictionary entry is dropped so the child can report its counter
         // impact through the delegate while it is still reachable.
+        foreach (string queueId in Children[removedKey].Children.Keys)
+          m_Queues.Remove(queueId);
         Children[removedKey].Remove(counterImpactDelegate);
         Children.Remove(removedKey);
       }
@@ -164,8 +166,9 @@ namespace ZalriRex.Statistics {
       // Remove the queues that changed
       foreach (string removedKey in tempChildrenKeysList)
       {
-        // Removing a queue here does not take its id out of the parent's Queues list, so another
-        // team cannot pick it up later in the same agent.
+        // Removing a queue here also takes its id out of the parent's Queues list, so another
+        // team can pick it up later in the same agent.
+        m_Parent.Queues.Remove(removedKey);
         Children[removedKey].Remove(counterImpactDelegate);
         Children.Remove(removedKey);
       }
