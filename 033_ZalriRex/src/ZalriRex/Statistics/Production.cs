@@ -176,10 +176,10 @@ namespace ZalriRex.Statistics
             double pv = (double)_PeakValues[posistion];
 
             _Values[posistion] = ev + value;
-            // The peak is compared against the amount added, not the new total; adding 3 to 10
-            // gives a value of 13 but a peak of only 3, when 3 is above the old peak.
-            if (pv < value)
-                _PeakValues[posistion] = value;
+            // The peak is compared against the new total; adding 3 to 10 gives a value of 13
+            // and a peak of 13, when 13 is above the old peak.
+            if (pv < ev + value)
+                _PeakValues[posistion] = ev + value;
             DoCalculations();
 
 
@@ -192,8 +192,8 @@ namespace ZalriRex.Statistics
             TimeSpan pv = (TimeSpan)_PeakValues[posistion];
 
             _Values[posistion] = ev + value;
-            if (pv < value)
-                _PeakValues[posistion] = value;
+            if (pv < ev + value)
+                _PeakValues[posistion] = ev + value;
             DoCalculations();
 
             }
