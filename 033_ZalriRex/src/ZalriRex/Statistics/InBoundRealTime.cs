@@ -284,8 +284,9 @@ namespace ZalriRex.Statistics
         public int NumericCustom1 {
             get { return m_NumericCustom1; }
             set {
-                // The custom counters keep a peak the same way as the fixed figures, but their
-                // setters never touch Update.
+                // The custom counters keep a peak and raise Update the same way as the fixed
+                // figures.
+                if (m_NumericCustom1!=value) Update=true;
                 m_NumericCustom1 = value;
                 if(m_PeakNumericCustom1<value) m_PeakNumericCustom1=value;			}
         }
@@ -293,6 +294,7 @@ namespace ZalriRex.Statistics
         public int NumericCustom2 {
             get { return m_NumericCustom2; }
             set {
+                if (m_NumericCustom2!=value) Update=true;
                 m_NumericCustom2 = value;
                 if(m_PeakNumericCustom2<value) m_PeakNumericCustom2=value;
             }
@@ -301,6 +303,7 @@ namespace ZalriRex.Statistics
         public int NumericCustom3 {
             get { return m_NumericCustom3; }
             set {
+                if (m_NumericCustom3!=value) Update=true;
                 m_NumericCustom3 = value;
                 if(m_PeakNumericCustom3<value) m_PeakNumericCustom3=value;
             }
@@ -309,6 +312,7 @@ namespace ZalriRex.Statistics
         public int NumericCustom4 {
             get { return m_NumericCustom4; }
             set {
+                if (m_NumericCustom4!=value) Update=true;
                 m_NumericCustom4 = value;
                 if(m_PeakNumericCustom4<value) m_PeakNumericCustom4=value;
             }
@@ -317,6 +321,7 @@ namespace ZalriRex.Statistics
         public int NumericCustom5 {
             get { return m_NumericCustom5; }
             set {
+                if (m_NumericCustom5!=value) Update=true;
                 m_NumericCustom5 = value;
                 if(m_PeakNumericCustom5<value) m_PeakNumericCustom5=value;
             }
@@ -325,6 +330,7 @@ namespace ZalriRex.Statistics
         public int NumericCustom6 {
             get { return m_NumericCustom6; }
             set {
+                if (m_NumericCustom6!=value) Update=true;
                 m_NumericCustom6 = value;
                 if(m_PeakNumericCustom6<value) m_PeakNumericCustom6=value;
             }
@@ -333,6 +339,7 @@ namespace ZalriRex.Statistics
         public int NumericCustom7 {
             get { return m_NumericCustom7; }
             set {
+                if (m_NumericCustom7!=value) Update=true;
                 m_NumericCustom7 = value;
                 if(m_PeakNumericCustom7<value) m_PeakNumericCustom7=value;
             }
@@ -341,6 +348,7 @@ namespace ZalriRex.Statistics
         public int NumericCustom8 {
             get { return m_NumericCustom8; }
             set {
+                if (m_NumericCustom8!=value) Update=true;
                 m_NumericCustom8 = value;
                 if(m_PeakNumericCustom8<value) m_PeakNumericCustom8=value;
             }
@@ -349,6 +357,7 @@ namespace ZalriRex.Statistics
         public int NumericCustom9 {
             get { return m_NumericCustom9; }
             set {
+                if (m_NumericCustom9!=value) Update=true;
                 m_NumericCustom9 = value;
                 if(m_PeakNumericCustom9<value) m_PeakNumericCustom9=value;
             }
@@ -357,6 +366,7 @@ namespace ZalriRex.Statistics
         public int NumericCustom10 {
             get { return m_NumericCustom10; }
             set {
+                if (m_NumericCustom10!=value) Update=true;
                 m_NumericCustom10 = value;
                 if(m_PeakNumericCustom10<value) m_PeakNumericCustom10=value;
             }

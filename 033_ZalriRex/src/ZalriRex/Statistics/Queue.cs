@@ -109,6 +109,7 @@ namespace ZalriRex.Statistics {
 				// This setter compares against the peak the same way as the others. The order
 				// matters: the field is written first, then the peak is raised, so a peak read
 				// right after sees at least this value.
+				if (m_NumericCustom1 != value) Update = true;
 				m_NumericCustom1 = value;
 				if (m_PeakNumericCustom1 < value) m_PeakNumericCustom1 = value;
 			}
@@ -118,6 +119,7 @@ namespace ZalriRex.Statistics {
 		public Int32 NumericCustom2 {
 			get { return m_NumericCustom2; }
 			set {
+				if (m_NumericCustom2 != value) Update = true;
 				m_NumericCustom2 = value;
 				if (m_PeakNumericCustom2 < value) m_PeakNumericCustom2 = value;
 			}
@@ -127,6 +129,7 @@ namespace ZalriRex.Statistics {
 		public Int32 NumericCustom3 {
 			get { return m_NumericCustom3; }
 			set { 
+				if (m_NumericCustom3 != value) Update = true;
 				m_NumericCustom3 = value;
 				if (m_PeakNumericCustom3 < value) m_PeakNumericCustom3 = value;
 			}
@@ -136,6 +139,7 @@ namespace ZalriRex.Statistics {
 		public Int32 NumericCustom4 {
 			get { return m_NumericCustom4; }
 			set { 
+				if (m_NumericCustom4 != value) Update = true;
 				m_NumericCustom4 = value;
 				if (m_PeakNumericCustom4 < value) m_PeakNumericCustom4 = value;
 			}
@@ -145,6 +149,7 @@ namespace ZalriRex.Statistics {
 		public Int32 NumericCustom5 {
 			get { return m_NumericCustom5; }
 			set { 
+				if (m_NumericCustom5 != value) Update = true;
 				m_NumericCustom5 = value;
 				if (m_PeakNumericCustom5 < value) m_PeakNumericCustom5 = value;
 			}
@@ -154,6 +159,7 @@ namespace ZalriRex.Statistics {
 		public Int32 NumericCustom6 {
 			get { return m_NumericCustom6; }
 			set { 
+				if (m_NumericCustom6 != value) Update = true;
 				m_NumericCustom6 = value;
 				if (m_PeakNumericCustom6 < value) m_PeakNumericCustom6 = value;
 			}
@@ -163,6 +169,7 @@ namespace ZalriRex.Statistics {
 		public Int32 NumericCustom7 {
 			get { return m_NumericCustom7; }
 			set { 
+				if (m_NumericCustom7 != value) Update = true;
 				m_NumericCustom7 = value;
 				if (m_PeakNumericCustom7 < value) m_PeakNumericCustom7 = value;
 			}
@@ -172,6 +179,7 @@ namespace ZalriRex.Statistics {
 		public Int32 NumericCustom8 {
 			get { return m_NumericCustom8; }
 			set { 
+				if (m_NumericCustom8 != value) Update = true;
 				m_NumericCustom8 = value;
 				if (m_PeakNumericCustom8 < value) m_PeakNumericCustom8 = value;
 			}
@@ -181,6 +189,7 @@ namespace ZalriRex.Statistics {
 		public Int32 NumericCustom9 {
 			get { return m_NumericCustom9; }
 			set { 
+				if (m_NumericCustom9 != value) Update = true;
 				m_NumericCustom9 = value;
 				if (m_PeakNumericCustom9 < value) m_PeakNumericCustom9 = value;
 			}
@@ -190,6 +199,7 @@ namespace ZalriRex.Statistics {
 		public Int32 NumericCustom10 {
 			get { return m_NumericCustom10; }
 			set { 
+				if (m_NumericCustom10 != value) Update = true;
 				m_NumericCustom10 = value;
 				if (m_PeakNumericCustom10 < value) m_PeakNumericCustom10 = value;
 			}
