@@ -69,16 +69,18 @@ namespace ZalriRex.Statistics
                 #endregion
 
                 #region AGENT STATE CHANGE
-                // Runs even when the agent lookup above failed; m_AgentList[info.AgentId] then
-                // throws KeyNotFoundException, and agentDescription is null at this point, so the
-                // pause and waiting ids are only reachable for a known agent.
-                if (m_AgentList[info.AgentId].AgentStateChange(CheckAgentState(m_AgentList[info.AgentId]), info.UTCDateTime, info.TimezoneOffset,
-                    agentDescription.Parameters.CurrentPauseId,
-                    agentDescription.CurrentWaitingId))
+                // Runs only when the agent lookup above succeeded, so agentDescription is set here
+                // and the pause and waiting ids are only reachable for a known agent.
+                if (agentDescription != null)
                 {
-                    bool check = AgentStateChanged(m_AgentList[info.AgentId]);
+                    if (m_AgentList[info.AgentId].AgentStateChange(CheckAgentState(m_AgentList[info.AgentId]), info.UTCDateTime, info.TimezoneOffset,
+                        agentDescription.Parameters.CurrentPauseId,
+                        agentDescription.CurrentWaitingId))
+                    {
+                        bool check = AgentStateChanged(m_AgentList[info.AgentId]);
+                    }
+                    MonitoringLog(String.Format(m_MessageList.Message(10201), info.AgentId, m_AgentList[info.AgentId].AgentStateList.Current.Value.ToString()));
                 }
-                MonitoringLog(String.Format(m_MessageList.Message(10201), info.AgentId, m_AgentList[info.AgentId].AgentStateList.Current.Value.ToString()));
                 #endregion
 
                 // contact finished
@@ -169,10 +171,11 @@ namespace ZalriRex.Statistics
                                 if (m_AgentList.TryGetValue(info.AgentId, out AgentDescription agentDescription))
                                 {
                                     agentDescription.CurrentEventId = info.EventId;
-                                    // Unlike ContactTerminated this indexes CurrentContacts
-                                    // without a ContainsKey check, so an agent that does not hold
-                                    // this contact throws KeyNotFoundException here.
-                                    if (agentDescription.CurrentContacts[info.ContactId].GetActive(info.AgentId))
+                                    // As in ContactTerminated, CurrentContacts is checked with
+                                    // ContainsKey first, so an agent that does not hold this
+                                    // contact is skipped here.
+                                    if (agentDescription.CurrentContacts.ContainsKey(info.ContactId)
+                                        && agentDescription.CurrentContacts[info.ContactId].GetActive(info.AgentId))
                                     {
                                         ContactRemovedFromAgent(agentDescription, agentDescription.CurrentContacts[info.ContactId],
                                                                    info.TimezoneOffset, info.UTCDateTime);
@@ -198,12 +201,15 @@ namespace ZalriRex.Statistics
 
                             // The agent state is recomputed in both branches, since after-call
                             // work and finishing both change what CheckAgentState returns.
-                            if (m_AgentList[info.AgentId].AgentStateChange(CheckAgentState(m_AgentList[info.AgentId]), info.UTCDateTime, info.TimezoneOffset,
-                                m_AgentList[info.AgentId].Parameters.CurrentPauseId,
-                                m_AgentList[info.AgentId].CurrentWaitingId))
-                                AgentStateChanged(m_AgentList[info.AgentId]);
+                            if (m_AgentList.ContainsKey(info.AgentId))
+                            {
+                                if (m_AgentList[info.AgentId].AgentStateChange(CheckAgentState(m_AgentList[info.AgentId]), info.UTCDateTime, info.TimezoneOffset,
+                                    m_AgentList[info.AgentId].Parameters.CurrentPauseId,
+                                    m_AgentList[info.AgentId].CurrentWaitingId))
+                                    AgentStateChanged(m_AgentList[info.AgentId]);
 
-                            MonitoringLog(String.Format(m_MessageList.Message(11171), info.AgentId, m_AgentList[info.AgentId].AgentStateList.Current.Value.ToString()));
+                                MonitoringLog(String.Format(m_MessageList.Message(11171), info.AgentId, m_AgentList[info.AgentId].AgentStateList.Current.Value.ToString()));
+                            }
                             #endregion
 
                             #region CONTACT CONTACT STATE CHANGE
