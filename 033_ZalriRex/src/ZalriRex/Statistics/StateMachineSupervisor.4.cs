@@ -241,8 +241,8 @@ namespace ZalriRex.Statistics
                 case AgentStates.Wrapup:
                     {
                         agt.SupervisionHistory.Wrapup += 1;
-                        // The Wrapup count goes to Wrapup, but its time goes to WrapupActionTime.
-                        agt.SupervisionHistory.WrapupActionTime += agt.AgentStateList.Previous.Duration;
+                        // The Wrapup count goes to Wrapup, and its time goes to WrapupTime.
+                        agt.SupervisionHistory.WrapupTime += agt.AgentStateList.Previous.Duration;
                         break;
                     }
                 case AgentStates.Online:
