@@ -1538,8 +1538,13 @@ namespace ZalriRex.Data
 
         public void CommitTransaction()
         {
-            // The commit result is not checked, so a failed commit is not reported to the caller.
+            // A failed commit is logged and reported to the caller as an exception.
             bool result = _datalink.CommitTransaction();
+            if (!result)
+            {
+                _monitoringClass.Log("Commit transaction failed", "ReportingDatabase.CommitTransaction", MonitoringLevel.MAJOR);
+                throw new DataException("Commit transaction failed", _datalink.LastException);
+            }
         }
 
         #endregion
