@@ -2033,19 +2033,19 @@ namespace ZalriRex.Data
                         // ExecuteNonQuery, and that counts as success.
                         if (RunSqlScript(objName, script, info, true) != -2)
                             // The result shouldn't be -2 because of a forgotten if NOT EXISTS. Please take care this script is runned with an user able to grant
-                            m_Monitoring.Log(String.Format("Script {0} updated to version {1} ", objName, info.Version.ToString()), LogCategory, MonitoringLevel.Data);
+                            Monitoring.Log(String.Format("Script {0} updated to version {1} ", objName, info.Version.ToString()), LogCategory, MonitoringLevel.Data);
                     }
                     else
                     {
-                        m_Monitoring.Log(String.Format("Script {0} is not updated because versions are the same ({1})", objName, version), LogCategory, MonitoringLevel.Data);
+                        Monitoring.Log(String.Format("Script {0} is not updated because versions are the same ({1})", objName, version), LogCategory, MonitoringLevel.Data);
                     }
                 }
                 else
-                    m_Monitoring.Log(String.Format("Script {0} is not updated due to user request (Extended Property 'update' is set to false)", objName), LogCategory, MonitoringLevel.Data);
+                    Monitoring.Log(String.Format("Script {0} is not updated due to user request (Extended Property 'update' is set to false)", objName), LogCategory, MonitoringLevel.Data);
             }
             catch (Exception ex)
             {
-                m_Monitoring.Log(String.Format("Script {0} problem during update... ERROR: {1}", objName, ex.ToString()), LogCategory, MonitoringLevel.Data);
+                Monitoring.Log(String.Format("Script {0} problem during update... ERROR: {1}", objName, ex.ToString()), LogCategory, MonitoringLevel.Data);
             }
         }
 
