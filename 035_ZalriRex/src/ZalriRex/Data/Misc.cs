@@ -595,6 +595,8 @@ namespace ZalriRex.Data
                     {
                         ToXml(document, parentNode, subItem, recurse, foreignReferences);
                     }
+                    if (mustReset)
+                        WriteForeignReferences(document, parentNode, foreignReferences);
                     return true;
                 }
                 else
@@ -607,6 +609,8 @@ namespace ZalriRex.Data
                         while (subItems.MoveNext())
                             ToXml(document, parentNode, subItems.Current, recurse, foreignReferences);
                     }
+                    if (mustReset)
+                        WriteForeignReferences(document, parentNode, foreignReferences);
                     return false;
                 }
             }
@@ -617,7 +621,7 @@ namespace ZalriRex.Data
                     // Without a parent, records are grouped under one element per table below the
                     // document root. The document must therefore already have a root element, and
                     // TableName must be set.
-                    parentNode = document.DocumentElement.SelectSingleNode(tableAtBase[0].TableName.ToLowerInvariant());
+                    parentNode = document.DocumentElement.SelectSingleNode(tableAtBase[0].TableName);
 
                     if (parentNode == null)
                         parentNode = document.DocumentElement.AppendChild(document.CreateElement(tableAtBase[0].TableName));
@@ -843,13 +847,27 @@ namespace ZalriRex.Data
                 // queued again.
                 if (mustReset)
                 {
-                    foreach (object foreignReferenceObject in foreignReferences.Values)
-                    {
-                        ToXml(document, parentNode, foreignReferenceObject, 0, foreignReferences);
-                    }
+                    WriteForeignReferences(document, parentNode, foreignReferences);
                 }
 
                 return true;
+            }
+        }
+
+        private static void WriteForeignReferences(XmlDocument document, XmlNode parentNode, SortedDictionary<string, object> foreignReferences)
+        {
+            List<string> written = new List<string>();
+
+            while (written.Count < foreignReferences.Count)
+            {
+                foreach (string key in new List<string>(foreignReferences.Keys))
+                {
+                    if (written.Contains(key))
+                        continue;
+
+                    written.Add(key);
+                    ToXml(document, parentNode, foreignReferences[key], 0, foreignReferences);
+                }
             }
         }
     }
