@@ -211,6 +211,27 @@ namespace Tests
         }
 
         [Fact]
+        public void AProgressiveDialEndingOnLineBusyGivesItsLineBack()
+        {
+            OutboundActivity out1 = new OutboundActivity { Id = "OUT1", CampaignId = "CAMP", QueueId = "Q1", State = 1, DialMode = (int)DialingMode.Progressive, DataSources = "<DataSources><DataSource id=\"L1\" table=\"Contacts_1\" /></DataSources>" };
+            DialerEngine engine = Engine(DataTests.Admin(out1, new Campaign { Id = "CAMP", ConnectionString = NoServer }), new Settings());
+            ActivityEngine activity = new ActivityEngine(new DialerActivity(engine, out1, new Log()), null, engine);
+            // placed as DialLocked places a progressive dial: listed, and its line counted
+            Contact contact = new Contact(activity, new ContactInformation { ContactId = "C1" }, "L1") { DialId = "D1" };
+            ((SortedList<string, Contact>)Field(activity, "dialing")).Add("D1", contact);
+            activity.LinesInUseIncrement("D1");
+            try
+            {
+                activity.DialingTerminated(contact, DialDisconnectionReason.LineBusy, null);
+            }
+            catch (TypeInitializationException)
+            {
+                // the list's update stops at the hidden strings
+            }
+            Assert.Equal(0, activity.LinesInUse);
+        }
+
+        [Fact]
         public void TheSqlListBuildsItsRetrievalAndProceduresUpToTheConnection()
         {
             DialerEngine engine;

@@ -1176,7 +1176,7 @@ namespace ZalriRex.Dialer
                     // the same LockId. Passing false as the first Dial argument makes it a
                     // non-predictive dial, so the line is counted again below.
                     contact.ResetLastDestination();
-                    if (contact.HasDestination)
+                    if (needUnlock && contact.HasDestination)
                     {
                         if (contact.DialerClient == null) contact.DialerClient = m_engine.Client;
                         string dialId = contact.Dial(false, contact.LockId, null);
@@ -1207,9 +1207,9 @@ namespace ZalriRex.Dialer
                     try
                     {
                         needUnlock = dialing.Remove(contact.DialId);
-                        // For LineBusy the dial is removed, but neither the line counter nor the
-                        // dialing counter is released in this branch.
-                        if (needUnlock && reason != DialDisconnectionReason.LineBusy)
+                        // For LineBusy the line and dialing counters are released only when they
+                        // were counted, under the same condition as the Congestion branch.
+                        if (needUnlock && (reason != DialDisconnectionReason.LineBusy || contact.ProgressStart != DateTime.MaxValue || (act.Mode != DialingMode.Predictive && !contact.SearchMode)))
                         {
                             LinesInUseDecrement(contact.DialId);
                             try
