@@ -74,22 +74,25 @@ namespace ZalriRex.Dialer
         }
 
         /// <summary>
-        /// Runs outside _lockObject. It always re-enables locking and clears the lock, whether or
+        /// Runs under _lockObject. It always re-enables locking and clears the lock, whether or
         /// not a lock was held.
         /// </summary>
         public void SetUnlocked(DialerEngine engine, bool triggerReady)
         {
-            engine.DispatchUnlockAgent(this._id);
-
-            this._lockingAllowed = true;
-            this._locked = null;
-
-            // Ready is dispatched at most once per lock, and only if both the locker and this
-            // caller asked for it.
-            if (this._unlockTriggerReady && triggerReady)
+            lock (this._lockObject)
             {
-                this._unlockTriggerReady = false;
-                engine.DispatchReadyVoice(this._id);
+                engine.DispatchUnlockAgent(this._id);
+
+                this._lockingAllowed = true;
+                this._locked = null;
+
+                // Ready is dispatched at most once per lock, and only if both the locker and this
+                // caller asked for it.
+                if (this._unlockTriggerReady && triggerReady)
+                {
+                    this._unlockTriggerReady = false;
+                    engine.DispatchReadyVoice(this._id);
+                }
             }
         }
 
