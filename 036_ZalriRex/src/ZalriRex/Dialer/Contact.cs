@@ -662,7 +662,8 @@ namespace ZalriRex.Dialer
 			{
 				if (State == DialingState.Dialing || State == DialingState.Progress)// everybody in the same boat
 				{
-					int result = (int) (other.DialingStart - DialingStart).TotalMilliseconds;
+					double ms = (other.DialingStart - DialingStart).TotalMilliseconds;
+					int result = (int) Math.Max(int.MinValue, Math.Min(int.MaxValue, ms));
 					return result;
 				}else
 				{
