@@ -14,8 +14,8 @@ namespace ZalriRex.Dialer
         #region Static Members
 
         /// <summary>
-        /// Shared by all instances and used without locks. Stop and Dump running at the same time
-        /// on different threads can corrupt the queue.
+        /// Shared by all instances. Stop and Dump lock the queue while they use it, so they can
+        /// run at the same time on different threads.
         /// </summary>
         static Queue<DialerDiagnostics> _dqDialerDiagnostics = new Queue<DialerDiagnostics>();
 
@@ -130,7 +130,10 @@ namespace ZalriRex.Dialer
 
             this.Duration = current.Subtract(this.StartTime);
 
-            _dqDialerDiagnostics.Enqueue(this);
+            lock (_dqDialerDiagnostics)
+            {
+                _dqDialerDiagnostics.Enqueue(this);
+            }
         }
 
         /// <summary>
@@ -138,6 +141,7 @@ namespace ZalriRex.Dialer
         /// </summary>
         public static void Dump(string fileName)
         {
+            lock (_dqDialerDiagnostics)
             using (StreamWriter sw = File.CreateText(fileName))
             {
                 // Column order must match the row array below. Note that the mixed and non-mixed
@@ -171,7 +175,10 @@ namespace ZalriRex.Dialer
             }
             // The loop has already emptied the queue. This only clears items that Stop added after
             // the loop finished.
-            _dqDialerDiagnostics.Clear();
+            lock (_dqDialerDiagnostics)
+            {
+                _dqDialerDiagnostics.Clear();
+            }
         }
     }
 }
