@@ -1231,10 +1231,10 @@ namespace ZalriRex.Dialer
                         // Create the contact descriptor
                         ContactInformation ci = new ContactInformation();
                         ci.ContactId = contactListId;
-                        Contact c = engine.ContactsManager.GetContact(ci);
+                        Contact c = engine != null ? engine.ContactsManager.GetContact(ci) : null;
 
                         // If the description is not yet initialized - propose a little delay
-                        if (c == null)
+                        if (c == null && engine != null)
                         {
                             System.Threading.Thread.Sleep(100);
                             c = engine.ContactsManager.GetContact(ci);
@@ -1243,6 +1243,7 @@ namespace ZalriRex.Dialer
                         if (c == null)
                         {
                             Monitoring.Log(string.Format(Strings.R(8393), contactListId), Strings.R(492));
+                            a.SetUnlocked(this, true);
                             return;
                         }
 
