@@ -152,10 +152,9 @@ namespace ZalriRex.Dialer
 
             lock (mManualQueue)
             {
-                // Apart from originator and carrier, this enqueues the original arguments rather
-                // than the fields of ci, so workflow changes to the destination, handler,
-                // description, customer or location are not used here.
-                mManualQueue.Enqueue(new ManualRequest(client, destination, media, targetQueueId, targetWorkerId, description, activityId, customerId, contactListId, location, preview, ci.Originator, ci.CarrierId));
+                // Fields are read back from ci so that changes made by the workflow (destination,
+                // handler, location, carrier) are the ones dialed.
+                mManualQueue.Enqueue(new ManualRequest(client, ci.GetDestination(0).Destination, ci.GetDestination(0).Media, targetQueueId, ci.TargetHandler, ci.Description, activityId, ci.CustomerId, contactListId, ci.LocationId, preview, ci.Originator, ci.CarrierId));
             }
         }
 
