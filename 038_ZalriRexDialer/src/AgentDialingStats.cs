@@ -64,8 +64,8 @@ namespace ZalriRex.Dialer
             
 			Transitions transitions;
 
-			// Only the lookup and creation are locked; Transitions.Add runs outside this lock and
-			// does not lock its own ring buffer.
+			// Only the lookup and creation are locked here; Transitions.Add runs under the
+			// buffer's own lock, as do the lookups below.
 			lock(m_Transitions)
 			{
 				m_Transitions.TryGetValue(tr.ContactAssociation, out transitions);
@@ -76,7 +76,10 @@ namespace ZalriRex.Dialer
 				}
 			}
 
-			transitions.Add(tr);
+			lock(transitions)
+			{
+				transitions.Add(tr);
+			}
 		}
 
 		public void AddWrapupTransition( bool ready, int onlineDuration, int wrapupDuration, string contactAssociation)
@@ -105,7 +108,10 @@ namespace ZalriRex.Dialer
                 return 0.0f;
             }
 
-            return transitions.ReadyProbabilityFromWrapup(duration, predictTime);
+            lock (transitions)
+            {
+                return transitions.ReadyProbabilityFromWrapup(duration, predictTime);
+            }
         }
 
         public float ReadyProbabilityFromOnline(int duration, int predictTime, string contactAssociation)
@@ -124,7 +130,10 @@ namespace ZalriRex.Dialer
                 return 0.0f;
             }
 
-            return transitions.ReadyProbabilityFromOnline(duration, predictTime);
+            lock (transitions)
+            {
+                return transitions.ReadyProbabilityFromOnline(duration, predictTime);
+            }
         }
 
         /// <summary>
@@ -146,7 +155,10 @@ namespace ZalriRex.Dialer
                 return -1;
             }
 
-            return transitions.TimeBeforeReadyFromWrapup(duration);
+            lock (transitions)
+            {
+                return transitions.TimeBeforeReadyFromWrapup(duration);
+            }
         }
 
         public int TimeBeforeReadyFromOnline(int duration, string contactAssociation)
@@ -165,7 +177,10 @@ namespace ZalriRex.Dialer
                 return -1;
             }
 
-            return transitions.TimeBeforeReadyFromOnline(duration);
+            lock (transitions)
+            {
+                return transitions.TimeBeforeReadyFromOnline(duration);
+            }
         }
 
 		public void SyncDB()
