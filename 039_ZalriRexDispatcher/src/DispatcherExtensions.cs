@@ -251,9 +251,8 @@ namespace ZalriRex.Dispatcher
                 }
                 else
                 {
-                    // Agent warnings pass a null event info, so handlers must not assume eventInfo
-                    // is set.
-                    warningHandlerDelegate.Invoke(null, eventInfo.SourceId, objParams[0] as string, objParams.Skip(1).ToArray());
+                    // Agent warnings pass the event info as well.
+                    warningHandlerDelegate.Invoke(eventInfo, eventInfo.SourceId, objParams[0] as string, objParams.Skip(1).ToArray());
                 }
             });
         }
