@@ -489,8 +489,9 @@ namespace ZalriRex.ApplicationServer
                     sqlConnection.Close();
                 }
 
-            }catch(Exception)
+            }catch(Exception extractException)
             {
+                Monitoring.Log(extractException.ToString(), "TELBEVEXHistoricalSupervision");
             }
         }
 
