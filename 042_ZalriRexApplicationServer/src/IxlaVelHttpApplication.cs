@@ -355,7 +355,8 @@ namespace ZalriRex.ApplicationServer
             try
             {
                 string source = settingsFile.SelectSingleNode("/settings/add[@key='" + category + "Source']/@value").Value;
-                string destination = settingsFile.SelectSingleNode("/settings/add[@key='" + category + "Destination']/@value").Value;
+                XmlNode destinationNode = settingsFile.SelectSingleNode("/settings/add[@key='" + category + "Destination']/@value");
+                string destination = destinationNode != null ? destinationNode.Value : null;
 
                 if (!string.IsNullOrEmpty(source))
                 {
@@ -487,7 +488,7 @@ namespace ZalriRex.ApplicationServer
                         }
                     }
 
-                    return result;
+                    return result.Where(f => f != null).ToArray();
                 }
             }
             catch { /* missing or invalid settings: no fields */ }
@@ -991,7 +992,11 @@ namespace ZalriRex.ApplicationServer
                     {
                         // Special handling for DialRemark
                         DialRemark dialRemark = DialRemark.None;
-                        if (rawValue.Contains("Paused"))
+                        if (rawValue == null)
+                        {
+                            // No remark: stays None
+                        }
+                        else if (rawValue.Contains("Paused"))
                         {
                             dialRemark = DialRemark.Paused;
                         }
@@ -1251,7 +1256,7 @@ namespace ZalriRex.ApplicationServer
                     }
                     else if (propertyInfo.PropertyType == typeof(string[]))
                     {
-                        var arrayvalue = rawValue.Split(new[] { ';' });
+                        var arrayvalue = rawValue != null ? rawValue.Split(new[] { ';' }) : new string[0];
 
                         propertyInfo.SetValue(supModelObject, arrayvalue);
 
@@ -1454,7 +1459,7 @@ namespace ZalriRex.ApplicationServer
                     return true;
                 }
             }
-            else if (splittedKeyStr[0].StartsWith(INBOUND_SUPERVISION_ITEM_PREFIX))
+            else if (splittedKeyStr[0].StartsWith(INBOUND_SUPERVISION_ITEM_PREFIX) && (filter == IxlaVelSimpleCategory.Inbound || filter == IxlaVelSimpleCategory.None))
             {
                 extractedId = splittedKeyStr[0].Substring(INBOUND_SUPERVISION_ITEM_PREFIX.Length);
                 fields = m_Inbounds;
@@ -1502,7 +1507,7 @@ namespace ZalriRex.ApplicationServer
                     return true;
                 }
             }
-            else if (splittedKeyStr[0].StartsWith(OUTBOUND_SUPERVISION_ITEM_PREFIX))
+            else if (splittedKeyStr[0].StartsWith(OUTBOUND_SUPERVISION_ITEM_PREFIX) && (filter == IxlaVelSimpleCategory.Outbound || filter == IxlaVelSimpleCategory.None))
             {
                 extractedId = splittedKeyStr[0].Substring(OUTBOUND_SUPERVISION_ITEM_PREFIX.Length);
                 fields = m_Outbounds;
@@ -1619,7 +1624,7 @@ namespace ZalriRex.ApplicationServer
                 }
                 
             }
-            else if (splittedKeyStr[0].StartsWith(CAMPAIGN_SUPERVISION_ITEM_PREFIX))
+            else if (splittedKeyStr[0].StartsWith(CAMPAIGN_SUPERVISION_ITEM_PREFIX) && (filter == IxlaVelSimpleCategory.Campaign || filter == IxlaVelSimpleCategory.None))
             {
                 extractedId = splittedKeyStr[0].Substring(CAMPAIGN_SUPERVISION_ITEM_PREFIX.Length);
                 fields = m_Campaigns;
@@ -1657,7 +1662,7 @@ namespace ZalriRex.ApplicationServer
                     return true;
                 }
             }
-            else if (splittedKeyStr[0].StartsWith(TEAM_SUPERVISION_ITEM_PREFIX))
+            else if (splittedKeyStr[0].StartsWith(TEAM_SUPERVISION_ITEM_PREFIX) && (filter == IxlaVelSimpleCategory.Team || filter == IxlaVelSimpleCategory.None))
             {
                 extractedId = splittedKeyStr[0].Substring(TEAM_SUPERVISION_ITEM_PREFIX.Length);
                 fields = m_Teams;
