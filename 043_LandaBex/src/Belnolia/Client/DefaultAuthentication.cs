@@ -204,7 +204,7 @@ namespace Belnolia.Client
 
             try
             {
-                Uri requestUri = new Uri(SignonServiceUri, "?action=authenticate&account=" + account + "&password=" + encryptedPassword);
+                Uri requestUri = new Uri(SignonServiceUri, "?action=authenticate&account=" + account + "&password=" + Uri.EscapeDataString(encryptedPassword));
                 HttpWebRequest request = WebRequest.Create(requestUri) as HttpWebRequest;
                 request.Method = "GET";
                 using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
