@@ -78,6 +78,10 @@ namespace ZalriRex.Dialer
                     m_LastExpectedProfitsInitialized = true;
                     m_LastExpectedProfitIndex = 0;
                 }
+                else
+                {
+                    m_LastExpectedProfitIndex++;
+                }
                 m_LastExpectedProfits[m_LastExpectedProfitIndex] = value;
             }
             get
@@ -96,7 +100,7 @@ namespace ZalriRex.Dialer
 
         /// <summary>
         /// Averages the profit slots: all five once the buffer is marked initialized, otherwise the
-        /// first index+1 slots. Example: slots 1,0,0,0,0 with index 0 give 1/1 = 1.
+        /// first index+1 slots. Example: slots 0,1,0,0,0 with index 1 give 1/2 = 0.
         /// </summary>
         public int ExpectedProfit
         {

@@ -105,8 +105,7 @@ namespace ZalriRex.Dialer
         {
             get
             {
-                // Returns the slot at the current index, which the setter overwrites. It is not
-                // necessarily the oldest or the newest value.
+                // Returns the slot at the current index, the value the setter wrote last.
                 return m_LastExpectedProfits[m_LastExpectedProfitIndex];
             }
             set
@@ -118,6 +117,10 @@ namespace ZalriRex.Dialer
                     m_LastExpectedProfitsInitialized = true;
                     m_LastExpectedProfitIndex = 0;
                 }
+                else
+                {
+                    m_LastExpectedProfitIndex++;
+                }
                 m_LastExpectedProfits[m_LastExpectedProfitIndex] = value;
             }
         }
@@ -128,8 +131,8 @@ namespace ZalriRex.Dialer
         {
             get
             {
-                // Example: slots 1,2,3,4,5 once initialized give 15 / 5 = 3. Before that, at index
-                // 0 holding 4, the result is 4 / 1 = 4. Integer division truncates.
+                // Example: slots 1,2,3,4,5 once initialized give 15 / 5 = 3. Before that, slot 0 is
+                // still empty: at index 1 holding 4, the result is 4 / 2 = 2. Integer division truncates.
                 int _iTotal = 0;
                 for (int i = 0; i < m_LastExpectedProfits.Length; ++i)
                 {
