@@ -529,10 +529,12 @@ namespace ZalriRex.Dialer
                 if (filterBuilder == null)
                 {
                     filterBuilder = new StringBuilder(512);
+                    filterBuilder.Append("(");
                 }
                 else
                 {
-                    filterBuilder.Append(" AND ");
+                    filterBuilder.Insert(0, "(");
+                    filterBuilder.Append(") AND (");
                 }
                 for (int i = 0; i < m_SystemFilter.Parts.Count; i++)
                 {
@@ -1564,6 +1566,14 @@ namespace ZalriRex.Dialer
                         }
                     }
                 }
+                string builtFilter = filterBuilder.ToString();
+                if (builtFilter.EndsWith(" AND "))
+                    filterBuilder.Length -= 5;
+                else if (builtFilter.EndsWith(" OR "))
+                    filterBuilder.Length -= 4;
+                if (filterBuilder.ToString().EndsWith("("))
+                    filterBuilder.Append("1=1");
+                filterBuilder.Append(")");
             }
             return filterBuilder != null ? filterBuilder.ToString() : null;
         }
