@@ -253,6 +253,16 @@ namespace Tests
         }
 
         [Fact]
+        public void TheSqlListLocksTheDrawnContactsOnlyWhateverTheirState()
+        {
+            DialerEngine engine;
+            IContactsDataSource ds = Activity(new Log(), out engine).ContactsDataSources[0];
+            ds.GetType().GetMethod("PrepareLock", Any).Invoke(ds, new object[] { new object[] { "C1", "C2" } });
+            // a fresh contact's NULL state is locked too, and only the drawn contacts are
+            Assert.Matches(@"where \(State<>\d+ or State is null\) and " + Field(ds, "m_FieldContactId") + @" in \(@id0,@id1\)$", ((System.Data.IDbCommand)Field(ds, "m_LockCommand")).CommandText);
+        }
+
+        [Fact]
         public void TheSalesforceListReadsAndLocksCampaignMembers()
         {
             string data = Path.Combine(Path.GetTempPath(), "sf-" + Guid.NewGuid().ToString("N") + ".xml");

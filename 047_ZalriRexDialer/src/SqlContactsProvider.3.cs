@@ -249,7 +249,7 @@ namespace ZalriRex.Dialer
                                     if (calc100)
                                         totalValues.Add(calcPercent);
                                     else
-                                        totalValues.Add(string.Format("100-{0}", calcPercent));
+                                        totalValues.Add(string.Format("(100-{0})", calcPercent));
                                 }
                                 else
                                 {
@@ -258,7 +258,7 @@ namespace ZalriRex.Dialer
                                     // 200*70 = 14000 with calc100, or 200*(100-70) = 6000 without
                                     // it.
                                     if (calc100)
-                                        totalValues.Add(string.Format("(SELECT Target from {1} where QuotaId = {2} and Sequence = -1)*({0})", calcPercent, m_QuotasTable, acumParam.ParameterName));
+                                        totalValues.Add(string.Format("((SELECT Target from {1} where QuotaId = {2} and Sequence = -1)*({0}))", calcPercent, m_QuotasTable, acumParam.ParameterName));
                                     else
                                         totalValues.Add(string.Format("((SELECT Target from {1} where QuotaId = {2} and Sequence = -1)*(100-{0}))", calcPercent, m_QuotasTable, acumParam.ParameterName));
                                 }
@@ -707,10 +707,10 @@ namespace ZalriRex.Dialer
         private void InitializeLockCommand()
         {
             /*
-             * update [<System Data Table Name>] set State=14, [PreviousState]=State where State<>14;
+             * update [<System Data Table Name>] set State=14, [PreviousState]=State where (State<>14 or State is null);
              * 14=enCampaignState.CS_PROCESSED
              */
-            m_BaseLockCommandRequest = string.Format("update [{0}] set State={1}, [PreviousState]=State where State<>{1}",
+            m_BaseLockCommandRequest = string.Format("update [{0}] set State={1}, [PreviousState]=State where (State<>{1} or State is null)",
                 m_SystemDataTable,
                 (int)enCampaignState.CS_PROCESSED);
         }
