@@ -4,6 +4,7 @@ using System.Collections.Specialized;
 using System.Data;
 using System.Data.SqlClient;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Xml;
@@ -383,24 +384,24 @@ namespace ZalriRex.Dialer
                     }
                     switch (param.SqlDbType)
                     {
-                        // Numeric and bit values go in unquoted, and text values are quoted with
-                        // embedded quotes doubled. A null value formats as an empty string, which
+                        // Numeric values go in unquoted, bit values are quoted, and text values are
+                        // quoted with embedded quotes doubled. A null value formats as an empty string, which
                         // leaves "set @x = ;" and makes CreateOrAlter fail; the catch below then
                         // only traces the error.
                         case SqlDbType.Bit:
                             sb.AppendFormat("declare {0} bit;\n", param.ParameterName);
-                            list.Add(string.Format("set {0} = {1};", param.ParameterName, param.SqlValue));
+                            list.Add(string.Format("set {0} = '{1}';", param.ParameterName, param.SqlValue));
                             break;
                         case SqlDbType.Char:
                             sb.AppendFormat("declare {0} char({1});\n", param.ParameterName, param.Size);
                             list.Add(string.Format("set {0} = '{1}';", param.ParameterName, EscapeSqlLiteral(param.SqlValue)));
                             break;
-                        // The datetime literal comes from the value's string form in the current
-                        // culture, so the server's language and date format settings decide how it
-                        // is read.
+                        // The datetime literal is written in ISO 8601 form with the invariant
+                        // culture, so the server's language and date format settings do not change
+                        // how it is read.
                         case SqlDbType.DateTime:
                             sb.AppendFormat("declare {0} datetime;\n", param.ParameterName);
-                            list.Add(string.Format("set {0} = '{1}';", param.ParameterName, param.SqlValue));
+                            list.Add(string.Format(CultureInfo.InvariantCulture, "set {0} = '{1:yyyy-MM-dd'T'HH:mm:ss.fff}';", param.ParameterName, param.Value));
                             break;
                         case SqlDbType.Decimal:
                             sb.AppendFormat("declare {0} decimal;\n", param.ParameterName);
@@ -504,7 +505,7 @@ namespace ZalriRex.Dialer
                     { 
                         case SqlDbType.Bit:
                             sb.AppendFormat("declare {0} bit;\n", param.ParameterName);
-                            list.Add(string.Format( "set {0} = {1};", param.ParameterName, param.SqlValue));
+                            list.Add(string.Format( "set {0} = '{1}';", param.ParameterName, param.SqlValue));
                             break;
                         case SqlDbType.Char:
                             sb.AppendFormat("declare {0} char({1});\n", param.ParameterName, param.Size);
@@ -512,7 +513,7 @@ namespace ZalriRex.Dialer
                             break;
                         case SqlDbType.DateTime:
                             sb.AppendFormat("declare {0} datetime;\n", param.ParameterName);
-                            list.Add(string.Format("set {0} = '{1}';", param.ParameterName, param.SqlValue));
+                            list.Add(string.Format(CultureInfo.InvariantCulture, "set {0} = '{1:yyyy-MM-dd'T'HH:mm:ss.fff}';", param.ParameterName, param.Value));
                             break;
                         case SqlDbType.Decimal:
                             sb.AppendFormat("declare {0} decimal;\n", param.ParameterName);
@@ -566,7 +567,7 @@ namespace ZalriRex.Dialer
                 roleSql = roleSql.Replace("(SD.CurrentActivity=@currentActivity OR SD.CurrentActivity is null)", "(SD.CurrentActivity=@currentActivity OR SD.CurrentActivity is null OR (@includeAllActivities=1 AND SUBSTRING(SD.CurrentActivity,1,1)<>'_' ))");
                 // When @agent is null every targeted handler matches; otherwise only callbacks for
                 // that handler are returned.
-                roleSql = roleSql.Replace("SD.TargetHandler is not null", "(SD.TargetHandler = @agent OR @agent is null)");
+                roleSql = roleSql.Replace("SD.TargetHandler is not null", "(SD.TargetHandler is not null AND (SD.TargetHandler = @agent OR @agent is null))");
                 // Adds the start date to the result set so callers of the window procedure can
                 // place each callback in time.
                 roleSql = roleSql.Replace("SD.DialEndDate as SDDialEndDate", "SD.DialEndDate as SDDialEndDate, SD.DialStartDate as SDDialStartDate");

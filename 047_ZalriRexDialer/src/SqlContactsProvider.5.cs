@@ -55,8 +55,9 @@ namespace ZalriRex.Dialer
 					{
 						case SqlDbType.Bit:
 							sb.AppendFormat("declare {0} bit;\n", p.ParameterName);
-							// Values of the numeric, bit and datetime cases are written as text
-							// from SqlValue, not quoted-and-escaped like the string cases.
+							// Values of the numeric and bit cases are written as text from SqlValue,
+							// the datetime case in invariant ISO 8601 form, not quoted-and-escaped
+							// like the string cases.
 							list.Add(string.Format("set {0} = {1};", p.ParameterName, p.SqlValue));
 							break;
 						case SqlDbType.Char:
@@ -67,7 +68,7 @@ namespace ZalriRex.Dialer
 							break;
 						case SqlDbType.DateTime:
 							sb.AppendFormat("declare {0} datetime;\n", p.ParameterName);
-							list.Add(string.Format("set {0} = '{1}';", p.ParameterName, p.SqlValue));
+							list.Add(string.Format(System.Globalization.CultureInfo.InvariantCulture, "set {0} = '{1:yyyy-MM-dd'T'HH:mm:ss.fff}';", p.ParameterName, p.Value));
 							break;
 						case SqlDbType.Decimal:
 							sb.AppendFormat("declare {0} decimal;\n", p.ParameterName);
