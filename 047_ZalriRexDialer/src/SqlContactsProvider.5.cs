@@ -58,7 +58,7 @@ namespace ZalriRex.Dialer
 							// Values of the numeric and bit cases are written as text from SqlValue,
 							// the datetime case in invariant ISO 8601 form, not quoted-and-escaped
 							// like the string cases.
-							list.Add(string.Format("set {0} = {1};", p.ParameterName, p.SqlValue));
+							list.Add(string.Format("set {0} = {1};", p.ParameterName, p.SqlValue is System.Data.SqlTypes.SqlBoolean ? (object)((System.Data.SqlTypes.SqlBoolean)p.SqlValue).ToSqlByte() : p.SqlValue));
 							break;
 						case SqlDbType.Char:
 							// The declared length comes from p.Size, so a char(32) parameter
@@ -235,8 +235,8 @@ namespace ZalriRex.Dialer
                 // media.
                 if (mediaArray.Length > 0)
                     m_RetrievalCommand.CommandText =
-                        String.Format("{0} and ({1} or {2} or (SD.TargetDestination is not null and (SD.TargetMedia={4} or SD.TargetMedia is null) ) ) {3}",
-                                      m_BaseRetrievalCommandRequest, String.Join(" or ", singleFields), String.Join(" or ", mediaArray),
+                        String.Format("{0} and ({1}{2} or (SD.TargetDestination is not null and (SD.TargetMedia={4} or SD.TargetMedia is null) ) ) {3}",
+                                      m_BaseRetrievalCommandRequest, singleFields.Length > 0 ? String.Join(" or ", singleFields) + " or " : string.Empty, String.Join(" or ", mediaArray),
                                       m_BaseRetrievalCommandRequestSuffix, (int)media);
                 else if (singleFields.Length > 0)
                     m_RetrievalCommand.CommandText =
@@ -302,8 +302,8 @@ namespace ZalriRex.Dialer
 
 				if (mediaArray.Length > 0)
 					m_RetrievalProgressiveCommand.CommandText =
-						String.Format("{0} and ({1} or {2} or (SD.TargetDestination is not null and (SD.TargetMedia={4} or SD.TargetMedia is null)) ) {3}",
-									  m_BaseProgressiveRetrievalCommandRequest, String.Join(" or ", singleFields), String.Join(" or ", mediaArray),
+						String.Format("{0} and ({1}{2} or (SD.TargetDestination is not null and (SD.TargetMedia={4} or SD.TargetMedia is null)) ) {3}",
+									  m_BaseProgressiveRetrievalCommandRequest, singleFields.Length > 0 ? String.Join(" or ", singleFields) + " or " : string.Empty, String.Join(" or ", mediaArray),
 									  m_BaseProgressiveRetrievalCommandRequestSuffix, (int)media);
 				else if (singleFields.Length > 0)
 				{
@@ -369,8 +369,8 @@ namespace ZalriRex.Dialer
 
 				if( mediaArray.Length > 0 )
 					m_RetrievalNonTargetedCallbacksCommand.CommandText =
-						String.Format( "{0} and ({1} or {2} or (SD.TargetDestination is not null and (SD.TargetMedia={4} or SD.TargetMedia is null)) ) {3}",
-									  m_BaseNonTargetedCallbacksRetrievalCommandRequest, String.Join( " or ", singleFields ), String.Join( " or ", mediaArray ),
+						String.Format( "{0} and ({1}{2} or (SD.TargetDestination is not null and (SD.TargetMedia={4} or SD.TargetMedia is null)) ) {3}",
+									  m_BaseNonTargetedCallbacksRetrievalCommandRequest, singleFields.Length > 0 ? String.Join( " or ", singleFields ) + " or " : string.Empty, String.Join( " or ", mediaArray ),
 									  m_BaseNonTargetedCallbacksRetrievalCommandRequestSuffix, (int)media );
 				else if( singleFields.Length > 0 )
 				{

@@ -474,7 +474,7 @@ namespace ZalriRex.Dialer
                 // Generates the media data occurred on the media of the media dialable count retrieval's command.
 
                 if (dynamicConditions.Length > 0)
-                    m_DialiableNowCountCmd.CommandText = string.Format("{0} and ({1} or {2} or (SD.TargetDestination is not null and (SD.TargetMedia={4} or SD.TargetMedia is null) ) ) {3}", m_BaseRetrievalCommandRequest, string.Join(" or ", staticConditions), string.Join(" or ", dynamicConditions), m_BaseRetrievalCommandRequestSuffix, (int)media);
+                    m_DialiableNowCountCmd.CommandText = string.Format("{0} and ({1}{2} or (SD.TargetDestination is not null and (SD.TargetMedia={4} or SD.TargetMedia is null) ) ) {3}", m_BaseRetrievalCommandRequest, staticConditions.Length > 0 ? string.Join(" or ", staticConditions) + " or " : string.Empty, string.Join(" or ", dynamicConditions), m_BaseRetrievalCommandRequestSuffix, (int)media);
                 else
                 {
                     if (staticConditions.Length > 0)
@@ -533,7 +533,7 @@ namespace ZalriRex.Dialer
                 // Generates the media data occurred on the media of the media dialable count retrieval's command.
 
                 if (dynamicConditions.Length > 0)
-                    m_DialiableNextHourCountCmd.CommandText = string.Format("{0} and ({1} or {2} or (SD.TargetDestination is not null and (SD.TargetMedia={4} or SD.TargetMedia is null) ) ) {3}", m_BaseRetrievalCommandRequest, string.Join(" or ", staticConditions), string.Join(" or ", dynamicConditions), m_BaseRetrievalCommandRequestSuffix, (int)media);
+                    m_DialiableNextHourCountCmd.CommandText = string.Format("{0} and ({1}{2} or (SD.TargetDestination is not null and (SD.TargetMedia={4} or SD.TargetMedia is null) ) ) {3}", m_BaseRetrievalCommandRequest, staticConditions.Length > 0 ? string.Join(" or ", staticConditions) + " or " : string.Empty, string.Join(" or ", dynamicConditions), m_BaseRetrievalCommandRequestSuffix, (int)media);
                 else
                 {
                     if (staticConditions.Length > 0)
