@@ -263,6 +263,22 @@ namespace Tests
         }
 
         [Fact]
+        public void TheSqlListCountsItsDialableContactsAgainAndAgain()
+        {
+            OutboundActivity act = new OutboundActivity { Id = "OUT1", CampaignId = "CAMP", QueueId = "Q1", State = 1,
+                DataSources = "<DataSources><DataSource id=\"L1\" table=\"Contacts_1\"><UserSortOrders><Part FieldName=\"Name\" /></UserSortOrders></DataSource></DataSources>" };
+            DialerEngine engine = Engine(DataTests.Admin(act, new Campaign { Id = "CAMP", ConnectionString = NoServer, SystemTable = "Sys_1" }), new Settings());
+            IContactsDataSource ds = new DialerActivity(engine, act, new Log()).ContactsDataSources[0];
+            MethodInfo prepare = ds.GetType().GetMethod("PrepareDialableCount", Any);
+            for (int i = 0; i < 2; i++)
+            {
+                prepare.Invoke(ds, new object[] { MediaType.None, "OUT1" });
+                foreach (string cmd in new[] { "m_DialiableNowCountCmd", "m_DialiableNextHourCountCmd" })
+                    Assert.StartsWith("select count(*)  from Contacts_1 CD ", ((System.Data.IDbCommand)Field(ds, cmd)).CommandText);
+            }
+        }
+
+        [Fact]
         public void TheSalesforceListReadsAndLocksCampaignMembers()
         {
             string data = Path.Combine(Path.GetTempPath(), "sf-" + Guid.NewGuid().ToString("N") + ".xml");

@@ -442,10 +442,11 @@ namespace ZalriRex.Dialer
             p.Size = 32;
             m_DialiableNowCountCmd.Parameters.Add(p);
             m_DialiableNowCountCmd.Parameters.Add(new SqlParameter("@now", DateTime.Now));
-            // With no media, the base query text is not rebuilt here. The count rewrite below then
-            // works on whatever text the command already holds.
+            // With no media, the query text is rebuilt from the base request and suffix with no
+            // media conditions, before the count rewrite below.
             if (MediaType.None == media)
             {
+                m_DialiableNowCountCmd.CommandText = string.Format("{0} {1}", m_BaseRetrievalCommandRequest, m_BaseRetrievalCommandRequestSuffix);
                 // Adds the remaining parameters for the 'non media dialable count retrieval' case.
                 for (int i = 0; i < m_filterParams.Count; i++)
                     m_DialiableNowCountCmd.Parameters.Add(new SqlParameter(m_filterParams[i].ParameterName, m_filterParams[i].Value));
@@ -505,6 +506,7 @@ namespace ZalriRex.Dialer
             m_DialiableNextHourCountCmd.Parameters.Add(new SqlParameter("@now", DateTime.Now.AddHours(1)));
             if (MediaType.None == media)
             {
+                m_DialiableNextHourCountCmd.CommandText = string.Format("{0} {1}", m_BaseRetrievalCommandRequest, m_BaseRetrievalCommandRequestSuffix);
                 // Adds the remaining parameters for the 'non media dialable count retrieval' case.
                 for (int i = 0; i < m_filterParams.Count; i++)
                     m_DialiableNextHourCountCmd.Parameters.Add(new SqlParameter(m_filterParams[i].ParameterName, m_filterParams[i].Value));
