@@ -242,6 +242,7 @@ namespace ZalriRex.ApplicationServer
                             if (IdentifySupItem(strKey, out id, out tpe, out previousSupViewObject, out collectionKey, out collection))
                             {
                                 Delete(cnn, collectionKey.ToString(), id);
+                                collection.Remove(id);
                             }
                         }
 
