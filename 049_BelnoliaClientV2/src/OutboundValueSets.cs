@@ -193,7 +193,9 @@ namespace Belnolia.ClientV2
         // several known phrases yields several translations.
         var results = new List<string>();
 
-        // DialRemark is read with no null check, so a null remark throws here.
+        // A null DialRemark gives empty text.
+        if (DialRemark == null)
+          return string.Empty;
         if (DialRemark.Contains("Paused"))
 
           results.Add(TranslationContext.Translate("Paused"));
