@@ -99,8 +99,8 @@ namespace ZalriRex.Dialer
         }
 
         /// <summary>
-        /// Averages the profit slots: all five once the buffer is marked initialized, otherwise the
-        /// first index+1 slots. Example: slots 0,1,0,0,0 with index 1 give 1/2 = 0.
+        /// Averages the profit slots: all five once the buffer is marked initialized, otherwise
+        /// slots 1 to index, which hold the values so far. Example: slots 0,1,0,0,0 with index 1 give 1/1 = 1.
         /// </summary>
         public int ExpectedProfit
         {
@@ -112,7 +112,7 @@ namespace ZalriRex.Dialer
                     result += m_LastExpectedProfits[i];
                 }
                 if (m_LastExpectedProfitsInitialized) return result / m_LastExpectedProfits.Length;
-                return result / (m_LastExpectedProfitIndex + 1);
+                return result / Math.Max(m_LastExpectedProfitIndex, 1);
             }
         }
 

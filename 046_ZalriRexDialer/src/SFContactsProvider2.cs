@@ -131,8 +131,8 @@ namespace ZalriRex.Dialer
         {
             get
             {
-                // Example: slots 1,2,3,4,5 once initialized give 15 / 5 = 3. Before that, slot 0 is
-                // still empty: at index 1 holding 4, the result is 4 / 2 = 2. Integer division truncates.
+                // Example: slots 1,2,3,4,5 once initialized give 15 / 5 = 3. Before that, slots 1 to
+                // index hold the values so far: at index 1 holding 4, the result is 4 / 1 = 4. Integer division truncates.
                 int _iTotal = 0;
                 for (int i = 0; i < m_LastExpectedProfits.Length; ++i)
                 {
@@ -141,7 +141,7 @@ namespace ZalriRex.Dialer
                 if (m_LastExpectedProfitsInitialized)
                     return _iTotal / m_LastExpectedProfits.Length;
                 else
-                    return _iTotal / (m_LastExpectedProfitIndex + 1);
+                    return _iTotal / Math.Max(m_LastExpectedProfitIndex, 1);
             }
         }
         /// <summary>
