@@ -372,8 +372,13 @@ namespace Tests
             Assert.EndsWith(" will be removed", controller.TestRemove(id));
             Assert.Equal(TicketState.Dead, TicketOf(controller, id).State);
             Thread.Sleep(200);
+            // the dispatcher's notification pool runs triggers of different contacts in parallel,
+            // so the next one's enqueue and the removed one's dequeue come in either order
             lock (triggers)
-                Assert.Equal(new[] { "@@Enqueue", "@@Update", "@@StatEvent", "@@Enqueue", "@@Dequeue" }, triggers.ToArray());
+            {
+                Assert.Equal(new[] { "@@Enqueue", "@@Update", "@@StatEvent" }, triggers.Take(3));
+                Assert.Equal(new[] { "@@Dequeue", "@@Enqueue" }, triggers.Skip(3).OrderBy(t => t));
+            }
         }
 
         private static Ticket TicketOf(TicketsController controller, string id) =>
