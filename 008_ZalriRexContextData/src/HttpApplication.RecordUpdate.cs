@@ -34,93 +34,93 @@ namespace ZalriRex.ContextData
                 var NodesList = campaign.FieldsConfig.SelectNodes("FieldsConfig/FieldConfig");
                 using (var connection = OpenConnection(campaign.ConnectionProperties))
                 {
-                if (systemData != null)
-                {
-                    StringBuilder cmdText = new StringBuilder();
-                    using (var cmd = connection.CreateCommand())
+                    if (systemData != null)
                     {
-                        int colCount = 0;
-                        cmdText.Append("UPDATE [").Append(campaign.SystemTable).Append("] SET");
-                        foreach (var entry in (IDictionary<string, object>)systemData)
+                        StringBuilder cmdText = new StringBuilder();
+                        using (var cmd = connection.CreateCommand())
                         {
-                            // Null values are skipped, so a field can never be set to NULL through
-                            // this path; to clear one, pass DBNull.Value instead.
-                            if (entry.Value != null)
+                            int colCount = 0;
+                            cmdText.Append("UPDATE [").Append(campaign.SystemTable).Append("] SET");
+                            foreach (var entry in (IDictionary<string, object>)systemData)
                             {
-                                if (colCount > 0)
-                                    cmdText.Append(",");
-                                // Parameter names are numbered by column position, e.g. two values
-                                // give @Value0 and @Value1, so they stay unique within this
-                                // command.
-                                var parName = "@Value" + (colCount++);
-                                // Keys come straight from the caller's dictionary; doubling "]"
-                                // keeps each key inside one bracketed identifier, e.g. "a]b"
-                                // becomes [a]]b].
-                                cmdText.Append("  [").Append(entry.Key.Replace("]", "]]")).Append("]=").Append(parName);
-                                cmd.Parameters.AddWithValue(parName, entry.Value);
+                                // Null values are skipped, so a field can never be set to NULL through
+                                // this path; to clear one, pass DBNull.Value instead.
+                                if (entry.Value != null)
+                                {
+                                    if (colCount > 0)
+                                        cmdText.Append(",");
+                                    // Parameter names are numbered by column position, e.g. two values
+                                    // give @Value0 and @Value1, so they stay unique within this
+                                    // command.
+                                    var parName = "@Value" + (colCount++);
+                                    // Keys come straight from the caller's dictionary; doubling "]"
+                                    // keeps each key inside one bracketed identifier, e.g. "a]b"
+                                    // becomes [a]]b].
+                                    cmdText.Append("  [").Append(entry.Key.Replace("]", "]]")).Append("]=").Append(parName);
+                                    cmd.Parameters.AddWithValue(parName, entry.Value);
+                                }
+                            }
+                            cmdText.Append(" WHERE Internal__Id__=@InternalId");
+                            // A null internalId is sent as DBNull, and "= NULL" matches no row, so
+                            // nothing is updated and the reload finds nothing.
+                            cmd.Parameters.AddWithValue("@InternalId", (object)internalId ?? DBNull.Value);
+
+                            // When every value was null, no SET list exists and "UPDATE [t] SET WHERE
+                            // ..." would be invalid SQL, so the command is only run if at least one
+                            // column was added.
+                            if (colCount > 0)
+                            {
+                                cmd.CommandText = cmdText.ToString();
+                                sysRecs = cmd.ExecuteNonQuery();
                             }
                         }
-                        cmdText.Append(" WHERE Internal__Id__=@InternalId");
-                        // A null internalId is sent as DBNull, and "= NULL" matches no row, so
-                        // nothing is updated and the reload finds nothing.
-                        cmd.Parameters.AddWithValue("@InternalId", (object)internalId ?? DBNull.Value);
-
-                        // When every value was null, no SET list exists and "UPDATE [t] SET WHERE
-                        // ..." would be invalid SQL, so the command is only run if at least one
-                        // column was added.
-                        if (colCount > 0)
-                        {
-                            cmd.CommandText = cmdText.ToString();
-                            sysRecs = cmd.ExecuteNonQuery();
-                        }
                     }
-                }
-                if (userData != null)
-                {
-
-                    StringBuilder cmdText = new StringBuilder();
-                    using (var cmd = connection.CreateCommand())
+                    if (userData != null)
                     {
-                        int colCount = 0;
-                        cmdText.Append("UPDATE [").Append(campaign.UserTable).Append("] SET");
-                        foreach (var entry in (IDictionary<string, object>)userData)
-                        {
-                            if (entry.Value != null)
-                            {
-                                for (int i = 0; i < NodesList.Count; i++)
-                                {
-                                    var name = NodesList[i]["NewFieldName"].InnerText;
 
-                                    // Matching ignores case, but the configured spelling is the
-                                    // one written into the SQL.
-                                    if (name.Equals(entry.Key, StringComparison.OrdinalIgnoreCase))
+                        StringBuilder cmdText = new StringBuilder();
+                        using (var cmd = connection.CreateCommand())
+                        {
+                            int colCount = 0;
+                            cmdText.Append("UPDATE [").Append(campaign.UserTable).Append("] SET");
+                            foreach (var entry in (IDictionary<string, object>)userData)
+                            {
+                                if (entry.Value != null)
+                                {
+                                    for (int i = 0; i < NodesList.Count; i++)
                                     {
-                                        if (colCount > 0)
-                                            cmdText.Append(",");
-                                        // Column names come from the campaign's FieldsConfig, not
-                                        // the caller, so only configured fields are written. A key
-                                        // matching two FieldConfig nodes adds the column twice.
-                                        var parName = "@Value" + (colCount++);
-                                        cmdText.Append("  [").Append(name).Append("]=").Append(parName);
-                                        cmd.Parameters.AddWithValue(parName, entry.Value);
+                                        var name = NodesList[i]["NewFieldName"].InnerText;
+
+                                        // Matching ignores case, but the configured spelling is the
+                                        // one written into the SQL.
+                                        if (name.Equals(entry.Key, StringComparison.OrdinalIgnoreCase))
+                                        {
+                                            if (colCount > 0)
+                                                cmdText.Append(",");
+                                            // Column names come from the campaign's FieldsConfig, not
+                                            // the caller, so only configured fields are written. A key
+                                            // matching two FieldConfig nodes adds the column twice.
+                                            var parName = "@Value" + (colCount++);
+                                            cmdText.Append("  [").Append(name).Append("]=").Append(parName);
+                                            cmd.Parameters.AddWithValue(parName, entry.Value);
+                                        }
                                     }
                                 }
                             }
-                        }
-                        cmdText.Append(" WHERE Internal__Id__=@InternalId");
-                        cmd.Parameters.AddWithValue("@InternalId", (object)internalId ?? DBNull.Value);
+                            cmdText.Append(" WHERE Internal__Id__=@InternalId");
+                            cmd.Parameters.AddWithValue("@InternalId", (object)internalId ?? DBNull.Value);
 
-                        if (colCount > 0)
-                        {
-                            cmd.CommandText = cmdText.ToString();
-                            userRecs = cmd.ExecuteNonQuery();
+                            if (colCount > 0)
+                            {
+                                cmd.CommandText = cmdText.ToString();
+                                userRecs = cmd.ExecuteNonQuery();
+                            }
                         }
                     }
-                }
 
-                // The record is read back even when nothing was written, so the caller always gets
-                // the current stored state. sysRecs and userRecs are not used for the result.
-                return LoadRecord(connection, campaign, internalId);
+                    // The record is read back even when nothing was written, so the caller always gets
+                    // the current stored state. sysRecs and userRecs are not used for the result.
+                    return LoadRecord(connection, campaign, internalId);
                 }
 
             }
