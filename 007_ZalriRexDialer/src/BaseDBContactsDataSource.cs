@@ -312,15 +312,15 @@ namespace ZalriRex.Dialer
 
             // A destination without a media column, or a media column without a destination, is
             // dropped. Every returned pair has both names set.
-            List<DestinationMediaCondition> tmp = new List<DestinationMediaCondition>();
+            List<DestinationMediaCondition> complete = new List<DestinationMediaCondition>();
             for (int i = 0; i < result.Count; i++)
             {
                 if (!string.IsNullOrEmpty(result.Values[i].DestinationField)
                     && !string.IsNullOrEmpty(result.Values[i].MediaField))
-                    tmp.Add(result.Values[i]);
+                    complete.Add(result.Values[i]);
             }
 
-            return tmp.ToArray();
+            return complete.ToArray();
         }
 
         #endregion

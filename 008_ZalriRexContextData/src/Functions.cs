@@ -100,11 +100,11 @@ namespace ZalriRex.ContextData
             // params is query-string style. Each piece splits on the first '=' only, so "a=b%3Dc"
             // gives a → "b=c". Only values are unescaped. A piece without '=' maps to "". A
             // repeated key makes Add throw.
-            string[] tmp = ((string)parameters[1]).Split('&');
-            foreach (string prm in tmp)
+            string[] pairs = ((string)parameters[1]).Split('&');
+            foreach (string pair in pairs)
             {
-                string[] ap = prm.Split(new char[] { '=' }, 2);
-                settings.Add(ap[0], ap.Length > 1 ? Microsoft.JScript.GlobalObject.unescape(ap[1]) : "");
+                string[] keyAndValue = pair.Split(new char[] { '=' }, 2);
+                settings.Add(keyAndValue[0], keyAndValue.Length > 1 ? Microsoft.JScript.GlobalObject.unescape(keyAndValue[1]) : "");
             }
             m_Application.ProcessRemoteDataRequest(request, settings, campaign, null, null);
             return null;
@@ -158,11 +158,11 @@ namespace ZalriRex.ContextData
                 }
             }
             SortedDictionary<string, string> settings = new SortedDictionary<string, string>();
-            string[] tmp = ((string)parameters[1]).Split('&');
-            foreach (string prm in tmp)
+            string[] pairs = ((string)parameters[1]).Split('&');
+            foreach (string pair in pairs)
             {
-                string[] ap = prm.Split(new char[] { '=' }, 2);
-                settings.Add(ap[0], ap.Length > 1 ? Microsoft.JScript.GlobalObject.unescape(ap[1]) : "");
+                string[] keyAndValue = pair.Split(new char[] { '=' }, 2);
+                settings.Add(keyAndValue[0], keyAndValue.Length > 1 ? Microsoft.JScript.GlobalObject.unescape(keyAndValue[1]) : "");
             }
             List<string> field = new List<string>();
             List<string> value = new List<string>();

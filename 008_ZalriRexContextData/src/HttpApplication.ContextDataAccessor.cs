@@ -28,7 +28,7 @@ namespace ZalriRex.ContextData
             {
                 // return-fields _ convert
                 string[] returnFieldList = string.IsNullOrEmpty(returnFields) ? new string[0] : returnFields.Split(new string[] { "," }, StringSplitOptions.None);
-                List<string> _returnFields = new List<string>();
+                List<string> quotedReturnFields = new List<string>();
                 for (int i = 0; i < returnFieldList.Length; ++i)
                 {
                     if (returnFieldList[i].StartsWith("_"))
@@ -43,23 +43,23 @@ namespace ZalriRex.ContextData
                                     FieldMeanings meaning = (FieldMeanings)Enum.Parse(typeof(FieldMeanings), campaignFields[k]["Meaning"].InnerText);
                                     if (fieldMeaning == meaning)
                                     {
-                                        _returnFields.Add(string.Format("{0} as {1}", QuoteIdentifier(campaignFields[k]["NewFieldName"].InnerText), QuoteIdentifier(returnFieldList[i])));
+                                        quotedReturnFields.Add(string.Format("{0} as {1}", QuoteIdentifier(campaignFields[k]["NewFieldName"].InnerText), QuoteIdentifier(returnFieldList[i])));
                                     }
                                 }
                             }
                         }
                         catch
                         {
-                            _returnFields.Add(QuoteIdentifier(returnFieldList[i]));
+                            quotedReturnFields.Add(QuoteIdentifier(returnFieldList[i]));
                         }
                     }
                     else
                     {
-                        _returnFields.Add(QuoteIdentifier(returnFieldList[i]));
+                        quotedReturnFields.Add(QuoteIdentifier(returnFieldList[i]));
                     }
                 }
 
-                returnFields = string.Join(",", _returnFields); // return-fields _ convert
+                returnFields = string.Join(",", quotedReturnFields); // return-fields _ convert
 
                 // filters _ convert
                 for (int i = 0; i < filterName.Length; ++i)
@@ -566,7 +566,7 @@ namespace ZalriRex.ContextData
         #region private void XmlAsyncExec(object state)
         private void XmlAsyncExec(object state)
         {
-            IHttpRequest httRequest = (IHttpRequest)((object[])state)[0];
+            IHttpRequest httpRequest = (IHttpRequest)((object[])state)[0];
             var urlArgs = (SortedDictionary<string, string>)((object[])state)[1];
             SqlCommand sqlCmd = (SqlCommand)((object[])state)[2];
             SqlConnection sqlConn = sqlCmd.Connection;
@@ -599,14 +599,14 @@ namespace ZalriRex.ContextData
                 catch (Exception ex)
                 {
                     Monitoring.Log(ex, "ContextData");
-                    httRequest.Reject(400);
+                    httpRequest.Reject(400);
                     return;
                 }
 
-                httRequest.Response.Headers.Add("Content-Type", "text/xml");
+                httpRequest.Response.Headers.Add("Content-Type", "text/xml");
 
                 // retrieve response stream
-                using (Stream stream = httRequest.Response is HttpResponse ? ((HttpResponse)httRequest.Response).GetResponseStream(true, true) : httRequest.Response.GetResponseStream())
+                using (Stream stream = httpRequest.Response is HttpResponse ? ((HttpResponse)httpRequest.Response).GetResponseStream(true, true) : httpRequest.Response.GetResponseStream())
                 {
                     // initialize xml writer
                     using (XmlWriter xmlWriter = new XmlTextWriter(stream, encoding))

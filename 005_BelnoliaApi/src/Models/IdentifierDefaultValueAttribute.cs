@@ -25,25 +25,25 @@ namespace Belnolia.Api.Models
     public class HelperDefaultValueAttribute : DefaultValueAttribute 
     { 
         /// <summary>
-        /// Builds a sample instance of tpe whose properties are filled from their own default value
+        /// Builds a sample instance of type whose properties are filled from their own default value
         /// attributes, and exposes it as this attribute's Value.
         /// </summary>
-        public HelperDefaultValueAttribute(Type tpe) :
+        public HelperDefaultValueAttribute(Type type) :
             base(null)
         {
-            // This instance is never read; tpe must have a public parameterless constructor or
+            // This instance is never read; type must have a public parameterless constructor or
             // both calls throw.
-            var compilerTest = Activator.CreateInstance(tpe);
+            var compilerTest = Activator.CreateInstance(type);
 
-            var objtmp = Activator.CreateInstance(tpe);
+            var sample = Activator.CreateInstance(type);
 
-            foreach(PropertyInfo p in objtmp.GetType().GetProperties())
+            foreach(PropertyInfo p in sample.GetType().GetProperties())
             {
                 object propVal = null;
 
                 object[] atts = p.GetCustomAttributes(true);
 
-                bool DataMember = false;
+                bool emitsDefaultValue = false;
 
                 foreach (object a in atts)
                 {
@@ -77,20 +77,20 @@ namespace Belnolia.Api.Models
                         // A property is filled only when its DataMember emits default values;
                         // other members keep the value the constructor left.
                         if ((a as DataMemberAttribute).EmitDefaultValue) 
-                            DataMember = true;
+                            emitsDefaultValue = true;
                     }
 
                 }
 
                 // A null default never overwrites the constructed value.
-                if (DataMember  && propVal!=null)
+                if (emitsDefaultValue  && propVal!=null)
                 {
-                    p.SetValue(objtmp, propVal, null);
+                    p.SetValue(sample, propVal, null);
                 }
 
             }
 
-            SetValue(objtmp);
+            SetValue(sample);
         }
 
     }

@@ -39,7 +39,7 @@ namespace Belnolia.Api.Realtime
         private void LoadDefinitions(NameValueCollection parameters)
         {
 
-            IAdminApi __api = m_ApiApp.ApiManager.AdminApi;
+            IAdminApi adminApi = m_ApiApp.ApiManager.AdminApi;
 
             if (Definitions == null)
             {
@@ -52,7 +52,7 @@ namespace Belnolia.Api.Realtime
                 if (Definitions.ContainsKey(key))
                     continue;
                 System.Diagnostics.Trace.WriteLine("Loading defintion " + key, "API trace");
-                DynamicParameterDefinition def = __api.GetDynamicParameterDefinition(key);
+                DynamicParameterDefinition def = adminApi.GetDynamicParameterDefinition(key);
                 if (def == null)
                 {
                     
