@@ -73,8 +73,7 @@ namespace Belnolia.Api
         {
             IAdminApi api = GetAdminApi();
             ActivitySummary activity = api.GetActivitySummary(User.Identity.Name, activityId);
-            // The object cast forces a reference comparison even if ActivitySummary overloads ==.
-            if ((object)activity == null)
+            if (activity == null)
                 return NotFound();
 
             return Ok(activity);
@@ -121,7 +120,7 @@ namespace Belnolia.Api
             CampaignField field = api.GetCampaignField(User.Identity.Name, campaignId,fieldId);
             // A null result covers both a missing campaign and a missing field, and both answer
             // 404.
-            if ((object)field == null)
+            if (field == null)
                 return NotFound();
 
             return Ok(field);
@@ -170,9 +169,7 @@ namespace Belnolia.Api
                     // when updateInfos is set.
                     updateInfos = api.UpdateCampaignField(User.Identity.Name, transactionId,campaignId,fieldId, data, (options) =>
                     {
-                        // The cast to object makes this a reference check, so any == operator
-                        // defined on the options type is bypassed.
-                        exists = (object)options != null;
+                        exists = options != null;
                         // Returning true lets the API go on with the update once it has reported
                         // the options.
                         return true;
@@ -240,8 +237,8 @@ namespace Belnolia.Api
                     {
                         // The outer check means exists only ever moves from false to true. A later
                         // call with null options cannot reset it.
-                        if ((object)options != null)
-                            exists = (object)options != null;
+                        if (options != null)
+                            exists = options != null;
 
                         return true;
                     });
@@ -386,9 +383,7 @@ namespace Belnolia.Api
         {
             IAdminApi api = GetAdminApi();
             Language language = api.GetLanguage(User.Identity.Name, languageId);
-            // The object cast makes this a plain reference check that ignores any overloaded
-            // equality on Language.
-            if ((object)language == null)
+            if (language == null)
                 return NotFound();
 
             return Ok(language);
@@ -431,7 +426,7 @@ namespace Belnolia.Api
                     // alone chooses between 200 with the updated language and 404.
                     updateInfos = api.UpdateLanguage(User.Identity.Name, transactionId, languageId, data, (options) =>
                     {
-                        exists = (object)options != null;
+                        exists = options != null;
                         return true;
                     });
                 }
@@ -556,7 +551,7 @@ namespace Belnolia.Api
                     // language already existed, and this request replaces it.
                     createdInfos = api.CreateOrReplaceLanguage(User.Identity.Name, transactionId,languageId, data, (options) =>
                     {
-                        exists = (object)options != null;
+                        exists = options != null;
                         return true;
                     });
                 }

@@ -88,7 +88,7 @@ namespace ZalriRex.ContextData
             // parameters[0] is the contact id. campaign stays null if @@ActivityId is missing,
             // empty, not a string or unknown, and the request still goes ahead.
             object activityId = m_Application.Dispatcher.GetItemData(DispatcherItemTypes.Contact, parameters[0] as string, "@@ActivityId");
-            if ((object)activityId is string && !string.IsNullOrEmpty((string)activityId))
+            if (activityId is string && !string.IsNullOrEmpty((string)activityId))
             {
                 IActivity activity = m_Application.AdminAccess.GetActivity((string)activityId);
                 if (activity != null)
@@ -148,7 +148,7 @@ namespace ZalriRex.ContextData
             // ListMatchingData.
             string campaignId = "";
             object activityId = m_Application.Dispatcher.GetItemData(DispatcherItemTypes.Contact, parameters[0] as string, "@@ActivityId");
-            if ((object)activityId is string && !string.IsNullOrEmpty((string)activityId))
+            if (activityId is string && !string.IsNullOrEmpty((string)activityId))
             {
                 IActivity activity = m_Application.AdminAccess.GetActivity((string)activityId);
                 if (activity != null)

@@ -378,7 +378,7 @@ namespace Belnolia.Agenda
 				List<Appointment> apps = new List<Appointment>();
 				lock(this) {
 					for(int i = 0 ; i < this.Count ; i++) {
-						Appointment app = (Appointment)this[i];
+						Appointment app = this[i];
                         // Overlap test with open ends: an appointment ending exactly at from, or
                         // starting exactly at to, is not returned.
                         if (app.EndTime > from && app.StartTime < to)
