@@ -40,9 +40,9 @@ namespace Belnolia.Api
             foreach (string manifestFile in Directory.GetDirectories(path).Select(d => Path.Combine(d, ManifestFileName)).Where(File.Exists))
             {
                 WorkflowManifest manifest = new WorkflowManifest(manifestFile);
-                BelnoliaWorkflowEngine nwe = m_Engines[manifest.Id] = new BelnoliaWorkflowEngine(manifest);
+                BelnoliaWorkflowEngine newEngine = m_Engines[manifest.Id] = new BelnoliaWorkflowEngine(manifest);
                 if (string.Equals(manifest.Name, engine, StringComparison.OrdinalIgnoreCase) || manifest.Id.ToString().Equals(engine, StringComparison.OrdinalIgnoreCase))
-                    found = nwe;
+                    found = newEngine;
             }
             return found;
         }

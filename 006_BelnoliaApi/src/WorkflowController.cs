@@ -21,26 +21,26 @@ namespace Belnolia.Api
         public IHttpActionResult GetEngine(string engine)
         {
             // Null when the engine name is unknown, giving 404.
-            var nwe = BelnoliaWorkflowEngine.GetEngine(BelnoliaApplication, engine);
-            if (nwe == null)
+            var workflowEngine = BelnoliaWorkflowEngine.GetEngine(BelnoliaApplication, engine);
+            if (workflowEngine == null)
             {
                 return NotFound();
             }
-            return Ok(nwe);
+            return Ok(workflowEngine);
         }
 
         [Route("{engine}/{id}/invoke")]
         [SwaggerResponse(HttpStatusCode.OK, typeof(IDictionary<string, object>))]
         public IHttpActionResult EngineIdInvokerGet(string engine, string id, [FromBody]object parameters)
         {
-            var nwe = BelnoliaWorkflowEngine.GetEngine(BelnoliaApplication, engine);
-            if (nwe == null)
+            var workflowEngine = BelnoliaWorkflowEngine.GetEngine(BelnoliaApplication, engine);
+            if (workflowEngine == null)
             {
                 return NotFound();
             }
             // The body is passed as dynamic, so the overload of Invoke is chosen at run time from
             // the body's actual type.
-            IDictionary<string, object> retval = nwe.Invoke(id, (dynamic)parameters);
+            IDictionary<string, object> retval = workflowEngine.Invoke(id, (dynamic)parameters);
             return Ok(retval);
         }
 
