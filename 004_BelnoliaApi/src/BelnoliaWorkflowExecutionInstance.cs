@@ -26,7 +26,6 @@ namespace Belnolia.Api
             
             Activity a = null;
             IDictionary<string, object> workflowParameters = new Dictionary<string, object>(5);
-            IDictionary<string, object> result = null;
 
             if (handler.ExecutionMode == WorkflowExecutionModes.XamlSource)
             {
@@ -59,8 +58,7 @@ namespace Belnolia.Api
                     }
                 }
             }
-            result = WorkflowInvoker.Invoke(a, workflowParameters);
-            return result;
+            return WorkflowInvoker.Invoke(a, workflowParameters);
         }
     }
 }

@@ -33,7 +33,7 @@ namespace Belnolia.Api.Models
         {
             // This instance is never read; type must have a public parameterless constructor or
             // both calls throw.
-            var compilerTest = Activator.CreateInstance(type);
+            Activator.CreateInstance(type);
 
             var sample = Activator.CreateInstance(type);
 
