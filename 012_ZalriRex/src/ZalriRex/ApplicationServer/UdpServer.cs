@@ -164,30 +164,30 @@ namespace ZalriRex.ApplicationServer
 										IClientChannel client;
 										lock (m_Clients)
 										{
-										client = m_Clients[remoteEndPoint.ToString()] as IClientChannel;
-										if (client == null)
-										{
-											lock (m_Services)
+											client = m_Clients[remoteEndPoint.ToString()] as IClientChannel;
+											if (client == null)
 											{
-												foreach (IpService service in m_Services)
+												lock (m_Services)
 												{
-													if (service.Sock == sock || service.OutSock == sock)
+													foreach (IpService service in m_Services)
 													{
-														srv = service;
-														break;
+														if (service.Sock == sock || service.OutSock == sock)
+														{
+															srv = service;
+															break;
+														}
+													}
+
+													if (srv == null || srv.ClientType == null)
+													{
+														Monitoring.Log(CRAppServer.GetString("NoClientChannelType"));
+													}
+													else
+													{
+														client = Activator.CreateInstance(srv.ClientType, new object[] { this, null, sock, srv.OutSock, srv.Sock.LocalEndPoint, remoteEndPoint, srv.Settings, srv }) as IClientChannel;
+														m_Clients.Add(remoteEndPoint.ToString(), client);
 													}
 												}
-
-												if (srv == null || srv.ClientType == null)
-												{
-													Monitoring.Log(CRAppServer.GetString("NoClientChannelType"));
-												}
-												else
-												{
-													client = Activator.CreateInstance(srv.ClientType, new object[] { this, null, sock, srv.OutSock, srv.Sock.LocalEndPoint, remoteEndPoint, srv.Settings, srv }) as IClientChannel;
-													m_Clients.Add(remoteEndPoint.ToString(), client);
-												}
-											}
 										}
 										else
 										{
@@ -549,30 +549,30 @@ namespace ZalriRex.ApplicationServer
 					IClientChannel client;
 					lock (srv.m_Clients)
 					{
-					client = srv.m_Clients[remoteEndPoint.ToString()] as IClientChannel;
-					if (client == null)
-					{
-						lock (srv.m_Services)
+						client = srv.m_Clients[remoteEndPoint.ToString()] as IClientChannel;
+						if (client == null)
 						{
-							foreach (IpService service in srv.m_Services)
+							lock (srv.m_Services)
 							{
-								if (service.Sock == sock || service.OutSock == sock)
+								foreach (IpService service in srv.m_Services)
 								{
-									srvobj = service;
-									break;
+									if (service.Sock == sock || service.OutSock == sock)
+									{
+										srvobj = service;
+										break;
+									}
+								}
+
+								if (srvobj == null || srvobj.ClientType == null)
+								{
+									Monitoring.Log(CRAppServer.GetString("NoClientChannelType"));
+								}
+								else
+								{
+									client = Activator.CreateInstance(srvobj.ClientType, new object[] { srv, null, sock, srvobj.OutSock, srvobj.Sock.LocalEndPoint, remoteEndPoint, srvobj.Settings, srvobj }) as IClientChannel;
+									srv.m_Clients.Add(remoteEndPoint.ToString(), client);
 								}
 							}
-
-							if (srvobj == null || srvobj.ClientType == null)
-							{
-								Monitoring.Log(CRAppServer.GetString("NoClientChannelType"));
-							}
-							else
-							{
-								client = Activator.CreateInstance(srvobj.ClientType, new object[] { srv, null, sock, srvobj.OutSock, srvobj.Sock.LocalEndPoint, remoteEndPoint, srvobj.Settings, srvobj }) as IClientChannel;
-								srv.m_Clients.Add(remoteEndPoint.ToString(), client);
-							}
-						}
 					}
 					else
 					{
