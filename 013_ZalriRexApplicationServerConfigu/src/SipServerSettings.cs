@@ -735,10 +735,10 @@ namespace ZalriRex.ApplicationServer.Configuration
         {
             if (String.IsNullOrEmpty(m_ContactReplaceForNat))
                 return false;
-            string[] findersembly = m_ContactReplaceForNat.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
-            for (int i = 0; i < findersembly.Length; ++i)
+            string[] prefixes = m_ContactReplaceForNat.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < prefixes.Length; ++i)
             {
-                if (contactAddress.StartsWith(findersembly[i]))
+                if (contactAddress.StartsWith(prefixes[i]))
                     return true;
             }
             return false;
@@ -1435,11 +1435,11 @@ namespace ZalriRex.ApplicationServer.Configuration
                 // The first listed host becomes the outgoing name, and all listed hosts are kept.
                 // For example, "A.example;b.example" gives the outgoing name "a.example" and two
                 // valid hosts.
-                string[] fredNames = host.ToLowerInvariant().Split(new char[] { ',', ';' });
-                m_FredOutgoingHostName = fredNames[0];
-                foreach (string fredName in fredNames)
+                string[] hostNames = host.ToLowerInvariant().Split(new char[] { ',', ';' });
+                m_FredOutgoingHostName = hostNames[0];
+                foreach (string hostName in hostNames)
                 {
-                    ValidateHost(fredName);
+                    ValidateHost(hostName);
                 }
             }
             RemoveInvalidHosts();
