@@ -8,10 +8,10 @@ namespace ZalriRex.ApplicationServer.Configuration {
 
   public class SipSettingsContainer : BaseSettingsContainer {
 
-    static bool m_CompatcHeaders = false;
+    static bool m_CompactHeaders = false;
     public  static bool CompactHeaders {
-      get { return m_CompatcHeaders; }
-      set { m_CompatcHeaders = value; }
+      get { return m_CompactHeaders; }
+      set { m_CompactHeaders = value; }
     }
     private ArrayList m_Servers = new ArrayList();
 
@@ -33,7 +33,7 @@ namespace ZalriRex.ApplicationServer.Configuration {
         if (sipNode != null) {
           // Compact header mode is a single static setting, so one reload changes it for every
           // domain; a parse failure leaves the previous value.
-          m_CompatcHeaders = ConfigurationHandler.AttributeValue(sipNode, "compactHeaders", false);
+          m_CompactHeaders = ConfigurationHandler.AttributeValue(sipNode, "compactHeaders", false);
         }
       } catch { }
 

@@ -215,7 +215,7 @@ namespace ZalriRex.ApplicationServer
                                                 try
                                                 {
                                                     string udpDumpFilename = System.IO.Path.Combine(m_UdpDumpDirectory, DateTime.Now.ToString("yyyyMMdd-HH"));
-                                                    if (!udpDumpFilename.Equals(m_UpdDumpFileName))
+                                                    if (!udpDumpFilename.Equals(m_UdpDumpFileName))
                                                     {
                                                         if (m_UdpDumpStream != null)
                                                         {
@@ -223,8 +223,8 @@ namespace ZalriRex.ApplicationServer
                                                             m_UdpDumpStream = null;
                                                         }
 
-                                                        m_UpdDumpFileName = udpDumpFilename;
-                                                        m_UdpDumpStream = System.IO.File.Open(m_UpdDumpFileName, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
+                                                        m_UdpDumpFileName = udpDumpFilename;
+                                                        m_UdpDumpStream = System.IO.File.Open(m_UdpDumpFileName, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
                                                     }
 
                                                     if (m_UdpDumpStream != null)
@@ -474,7 +474,7 @@ namespace ZalriRex.ApplicationServer
 
 		protected string m_UdpDumpDirectory = null;
 		protected static FileStream m_UdpDumpStream = null;
-		protected static string m_UpdDumpFileName = string.Empty;
+		protected static string m_UdpDumpFileName = string.Empty;
 	}
 
 	internal class UdpAsyncServer: UdpServer, IAsyncIpServer, IIpServer
@@ -600,7 +600,7 @@ namespace ZalriRex.ApplicationServer
 								try
 								{
 									string udpDumpFilename = System.IO.Path.Combine(srv.m_UdpDumpDirectory, DateTime.Now.ToString("yyyyMMdd-HH"));
-									if (!udpDumpFilename.Equals(m_UpdDumpFileName))
+									if (!udpDumpFilename.Equals(m_UdpDumpFileName))
 									{
 										if (m_UdpDumpStream != null)
 										{
@@ -608,8 +608,8 @@ namespace ZalriRex.ApplicationServer
 											m_UdpDumpStream = null;
 										}
 
-										m_UpdDumpFileName = udpDumpFilename;
-										m_UdpDumpStream = System.IO.File.Open(m_UpdDumpFileName, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
+										m_UdpDumpFileName = udpDumpFilename;
+										m_UdpDumpStream = System.IO.File.Open(m_UdpDumpFileName, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
 									}
 
 									if (m_UdpDumpStream != null)
