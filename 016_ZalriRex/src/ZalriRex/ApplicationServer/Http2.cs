@@ -290,7 +290,7 @@ namespace ZalriRex.ApplicationServer
         public HttpHeaders(string rawstring)
         {
             bool isQuotedString = false;
-            bool isPOServer = false;
+            bool isInAngleBrackets = false;
             if (rawstring.Length > 0) {
                 StringBuilder headerName = new StringBuilder(40);
                 StringBuilder headerValue = new StringBuilder(60);
@@ -304,17 +304,17 @@ namespace ZalriRex.ApplicationServer
                         headerUsed.Append(rawstring[i]);
                     }
                     else if (rawstring[i] == '<') {
-                        isPOServer = true;
+                        isInAngleBrackets = true;
                         headerUsed.Append(rawstring[i]);
                     }
                     else if (rawstring[i] == '>') {
-                        isPOServer = false;
+                        isInAngleBrackets = false;
                         headerUsed.Append(rawstring[i]);
                     }
                     else if (rawstring[i] == '&') {
                         // An unquoted '&' closes the current pair and starts a new one. The pair
                         // is added even if the name is empty, but Add ignores a null name.
-                        if (!isQuotedString && !isPOServer) {
+                        if (!isQuotedString && !isInAngleBrackets) {
                             Add(headerName.ToString(), headerValue.ToString());
 
                             headerName = new StringBuilder(40);
@@ -329,7 +329,7 @@ namespace ZalriRex.ApplicationServer
                         // Only the first unquoted '=' switches from name to value, and any later
                         // '=' becomes part of the value. For example, "a=b=c" is read as name "a"
                         // with value "b=c".
-                        if (!isQuotedString && !isPOServer && headerUsed == headerName) {
+                        if (!isQuotedString && !isInAngleBrackets && headerUsed == headerName) {
                             headerUsed = headerValue;
                         }
                         else {
