@@ -424,7 +424,7 @@ namespace ZalriRex.ApplicationServer
 					string qpos = p[2] as string;
 					string ewt = p[3] as string;
 					string secure_qpos = p[4] as string;
-					string securesecure_ewt = p[5] as string;
+					string secure_ewt = p[5] as string;
 
 					int pos, sec, secure_pos, secure_sec;
 					pos = sec = secure_pos = secure_sec = 0;
@@ -434,7 +434,7 @@ namespace ZalriRex.ApplicationServer
 					int.TryParse(qpos, out pos);
 					int.TryParse(ewt, out sec);
 					int.TryParse(secure_qpos, out secure_pos);
-					int.TryParse(securesecure_ewt, out secure_sec);
+					int.TryParse(secure_ewt, out secure_sec);
 
 					bool overflow = false;
 					// A non-null value that is not a boxed bool throws on the cast. The exception
