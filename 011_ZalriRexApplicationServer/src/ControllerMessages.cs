@@ -455,19 +455,19 @@ namespace ZalriRex.ApplicationServer
             m_ControllerMessages.DispatcherClient.RegisterTriggerTarget("@@MailConnected", OnPreprocessMailConnected);
         }
 
-        public void AvailableMail(string agentId, bool available, bool nopause, int dontknow)
+        public void AvailableMail(string agentId, bool available, bool nopause, int reason)
         {
-            m_ControllerMessages.DispatcherClient.SetAgentAvailable(agentId, new AgentMediaAvailability(MediaType.E_Mail, available, nopause, dontknow));
+            m_ControllerMessages.DispatcherClient.SetAgentAvailable(agentId, new AgentMediaAvailability(MediaType.E_Mail, available, nopause, reason));
         }
 
-        public void AvailableChat(string agentId, bool available, bool nopause, int dontknow)
+        public void AvailableChat(string agentId, bool available, bool nopause, int reason)
         {
-            m_ControllerMessages.DispatcherClient.SetAgentAvailable(agentId, new AgentMediaAvailability(MediaType.Chat, available, nopause, dontknow));
+            m_ControllerMessages.DispatcherClient.SetAgentAvailable(agentId, new AgentMediaAvailability(MediaType.Chat, available, nopause, reason));
         }
 
-        public void AvailableVoice(string agentId, bool available, bool nopause, int dontknow, bool restrictOutbound)
+        public void AvailableVoice(string agentId, bool available, bool nopause, int reason, bool restrictOutbound)
         {
-            m_ControllerMessages.DispatcherClient.SetAgentAvailable(agentId, new AgentMediaAvailability(MediaType.Voice, available, nopause, dontknow, restrictOutbound));
+            m_ControllerMessages.DispatcherClient.SetAgentAvailable(agentId, new AgentMediaAvailability(MediaType.Voice, available, nopause, reason, restrictOutbound));
         }
 
         public void Warning(string agentId, string warning, params object[] warningParams)
