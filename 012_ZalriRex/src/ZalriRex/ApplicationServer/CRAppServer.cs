@@ -669,9 +669,9 @@ namespace ZalriRex.ApplicationServer
 
                 // Thread helper classes get plain trace monitoring before the configurable monitor
                 // exists, so their early output is not lost.
-                ZalriRex.ApplicationServer.Diagnostics.IMonitoring monMon = new ZalriRex.ApplicationServer.Diagnostics.TraceMonitoring();
-                ControlledThread.Monitoring = monMon;
-                QueueProcessingThread.Monitoring = monMon;
+                ZalriRex.ApplicationServer.Diagnostics.IMonitoring traceMonitoring = new ZalriRex.ApplicationServer.Diagnostics.TraceMonitoring();
+                ControlledThread.Monitoring = traceMonitoring;
+                QueueProcessingThread.Monitoring = traceMonitoring;
 
                 // allow components to find us by creating a unique gui
                 AppDomain.CurrentDomain.SetData("ApplicationServerInstanceId", Guid.NewGuid().ToString("N"));
