@@ -55,8 +55,8 @@ namespace ZalriRex
                     Campaign campaign = m_AdminAccess.GetCampaign(campaignId);
                     if (campaign != null)
                     {
-                        DataFieldsConfiguration dataFieldsConfiguration1 = campaign.DataFieldsConfiguration;
-                        if (dataFieldsConfiguration1 != null)
+                        DataFieldsConfiguration dataFieldsConfiguration = campaign.DataFieldsConfiguration;
+                        if (dataFieldsConfiguration != null)
                         {
                             System.Data.SqlClient.SqlConnection sqlConnection = null;
                             System.Data.SqlClient.SqlCommand sqlCommand = null;
@@ -88,14 +88,14 @@ namespace ZalriRex
                                 String strInternalInsert_Data = String.Join(",", dataList.ToArray());
 
                                 System.Data.SqlClient.SqlParameter sqlparam = null;
-                                if ((((dataFieldsConfiguration1.CustomerIdField != null && !String.IsNullOrEmpty(dataFieldsConfiguration1.CustomerIdField.Name)) && !String.IsNullOrEmpty(customerId))))
+                                if ((((dataFieldsConfiguration.CustomerIdField != null && !String.IsNullOrEmpty(dataFieldsConfiguration.CustomerIdField.Name)) && !String.IsNullOrEmpty(customerId))))
                                 {
                                     // Fallback order: a row matching the internal id wins; only if
                                     // none exists is the customer id column tried, and only if
                                     // neither matches is a row inserted carrying both ids. The
                                     // customer id column name comes from campaign configuration
                                     // and is bracketed after doubling any "]".
-                                    sqlCommand.CommandText = string.Format(@"if exists (select * from Data where Internal__Id__=@InternalID) UPDATE Data SET {0} WHERE Internal__Id__=@InternalID else if exists (select * from Data where [{3}]=@CustomerId) UPDATE Data SET {0} WHERE [{3}]=@CustomerId else insert into Data (Internal__Id__, [{3}]{1}) values (@InternalID, @CustomerId{2})", String.Join(",", strInternalUp), string.IsNullOrEmpty(strInternalFields) == true ? string.Empty : "," + strInternalFields, string.IsNullOrEmpty(strInternalInsert_Data) == true ? string.Empty : "," + strInternalInsert_Data, QuoteName(dataFieldsConfiguration1.CustomerIdField.Name));
+                                    sqlCommand.CommandText = string.Format(@"if exists (select * from Data where Internal__Id__=@InternalID) UPDATE Data SET {0} WHERE Internal__Id__=@InternalID else if exists (select * from Data where [{3}]=@CustomerId) UPDATE Data SET {0} WHERE [{3}]=@CustomerId else insert into Data (Internal__Id__, [{3}]{1}) values (@InternalID, @CustomerId{2})", String.Join(",", strInternalUp), string.IsNullOrEmpty(strInternalFields) == true ? string.Empty : "," + strInternalFields, string.IsNullOrEmpty(strInternalInsert_Data) == true ? string.Empty : "," + strInternalInsert_Data, QuoteName(dataFieldsConfiguration.CustomerIdField.Name));
 
                                     sqlparam = sqlCommand.CreateParameter();
                                     sqlparam.ParameterName = "@CustomerId";
