@@ -25,11 +25,11 @@ namespace Belnolia.Applications
 		}
 		public override bool AuthenticateUser(Agent agent, string password, bool trustedAuthentication)
 		{
-			ContextType outcontextType;
+			ContextType contextType;
 			// A missing or unparsable contextType falls back to Machine, which checks local
 			// accounts.
-			if (!Enum.TryParse<ContextType>(this.Settings["contextType"], out outcontextType))
-				outcontextType = ContextType.Machine;
+			if (!Enum.TryParse<ContextType>(this.Settings["contextType"], out contextType))
+				contextType = ContextType.Machine;
 			// The password arrives URI-escaped and is unescaped before use, so "a%20b" is checked
 			// as "a b".
 			string pwd = Uri.UnescapeDataString(password);
@@ -39,11 +39,11 @@ namespace Belnolia.Applications
 			// falls through to return false.
 			if (this.Settings["authMode"] == null || this.Settings["authMode"].Equals("DS", StringComparison.OrdinalIgnoreCase))
 			{
-				ContextOptions outcontextOptions;
+				ContextOptions contextOptions;
 				PrincipalContext context = null;
 
-				if (!Enum.TryParse<ContextOptions>(this.Settings["contextOptions"], out outcontextOptions))
-					outcontextOptions = ContextOptions.Negotiate;
+				if (!Enum.TryParse<ContextOptions>(this.Settings["contextOptions"], out contextOptions))
+					contextOptions = ContextOptions.Negotiate;
 
 				// The server setting takes precedence over domain. With neither set, the context
 				// uses the default store for the context type.
@@ -51,24 +51,24 @@ namespace Belnolia.Applications
 				{
 					if (this.Settings["domain"] == null)
 					{
-						context = new PrincipalContext(outcontextType);
+						context = new PrincipalContext(contextType);
 					}
 					else
 					{
-						context = new PrincipalContext(outcontextType, this.Settings["domain"]);
+						context = new PrincipalContext(contextType, this.Settings["domain"]);
 					}
 				}
 				else
 				{
-					context = new PrincipalContext(outcontextType, this.Settings["server"]);
+					context = new PrincipalContext(contextType, this.Settings["server"]);
 				}
 				try
 				{
 					// The account name is tried first. The external employee number is tried only
 					// if that is rejected.
-					if (context.ValidateCredentials(agent.Account, pwd, outcontextOptions))
+					if (context.ValidateCredentials(agent.Account, pwd, contextOptions))
 						return true;
-					return context.ValidateCredentials(agent.ExternalEmployeeId, pwd, outcontextOptions);
+					return context.ValidateCredentials(agent.ExternalEmployeeId, pwd, contextOptions);
 				}
 				finally
 				{
@@ -77,9 +77,9 @@ namespace Belnolia.Applications
 			}
 			else if (this.Settings["authMode"].Equals("LDAP", StringComparison.OrdinalIgnoreCase))
 			{
-				AuthType outcontextOptions;
-				if (!Enum.TryParse<AuthType>(this.Settings["contextOptions"], out outcontextOptions))
-					outcontextOptions = AuthType.Negotiate;
+				AuthType authType;
+				if (!Enum.TryParse<AuthType>(this.Settings["contextOptions"], out authType))
+					authType = AuthType.Negotiate;
 				LdapDirectoryIdentifier directoryIdentifier;
 				NetworkCredential cred = new NetworkCredential(agent.Account, pwd, this.Settings["domain"]);
 				if (this.Settings["server"] == null)
@@ -91,11 +91,11 @@ namespace Belnolia.Applications
 					directoryIdentifier = new LdapDirectoryIdentifier(this.Settings["server"]);
 				}
 
-				using (LdapConnection connection = new LdapConnection(directoryIdentifier, cred, outcontextOptions))
+				using (LdapConnection connection = new LdapConnection(directoryIdentifier, cred, authType))
 				{
 					// For Kerberos and Negotiate, sealing and signing are set on the session before
 					// Bind is called.
-					if (outcontextOptions == AuthType.Kerberos || outcontextOptions == AuthType.Negotiate)
+					if (authType == AuthType.Kerberos || authType == AuthType.Negotiate)
 					{
 						connection.SessionOptions.Sealing = true;
 						connection.SessionOptions.Signing = true;
