@@ -213,7 +213,7 @@ namespace ZalriRex
       }
       if (Path.GetFileName(filePath).IndexOf('.') < 0)
       {
-        request.Reject(404);
+        request.Reject((int)HttpStatusCode.NotFound);
         return;
       }
 
@@ -263,7 +263,7 @@ namespace ZalriRex
         // no physical directory or no file
         if (!File.Exists(path))
         {
-          request.Reject(404);
+          request.Reject((int)HttpStatusCode.NotFound);
           return;
         }
 

@@ -97,7 +97,7 @@ namespace ZalriRex
 			}
 			if(Path.GetFileName(oApplicationPath).IndexOf('.') < 0)
 			{
-				request.Reject(404);
+				request.Reject((int)System.Net.HttpStatusCode.NotFound);
 			}
 			else if(Path.GetFileName(oApplicationPath).IndexOf(".nsp",StringComparison.OrdinalIgnoreCase) >= 0)
 			{
@@ -105,7 +105,7 @@ namespace ZalriRex
 				string filePath = oApplicationPath;
 				if(!File.Exists(filePath))
 				{
-					request.Reject(404);
+					request.Reject((int)System.Net.HttpStatusCode.NotFound);
 				}
 				else
 				{
