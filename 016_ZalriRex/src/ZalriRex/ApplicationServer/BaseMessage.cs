@@ -156,7 +156,7 @@ namespace ZalriRex.ApplicationServer
         public virtual void Redirect(string destinationUrl)
         {
             // Defaults to 301, a permanent redirect.
-            Redirect(301, destinationUrl);
+            Redirect((int)HttpStatusCode.MovedPermanently, destinationUrl);
         }
 
         public virtual void Redirect(int statuscode, string destinationUrl)
