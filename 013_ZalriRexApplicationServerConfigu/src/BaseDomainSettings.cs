@@ -42,30 +42,30 @@ namespace ZalriRex.ApplicationServer.Configuration {
     private class ServerHostComparer : IComparer, IComparer<ServerHostInfo> {
       public Int32 Compare(Object x, Object y) {
         if (x is ServerHostInfo) {
-          ServerHostInfo domainSettingsX = (ServerHostInfo)x;
+          ServerHostInfo hostX = (ServerHostInfo)x;
           if (y is ServerHostInfo) {
-            ServerHostInfo domainSettingsY = (ServerHostInfo)y;
-            Int32 diff = String.Compare(domainSettingsX.DomainType, domainSettingsY.DomainType, true);
+            ServerHostInfo hostY = (ServerHostInfo)y;
+            Int32 diff = String.Compare(hostX.DomainType, hostY.DomainType, true);
             if (diff != 0)
               return diff;
             else
-              return String.Compare(domainSettingsX.Name, domainSettingsY.Name, true);
+              return String.Compare(hostX.Name, hostY.Name, true);
           } else {
             String stry = y.ToString();
-            return String.Compare(domainSettingsX.Name, stry, true);
+            return String.Compare(hostX.Name, stry, true);
           }
         } else if (y is ServerHostInfo) {
-          ServerHostInfo domainSettingsY = (ServerHostInfo)y;
+          ServerHostInfo hostY = (ServerHostInfo)y;
           if (x is ServerHostInfo) {
-            ServerHostInfo domainSettingsX = (ServerHostInfo)x;
-            Int32 diff = String.Compare(domainSettingsX.DomainType, domainSettingsY.DomainType, true);
+            ServerHostInfo hostX = (ServerHostInfo)x;
+            Int32 diff = String.Compare(hostX.DomainType, hostY.DomainType, true);
             if (diff != 0)
               return diff;
             else
-              return String.Compare(domainSettingsX.Name, domainSettingsY.Name, true);
+              return String.Compare(hostX.Name, hostY.Name, true);
           } else {
             String strx = x.ToString();
-            return String.Compare(strx, domainSettingsY.Name, true);
+            return String.Compare(strx, hostY.Name, true);
           }
         } else {
           String strx = x.ToString();
