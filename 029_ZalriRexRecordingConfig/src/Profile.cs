@@ -41,10 +41,10 @@ namespace ZalriRex.Recording.Config
 					if(Data.VoiceServerList==null) Data.VoiceServerList = new TransferProfileData[0];
 					// This grows the array by one per host and keeps the existing entries in
 					// front, so two old hosts added to three servers give five.
-					TransferProfileData[] pdl2 = new TransferProfileData[Data.VoiceServerList.Length + 1];
-					Array.Copy(Data.VoiceServerList, pdl2, Data.VoiceServerList.Length);
-					pdl2[pdl2.Length - 1] = ipData;
-					Data.VoiceServerList = pdl2;
+					TransferProfileData[] grownList = new TransferProfileData[Data.VoiceServerList.Length + 1];
+					Array.Copy(Data.VoiceServerList, grownList, Data.VoiceServerList.Length);
+					grownList[grownList.Length - 1] = ipData;
+					Data.VoiceServerList = grownList;
 				}
 
 				// Emptying the old list means a later Load finds nothing to migrate, so hosts are
@@ -67,10 +67,10 @@ namespace ZalriRex.Recording.Config
 					ipData.User					= Data.TransferOfficeUser;
 				
 					if(Data.OfficeServerList==null) Data.OfficeServerList = new TransferProfileData[0];
-					TransferProfileData[] pdl2 = new TransferProfileData[Data.OfficeServerList.Length + 1];
-					Array.Copy(Data.OfficeServerList, pdl2, Data.OfficeServerList.Length);
-					pdl2[pdl2.Length - 1] = ipData;
-					Data.OfficeServerList = pdl2;
+					TransferProfileData[] grownList = new TransferProfileData[Data.OfficeServerList.Length + 1];
+					Array.Copy(Data.OfficeServerList, grownList, Data.OfficeServerList.Length);
+					grownList[grownList.Length - 1] = ipData;
+					Data.OfficeServerList = grownList;
 				}
 
 				Data.TransferOfficeIp = new string[0];				
