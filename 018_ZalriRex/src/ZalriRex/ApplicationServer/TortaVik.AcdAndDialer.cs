@@ -334,7 +334,7 @@ namespace ZalriRex.ApplicationServer
 			string agentUri = m_Core.UriByAssociationId(agentId);
 			if (string.IsNullOrEmpty(agentUri))
 			{
-				DispatchDistributionFailed(agentId, itemId, 404);
+				DispatchDistributionFailed(agentId, itemId, (int)ResultCode.I__404__Not_Found);
 				return;
 			}
 			Destination destination = new Destination(IncludeHeaders(agentUri, m_Settings.AgentSpecialHeader, "x-cr-con=" + itemId), PartyRole.Agent, agentId) { UseCarrier = false };

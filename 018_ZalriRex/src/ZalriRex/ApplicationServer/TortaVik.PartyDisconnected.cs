@@ -427,7 +427,7 @@ namespace ZalriRex.ApplicationServer
 						if (!string.IsNullOrEmpty(consultdestination))
 						{
 							Monitoring.Log(string.Format("Terminating conversation because it was a direct call and the 'agent' is not reachable..."),"TortaVik", MonitoringLevel.Debug);
-							conversation.Clear(486);
+							conversation.Clear((int)ResultCode.I__486__Busy_Here);
 						}
 					}
 					else
