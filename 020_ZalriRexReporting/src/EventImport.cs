@@ -256,8 +256,8 @@ namespace ZalriRex.Reporting
 						// The column holds minutes. For example, 120 becomes a TimeSpan of 2
 						// hours, and -60 becomes minus 1 hour.
 						_Parameters.Add(EventClassData.TimezoneOffset, new TimeSpan(0,Convert.ToInt32(dataReader["TimezoneOffset"]),0));
-                        _Parameters.Add(EventClassData.ServerId, (string)dataReader["ServerId"].ToString());
-                        _Parameters.Add(EventClassData.SiteId, (string)dataReader["SiteId"].ToString());
+                        _Parameters.Add(EventClassData.ServerId, dataReader["ServerId"].ToString());
+                        _Parameters.Add(EventClassData.SiteId, dataReader["SiteId"].ToString());
 						_Parameters.Add( EventClassData.Ident, m_CurrentEventId);  
  
 						// The EventId column is read as a 16-bit value and cast straight to the

@@ -455,7 +455,7 @@ namespace ZalriRex.ApplicationServer
 					}
 					// Drop rules are checked in order: the preprocessor party is the called party,
 					// an explicit CRIVRdrop, then the preprocessor's DropAfter setting.
-					if (conversation.GetUserData(ConversationExtraData.PreprocessorParty) == (object)calledParty)
+					if (conversation.GetUserData(ConversationExtraData.PreprocessorParty) == calledParty)
 					{
 						conversation.Clear(409);
 					}
@@ -476,7 +476,7 @@ namespace ZalriRex.ApplicationServer
 					{
 						return;
 					}
-					if (conversation.GetUserData(ConversationExtraData.PreprocessorParty) == (object)calledParty)
+					if (conversation.GetUserData(ConversationExtraData.PreprocessorParty) == calledParty)
 					{
 						conversation.Clear(409);
 					}

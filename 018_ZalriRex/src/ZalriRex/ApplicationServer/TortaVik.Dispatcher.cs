@@ -58,7 +58,7 @@ namespace ZalriRex.ApplicationServer
             Monitoring.Log(string.Format("AvailableOutVoice {0} {1}", agentId, "false"), "DispatcherCmd");
             m_DispatcherClient.TriggerItem(DispatcherItemTypes.Resource, agentId, "@@AvailableOutVoice", false.ToString());
             Monitoring.Log(string.Format("ReservedVoice {0} {1}", agentId, "false"), "DispatcherCmd");
-            m_DispatcherClient.TriggerItem(DispatcherItemTypes.Resource, agentId, "@@ReservedVoice", new object[] { false, false, (int)0x3 });
+            m_DispatcherClient.TriggerItem(DispatcherItemTypes.Resource, agentId, "@@ReservedVoice", new object[] { false, false, 0x3 });
         }
 
         private void DispatchAgentNotReady(string agentId)
