@@ -293,7 +293,7 @@ namespace ZalriRex.Dispatcher
                         long now = DateTime.UtcNow.Ticks;
                         // Ticks are 100 ns, so dividing by 10000 gives ms; for example 2,500,000
                         // ticks is 250 ms, which is over the 100 ms report threshold.
-                        long ms = (now - state.StartTicks) / 10000;
+                        long ms = (now - state.StartTicks) / TimeSpan.TicksPerMillisecond;
 
                         if (ms > 100)
                             System.Diagnostics.Debug.WriteLine(string.Format("{4}ms on {0} {1} for {2} {3} at {5}.{6} ", state.Info.Info.Item, state.Info.Info.ItemId, state.Info.EventInfo.EventType, state.Info.DataKey == null ? string.Empty : state.Info.DataKey, ms, state.Sink.Sink.Method.DeclaringType.Name, state.Sink.Sink.Method.Name), "Sink handling too long");
@@ -318,7 +318,7 @@ namespace ZalriRex.Dispatcher
                 {
                     if (m_States [i].InUse == 1 && !m_States[i].Traced)
                     {
-                        long ms = (now - m_States[i].StartTicks) / 10000;
+                        long ms = (now - m_States[i].StartTicks) / TimeSpan.TicksPerMillisecond;
 
                         if (ms > 30000)
                         {
