@@ -30,19 +30,19 @@ namespace ZalriRex.ApplicationServer
         {
             // An empty or null id is replaced by a new contact id from StatPhoneGetContactId, so
             // the item is always keyed by a non-empty id.
-            string tmp_id = id;
-            if(string.IsNullOrEmpty(tmp_id))
-                tmp_id = StatPhoneGetContactId();
+            string itemId = id;
+            if(string.IsNullOrEmpty(itemId))
+                itemId = StatPhoneGetContactId();
 
-            // The item must exist before SetItemData and TriggerItem address it by tmp_id.
-            m_DispatcherClient.AddItem(ZalriRex.Dispatcher.DispatcherItemTypes.Object, tmp_id);
+            // The item must exist before SetItemData and TriggerItem address it by itemId.
+            m_DispatcherClient.AddItem(ZalriRex.Dispatcher.DispatcherItemTypes.Object, itemId);
 
 
             if (manual)
             {
                 // The names and values arrays pair up by position, so an entry added to one needs
                 // its counterpart at the same index in the other. "O" marks the call as outbound.
-                m_DispatcherClient.SetItemData(ZalriRex.Dispatcher.DispatcherItemTypes.Object, tmp_id, new string[] { "@@Destination", "@@Media", "@@TargetQueue", "@@TargetWorker", "@@CustomerDescription", "@@Direction", "@@ActivityId", "@@CustomerId", "@@ContactListId", "@@Manual", "@@Location", "@@IgnoreNextRecordingSingleFileMode", "@@PluginId", "@@AgentConnectionTimeout" }, new object[] { destination, media, targetQueueId, targetWorkerId, description, "O", activityId, customerId, contactListId, true, location, ignoreNextRecordingSingleFileMode, pluginId, m_Settings.AgentConnectionTimeout });
+                m_DispatcherClient.SetItemData(ZalriRex.Dispatcher.DispatcherItemTypes.Object, itemId, new string[] { "@@Destination", "@@Media", "@@TargetQueue", "@@TargetWorker", "@@CustomerDescription", "@@Direction", "@@ActivityId", "@@CustomerId", "@@ContactListId", "@@Manual", "@@Location", "@@IgnoreNextRecordingSingleFileMode", "@@PluginId", "@@AgentConnectionTimeout" }, new object[] { destination, media, targetQueueId, targetWorkerId, description, "O", activityId, customerId, contactListId, true, location, ignoreNextRecordingSingleFileMode, pluginId, m_Settings.AgentConnectionTimeout });
 
                 // The activity's location is used only if the activity is an OutboundActivity.
                 // Otherwise locationId stays null.
@@ -54,17 +54,17 @@ namespace ZalriRex.ApplicationServer
                     locationId = currentAct.LocationId;
                 }
 
-                EvaluateAndPublishDynamicParameters(tmp_id, location, locationId, activityId);
+                EvaluateAndPublishDynamicParameters(itemId, location, locationId, activityId);
             }
             else
             {
-                m_DispatcherClient.SetItemData(ZalriRex.Dispatcher.DispatcherItemTypes.Object, tmp_id, new string[] { "@@Destination", "@@Media", "@@TargetQueue", "@@TargetWorker", "@@CustomerDescription", "@@Direction", "@@CustomerId", "@@Location", "@@IgnoreNextRecordingSingleFileMode" }, new object[] { destination, media, targetQueueId, targetWorkerId, description, "O", customerId, location, ignoreNextRecordingSingleFileMode });
-                EvaluateAndPublishDynamicParameters(tmp_id, location, null, null);
+                m_DispatcherClient.SetItemData(ZalriRex.Dispatcher.DispatcherItemTypes.Object, itemId, new string[] { "@@Destination", "@@Media", "@@TargetQueue", "@@TargetWorker", "@@CustomerDescription", "@@Direction", "@@CustomerId", "@@Location", "@@IgnoreNextRecordingSingleFileMode" }, new object[] { destination, media, targetQueueId, targetWorkerId, description, "O", customerId, location, ignoreNextRecordingSingleFileMode });
+                EvaluateAndPublishDynamicParameters(itemId, location, null, null);
             }
 
-            Monitoring.Log(string.Format("DialerManualDial {0}", tmp_id), "DispatcherCmd");
+            Monitoring.Log(string.Format("DialerManualDial {0}", itemId), "DispatcherCmd");
             // The trigger comes last so the dial starts only after all item data has been set.
-            m_DispatcherClient.TriggerItem(ZalriRex.Dispatcher.DispatcherItemTypes.Object, tmp_id, "@@DialerManualDial", null);
+            m_DispatcherClient.TriggerItem(ZalriRex.Dispatcher.DispatcherItemTypes.Object, itemId, "@@DialerManualDial", null);
         }
         /// <summary>
         /// The id parameter is stored as the target worker, and a fresh contact id is always
@@ -72,14 +72,14 @@ namespace ZalriRex.ApplicationServer
         /// </summary>
         private void DispatchDialerSearchDial(string id, string activityid, string pluginId)
         {
-            string tmp_id = StatPhoneGetContactId();
+            string itemId = StatPhoneGetContactId();
 
-            m_DispatcherClient.AddItem(ZalriRex.Dispatcher.DispatcherItemTypes.Object, tmp_id);
-            m_DispatcherClient.SetItemData(ZalriRex.Dispatcher.DispatcherItemTypes.Object, tmp_id, new string[] { "@@Media", "@@TargetWorker", "@@Direction", "@@ActivityId", "@@PluginId", "@@AgentConnectionTimeout" }, new object[] { ZalriRex.MediaType.Voice, id, "O", activityid, pluginId, m_Settings.AgentConnectionTimeout });
+            m_DispatcherClient.AddItem(ZalriRex.Dispatcher.DispatcherItemTypes.Object, itemId);
+            m_DispatcherClient.SetItemData(ZalriRex.Dispatcher.DispatcherItemTypes.Object, itemId, new string[] { "@@Media", "@@TargetWorker", "@@Direction", "@@ActivityId", "@@PluginId", "@@AgentConnectionTimeout" }, new object[] { ZalriRex.MediaType.Voice, id, "O", activityid, pluginId, m_Settings.AgentConnectionTimeout });
 
-            Monitoring.Log(string.Format("DialerSearchDial {0}", tmp_id), "DispatcherCmd");
+            Monitoring.Log(string.Format("DialerSearchDial {0}", itemId), "DispatcherCmd");
 
-            m_DispatcherClient.TriggerItem(ZalriRex.Dispatcher.DispatcherItemTypes.Object, tmp_id, "@@DialerSearchDial", null);
+            m_DispatcherClient.TriggerItem(ZalriRex.Dispatcher.DispatcherItemTypes.Object, itemId, "@@DialerSearchDial", null);
         }
         /// <summary>
         /// Updates only the displayed destination of an existing contact item.

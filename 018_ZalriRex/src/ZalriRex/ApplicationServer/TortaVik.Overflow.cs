@@ -152,14 +152,14 @@ namespace ZalriRex.ApplicationServer
                     string ivrCallingAddress = conversation.GetResourceUri(ResourceRole.IVR);
                     PartyResult pr = null;
                     ICtiParty fp = conversation.QueueServer;
-                    int temp = 0;
+                    int waits = 0;
                     // Waits at most 10 times 50 ms (about half a second) for the queue server
                     // party to be talking; the call goes ahead after that even if it never reached
                     // talking.
-                    while (fp != null && fp.State != PartyState.Talking && temp < 10)
+                    while (fp != null && fp.State != PartyState.Talking && waits < 10)
                     {
                         Thread.Sleep(50);
-                        temp++;
+                        waits++;
                     }
                     // With only the customer left a new call leg is made, otherwise the existing
                     // connection is redirected to the destination.
@@ -224,11 +224,11 @@ namespace ZalriRex.ApplicationServer
                         conversation.Properties.Add("x-cr-acc", m_Settings.ServerId);
                         conversation.SetUserData(ConversationExtraData.Preprocessor, pp);
                         ICtiParty fp = conversation.QueueServer;
-                        int temp = 0;
-                        while (fp != null && fp.State != PartyState.Talking && temp < 10)
+                        int waits = 0;
+                        while (fp != null && fp.State != PartyState.Talking && waits < 10)
                         {
                             Thread.Sleep(50);
-                            temp++;
+                            waits++;
                         }
                         if (conversation.Parties.Length <= 1)
                             conversation.MakeCall(conversation.Customer, VerifyDestination(conversation, new Destination(pp.Resource, PartyRole.IVR,pp.Resource)));
@@ -267,11 +267,11 @@ namespace ZalriRex.ApplicationServer
                     }
                     dest.ExternalLine = true;
                     ICtiParty fp = conversation.QueueServer;
-                    int temp = 0;
-                    while (fp != null && fp.State != PartyState.Talking && temp < 10)
+                    int waits = 0;
+                    while (fp != null && fp.State != PartyState.Talking && waits < 10)
                     {
                         Thread.Sleep(50);
-                        temp++;
+                        waits++;
                     }
 
                     // Recording is marked as suspended on the contact before the call leaves for

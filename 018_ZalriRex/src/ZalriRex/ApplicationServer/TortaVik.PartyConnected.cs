@@ -66,8 +66,8 @@ namespace ZalriRex.ApplicationServer
           catch { }
         }
         string makeReady = conversation.GetUserData(ConversationExtraData.CRDialerContact) as string;
-        object obj4 = conversation.GetUserData(ConversationExtraData.CRMaxMeasures);
-        if ((obj4 != null) && ((bool)obj4))
+        object maxMeasures = conversation.GetUserData(ConversationExtraData.CRMaxMeasures);
+        if ((maxMeasures != null) && ((bool)maxMeasures))
         {
           if (conversation.Customer == null)
           {
