@@ -366,16 +366,16 @@ namespace Belnolia.Applications
 		}
 
 		public override NetworkCredential GetCredential(string userName, IHttpSession session) {
-			Agent awa = m_AdminAccess.GetAgentByAccount(userName);
-			if (awa == null) return null;
+			Agent agent = m_AdminAccess.GetAgentByAccount(userName);
+			if (agent == null) return null;
 
 			return new NetworkCredential(userName, userName);
 		}
 
 		public override bool Authorize(NetworkCredential credential, IHttpSession session) {
 			if (credential == null) return false;
-			Agent awa = m_AdminAccess.GetAgentByAccount(credential.UserName);
-			if (awa == null) return false;
+			Agent agent = m_AdminAccess.GetAgentByAccount(credential.UserName);
+			if (agent == null) return false;
 			return true;
 		}
 

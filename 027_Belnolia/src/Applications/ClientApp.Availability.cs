@@ -374,11 +374,11 @@ namespace Belnolia.Applications
 				XmlNode history = null;
 				if (contact.ContextData == null || ((history = contact.ContextData.SelectSingleNode("contextdata/history")) == null || !history.HasChildNodes))
 				{
-					var azertyId = 0;
+					var historyLength = 0;
 					if (parameters.Length > 1)
-						int.TryParse(parameters[1], out azertyId);
+						int.TryParse(parameters[1], out historyLength);
 					try
-					{ contact.ContextData = ContextData.GetContextData(m_AdminAccess.GetCampaign(contact.CampaignId), null, contact.ContactListId, azertyId); }
+					{ contact.ContextData = ContextData.GetContextData(m_AdminAccess.GetCampaign(contact.CampaignId), null, contact.ContactListId, historyLength); }
 					catch
 					{
 						// Just ignore.

@@ -101,15 +101,15 @@ namespace Belnolia.Applications
             AgentStateMachine agent;
             ContactInfo call;
 
-            bool bperso = false;
+            bool popupOnConnection = false;
             if (Settings["popupOnConnection"] != null)
             {
-                if (!bool.TryParse(Settings["popupOnConnection"], out bperso))
-                    bperso = false;
+                if (!bool.TryParse(Settings["popupOnConnection"], out popupOnConnection))
+                    popupOnConnection = false;
             }
             // With popupOnConnection true the media filter is ' ' instead of 'V'. A value that
             // does not parse as a boolean counts as false.
-            IdentifyContactEvent(itemId, parameters, (bperso) ? ' ' : 'V', out session, out agent, out call);
+            IdentifyContactEvent(itemId, parameters, (popupOnConnection) ? ' ' : 'V', out session, out agent, out call);
             if (session != null && agent != null)
             {
                 if (call != null)

@@ -540,12 +540,12 @@ namespace Belnolia.Applications
                         else if (parameters["fmt"] == "form")
                         {
                             postParams = rawData.Split('&');
-                            string[] tampon = (string[])postParams.Clone();
+                            string[] formParts = (string[])postParams.Clone();
                             for (int i = 0; i < postParams.Length; i++)
                                 postParams[i] = null;
-                            for (int i = 0; i < tampon.Length; i++)
+                            for (int i = 0; i < formParts.Length; i++)
                             {
-                                string[] parts = tampon[i].Split(ValueSeparator, 2);
+                                string[] parts = formParts[i].Split(ValueSeparator, 2);
                                 try
                                 {
                                     if (parts[0].StartsWith("p"))

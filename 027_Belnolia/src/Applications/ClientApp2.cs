@@ -612,12 +612,12 @@ namespace Belnolia.Applications
                         return;
                     }
 
-                    string fandor = parameters[1];
+                    string targetAgentId = parameters[1];
 
-                    IHttpSession fsession = null;
-                    AgentStateMachine fst = null;
+                    IHttpSession targetSession = null;
+                    AgentStateMachine targetState = null;
 
-                    Agent agent = m_AdminAccess.GetAgent(fandor);
+                    Agent agent = m_AdminAccess.GetAgent(targetAgentId);
 
                     bool adding = false;
                     bool removing = false;
@@ -627,36 +627,36 @@ namespace Belnolia.Applications
                     // target already in the set, or already absent, sends no trigger.
                     lock (m_IdentifiedSessions)
                     {
-                        if (m_IdentifiedSessions.TryGetValue(fandor, out fsession) && fsession != null)
+                        if (m_IdentifiedSessions.TryGetValue(targetAgentId, out targetSession) && targetSession != null)
                         {
-                            fst = fsession["agent"] as AgentStateMachine;
+                            targetState = targetSession["agent"] as AgentStateMachine;
 
-                            if (fst != null)
+                            if (targetState != null)
                             {
                                 if (wantRecording.HasValue)
                                 {
                                     if (wantRecording.Value)
                                     {
-                                        if (!st.SupervisionVoiceRecordTargets.Contains(fst.AgentID))
+                                        if (!st.SupervisionVoiceRecordTargets.Contains(targetState.AgentID))
                                         {
-                                            st.SupervisionVoiceRecordTargets.Add(fst.AgentID);
+                                            st.SupervisionVoiceRecordTargets.Add(targetState.AgentID);
                                             adding = true;
                                         }
                                     }
                                     else
                                     {
-                                        if (st.SupervisionVoiceRecordTargets.Contains(fst.AgentID))
+                                        if (st.SupervisionVoiceRecordTargets.Contains(targetState.AgentID))
                                         {
-                                            st.SupervisionVoiceRecordTargets.Remove(fst.AgentID);
+                                            st.SupervisionVoiceRecordTargets.Remove(targetState.AgentID);
                                             removing = true;
                                         }
                                     }
                                 }
                                 else
                                 {
-                                    if (st.SupervisionVoiceRecordTargets.Contains(fst.AgentID))
+                                    if (st.SupervisionVoiceRecordTargets.Contains(targetState.AgentID))
                                     {
-                                        st.SupervisionVoiceRecordTargets.Remove(fst.AgentID);
+                                        st.SupervisionVoiceRecordTargets.Remove(targetState.AgentID);
                                         removing = true;
                                     }
                                 }
@@ -666,17 +666,17 @@ namespace Belnolia.Applications
 
                     if (adding)
                     {
-                        m_Dispatcher.TriggerItem(DispatcherItemTypes.Agent, fandor, "@@AddRecordingRequest", st.AgentID);
+                        m_Dispatcher.TriggerItem(DispatcherItemTypes.Agent, targetAgentId, "@@AddRecordingRequest", st.AgentID);
                     }
 
                     if (removing)
                     {
-                        m_Dispatcher.TriggerItem(DispatcherItemTypes.Agent, fandor, "@@RemoveRecordingRequest", st.AgentID);
+                        m_Dispatcher.TriggerItem(DispatcherItemTypes.Agent, targetAgentId, "@@RemoveRecordingRequest", st.AgentID);
                     }
 
-                    if (fst != null)
+                    if (targetState != null)
                     {
-                        ContactInfo ci = fst.ActiveContactId == null ? null : fst.Contacts.Find(fst.ActiveContactId);
+                        ContactInfo ci = targetState.ActiveContactId == null ? null : targetState.Contacts.Find(targetState.ActiveContactId);
 
                         HandleVoiceRecordEnableState(request.Session);
 
@@ -690,15 +690,15 @@ namespace Belnolia.Applications
                                 if (wantRecording.HasValue)
                                 {
                                     if (wantRecording.Value)
-                                        m_Dispatcher.TriggerItem(DispatcherItemTypes.Agent, fandor, "@@DoStartRecording", fst.ActiveContactId);
+                                        m_Dispatcher.TriggerItem(DispatcherItemTypes.Agent, targetAgentId, "@@DoStartRecording", targetState.ActiveContactId);
                                     else
-                                        m_Dispatcher.TriggerItem(DispatcherItemTypes.Agent, fandor, "@@DoStopRecording", fst.ActiveContactId);
+                                        m_Dispatcher.TriggerItem(DispatcherItemTypes.Agent, targetAgentId, "@@DoStopRecording", targetState.ActiveContactId);
                                 }
                                 else 
                                 {
                                     if (ci.RecordingForbidden == RecordingAuthorizationMode.ForbiddenSuspend)
                                     {
-                                        m_Dispatcher.TriggerItem(DispatcherItemTypes.Agent, fandor, "@@DoStopRecording", fst.ActiveContactId);
+                                        m_Dispatcher.TriggerItem(DispatcherItemTypes.Agent, targetAgentId, "@@DoStopRecording", targetState.ActiveContactId);
                                     }
                                 }
                             }

@@ -152,8 +152,8 @@ namespace Belnolia.Applications
             }
 
             //cal_RatioTotQual_TotDay, cal_RatioArg_TotDay, cal_RatioPos_TotDay, cal_RatioNeg_TotDay
-            double hisds = (double)data[(int)SupProduction.NotQualifiedCount] + (double)data[(int)SupProduction.QualifiedCount];
-            if (hisds == 0)
+            double totalCount = (double)data[(int)SupProduction.NotQualifiedCount] + (double)data[(int)SupProduction.QualifiedCount];
+            if (totalCount == 0)
             {
                 data[(int)SupProduction.cal_RatioTotQual_Tot] = 0;
                 data[(int)SupProduction.cal_RatioArg_Tot] = 0;
@@ -162,10 +162,10 @@ namespace Belnolia.Applications
             }
             else
             {
-                data[(int)SupProduction.cal_RatioTotQual_Tot] = System.Convert.ToInt32(data[(int)SupProduction.QualifiedCount] / hisds * 10000000);
-                data[(int)SupProduction.cal_RatioArg_Tot] = System.Convert.ToInt32(data[(int)SupProduction.ArguedCount] / hisds * 10000000);
-                data[(int)SupProduction.cal_RatioPos_Tot] = System.Convert.ToInt32(data[(int)SupProduction.PositiveCount] / hisds * 10000000);
-                data[(int)SupProduction.cal_RatioNeg_Tot] = System.Convert.ToInt32(data[(int)SupProduction.NegativeCount] / hisds * 10000000);
+                data[(int)SupProduction.cal_RatioTotQual_Tot] = System.Convert.ToInt32(data[(int)SupProduction.QualifiedCount] / totalCount * 10000000);
+                data[(int)SupProduction.cal_RatioArg_Tot] = System.Convert.ToInt32(data[(int)SupProduction.ArguedCount] / totalCount * 10000000);
+                data[(int)SupProduction.cal_RatioPos_Tot] = System.Convert.ToInt32(data[(int)SupProduction.PositiveCount] / totalCount * 10000000);
+                data[(int)SupProduction.cal_RatioNeg_Tot] = System.Convert.ToInt32(data[(int)SupProduction.NegativeCount] / totalCount * 10000000);
             }
 
             //cal_RationPos_ArgDay, cal_RationNeg_ArgDay
