@@ -225,12 +225,12 @@ namespace A
 
 	class ChatPropertyFunction : ExtensionFunctionBase
 	{
-		private ChatApp.II _application;
+		private ChatApp.ExtensionHost _application;
 		private ChatPropertyFunction()
 			: base(TI.A(86))
 		{
 		}
-		internal ChatPropertyFunction(ChatApp.II application)
+		internal ChatPropertyFunction(ChatApp.ExtensionHost application)
 			: this()
 		{
 			this._application = application;
@@ -250,9 +250,9 @@ namespace A
 	}
 	class ReleaseConversationFunction : ExtensionFunctionBase
 	{
-		private ChatApp.II _application;
+		private ChatApp.ExtensionHost _application;
 		private ReleaseConversationFunction() : base(TI.A(103)) { }
-		internal ReleaseConversationFunction(ChatApp.II application) : this() { this._application = application; }
+		internal ReleaseConversationFunction(ChatApp.ExtensionHost application) : this() { this._application = application; }
 
 		public override object Invoke(global::ZalriRex.ApplicationServer.IHttpSession session, IAgentInfo agentInfo, object[] parameters)
 		{
@@ -269,12 +269,12 @@ namespace A
 	}
 	class RegisterAgentFunction : ExtensionFunctionBase
 	{
-		private ChatApp.II _application;
+		private ChatApp.ExtensionHost _application;
 		private RegisterAgentFunction()
 			: base(TI.A(131))
 		{
 		}
-		internal RegisterAgentFunction(ChatApp.II application)
+		internal RegisterAgentFunction(ChatApp.ExtensionHost application)
 			: this()
 		{
 			this._application = application;
@@ -304,12 +304,12 @@ namespace A
 	}
 	class CurrentConversationFunction : ExtensionFunctionBase
 	{
-		private ChatApp.II _application;
+		private ChatApp.ExtensionHost _application;
 		private CurrentConversationFunction()
 			: base(TI.A(146))
 		{
 		}
-		internal CurrentConversationFunction(ChatApp.II application)
+		internal CurrentConversationFunction(ChatApp.ExtensionHost application)
 			: this()
 		{
 			this._application = application;

@@ -20,11 +20,11 @@ namespace Belnolia.Applications
 		/// <summary>
 		/// The application as seen by the agent extension functions it registers on ClientApp
 		/// </summary>
-		internal class II
+		internal class ExtensionHost
 		{
 			internal readonly ChatApp Application;
 
-			internal II(ChatApp application)
+			internal ExtensionHost(ChatApp application)
 			{
 				Application = application;
 			}
@@ -36,14 +36,14 @@ namespace Belnolia.Applications
 		internal IMonitoring a_ = BaseApplication.Monitoring;
 
 		private HttpDomainSettings m_DomainSettings;
-		private II m_Extension;
+		private ExtensionHost m_Extension;
 		private List<IExtensionFunction> m_ExtensionFunctions = new List<IExtensionFunction>();
 		private SortedList<string, IHttpSession> m_Sessions = new SortedList<string, IHttpSession>();
 
 		public ChatApp(IDomain domain, HttpDomainSettings domainSettings)
 		{
 			m_DomainSettings = domainSettings;
-			m_Extension = new II(this);
+			m_Extension = new ExtensionHost(this);
 		}
 
 		public override bool Start()
