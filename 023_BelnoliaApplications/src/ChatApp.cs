@@ -33,7 +33,7 @@ namespace Belnolia.Applications
 		private static char[] QuerySeparator = new char[] { '&' };
 		private static char[] ValueSeparator = new char[] { '=' };
 
-		internal IMonitoring a_ = BaseApplication.Monitoring;
+		internal IMonitoring ChatMonitoring = BaseApplication.Monitoring;
 
 		private HttpDomainSettings m_DomainSettings;
 		private ExtensionHost m_Extension;
@@ -65,7 +65,7 @@ namespace Belnolia.Applications
 				}
 				catch (Exception ex)
 				{
-					a_.Log("Chat extension functions not registered: " + ex.Message, "CHAT", MonitoringLevel.Warning);
+					ChatMonitoring.Log("Chat extension functions not registered: " + ex.Message, "CHAT", MonitoringLevel.Warning);
 				}
 			}
 			return true;

@@ -145,7 +145,7 @@ namespace Belnolia.Applications
                         sb.AppendLine().Append("    ").Append(m.SessionId ?? "").Append(": ").Append(m.DisplayName??"").Append('/').Append(m.AgentId??"");
                     
                     if (_application != null)
-                        _application.a_.Log(sb.ToString(),"CHAT");
+                        _application.ChatMonitoring.Log(sb.ToString(),"CHAT");
                     else
                         System.Diagnostics.Trace.WriteLine(sb.ToString(), "CHAT");
                     return false;
