@@ -528,8 +528,8 @@ namespace A
 					if (agendaManagerInfo.System.UrlCommands.ContainsKey("relation")) parms = parms + agendaManagerInfo.System.UrlCommands["relation"] + "{C}"; else parms += "{C}";
 					if (agendaManagerInfo.System.UrlCommands.ContainsKey("cbo_address8")) parms += agendaManagerInfo.System.UrlCommands["cbo_address8"];
 
-					if ((object)agendaManagerInfo.Context == null) return E("ContextId not found!", result, "");
-					if ((object)agendaManagerInfo.Member == null) return E("Agent not found!", result, "");
+					if (agendaManagerInfo.Context == null) return E("ContextId not found!", result, "");
+					if (agendaManagerInfo.Member == null) return E("Agent not found!", result, "");
 					//Create a new connection do not remove it is used at a a little bit further
 					s = connectionProperties.CreateConnectionNoInitialCatalog(agendaManagerInfo.Context.Id);
 					s.MonitorConnection();
@@ -585,8 +585,8 @@ namespace A
 				if (ok == true)
 				{
 					if (this.agendaManagerInfo.System.AppointmentIds.Length == 0) return E("Invalid id (length 0)", result, "");
-					if ((object)agendaManagerInfo.Context == null) return E("ContextId not found!", result, "");
-					if ((object)agendaManagerInfo.Member == null) return E("Agent not found!", result, "");
+					if (agendaManagerInfo.Context == null) return E("ContextId not found!", result, "");
+					if (agendaManagerInfo.Member == null) return E("Agent not found!", result, "");
 					//Create a new connection do not remove it is used at a a little bit further
 					s = connectionProperties.CreateConnectionNoInitialCatalog(agendaManagerInfo.Context.Id);
 					s.MonitorConnection();

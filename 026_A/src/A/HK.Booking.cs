@@ -168,7 +168,7 @@ namespace A
                         SqlCommand command = connection.CreateCommand();
                         command.CommandText = query.ToString();
                         for (int i = 0; i < members.Count; ++i)
-                            command.Parameters.AddWithValue("@memberId" + i, (object)members[i].Id ?? "");
+                            command.Parameters.AddWithValue("@memberId" + i, members[i].Id ?? "");
                         // This first query covers whole days, from the start date to the day after
                         // the end date, and is used to count the day's existing bookings.
                         SqlParameter paramStart = command.Parameters.AddWithValue(AL.A(66380), start.Date);
@@ -232,7 +232,7 @@ namespace A
                                 command = connection.CreateCommand();
                                 command.CommandText = query.ToString();
                                 for (int i = 0; i < members.Count; ++i)
-                                    command.Parameters.AddWithValue("@memberId" + i, (object)members[i].Id ?? "");
+                                    command.Parameters.AddWithValue("@memberId" + i, members[i].Id ?? "");
                                 paramStart = command.Parameters.AddWithValue(AL.A(66380), start);
                                 paramEnd = command.Parameters.AddWithValue(AL.A(66401), end);
                                 reader = command.ExecuteReader();

@@ -690,7 +690,7 @@ namespace Belnolia.Applications
 				request.Session.AddEvent(new AgentProgressEvent(Belnolia.Client.CommandCodes.Extend.ToString(), string.Empty, -1, -1, "sec"));
 
                 HandleDelayedAutoDialCancel(request.Session); 
-				m_Dispatcher.TriggerItem(ZalriRex.Dispatcher.DispatcherItemTypes.Agent, onBehalfId, "@@DoNewCall", (object)new string[] { activeContactId, destination, activityId, listItemId, listId, phoneOrigin });
+				m_Dispatcher.TriggerItem(ZalriRex.Dispatcher.DispatcherItemTypes.Agent, onBehalfId, "@@DoNewCall", new string[] { activeContactId, destination, activityId, listItemId, listId, phoneOrigin });
 
 				request.Reject(200);
 			}

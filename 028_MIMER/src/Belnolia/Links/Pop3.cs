@@ -259,7 +259,7 @@ namespace Belnolia.Links
 			try { var di = Directory.CreateDirectory(pc.MessagesFolder); }
 			catch(Exception e) { System.Diagnostics.Trace.WriteLine(e.ToString(), DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.ffffff")); }
 
-			XmlSettings.AssignSettings(accountNode, (object)pc);
+			XmlSettings.AssignSettings(accountNode, pc);
 			
 			lock (_accounts)
 			{
