@@ -237,7 +237,7 @@ namespace A
 		}
 		public override object Invoke(global::ZalriRex.ApplicationServer.IHttpSession session, Belnolia.Applications.AgentExtensions.IAgentInfo agentInfo, object[] parameters)
 		{
-			object obj = base.Invoke(session, agentInfo, parameters);
+			base.Invoke(session, agentInfo, parameters);
 			return null;
 		}
 		public override ExtensionParameter[] Parameters
@@ -256,7 +256,7 @@ namespace A
 
 		public override object Invoke(global::ZalriRex.ApplicationServer.IHttpSession session, IAgentInfo agentInfo, object[] parameters)
 		{
-			object obj = base.Invoke(session, agentInfo, parameters);
+			base.Invoke(session, agentInfo, parameters);
 			return null;
 		}
 		public override ExtensionParameter[] Parameters
@@ -281,7 +281,7 @@ namespace A
 		}
 		public override object Invoke(global::ZalriRex.ApplicationServer.IHttpSession session, Belnolia.Applications.AgentExtensions.IAgentInfo agentInfo, object[] parameters)
 		{
-			object obj = base.Invoke(session, agentInfo, parameters);
+			base.Invoke(session, agentInfo, parameters);
 			return null;
 		}
 		public override ExtensionParameter[] Parameters
@@ -323,7 +323,7 @@ namespace A
 		{
 			string conversationId = null;
 			ChatConversation conversation = null;
-			object obj = base.Invoke(session, agentInfo, parameters);
+			base.Invoke(session, agentInfo, parameters);
 			if (parameters.Length != 0)
 			{
 				// A first argument that is not a string reads as null and is treated as clearing
