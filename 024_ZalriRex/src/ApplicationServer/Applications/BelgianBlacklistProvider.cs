@@ -496,7 +496,7 @@ namespace ZalriRex.ApplicationServer.Applications
 							if( m_Entries.ContainsKey( numbers[i] ) )
 							{
 								int oldLevel = ((BelgianBlackListEntry)m_Entries[numbers[i]]).Level;
-								if( (levels[i]==2 && (oldLevel==1 || oldLevel==3)) || (levels[i]==1 && (oldLevel==2 || oldLevel==3)) )
+								if( (levels[i]==(int)BlackListLevel.BlacklistedDNCR && (oldLevel==(int)BlackListLevel.BlacklistedAll || oldLevel==3)) || (levels[i]==(int)BlackListLevel.BlacklistedAll && (oldLevel==(int)BlackListLevel.BlacklistedDNCR || oldLevel==3)) )
 									cachedLevel = 3;
 								m_Entries.Remove( numbers[i] );
 							}
@@ -543,7 +543,7 @@ namespace ZalriRex.ApplicationServer.Applications
 				if( m_Entries.ContainsKey( number ) )
 				{
 					int oldLevel = ((BelgianBlackListEntry)m_Entries[number]).Level;
-					if( (level==2 && (oldLevel==1 || oldLevel==3)) || (level==1 && (oldLevel==2 || oldLevel==3)) )
+					if( (level==(int)BlackListLevel.BlacklistedDNCR && (oldLevel==(int)BlackListLevel.BlacklistedAll || oldLevel==3)) || (level==(int)BlackListLevel.BlacklistedAll && (oldLevel==(int)BlackListLevel.BlacklistedDNCR || oldLevel==3)) )
 						cachedLevel = 3;
 					m_Entries.Remove( number );
 				}
