@@ -292,28 +292,28 @@ namespace Belnolia.Applications
                     // contact was identified.
                     if (cInfo != null)
                     {
-                    if (cInfo.OnHold)
-                    {
-                        cInfo.OnHold = false;
-                        session.AddEvent(new ContactStateEvent(cInfo));
-                    }
-                    EnableAction(session, CommandCodes.VoiceNewCall, agent.AllowConsultInConference || (!cInfo.IsConference && cInfo.ConsultedBy == null && !cInfo.IsConsulting));
-                    EnableAction(session, CommandCodes.VoiceHold, (!cInfo.IsConference));
-                    EnableAction(session, CommandCodes.VoiceRetrieve, (!cInfo.IsConference));
-                    EnableAction(session, CommandCodes.VoiceTransfer, true);
-                    EnableAction(session, CommandCodes.VoiceConference, (!cInfo.IsConference));
-                    EnableAction(session, CommandCodes.ExternalSpy, (!cInfo.IsConference));
-                    EnableAction(session, CommandCodes.VoiceForward, (!cInfo.IsConference));
-                    EnableAction(session, CommandCodes.VoicemailListen, false);
-                    EnableAction(session, CommandCodes.LastConversationListen, false);
-                    EnableAction(session, CommandCodes.VoiceHangup, true);
+                        if (cInfo.OnHold)
+                        {
+                            cInfo.OnHold = false;
+                            session.AddEvent(new ContactStateEvent(cInfo));
+                        }
+                        EnableAction(session, CommandCodes.VoiceNewCall, agent.AllowConsultInConference || (!cInfo.IsConference && cInfo.ConsultedBy == null && !cInfo.IsConsulting));
+                        EnableAction(session, CommandCodes.VoiceHold, (!cInfo.IsConference));
+                        EnableAction(session, CommandCodes.VoiceRetrieve, (!cInfo.IsConference));
+                        EnableAction(session, CommandCodes.VoiceTransfer, true);
+                        EnableAction(session, CommandCodes.VoiceConference, (!cInfo.IsConference));
+                        EnableAction(session, CommandCodes.ExternalSpy, (!cInfo.IsConference));
+                        EnableAction(session, CommandCodes.VoiceForward, (!cInfo.IsConference));
+                        EnableAction(session, CommandCodes.VoicemailListen, false);
+                        EnableAction(session, CommandCodes.LastConversationListen, false);
+                        EnableAction(session, CommandCodes.VoiceHangup, true);
 
-                    if ((agent.Roles & ClientRoles.Supervisor) != ClientRoles.Supervisor)
-                    {
-                        EnableAction(session, CommandCodes.VoiceRecord, AgentRecordingAllowed(cInfo, agent), AgentRecordingFeedback(cInfo, agent));
-                        EnableAction(session, CommandCodes.ForbidRecording, RecordingForbiddenAllowed(cInfo, agent), cInfo.RecordingForbidden == RecordingAuthorizationMode.Forbidden);
-                        EnableAction(session, CommandCodes.SuspendRecording, RecordingSuspendedAllowed(cInfo, agent), cInfo.RecordingForbidden == RecordingAuthorizationMode.Suspended);
-                    }
+                        if ((agent.Roles & ClientRoles.Supervisor) != ClientRoles.Supervisor)
+                        {
+                            EnableAction(session, CommandCodes.VoiceRecord, AgentRecordingAllowed(cInfo, agent), AgentRecordingFeedback(cInfo, agent));
+                            EnableAction(session, CommandCodes.ForbidRecording, RecordingForbiddenAllowed(cInfo, agent), cInfo.RecordingForbidden == RecordingAuthorizationMode.Forbidden);
+                            EnableAction(session, CommandCodes.SuspendRecording, RecordingSuspendedAllowed(cInfo, agent), cInfo.RecordingForbidden == RecordingAuthorizationMode.Suspended);
+                        }
                     }
 
                     SetAvailableVoice(session, agent, agent.AvailableVoice);
