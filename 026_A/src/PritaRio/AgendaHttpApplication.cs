@@ -350,25 +350,25 @@ namespace A
 			}
 			try
 			{
-				StringBuilder stringBuilder2 = stringBuilder.AppendLine(AL.A(644));
-				StringBuilder stringBuilder3 = stringBuilder.AppendLine(AL.A(769));
-				StringBuilder stringBuilder4 = stringBuilder.AppendLine(AL.A(856));
-				StringBuilder stringBuilder5 = stringBuilder.AppendLine(AL.A(871));
-				StringBuilder stringBuilder6 = stringBuilder.AppendLine(AL.A(976));
-				StringBuilder stringBuilder7 = stringBuilder.AppendLine(AL.A(1081));
-				StringBuilder stringBuilder8 = stringBuilder.AppendLine(AL.A(1255));
-				StringBuilder stringBuilder9 = stringBuilder.AppendLine(AL.A(1380));
-				StringBuilder stringBuilder10 = stringBuilder.AppendLine(AL.A(1397));
+				stringBuilder.AppendLine(AL.A(644));
+				stringBuilder.AppendLine(AL.A(769));
+				stringBuilder.AppendLine(AL.A(856));
+				stringBuilder.AppendLine(AL.A(871));
+				stringBuilder.AppendLine(AL.A(976));
+				stringBuilder.AppendLine(AL.A(1081));
+				stringBuilder.AppendLine(AL.A(1255));
+				stringBuilder.AppendLine(AL.A(1380));
+				stringBuilder.AppendLine(AL.A(1397));
 				stringBuilder.AppendLine(AL.A(1412));
-				StringBuilder stringBuilder11 = stringBuilder.AppendLine(AL.A(1412));
-				StringBuilder stringBuilder12 = stringBuilder.AppendLine(AL.A(1423));
-				StringBuilder stringBuilder13 = stringBuilder.AppendLine(AL.A(1508));
-				StringBuilder stringBuilder14 = stringBuilder.AppendLine(AL.A(1722));
+				stringBuilder.AppendLine(AL.A(1412));
+				stringBuilder.AppendLine(AL.A(1423));
+				stringBuilder.AppendLine(AL.A(1508));
+				stringBuilder.AppendLine(AL.A(1722));
 				// With no contexts configured, a single message line is written in place of the
 				// two lists.
 				if (adminAccess.AppointmentsContexts.Length != 0)
 				{
-					StringBuilder stringBuilder15 = stringBuilder.AppendLine(AL.A(1783));
+					stringBuilder.AppendLine(AL.A(1783));
 					AppointmentsContext[] appointmentsContexts = adminAccess.AppointmentsContexts;
 					foreach (AppointmentsContext appointmentsContext2 in appointmentsContexts)
 					{
@@ -383,16 +383,16 @@ namespace A
 						{
 							text = AL.A(1943);
 						}
-						StringBuilder stringBuilder16 = stringBuilder.AppendLine(string.Format(AL.A(1960), appointmentsContext2.Id, text, appointmentsContext2.Description));
+						stringBuilder.AppendLine(string.Format(AL.A(1960), appointmentsContext2.Id, text, appointmentsContext2.Description));
 					}
-					StringBuilder stringBuilder17 = stringBuilder.AppendLine(AL.A(2041));
-					StringBuilder stringBuilder18 = stringBuilder.AppendLine(AL.A(1412));
-					StringBuilder stringBuilder19 = stringBuilder.AppendLine(AL.A(1412));
+					stringBuilder.AppendLine(AL.A(2041));
+					stringBuilder.AppendLine(AL.A(1412));
+					stringBuilder.AppendLine(AL.A(1412));
 					if (appointmentsContext.Members.Count > 0)
 					{
 						stringBuilder.AppendLine(AL.A(2060));
 						stringBuilder.AppendLine(AL.A(2117));
-						StringBuilder stringBuilder20 = stringBuilder.AppendLine(AL.A(2186));
+						stringBuilder.AppendLine(AL.A(2186));
 						foreach (AppointmentsMember item in appointmentsContext.Members)
 						{
 							string text2 = "";
@@ -403,31 +403,31 @@ namespace A
 									text2 = AL.A(1943);
 								}
 							}
-							StringBuilder stringBuilder21 = stringBuilder.AppendLine(string.Format(AL.A(1960), item.Id, text2, item.Description));
+							stringBuilder.AppendLine(string.Format(AL.A(1960), item.Id, text2, item.Description));
 						}
-						StringBuilder stringBuilder22 = stringBuilder.AppendLine(AL.A(2041));
-						StringBuilder stringBuilder23 = stringBuilder.AppendLine(AL.A(1412));
+						stringBuilder.AppendLine(AL.A(2041));
+						stringBuilder.AppendLine(AL.A(1412));
 					}
 					else
 					{
-						StringBuilder stringBuilder24 = stringBuilder.AppendLine(AL.A(2267));
+						stringBuilder.AppendLine(AL.A(2267));
 					}
 				}
 				else
 				{
-					StringBuilder stringBuilder25 = stringBuilder.AppendLine(AL.A(2348));
+					stringBuilder.AppendLine(AL.A(2348));
 				}
 				stringBuilder.AppendLine(AL.A(1412));
-				StringBuilder stringBuilder26 = stringBuilder.AppendLine(AL.A(2419));
-				StringBuilder stringBuilder27 = stringBuilder.AppendLine(AL.A(1412));
-				StringBuilder stringBuilder28 = stringBuilder.AppendLine(AL.A(2506));
-				StringBuilder stringBuilder29 = stringBuilder.AppendLine(AL.A(2521));
-				StringBuilder stringBuilder30 = stringBuilder.AppendLine(AL.A(2679));
+				stringBuilder.AppendLine(AL.A(2419));
+				stringBuilder.AppendLine(AL.A(1412));
+				stringBuilder.AppendLine(AL.A(2506));
+				stringBuilder.AppendLine(AL.A(2521));
+				stringBuilder.AppendLine(AL.A(2679));
 				stringBuilder.AppendLine(AL.A(2833));
 				stringBuilder.AppendLine(AL.A(2989));
-				StringBuilder stringBuilder31 = stringBuilder.AppendLine(AL.A(3153));
-				StringBuilder stringBuilder32 = stringBuilder.AppendLine(AL.A(3309));
-				StringBuilder stringBuilder33 = stringBuilder.AppendLine(AL.A(3326));
+				stringBuilder.AppendLine(AL.A(3153));
+				stringBuilder.AppendLine(AL.A(3309));
+				stringBuilder.AppendLine(AL.A(3326));
 				request.Response.SendText(stringBuilder.ToString(), AL.A(354));
 			}
 			catch
@@ -442,27 +442,26 @@ namespace A
 		private void SendAppointmentsPage(ZalriRex.ApplicationServer.IHttpRequest request, bool selectMember, AppointmentsMember[] members, SortedDictionary<string, string> parameters)
 		{
 			StringBuilder stringBuilder = new StringBuilder();
-			StringBuilder stringBuilder2 = stringBuilder.AppendLine(AL.A(644));
-			StringBuilder stringBuilder3 = stringBuilder.AppendLine(AL.A(769));
-			StringBuilder stringBuilder4 = stringBuilder.AppendLine(AL.A(856));
-			StringBuilder stringBuilder5 = stringBuilder.AppendLine(AL.A(871));
-			StringBuilder stringBuilder6 = stringBuilder.AppendLine(AL.A(976));
-			StringBuilder stringBuilder7 = stringBuilder.AppendLine(AL.A(1081));
-			StringBuilder stringBuilder8 = stringBuilder.AppendLine(AL.A(1255));
-			StringBuilder stringBuilder9 = stringBuilder.AppendLine(AL.A(1380));
-			StringBuilder stringBuilder10 = stringBuilder.AppendLine(AL.A(1397));
-			StringBuilder stringBuilder11 = stringBuilder.AppendLine(AL.A(1412));
-			StringBuilder stringBuilder12 = stringBuilder.AppendLine(AL.A(1412));
-			StringBuilder stringBuilder13 = stringBuilder.AppendLine(AL.A(1423));
+			stringBuilder.AppendLine(AL.A(644));
+			stringBuilder.AppendLine(AL.A(769));
+			stringBuilder.AppendLine(AL.A(856));
+			stringBuilder.AppendLine(AL.A(871));
+			stringBuilder.AppendLine(AL.A(976));
+			stringBuilder.AppendLine(AL.A(1081));
+			stringBuilder.AppendLine(AL.A(1255));
+			stringBuilder.AppendLine(AL.A(1380));
+			stringBuilder.AppendLine(AL.A(1397));
+			stringBuilder.AppendLine(AL.A(1412));
+			stringBuilder.AppendLine(AL.A(1412));
+			stringBuilder.AppendLine(AL.A(1423));
 			string text = "";
 			string text2 = "";
 			for (int i = 0; i < members.Length; i++)
 			{
 				text = members[i].Context;
-				string text3 = text2;
 				// Member ids are joined with the AL.A(3341) separator and no trailing one; for
 				// example ids 4, 7 and 9 give "4", then the separator, "7", the separator, "9".
-				text2 = ((i + 1 != members.Length) ? (text3 + members[i].Id + AL.A(3341)) : (text3 + members[i].Id));
+				text2 = ((i + 1 != members.Length) ? (text2 + members[i].Id + AL.A(3341)) : (text2 + members[i].Id));
 			}
 			// The connection opens with no initial catalog and then switches to the context's own
 			// database, so one connection setup can serve each context's catalog.
@@ -477,9 +476,9 @@ namespace A
 				sqlCommand.CommandType = CommandType.StoredProcedure;
 				sqlCommand.CommandText = AL.A(3344);
 				// The date bounds 1900-01-01 to 3000-01-01 request every slot with no date filter.
-				SqlParameter sqlParameter = sqlCommand.Parameters.AddWithValue(AL.A(3381), new DateTime(1900, 1, 1));
+				sqlCommand.Parameters.AddWithValue(AL.A(3381), new DateTime(1900, 1, 1));
 				sqlCommand.Parameters.AddWithValue(AL.A(3400), new DateTime(3000, 1, 1));
-				SqlParameter sqlParameter2 = sqlCommand.Parameters.AddWithValue(AL.A(3415), text2);
+				sqlCommand.Parameters.AddWithValue(AL.A(3415), text2);
 				SqlDataReader sqlDataReader = sqlCommand.ExecuteReader();
 				if (parameters == null)
 				{
@@ -528,15 +527,15 @@ namespace A
 							DateTime dateTime = (DateTime)sqlDataReader[AL.A(3873)];
 							string value = AL.A(3892);
 							stringBuilder.AppendLine(string.Format(value, dateTime.ToShortDateString()));
-							StringBuilder stringBuilder14 = stringBuilder.AppendLine(AL.A(3971));
-							StringBuilder stringBuilder15 = stringBuilder.AppendLine(AL.A(4082));
-							StringBuilder stringBuilder16 = stringBuilder.AppendLine(AL.A(4149));
+							stringBuilder.AppendLine(AL.A(3971));
+							stringBuilder.AppendLine(AL.A(4082));
+							stringBuilder.AppendLine(AL.A(4149));
 							stringBuilder.AppendLine(AL.A(4248));
-							StringBuilder stringBuilder17 = stringBuilder.AppendLine(AL.A(4355));
-							StringBuilder stringBuilder18 = stringBuilder.AppendLine(AL.A(4458));
-							StringBuilder stringBuilder19 = stringBuilder.AppendLine(AL.A(4561));
-							StringBuilder stringBuilder20 = stringBuilder.AppendLine(AL.A(4670));
-							StringBuilder stringBuilder21 = stringBuilder.AppendLine(AL.A(4812));
+							stringBuilder.AppendLine(AL.A(4355));
+							stringBuilder.AppendLine(AL.A(4458));
+							stringBuilder.AppendLine(AL.A(4561));
+							stringBuilder.AppendLine(AL.A(4670));
+							stringBuilder.AppendLine(AL.A(4812));
 							// Each new group resets j to zero, so row striping starts over in
 							// every table.
 							j = 0;
@@ -552,7 +551,7 @@ namespace A
 						// page is still produced.
 						try
 						{
-							StringBuilder stringBuilder22 = stringBuilder.AppendLine(AL.A(4840));
+							stringBuilder.AppendLine(AL.A(4840));
 							// A row with an empty AL.A(4887) column is taken as free and rendered
 							// with the booking links that carry the context, group and row id; any
 							// other row is rendered as booked.
@@ -560,23 +559,23 @@ namespace A
 							{
 								string format = AL.A(4908);
 								stringBuilder.AppendFormat(format, text4);
-								StringBuilder stringBuilder23 = stringBuilder.AppendFormat(AL.A(4975));
-								StringBuilder stringBuilder24 = stringBuilder.AppendFormat(AL.A(5133), text4, '"', text, b, sqlDataReader[AL.A(5425)].ToString());
-								StringBuilder stringBuilder25 = stringBuilder.AppendFormat(AL.A(5452), text4, '"', text, b, sqlDataReader[AL.A(5425)].ToString());
-								StringBuilder stringBuilder26 = stringBuilder.AppendFormat(AL.A(5734));
+								stringBuilder.AppendFormat(AL.A(4975));
+								stringBuilder.AppendFormat(AL.A(5133), text4, '"', text, b, sqlDataReader[AL.A(5425)].ToString());
+								stringBuilder.AppendFormat(AL.A(5452), text4, '"', text, b, sqlDataReader[AL.A(5425)].ToString());
+								stringBuilder.AppendFormat(AL.A(5734));
 							}
 							else
 							{
-								StringBuilder stringBuilder27 = stringBuilder.AppendFormat(AL.A(4908), text4);
-								StringBuilder stringBuilder28 = stringBuilder.AppendFormat(AL.A(5753));
-								StringBuilder stringBuilder29 = stringBuilder.AppendFormat(AL.A(5917));
-								StringBuilder stringBuilder30 = stringBuilder.AppendFormat(AL.A(6071));
-								StringBuilder stringBuilder31 = stringBuilder.AppendFormat(AL.A(5734));
+								stringBuilder.AppendFormat(AL.A(4908), text4);
+								stringBuilder.AppendFormat(AL.A(5753));
+								stringBuilder.AppendFormat(AL.A(5917));
+								stringBuilder.AppendFormat(AL.A(6071));
+								stringBuilder.AppendFormat(AL.A(5734));
 							}
 							DateTime dateTime2 = (DateTime)sqlDataReader[AL.A(3873)];
-							StringBuilder stringBuilder32 = stringBuilder.AppendLine(string.Format(AL.A(6217), text4, dateTime2.ToShortTimeString()));
+							stringBuilder.AppendLine(string.Format(AL.A(6217), text4, dateTime2.ToShortTimeString()));
 							dateTime2 = (DateTime)sqlDataReader[AL.A(6320)];
-							StringBuilder stringBuilder33 = stringBuilder.AppendLine(string.Format(AL.A(6217), text4, dateTime2.ToString()));
+							stringBuilder.AppendLine(string.Format(AL.A(6217), text4, dateTime2.ToString()));
 							string text5 = sqlDataReader[AL.A(6335)].ToString();
 							// Empty columns are shown with the AL.A(6352) placeholder rather than
 							// an empty cell.
@@ -584,38 +583,32 @@ namespace A
 							{
 								text5 = AL.A(6352);
 							}
-							StringBuilder stringBuilder34 = stringBuilder.AppendLine(string.Format(AL.A(6365), text4, text5));
+							stringBuilder.AppendLine(string.Format(AL.A(6365), text4, text5));
 							text5 = sqlDataReader[AL.A(6446)].ToString();
 							if (string.IsNullOrEmpty(text5))
 							{
 								text5 = AL.A(6352);
 							}
-							StringBuilder stringBuilder35 = stringBuilder.AppendLine(string.Format(AL.A(6365), text4, text5));
-							StringBuilder stringBuilder36 = stringBuilder.AppendLine(string.Format(AL.A(6469), text4, sqlDataReader[AL.A(5425)].ToString()));
-							StringBuilder stringBuilder37 = stringBuilder.AppendLine(AL.A(6592));
+							stringBuilder.AppendLine(string.Format(AL.A(6365), text4, text5));
+							stringBuilder.AppendLine(string.Format(AL.A(6469), text4, sqlDataReader[AL.A(5425)].ToString()));
+							stringBuilder.AppendLine(AL.A(6592));
 						}
 						catch (Exception ex)
 						{
-							ZalriRex.ApplicationServer.Diagnostics.IMonitoring monitoring = BaseApplication.Monitoring;
-							string text6 = AL.A(6603);
-							Exception ex2 = ex;
-							monitoring.Log(text6 + ((ex2 != null) ? ex2.ToString() : null));
+							BaseApplication.Monitoring.Log(AL.A(6603) + ((ex != null) ? ex.ToString() : null));
 						}
 					}
 					// Closes the last open table only if at least one row was read.
 					if (!flag)
 					{
-						StringBuilder stringBuilder38 = stringBuilder.AppendLine(AL.A(3856));
+						stringBuilder.AppendLine(AL.A(3856));
 					}
-					StringBuilder stringBuilder39 = stringBuilder.AppendLine(AL.A(6664));
+					stringBuilder.AppendLine(AL.A(6664));
 					request.Response.SendText(stringBuilder.ToString(), AL.A(354));
 				}
-				catch (Exception ex3)
+				catch (Exception ex)
 				{
-					ZalriRex.ApplicationServer.Diagnostics.IMonitoring monitoring2 = BaseApplication.Monitoring;
-					string text7 = AL.A(6693);
-					Exception ex4 = ex3;
-					monitoring2.Log(text7 + ((ex4 != null) ? ex4.ToString() : null));
+					BaseApplication.Monitoring.Log(AL.A(6693) + ((ex != null) ? ex.ToString() : null));
 					stringBuilder.AppendLine(AL.A(6664));
 					request.Response.SendText(stringBuilder.ToString(), AL.A(354));
 				}
@@ -626,12 +619,9 @@ namespace A
 					sqlDataReader.Close();
 				}
 			}
-			catch (Exception ex5)
+			catch (Exception ex)
 			{
-				ZalriRex.ApplicationServer.Diagnostics.IMonitoring monitoring3 = BaseApplication.Monitoring;
-				string text8 = AL.A(6756);
-				Exception ex6 = ex5;
-				monitoring3.Log(text8 + ((ex6 != null) ? ex6.ToString() : null));
+				BaseApplication.Monitoring.Log(AL.A(6756) + ((ex != null) ? ex.ToString() : null));
 				stringBuilder.AppendLine(AL.A(6664));
 				request.Response.SendText(stringBuilder.ToString(), AL.A(354));
 			}
@@ -669,96 +659,90 @@ namespace A
 			}
 			catch (Exception ex)
 			{
-				ZalriRex.ApplicationServer.Diagnostics.IMonitoring monitoring = BaseApplication.Monitoring;
-				string text = AL.A(6882);
-				Exception ex2 = ex;
-				monitoring.Log(text + ((ex2 != null) ? ex2.ToString() : null));
+				BaseApplication.Monitoring.Log(AL.A(6882) + ((ex != null) ? ex.ToString() : null));
 				request.Reject(500, AL.A(6961));
 			}
 			try
 			{
-				StringBuilder stringBuilder2 = stringBuilder.AppendLine(AL.A(644));
-				StringBuilder stringBuilder3 = stringBuilder.AppendLine(AL.A(769));
-				StringBuilder stringBuilder4 = stringBuilder.AppendLine(AL.A(856));
-				StringBuilder stringBuilder5 = stringBuilder.AppendLine(AL.A(871));
-				StringBuilder stringBuilder6 = stringBuilder.AppendLine(AL.A(7016));
-				StringBuilder stringBuilder7 = stringBuilder.AppendLine(AL.A(7117));
-				StringBuilder stringBuilder8 = stringBuilder.AppendLine(AL.A(7365));
-				StringBuilder stringBuilder9 = stringBuilder.AppendLine(AL.A(7531));
-				StringBuilder stringBuilder10 = stringBuilder.AppendLine(AL.A(7713));
-				StringBuilder stringBuilder11 = stringBuilder.AppendLine(AL.A(7877));
-				StringBuilder stringBuilder12 = stringBuilder.AppendLine(AL.A(7998));
+				stringBuilder.AppendLine(AL.A(644));
+				stringBuilder.AppendLine(AL.A(769));
+				stringBuilder.AppendLine(AL.A(856));
+				stringBuilder.AppendLine(AL.A(871));
+				stringBuilder.AppendLine(AL.A(7016));
+				stringBuilder.AppendLine(AL.A(7117));
+				stringBuilder.AppendLine(AL.A(7365));
+				stringBuilder.AppendLine(AL.A(7531));
+				stringBuilder.AppendLine(AL.A(7713));
+				stringBuilder.AppendLine(AL.A(7877));
+				stringBuilder.AppendLine(AL.A(7998));
 				stringBuilder.AppendLine(AL.A(8061));
-				StringBuilder stringBuilder13 = stringBuilder.AppendLine(AL.A(8094));
-				StringBuilder stringBuilder14 = stringBuilder.AppendLine(AL.A(8123));
-				StringBuilder stringBuilder15 = stringBuilder.AppendLine(AL.A(8170));
+				stringBuilder.AppendLine(AL.A(8094));
+				stringBuilder.AppendLine(AL.A(8123));
+				stringBuilder.AppendLine(AL.A(8170));
 				stringBuilder.AppendLine(AL.A(8181));
 				stringBuilder.AppendLine(AL.A(8214));
-				StringBuilder stringBuilder16 = stringBuilder.AppendLine(AL.A(8269));
-				StringBuilder stringBuilder17 = stringBuilder.AppendLine(AL.A(8473));
-				StringBuilder stringBuilder18 = stringBuilder.AppendLine(AL.A(8619));
-				StringBuilder stringBuilder19 = stringBuilder.AppendLine(AL.A(8680));
-				StringBuilder stringBuilder20 = stringBuilder.AppendLine(AL.A(8735));
+				stringBuilder.AppendLine(AL.A(8269));
+				stringBuilder.AppendLine(AL.A(8473));
+				stringBuilder.AppendLine(AL.A(8619));
+				stringBuilder.AppendLine(AL.A(8680));
+				stringBuilder.AppendLine(AL.A(8735));
 				stringBuilder.AppendLine(AL.A(8828));
-				StringBuilder stringBuilder21 = stringBuilder.AppendLine(AL.A(8947));
-				StringBuilder stringBuilder22 = stringBuilder.AppendLine(AL.A(9085));
-				StringBuilder stringBuilder23 = stringBuilder.AppendLine(AL.A(9142));
-				StringBuilder stringBuilder24 = stringBuilder.AppendLine(AL.A(9193));
-				StringBuilder stringBuilder25 = stringBuilder.AppendLine(AL.A(9280));
+				stringBuilder.AppendLine(AL.A(8947));
+				stringBuilder.AppendLine(AL.A(9085));
+				stringBuilder.AppendLine(AL.A(9142));
+				stringBuilder.AppendLine(AL.A(9193));
+				stringBuilder.AppendLine(AL.A(9280));
 				stringBuilder.AppendLine(AL.A(9391));
-				StringBuilder stringBuilder26 = stringBuilder.AppendLine(AL.A(9402));
-				StringBuilder stringBuilder27 = stringBuilder.AppendLine(AL.A(1380));
-				StringBuilder stringBuilder28 = stringBuilder.AppendLine(AL.A(9421));
-				StringBuilder stringBuilder29 = stringBuilder.AppendLine(AL.A(9502));
+				stringBuilder.AppendLine(AL.A(9402));
+				stringBuilder.AppendLine(AL.A(1380));
+				stringBuilder.AppendLine(AL.A(9421));
+				stringBuilder.AppendLine(AL.A(9502));
 				stringBuilder.AppendLine(AL.A(9525));
 				stringBuilder.AppendFormat(AL.A(9626), appointmentsMember.Description, appointmentsContext.Description);
-				StringBuilder stringBuilder30 = stringBuilder.AppendLine(AL.A(9729));
-				StringBuilder stringBuilder31 = stringBuilder.AppendFormat(AL.A(10025), appointmentsMember.Id);
-				StringBuilder stringBuilder32 = stringBuilder.AppendFormat(AL.A(10132), appointmentsContext.Id);
-				StringBuilder stringBuilder33 = stringBuilder.AppendLine(AL.A(10241));
+				stringBuilder.AppendLine(AL.A(9729));
+				stringBuilder.AppendFormat(AL.A(10025), appointmentsMember.Id);
+				stringBuilder.AppendFormat(AL.A(10132), appointmentsContext.Id);
+				stringBuilder.AppendLine(AL.A(10241));
 				stringBuilder.AppendLine(AL.A(10375));
-				StringBuilder stringBuilder34 = stringBuilder.AppendLine(AL.A(10500));
-				StringBuilder stringBuilder35 = stringBuilder.AppendLine(AL.A(10617));
-				StringBuilder stringBuilder36 = stringBuilder.AppendLine(AL.A(10759));
-				StringBuilder stringBuilder37 = stringBuilder.AppendLine(AL.A(10782));
-				StringBuilder stringBuilder38 = stringBuilder.AppendLine(AL.A(10807));
-				StringBuilder stringBuilder39 = stringBuilder.AppendLine(AL.A(10930));
-				stringBuilder.AppendLine(AL.A(11049));
-				StringBuilder stringBuilder40 = stringBuilder.AppendLine(AL.A(10782));
-				StringBuilder stringBuilder41 = stringBuilder.AppendLine(AL.A(11076));
-				StringBuilder stringBuilder42 = stringBuilder.AppendLine(AL.A(11230));
-				stringBuilder.AppendLine(AL.A(11049));
-				StringBuilder stringBuilder43 = stringBuilder.AppendLine(AL.A(11376));
-				StringBuilder stringBuilder44 = stringBuilder.AppendLine(AL.A(10759));
+				stringBuilder.AppendLine(AL.A(10500));
+				stringBuilder.AppendLine(AL.A(10617));
+				stringBuilder.AppendLine(AL.A(10759));
 				stringBuilder.AppendLine(AL.A(10782));
-				StringBuilder stringBuilder45 = stringBuilder.AppendLine(AL.A(11401));
-				StringBuilder stringBuilder46 = stringBuilder.AppendLine(AL.A(11537));
-				StringBuilder stringBuilder47 = stringBuilder.AppendLine(AL.A(11689));
-				StringBuilder stringBuilder48 = stringBuilder.AppendLine(AL.A(11816));
-				StringBuilder stringBuilder49 = stringBuilder.AppendLine(AL.A(11049));
-				StringBuilder stringBuilder50 = stringBuilder.AppendLine(AL.A(10782));
-				StringBuilder stringBuilder51 = stringBuilder.AppendLine(AL.A(11976));
-				StringBuilder stringBuilder52 = stringBuilder.AppendLine(AL.A(12108));
-				StringBuilder stringBuilder53 = stringBuilder.AppendLine(AL.A(12252));
-				StringBuilder stringBuilder54 = stringBuilder.AppendLine(AL.A(12390));
+				stringBuilder.AppendLine(AL.A(10807));
+				stringBuilder.AppendLine(AL.A(10930));
 				stringBuilder.AppendLine(AL.A(11049));
-				StringBuilder stringBuilder55 = stringBuilder.AppendLine(AL.A(11376));
-				StringBuilder stringBuilder56 = stringBuilder.AppendLine(AL.A(12546));
+				stringBuilder.AppendLine(AL.A(10782));
+				stringBuilder.AppendLine(AL.A(11076));
+				stringBuilder.AppendLine(AL.A(11230));
+				stringBuilder.AppendLine(AL.A(11049));
+				stringBuilder.AppendLine(AL.A(11376));
+				stringBuilder.AppendLine(AL.A(10759));
+				stringBuilder.AppendLine(AL.A(10782));
+				stringBuilder.AppendLine(AL.A(11401));
+				stringBuilder.AppendLine(AL.A(11537));
+				stringBuilder.AppendLine(AL.A(11689));
+				stringBuilder.AppendLine(AL.A(11816));
+				stringBuilder.AppendLine(AL.A(11049));
+				stringBuilder.AppendLine(AL.A(10782));
+				stringBuilder.AppendLine(AL.A(11976));
+				stringBuilder.AppendLine(AL.A(12108));
+				stringBuilder.AppendLine(AL.A(12252));
+				stringBuilder.AppendLine(AL.A(12390));
+				stringBuilder.AppendLine(AL.A(11049));
+				stringBuilder.AppendLine(AL.A(11376));
+				stringBuilder.AppendLine(AL.A(12546));
 				stringBuilder.AppendLine(AL.A(12565));
-				StringBuilder stringBuilder57 = stringBuilder.AppendLine(AL.A(12662));
+				stringBuilder.AppendLine(AL.A(12662));
 				stringBuilder.AppendLine(AL.A(12838));
-				StringBuilder stringBuilder58 = stringBuilder.AppendLine(AL.A(12913));
-				StringBuilder stringBuilder59 = stringBuilder.AppendLine(AL.A(2506));
-				StringBuilder stringBuilder60 = stringBuilder.AppendLine(AL.A(6664));
+				stringBuilder.AppendLine(AL.A(12913));
+				stringBuilder.AppendLine(AL.A(2506));
+				stringBuilder.AppendLine(AL.A(6664));
 				request.Response.SendText(stringBuilder.ToString(), AL.A(354));
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
-				ZalriRex.ApplicationServer.Diagnostics.IMonitoring monitoring2 = BaseApplication.Monitoring;
-				string text2 = AL.A(12994);
-				Exception ex4 = ex3;
-				monitoring2.Log(text2 + ((ex4 != null) ? ex4.ToString() : null));
-				StringBuilder stringBuilder61 = stringBuilder.AppendLine(AL.A(6664));
+				BaseApplication.Monitoring.Log(AL.A(12994) + ((ex != null) ? ex.ToString() : null));
+				stringBuilder.AppendLine(AL.A(6664));
 				request.Response.SendText(stringBuilder.ToString(), AL.A(354));
 			}
 		}

@@ -962,7 +962,7 @@ namespace Belnolia.Links
 		#region "HTML status"
 
 		public void DumpHtmlStatus(StringBuilder sb) {
-			StringBuilder sb2 = sb.AppendLine(Strings.HtmlStatusSectionProvider);
+			sb.AppendLine(Strings.HtmlStatusSectionProvider);
 
 			lock (_accounts)
 			{
