@@ -171,8 +171,7 @@ namespace A
 					{
 						parameters = new SortedDictionary<string, string>();
 					}
-					string[] array2 = array;
-					foreach (string text3 in array2)
+					foreach (string text3 in array)
 					{
 						// The split is limited to two parts, so a value that itself holds '='
 						// stays whole; for example "a=b=c" gives key "a" and value "b=c".
