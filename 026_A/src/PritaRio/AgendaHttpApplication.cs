@@ -60,20 +60,20 @@ namespace A
 		private void HandleRequest(ZalriRex.ApplicationServer.IHttpRequest request, bool selectMember, AppointmentsMember member, SortedDictionary<string, string> parameters)
 		{
 			string sRootPath = this.rootPath;
-			string text = string.Empty;
+			string routeName = string.Empty;
 			ZalriRex.AgendaServer.Tools.Log(string.Format(AL.A(318), request.Url.ToString()), ZalriRex.AgendaServer.Tools.LogType.Info);
 			if (!string.IsNullOrEmpty(sRootPath))
 			{
 				// Segments 0 and 1 are skipped, so the walk starts at the third segment, and the
 				// first segment starting with the AL.A(351) marker stops it, so everything from
-				// that segment on is left out of both the path and the route name in text.
+				// that segment on is left out of both the path and the route name in routeName.
 				for (int i = 2; i < request.Url.Segments.Length; i++)
 				{
 					if (request.Url.Segments[i].StartsWith(AL.A(351)))
 					{
 						break;
 					}
-					text += request.Url.Segments[i];
+					routeName += request.Url.Segments[i];
 					sRootPath = Path.Combine(sRootPath, request.Url.Segments[i].Replace('/', '\\'));
 				}
 				// Only the joined path is checked, after all segments are appended; a segment such
@@ -110,7 +110,7 @@ namespace A
 					{
 						break;
 					}
-					text += request.Url.Segments[i];
+					routeName += request.Url.Segments[i];
 				}
 			}
 			// The one UTC timestamp goes into two response headers so both carry the same value.
@@ -118,8 +118,8 @@ namespace A
 			request.Response.Headers.Add(AL.A(377), value);
 			request.Response.Headers.Add(AL.A(386), AL.A(413));
 			request.Response.Headers.Add(AL.A(430), value);
-			string text2 = null;
-			string[] array = new string[0];
+			string body = null;
+			string[] bodyLines = new string[0];
 			// Only for the verb AL.A(445) is the request body waited on and parsed; other verbs
 			// keep the parameters they came with.
 			if (request.Verb.Equals(AL.A(445), StringComparison.OrdinalIgnoreCase))
@@ -132,11 +132,11 @@ namespace A
 					{
 						// The body is decoded with the machine's default ANSI code page, not
 						// UTF-8, so non-ASCII bytes depend on the server's locale.
-						text2 = Encoding.Default.GetString(request.RawData);
+						body = Encoding.Default.GetString(request.RawData);
 						// Trailing CR/LF is trimmed and empty lines are dropped, so the body is
 						// read as one key=value pair per line, not as an ampersand-joined query
 						// string.
-						array = text2.TrimEnd(new char[2]
+						bodyLines = body.TrimEnd(new char[2]
 						{
 							'\r',
 							'\n'
@@ -152,11 +152,11 @@ namespace A
 						{
 							if (parameters[AL.A(454)] == AL.A(461))
 							{
-								for (int j = 0; j < array.Length; j++)
+								for (int j = 0; j < bodyLines.Length; j++)
 								{
 									try
 									{
-										array[j] = Uri.UnescapeDataString(array[j]);
+										bodyLines[j] = Uri.UnescapeDataString(bodyLines[j]);
 									}
 									catch
 									{
@@ -167,35 +167,35 @@ namespace A
 					}
 					// A dictionary is created only when there are lines to add; with no lines the
 					// loop below does not run, so a null parameters is left null.
-					if (array.Length != 0 && parameters == null)
+					if (bodyLines.Length != 0 && parameters == null)
 					{
 						parameters = new SortedDictionary<string, string>();
 					}
-					foreach (string text3 in array)
+					foreach (string line in bodyLines)
 					{
 						// The split is limited to two parts, so a value that itself holds '='
 						// stays whole; for example "a=b=c" gives key "a" and value "b=c".
-						string[] array3 = text3.Split(equalsSeparator, 2);
+						string[] pair = line.Split(equalsSeparator, 2);
 						// Keys are lower-cased, and a key that is already present keeps its first
 						// value; later duplicates from the body are dropped.
-						if (!parameters.ContainsKey(array3[0].ToLowerInvariant()))
+						if (!parameters.ContainsKey(pair[0].ToLowerInvariant()))
 						{
-							if (array3.Length > 1)
+							if (pair.Length > 1)
 							{
 								try
 								{
 									// If the value fails to unescape it is stored raw instead of
 									// dropping the pair.
-									parameters.Add(array3[0].ToLowerInvariant(), Uri.UnescapeDataString(array3[1]));
+									parameters.Add(pair[0].ToLowerInvariant(), Uri.UnescapeDataString(pair[1]));
 								}
 								catch
 								{
-									parameters.Add(array3[0].ToLowerInvariant(), array3[1]);
+									parameters.Add(pair[0].ToLowerInvariant(), pair[1]);
 								}
 							}
 							else
 							{
-								parameters.Add(array3[0].ToLowerInvariant(), "");
+								parameters.Add(pair[0].ToLowerInvariant(), "");
 							}
 						}
 					}
@@ -208,7 +208,7 @@ namespace A
 				string sourceCode = File.ReadAllText(sRootPath);
 				SendAgendaPage(sourceCode, request, selectMember, member, parameters);
 			}
-			else if (text.Equals(AL.A(468), StringComparison.OrdinalIgnoreCase))
+			else if (routeName.Equals(AL.A(468), StringComparison.OrdinalIgnoreCase))
 			{
 				// With no parameters at all, the route shows the context picker when members may
 				// be selected, otherwise the slot list for the one given member.
@@ -278,7 +278,7 @@ namespace A
 			}
 			else
 			{
-				if (text.Equals(AL.A(590), StringComparison.OrdinalIgnoreCase))
+				if (routeName.Equals(AL.A(590), StringComparison.OrdinalIgnoreCase))
 				{
 					ListAppointments(request, selectMember, member, parameters);
 				}
