@@ -377,12 +377,12 @@ namespace A
 						{
 							appointmentsContext = appointmentsContext2;
 						}
-						string text = "";
+						string contextSelected = "";
 						if (appointmentsContext.Id == appointmentsContext2.Id)
 						{
-							text = AL.A(1943);
+							contextSelected = AL.A(1943);
 						}
-						stringBuilder.AppendLine(string.Format(AL.A(1960), appointmentsContext2.Id, text, appointmentsContext2.Description));
+						stringBuilder.AppendLine(string.Format(AL.A(1960), appointmentsContext2.Id, contextSelected, appointmentsContext2.Description));
 					}
 					stringBuilder.AppendLine(AL.A(2041));
 					stringBuilder.AppendLine(AL.A(1412));
@@ -394,15 +394,15 @@ namespace A
 						stringBuilder.AppendLine(AL.A(2186));
 						foreach (AppointmentsMember item in appointmentsContext.Members)
 						{
-							string text2 = "";
+							string memberSelected = "";
 							if (appointmentsMember != null)
 							{
 								if (appointmentsMember.Id == item.Id)
 								{
-									text2 = AL.A(1943);
+									memberSelected = AL.A(1943);
 								}
 							}
-							stringBuilder.AppendLine(string.Format(AL.A(1960), item.Id, text2, item.Description));
+							stringBuilder.AppendLine(string.Format(AL.A(1960), item.Id, memberSelected, item.Description));
 						}
 						stringBuilder.AppendLine(AL.A(2041));
 						stringBuilder.AppendLine(AL.A(1412));
@@ -453,23 +453,23 @@ namespace A
 			stringBuilder.AppendLine(AL.A(1412));
 			stringBuilder.AppendLine(AL.A(1412));
 			stringBuilder.AppendLine(AL.A(1423));
-			string text = "";
-			string text2 = "";
+			string contextId = "";
+			string memberIds = "";
 			for (int i = 0; i < members.Length; i++)
 			{
-				text = members[i].Context;
+				contextId = members[i].Context;
 				// Member ids are joined with the AL.A(3341) separator and no trailing one; for
 				// example ids 4, 7 and 9 give "4", then the separator, "7", the separator, "9".
-				text2 = ((i + 1 != members.Length) ? (text2 + members[i].Id + AL.A(3341)) : (text2 + members[i].Id));
+				memberIds = ((i + 1 != members.Length) ? (memberIds + members[i].Id + AL.A(3341)) : (memberIds + members[i].Id));
 			}
 			// The connection opens with no initial catalog and then switches to the context's own
 			// database, so one connection setup can serve each context's catalog.
-			SqlConnection sqlConnection = connectionProperties.CreateConnectionNoInitialCatalog(text);
+			SqlConnection sqlConnection = connectionProperties.CreateConnectionNoInitialCatalog(contextId);
 			SqlConnectionExtension.MonitorConnection(sqlConnection);
 			sqlConnection.Open();
 			try
 			{
-				sqlConnection.ChangeDatabase(connectionProperties.GetInitialCatalog(text));
+				sqlConnection.ChangeDatabase(connectionProperties.GetInitialCatalog(contextId));
 				SqlCommand sqlCommand = sqlConnection.CreateCommand();
 				sqlCommand = sqlConnection.CreateCommand();
 				sqlCommand.CommandType = CommandType.StoredProcedure;
@@ -477,7 +477,7 @@ namespace A
 				// The date bounds 1900-01-01 to 3000-01-01 request every slot with no date filter.
 				sqlCommand.Parameters.AddWithValue(AL.A(3381), new DateTime(1900, 1, 1));
 				sqlCommand.Parameters.AddWithValue(AL.A(3400), new DateTime(3000, 1, 1));
-				sqlCommand.Parameters.AddWithValue(AL.A(3415), text2);
+				sqlCommand.Parameters.AddWithValue(AL.A(3415), memberIds);
 				SqlDataReader sqlDataReader = sqlCommand.ExecuteReader();
 				if (parameters == null)
 				{
@@ -487,14 +487,14 @@ namespace A
 				// parameters, and the page title is looked up from it.
 				if (!parameters.ContainsKey(AL.A(609)))
 				{
-					parameters.Add(AL.A(609), text);
+					parameters.Add(AL.A(609), contextId);
 				}
 				try
 				{
 					stringBuilder.AppendLine(string.Format(AL.A(3432), adminAccess.GetAppointmentsContext(parameters[AL.A(609)]).Description));
 					string b = "";
 					string b2 = "";
-					bool flag = true;
+					bool firstRow = true;
 					// Rows must arrive grouped by the AL.A(3473) column and, within that, by the
 					// AL.A(3837) column; each change of value opens a new section, and a value
 					// that comes back later opens a duplicate section.
@@ -503,25 +503,25 @@ namespace A
 						if (b != sqlDataReader[AL.A(3473)].ToString())
 						{
 							string newLine = AL.A(3490);
-							// flag is true only before the first row, so no closing markup is
+							// firstRow is true only before the first row, so no closing markup is
 							// written ahead of the first section.
-							if (!flag)
+							if (!firstRow)
 							{
 								stringBuilder.AppendLine(newLine);
 							}
 							string newLine2 = AL.A(3511);
 							stringBuilder.AppendLine(string.Format(newLine2, sqlDataReader[AL.A(3628)].ToString()));
 							b = sqlDataReader[AL.A(3473)].ToString();
-							stringBuilder.AppendFormat(AL.A(3641), text, b, '"');
+							stringBuilder.AppendFormat(AL.A(3641), contextId, b, '"');
 						}
 						if (b2 != sqlDataReader[AL.A(3837)].ToString())
 						{
 							string newLine3 = AL.A(3856);
-							if (!flag)
+							if (!firstRow)
 							{
 								stringBuilder.AppendLine(newLine3);
 							}
-							flag = false;
+							firstRow = false;
 							b2 = sqlDataReader[AL.A(3837)].ToString();
 							DateTime dateTime = (DateTime)sqlDataReader[AL.A(3873)];
 							string value = AL.A(3892);
@@ -559,8 +559,8 @@ namespace A
 								string format = AL.A(4908);
 								stringBuilder.AppendFormat(format, text4);
 								stringBuilder.AppendFormat(AL.A(4975));
-								stringBuilder.AppendFormat(AL.A(5133), text4, '"', text, b, sqlDataReader[AL.A(5425)].ToString());
-								stringBuilder.AppendFormat(AL.A(5452), text4, '"', text, b, sqlDataReader[AL.A(5425)].ToString());
+								stringBuilder.AppendFormat(AL.A(5133), text4, '"', contextId, b, sqlDataReader[AL.A(5425)].ToString());
+								stringBuilder.AppendFormat(AL.A(5452), text4, '"', contextId, b, sqlDataReader[AL.A(5425)].ToString());
 								stringBuilder.AppendFormat(AL.A(5734));
 							}
 							else
@@ -598,7 +598,7 @@ namespace A
 						}
 					}
 					// Closes the last open table only if at least one row was read.
-					if (!flag)
+					if (!firstRow)
 					{
 						stringBuilder.AppendLine(AL.A(3856));
 					}
