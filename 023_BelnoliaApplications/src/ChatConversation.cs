@@ -96,7 +96,7 @@ namespace Belnolia.Applications
 			{
 				if (_conversations.TryGetValue(conversationId, out c))
 				{
-					bool removed = _conversations.Remove(conversationId);
+					_conversations.Remove(conversationId);
 				}
 			}
 			if (c != null) {
@@ -239,7 +239,7 @@ namespace Belnolia.Applications
 			}
 			lock (_members)
 			{
-				bool removed = _members.Remove(member.SessionId);
+				_members.Remove(member.SessionId);
 			}
 
 			List<ConversationMemberInfo> eventHandlers = new List<ConversationMemberInfo>();

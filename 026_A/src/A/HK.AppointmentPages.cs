@@ -56,7 +56,7 @@ namespace A
 				SqlCommand c3 = s.CreateCommand();
 				c3.CommandType = CommandType.StoredProcedure;
 				c3.CommandText = "[void_agendaitems_sel_02]";
-				SqlParameter p = c3.Parameters.AddWithValue("MemberId", this.agendaManagerInfo.Member.Id);
+				c3.Parameters.AddWithValue("MemberId", this.agendaManagerInfo.Member.Id);
 				if (this.agendaManagerInfo.System.FilterOnDate == true)
 				{
 					c3.Parameters.AddWithValue("FromDate", this.agendaManagerInfo.System.SelectionFromDate);
@@ -263,7 +263,7 @@ namespace A
 				c3.CommandType = CommandType.StoredProcedure;
 				//Get basic information about the customer field
 				c3.CommandText = "[void_agendaitem_sel_01]";
-				SqlParameter p0 = c3.Parameters.AddWithValue("ItemId", this.agendaManagerInfo.System.AppointmentIds[0]);
+				c3.Parameters.AddWithValue("ItemId", this.agendaManagerInfo.System.AppointmentIds[0]);
 
 				SqlDataReader r3 = c3.ExecuteReader();
 				if (r3.Read())
@@ -420,7 +420,7 @@ namespace A
 				c3.CommandType = CommandType.StoredProcedure;
 				//Get basic information about the customer field
 				c3.CommandText = "[void_agendaitem_sel_01]";
-				SqlParameter p0 = c3.Parameters.AddWithValue("ItemId", string.Join(this.listSeparator.ToString(), this.agendaManagerInfo.System.AppointmentIds));
+				c3.Parameters.AddWithValue("ItemId", string.Join(this.listSeparator.ToString(), this.agendaManagerInfo.System.AppointmentIds));
 
 				SqlDataReader r3 = c3.ExecuteReader();
 				stringBuilder.AppendLine("<tr valign=\"bottom\"><td colspan=\"7\"><table style=\"width:100%; height:100%;\"><tbody>");
@@ -540,19 +540,19 @@ namespace A
 					c3.CommandType = CommandType.StoredProcedure;
 					if (unlock) {
 						c3.CommandText = "[void_agendaitems_updstat_01]";
-						SqlParameter p0 = c3.Parameters.AddWithValue("ItemId", this.agendaManagerInfo.System.AppointmentIds[0]);
+						c3.Parameters.AddWithValue("ItemId", this.agendaManagerInfo.System.AppointmentIds[0]);
 					}
 					else
 					{
 						c3.CommandText = "[void_agendaitems_updstat_00]";
-						SqlParameter p0 = c3.Parameters.AddWithValue("ItemId", Guid.NewGuid().ToString("D"));
+						c3.Parameters.AddWithValue("ItemId", Guid.NewGuid().ToString("D"));
 					}
-					SqlParameter p1 = c3.Parameters.AddWithValue("CampaignId", this.agendaManagerInfo.Context.Id);
-					SqlParameter p2 = c3.Parameters.AddWithValue("MemberId", this.agendaManagerInfo.Member.Id);
-					SqlParameter p3 = c3.Parameters.AddWithValue("CreationDate", dateTimeCID);
-					SqlParameter p4 = c3.Parameters.AddWithValue("LastModifiedDate", dateTimeMD);
-					SqlParameter p5 = c3.Parameters.AddWithValue("LastModifiedAgent", agendaManagerInfo.System.UrlCommands.ContainsKey("relation") ? agendaManagerInfo.System.UrlCommands["relation"] : "");
-					SqlParameter p6 = c3.Parameters.AddWithValue("Parms", parms);
+					c3.Parameters.AddWithValue("CampaignId", this.agendaManagerInfo.Context.Id);
+					c3.Parameters.AddWithValue("MemberId", this.agendaManagerInfo.Member.Id);
+					c3.Parameters.AddWithValue("CreationDate", dateTimeCID);
+					c3.Parameters.AddWithValue("LastModifiedDate", dateTimeMD);
+					c3.Parameters.AddWithValue("LastModifiedAgent", agendaManagerInfo.System.UrlCommands.ContainsKey("relation") ? agendaManagerInfo.System.UrlCommands["relation"] : "");
+					c3.Parameters.AddWithValue("Parms", parms);
 					c3.ExecuteNonQuery();
 				}
 
@@ -596,8 +596,8 @@ namespace A
 					SqlCommand c3 = s.CreateCommand();
 					c3.CommandType = CommandType.StoredProcedure;
 					c3.CommandText = "[void_agendaitems_rem_01]";
-					SqlParameter p0 = c3.Parameters.AddWithValue("ItemId", string.Join(this.listSeparator.ToString(), this.agendaManagerInfo.System.AppointmentIds));
-					int aa = c3.ExecuteNonQuery();
+					c3.Parameters.AddWithValue("ItemId", string.Join(this.listSeparator.ToString(), this.agendaManagerInfo.System.AppointmentIds));
+					c3.ExecuteNonQuery();
 				}
 				return J();
 			}

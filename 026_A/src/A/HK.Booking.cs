@@ -468,7 +468,7 @@ namespace A
                     connection.ChangeDatabase(connectionProperties.GetInitialCatalog(context.Id));
                     SqlCommand command = connection.CreateCommand();
                     command.CommandText = AL.A(68543);
-                    SqlParameter paramId = command.Parameters.AddWithValue(AL.A(68371), appointmentId);
+                    command.Parameters.AddWithValue(AL.A(68371), appointmentId);
                     int count = command.ExecuteNonQuery();
                     // The number of rows the statement affected is returned as text, with "0"
                     // meaning no matching appointment.

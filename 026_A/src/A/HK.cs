@@ -488,7 +488,7 @@ namespace A
 						command.Parameters.AddWithValue("end", end);
 						command.Parameters.AddWithValue("description", freeBlock1);
 						command.Parameters.AddWithValue("info", freeBlock2);
-						int result = command.ExecuteNonQuery();
+						command.ExecuteNonQuery();
 
 						builder
 							.AppendLine("  {")

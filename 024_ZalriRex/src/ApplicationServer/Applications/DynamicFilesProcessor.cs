@@ -90,7 +90,7 @@ namespace ZalriRex.ApplicationServer.Applications
       AssemblyName asmName = new AssemblyName("NSP_" + sessionGuid);
       AppDomain dom = AppDomain.CreateDomain("DOM_" + sessionGuid, new Evidence(AppDomain.CurrentDomain.Evidence));
       AssemblyBuilder asmBuilder = dom.DefineDynamicAssembly(asmName, AssemblyBuilderAccess.Run);
-      ModuleBuilder modBuilder = asmBuilder.DefineDynamicModule("MOD_" + sessionGuid);
+      asmBuilder.DefineDynamicModule("MOD_" + sessionGuid);
 
       string[] nspFiles = Directory.GetFiles(m_LocalPath, "*.nsp");
       CodeDomProvider provider = CodeDomProvider.CreateProvider("CSharp");
@@ -114,7 +114,7 @@ namespace ZalriRex.ApplicationServer.Applications
           CompilerParameters parms = new CompilerParameters();
           parms.GenerateInMemory = true;
           parms.GenerateExecutable = false;
-          CompilerResults compResult = provider.CompileAssemblyFromDom(parms, unit);
+          provider.CompileAssemblyFromDom(parms, unit);
         } catch {
         }
       }

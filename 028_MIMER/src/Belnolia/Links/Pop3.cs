@@ -242,7 +242,7 @@ namespace Belnolia.Links
 			pc.Id = accId;
 			int msgIdMode;
 			// A missing or unparseable global setting leaves the mode at 0.
-			bool parsed = int.TryParse(GlobalSettings[Strings.MessageIdMode], out msgIdMode);
+			int.TryParse(GlobalSettings[Strings.MessageIdMode], out msgIdMode);
 			XmlNode mnode = accountNode.SelectSingleNode("MessageInID");
 			if(mnode != null)
 			{
@@ -311,7 +311,7 @@ namespace Belnolia.Links
 			{
 				try
 				{
-					bool accountLoaded = LoadAccount(accountNode);
+					LoadAccount(accountNode);
 				}
 				catch(Exception e) { System.Diagnostics.Trace.WriteLine(e.ToString(), DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.ffffff")); }
 			}
@@ -574,7 +574,7 @@ namespace Belnolia.Links
 			using(FileStream fs = File.Open(sourceFile, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
 			{
 				Stream s = fs;
-				long p = s.Seek(0, SeekOrigin.Begin);
+				s.Seek(0, SeekOrigin.Begin);
 				IMailMessage message = _reader.Read (ref s, new LoadStrategy((int)fs.Length));
 				Pop3MailItem item = new Pop3MailItem (pc);
                 BaseMailAddress frommailaddress = new BaseMailAddress();
@@ -674,7 +674,7 @@ namespace Belnolia.Links
 							List<string> uids = null;
 							if(msgIdMode == 2) {
 								// we need to request all uids
-								var result = p3c.ListUids (out uids);
+								p3c.ListUids (out uids);
 								// Scan backwards for the newest message the host already knows.
 								// Start at LastNum only when it is still inside the mailbox,
 								// because the mailbox may have shrunk since the last poll.
@@ -693,7 +693,7 @@ namespace Belnolia.Links
 									string mid = null;
 									System.Diagnostics.Trace.WriteLineIf(Debug, "GetMessageHeaders :" + (n + 1).ToString(), DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.ffffff"));
 									NameValueCollection headers;
-									var result = p3c.GetMessageHeaders (n + 1, out headers);
+									p3c.GetMessageHeaders (n + 1, out headers);
 									string strTime;
 									DateTime timeSent;
 									DecodeMIMEMessageId (pc, headers, out mid, out strTime, out timeSent);
@@ -728,7 +728,7 @@ namespace Belnolia.Links
 									bool alreadyRetrieved = false;
 									string time;
 									DateTime timeSent;
-									var result = p3c.GetMessageHeaders (i + 1, out headers);
+									p3c.GetMessageHeaders (i + 1, out headers);
 									DecodeMIMEMessageId (pc, headers, out messageId, out time, out timeSent);
 									if (msgIdMode == 2) {
 										messageId = uids[i];
@@ -747,7 +747,7 @@ namespace Belnolia.Links
 										if(doNotDeleteMode)
 										{
 											System.Diagnostics.Trace.WriteLineIf(Debug, "opf deleting " + (i + 1).ToString() + " = " + messageId, DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.ffffff"));
-											var del = p3c.DeleteMessage(i + 1);
+											p3c.DeleteMessage(i + 1);
 										}
 									}
 									else
@@ -794,7 +794,7 @@ namespace Belnolia.Links
 											if (msgIdMode == -1 || doNotDeleteMode)
 											{
 												System.Diagnostics.Trace.WriteLineIf(Debug, "deleting " + (i + 1).ToString() + " = " + messageId, DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.ffffff"));
-												var del = p3c.DeleteMessage(i + 1);
+												p3c.DeleteMessage(i + 1);
 											}
 											// LastNum, LastUID and Attempts move forward only once
 											// a message has been delivered.
