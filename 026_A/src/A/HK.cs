@@ -15,7 +15,7 @@ namespace A
 		private void D(IHttpRequest request, bool flag, AppointmentsMember member, SortedDictionary<string, string> parameters)
 		{
 			var builder = new System.Text.StringBuilder();
-			var mm = new DateTime(1970, 1, 1, 0, 0, 0, 0);
+			var unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, 0);
 			AppointmentsContext Entity = null;
 			var guid = Guid.NewGuid().ToString("N");
 			var start = DateTime.MinValue;
@@ -65,7 +65,7 @@ namespace A
 				try
 				{
 					if (parameters.ContainsKey("start"))
-						if ((start = mm.AddMilliseconds(double.Parse(parameters["start"]))) == DateTime.MinValue)
+						if ((start = unixEpoch.AddMilliseconds(double.Parse(parameters["start"]))) == DateTime.MinValue)
 							request.Reject(404, "invalidvalue");
 						else
 							;
@@ -80,7 +80,7 @@ namespace A
 				try
 				{
 					if (parameters.ContainsKey("end"))
-						if ((end = mm.AddMilliseconds(double.Parse(parameters["end"]))) == DateTime.MinValue)
+						if ((end = unixEpoch.AddMilliseconds(double.Parse(parameters["end"]))) == DateTime.MinValue)
 							request.Reject(404, "invalidvalue");
 						else
 							;
@@ -344,7 +344,7 @@ namespace A
 		private void F(IHttpRequest request, bool flag, AppointmentsMember member, SortedDictionary<string, string> parameters)
 		{
 			var builder = new System.Text.StringBuilder();
-			var mm = new DateTime(1970, 1, 1, 0, 0, 0, 0);
+			var unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, 0);
 			AppointmentsContext Entity = null;
 			var guid = Guid.NewGuid().ToString("N");
 			var start = DateTime.MinValue;
@@ -394,7 +394,7 @@ namespace A
 				try
 				{
 					if (parameters.ContainsKey("start"))
-						if ((start = mm.AddMilliseconds(double.Parse(parameters["start"]))) == DateTime.MinValue)
+						if ((start = unixEpoch.AddMilliseconds(double.Parse(parameters["start"]))) == DateTime.MinValue)
 							request.Reject(404, "invalidvalue");
 						else
 							;
@@ -409,7 +409,7 @@ namespace A
 				try
 				{
 					if (parameters.ContainsKey("end"))
-						if ((end = mm.AddMilliseconds(double.Parse(parameters["end"]))) == DateTime.MinValue)
+						if ((end = unixEpoch.AddMilliseconds(double.Parse(parameters["end"]))) == DateTime.MinValue)
 							request.Reject(404, "invalidvalue");
 						else
 							;
