@@ -115,14 +115,14 @@ namespace Belnolia.Applications
                                 sb.Append(d.Key).Append('=').AppendLine(escape(d.Value.ToString()));
                                 if (d.Key == "@@Skills")
                                 {
-                                    string[] sbsk = d.Value.ToString().Split(' ');
-                                    for (int i = 0; i < sbsk.Length; i += 3)
+                                    string[] skillFields = d.Value.ToString().Split(' ');
+                                    for (int i = 0; i < skillFields.Length; i += 3)
                                     {
-                                        if (!string.IsNullOrEmpty(sbsk[i]))
+                                        if (!string.IsNullOrEmpty(skillFields[i]))
                                         {
                                             try
                                             {
-                                                sb.Append("$$Skill_").Append(sbsk[i]).Append('=').AppendLine(escape(m_AdminAccess.GetSkill(sbsk[i]).Description));
+                                                sb.Append("$$Skill_").Append(skillFields[i]).Append('=').AppendLine(escape(m_AdminAccess.GetSkill(skillFields[i]).Description));
                                             }
                                             catch
                                             {
@@ -132,14 +132,14 @@ namespace Belnolia.Applications
                                 }
                                 if (d.Key == "@@Language")
                                 {
-                                    string[] sblg = d.Value.ToString().Split(' ');
-                                    for (int i = 0; i < sblg.Length; i += 3)
+                                    string[] languageFields = d.Value.ToString().Split(' ');
+                                    for (int i = 0; i < languageFields.Length; i += 3)
                                     {
-                                        if (!string.IsNullOrEmpty(sblg[i]))
+                                        if (!string.IsNullOrEmpty(languageFields[i]))
                                         {
                                             try
                                             {
-                                                sb.Append("$$Language_").Append(sblg[i]).Append('=').AppendLine(escape(m_AdminAccess.GetSkill(sblg[i]).Description));
+                                                sb.Append("$$Language_").Append(languageFields[i]).Append('=').AppendLine(escape(m_AdminAccess.GetSkill(languageFields[i]).Description));
                                             }
                                             catch
                                             {
