@@ -34,7 +34,7 @@ namespace ZalriRex.SipServer
 
 		protected UACore m_Core;
 
-		protected bool m_ReliableTransport = false;	// CTIOS-12663 (CTI 203): Reneagotiation of ssl connections.
+		protected bool m_ReliableTransport = false;
 
 		protected SipRequest m_InitialRequest;
 		
@@ -47,9 +47,9 @@ namespace ZalriRex.SipServer
 			
 			// An existing client channel decides reliability from whether it is connectionless;
 			// only without one are the send parameters checked.
-			if (m_InitialRequest.ClientChannel != null)		// CTIOS-12663 (CTI 203): Reneagotiation of ssl connections.
+			if (m_InitialRequest.ClientChannel != null)
 			{
-				m_ReliableTransport = !m_InitialRequest.ClientChannel.ConnectionLess;	// CTIOS-12663 (CTI 203): Reneagotiation of ssl connections.
+				m_ReliableTransport = !m_InitialRequest.ClientChannel.ConnectionLess;
 			}
 			else if (m_InitialRequest.SendParams != null)
 			{
@@ -73,7 +73,7 @@ namespace ZalriRex.SipServer
 			m_CreationTime = System.DateTime.Now;
 		}
 
-		protected bool ReliableTransport	// CTIOS-12663 (CTI 203): Reneagotiation of ssl connections.
+		protected bool ReliableTransport
 		{
 			get
 			{

@@ -190,9 +190,9 @@ namespace ZalriRex.SipServer
 		{
 			// An empty method parameter is forced to SUBSCRIBE so FromUri builds a SUBSCRIBE
 			// instead of whatever it would default to.
-			if (String.IsNullOrEmpty(uri.Parameters.Method))	// CTIOS-12148 (CTI 207): PBX subscription with wrong method
+			if (String.IsNullOrEmpty(uri.Parameters.Method))
 			{
-				uri.Parameters.Method = SipRequest.Method.SUBSCRIBE.ToString();	// CTIOS-12148 (CTI 207): PBX subscription with wrong method
+				uri.Parameters.Method = SipRequest.Method.SUBSCRIBE.ToString();
 			}
 			
 			// A missing transport parameter counts as UDP when choosing the channel.
@@ -236,7 +236,7 @@ namespace ZalriRex.SipServer
 				// A Publisher refreshes from 20 seconds before expiry onward, so this branch
 				// catches every time past expiry too and the timeout branch below is never
 				// reached.
-				if (Now > m_ExpireAt.AddSeconds(-20))	// CTIOS-11132 (CTI 436): Freeswitch unsolicited unsubscribes.
+				if (Now > m_ExpireAt.AddSeconds(-20))
 				{
 					m_Dialog.RefreshSubscription(this);
 					return true;
@@ -266,9 +266,9 @@ namespace ZalriRex.SipServer
 				case SubscriptionState.active:
 					// Remaining time is truncated to whole seconds and at least 1, so a
 					// notification sent after ExpireAt never advertises zero or a negative expiry.
-					int expires = (int)ExpireAt.Subtract(DateTime.Now).TotalSeconds;	// CTIOS-13077 (CTI 274): Subscription expires in the past
-					if (expires < 1) expires = 1;										// CTIOS-13077 (CTI 274): Subscription expires in the past
-					request.SipHeaders.SubscriptionState.Params.Expires = expires.ToString();	// CTIOS-13077 (CTI 274): Subscription expires in the past
+					int expires = (int)ExpireAt.Subtract(DateTime.Now).TotalSeconds;
+					if (expires < 1) expires = 1;
+					request.SipHeaders.SubscriptionState.Params.Expires = expires.ToString();
 					break;
 			}
 			
