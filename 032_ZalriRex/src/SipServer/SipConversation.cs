@@ -1539,8 +1539,7 @@ namespace ZalriRex.SipServer
 		{
 			get
 			{
-				ICtiParty[] result = m_CtiParties.ToArray(false);
-				return result;
+				return m_CtiParties.ToArray(false);
 			}
 		}
 
@@ -1551,8 +1550,7 @@ namespace ZalriRex.SipServer
 		{
 			get
 			{
-				ICtiParty[] result = m_CtiParties.ToArray(true);
-				return result;
+				return m_CtiParties.ToArray(true);
 			}
 		}
 

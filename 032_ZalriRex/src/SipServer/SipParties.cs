@@ -69,7 +69,6 @@ namespace ZalriRex.SipServer
     //Returns true if its the first device to add it.
     public bool Add(SipCall sipCall, int sequence)
     {
-      SipParty mParty = null;
       UACore.LockWrite(m_SyncObject, "1458AD09-1CAA-4A67-BDC0-327A0208935A", "ZalriRex.SipServer.SipParties");
       try
       {
@@ -93,7 +92,6 @@ namespace ZalriRex.SipServer
       }
       // A repeat call only adds a reference, and the method returns false, so only the first call
       // for a device creates the party and gets true.
-      if (mParty != null) mParty.AddRef(sipCall);
       return false;
     }
     //---------------------------------------------------------------

@@ -652,8 +652,7 @@ namespace ZalriRex.SipServer
 				result.Append(@"</TABLE>");
 				result.Append(@"</BODY></HTML>");
 
-				string ret = result.ToString();
-				return ret;
+				return result.ToString();
 			}
 		}
 
