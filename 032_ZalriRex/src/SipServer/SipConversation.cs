@@ -2930,7 +2930,7 @@ namespace ZalriRex.SipServer
 					{
 						// no bridge, we need a new one
 						SipParty related = GetRelatedParty(requestor) as SipParty;
-						SipParty requestor1 = (requestor as SipParty).ConnectTo(Controller.GetResource((ICtiConversation)this, PartyRole.ConferenceBridge), false, true) as SipParty;
+						SipParty requestor1 = (requestor as SipParty).ConnectTo(Controller.GetResource(this, PartyRole.ConferenceBridge), false, true) as SipParty;
 						bridge = requestor1;
 						lparties.Add(requestor);
 						if (related != null)
