@@ -3085,10 +3085,10 @@ namespace ZalriRex.SipServer
 		#region HandleEvents
 		private static void HandleEvtPartyOffered(object obj)
 		{
-			object[] stuff = obj as object[];
-			ICtiController controller = stuff[0] as ICtiController;
-			ICtiConversation conv = stuff[1] as ICtiConversation;
-			ICtiParty party = stuff[2] as ICtiParty;
+			object[] args = obj as object[];
+			ICtiController controller = args[0] as ICtiController;
+			ICtiConversation conv = args[1] as ICtiConversation;
+			ICtiParty party = args[2] as ICtiParty;
 			try
 			{
 				controller.EvtPartyOffered(conv, party);
@@ -3101,10 +3101,10 @@ namespace ZalriRex.SipServer
 
 		private static void HandleEvtPartyConnected(object obj)
 		{
-			object[] stuff = obj as object[];
-			ICtiController controller = stuff[0] as ICtiController;
-			ICtiConversation conv = stuff[1] as ICtiConversation;
-			ICtiParty party = stuff[2] as ICtiParty;
+			object[] args = obj as object[];
+			ICtiController controller = args[0] as ICtiController;
+			ICtiConversation conv = args[1] as ICtiConversation;
+			ICtiParty party = args[2] as ICtiParty;
 			try
 			{
 				controller.EvtPartyConnected(conv, party);
@@ -3117,10 +3117,10 @@ namespace ZalriRex.SipServer
 
 		private static void HandleEvtHiddenPartyConnected(object obj)
 		{
-			object[] stuff = obj as object[];
-			ICtiController controller = stuff[0] as ICtiController;
-			ICtiConversation conv = stuff[1] as ICtiConversation;
-			ICtiParty party = stuff[2] as ICtiParty;
+			object[] args = obj as object[];
+			ICtiController controller = args[0] as ICtiController;
+			ICtiConversation conv = args[1] as ICtiConversation;
+			ICtiParty party = args[2] as ICtiParty;
 			try
 			{
 				controller.EvtHiddenPartyConnected(conv, party);
@@ -3133,10 +3133,10 @@ namespace ZalriRex.SipServer
 
 		private static void HandleEvtPartyHeld(object obj)
 		{
-			object[] stuff = obj as object[];
-			ICtiController controller = stuff[0] as ICtiController;
-			ICtiConversation conv = stuff[1] as ICtiConversation;
-			ICtiParty party = stuff[2] as ICtiParty;
+			object[] args = obj as object[];
+			ICtiController controller = args[0] as ICtiController;
+			ICtiConversation conv = args[1] as ICtiConversation;
+			ICtiParty party = args[2] as ICtiParty;
 			try
 			{
 				controller.EvtPartyHeld(conv, party);
@@ -3149,10 +3149,10 @@ namespace ZalriRex.SipServer
 
 		private static void HandleEvtPartyDialing(object obj)
 		{
-			object[] stuff = obj as object[];
-			ICtiController controller = stuff[0] as ICtiController;
-			ICtiConversation conv = stuff[1] as ICtiConversation;
-			ICtiParty party = stuff[2] as ICtiParty;
+			object[] args = obj as object[];
+			ICtiController controller = args[0] as ICtiController;
+			ICtiConversation conv = args[1] as ICtiConversation;
+			ICtiParty party = args[2] as ICtiParty;
 			try
 			{
 				controller.EvtPartyDialing(conv, party);
@@ -3165,10 +3165,10 @@ namespace ZalriRex.SipServer
 
 		private static void HandleEvtPartyRinging(object obj)
 		{
-			object[] stuff = obj as object[];
-			ICtiController controller = stuff[0] as ICtiController;
-			ICtiConversation conv = stuff[1] as ICtiConversation;
-			ICtiParty party = stuff[2] as ICtiParty;
+			object[] args = obj as object[];
+			ICtiController controller = args[0] as ICtiController;
+			ICtiConversation conv = args[1] as ICtiConversation;
+			ICtiParty party = args[2] as ICtiParty;
 			try
 			{
 				controller.EvtPartyRinging(conv, party);
@@ -3181,11 +3181,11 @@ namespace ZalriRex.SipServer
 
 		private static void HandleEvtPartyDisconnected(object obj)
 		{
-			object[] stuff = obj as object[];
-			ICtiController controller = stuff[0] as ICtiController;
-			ICtiConversation conv = stuff[1] as ICtiConversation;
-			ICtiParty party = stuff[2] as ICtiParty;
-			int clearCode = (int)stuff[3];
+			object[] args = obj as object[];
+			ICtiController controller = args[0] as ICtiController;
+			ICtiConversation conv = args[1] as ICtiConversation;
+			ICtiParty party = args[2] as ICtiParty;
+			int clearCode = (int)args[3];
 			try
 			{
 				controller.EvtPartyDisconnected(conv, party, clearCode);
@@ -3198,11 +3198,11 @@ namespace ZalriRex.SipServer
 
 		private static void HandleEvtHiddenPartyDisconnected(object obj)
 		{
-			object[] stuff = obj as object[];
-			ICtiController controller = stuff[0] as ICtiController;
-			ICtiConversation conv = stuff[1] as ICtiConversation;
-			ICtiParty party = stuff[2] as ICtiParty;
-			int clearCode = (int)stuff[3];
+			object[] args = obj as object[];
+			ICtiController controller = args[0] as ICtiController;
+			ICtiConversation conv = args[1] as ICtiConversation;
+			ICtiParty party = args[2] as ICtiParty;
+			int clearCode = (int)args[3];
 			try
 			{
 				controller.EvtHiddenPartyDisconnected(conv, party, clearCode);
@@ -3215,10 +3215,10 @@ namespace ZalriRex.SipServer
 
 		private static void HandleEvtConferenceStatusChanged(object obj)
 		{
-			object[] stuff = obj as object[];
-			ICtiController controller = stuff[0] as ICtiController;
-			ICtiConversation conv = stuff[1] as ICtiConversation;
-			bool enabled = (bool)stuff[2];
+			object[] args = obj as object[];
+			ICtiController controller = args[0] as ICtiController;
+			ICtiConversation conv = args[1] as ICtiConversation;
+			bool enabled = (bool)args[2];
 			try
 			{
 				controller.EvtConferenceStatusChanged(conv, enabled);
@@ -3231,10 +3231,10 @@ namespace ZalriRex.SipServer
 
 		private static void HandleEvtConversationDataChanged(object obj)
 		{
-			object[] stuff = obj as object[];
-			ICtiController controller = stuff[0] as ICtiController;
-			ICtiConversation conv = stuff[1] as ICtiConversation;
-			IConversationProperties data = stuff[2] as IConversationProperties;
+			object[] args = obj as object[];
+			ICtiController controller = args[0] as ICtiController;
+			ICtiConversation conv = args[1] as ICtiConversation;
+			IConversationProperties data = args[2] as IConversationProperties;
 			try
 			{
 				controller.EvtConversationDataChanged(conv, data);
@@ -3247,12 +3247,12 @@ namespace ZalriRex.SipServer
 
 		private static void HandleEvtTransferring(object obj)
 		{
-			object[] stuff = obj as object[];
-			ICtiController controller = stuff[0] as ICtiController;
-			ICtiConversation from = stuff[1] as ICtiConversation;
-			ICtiConversation to = stuff[2] as ICtiConversation;
-			ICtiParty[] removed = stuff[3] as ICtiParty[];
-			ICtiParty[] added = stuff[4] as ICtiParty[];
+			object[] args = obj as object[];
+			ICtiController controller = args[0] as ICtiController;
+			ICtiConversation from = args[1] as ICtiConversation;
+			ICtiConversation to = args[2] as ICtiConversation;
+			ICtiParty[] removed = args[3] as ICtiParty[];
+			ICtiParty[] added = args[4] as ICtiParty[];
 			try
 			{
 				controller.EvtTransferring(from, removed, to, added);
@@ -3265,11 +3265,11 @@ namespace ZalriRex.SipServer
 
 		private static void HandleEvtDtmfReceived(object obj)
 		{
-			object[] stuff = obj as object[];
-			ICtiController controller = stuff[0] as ICtiController;
-			ICtiConversation conv = stuff[1] as ICtiConversation;
-			ICtiParty party = stuff[2] as ICtiParty;
-			string dtmf = stuff[3] as string;
+			object[] args = obj as object[];
+			ICtiController controller = args[0] as ICtiController;
+			ICtiConversation conv = args[1] as ICtiConversation;
+			ICtiParty party = args[2] as ICtiParty;
+			string dtmf = args[3] as string;
 			try
 			{
 				controller.EvtDtmfReceived(conv, party, dtmf);
@@ -3282,9 +3282,9 @@ namespace ZalriRex.SipServer
 
 		private static void HandleEvtTransferSucceeded(object obj)
 		{
-			object[] stuff = obj as object[];
-			ICtiController controller = stuff[0] as ICtiController;
-			ICtiConversation conv = stuff[1] as ICtiConversation;
+			object[] args = obj as object[];
+			ICtiController controller = args[0] as ICtiController;
+			ICtiConversation conv = args[1] as ICtiConversation;
 			try
 			{
 				controller.EvtTransferSucceeded(conv);
@@ -3297,9 +3297,9 @@ namespace ZalriRex.SipServer
 
 		private static void HandleEvtTransferFailed(object obj)
 		{
-			object[] stuff = obj as object[];
-			ICtiController controller = stuff[0] as ICtiController;
-			ICtiConversation conv = stuff[1] as ICtiConversation;
+			object[] args = obj as object[];
+			ICtiController controller = args[0] as ICtiController;
+			ICtiConversation conv = args[1] as ICtiConversation;
 			try
 			{
 				controller.EvtTransferFailed(conv);

@@ -245,15 +245,15 @@ namespace ZalriRex.SipServer
                                 request.Response.Headers.Add("expires", dateStr);
 
                                 // Answer
-                                StringBuilder truth = new StringBuilder();
-                                truth.Append("<HTML><HEAD><TITLE>Sip server diagnostic</TITLE>");
-                                truth.Append("<style type=\"text/css\"><!--h1{font-size: 20px}h2{font-size: 16px}");
-                                truth.Append("table {font-size:12px; border-width: 1px 1px 1px 1px;border-spacing: 2px;border-style: outset outset outset outset;border-color: gray gray gray gray;border-collapse: collapse;background-color: white;}");
-                                truth.Append("table th {border-width: 1px 1px 1px 1px;padding: 1px 1px 1px 1px;border-style: inset inset inset inset;border-color: gray gray gray gray;background-color: white;-moz-border-radius: 0px 0px 0px 0px;}");
-                                truth.Append("table td {vertical-align: top;border-width: 1px 1px 1px 1px;padding: 1px 1px 1px 1px;border-style: inset inset inset inset;border-color: gray gray gray gray;background-color: white;-moz-border-radius: 0px 0px 0px 0px;}--></style></HEAD><BODY>");
-                                truth.Append(core.DiagnosticTrace());
-                                truth.Append("</BODY></HTML>");
-                                request.Response.SendText(truth.ToString(), ".html");
+                                StringBuilder html = new StringBuilder();
+                                html.Append("<HTML><HEAD><TITLE>Sip server diagnostic</TITLE>");
+                                html.Append("<style type=\"text/css\"><!--h1{font-size: 20px}h2{font-size: 16px}");
+                                html.Append("table {font-size:12px; border-width: 1px 1px 1px 1px;border-spacing: 2px;border-style: outset outset outset outset;border-color: gray gray gray gray;border-collapse: collapse;background-color: white;}");
+                                html.Append("table th {border-width: 1px 1px 1px 1px;padding: 1px 1px 1px 1px;border-style: inset inset inset inset;border-color: gray gray gray gray;background-color: white;-moz-border-radius: 0px 0px 0px 0px;}");
+                                html.Append("table td {vertical-align: top;border-width: 1px 1px 1px 1px;padding: 1px 1px 1px 1px;border-style: inset inset inset inset;border-color: gray gray gray gray;background-color: white;-moz-border-radius: 0px 0px 0px 0px;}--></style></HEAD><BODY>");
+                                html.Append(core.DiagnosticTrace());
+                                html.Append("</BODY></HTML>");
+                                request.Response.SendText(html.ToString(), ".html");
                                 return;
                             }
                             else if (received["action"].Equals("settings"))
@@ -264,15 +264,15 @@ namespace ZalriRex.SipServer
                                 request.Response.Headers.Add("expires", dateStr);
 
                                 // Answer
-                                StringBuilder truth = new StringBuilder();
-                                truth.Append("<HTML><HEAD><TITLE>Sip server diagnostic</TITLE>");
-                                truth.Append("<style type=\"text/css\"><!--h1{font-size: 20px}h2{font-size: 16px}");
-                                truth.Append("table {font-size:12px; border-width: 1px 1px 1px 1px;border-spacing: 2px;border-style: outset outset outset outset;border-color: gray gray gray gray;border-collapse: collapse;background-color: white;}");
-                                truth.Append("table th {border-width: 1px 1px 1px 1px;padding: 1px 1px 1px 1px;border-style: inset inset inset inset;border-color: gray gray gray gray;background-color: white;-moz-border-radius: 0px 0px 0px 0px;}");
-                                truth.Append("table td {vertical-align: top;border-width: 1px 1px 1px 1px;padding: 1px 1px 1px 1px;border-style: inset inset inset inset;border-color: gray gray gray gray;background-color: white;-moz-border-radius: 0px 0px 0px 0px;}--></style></HEAD><BODY>");
-                                truth.Append(core.Settings.ToHTMLString());
-                                truth.Append("</BODY></HTML>");
-                                request.Response.SendText(truth.ToString(), ".html");
+                                StringBuilder html = new StringBuilder();
+                                html.Append("<HTML><HEAD><TITLE>Sip server diagnostic</TITLE>");
+                                html.Append("<style type=\"text/css\"><!--h1{font-size: 20px}h2{font-size: 16px}");
+                                html.Append("table {font-size:12px; border-width: 1px 1px 1px 1px;border-spacing: 2px;border-style: outset outset outset outset;border-color: gray gray gray gray;border-collapse: collapse;background-color: white;}");
+                                html.Append("table th {border-width: 1px 1px 1px 1px;padding: 1px 1px 1px 1px;border-style: inset inset inset inset;border-color: gray gray gray gray;background-color: white;-moz-border-radius: 0px 0px 0px 0px;}");
+                                html.Append("table td {vertical-align: top;border-width: 1px 1px 1px 1px;padding: 1px 1px 1px 1px;border-style: inset inset inset inset;border-color: gray gray gray gray;background-color: white;-moz-border-radius: 0px 0px 0px 0px;}--></style></HEAD><BODY>");
+                                html.Append(core.Settings.ToHTMLString());
+                                html.Append("</BODY></HTML>");
+                                request.Response.SendText(html.ToString(), ".html");
                                 return;
                             }
                             else if (received["action"].Equals("getConversation") && received.ContainsKey("id") && received["id"] != null)
@@ -290,47 +290,47 @@ namespace ZalriRex.SipServer
                                     SipConversation conversation = core.GetConversation(received["id"]) as SipConversation;
                                     if (conversation != null)
                                     {
-                                        StringBuilder truth = new StringBuilder();
-                                        truth.Append("<HTML><HEAD><TITLE>Sip server information</TITLE>");
-                                        truth.Append("<style type=\"text/css\"><!--h1{font-size: 20px}h2{font-size: 16px}");
-                                        truth.Append("table {font-size:12px; border-width: 1px 1px 1px 1px;border-spacing: 2px;border-style: outset outset outset outset;border-color: gray gray gray gray;border-collapse: collapse;background-color: white;}");
-                                        truth.Append("table th {border-width: 1px 1px 1px 1px;padding: 1px 1px 1px 1px;border-style: inset inset inset inset;border-color: gray gray gray gray;background-color: white;-moz-border-radius: 0px 0px 0px 0px;}");
-                                        truth.Append("table td {vertical-align: top;border-width: 1px 1px 1px 1px;padding: 1px 1px 1px 1px;border-style: inset inset inset inset;border-color: gray gray gray gray;background-color: white;-moz-border-radius: 0px 0px 0px 0px;}--></style></HEAD><BODY>");
-                                        truth.Append("<TABLE>");
-                                        truth.AppendFormat("<TR><TH colspan=2>Properties</TH></TR>", conversation.ActiveParties);
-                                        truth.AppendFormat("<TR><TD>Id</TD><TD>{0}</TD></TR>", conversation.Id);
-                                        truth.AppendFormat("<TR><TD>Creation time</TD><TD>{0}</TD></TR>", conversation.CreationTime);
-                                        truth.AppendFormat("<TR><TD>Is conference</TD><TD> {0}</TD></TR>", conversation.IsConference);
-                                        truth.AppendFormat("<TR><TD>Is monitoring conversation</TD><TD> {0}</TD></TR>", conversation.IsMonitoringConversation);
-                                        truth.AppendFormat("<TR><TD>Is real conference</TD><TD> {0}</TD></TR>", conversation.IsRealConference);
-                                        truth.AppendFormat("<TR><TD>One party time</TD><TD> {0}</TD></TR>", conversation.TimeOneParty);
-                                        truth.AppendFormat("<TR><TD>Active parties</TD><TD>{0}</TD></TR>", conversation.ActiveParties);
-                                        truth.AppendFormat("<TR><TH colspan=2>Sip parties({0})</TH></TR>", conversation.SipParties.Count);
+                                        StringBuilder html = new StringBuilder();
+                                        html.Append("<HTML><HEAD><TITLE>Sip server information</TITLE>");
+                                        html.Append("<style type=\"text/css\"><!--h1{font-size: 20px}h2{font-size: 16px}");
+                                        html.Append("table {font-size:12px; border-width: 1px 1px 1px 1px;border-spacing: 2px;border-style: outset outset outset outset;border-color: gray gray gray gray;border-collapse: collapse;background-color: white;}");
+                                        html.Append("table th {border-width: 1px 1px 1px 1px;padding: 1px 1px 1px 1px;border-style: inset inset inset inset;border-color: gray gray gray gray;background-color: white;-moz-border-radius: 0px 0px 0px 0px;}");
+                                        html.Append("table td {vertical-align: top;border-width: 1px 1px 1px 1px;padding: 1px 1px 1px 1px;border-style: inset inset inset inset;border-color: gray gray gray gray;background-color: white;-moz-border-radius: 0px 0px 0px 0px;}--></style></HEAD><BODY>");
+                                        html.Append("<TABLE>");
+                                        html.AppendFormat("<TR><TH colspan=2>Properties</TH></TR>", conversation.ActiveParties);
+                                        html.AppendFormat("<TR><TD>Id</TD><TD>{0}</TD></TR>", conversation.Id);
+                                        html.AppendFormat("<TR><TD>Creation time</TD><TD>{0}</TD></TR>", conversation.CreationTime);
+                                        html.AppendFormat("<TR><TD>Is conference</TD><TD> {0}</TD></TR>", conversation.IsConference);
+                                        html.AppendFormat("<TR><TD>Is monitoring conversation</TD><TD> {0}</TD></TR>", conversation.IsMonitoringConversation);
+                                        html.AppendFormat("<TR><TD>Is real conference</TD><TD> {0}</TD></TR>", conversation.IsRealConference);
+                                        html.AppendFormat("<TR><TD>One party time</TD><TD> {0}</TD></TR>", conversation.TimeOneParty);
+                                        html.AppendFormat("<TR><TD>Active parties</TD><TD>{0}</TD></TR>", conversation.ActiveParties);
+                                        html.AppendFormat("<TR><TH colspan=2>Sip parties({0})</TH></TR>", conversation.SipParties.Count);
                                         foreach (SipParty party in conversation.SipParties)
                                         {
-                                            truth.AppendFormat("<TR><TD>{0}</TD><TD> {1}</TD></TR>", party.DeviceDescription, party.Role);
+                                            html.AppendFormat("<TR><TD>{0}</TD><TD> {1}</TD></TR>", party.DeviceDescription, party.Role);
                                         }
-                                        truth.AppendFormat("<TR><TH colspan=2>Named parties</TH></TR>");
-                                        truth.AppendFormat("<TR><TD>Agent party</TD><TD> {0}</TD></TR>", conversation.Agent == null ? "Null" : conversation.Agent.DeviceDescription);
-                                        truth.AppendFormat("<TR><TD>Amd party</TD><TD> {0}</TD></TR>", conversation.AmdServer == null ? "Null" : conversation.AmdServer.DeviceDescription);
-                                        truth.AppendFormat("<TR><TD>Announcer party</TD><TD> {0}</TD></TR>", conversation.Announcer == null ? "Null" : conversation.Announcer.DeviceDescription);
-                                        truth.AppendFormat("<TR><TD>Conference bridge party</TD><TD> {0}</TD></TR>", conversation.ConferenceBridge == null ? "Null" : conversation.ConferenceBridge.DeviceDescription);
-                                        truth.AppendFormat("<TR><TD>Consulted agent party</TD><TD> {0}</TD></TR>", conversation.ConsultedAgent == null ? "Null" : conversation.ConsultedAgent.DeviceDescription);
-                                        truth.AppendFormat("<TR><TD>Customer party</TD><TD>{0}</TD></TR>", conversation.Customer == null ? "Null" : conversation.Customer.DeviceDescription);
-                                        truth.AppendFormat("<TR><TD>Monitoring party</TD><TD> {0}</TD></TR>", conversation.MonitoringServer == null ? "Null" : conversation.MonitoringServer.DeviceDescription);
-                                        truth.AppendFormat("<TR><TD>Preprocessor party</TD><TD> {0}</TD></TR>", conversation.Preprocessor == null ? "Null" : conversation.Preprocessor.DeviceDescription);
-                                        truth.AppendFormat("<TR><TD>Queue party</TD><TD> {0}</TD></TR>", conversation.QueueServer == null ? "Null" : conversation.QueueServer.DeviceDescription);
-                                        truth.AppendFormat("<TR><TD>MonitorId party</TD><TD> {0}</TD></TR>", conversation.MonitorId == null ? "Null" : conversation.MonitorId.DeviceDescription);
-                                        truth.AppendFormat("<TR><TH colspan=2>Properties({0})</TH></TR>", conversation.Properties.Count);
+                                        html.AppendFormat("<TR><TH colspan=2>Named parties</TH></TR>");
+                                        html.AppendFormat("<TR><TD>Agent party</TD><TD> {0}</TD></TR>", conversation.Agent == null ? "Null" : conversation.Agent.DeviceDescription);
+                                        html.AppendFormat("<TR><TD>Amd party</TD><TD> {0}</TD></TR>", conversation.AmdServer == null ? "Null" : conversation.AmdServer.DeviceDescription);
+                                        html.AppendFormat("<TR><TD>Announcer party</TD><TD> {0}</TD></TR>", conversation.Announcer == null ? "Null" : conversation.Announcer.DeviceDescription);
+                                        html.AppendFormat("<TR><TD>Conference bridge party</TD><TD> {0}</TD></TR>", conversation.ConferenceBridge == null ? "Null" : conversation.ConferenceBridge.DeviceDescription);
+                                        html.AppendFormat("<TR><TD>Consulted agent party</TD><TD> {0}</TD></TR>", conversation.ConsultedAgent == null ? "Null" : conversation.ConsultedAgent.DeviceDescription);
+                                        html.AppendFormat("<TR><TD>Customer party</TD><TD>{0}</TD></TR>", conversation.Customer == null ? "Null" : conversation.Customer.DeviceDescription);
+                                        html.AppendFormat("<TR><TD>Monitoring party</TD><TD> {0}</TD></TR>", conversation.MonitoringServer == null ? "Null" : conversation.MonitoringServer.DeviceDescription);
+                                        html.AppendFormat("<TR><TD>Preprocessor party</TD><TD> {0}</TD></TR>", conversation.Preprocessor == null ? "Null" : conversation.Preprocessor.DeviceDescription);
+                                        html.AppendFormat("<TR><TD>Queue party</TD><TD> {0}</TD></TR>", conversation.QueueServer == null ? "Null" : conversation.QueueServer.DeviceDescription);
+                                        html.AppendFormat("<TR><TD>MonitorId party</TD><TD> {0}</TD></TR>", conversation.MonitorId == null ? "Null" : conversation.MonitorId.DeviceDescription);
+                                        html.AppendFormat("<TR><TH colspan=2>Properties({0})</TH></TR>", conversation.Properties.Count);
                                         for (int i = 0; i < conversation.Properties.Count; i++)
-                                            truth.AppendFormat("<TR><TD>{0}</TD><TD>{1}</TD></TR>", System.Web.HttpUtility.HtmlEncode(Convert.ToString(conversation.Properties.PropertyName(i))), System.Web.HttpUtility.HtmlEncode(Convert.ToString(conversation.Properties[i])));
+                                            html.AppendFormat("<TR><TD>{0}</TD><TD>{1}</TD></TR>", System.Web.HttpUtility.HtmlEncode(Convert.ToString(conversation.Properties.PropertyName(i))), System.Web.HttpUtility.HtmlEncode(Convert.ToString(conversation.Properties[i])));
 
-                                        truth.AppendFormat("<TR><TH colspan=2>User data({0})</TH></TR>", conversation.GetUserDataCollection().Count);
+                                        html.AppendFormat("<TR><TH colspan=2>User data({0})</TH></TR>", conversation.GetUserDataCollection().Count);
                                         foreach (KeyValuePair<ConversationExtraData, object> data in conversation.GetUserDataCollection())
-                                            truth.AppendFormat("<TR><TD>{0}</TD><TD>{1}</TD></TR>", System.Web.HttpUtility.HtmlEncode(Convert.ToString(data.Key)), System.Web.HttpUtility.HtmlEncode(Convert.ToString(data.Value)));
+                                            html.AppendFormat("<TR><TD>{0}</TD><TD>{1}</TD></TR>", System.Web.HttpUtility.HtmlEncode(Convert.ToString(data.Key)), System.Web.HttpUtility.HtmlEncode(Convert.ToString(data.Value)));
 
-                                        truth.Append("</BODY></HTML>");
-                                        request.Response.SendText(truth.ToString(), ".html");
+                                        html.Append("</BODY></HTML>");
+                                        request.Response.SendText(html.ToString(), ".html");
                                     }
                                     else
                                     {

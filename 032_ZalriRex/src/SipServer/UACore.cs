@@ -580,12 +580,12 @@ namespace ZalriRex.SipServer
 				result.Append(@"<TABLE>");
 				result.Append(@"<TR><TH>Object</TH><TH>Count</TH><TH>Total duration to aquire lock</TH><TH>Avg duration to aquire lock</TH><TH>Max duration to aquire lock</TH><TH>Total lock duration</TH><TH>Avg lock duration</TH><TH>Max lock duration</TH></TR>");
 				string lastCategory = null;
-				long tlaAcqTotalDuration = 0;
-				long tlaAcqMaxDuration = 0;
-				long tlaTotalDuration = 0;
-				long tlaMaxDuration = 0;
-				int tlaCount = 0;
-				List<string> tlaData = new List<string>();
+				long categoryAcqTotalDuration = 0;
+				long categoryAcqMaxDuration = 0;
+				long categoryTotalDuration = 0;
+				long categoryMaxDuration = 0;
+				int categoryCount = 0;
+				List<string> categoryData = new List<string>();
 				int divId = 0;
 
 				// Ordering by category groups the reasons, so a category row is written when the
@@ -597,42 +597,42 @@ namespace ZalriRex.SipServer
 						// Averages divide by the count. For example, 3 acquisitions taking 30 ms
 						// in total show 10.0. The count is never zero here, because a reason is
 						// only mapped after its first count.
-						result.Append(string.Format(@"<TR><TD><A href=""#"" onclick=""if(document.getElementById('A_{8}').style.display=='none') {{document.getElementById('A_{8}').style.display = 'table-row-group';}} else {{document.getElementById('A_{8}').style.display = 'none';}} return false;"">{0}</A></TD><TD>{1}</TD><TD>{2}</TD><TD>{3:0.0}</TD><TD>{4}</TD><TD>{5}</TD><TD>{6:0.0}</TD><TD>{7}</TD></TR>", lastCategory, tlaCount, tlaAcqTotalDuration, (double)tlaAcqTotalDuration/(double)tlaCount, tlaAcqMaxDuration, tlaTotalDuration, (double)tlaTotalDuration / (double)tlaCount, tlaMaxDuration, divId));
+						result.Append(string.Format(@"<TR><TD><A href=""#"" onclick=""if(document.getElementById('A_{8}').style.display=='none') {{document.getElementById('A_{8}').style.display = 'table-row-group';}} else {{document.getElementById('A_{8}').style.display = 'none';}} return false;"">{0}</A></TD><TD>{1}</TD><TD>{2}</TD><TD>{3:0.0}</TD><TD>{4}</TD><TD>{5}</TD><TD>{6:0.0}</TD><TD>{7}</TD></TR>", lastCategory, categoryCount, categoryAcqTotalDuration, (double)categoryAcqTotalDuration/(double)categoryCount, categoryAcqMaxDuration, categoryTotalDuration, (double)categoryTotalDuration / (double)categoryCount, categoryMaxDuration, divId));
 						// divId gives each group's TBODY a unique element id, so the link above
 						// toggles only its own rows.
 						result.Append(string.Format("<TBODY style='display: none' Id='A_{0}'>", divId++));
-						foreach(string ss in tlaData)
+						foreach(string ss in categoryData)
 							result.Append(ss);
 						result.Append("</TBODY>");
-						tlaAcqTotalDuration = 0;
-						tlaAcqMaxDuration = 0;
-						tlaTotalDuration = 0;
-						tlaMaxDuration = 0;
-						tlaCount = 0;
-						tlaData.Clear();
+						categoryAcqTotalDuration = 0;
+						categoryAcqMaxDuration = 0;
+						categoryTotalDuration = 0;
+						categoryMaxDuration = 0;
+						categoryCount = 0;
+						categoryData.Clear();
 					}
 
 					foreach (KeyValuePair<string, int> pair2 in m_LockCount)
 					{
 						if (pair2.Key.Equals(pair.Key))
 						{
-							tlaCount += pair2.Value;
+							categoryCount += pair2.Value;
 
 							long acqTotalDuration = m_LockAquireTotalDuration[pair2.Key];
-							tlaAcqTotalDuration += acqTotalDuration;
+							categoryAcqTotalDuration += acqTotalDuration;
 
 							long acqMaxDuration = m_LockAquireMaxDuration[pair2.Key];
-							if (acqMaxDuration > tlaAcqMaxDuration)
-								tlaAcqMaxDuration = acqMaxDuration;
+							if (acqMaxDuration > categoryAcqMaxDuration)
+								categoryAcqMaxDuration = acqMaxDuration;
 
 							long totalDuration = m_LockTotalDuration[pair2.Key];
-							tlaTotalDuration += totalDuration;
+							categoryTotalDuration += totalDuration;
 
 							long maxDuration = m_LockMaxDuration[pair2.Key];
-							if (maxDuration > tlaMaxDuration)
-								tlaMaxDuration = maxDuration;
+							if (maxDuration > categoryMaxDuration)
+								categoryMaxDuration = maxDuration;
 
-							tlaData.Add(string.Format(@"<TR><TD style='padding-left:10px'>{0}</TD><TD>{1}</TD><TD>{2}</TD><TD>{3:0.0}</TD><TD>{4}</TD><TD>{5}</TD><TD>{6:0.0}</TD><TD>{7}</TD></TR>", pair2.Key, 
+							categoryData.Add(string.Format(@"<TR><TD style='padding-left:10px'>{0}</TD><TD>{1}</TD><TD>{2}</TD><TD>{3:0.0}</TD><TD>{4}</TD><TD>{5}</TD><TD>{6:0.0}</TD><TD>{7}</TD></TR>", pair2.Key, 
 								pair2.Value, acqTotalDuration, (double)acqTotalDuration/(double)pair2.Value, acqMaxDuration, totalDuration, (double)totalDuration/(double)pair2.Value, maxDuration));
 						}
 					}
@@ -642,9 +642,9 @@ namespace ZalriRex.SipServer
 
 				if (lastCategory != null)
 				{
-					result.Append(string.Format(@"<TR><TD><A href=""#"" onclick=""if(document.getElementById('A_{8}').style.display=='none') {{document.getElementById('A_{8}').style.display = 'table-row-group';}} else {{document.getElementById('A_{8}').style.display = 'none';}} return false;"">{0}</A></TD><TD>{1}</TD><TD>{2}</TD><TD>{3:0.0}</TD><TD>{4}</TD><TD>{5}</TD><TD>{6:0.0}</TD><TD>{7}</TD></TR>", lastCategory, tlaCount, tlaAcqTotalDuration, (double)tlaAcqTotalDuration / (double)tlaCount, tlaAcqMaxDuration, tlaTotalDuration, (double)tlaTotalDuration / (double)tlaCount, tlaMaxDuration, divId));
+					result.Append(string.Format(@"<TR><TD><A href=""#"" onclick=""if(document.getElementById('A_{8}').style.display=='none') {{document.getElementById('A_{8}').style.display = 'table-row-group';}} else {{document.getElementById('A_{8}').style.display = 'none';}} return false;"">{0}</A></TD><TD>{1}</TD><TD>{2}</TD><TD>{3:0.0}</TD><TD>{4}</TD><TD>{5}</TD><TD>{6:0.0}</TD><TD>{7}</TD></TR>", lastCategory, categoryCount, categoryAcqTotalDuration, (double)categoryAcqTotalDuration / (double)categoryCount, categoryAcqMaxDuration, categoryTotalDuration, (double)categoryTotalDuration / (double)categoryCount, categoryMaxDuration, divId));
 					result.Append(string.Format("<TBODY style='display: none' Id='A_{0}'>", divId++));
-					foreach (string s in tlaData)
+					foreach (string s in categoryData)
 						result.Append(s);
 					result.Append("</TBODY>");
 				}
@@ -1288,7 +1288,7 @@ namespace ZalriRex.SipServer
 		{
 			int i = 0;
 			SipDialog target = null;
-			DateTime nx = DateTime.Now;
+			DateTime sweepTime = DateTime.Now;
 			int d = 0;
 			owner.Wait(10000);
 			while (owner.Wait(50))
@@ -1296,12 +1296,12 @@ namespace ZalriRex.SipServer
 				try
 				{
 					d++;
-					// d counts ticks. Heavy sweeps run once per 20 ticks and refresh nx, so the
+					// d counts ticks. Heavy sweeps run once per 20 ticks and refresh sweepTime, so the
 					// dialog check below compares against a time at most about 1 s old.
 					if (d == 20)
 					{
 						d = 0;
-						nx = DateTime.Now;
+						sweepTime = DateTime.Now;
 						Lock(m_Acks, "3EAE1323-7BC6-4A49-8B38-8E00A51F049D", "ZalriRex.SipServer.UACore.m_Acks");
 						try
 						{
@@ -1310,7 +1310,7 @@ namespace ZalriRex.SipServer
 								SipRequest ack = m_Acks.Values[z];
 								// Stored ACKs older than 120 s are discarded. By then no further
 								// 2xx retransmission for them is expected.
-								if (ack != null && nx.Subtract(ack.CreatedAt).TotalSeconds > 120)
+								if (ack != null && sweepTime.Subtract(ack.CreatedAt).TotalSeconds > 120)
 								{
 									m_Acks.RemoveAt(z);
 									z--;
@@ -1329,7 +1329,7 @@ namespace ZalriRex.SipServer
 							{
 								if (m_ExpiringTransactions[y].InitialRequest.Expired)
 								{
-									SipServerInviteTransaction i2x = m_ExpiringTransactions[y];
+									SipServerInviteTransaction expiredInvite = m_ExpiringTransactions[y];
 									m_ExpiringTransactions.RemoveAt(y);
 									// The list lock is released before the 487 is processed, so
 									// transaction processing never runs while this lock is held.
@@ -1337,8 +1337,8 @@ namespace ZalriRex.SipServer
 									Unlock(m_ExpiringTransactions, "F317A3A9-7828-4ED9-824F-17C9A10168B4");
 									try
 									{
-										if (! i2x.IsCompleted )
-											i2x.Process(new SipResponse(i2x.InitialRequest, new SipResponse.ResponseStatus(487, "Request terminated")));
+										if (! expiredInvite.IsCompleted )
+											expiredInvite.Process(new SipResponse(expiredInvite.InitialRequest, new SipResponse.ResponseStatus(487, "Request terminated")));
 									}
 									catch { }
 									Lock(m_ExpiringTransactions, "F317A3A9-7828-4ED9-824F-17C9A10168B4", "ZalriRex.SipServer.UACore.m_ExpiringTransactions");
@@ -1351,7 +1351,7 @@ namespace ZalriRex.SipServer
 							Unlock(m_ExpiringTransactions, "F317A3A9-7828-4ED9-824F-17C9A10168B4");
 						}
 
-						if (m_AskRegistration < nx)
+						if (m_AskRegistration < sweepTime)
 							CheckRegistration();
 					}
 
@@ -1374,9 +1374,9 @@ namespace ZalriRex.SipServer
 								// LastActivity is reset first so the same dialog is not probed
 								// again on the next pass, and the probe itself runs after the lock
 								// is released.
-								if (nx.Subtract(target.LastActivity).TotalSeconds > m_Settings.ValidDialogCheck)
+								if (sweepTime.Subtract(target.LastActivity).TotalSeconds > m_Settings.ValidDialogCheck)
 								{
-									target.LastActivity = nx;
+									target.LastActivity = sweepTime;
 								}
 								else
 								{
@@ -3627,7 +3627,7 @@ namespace ZalriRex.SipServer
 
         public ZalriRex.ApplicationServer.ICtiConversation[] GetConversations(ConversationExtraData userDataKey, object userDataValue)
         {
-            List<ICtiConversation> tsCNV = new List<ICtiConversation>();
+            List<ICtiConversation> matching = new List<ICtiConversation>();
             LockRead(m_ConversationsSyncObject, "D8FBE3C8-B5ED-48B3-84CA-C884B657B9BF", "ZalriRex.SipServer.UACore.m_Conversations");
             try
             {
@@ -3635,7 +3635,7 @@ namespace ZalriRex.SipServer
                 {
                     if (m_Conversations[i] != null && m_Conversations[i].GetUserData(userDataKey) != null && m_Conversations[i].GetUserData(userDataKey).Equals(userDataValue))
                     {
-                        tsCNV.Add(m_Conversations[i]);
+                        matching.Add(m_Conversations[i]);
                     }
                 }
             }
@@ -3643,12 +3643,12 @@ namespace ZalriRex.SipServer
             {
                 UnlockRead(m_ConversationsSyncObject, "D8FBE3C8-B5ED-48B3-84CA-C884B657B9BF");
             }
-            return tsCNV.ToArray();
+            return matching.ToArray();
         }
 
         public ZalriRex.ApplicationServer.ICtiConversation[] GetPotentialConversationsToListen()
         {
-            List<SipConversation> tsCNV = new List<SipConversation>();
+            List<SipConversation> matching = new List<SipConversation>();
             // The reason key must stay identical in the matching UnlockRead, since profiling pairs
             // them by this string.
             LockRead(m_ConversationsSyncObject, "D8FBE3C8-Z5ED-48B3-84CA-C884B657B9BF", "ZalriRex.SipServer.UACore.m_Conversations");
@@ -3663,7 +3663,7 @@ namespace ZalriRex.SipServer
                             // A conversation with no Active flag counts as active.
                             if (m_Conversations[i].GetUserData(ConversationExtraData.Active) == null || (bool)m_Conversations[i].GetUserData(ConversationExtraData.Active))
                             {
-                                tsCNV.Add(m_Conversations[i]);
+                                matching.Add(m_Conversations[i]);
                             }
                         }
                     }
@@ -3676,7 +3676,7 @@ namespace ZalriRex.SipServer
             {
                 UnlockRead(m_ConversationsSyncObject, "D8FBE3C8-Z5ED-48B3-84CA-C884B657B9BF");
             }
-            return tsCNV.ToArray();
+            return matching.ToArray();
         }
 
 		public ICtiConversation GetConversationByAssociationId(string associationId)
