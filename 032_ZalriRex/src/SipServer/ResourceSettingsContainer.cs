@@ -24,7 +24,7 @@ namespace ZalriRex.SipServer
         private const string CompLocation = "72583488-E54C-4744-A473-4D263C3740B0";
         private const string CompKey = "424F9024-8428-49AF-B2E3-89B9199AEE0B";
 
-        private const string KlassSelf = "ZalriRex.SipServer.ResourceSettingsContainer";
+        private const string ClassName = "ZalriRex.SipServer.ResourceSettingsContainer";
 
         /// <summary>
         /// Keyed by the admin Id of a phone or resource; phones and resources share this key space,
@@ -44,7 +44,7 @@ namespace ZalriRex.SipServer
         public ResourceSettings[] GetResourcesSettings()
         {
             ResourceSettings[] settings = null;
-            UACore.LockRead(m_SyncObject, CompInterfaces, KlassSelf);
+            UACore.LockRead(m_SyncObject, CompInterfaces, ClassName);
             try
             {
                 settings = new ResourceSettings[m_Resources.Count];
@@ -62,7 +62,7 @@ namespace ZalriRex.SipServer
         /// </summary>
         public ResourceSettings GetResourceSettingsByKey(string id)
         {
-            UACore.LockRead(m_SyncObject, CompGetByKey, KlassSelf);
+            UACore.LockRead(m_SyncObject, CompGetByKey, ClassName);
             try
             {
                 return m_Resources[id];
@@ -84,7 +84,7 @@ namespace ZalriRex.SipServer
                 return;
             }
             ResourceSettings settingsCopy = null;
-            UACore.LockWrite(m_SyncObject, CompResourceAdd, KlassSelf);
+            UACore.LockWrite(m_SyncObject, CompResourceAdd, ClassName);
             try
             {
                 // A new settings object is built on every add, so event handlers never see an
@@ -115,7 +115,7 @@ namespace ZalriRex.SipServer
                 return;
             }
             ResourceSettings settingsCopy = null;
-            UACore.LockWrite(m_SyncObject, CompResourceChanged, KlassSelf);
+            UACore.LockWrite(m_SyncObject, CompResourceChanged, ClassName);
             try
             {
                 settingsCopy = new ResourceSettings(res);
@@ -135,7 +135,7 @@ namespace ZalriRex.SipServer
         /// </summary>
         public void ResourceDeleted(ZalriRex.Admin.Resource res)
         {
-            UACore.LockWrite(m_SyncObject, CompResourceDeleted, KlassSelf);
+            UACore.LockWrite(m_SyncObject, CompResourceDeleted, ClassName);
             try
             {
                 if (m_Resources.ContainsKey(res.Id))
@@ -152,7 +152,7 @@ namespace ZalriRex.SipServer
         public void PhoneAdded(ZalriRex.Admin.Phone phone)
         {
             ResourceSettings settingsCopy = null;
-            UACore.LockWrite(m_SyncObject, CompPhoneAdded, KlassSelf);
+            UACore.LockWrite(m_SyncObject, CompPhoneAdded, ClassName);
             try
             {
                 settingsCopy = new ResourceSettings(phone);
@@ -174,7 +174,7 @@ namespace ZalriRex.SipServer
         public void PhoneChanged(ZalriRex.Admin.Phone phone)
         {
             ResourceSettings settingsCopy = null;
-            UACore.LockWrite(m_SyncObject, CompPhoneChanged, KlassSelf);
+            UACore.LockWrite(m_SyncObject, CompPhoneChanged, ClassName);
             try
             {
                 settingsCopy = new ResourceSettings(phone);
@@ -194,7 +194,7 @@ namespace ZalriRex.SipServer
         /// </summary>
         public void PhoneDeleted(ZalriRex.Admin.Phone phone)
         {
-            UACore.LockWrite(m_SyncObject, CompPhoneDeleted, KlassSelf);
+            UACore.LockWrite(m_SyncObject, CompPhoneDeleted, ClassName);
             try
             {
                 if (m_Resources.ContainsKey(phone.Id))
@@ -216,7 +216,7 @@ namespace ZalriRex.SipServer
         public string GetMatchingLocation(string uri)
         {
             ResourceSettings[] settings = null;
-            UACore.LockRead(m_SyncObject, CompLocation, KlassSelf);
+            UACore.LockRead(m_SyncObject, CompLocation, ClassName);
             try
             {
                 settings = new ResourceSettings[m_Resources.Count];
@@ -292,7 +292,7 @@ namespace ZalriRex.SipServer
             string retKeyAll = null;
             bool hasSipLen3 = false;
             ResourceSettings[] settings = null;
-            UACore.LockRead(m_SyncObject, CompKey, KlassSelf);
+            UACore.LockRead(m_SyncObject, CompKey, ClassName);
             try
             {
                 settings = new ResourceSettings[m_Resources.Count];

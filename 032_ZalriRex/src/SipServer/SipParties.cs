@@ -171,7 +171,7 @@ namespace ZalriRex.SipServer
       }
     }
     //---------------------------------------------------------------
-    public SipCall Test(IEnumerable< SipCall> calls, string address)
+    public SipCall GetCallByPartyAddress(IEnumerable< SipCall> calls, string address)
     {
       UACore.LockRead(m_SyncObject, "E9348550-0E56-4092-B8DA-5918B659F0A5", "ZalriRex.SipServer.SipParties");
       try
