@@ -38,7 +38,7 @@ namespace ZalriRex.Statistics
 
 		private string m_SecondaryLabel;
 
-		private RN m_FileStore;
+		private ItemStateStore m_FileStore;
 
 		private int m_FirstCounter = 0;
 
@@ -334,7 +334,7 @@ namespace ZalriRex.Statistics
 			m_CampaignList = new SortedList<string, CampaignDescription>();
 			m_PrimaryLabel = CO.A(16879);
 			m_SecondaryLabel = CO.A(16912);
-			m_FileStore = new RN(m_Config.File_Path + CO.A(16937));
+			m_FileStore = new ItemStateStore(m_Config.File_Path + CO.A(16937));
 			DispatcherPublisherArg publisherArg = new DispatcherPublisherArg();
 			publisherArg.Action = DisptacherAction.Add;
 			publisherArg.Identifier = CO.A(16980);

@@ -8,11 +8,11 @@ namespace ZalriRex.Statistics
     /// in-call indications included) goes out and the supervision clients start from it.
     /// </summary>
     [Serializable]
-    public class RN
+    public class ItemStateStore
         {
         private string m_Path;
 
-        public RN(string path)
+        public ItemStateStore(string path)
             {
             m_Path = path;
             }
