@@ -57,8 +57,8 @@ namespace ZalriRex.Dialer
         private string actIdToTraceContactsToDial = null;
         private bool dumpContacts = false;
         private string outputDiagnostics = string.Empty;
-        private DateTime dusk = DateTime.MinValue;
-        private DateTime disk = DateTime.MinValue;
+        private DateTime lastGroupsRebuild = DateTime.MinValue;
+        private DateTime lastConformityCheck = DateTime.MinValue;
         private SortedList<string, SortedList<string, ManualResetEvent>> agentLocks = new SortedList<string, SortedList<string, ManualResetEvent>>();
         private AdminDialingGroup[] currentComputedGroups = new AdminDialingGroup[0];
         private bool flagDeletionOfAgents = false;
@@ -358,7 +358,7 @@ namespace ZalriRex.Dialer
                     return;
                 }
 
-                float zik = 0;
+                float scaledAbandonProximity = 0;
 
                 dispatcher.AddItem(DispatcherItemTypes.Contact, dialId);
 
@@ -376,7 +376,7 @@ namespace ZalriRex.Dialer
 
                 // The abandon proximity is scaled by the configured coefficient and sent with the
                 // dial.
-                zik += abandonProximity * settings.AbandonProximityCoef;
+                scaledAbandonProximity += abandonProximity * settings.AbandonProximityCoef;
 
                 SetContactLocation(dialId, locationid, naturaLocationId, activityId);
 
@@ -462,7 +462,7 @@ namespace ZalriRex.Dialer
                             dialGroup,
                             voicemail,
                             voicemailResource,
-                            zik,
+                            scaledAbandonProximity,
                             pluginId,
                             true
                         });
@@ -480,14 +480,14 @@ namespace ZalriRex.Dialer
                         newOp = new DialRequest {
                         DialId = dialId,
                         Keys = new string[] { Strings.R(8012), Strings.R(7346), Strings.R(7371), Strings.R(7898), Strings.R(7913), Strings.R(7940), Strings.R(7969), Strings.R(7635), Strings.R(17776), Strings.R(24551), Strings.R(24580), Strings.R(24603), Strings.R(25103), Strings.R(7747), Strings.R(24636), Strings.R(8037), Strings.R(24655), Strings.R(24694), Strings.R(24892)},
-                        Values = new object[] { customerId, activityId, destination, media, targetQueueId, targetWorkerId, description, contactListId, lockingId, callback, importTag, importSequence, UUI, originator, carrierId, locationId, blacklistVerified, dialGroup, zik }
+                        Values = new object[] { customerId, activityId, destination, media, targetQueueId, targetWorkerId, description, contactListId, lockingId, callback, importTag, importSequence, UUI, originator, carrierId, locationId, blacklistVerified, dialGroup, scaledAbandonProximity }
                     };
                     else
                         newOp = new DialRequest
                         {
                             DialId = dialId,
                             Keys = new string[] { Strings.R(8012), Strings.R(7346), Strings.R(7371), Strings.R(7898), Strings.R(7913), Strings.R(7940), Strings.R(7969), Strings.R(7635), Strings.R(17776), Strings.R(24551), Strings.R(24580), Strings.R(24603), Strings.R(7076), Strings.R(7747), Strings.R(24636), Strings.R(8037), Strings.R(24655), Strings.R(24694), Strings.R(7167), Strings.R(7190), Strings.R(24892)},
-                            Values = new object[] { customerId, activityId, destination, media, targetQueueId, targetWorkerId, description, contactListId, lockingId, callback, importTag, importSequence, UUI, originator, carrierId, locationId, blacklistVerified, dialGroup, voicemail, voicemailResource, zik }
+                            Values = new object[] { customerId, activityId, destination, media, targetQueueId, targetWorkerId, description, contactListId, lockingId, callback, importTag, importSequence, UUI, originator, carrierId, locationId, blacklistVerified, dialGroup, voicemail, voicemailResource, scaledAbandonProximity }
                         };
 
                     m_RequestDialProcessor.Enqueue(newOp);
@@ -2121,9 +2121,9 @@ namespace ZalriRex.Dialer
 
                         #region Groups Check
                         // Full group rebuild from admin at most every 30 seconds.
-                        // DialerGroupAdded/Removed/Changed reset dusk to MinValue to force it on
+                        // DialerGroupAdded/Removed/Changed reset lastGroupsRebuild to MinValue to force it on
                         // the next pass.
-                        if (currentProcessingStart.Subtract(dusk).TotalSeconds > 30.0)
+                        if (currentProcessingStart.Subtract(lastGroupsRebuild).TotalSeconds > 30.0)
                         {
                             DialerDiagnostics diagnostics = null;
 
@@ -2132,7 +2132,7 @@ namespace ZalriRex.Dialer
                                 diagnostics = new DialerDiagnostics(Strings.R(12579));
                             }
 
-                            dusk = currentProcessingStart;
+                            lastGroupsRebuild = currentProcessingStart;
                             // Every existing group is assumed obsolete until an admin group claims
                             // it through UpdateFromAdmin. The ones left unclaimed are only flagged
                             // here; they are removed by the conformity check below.
@@ -2195,7 +2195,7 @@ namespace ZalriRex.Dialer
                         #region "Groups Conformity Check"
                         // Conformity check every 5 seconds; it drops groups marked ToDelete and
                         // their entry in agentsCompressedGrouping.
-                        if (currentProcessingStart.Subtract(disk).TotalSeconds > 5.0)
+                        if (currentProcessingStart.Subtract(lastConformityCheck).TotalSeconds > 5.0)
                         {
                             DialerDiagnostics diagnostics = null;
 
@@ -2204,7 +2204,7 @@ namespace ZalriRex.Dialer
                                 diagnostics = new DialerDiagnostics(Strings.R(12618));
                             }
 
-                            disk = currentProcessingStart;
+                            lastConformityCheck = currentProcessingStart;
                             for (int i = 0; i < currentGroups.Count; i++)
                             {
                                 DialerGroup dg = currentGroups[i];
@@ -3981,17 +3981,17 @@ namespace ZalriRex.Dialer
 
         private void DialerGroupAdded(AdminDialingGroup group)
         {
-            dusk = DateTime.MinValue;
+            lastGroupsRebuild = DateTime.MinValue;
         }
 
         private void DialerGroupRemoved(AdminDialingGroup group)
         {
-            dusk = DateTime.MinValue;
+            lastGroupsRebuild = DateTime.MinValue;
         }
 
         private void DialerGroupChanged(AdminDialingGroup oldone, AdminDialingGroup newone)
         {
-            dusk = DateTime.MinValue;
+            lastGroupsRebuild = DateTime.MinValue;
         }
         #endregion
 
