@@ -305,12 +305,12 @@ namespace ZalriRex.Dialer
 			return Dial(ghost, null, null);
 		}
 
-		internal string ConvertToForIndexing (string A)
+		internal string ConvertToForIndexing (string number)
 		{
-			return ConvertToForIndexing(A, true);
+			return ConvertToForIndexing(number, true);
 		}
 
-		internal string ConvertToForIndexing(string A, bool ought)
+		internal string ConvertToForIndexing(string number, bool campaignToLocation)
 		{
 			// Only active under V2 admin. Any lookup or conversion failure is swallowed, and the
 			// input comes back unchanged.
@@ -324,18 +324,18 @@ namespace ZalriRex.Dialer
 					var l = engine.m_engine.Admin.GetLocation(engine.LocationId);
 					var ld = engine.m_engine.Admin.GetNumberFormat(l.NumberFormat);
 
-					// When ought is true, converts from the campaign's number format to the
+					// When campaignToLocation is true, converts from the campaign's number format to the
 					// location's format; otherwise the direction is reversed. If conversion is not
 					// possible in that direction, the input is returned as is.
-					if (ought)
+					if (campaignToLocation)
 					{
 						if (ad.Engine.CanConvertTo(ld.Engine))
-							return ad.Engine.ConvertTo(A, ld.Engine);
+							return ad.Engine.ConvertTo(number, ld.Engine);
 					}
 					else
 					{
 						if (ld.Engine.CanConvertTo(ad.Engine))
-							return ld.Engine.ConvertTo(A, ad.Engine);
+							return ld.Engine.ConvertTo(number, ad.Engine);
 					}
 				}
 				catch
@@ -343,7 +343,7 @@ namespace ZalriRex.Dialer
 
 				}
 			}
-			return A;
+			return number;
 		}
 
 		public string EnqueueDial()
