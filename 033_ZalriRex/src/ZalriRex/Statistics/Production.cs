@@ -405,9 +405,9 @@ namespace ZalriRex.Statistics
 
             // The base for ratios against all contacts is qualified plus not-qualified; 12 + 8
             // gives 20, so 12 qualified is a ratio of 60.0.
-            double Pwr = (double)GetValue(ZalriRex.Supervision.SupProduction.NotQualifiedCount) + (double)GetValue(ZalriRex.Supervision.SupProduction.QualifiedCount);
+            double contactCount = (double)GetValue(ZalriRex.Supervision.SupProduction.NotQualifiedCount) + (double)GetValue(ZalriRex.Supervision.SupProduction.QualifiedCount);
 
-            if (Pwr == 0)
+            if (contactCount == 0)
                 {
                 this.SetCalculatedValue(0.0d, ZalriRex.Supervision.SupProduction.cal_RatioTotQual_Tot);
                 this.SetCalculatedValue(0.0d, ZalriRex.Supervision.SupProduction.cal_RatioArg_Tot);
@@ -418,19 +418,19 @@ namespace ZalriRex.Statistics
             else
                 {
                 this.SetCalculatedValue((double)GetValue(ZalriRex.Supervision.SupProduction.QualifiedCount)
-                    / Pwr
+                    / contactCount
                     * 100.0d
                     , ZalriRex.Supervision.SupProduction.cal_RatioTotQual_Tot);
                 this.SetCalculatedValue((double)GetValue(ZalriRex.Supervision.SupProduction.ArguedCount)
-                   / Pwr
+                   / contactCount
                    * 100.0d
                    , ZalriRex.Supervision.SupProduction.cal_RatioArg_Tot);
                 this.SetCalculatedValue((double)GetValue(ZalriRex.Supervision.SupProduction.PositiveCount)
-                    / Pwr
+                    / contactCount
                     * 100.0d
                     , ZalriRex.Supervision.SupProduction.cal_RatioPos_Tot);
                 this.SetCalculatedValue((double)GetValue(ZalriRex.Supervision.SupProduction.NegativeCount)
-                    / Pwr
+                    / contactCount
                     * 100.0d
                     , ZalriRex.Supervision.SupProduction.cal_RatioNeg_Tot);
                 }
