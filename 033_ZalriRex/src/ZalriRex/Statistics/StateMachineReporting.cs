@@ -15,11 +15,11 @@ namespace ZalriRex.Statistics
 {
 	public class StateMachineReporting : StateMachine
 	{
-		private ReportingDatabase ao;
+		private ReportingDatabase m_ReportingDatabase;
 		private long m_ProgressValue;
     
 		/// <summary>
-		/// Leaves ao null. The handlers that check ao then return without writing.
+		/// Leaves m_ReportingDatabase null. The handlers that check m_ReportingDatabase then return without writing.
 		/// </summary>
 		public StateMachineReporting() : base()
 		{
@@ -32,7 +32,7 @@ namespace ZalriRex.Statistics
     {
       // All rows go through this database object. The ReportingDatabase property can replace it
       // later.
-      ao = new ReportingDatabase(dbManagementAddon, dbType, connectionProperties, databaseUpdate, adminDbNameAndPrefix, campaignsDbNameAndPrefix);
+      m_ReportingDatabase = new ReportingDatabase(dbManagementAddon, dbType, connectionProperties, databaseUpdate, adminDbNameAndPrefix, campaignsDbNameAndPrefix);
 
       Config.StateMachineFolder = stateMachineFolder;
       
@@ -52,14 +52,14 @@ namespace ZalriRex.Statistics
 
 		public bool DebugActive
 		{
-			get { return ao.DebugActive; }
-			set { ao.DebugActive = value; }
+			get { return m_ReportingDatabase.DebugActive; }
+			set { m_ReportingDatabase.DebugActive = value; }
 		}
 
 		public ReportingDatabase ReportingDatabase
 		{
-			get { return ao; }
-			set { ao = value; }
+			get { return m_ReportingDatabase; }
+			set { m_ReportingDatabase = value; }
 		}
 
     public override void ProcessEvent(object obj)
@@ -78,7 +78,7 @@ namespace ZalriRex.Statistics
 
 			try
 			{
-				if (ao == null)
+				if (m_ReportingDatabase == null)
 					return;
 
 				int AgentActionIdentity = -1;
@@ -104,7 +104,7 @@ namespace ZalriRex.Statistics
           } 
 					// When both agent-stat and agent-action inserts are enabled, the action insert
 					// below overwrites this identity.
-					AgentActionIdentity = ao.AddAgent(AgentInfo);
+					AgentActionIdentity = m_ReportingDatabase.AddAgent(AgentInfo);
 				}
 
 				if (m_Config.InsertInToAgentActions)
@@ -127,7 +127,7 @@ namespace ZalriRex.Statistics
           }
 
         //add
-          AgentActionIdentity = ao.AddAgentAction(AgentInfo);
+          AgentActionIdentity = m_ReportingDatabase.AddAgentAction(AgentInfo);
 
           // Only an online action on a voice contact claims the buffered softphone stats.
           // ParticipatingAgenDesc2 is null when the agent is unknown, and the block is skipped.
@@ -146,7 +146,7 @@ namespace ZalriRex.Statistics
                   item.UTCDateTime, item.TimezoneOffset, item.AgentId, AgentActionIdentity, item.SoftphoneSessionId, item.SoftphoneQualityLevel,
                   item.SoftphoneAvgInputBitRate, item.SoftphoneAvgOutputBitRate, item.SoftphoneAvgJitter, item.SoftphoneAvgLoss, item.SoftphoneMaxJitter, item.SoftphoneMaxLoss);
 
-                int hddd = this.ao.AddSoftphoneStats(AgentStatInfo);
+                int hddd = this.m_ReportingDatabase.AddSoftphoneStats(AgentStatInfo);
               }
 					  }
 						// Cleared after writing so the same samples are not attached to a later
@@ -180,7 +180,7 @@ namespace ZalriRex.Statistics
 
 			try
 			{
-				if (ao != null)
+				if (m_ReportingDatabase != null)
 				{					
 					if (m_Config.InsertInToAgentStat)
 					{
@@ -196,7 +196,7 @@ namespace ZalriRex.Statistics
                                     0, true, RejectReason, "",
                                     agt.CurrentEventId /*EventId*/);
             AgentInfo.Extension = agt.Parameters.Extenstion;
-            ao.AddAgent(AgentInfo);
+            m_ReportingDatabase.AddAgent(AgentInfo);
 					}        
 
 					if (m_Config.InsertInToAgentStates)
@@ -211,7 +211,7 @@ namespace ZalriRex.Statistics
                                             agt.CurrentEventId /*EventId*/);
             AgentInfo.Extension = agt.Parameters.Extenstion;
 
-						ao.AddAgentState(AgentInfo);
+						m_ReportingDatabase.AddAgentState(AgentInfo);
 					}
 				}        
 			}
@@ -229,7 +229,7 @@ namespace ZalriRex.Statistics
 		  if (m_CurrentEventId <= this.m_LastProcessedEvent) return;
 			try
 			{
-				if (ao != null)
+				if (m_ReportingDatabase != null)
 				{
 					if (m_Config.InsertInToAgentStat)
 					{
@@ -241,7 +241,7 @@ namespace ZalriRex.Statistics
                                   agt.CurrentEventId /*EventId*/);
             AgentInfo.Extension = agt.Parameters.Extenstion;
         
-						ao.AddAgent(AgentInfo);
+						m_ReportingDatabase.AddAgent(AgentInfo);
 					}
 
 					if (m_Config.InsertInToAgentStates)
@@ -252,7 +252,7 @@ namespace ZalriRex.Statistics
                                             agt.CurrentEventId /*EventId*/);
             AgentInfo.Extension = agt.Parameters.Extenstion;
 
-						bool erq = ao.AddAgentState(AgentInfo);
+						bool erq = m_ReportingDatabase.AddAgentState(AgentInfo);
 					}
 				}
 			}
@@ -275,7 +275,7 @@ namespace ZalriRex.Statistics
 
       try
       {
-        if (ao == null)
+        if (m_ReportingDatabase == null)
           return;
 
         int AgentActionIdentity = -1;
@@ -329,7 +329,7 @@ namespace ZalriRex.Statistics
                   AgentInfo.Chat = ((agt.AgentWaitingList.History[i].Value | AgentWaitingAction.Chat) == agt.AgentWaitingList.History[i].Value);
                   AgentInfo.Mail = ((agt.AgentWaitingList.History[i].Value | AgentWaitingAction.Mail) == agt.AgentWaitingList.History[i].Value);
 
-                  AgentActionIdentity = ao.AddAgentAction(AgentInfo);
+                  AgentActionIdentity = m_ReportingDatabase.AddAgentAction(AgentInfo);
                 }
                 // Undefined and Aborted entries are marked saved without writing a row, so they
                 // are never looked at again.
@@ -462,7 +462,7 @@ namespace ZalriRex.Statistics
       AgentInfo.Chat = (contactDescription.Parameters.ContactType == MediaType.Chat);
       AgentInfo.Mail = (contactDescription.Parameters.ContactType == MediaType.Email);
 
-      ao.AddAgentAction(AgentInfo);
+      m_ReportingDatabase.AddAgentAction(AgentInfo);
 
       if (agent.SoftphoneStats.Count > 0)
       {
@@ -474,7 +474,7 @@ namespace ZalriRex.Statistics
               item.UTCDateTime, item.TimezoneOffset, item.AgentId, agent.LastOnlineAction, item.SoftphoneSessionId, item.SoftphoneQualityLevel,
               item.SoftphoneAvgInputBitRate, item.SoftphoneAvgOutputBitRate, item.SoftphoneAvgJitter, item.SoftphoneAvgLoss, item.SoftphoneMaxJitter, item.SoftphoneMaxLoss);
 
-            int hddd = this.ao.AddSoftphoneStats(AgentStatInfo);
+            int hddd = this.m_ReportingDatabase.AddSoftphoneStats(AgentStatInfo);
           }
         }
         agent.SoftphoneStats.Clear();
@@ -491,7 +491,7 @@ namespace ZalriRex.Statistics
 		protected override void ContactExtraData(ContactExtraData info)
 		{
 			base.ContactExtraData(info);
-			int hddd = ao.UpdateContact(info.ContactExternalType, info.ContactId, info.PropertyName, info.PropertyValue);
+			int hddd = m_ReportingDatabase.UpdateContact(info.ContactExternalType, info.ContactId, info.PropertyName, info.PropertyValue);
 		}
 		#endregion
 
@@ -506,7 +506,7 @@ namespace ZalriRex.Statistics
          db_LogEvent LogEventInfo = new db_LogEvent(info.UTCDateTime, info.TimezoneOffset,
                                                        info.UserId, info.Id,
                                                        info.Category, info.Type, info.Message);
-         int iVal = this.ao.AddLogEvent(LogEventInfo);
+         int iVal = this.m_ReportingDatabase.AddLogEvent(LogEventInfo);
       }
     }
 
@@ -516,7 +516,7 @@ namespace ZalriRex.Statistics
       db_RecordingEvent RecordingEventInfo = new db_RecordingEvent(info.UTCDateTime, info.TimezoneOffset, 
                                                                info.UserId, info.ContactId, info.RecordingId, info.Type); 
 
-      int hddd = this.ao.AddRecordingEvent(RecordingEventInfo);
+      int hddd = this.m_ReportingDatabase.AddRecordingEvent(RecordingEventInfo);
     }
     #endregion
 
@@ -553,9 +553,9 @@ namespace ZalriRex.Statistics
 					// A queue entry saved earlier is updated instead of inserted again. A result
 					// of 0 or more marks it saved and keeps the returned identity.
 					if (item.sysIsSaved)
-						iVal = ao.UpdateQueue(GetQueue(item, description.Parameters.ContactId), description.Parameters.ContactExternalType);
+						iVal = m_ReportingDatabase.UpdateQueue(GetQueue(item, description.Parameters.ContactId), description.Parameters.ContactExternalType);
 					else
-						iVal = ao.NewQueue(GetQueue(item, description.Parameters.ContactId), description.Parameters.ContactExternalType);
+						iVal = m_ReportingDatabase.NewQueue(GetQueue(item, description.Parameters.ContactId), description.Parameters.ContactExternalType);
 					
 					if (iVal >= 0)
 					{
@@ -574,12 +574,12 @@ namespace ZalriRex.Statistics
 					{
 						if (!m_Config.SaveQualificationInTopicOnlyLastOne)
 						{
-							iVal = ao.AddTopic(item, description.Parameters.ContactExternalType);
+							iVal = m_ReportingDatabase.AddTopic(item, description.Parameters.ContactExternalType);
 						}
 					}
 					else
 					{
-						iVal = ao.AddTopic(item, description.Parameters.ContactExternalType);
+						iVal = m_ReportingDatabase.AddTopic(item, description.Parameters.ContactExternalType);
 					}
 					
 					if (iVal >= 0)
@@ -612,12 +612,12 @@ namespace ZalriRex.Statistics
               (int)description.ContactQualification.OriginatorType,
               description.ContactQualification.OriginatorId);
 
-          int hddd = this.ao.AddTopic(TopicInfo, description.Parameters.ContactExternalType);
+          int hddd = this.m_ReportingDatabase.AddTopic(TopicInfo, description.Parameters.ContactExternalType);
         }
 
 				foreach (ContactIvrInformation itemIvr in description.HistoryIvrList)
 				{
-					int iVal = ao.AddIvr(GetIVR(itemIvr, description.Parameters.ContactId), description.Parameters.ContactExternalType);
+					int iVal = m_ReportingDatabase.AddIvr(GetIVR(itemIvr, description.Parameters.ContactId), description.Parameters.ContactExternalType);
 					
 					if (iVal >= 0)
 					{
@@ -631,14 +631,14 @@ namespace ZalriRex.Statistics
 						{
 							// Info rows refer to the IVR row by the identity AddIvr returned for
 							// it.
-							int iValIvrInfo = ao.AddIvrInfo(GetIVR(iVal, item), description.Parameters.ContactExternalType);
+							int iValIvrInfo = m_ReportingDatabase.AddIvrInfo(GetIVR(iVal, item), description.Parameters.ContactExternalType);
 						}
 					}
 				}
 
 				foreach (db_Overflow item in description.OverflowList)
 				{
-					if (ao.AddOverflow(item))
+					if (m_ReportingDatabase.AddOverflow(item))
 						item.sysIsSaved = true;
 				}
 
@@ -648,12 +648,12 @@ namespace ZalriRex.Statistics
           db_ContactUserData ContactUserDataInfo = new db_ContactUserData();
           ContactUserDataInfo.Id = description.Parameters.ContactId;
           ContactUserDataInfo.Memo = description.Parameters.Memo;
-          bool returnBool = ao.AddContactUserData(ContactUserDataInfo);
+          bool returnBool = m_ReportingDatabase.AddContactUserData(ContactUserDataInfo);
 				}
 
 				foreach (ContactConsultItem value in description.HistoryConsultList)
 				{
-					if (ao.AddConsult(GetConsult(description.Parameters.ContactId, value), description.Parameters.ContactExternalType))
+					if (m_ReportingDatabase.AddConsult(GetConsult(description.Parameters.ContactId, value), description.Parameters.ContactExternalType))
 						value.IsSaved = true;
 				}
 			}
@@ -671,7 +671,7 @@ namespace ZalriRex.Statistics
 			contact.DisconnectPartyId = (int) description.Parameters.DisconnectParty;          
       contact.LastEventId = description.CurrentEventId;
       
-		  return ao.NewVoiceContact(contact, (ContactExternalTypes) contact.ContactTypeId);
+		  return m_ReportingDatabase.NewVoiceContact(contact, (ContactExternalTypes) contact.ContactTypeId);
 		}
 
 		internal bool SaveEMailContact(ContactDescription description)
@@ -680,7 +680,7 @@ namespace ZalriRex.Statistics
 			
       contact = (db_EMailContact) GetContact(description, (db_Contact) contact);
 			
-			return ao.NewEMailContact(contact, (ContactExternalTypes) contact.ContactTypeId);
+			return m_ReportingDatabase.NewEMailContact(contact, (ContactExternalTypes) contact.ContactTypeId);
 		}
 
 		internal bool SaveChatContact(ContactDescription description)
@@ -693,7 +693,7 @@ namespace ZalriRex.Statistics
 			contact.MsgReceived = description.ContactMsgReceived;
 			contact.MsgSend = description.ContactMsgSend;
 
-			return ao.NewChatContact(contact, (ContactExternalTypes) contact.ContactTypeId);
+			return m_ReportingDatabase.NewChatContact(contact, (ContactExternalTypes) contact.ContactTypeId);
     }
 
     #endregion
