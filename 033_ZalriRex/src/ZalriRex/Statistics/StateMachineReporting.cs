@@ -146,7 +146,7 @@ namespace ZalriRex.Statistics
                   item.UTCDateTime, item.TimezoneOffset, item.AgentId, AgentActionIdentity, item.SoftphoneSessionId, item.SoftphoneQualityLevel,
                   item.SoftphoneAvgInputBitRate, item.SoftphoneAvgOutputBitRate, item.SoftphoneAvgJitter, item.SoftphoneAvgLoss, item.SoftphoneMaxJitter, item.SoftphoneMaxLoss);
 
-                int hddd = this.m_ReportingDatabase.AddSoftphoneStats(AgentStatInfo);
+                this.m_ReportingDatabase.AddSoftphoneStats(AgentStatInfo);
               }
 					  }
 						// Cleared after writing so the same samples are not attached to a later
@@ -252,7 +252,7 @@ namespace ZalriRex.Statistics
                                             agt.CurrentEventId /*EventId*/);
             AgentInfo.Extension = agt.Parameters.Extenstion;
 
-						bool erq = m_ReportingDatabase.AddAgentState(AgentInfo);
+						m_ReportingDatabase.AddAgentState(AgentInfo);
 					}
 				}
 			}
@@ -474,7 +474,7 @@ namespace ZalriRex.Statistics
               item.UTCDateTime, item.TimezoneOffset, item.AgentId, agent.LastOnlineAction, item.SoftphoneSessionId, item.SoftphoneQualityLevel,
               item.SoftphoneAvgInputBitRate, item.SoftphoneAvgOutputBitRate, item.SoftphoneAvgJitter, item.SoftphoneAvgLoss, item.SoftphoneMaxJitter, item.SoftphoneMaxLoss);
 
-            int hddd = this.m_ReportingDatabase.AddSoftphoneStats(AgentStatInfo);
+            this.m_ReportingDatabase.AddSoftphoneStats(AgentStatInfo);
           }
         }
         agent.SoftphoneStats.Clear();
@@ -491,7 +491,7 @@ namespace ZalriRex.Statistics
 		protected override void ContactExtraData(ContactExtraData info)
 		{
 			base.ContactExtraData(info);
-			int hddd = m_ReportingDatabase.UpdateContact(info.ContactExternalType, info.ContactId, info.PropertyName, info.PropertyValue);
+			m_ReportingDatabase.UpdateContact(info.ContactExternalType, info.ContactId, info.PropertyName, info.PropertyValue);
 		}
 		#endregion
 
@@ -516,7 +516,7 @@ namespace ZalriRex.Statistics
       db_RecordingEvent RecordingEventInfo = new db_RecordingEvent(info.UTCDateTime, info.TimezoneOffset, 
                                                                info.UserId, info.ContactId, info.RecordingId, info.Type); 
 
-      int hddd = this.m_ReportingDatabase.AddRecordingEvent(RecordingEventInfo);
+      this.m_ReportingDatabase.AddRecordingEvent(RecordingEventInfo);
     }
     #endregion
 
@@ -612,7 +612,7 @@ namespace ZalriRex.Statistics
               (int)description.ContactQualification.OriginatorType,
               description.ContactQualification.OriginatorId);
 
-          int hddd = this.m_ReportingDatabase.AddTopic(TopicInfo, description.Parameters.ContactExternalType);
+          this.m_ReportingDatabase.AddTopic(TopicInfo, description.Parameters.ContactExternalType);
         }
 
 				foreach (ContactIvrInformation itemIvr in description.HistoryIvrList)
