@@ -44,23 +44,23 @@ namespace ZalriRex.Statistics
             }
             catch( System.IO.DirectoryNotFoundException dirnotfound )
             {
-                MonitoringLog(string.Format(global::A.CO.A(16245), (object) filename),ZalriRex.ApplicationServer.Diagnostics.MonitoringLevel.WarningInformation);
+                MonitoringLog(string.Format(global::A.CO.A(16245), filename),ZalriRex.ApplicationServer.Diagnostics.MonitoringLevel.WarningInformation);
                 throw dirnotfound;
             }
             catch (System.IO.FileNotFoundException filenotfound)
             {
-                MonitoringLog(string.Format(global::A.CO.A(16383), (object) filename), ZalriRex.ApplicationServer.Diagnostics.MonitoringLevel.WarningInformation);
+                MonitoringLog(string.Format(global::A.CO.A(16383), filename), ZalriRex.ApplicationServer.Diagnostics.MonitoringLevel.WarningInformation);
                 throw filenotfound;
             }
             catch (SerializationException serializationerror)
             {
-                MonitoringLog(string.Format(global::A.CO.A(16517), (object) filename), ZalriRex.ApplicationServer.Diagnostics.MonitoringLevel.WarningInformation);
-                MonitoringLog(string.Format(global::A.CO.A(16673), (object) serializationerror.ToString()), ZalriRex.ApplicationServer.Diagnostics.MonitoringLevel.Error);
+                MonitoringLog(string.Format(global::A.CO.A(16517), filename), ZalriRex.ApplicationServer.Diagnostics.MonitoringLevel.WarningInformation);
+                MonitoringLog(string.Format(global::A.CO.A(16673), serializationerror.ToString()), ZalriRex.ApplicationServer.Diagnostics.MonitoringLevel.Error);
                 throw serializationerror;
             }
             catch (Exception exception)
             {
-                MonitoringLog(string.Format(global::A.CO.A(16673), (object) exception.ToString()), ZalriRex.ApplicationServer.Diagnostics.MonitoringLevel.Error);
+                MonitoringLog(string.Format(global::A.CO.A(16673), exception.ToString()), ZalriRex.ApplicationServer.Diagnostics.MonitoringLevel.Error);
                 return null;
             }
             finally

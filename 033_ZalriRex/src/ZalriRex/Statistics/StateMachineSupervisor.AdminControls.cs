@@ -352,7 +352,7 @@ namespace ZalriRex.Statistics
                 if (e.DataClass == SupervisionDataClass.Agent)
                 {
                     //通話中Radioボタン初期化 ----------
-                    m_FileStore.SetPropertyStateIsCall((SupervisionBaseClass)m_AgentList[e.Identifier]);
+                    m_FileStore.SetPropertyStateIsCall(m_AgentList[e.Identifier]);
 
 
                     // RefeshType is a flag set, so one event can carry several refresh kinds. The
@@ -423,7 +423,7 @@ namespace ZalriRex.Statistics
                 else if (e.DataClass == SupervisionDataClass.Queue)
                 {
                     //通話中Radioボタン初期化 ----------
-                    m_FileStore.SetPropertyStateIsCall((SupervisionBaseClass)m_QueueList[e.Identifier]);
+                    m_FileStore.SetPropertyStateIsCall(m_QueueList[e.Identifier]);
 
                     // Queue messages cover Parameter, Realtime and History only. A Production flag
                     // on a queue event sends nothing.
@@ -480,7 +480,7 @@ namespace ZalriRex.Statistics
                 else if (e.DataClass == SupervisionDataClass.Inbound)
                 {
                     //通話中Radioボタン初期化 ----------
-                    m_FileStore.SetPropertyStateIsCall((SupervisionBaseClass)m_InboundList[e.Identifier]);
+                    m_FileStore.SetPropertyStateIsCall(m_InboundList[e.Identifier]);
 
                     // Inbound handling mirrors the agent case, except that realtime data comes
                     // from the RealTime sub-object.
@@ -554,7 +554,7 @@ namespace ZalriRex.Statistics
                     if (!string.IsNullOrEmpty(e.Identifier))
                     {
                         //通話中Radioボタン初期化 ----------
-                        m_FileStore.SetPropertyStateIsCall((SupervisionBaseClass)m_OutboundList[e.Identifier]);
+                        m_FileStore.SetPropertyStateIsCall(m_OutboundList[e.Identifier]);
 
                         if ((e.RefeshType | SupervisionRefreshType.Parameter) == e.RefeshType)
                         {
@@ -623,7 +623,7 @@ namespace ZalriRex.Statistics
                 else if (e.DataClass == SupervisionDataClass.Team)
                 {
                     //通話中Radioボタン初期化 ----------
-                    m_FileStore.SetPropertyStateIsCall((SupervisionBaseClass)m_TeamList[e.Identifier]);
+                    m_FileStore.SetPropertyStateIsCall(m_TeamList[e.Identifier]);
 
                     if ((e.RefeshType | SupervisionRefreshType.Parameter) == e.RefeshType)
                     {
@@ -649,7 +649,7 @@ namespace ZalriRex.Statistics
                     if (!string.IsNullOrEmpty(e.Identifier))
                     {
                         //通話中Radioボタン初期化 ----------
-                        m_FileStore.SetPropertyStateIsCall((SupervisionBaseClass)m_CampaignList[e.Identifier]);
+                        m_FileStore.SetPropertyStateIsCall(m_CampaignList[e.Identifier]);
 
                         // For campaigns, a Parameter flag or a Production flag both resend the
                         // campaign's own value array. A Production event therefore produces two
