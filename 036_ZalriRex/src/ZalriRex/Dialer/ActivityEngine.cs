@@ -576,7 +576,7 @@ namespace ZalriRex.Dialer
        /// </summary>
        public int LockedConnectedOrProgressing(string dialGroup)
        {
-           int cant = 0;
+           int count = 0;
            try
            {
                IList<Contact> details = null;
@@ -596,7 +596,7 @@ namespace ZalriRex.Dialer
                        {
                            if (details[x].DialGroup != null && details[x].DialGroup == dialGroup && details[x].LockId != null)
                            {
-                               if (details[x].State == DialingState.Connected || details[x].State == DialingState.Ringing || details[x].State == DialingState.Progressing) cant++;
+                               if (details[x].State == DialingState.Connected || details[x].State == DialingState.Ringing || details[x].State == DialingState.Progressing) count++;
                            }
                        }
                        catch { }
@@ -604,7 +604,7 @@ namespace ZalriRex.Dialer
                }
            }
            catch { }
-           return cant;
+           return count;
        }
 
         //Añadido para predictive handling
