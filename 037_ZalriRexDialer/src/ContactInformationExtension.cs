@@ -35,17 +35,17 @@ namespace ZalriRex.Dialer
             foreach (var f in ci.MeaningfulFields)
             {
                 var meaning = (FieldMeaning)f.Item1;
-                System.Collections.Generic.List<object> ll = null;
+                System.Collections.Generic.List<object> values = null;
 
                 if (!lst.ContainsKey(meaning))
                 {
-                    ll = new System.Collections.Generic.List<object>();
-                    lst.Add(meaning, ll);
+                    values = new System.Collections.Generic.List<object>();
+                    lst.Add(meaning, values);
                 }
                 else
-                    ll = lst[meaning] as System.Collections.Generic.List<object>;
+                    values = lst[meaning] as System.Collections.Generic.List<object>;
 
-                ll.Add(f.Item2);
+                values.Add(f.Item2);
             }
             info.DataProperties = lst;
 

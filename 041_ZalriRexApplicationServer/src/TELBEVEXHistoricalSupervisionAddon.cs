@@ -168,10 +168,10 @@ namespace ZalriRex.ApplicationServer
                 if (String.IsNullOrEmpty(m_ConfigFile))
                     m_ConfigFile = "TELBEVEXHistoricalSupervision.config";
 
-                string __temp = _definition.Settings["ReportingDatabaseConnectionString"];
+                string connectionString = _definition.Settings["ReportingDatabaseConnectionString"];
                 // When no reporting connection is configured locally, the settings of the
                 // "statistics" service are used if that service exists.
-                if (String.IsNullOrEmpty(__temp))
+                if (String.IsNullOrEmpty(connectionString))
                 {
                     _otherDefinition = m_DomainSettings.GetApplicationSettingsByServiceId("statistics");
                     if (_otherDefinition != null)
@@ -187,10 +187,10 @@ namespace ZalriRex.ApplicationServer
 				    m_ReportingConnectionProperties = DBConnectionHelper.GetDBConnectionProperties(m_DomainSettings, m_AppDefinition, "ReportingDatabaseConnectionString");
                 }
 
-                __temp = _definition.Settings["AdminDatabaseConnectionString"];
+                connectionString = _definition.Settings["AdminDatabaseConnectionString"];
                 // The admin connection falls back the same way to the "admin" service, which
                 // stores its string under "connection".
-                if (String.IsNullOrEmpty(__temp))
+                if (String.IsNullOrEmpty(connectionString))
                 {
                     _otherDefinition = m_DomainSettings.GetApplicationSettingsByServiceId("admin");
                     if (_otherDefinition != null)

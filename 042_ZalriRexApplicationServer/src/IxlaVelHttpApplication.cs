@@ -1207,7 +1207,7 @@ namespace ZalriRex.ApplicationServer
                     else if (propertyInfo.PropertyType == typeof(DateTime?))
                     {
                         int millisecondsDayTime = 0;
-                        long permutationOfTicks = 0;
+                        long seconds = 0;
 
                         if (string.IsNullOrEmpty(rawValue) || rawValue.Equals("0"))
                         {
@@ -1238,9 +1238,9 @@ namespace ZalriRex.ApplicationServer
                                 yesChanges = true;
                             }
                         }
-                        else if (long.TryParse(rawValue, out permutationOfTicks))
+                        else if (long.TryParse(rawValue, out seconds))
                         {
-                            DateTime time = new DateTime(permutationOfTicks * 10000000);
+                            DateTime time = new DateTime(seconds * 10000000);
                             time = DateTime.SpecifyKind(time, DateTimeKind.Utc);
 
                             propertyInfo.SetValue(supModelObject, time);

@@ -326,7 +326,7 @@ namespace Belnolia.Client.Softphone
             var handler = new CallEventsHandler();
             handler.OnCallSipHeaderFields += new OnCallSipHeaderFields(OnCallSipHeaderFields);
             handler.OnCallExtendedError += new OnCallExtendedError(OnCallExtendedError);
-            handler.OnCallNetworkQualityLevel += new OnCallNetworkQualityLevel(zzOnCallNetworkQualityLevel);
+            handler.OnCallNetworkQualityLevel += new OnCallNetworkQualityLevel(OnCallNetworkQualityLevel);
             handler.OnCallNetworkStatistics += new OnCallNetworkStatistics(OnCallNetworkStatistics);
             handler.OnCallStatusChanged += new OnCallStatusChanged(OnCallStatusChanged);
             OnCallStatusChanged(call, call.Status);
@@ -393,7 +393,7 @@ namespace Belnolia.Client.Softphone
             Trace.WriteLine(String.Format("Call extended error {0}", error.Message), "ZdkControl");
         }
 
-        private void zzOnCallNetworkQualityLevel(Call call, int callChannel, ZDK_NET.NetworkQualityLevel qLevel)
+        private void OnCallNetworkQualityLevel(Call call, int callChannel, ZDK_NET.NetworkQualityLevel qLevel)
         {
             Belnolia.Client.Softphone.NetworkQualityLevel nqLevel = Softphone.NetworkQualityLevel.Unknown;
             switch (qLevel)
