@@ -103,7 +103,7 @@ namespace ZalriRex.Dialer
 			if(total < 5)
 				return 0.0f;
 
-			return (float)readys/(float) total;
+			return (float)readys/total;
 		}
 
 		public float ReadyProbabilityFromOnline(int duration, int predictTime)
@@ -127,7 +127,7 @@ namespace ZalriRex.Dialer
 			if(total < 5)
 				return 0.0f;
 
-			return (float)readys/(float) total;
+			return (float)readys/total;
 		}
 
 		/// <summary>

@@ -104,7 +104,7 @@ namespace ZalriRex.ApplicationServer
                 // SettingsChanged has to run before the stored procedure is created below, because
                 // the procedure text takes its catalog name from m_ReportingConnectionProperties,
                 // which SettingsChanged assigns.
-                SettingsChanged((BaseSettings)(object)appDefinition);                 
+                SettingsChanged((BaseSettings)appDefinition);                 
                 m_MainConnectionProperties = DBConnectionHelper.GetDBConnectionProperties(m_DomainSettings, appDefinition, "connectionString");
                  
                 // TimeKey's structure is verified and updated in the statistics database before
@@ -336,7 +336,7 @@ namespace ZalriRex.ApplicationServer
                             // The reset time, not the current time, becomes the end of the range.
                             // If the reader returns no row, rangeEnd stays at the current UTC
                             // time.
-                            rangeEnd = (DateTime)resultSet.GetDateTime(0);                                
+                            rangeEnd = resultSet.GetDateTime(0);                                
                             if (getHistory) histories.AppendLine(string.Format("{0} - {1}", rangeStart, rangeEnd));                                
                         }                            
 

@@ -1226,7 +1226,7 @@ namespace ZalriRex.ApplicationServer
                             DateTime now = DateTime.Now;
                             DateTime time = new DateTime(now.Year, now.Month, now.Day);
                             time = DateTime.SpecifyKind(time, DateTimeKind.Utc);
-                            time = time.AddMilliseconds((double)millisecondsDayTime);
+                            time = time.AddMilliseconds(millisecondsDayTime);
 
                             propertyInfo.SetValue(supModelObject, time);
 
