@@ -1240,7 +1240,7 @@ namespace ZalriRex.ApplicationServer
                         }
                         else if (long.TryParse(rawValue, out seconds))
                         {
-                            DateTime time = new DateTime(seconds * 10000000);
+                            DateTime time = new DateTime(seconds * TimeSpan.TicksPerSecond);
                             time = DateTime.SpecifyKind(time, DateTimeKind.Utc);
 
                             propertyInfo.SetValue(supModelObject, time);

@@ -543,7 +543,7 @@ namespace ZalriRex.ApplicationServer
                             // and turned into ticks, 10,000,000 per second. For example,
                             // 63,000,000,000 becomes ticks 630,000,000,000,000,000, counted from
                             // year 1.
-                            DateTime dt = new DateTime(tempInt64 * 10000000);
+                            DateTime dt = new DateTime(tempInt64 * TimeSpan.TicksPerSecond);
 
                             property.SetValue(supModelObject, dt);
                             if ((previousSupModelObject != null && !dt.Equals(property.GetValue(previousSupModelObject))) || previousSupModelObject == null)
