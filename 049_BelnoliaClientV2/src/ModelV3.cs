@@ -564,15 +564,15 @@ namespace Belnolia.ClientV2
         {
             if (Contains(key))
                 return this[key];
-            TItem tmp = new TItem();
+            TItem item = new TItem();
 
             // The key must be set before Add, because KeyedCollection reads GetKeyForItem at
             // insertion to index the item. Changing m_Key later does not move the item to a new
             // key.
-            tmp.m_Key = key;
-            this.Add(tmp);
+            item.m_Key = key;
+            this.Add(item);
 
-            return tmp;
+            return item;
         }
         /// <summary>
         /// A missing key gives null, not an exception, so callers must check the result. A null key
