@@ -1092,7 +1092,7 @@ namespace ZalriRex.ApplicationServer
             }
         }
 
-        private void OnDoDoLastConversationListen(
+        private void OnDoLastConversationListen(
                 ZalriRex.Dispatcher.DispatcherItemTypes item,
                 string itemId,
                 string triggerId,
@@ -1106,7 +1106,7 @@ namespace ZalriRex.ApplicationServer
                 var playBack = (Boolean)paramsArray[1];
 
                 Monitoring.Log(
-                            String.Format("OnDoDoLastConversationListen {0} {1} {2}", itemId, queryItem, playBack),
+                            String.Format("OnDoLastConversationListen {0} {1} {2}", itemId, queryItem, playBack),
                             "DispatcherEvt");
 
                 if (playBack)

@@ -175,7 +175,7 @@ namespace ZalriRex.ApplicationServer
 				m_DispatcherClient.RegisterTriggerTarget("@@VoiceConnectionNotNeeded", new ZalriRex.Dispatcher.DispatcherTriggerDelegate(OnVoiceConnectionNotNeeded));
 				m_DispatcherClient.RegisterTriggerTarget("@@DoRecordingListen", new ZalriRex.Dispatcher.DispatcherTriggerDelegate(OnDoVoicemailListen));
 				m_DispatcherClient.RegisterTriggerTarget("@@DoVoicemailListen", new ZalriRex.Dispatcher.DispatcherTriggerDelegate(OnDoVoicemailListen));
-				m_DispatcherClient.RegisterTriggerTarget("@@DoLastConversationListen", new ZalriRex.Dispatcher.DispatcherTriggerDelegate(OnDoDoLastConversationListen));
+				m_DispatcherClient.RegisterTriggerTarget("@@DoLastConversationListen", new ZalriRex.Dispatcher.DispatcherTriggerDelegate(OnDoLastConversationListen));
 
 				//Register properties that can be fetched
 				m_DispatcherClient.RegisterDataChangeTarget("@@DistributionInfo", new ZalriRex.Dispatcher.DispatcherDataDelegate(OnDistributionInfoChanged));
