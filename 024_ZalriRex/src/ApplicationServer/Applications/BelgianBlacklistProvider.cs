@@ -495,9 +495,7 @@ namespace ZalriRex.ApplicationServer.Applications
 							int cachedLevel = levels[i];
 							if( m_Entries.ContainsKey( numbers[i] ) )
 							{
-								int oldLevel = ((BelgianBlackListEntry)m_Entries[numbers[i]]).Level;
-								if( (levels[i]==(int)BlackListLevel.BlacklistedDNCR && (oldLevel==(int)BlackListLevel.BlacklistedAll || oldLevel==3)) || (levels[i]==(int)BlackListLevel.BlacklistedAll && (oldLevel==(int)BlackListLevel.BlacklistedDNCR || oldLevel==3)) )
-									cachedLevel = 3;
+								cachedLevel = BlackListLevels.Merge( ((BelgianBlackListEntry)m_Entries[numbers[i]]).Level, levels[i] );
 								m_Entries.Remove( numbers[i] );
 							}
 
@@ -542,9 +540,7 @@ namespace ZalriRex.ApplicationServer.Applications
 				int cachedLevel = level;
 				if( m_Entries.ContainsKey( number ) )
 				{
-					int oldLevel = ((BelgianBlackListEntry)m_Entries[number]).Level;
-					if( (level==(int)BlackListLevel.BlacklistedDNCR && (oldLevel==(int)BlackListLevel.BlacklistedAll || oldLevel==3)) || (level==(int)BlackListLevel.BlacklistedAll && (oldLevel==(int)BlackListLevel.BlacklistedDNCR || oldLevel==3)) )
-						cachedLevel = 3;
+					cachedLevel = BlackListLevels.Merge( ((BelgianBlackListEntry)m_Entries[number]).Level, level );
 					m_Entries.Remove( number );
 				}
 

@@ -512,9 +512,7 @@ namespace ZalriRex.ApplicationServer.Applications
 				int cachedLevel = level;
 				if (m_Entries.ContainsKey(number))
 				{
-					int oldLevel = ((UsBlackListEntry)m_Entries[number]).Level;
-					if ((level == 2 && (oldLevel == 1 || oldLevel == 3)) || (level == 1 && (oldLevel == 2 || oldLevel == 3)))
-						cachedLevel = 3;
+					cachedLevel = BlackListLevels.Merge(((UsBlackListEntry)m_Entries[number]).Level, level);
 					m_Entries.Remove(number);
 				}
 
