@@ -207,10 +207,7 @@ namespace ZalriRex.SipServer
 			IDispatcher dispatcher = Settings.Domain["Dispatcher"] as IDispatcher;
 			if (dispatcher is MainDispatcher)
 			{
-				if (dispatcher is MainDispatcher)
-				{
-					m_DispatcherClient = new DispatcherClient(dispatcher, DispatcherItemTypes.Agent, DispatcherEventTypes.ItemDataChanged | DispatcherEventTypes.Trigger, DispatcherDataModes.Changes);
-				}
+				m_DispatcherClient = new DispatcherClient(dispatcher, DispatcherItemTypes.Agent, DispatcherEventTypes.ItemDataChanged | DispatcherEventTypes.Trigger, DispatcherDataModes.Changes);
 				// Contact merge triggers are routed to the conversation whose x-cr-con property
 				// equals the contact id.
 				m_DispatcherClient.RegisterTriggerTarget(DispatcherItemTypes.Contact, Belnolia.DispatcherWellKnown.Contact.Triggers.MergeProperties, new DispatcherTriggerDelegate((item, itemId, triggerId, parameters) =>
