@@ -347,6 +347,10 @@ namespace Tests
                 Http("GET", rows, cookie + "Authorization: " + answer + "\r\n"));
             answer = DigestAuthentication.GetClientAuthentication("GET", rows + "&output=csv", digest, new NetworkCredential("contextdata", "secret"));
             Assert.Contains("2,\"Bob\"", Http("GET", rows + "&output=csv", cookie + "Authorization: " + answer + "\r\n"));
+            // an unknown encoding is answered 400, as a failed query is
+            string bad = "/contextdata/adminConnection/GetRestRows?@id=i,2&encoding=nope";
+            answer = DigestAuthentication.GetClientAuthentication("GET", bad, digest, new NetworkCredential("contextdata", "secret"));
+            Assert.Equal(400, Status(Http("GET", bad, cookie + "Authorization: " + answer + "\r\n")));
         }
 
         /// <summary>A request that keeps the status it is rejected with.</summary>

@@ -582,8 +582,6 @@ namespace ZalriRex.ContextData
             if (urlArgs.ContainsKey("skip")) { useSkipped = true; skippedTables = int.Parse(urlArgs["skip"]); }
             if (urlArgs.ContainsKey("timeout")) timeout = int.Parse(urlArgs["timeout"]);
             if (urlArgs.ContainsKey("schema")) genSchema = bool.Parse(urlArgs["schema"]);
-            if (urlArgs.ContainsKey("encoding")) encoding = Encoding.GetEncoding(urlArgs["encoding"]);
-            if (urlArgs.ContainsKey("nonull")) omitNulls = bool.Parse(urlArgs["nonull"]);
 
             try
             {
@@ -594,6 +592,8 @@ namespace ZalriRex.ContextData
                 // execute sprocedure
                 try
                 {
+                    if (urlArgs.ContainsKey("encoding")) encoding = Encoding.GetEncoding(urlArgs["encoding"]);
+                    if (urlArgs.ContainsKey("nonull")) omitNulls = bool.Parse(urlArgs["nonull"]);
                     reader = sqlCmd.ExecuteReader();
                 }
                 catch (Exception ex)
