@@ -377,6 +377,21 @@ namespace Tests
             Assert.Equal(406, request.Status);
         }
 
+        private sealed class Counter : ContextDataObject
+        {
+            public long Count { get; set; }
+            public Counter(XmlNode source) : base(source) { }
+        }
+
+        [Fact]
+        public void ContextDataUpdateSendsAChangedMemberOfAnotherTypeThanItsNode()
+        {
+            var doc = new XmlDocument();
+            doc.LoadXml("<Element><Count type=\"int\">5</Count></Element>");
+            var counter = new Counter(doc.DocumentElement) { Count = 6 };
+            Assert.Equal("<Element><Count type=\"long\">6</Count></Element>", counter.BuildXmlUpdate()?.OuterXml);
+        }
+
         [Fact]
         public void ModifiedPropertiesManifestAndXmlPacking()
         {

@@ -192,11 +192,11 @@ namespace ZalriRex.ContextData
                             }
                             else
                             {
-                                if ( newValue is System.IComparable )
+                                if ( newValue is System.IComparable && newValue.GetType() == currValue.GetType() )
                                 {
-                                    // CompareTo against a value of a different type throws, and
-                                    // the node is then skipped. For example, an int member read
-                                    // from an untyped, string node.
+                                    // CompareTo takes only a value of the same type. A value of
+                                    // another type, such as a long member read from an int node,
+                                    // goes to Equals below, which counts it as changed.
                                     if ( ((IComparable)newValue).CompareTo(currValue) != 0 )
                                         needUpdate = true;
                                 } 
