@@ -54,7 +54,7 @@ namespace Belnolia.Api.Models.Chat
 		/// Identifier of the last action
 		/// </summary>
 		[DataMember, Description("Identifier of the last action")]
-		public DateTime LastActionId { get; protected set; }
+		public string LastActionId { get; protected set; }
 
 		/// <summary>
 		/// Time of the last action
