@@ -372,6 +372,20 @@ namespace Tests
         }
 
         [Fact]
+        public void DigestAuthenticationExpectsTheAgentsStoredPassword()
+        {
+            AdminAccess admin = Agents();
+            ClientApp app = Client(new MainDispatcher(), admin);
+            var session = new HttpSession("d1", "agent", null, 100);
+            string challenge, again;
+            Assert.False(DigestAuthentication.ValidateAuthentication(app, session, "GET", "/agent/", null, out challenge));
+            Func<string, bool> digest = password => DigestAuthentication.ValidateAuthentication(app, session, "GET", "/agent/",
+                DigestAuthentication.GetClientAuthentication("GET", "/agent/", challenge, new NetworkCredential("agent1", password)), out again);
+            Assert.False(digest("agent1"));
+            Assert.True(digest(admin.GetAgent("A1").Password));
+        }
+
+        [Fact]
         public void SignOnChecksPasswordsWithTheDirectoryStandIn()
         {
             AdminAccess admin = Agents();

@@ -369,7 +369,7 @@ namespace Belnolia.Applications
 			Agent agent = m_AdminAccess.GetAgentByAccount(userName);
 			if (agent == null) return null;
 
-			return new NetworkCredential(userName, userName);
+			return new NetworkCredential(userName, agent.Password);
 		}
 
 		public override bool Authorize(NetworkCredential credential, IHttpSession session) {
