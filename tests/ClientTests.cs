@@ -386,6 +386,21 @@ namespace Tests
         }
 
         [Fact]
+        public void ASupervisorsViewRestrictionHidesAnInformationLevel()
+        {
+            var encrypt = new AdminAccess(new DBConnectionProperties(""));
+            AdminAccess admin = DataTests.Admin(
+                new Agent { Id = "S1", Account = "sup1", Password = encrypt.EncryptPassword("s"), State = 1, SupervisorRights = 1 },
+                new Agent { Id = "A1", Account = "agent1", State = 1 },
+                new ViewRestriction { Id = "R1", UserId = "S1", TargetType = (int)RestrictionTargetType.Agent, TargetId = "A1", InformationLevel = (int)RestrictionInformationLevel.RemarkOnly });
+            HttpSession sup = Login(Client(new MainDispatcher(), admin), "local\\sup1:s", "Supervisor");
+            object state = sup["agent"];
+            MethodInfo isAllowed = typeof(ClientApp).Assembly.GetType("Belnolia.Applications.SupCheckFilter").GetMethod("IsAllowed", new[] { typeof(AdminAccess), state.GetType(), typeof(string), typeof(string) });
+            Assert.True((bool)isAllowed.Invoke(null, new object[] { admin, state, "Agent_A1", null }));
+            Assert.False((bool)isAllowed.Invoke(null, new object[] { admin, state, "Agent_A1", "@@Remarks" }));
+        }
+
+        [Fact]
         public void SignOnChecksPasswordsWithTheDirectoryStandIn()
         {
             AdminAccess admin = Agents();

@@ -313,6 +313,21 @@ namespace Tests
         }
 
         [Fact]
+        public void SupCheckFilterAppliesTheViewRestrictionsOfAnInformationLevel()
+        {
+            AdminAccess admin = DataTests.Admin(
+                new ZalriRex.Admin.Agent { Id = "S1", SupervisorRights = 1, State = 1 },
+                new ZalriRex.Admin.Agent { Id = "A1", State = 1 },
+                new ZalriRex.Admin.ViewRestriction { Id = "R1", UserId = "S1", TargetType = (int)ZalriRex.Admin.RestrictionTargetType.Agent, TargetId = "A1", InformationLevel = (int)ZalriRex.Admin.RestrictionInformationLevel.RemarkOnly });
+            var session = new HttpSession("s1", "app", null, 10);
+            session["AgentID"] = "S1";
+            MethodInfo isAllowed = Server.GetType("ZalriRex.ApplicationServer.SupCheckFilter", true).GetMethod("IsAllowed", new[] { typeof(AdminAccess), typeof(IHttpSession), typeof(string), typeof(string) });
+            Assert.True((bool)isAllowed.Invoke(null, new object[] { admin, session, "Agent_A1", "@@Parameters" }));
+            // the remarks of A1 are denied to S1
+            Assert.False((bool)isAllowed.Invoke(null, new object[] { admin, session, "Agent_A1", "@@Remarks" }));
+        }
+
+        [Fact]
         public void SupCheckFilterReachesActivitiesByTheirPrefixes()
         {
             AdminAccess admin = DataTests.Admin(

@@ -84,6 +84,12 @@ namespace ZalriRex.ApplicationServer
                 // on with the default type and a null targetId.
                 targetType = (RestrictionTargetType)Enum.Parse(typeof(RestrictionTargetType), type, true);
 	            targetId = sourceId.Substring(index + 1);
+                // @@Remarks and @@Message are remark information; a key that names no restriction
+                // level (@@Parameters, @@RealTime...) leaves None and is checked as the node.
+                if (information == "@@Remarks" || information == "@@Message")
+                    infoLevel = RestrictionInformationLevel.RemarkOnly;
+                else if (information != null)
+                    Enum.TryParse(information.TrimStart('@'), true, out infoLevel);
                 if (trace != null) trace.Log($"TargetType:{targetType} TargetId:{targetId} InfoLevel:{infoLevel}", "AllowedView");
 	        }
 	        catch (Exception ex)
@@ -91,8 +97,10 @@ namespace ZalriRex.ApplicationServer
 	            if (trace != null) trace.Log(ex.Message, "AllowedView");
 	        }
 
-	        // The information level is part of the cache key but is not passed to the check.
-	        var retValue = IsAllowed(adminAccess, session["AgentID"] as string, targetType, targetId);
+	        // An information level must also pass the supervisor's view restrictions for that level.
+	        var retValue = IsAllowed(adminAccess, session["AgentID"] as string, targetType, targetId)
+	            && (infoLevel == RestrictionInformationLevel.None || global::Belnolia.Applications.SupCheckFilter.IsAllowed(adminAccess,
+	                adminAccess.GetAgentViewRestrictions(session["AgentID"] as string), targetType, targetId, infoLevel, trace));
 
             if (trace != null)
             {

@@ -89,7 +89,8 @@ namespace Belnolia.Applications
                     return true;
                 }
 
-                bool isAllowed = IsAllowed(adminAccess, state.AgentID, targetType, targetId);
+                bool isAllowed = IsAllowed(adminAccess, state.AgentID, targetType, targetId)
+                    && (infoLevel == RestrictionInformationLevel.None || IsAllowed(adminAccess, state.ViewRestrictions, targetType, targetId, infoLevel, trace));
                 if (trace != null)
                 {
                     trace.Log("Returning " + isAllowed.ToString(), "AllowedView", MonitoringLevel.Debug);
@@ -118,7 +119,7 @@ namespace Belnolia.Applications
             return false;
         }
 
-        private static bool IsAllowed(AdminAccess adminAccess, ViewRestriction[] restrictions, RestrictionTargetType targetType, string targetId, RestrictionInformationLevel informationLevel, IMonitoring trace)
+        internal static bool IsAllowed(AdminAccess adminAccess, ViewRestriction[] restrictions, RestrictionTargetType targetType, string targetId, RestrictionInformationLevel informationLevel, IMonitoring trace)
         {
             System.Diagnostics.Trace.WriteLine(string.Format("{0} {1} {2}", targetType, targetId, informationLevel), "ViewRestrictions-----");
 
