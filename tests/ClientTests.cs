@@ -106,6 +106,23 @@ namespace Tests
         }
 
         [Fact]
+        public void CallbacksAgendaShowsTheCallbacksOfTheActivity()
+        {
+            // The campaign's database and its procedure are the user's own: nothing in the tree creates them.
+            string activity = "cb" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            ServerFixture.Sql("master", "CREATE DATABASE CallbacksData");
+            ServerFixture.Sql("CallbacksData", "CREATE TABLE Callbacks (SDInternal__id__ nvarchar(32) NULL, SDTargetHandler nvarchar(50) NULL, SDDialStartDate datetime NULL, SDDialEndDate datetime NULL)");
+            ServerFixture.Sql("CallbacksData", "INSERT INTO Callbacks VALUES ('c1', 'A1', @p0, @p1)", new DateTime(2026, 12, 14, 10, 0, 0), new DateTime(2026, 12, 14, 10, 15, 0));
+            ServerFixture.Sql("CallbacksData", "CREATE PROCEDURE GetTargetedCallbacksEx" + activity + " @start datetime, @end datetime, @includeAllActivities bit, @agent nvarchar(50) AS SELECT * FROM Callbacks");
+            ServerFixture.Sql("Admin", "INSERT INTO Campaigns (Id, Description, ConnectionString, State) VALUES (@p0, 'callbacks', @p1, 0)", activity + "c", ServerFixture.SqlConnection("CallbacksData"));
+            ServerFixture.Sql("Admin", "INSERT INTO InboundActivities (Id, CampaignId, Description, State) VALUES (@p0, @p1, 'callbacks', 0)", activity, activity + "c");
+            ApiJobTests.Http("POST", "/api/admin/teams", ApiJobTests.Admin + ApiJobTests.Json, "{\"Description\":\"reload\"}");     // an admin write reloads the admin objects
+            string agenda = Net.Body(Http("/agent/?action=~getinfo&__p1=10&__p2=" + activity + "&__p3=&__p4=2026-12-14T00:00:00&__p5=2026-12-15T00:00:00"));
+            // the 10:00 slot holds the callback (4: busy), the next is free
+            Assert.Contains(",'10:00,4,0,','10:15,0,0,',", agenda);
+        }
+
+        [Fact]
         public void ChatConversationReachesItsMembersAndItsTranscript()
         {
             string started = Http("/chat/?action=new&name=Ann&text=hi");

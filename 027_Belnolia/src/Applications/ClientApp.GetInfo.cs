@@ -843,7 +843,10 @@ namespace Belnolia.Applications
                             }
 
 
-                            Agenda.Schedule localSchedule = new Agenda.Schedule(Agenda.Slots.FifteenMinutes, new Agenda.User(string.Empty));
+                            Agenda.User callbacksUser = new Agenda.User(string.Empty);
+                            foreach (Callback callback in callbacks)
+                                callbacksUser.Calendar.Add(new Agenda.Appointment(callback.TargetHandler, callback.DialStartDate, callback.DialEndDate, null, null, null));
+                            Agenda.Schedule localSchedule = new Agenda.Schedule(Agenda.Slots.FifteenMinutes, callbacksUser);
                             for (DateTime dt = start.Date; dt < end.Date; dt = dt.AddDays(1))
                             {
                                 DateTime d1 = dt.Add(new TimeSpan(0, 0, 0));
