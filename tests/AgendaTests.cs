@@ -37,6 +37,21 @@ namespace Tests
             return Net.Http("GET", path, headers, null, 10000);
         }
 
+        private string ShareToken()
+        {
+            Match setting = Regex.Match(System.IO.File.ReadAllText(System.IO.Path.Combine(m_Server.Folder, "http.config")), "key=\"ShareToken\" value=\"([^\"]*)\"");
+            return setting.Success ? setting.Groups[1].Value : "<SHARE_TOKEN>";
+        }
+
+        /// <summary>GET answering the digest challenge with the shared account, in the challenge's session.</summary>
+        private string Shared(string path)
+        {
+            string challenge = Http(path);
+            string header = Regex.Match(challenge, "www-authenticate: (Digest .*)\r\n").Groups[1].Value;
+            string cookie = "Cookie: zalrirexhttpserversessionid=" + Regex.Match(challenge, "sessionid=([0-9a-f]+)").Groups[1].Value + "\r\n";
+            return Http(path, cookie + "Authorization: " + DigestAuthentication.GetClientAuthentication("GET", path, header, new NetworkCredential("belnolia", ShareToken())) + "\r\n");
+        }
+
         private static void AssertStopsAtAL(Action action)
         {
             Exception ex = Record.Exception(action);
@@ -89,11 +104,13 @@ namespace Tests
         [Fact]
         public void AgendaApplicationAnswersAndStopsAtALWhenRegisteringItsExtensionFunctions()
         {
-            Assert.Contains("404 Not Found", Http("/agenda/?function=bogus"));
-            Assert.EndsWith("Unknown function", Http("/agenda/?function=bogus"));
+            // the functions ask for the digest like the pages
+            Assert.StartsWith("HTTP/1.0 401", Http("/agenda/?function=checkallavailables"));
+            Assert.Contains("404 Not Found", Shared("/agenda/?function=bogus"));
+            Assert.EndsWith("Unknown function", Shared("/agenda/?function=bogus"));
             // no appointments context in the admin data without SQL Server
-            Assert.EndsWith("No context provided or correct", Http("/agenda/?function=checkavailable&appointmentscontext=none&begin=2026-01-05%2009:00:00"));
-            Assert.EndsWith("No context provided or correct", Http("/agenda/?function=checkallavailables"));
+            Assert.EndsWith("No context provided or correct", Shared("/agenda/?function=checkavailable&appointmentscontext=none&begin=2026-01-05%2009:00:00"));
+            Assert.EndsWith("No context provided or correct", Shared("/agenda/?function=checkallavailables"));
             // no session member: forbidden before any page is built
             Assert.StartsWith("HTTP/1.0 403", Http("/agenda/?context=x"));
             Assert.Contains("HK Loaded", WaitFor("HK Loaded"));
@@ -114,9 +131,7 @@ namespace Tests
             string wrong = DigestAuthentication.GetClientAuthentication("GET", "/agenda/", header, new NetworkCredential("nobody", "x"));
             Assert.StartsWith("HTTP/1.0 401", Http("/agenda/", cookie + "Authorization: " + wrong + "\r\n"));
             // the shared account (setting ShareToken, else the program's default) passes the digest but holds no appointments member
-            Match setting = Regex.Match(System.IO.File.ReadAllText(System.IO.Path.Combine(m_Server.Folder, "http.config")), "key=\"ShareToken\" value=\"([^\"]*)\"");
-            string token = setting.Success ? setting.Groups[1].Value : "<SHARE_TOKEN>";
-            string shared = DigestAuthentication.GetClientAuthentication("GET", "/agenda/", header, new NetworkCredential("belnolia", token));
+            string shared = DigestAuthentication.GetClientAuthentication("GET", "/agenda/", header, new NetworkCredential("belnolia", ShareToken()));
             Assert.StartsWith("HTTP/1.0 403", Http("/agenda/", cookie + "Authorization: " + shared + "\r\n"));
         }
 

@@ -168,6 +168,18 @@ namespace A
                 }
                 else
                 {
+                    var fctHeader = request.Headers["Authorization"];
+                    string fctNegociate = null;
+                    if (!ZalriRex.ApplicationServer.DigestAuthentication.ValidateAuthentication(this, request.Session, request.Verb, request.Url.PathAndQuery, fctHeader != null ? fctHeader.Value : null, out fctNegociate))
+                    {
+                        if (!String.IsNullOrEmpty(fctNegociate))
+                        {
+                            request.Response.AddHeader("www-authenticate", fctNegociate);
+                        }
+                        request.Response.SendError(String.IsNullOrEmpty(fctNegociate) ? 403 : 401);
+                        return;
+                    }
+
                     String lastUpdated = DateTime.Now.ToString("r");
                     request.Response.Headers.Add("Last-Modified", lastUpdated);
                     request.Response.Headers.Add("Content-Type", "text/plain; charset=utf-8");
