@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Belnolia.Agenda;
@@ -287,6 +288,27 @@ namespace Tests
             var none = new PlanningMap(null, Day);
             Assert.Empty(none);
             Assert.True(none.IsWorking(Day, Day.AddDays(1)));
+        }
+
+        [Fact]
+        public void ForceUnlockReadsTheModifiedDateItChecks()
+        {
+            typeof(BaseApplication).GetField("m_Monitoring", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, new ZalriRex.ApplicationServer.Diagnostics.NullMonitoring());
+            object app = new AgendaServerTypeFactory().CreateInstance(new object[] { null, null });
+            // AgendaManagerSystem's initializers read AL.A: the state is built without them
+            var system = (AgendaManagerSystem)FormatterServices.GetUninitializedObject(typeof(AgendaManagerSystem));
+            system.AppointmentIds = new[] { "1" };
+            system.UrlCommands = new SortedDictionary<string, string> { { "force-unlock", "true" }, { "cid", "1767600000000" }, { "mmd", "1767600000000" } };
+            var info = (AgendaManagerInfo)FormatterServices.GetUninitializedObject(typeof(AgendaManagerInfo));
+            info.System = system;
+            info.User = new AgendaManagerUser();
+            info.Context = new AppointmentsContext { Id = "C1" };
+            info.Member = new AppointmentsMember { Id = "M1" };
+            app.GetType().GetField("agendaManagerInfo", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(app, info);
+            string result = (string)app.GetType().GetMethod("N", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(app, null);
+            // both dates pass; it goes on to the database, which this application has none of here
+            Assert.DoesNotContain("date mmd", result);
+            Assert.Contains("Internal error!", result);
         }
 
         [Fact]

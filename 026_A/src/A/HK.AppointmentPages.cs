@@ -507,7 +507,7 @@ namespace A
 					DateTime dateTimeMD = DateTime.MinValue;
 					try
 					{
-						if (agendaManagerInfo.System.UrlCommands.ContainsKey("moyr"))
+						if (agendaManagerInfo.System.UrlCommands.ContainsKey("mmd"))
 						{
 							dateTimeMD = dt.AddMilliseconds(double.Parse(agendaManagerInfo.System.UrlCommands["mmd"]));
 							if (dateTimeMD == DateTime.MinValue) return E("Invalid time (date mmd)!", result, "");
