@@ -216,9 +216,10 @@ namespace A
 					refMember = this.adminAccess.GetAppointmentsMember(parameters["refmember"]);
 				}
 
-				if (refContext == null && refMember == null)
+				if (refContext == null || refMember == null)
 				{
 					request.Reject(400, "missingparameters");
+					return;
 				}
 			}
 			catch (Exception ex)
@@ -544,9 +545,10 @@ namespace A
 					refMember = this.adminAccess.GetAppointmentsMember(parameters["refmember"]);
 				}
 
-				if (refContext == null && refMember == null)
+				if (refContext == null || refMember == null)
 				{
 					request.Reject(400, "missingparameters");
+					return;
 				}
 			}
 			catch (Exception ex)
