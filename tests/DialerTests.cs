@@ -4,6 +4,8 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.Runtime.Serialization;
 using System.Text;
 using System.Xml;
@@ -37,6 +39,17 @@ namespace Tests
             Assert.Contains("at ZalriRex.Dialer.DialerEngine.Start", m_Server.Output);
             Assert.Contains("Hidden string table decoder is not available", m_Server.Output);
             Assert.True(m_Server.Running);
+        }
+
+        [Fact]
+        public void AScriptSearchRunsItsPagesQueryWithThePostedValue()
+        {
+            ServerFixture.Sql("master", "CREATE DATABASE ScriptSearch");
+            ServerFixture.Sql("ScriptSearch", "CREATE TABLE Contacts (Id nvarchar(10) NULL, LastName nvarchar(20) NULL, HomePhone nvarchar(20) NULL)");
+            ServerFixture.Sql("ScriptSearch", "INSERT INTO Contacts (Id, LastName, HomePhone) VALUES ('C1', 'Doe', '0612345678')");
+            string page = "<%@ Connection=" + ServerFixture.SqlConnection("ScriptSearch").Replace(' ', '_') + " ConnectionType=sql OneResultPage=one.nsp"
+                + " ContactInfoQuery=SELECT_Id,LastName_FROM_Contacts_WHERE_HomePhone=@ContactInfoQuery %>search";
+            Assert.Equal("one.nsp", DialerTests.Nsp(new BrateVex(), page, "", "ContactInfoQuery=0612345678"));
         }
     }
 
@@ -93,6 +106,40 @@ namespace Tests
                 contact.DialResult(reasons[i]);
             }
             return contact;
+        }
+
+        /// <summary>Stands in for an interface: answer's value, else a stand-in or the default.</summary>
+        private sealed class Stand : RealProxy
+        {
+            private readonly Func<string, object[], object> m_Answer;
+            public Stand(Type type, Func<string, object[], object> answer) : base(type) { m_Answer = answer; }
+            public override IMessage Invoke(IMessage msg)
+            {
+                var call = (IMethodCallMessage)msg;
+                Type type = ((MethodInfo)call.MethodBase).ReturnType;
+                object value = m_Answer(call.MethodName, call.Args) ?? (type.IsInterface ? new Stand(type, (n, a) => null).GetTransparentProxy()
+                    : type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null);
+                return new ReturnMessage(value, null, 0, call.LogicalCallContext, call);
+            }
+        }
+
+        /// <summary>BrateVex serves page p.nsp (its text given) for ?query, POSTing body when given; where it redirected, or null.</summary>
+        internal static string Nsp(BrateVex app, string page, string query, string body)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "nsp-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "p.nsp"), page);
+            typeof(BrateVex).GetField("m_StaticFilesPath", Any).SetValue(app, folder);
+            if (ZalriRex.ApplicationServer.BaseApplication.Monitoring == null)
+                typeof(ZalriRex.ApplicationServer.BaseApplication).GetField("m_Monitoring", Any).SetValue(null, new NullMonitoring());
+            string redirect = null;
+            var session = new ZalriRex.ApplicationServer.HttpSession("s1", "script", null, 10);
+            var request = new Stand(typeof(ZalriRex.ApplicationServer.IHttpRequest), (n, a) => n == "get_Url" ? new Uri("http://127.0.0.1/script/p.nsp" + query) : n == "get_Session" ? session
+                : n == "get_Verb" ? (body == null ? "GET" : "POST") : n == "get_RawData" && body != null ? Encoding.UTF8.GetBytes(body) : n == "WaitForCompletion" ? (object)true
+                : n == "Redirect" ? redirect = (string)a[0] : null);
+            app.ProcessRequest((ZalriRex.ApplicationServer.IHttpRequest)request.GetTransparentProxy());
+            Directory.Delete(folder, true);
+            return redirect;
         }
 
         private static object Field(object o, string name)

@@ -172,6 +172,7 @@ namespace ZalriRex
       string m_Redirectpage = null;
       string m_Connection = null;
       string m_ConnectionType = null;
+      string m_ContactInfoQuery = null;
       bool m_NoHistoryHere = false;
       string m_OtherSheetUrl = null;
       string m_PolledQualificationId = null;
@@ -318,6 +319,10 @@ namespace ZalriRex
               {
                 m_ConnectionType = param[1];
               }
+              else if (param[0].Equals("ContactInfoQuery"))
+              {
+                m_ContactInfoQuery = param[1].Replace('_', ' ');
+              }
               else if (param[0].Equals("OneResultPage"))
               {
                 m_Messageresultpage = param[1];
@@ -408,7 +413,12 @@ namespace ZalriRex
             connection.Open();
 
             cmd = connection.CreateCommand();
-            cmd.CommandText = ctrlContactInfQuery;
+            // the query of the page header (ContactInfoQuery=..., '_' for spaces); the posted ContactInfoQuery is its parameter @ContactInfoQuery
+            cmd.CommandText = m_ContactInfoQuery;
+            IDbDataParameter parameter = cmd.CreateParameter();
+            parameter.ParameterName = "ContactInfoQuery";
+            parameter.Value = ctrlContactInfQuery;
+            cmd.Parameters.Add(parameter);
             Monitoring.Log(string.Format("Executing: {0}", cmd.CommandText), "BrateVex", MonitoringLevel.Debug);
 
             data = cmd.ExecuteReader();
