@@ -409,6 +409,41 @@ namespace Tests
         }
 
         [Fact]
+        public void ScriptPagesCallOnlyTheirScriptsHttpCallLinks()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var asked = new List<string>();
+            new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                        using (var client = listener.AcceptTcpClient())
+                        {
+                            var reader = new StreamReader(client.GetStream());
+                            lock (asked) asked.Add(reader.ReadLine().Split(' ')[1]);
+                            while (!string.IsNullOrEmpty(reader.ReadLine())) { }
+                            byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: 2\r\n\r\nok");
+                            client.GetStream().Write(answer, 0, answer.Length);
+                        }
+                }
+                catch { }
+            }) { IsBackground = true }.Start();
+            string crm = "http://127.0.0.1:" + ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            ScriptPage page = new ScriptPage { Id = "2", Title = "Offer" };
+            page.Links.Add(new ScriptLink { Title = "Tell", TargetPage = "2", ScriptAction = ScriptAction.HTTPCALL, ActionParam = crm + "/crm?title=<%=CurrentPage.Title%>" });
+            Script script = new Script(null);
+            script.Pages.Add(page);
+            BrateVex app = new BrateVex();
+            typeof(BrateVex).GetField("m_Scripts", Any).SetValue(app, new SortedList<string, Script> { { "OUT1", script } });
+            foreach (string url in new[] { page.Links[0].ActionParam, crm + "/other" })
+                Nsp(app, "page", "?AcId=OUT1&PgId=2&RequireHttpCall=" + Uri.EscapeDataString(url), null);
+            listener.Stop();
+            Assert.Equal(new[] { "/crm?title=Offer" }, asked);
+        }
+
+        [Fact]
         public void UpdatesAndHistoryEndAtTheCampaignDatabase()
         {
             XmlDocument fields = new XmlDocument();

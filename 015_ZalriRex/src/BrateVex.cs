@@ -694,7 +694,8 @@ namespace ZalriRex
           }
         }
 
-        if (!string.IsNullOrEmpty(m_OtherSheetUrl))
+        // only an HTTP call link of the activity's script (its ActionParam) is called
+        if (!string.IsNullOrEmpty(m_OtherSheetUrl) && script != null && script.Pages.Exists(p => p.Links.Exists(l => l.ScriptAction == ScriptAction.HTTPCALL && m_OtherSheetUrl.Equals(l.ActionParam))))
         {
           m_OtherSheetUrl = ReplaceTags(m_OtherSheetUrl, page, ci, uri, activityId, true, string.Empty, m_Ip, null);
           Monitoring.Log(string.Format("RequireHttpCall url : {0}", m_OtherSheetUrl), "BrateVex");
