@@ -217,5 +217,21 @@ namespace Tests
             Assert.False(DigestAuthentication.ValidateAuthentication(app, (IHttpSession)null, "GET", "/app/", wrong, out challenge));
             Assert.NotNull(challenge);
         }
+
+        [Fact]
+        public void StaticFilePlaceholderTakesTheQueryValueAsText()
+        {
+            string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(folder);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "p.htm"), "<input value='<!--[name]-->'>");
+            // the server's own texts (status lines), which BasePacket takes from the entry assembly
+            typeof(BasePacket).GetField("m_HttpResourceManager", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, new System.Resources.ResourceManager("CRAppServer.http", typeof(BasePacket).Assembly));
+            var r = new Request();
+            foreach (string line in new[] { "GET /app/p.htm?name=O'Brien HTTP/1.1", "Host: localhost", "" })
+                r.AddLine(line);
+            r.Session = new HttpSession("s1", "app", null, 10);
+            new ZalriRex.ApplicationServer.Applications.StaticFilesProcessor(folder, "specificext='.htm'").ProcessRequest(r);
+            Assert.StartsWith("<input value='O&#39;Brien'>", Encoding.UTF8.GetString(((BasePacket)r.Response).RawData));
+        }
     }
 }

@@ -379,7 +379,7 @@ namespace ZalriRex.ApplicationServer.Applications
                     fileContent = fileContent.Remove(position, position2 + 3 - position);
                     int lengthBefore = fileContent.Length;
                     if (unsortedValues.ContainsKey(key))
-                        fileContent = fileContent.Insert(position, unsortedValues[key]);
+                        fileContent = fileContent.Insert(position, System.Net.WebUtility.HtmlEncode(unsortedValues[key]));
                     else if (m_ReplaceValues[key] != null)
                         fileContent = fileContent.Insert(position, m_ReplaceValues[key]);
                     searchFrom = position + fileContent.Length - lengthBefore;
@@ -398,7 +398,7 @@ namespace ZalriRex.ApplicationServer.Applications
                     fileContent = fileContent.Remove(position, position2 + 4 - position);
                     int lengthBefore = fileContent.Length;
                     if (unsortedValues.ContainsKey(key))
-                        fileContent = fileContent.Insert(position, unsortedValues[key]);
+                        fileContent = fileContent.Insert(position, System.Net.WebUtility.HtmlEncode(unsortedValues[key]));
                     else if (m_ReplaceValues[key] != null)
                         fileContent = fileContent.Insert(position, m_ReplaceValues[key]);
                     searchFrom = position + fileContent.Length - lengthBefore;
