@@ -192,6 +192,23 @@ namespace Tests
         }
     }
 
+    public class IpServerRuleTests
+    {
+        [Theory]
+        [InlineData("TcpServer")]
+        public void CreateClientForAServerKeyOfNoServiceFailsAtOnceEachTime(string server)
+        {
+            if (AppDomain.CurrentDomain.GetData("Monitoring") == null)
+                AppDomain.CurrentDomain.SetData("Monitoring", new ZalriRex.ApplicationServer.Diagnostics.NullMonitoring());
+            var ip = (IIpServer)Activator.CreateInstance(typeof(CRAppServer).Assembly.GetType("ZalriRex.ApplicationServer." + server), true);
+            var end = new IPEndPoint(IPAddress.Loopback, 9);
+            Assert.Null(ip.CreateClient(end, "nosuchchannel"));
+            var watch = Stopwatch.StartNew();
+            Assert.Null(ip.CreateClient(end, "nosuchchannel"));
+            Assert.True(watch.ElapsedMilliseconds < 5000, "the second call waited on the first call's placeholder");
+        }
+    }
+
     public class BasePacketParsingTests
     {
         /// <summary>A message that accepts bodies and needs no channel.</summary>
