@@ -196,6 +196,7 @@ namespace Tests
     {
         [Theory]
         [InlineData("TcpServer")]
+        [InlineData("TcpAsyncServer")]
         public void CreateClientForAServerKeyOfNoServiceFailsAtOnceEachTime(string server)
         {
             if (AppDomain.CurrentDomain.GetData("Monitoring") == null)

@@ -92,7 +92,10 @@ namespace ZalriRex.ApplicationServer
 						}
 
 				if (service == null)
+				{
 					Monitoring.Log(CRAppServer.GetString("NoClientChannelType"));
+					RemoveClient(key);
+				}
 				else
 					try
 					{
