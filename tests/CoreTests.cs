@@ -136,6 +136,15 @@ namespace Tests
         }
 
         [Fact]
+        public void ConfigurationHandlerHandsTheMonitoringElementsInstanceOn()
+        {
+            BaseSettings.Monitoring = new ZalriRex.ApplicationServer.Diagnostics.NullMonitoring();
+            new ConfigurationHandler().Create(null, null, Node("<applicationServer><monitoring type='ZalriRex.ApplicationServer.Diagnostics.TraceMonitoring, CRAppServer'/></applicationServer>"));
+            Assert.IsType<ZalriRex.ApplicationServer.Diagnostics.TraceMonitoring>(BaseSettings.Monitoring);
+            BaseSettings.Monitoring = new ZalriRex.ApplicationServer.Diagnostics.NullMonitoring();
+        }
+
+        [Fact]
         public void AttributeValuesFallBackToDefaults()
         {
             XmlNode node = Node("<x n='12' b='1' t='True' bad='z'/>");

@@ -73,8 +73,9 @@ namespace ZalriRex.ApplicationServer.Configuration
         if ( nodeName == "monitoring" )
         {
           string type = AttributeValue( node, "type", "" );
-          // The created monitoring instance is not stored anywhere, and creation failures are
-          // ignored.
+          // The created monitoring instance becomes the monitoring of the configuration classes
+          // (BaseSettings.Monitoring); a type that fails to create or is no IMonitoring leaves the
+          // current one.
           Type monitoringType = Type.GetType( type, false );
           IMonitoring monitoring = null;
           if ( monitoringType != null )
@@ -82,6 +83,8 @@ namespace ZalriRex.ApplicationServer.Configuration
             try
             {
               monitoring = Activator.CreateInstance( monitoringType ) as IMonitoring;
+              if ( monitoring != null )
+                Monitoring = monitoring;
             }
             catch {}
           }
