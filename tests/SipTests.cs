@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -149,6 +150,44 @@ namespace Tests
                 string sdp = "v=0\r\no=- 1 1 IN IP4 127.0.0.1\r\ns=-\r\nc=IN IP4 127.0.0.1\r\nt=0 0\r\nm=audio 40000 RTP/AVP 0\r\n";
                 Assert.StartsWith("SIP/2.0 100 Trying", Send(caller, "INVITE", "300", "sip:301@127.0.0.1", "Content-Type: application/sdp\r\n", sdp));
                 Assert.StartsWith("INVITE sip:301@127.0.0.1:" + ((IPEndPoint)callee.Client.LocalEndPoint).Port + " SIP/2.0", Receive(callee));
+            }
+        }
+
+        [Fact]
+        public void ATerminatedNotifyWithoutReasonEndsThePresenceSubscription()
+        {
+            using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                int port = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
+                string call = Guid.NewGuid().ToString("N") + "@127.0.0.1", to = "<sip:127.0.0.1>";
+                // one request of the dialog; the datagrams received until two came or 3 s passed, each NOTIFY answered 200
+                Func<string, string, List<string>> send = (method, headers) =>
+                {
+                    byte[] data = Encoding.UTF8.GetBytes(method + " " + Server + " SIP/2.0\r\nVia: SIP/2.0/UDP 127.0.0.1:" + port + ";branch=z9hG4bK" + Guid.NewGuid().ToString("N") + ";rport\r\nMax-Forwards: 70\r\n"
+                        + "From: <sip:100@127.0.0.1>;tag=" + port + "\r\nTo: " + to + "\r\nCall-ID: " + call + "\r\nCSeq: " + method.Length + " " + method + "\r\nContact: <sip:100@127.0.0.1:" + port + ">\r\n"
+                        + "Event: presence\r\n" + headers + "Content-Length: 0\r\n\r\n");
+                    udp.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, ServerFixture.Port(5060)));
+                    var replies = new List<string>();
+                    try
+                    {
+                        while (replies.Count < 2)
+                        {
+                            replies.Add(Receive(udp));
+                            if (replies[replies.Count - 1].StartsWith("NOTIFY"))
+                            {
+                                byte[] ok = Encoding.UTF8.GetBytes("SIP/2.0 200 OK\r\n" + string.Concat(Regex.Matches(replies[replies.Count - 1], "(Via|From|To|Call-Id|CSeq): [^\r]*\r\n").Cast<Match>().Select(m => m.Value)) + "Content-Length: 0\r\n\r\n");
+                                udp.Send(ok, ok.Length, new IPEndPoint(IPAddress.Loopback, ServerFixture.Port(5060)));
+                            }
+                        }
+                    }
+                    catch (SocketException)
+                    {
+                    }
+                    return replies;
+                };
+                to = Regex.Match(send("SUBSCRIBE", "Expires: 60\r\n").Find(r => r.StartsWith("SIP/2.0 200")), "\r\nTo: ([^\r]*)").Groups[1].Value;
+                // the reason parameter is optional (RFC 6665): the subscription ends all the same
+                Assert.Contains(send("NOTIFY", "Subscription-State: terminated\r\n"), r => r.StartsWith("NOTIFY") && r.Contains("Subscription-State: terminated;reason=unknown"));
             }
         }
 

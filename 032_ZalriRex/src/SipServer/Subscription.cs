@@ -328,9 +328,8 @@ namespace ZalriRex.SipServer
 				case SubscriptionState.pending:
 					break;
 				case SubscriptionState.terminated:
-					// A terminated NOTIFY needs a known reason parameter; a missing or unknown
-					// reason throws before the dialog is told.
-					m_EndReason = (EndReason)Enum.Parse(typeof(EndReason), notifyRequest.SipHeaders.SubscriptionState.Params.Reason, true);
+					// The reason parameter is optional; a missing or unknown reason gives unknown.
+					Enum.TryParse(notifyRequest.SipHeaders.SubscriptionState.Params.Reason, true, out m_EndReason);
 					m_Dialog.SubscriptionExpired(this);
 					break;
 			}
