@@ -376,13 +376,13 @@ namespace ZalriRex.Statistics
                     objReturn = m_ContactHistoryList;
                     break;
                 case "Inbound.sc":
-                    objReturn = m_OutboundList;
-                    break;
-                case "Queue.sc":
                     objReturn = m_InboundList;
                     break;
-                case "Outbound.sc":
+                case "Queue.sc":
                     objReturn = m_QueueList;
+                    break;
+                case "Outbound.sc":
+                    objReturn = m_OutboundList;
                     break;
                 // An unknown file name returns null after logging.
                 default:
