@@ -150,11 +150,11 @@ namespace ZalriRex.Statistics
 					}
 					if (actions.Current.Value == Data.AgentContactAction.Accepted || actions.Current.Value == Data.AgentContactAction.AcceptedInboundInTeam)
 					{
-						offered = true;
+						talking = true;
 					}
 					if (actions.Current.Value == Data.AgentContactAction.Offered || actions.Current.Value == Data.AgentContactAction.Ringing)
 					{
-						talking = true;
+						offered = true;
 					}
 					if (actions.Current.Value == Data.AgentContactAction.Preview || actions.Current.Value == Data.AgentContactAction.PreviewOffered)
 					{
