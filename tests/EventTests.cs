@@ -323,6 +323,13 @@ namespace Tests
         }
 
         [Fact]
+        public void DispatcherNamesArePrefixDotNameOrTheNameAlone()
+        {
+            Assert.Equal("History.Online", new AgentSupervisionHistory().ToDispatcherPropertyNameArray()[0]);
+            Assert.Equal("AgentId", new AgentGlobalInformation().ToDispatcherPropertyNameArray()[0]);
+        }
+
+        [Fact]
         public void PublisherHoldsItemsUntilStartedThenAddsAndUpdatesThem()
         {
             var machine = EventJobTests.Reporting();

@@ -16,7 +16,7 @@ namespace ZalriRex.Statistics
     public abstract class SupervisionBaseClass
     {
 
-        private string _DisptacherKeyFormat = "{0}.{1}";
+        private string _DisptacherKeyFormat = "{0}{1}";
         private string _DisptacherKey = string.Empty;
         private string _DispatcherPropertyNamePrefix = string.Empty;
 
@@ -396,8 +396,8 @@ namespace ZalriRex.Statistics
             string[] dk = new string[0];
 
             string Prefix = DispatcherPrefix;
-            // The dot is added only when a prefix exists, so "pro" with Id gives "pro..Id" through
-            // the "{0}.{1}" format, while an empty prefix gives ".Id".
+            // The dot is added only when a prefix exists, so "pro" with Id gives "pro.Id", while an
+            // empty prefix gives "Id".
             if (Prefix != string.Empty)
                 {
                 Prefix = Prefix + ".";
