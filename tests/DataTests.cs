@@ -214,6 +214,19 @@ namespace Tests
         }
 
         [Fact]
+        public void AnIgnoredKeyLeavesTheLaterColumnsInTheDeleteAndTheReusedInsert()
+        {
+            object table = Get(Manager(), "m_Table");
+            var delete = new SqlCommand();
+            Call(table, "PrepareDeleteCommand", delete, Row, new[] { "Ident" }, true);
+            Assert.Equal("DELETE FROM Calls WHERE Site=@Site AND AgentId=@AgentId AND Duration is null AND Notes=@Notes", delete.CommandText);
+            var insert = new SqlCommand();
+            Call(table, "PrepareAddCommand", insert, Row, new[] { "Ident" }, true);
+            Call(table, "PrepareAddCommand", insert, new CallRow { Site = "S2", AgentId = "b", Duration = 3, Notes = "m" }, new[] { "Ident" }, false);
+            Assert.Equal("@Site:NVarChar=S2 @AgentId:NVarChar=b @Duration:Int=3 @Notes:NVarChar=m", Params(insert));
+        }
+
+        [Fact]
         public void RetrieveFiltersAreGroupedParameters()
         {
             RetrieveManager retrieve = Manager().CreateRetrieveManager();

@@ -497,7 +497,7 @@ namespace ZalriRex.Data
                         }
                     }
                     if (ignore)
-                        break;
+                        continue;
                     objValue = fld.PropertyInfo.GetValue(obj, null);
                     if (objValue == null)
                         continue;
@@ -532,7 +532,7 @@ namespace ZalriRex.Data
                         }
                     }
                     if (ignore)
-                        break;
+                        continue;
 
                     objValue = fld.PropertyInfo.GetValue(obj, null);
                     lstFields.Add(fld.Name);
@@ -580,7 +580,7 @@ namespace ZalriRex.Data
                         }
                     }
                     if (ignore)
-                        break;
+                        continue;
                     objValue = fld.PropertyInfo.GetValue(obj, null);
                     if (objValue == null)
                         continue;
