@@ -326,6 +326,16 @@ namespace Tests
         }
 
         [Fact]
+        public void TheSqlListWithADescriptionSelectsTheSystemColumnsUnderTheNamesItReads()
+        {
+            OutboundActivity act = new OutboundActivity { Id = "OUT1", CampaignId = "CAMP", QueueId = "Q1", State = 1,
+                DataSources = "<DataSources><DataSource id=\"L1\" table=\"Contacts_1\"><description>Name</description></DataSource></DataSources>" };
+            DialerEngine engine = Engine(DataTests.Admin(act, new Campaign { Id = "CAMP", ConnectionString = NoServer, SystemTable = "Sys_1" }), new Settings());
+            string select = ((System.Data.IDbCommand)Field(new DialerActivity(engine, act, new Log()).ContactsDataSources[0], "m_RetrievalCommand")).CommandText;
+            Assert.Contains("SD.DialingModeOverride as SDDialingModeOverride, SD.VoicemailResource as SDVoicemailResource,", select);
+        }
+
+        [Fact]
         public void TheSalesforceListReadsAndLocksCampaignMembers()
         {
             string data = Path.Combine(Path.GetTempPath(), "sf-" + Guid.NewGuid().ToString("N") + ".xml");
