@@ -50,6 +50,8 @@ namespace Tests
             string page = "<%@ Connection=" + ServerFixture.SqlConnection("ScriptSearch").Replace(' ', '_') + " ConnectionType=sql OneResultPage=one.nsp"
                 + " ContactInfoQuery=SELECT_Id,LastName_FROM_Contacts_WHERE_HomePhone=@ContactInfoQuery %>search";
             Assert.Equal("one.nsp", DialerTests.Nsp(new BrateVex(), page, "", "ContactInfoQuery=0612345678"));
+            // a page in a subfolder of the script folder
+            Assert.Equal("one.nsp", DialerTests.Nsp(new BrateVex(), page, "", "ContactInfoQuery=0612345678", "sub/p.nsp"));
         }
     }
 
@@ -124,17 +126,17 @@ namespace Tests
         }
 
         /// <summary>BrateVex serves page p.nsp (its text given) for ?query, POSTing body when given; where it redirected, or null.</summary>
-        internal static string Nsp(BrateVex app, string page, string query, string body)
+        internal static string Nsp(BrateVex app, string page, string query, string body, string name = "p.nsp")
         {
             string folder = Path.Combine(Path.GetTempPath(), "nsp-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "p.nsp"), page);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, name)));
+            File.WriteAllText(Path.Combine(folder, name), page);
             typeof(BrateVex).GetField("m_StaticFilesPath", Any).SetValue(app, folder);
             if (ZalriRex.ApplicationServer.BaseApplication.Monitoring == null)
                 typeof(ZalriRex.ApplicationServer.BaseApplication).GetField("m_Monitoring", Any).SetValue(null, new NullMonitoring());
             string redirect = null;
             var session = new ZalriRex.ApplicationServer.HttpSession("s1", "script", null, 10);
-            var request = new Stand(typeof(ZalriRex.ApplicationServer.IHttpRequest), (n, a) => n == "get_Url" ? new Uri("http://127.0.0.1/script/p.nsp" + query) : n == "get_Session" ? session
+            var request = new Stand(typeof(ZalriRex.ApplicationServer.IHttpRequest), (n, a) => n == "get_Url" ? new Uri("http://127.0.0.1/script/" + name + query) : n == "get_Session" ? session
                 : n == "get_Verb" ? (body == null ? "GET" : "POST") : n == "get_RawData" && body != null ? Encoding.UTF8.GetBytes(body) : n == "WaitForCompletion" ? (object)true
                 : n == "Redirect" ? redirect = (string)a[0] : null);
             app.ProcessRequest((ZalriRex.ApplicationServer.IHttpRequest)request.GetTransparentProxy());

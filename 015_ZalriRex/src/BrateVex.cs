@@ -210,7 +210,7 @@ namespace ZalriRex
       Uri uri = request.Url;
       for (int i = 2; i < uri.Segments.Length; i++)
       {
-        filePath = Path.Combine(filePath, uri.Segments[i].Replace('/', '\\').TrimStart('\\'));
+        filePath = Path.Combine(filePath, uri.Segments[i].Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar));
       }
       if (Path.GetFileName(filePath).IndexOf('.') < 0)
       {
