@@ -14,6 +14,35 @@ namespace A
     internal partial class AgendaServer : BaseApplication
 
     {
+        /// <summary>
+        /// Checks the request's digest; when it fails, answers 401 with the challenge, or 403 when
+        /// there is no new try.
+        /// </summary>
+        private bool IsDigestAuthorized(IHttpRequest request)
+        {
+            var header = request.Headers["Authorization"];
+            string negociate = null;
+            if (ZalriRex.ApplicationServer.DigestAuthentication.ValidateAuthentication(this,
+                request.Session,
+                request.Verb,
+                request.Url.PathAndQuery,
+                header != null ? header.Value : null,
+                out negociate))
+            {
+                return true;
+            }
+            if (!String.IsNullOrEmpty(negociate))
+            {
+                request.Response.AddHeader("www-authenticate", negociate);
+                request.Response.SendError(401);
+            }
+            else
+            {
+                request.Response.SendError(403);
+            }
+            return false;
+        }
+
         public override void ProcessRequest(IHttpRequest request)
         {
             if (String.IsNullOrEmpty(request.Url.Query))
@@ -22,24 +51,8 @@ namespace A
                 int indexOfArg = path.IndexOf('?');
                 if (indexOfArg > 0)
                 {
-                    var dumpHeader = request.Headers["Authorization"];
-                    string dumpNegociate = null;
-                    if (!ZalriRex.ApplicationServer.DigestAuthentication.ValidateAuthentication(this,
-                        request.Session,
-                        request.Verb,
-                        request.Url.PathAndQuery,
-                        dumpHeader != null ? dumpHeader.Value : null,
-                        out dumpNegociate))
+                    if (!IsDigestAuthorized(request))
                     {
-                        if (!String.IsNullOrEmpty(dumpNegociate))
-                        {
-                            request.Response.AddHeader("www-authenticate", dumpNegociate);
-                            request.Response.SendError(401);
-                        }
-                        else
-                        {
-                            request.Response.SendError(403);
-                        }
                         return;
                     }
 
@@ -168,15 +181,8 @@ namespace A
                 }
                 else
                 {
-                    var fctHeader = request.Headers["Authorization"];
-                    string fctNegociate = null;
-                    if (!ZalriRex.ApplicationServer.DigestAuthentication.ValidateAuthentication(this, request.Session, request.Verb, request.Url.PathAndQuery, fctHeader != null ? fctHeader.Value : null, out fctNegociate))
+                    if (!IsDigestAuthorized(request))
                     {
-                        if (!String.IsNullOrEmpty(fctNegociate))
-                        {
-                            request.Response.AddHeader("www-authenticate", fctNegociate);
-                        }
-                        request.Response.SendError(String.IsNullOrEmpty(fctNegociate) ? 403 : 401);
                         return;
                     }
 
