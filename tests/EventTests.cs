@@ -330,6 +330,25 @@ namespace Tests
         }
 
         [Fact]
+        public void RestoreTakesBackTheSavedAgentAndContactLists()
+        {
+            var saved = EventJobTests.Reporting();
+            foreach (Events e in EventJobTests.Session("sa1", "sc1").Take(6))
+                saved.ProcessEvent(e);
+            var restore = typeof(StateMachine).GetMethod("RestoreObject", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            var reporting = EventJobTests.Reporting();
+            // the supervisor's constructor stops at its string table; its restore needs none of it
+            var supervisor = (StateMachine)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(StateMachineSupervisor));
+            foreach (StateMachine machine in new[] { reporting, supervisor })
+            {
+                restore.Invoke(machine, new object[] { saved.AgentList });
+                restore.Invoke(machine, new object[] { saved.ContactList });
+                Assert.Same(saved.AgentList, machine.AgentList);
+                Assert.Same(saved.ContactList, machine.ContactList);
+            }
+        }
+
+        [Fact]
         public void PublisherHoldsItemsUntilStartedThenAddsAndUpdatesThem()
         {
             var machine = EventJobTests.Reporting();

@@ -1486,10 +1486,10 @@ namespace ZalriRex.Statistics
 				// AgentDescription or ContactDescription, or moving either to another namespace,
 				// must be reflected here. Otherwise the loaded data falls to the default branch
 				// and is only logged.
-				case "System.Collections.Generic.Dictionary`2[System.String,ZalriRex.Data.AgentDescription]":
+				case "System.Collections.Generic.Dictionary`2[System.String,ZalriRex.Statistics.AgentDescription]":
 					m_AgentList = (Dictionary<string, AgentDescription>) data;
 					break;
-				case "System.Collections.Generic.Dictionary`2[System.String,ZalriRex.Data.ContactDescription]":
+				case "System.Collections.Generic.Dictionary`2[System.String,ZalriRex.Statistics.ContactDescription]":
 					m_ContactList = (Dictionary<string, ContactDescription>) data;
 					break;
 				// An Int32 progress value is widened to long.

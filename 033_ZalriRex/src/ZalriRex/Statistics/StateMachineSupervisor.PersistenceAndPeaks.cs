@@ -404,10 +404,10 @@ namespace ZalriRex.Statistics
             // and nothing is replaced.
             switch (objRestore.GetType().ToString())
             {
-                case "System.Collections.Generic.Dictionary`2[System.String,NCS.Server.StateMachines.Agent.AgentDescription]":
+                case "System.Collections.Generic.Dictionary`2[System.String,ZalriRex.Statistics.AgentDescription]":
                     m_AgentList = (Dictionary<string, AgentDescription>)objRestore;
                     break;
-                case "NCS.Server.StateMachines.Contact.Contact.ContactDescription":
+                case "System.Collections.Generic.Dictionary`2[System.String,ZalriRex.Statistics.ContactDescription]":
                     m_ContactList = (Dictionary<string, ContactDescription>)objRestore;
                     break;
                 default:
