@@ -330,6 +330,15 @@ namespace Tests
         }
 
         [Fact]
+        public void ListValuesAreEscapedForTheDispatcherWithoutChangingTheList()
+        {
+            var info = new AgentGlobalInformation { Teams = new List<string> { "sales team", "b" } };
+            string[] first = info.ToDispatcherValueArray();
+            Assert.Equal(first, info.ToDispatcherValueArray());
+            Assert.Equal(new[] { "sales team", "b" }, info.Teams);
+        }
+
+        [Fact]
         public void RestoreTakesBackTheSavedAgentAndContactLists()
         {
             var saved = EventJobTests.Reporting();

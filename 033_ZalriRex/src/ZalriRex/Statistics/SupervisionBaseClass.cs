@@ -225,11 +225,10 @@ namespace ZalriRex.Statistics
                                                             switch (item.Item1.PropertyType == typeof(List<string>))
                                                                 {
                                                                 case true:
-                                                                    // The list is escaped in place, so the property's
-                                                                    // own list is changed, and escaping it again on a
-                                                                    // later call would encode it twice; a null list
-                                                                    // would throw.
-                                                                    List<string> list = (List<string>)item.Item1.GetValue(this, new object[] { });
+                                                                    // A copy of the list is escaped, so the property's
+                                                                    // own list is left unchanged and each call sends
+                                                                    // the same text; a null list would throw.
+                                                                    List<string> list = new List<string>((List<string>)item.Item1.GetValue(this, new object[] { }));
                                                                     for (int j = 0; j < list.Count; j++)
                                                                         {
                                                                         try
