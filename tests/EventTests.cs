@@ -294,6 +294,19 @@ namespace Tests
         }
 
         [Fact]
+        public void AHoldTakesTheContactOffVoice()
+        {
+            var machine = EventJobTests.Reporting();
+            machine.Config.PriorityContactStateList = new List<ContactState> { ContactState.OnVoice, ContactState.InDialing };
+            foreach (Events e in EventJobTests.Session("ha1", "hc1").Take(7))
+                machine.ProcessEvent(e);
+            Assert.Equal(ContactState.OnVoice, machine.ContactList["hc1"].ContactStateList.Current.Value);
+            machine.ProcessEvent(EventJobTests.Ev(new ContactHeld { ContactId = "hc1" }, 8));
+            Assert.True(machine.ContactList["hc1"].IsOnHold);
+            Assert.Equal(ContactState.InDialing, machine.ContactList["hc1"].ContactStateList.Current.Value);
+        }
+
+        [Fact]
         public void ReportingRowsCarryTheDurationsBetweenEvents()
         {
             var machine = EventJobTests.Reporting();

@@ -419,12 +419,6 @@ namespace ZalriRex.Statistics
                 contact.CurrentEventId = info.EventId;
                 if (!contact.IsDisconnected)
                 {
-                    if(m_ContactList[info.ContactId].SetContactState(
-                        CheckContactState(m_ContactList[info.ContactId]),
-                        info.UTCDateTime,
-                        info.TimezoneOffset))
-                        ContactStateChanged(
-                            m_ContactList[info.ContactId]);
                     foreach (ContactAgentActionList act in contact.CurrentAgentList.Values)
                     {
                         if (act.Connected &&
@@ -441,6 +435,12 @@ namespace ZalriRex.Statistics
                             contact.IsOnHold = true;
                         }
                     }
+                    if(m_ContactList[info.ContactId].SetContactState(
+                        CheckContactState(m_ContactList[info.ContactId]),
+                        info.UTCDateTime,
+                        info.TimezoneOffset))
+                        ContactStateChanged(
+                            m_ContactList[info.ContactId]);
                 }
             }
             else
