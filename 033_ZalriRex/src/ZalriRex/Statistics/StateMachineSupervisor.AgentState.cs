@@ -469,12 +469,15 @@ namespace ZalriRex.Statistics
                 }
                 else
                 {
-                    // An unknown team id creates an empty TeamDescription named from a prefix plus
-                    // the id. The agent is not added to it on this pass and no event is raised, so
-                    // a later call is needed for membership.
+                    // An unknown team id creates a TeamDescription with that id, named from a
+                    // prefix plus the id, with the agent as its member, and raises the added event.
                     m_TeamList.Add(at, new TeamDescription());
                     teamDes = m_TeamList[at];
+                    teamDes.Id = at;
                     teamDes.Description = global::A.CO.A(19810) + at;
+                    teamDes.Agents.Add(item.Parameters.AgentId);
+
+                    OnSupervisionItemAdded(new SupervisionEventArgs(at, SupervisionDataClass.Team));
                 }
             }
         }
