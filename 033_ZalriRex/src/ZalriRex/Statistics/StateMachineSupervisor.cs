@@ -667,7 +667,7 @@ namespace ZalriRex.Statistics
 					description.Parameters.SupGroup = current.SupGroupKey;
 					description.DeleteAgent = true;
 					description.Parameters.Active = current.Active;
-					CreateAgentPersonnelQueue(current.Id);
+					DeleteAgentPersonnelQueue(current.Id);
 					OnSupervisionItemChanged(new SupervisionChangeEventArgs(current.Id, SupervisionDataClass.Agent, SupervisionRefreshType.Parameter));
 				}
 				return;
