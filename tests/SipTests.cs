@@ -281,6 +281,20 @@ namespace Tests
             Assert.Null(headers.Via[0].Parameters.Branch);
         }
 
+        [Fact]
+        public void AnActiveNotifyWithoutExpiresBeforeTheSubscribeAnswerMakesTheSubscription()
+        {
+            var subscribe = new SipRequest((IDomainTypeProvider)null);
+            subscribe.RequestLine = new SipRequest.RequestLineInfo(SipRequest.Method.SUBSCRIBE, new SipURI("sip:bob@127.0.0.1"));
+            subscribe.SipHeaders.AddHeader("CSeq", "1 SUBSCRIBE");
+            subscribe.SipHeaders.AddHeader("Event", "dialog");
+            var notify = new SipRequest((IDomainTypeProvider)null);
+            notify.SipHeaders.AddHeader("Subscription-State", "active");
+            var subscription = new ZalriRex.SipServer.Subscription(null, subscribe, notify);
+            Assert.Equal("dialog", subscription.EventClass);
+            Assert.True(subscription.ExpireAt <= DateTime.Now);
+        }
+
         /// <summary>An application expecting user 100, password secret, realm 127.0.0.1 (as SipProcessor).</summary>
         private sealed class Realm : IApplication
         {

@@ -53,14 +53,16 @@ namespace ZalriRex.SipServer
 		{
 			// The SUBSCRIBE-based constructor chain passes validity 0, so the expiry starts at
 			// creation time and is extended only by the expires value of an active
-			// Subscription-State in the NOTIFY; int.Parse throws when that value is missing or not
-			// numeric.
+			// Subscription-State in the NOTIFY; a missing or non-numeric value keeps it, as
+			// ProcessNotification does.
 			if (NotifyRequest != null && NotifyRequest.SipHeaders.SubscriptionState != null)
 			{
 				if (NotifyRequest.SipHeaders.SubscriptionState.Value.Equals(SubscriptionState.active.ToString(), StringComparison.OrdinalIgnoreCase))
 				{	//extend 
 					string exp = NotifyRequest.SipHeaders.SubscriptionState.Params.Expires;
-					m_ExpireAt = m_ExpireAt.AddSeconds(Int32.Parse(exp));
+					int sec;
+					if (Int32.TryParse(exp, out sec))
+						m_ExpireAt = m_ExpireAt.AddSeconds(sec);
 				}	
 			}
 		}						
