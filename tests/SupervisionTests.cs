@@ -360,6 +360,27 @@ namespace Tests
                 Assert.Equal(new[] { timer + " @@BufferDispatched" }, triggers.ToArray());
         }
 
+        [Fact]
+        public void UnloadStopsTheSupervisionThreadAndLeavesTheDispatcherAndAStartResumesThem()
+        {
+            if (typeof(BaseApplication).GetField("m_Monitoring", Any).GetValue(null) == null)
+                typeof(BaseApplication).GetField("m_Monitoring", Any).SetValue(null, new ZalriRex.ApplicationServer.Diagnostics.NullMonitoring());
+            var dispatcher = new MainDispatcher();
+            var sinks = (ICollection)typeof(MainDispatcher).GetField("m_EventSinks", Any).GetValue(dispatcher);
+            var app = new SupervisionHttpApplication(null, null);
+            typeof(BaseApplication).GetField("m_Domain", Any).SetValue(app, new Fake(typeof(IDomain), (n, a) => n == "get_Item" ? dispatcher : null).GetTransparentProxy());
+            Func<Thread> thread = () => (Thread)typeof(ZalriRex.Tools.Threading.ControlledThread).GetField("m_Thread", Any).GetValue(app.GetType().GetField("m_SupervisionThread", Any).GetValue(app));
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.True(app.Start());
+                Assert.True(thread().IsAlive);
+                Assert.Equal(1, sinks.Count);
+                Assert.True(app.Unload());
+                Assert.True(thread().Join(2000));
+                Assert.Equal(0, sinks.Count);
+            }
+        }
+
         // ---- tickets ----
 
         [Fact]

@@ -379,6 +379,16 @@ namespace ZalriRex.ApplicationServer
         {
             if (base.Unload())
             {
+                // Start creates the thread and the dispatcher client again and attaches the
+                // handlers again, so a later Start resumes what is released here.
+                if (m_SupervisionThread != null) m_SupervisionThread.Stop(5000);
+                if (m_AppDefinition is BaseSettings)
+                {
+                    ((BaseSettings)m_AppDefinition).SettingsAdded -= SettingsChanged;
+                    ((BaseSettings)m_AppDefinition).SettingsChanged -= SettingsChanged;
+                    ((BaseSettings)m_AppDefinition).SettingsRemoved -= SettingsChanged;
+                }
+                if (m_Dispatcher != null) m_Dispatcher.Dispose();
                 return true;
             }
 
