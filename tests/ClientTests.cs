@@ -466,6 +466,10 @@ namespace Tests
             // own lines 1, an agent's 2
             Assert.Equal(new[] { "1:Say:hi:1", "2:Say:hello:2", "3:Say:fine:1" }, c.GetMyHistory("s1", 0).Select(e => e.EventIndex + ":" + e.EventType + ":" + e.Content + ":" + e.Flags));
             Assert.Equal(new[] { 3 }, c.GetMyHistory("s2", 2).Select(e => e.EventIndex));
+            // another member's poll leaves the flags of the events already handed to this one
+            ChatEvent[] mine = c.GetMyHistory("s1", 0);
+            c.GetMyHistory("s2", 0);
+            Assert.Equal(new[] { 1, 2, 1 }, mine.Select(e => e.Flags));
             Assert.Null(c.GetMyHistory("s3", 0));
             Assert.Null(c.GetMyHistory("s1", 3));
             c.RemoveMember(c.GetMember("s1"), "bye");

@@ -420,6 +420,8 @@ namespace Belnolia.Applications
 				_history.CopyTo(fromIndex, evList, 0, _history.Count - fromIndex);
 				for (int i = 0; i < evList.Length; i++)
 				{
+					// the flags are the reader's own: they are set on a copy, not on the shared event
+					evList[i] = new ChatEvent(evList[i]) { EventIndex = evList[i].EventIndex };
 					evList[i].Flags = 0;
 					if (evList[i].From != null && evList[i].From.SessionId == sessionId) evList[i].Flags |= 0x01;
 					if (evList[i].From != null && !string.IsNullOrEmpty(evList[i].From.AgentId)) evList[i].Flags |= 0x02;
