@@ -324,6 +324,7 @@ namespace ZalriRex.ApplicationServer
 							catch {}
 						else
 						{
+							SocketAsyncEventArgs received = null;
 							lock (m_Clients)
 							{
 								try
@@ -342,16 +343,20 @@ namespace ZalriRex.ApplicationServer
 									args.UserToken = buff;
 
 									args.SetBuffer(buff.Data, 0, AsyncBuffer.DataSize);
-									// Here the sender is the socket rather than null;
+									// A receive finished at once is handled after the lock is
+									// released, so its processing does not hold the client map;
+									// the sender is the socket rather than null, and
 									// ReceiveAsyncCompleted does not read it.
 									if (!accepted.ReceiveAsync(args))
-										ReceiveAsyncCompleted(accepted, args);
+										received = args;
 									}
 								catch (Exception ex)
 								{
 									Monitoring.Log(ex);
 								}
 							}
+							if (received != null)
+								ReceiveAsyncCompleted(accepted, received);
 						}
 					}
 				}
