@@ -339,6 +339,23 @@ namespace Tests
         }
 
         [Fact]
+        public void AppointmentCreateWithoutContextOrMemberIsRejectedAndStops()
+        {
+            object app = new AgendaServerTypeFactory().CreateInstance(new object[] { null, null });
+            app.GetType().GetField("adminAccess", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(app,
+                DataTests.Admin(new AppointmentsContext { Id = "C1" }, new AppointmentsMember { Id = "M1", Context = "C1" }));
+            foreach (string name in new[] { "D", "F" })
+                foreach (string[] given in new[] { new[] { "refmember", "M1" }, new[] { "refcontext", "none" }, new[] { "refcontext", "C1" } })
+                {
+                    var request = new Rejected();
+                    var parameters = new SortedDictionary<string, string> { { "start", "1767600000000" }, { "end", "1767601800000" }, { "description", "d" }, { "info", "i" }, { given[0], given[1] } };
+                    app.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(IHttpRequest), typeof(bool), typeof(AppointmentsMember), typeof(SortedDictionary<string, string>) }, null)
+                        .Invoke(app, new object[] { request.GetTransparentProxy(), false, null, parameters });
+                    Assert.Equal(404, request.Status);
+                }
+        }
+
+        [Fact]
         public void CustomerPhoneLinks()
         {
             object app = new AgendaServerTypeFactory().CreateInstance(new object[] { null, null });

@@ -129,6 +129,9 @@ namespace A
 				request.Reject(404, "invalidrequest");
 			}
 
+			if (Entity == null || member == null)
+				return;
+
 			using (SqlConnection connection = connectionProperties.CreateConnectionNoInitialCatalog(Entity.Id))
 			{
 				connection.MonitorConnection();
@@ -458,6 +461,9 @@ namespace A
 				Monitoring.Log("ms" + ex);
 				request.Reject(404, "invalidrequest");
 			}
+
+			if (Entity == null || member == null)
+				return;
 
 			using (SqlConnection connection = connectionProperties.CreateConnectionNoInitialCatalog(Entity.Id))
 			{
