@@ -137,6 +137,34 @@ namespace Tests
         }
 
         [Fact]
+        public void RemovalListingSetsTheDialerVariablesInItsScript()
+        {
+            typeof(BaseApplication).GetField("m_Monitoring", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, new ZalriRex.ApplicationServer.Diagnostics.NullMonitoring());
+            ServerFixture.Sql("master", "CREATE DATABASE AgendaRemovals");
+            ServerFixture.Sql("AgendaRemovals", "CREATE TABLE AgendaItems (ItemId nvarchar(50) NULL)");
+            ServerFixture.Sql("AgendaRemovals", "CREATE PROCEDURE void_agendaitem_sel_01 @ItemId nvarchar(50) AS SELECT * FROM AgendaItems WHERE ItemId = @ItemId");
+            object app = new AgendaServerTypeFactory().CreateInstance(new object[] { null, null });
+            app.GetType().GetField("connectionProperties", Any).SetValue(app, new ZalriRex.Data.DBConnectionProperties(ServerFixture.SqlConnection("AgendaRemovals")));
+            // AgendaManagerInfo's and AgendaManagerSystem's initializers read AL.A: the state is built without them
+            var system = (AgendaManagerSystem)FormatterServices.GetUninitializedObject(typeof(AgendaManagerSystem));
+            system.AppointmentIds = new[] { "1", "2" };
+            var info = (AgendaManagerInfo)FormatterServices.GetUninitializedObject(typeof(AgendaManagerInfo));
+            info.System = system;
+            info.User = new AgendaManagerUser();
+            info.Context = new AppointmentsContext { Id = "C1" };
+            info.Member = new AppointmentsMember { Id = "M1" };
+            app.GetType().GetField("agendaManagerInfo", Any).SetValue(app, info);
+            string page = (string)app.GetType().GetMethod("M", Any, null, Type.EmptyTypes, null).Invoke(app, null);
+            Assert.Contains("Ids removed", page);
+            // the dialer variables are set inside the script, the table markup stays out of it
+            string script = Regex.Match(page, "<script[^>]*>(.*?)</script>", RegexOptions.Singleline).Groups[1].Value;
+            Assert.Contains("g_dialerkeySessionid = \"M1\";", script);
+            Assert.Contains("g_dialerkeyInstance = \"C1\";", script);
+            Assert.DoesNotContain("<tr", script);
+            Assert.Contains("2 Appointments removed", page);
+        }
+
+        [Fact]
         public void ExtensionFunctionsAndPageStateStopAtAL()
         {
             Type server = typeof(AgendaServerTypeFactory).Assembly.GetType("A.AgendaServer");

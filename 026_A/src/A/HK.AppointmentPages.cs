@@ -375,14 +375,15 @@ namespace A
 				if (this.agendaManagerInfo.Context == null) return E("ContextId not found!", text, "");
 				if (this.agendaManagerInfo.Member == null) return E("Agent not found!", text, "");
 
-				stringBuilder.Append("<script language=\"JavaScript\">");
 				stringBuilder.AppendFormat("<tr><td align=left bgcolor=#5A78B2 class=defaultbold12white>{0} Appointments removed</td>", this.agendaManagerInfo.System.AppointmentIds.Length, (this.agendaManagerInfo.System.AppointmentIds.Length > 1) ? "s" : "");
-				stringBuilder.AppendLine("try { window.parent.screen.width; if (window.parent.screen.width < 1024) { window.parent.doFS(1); }}catch(e) { };</script>");
+				stringBuilder.Append("<script language=\"JavaScript\">");
+				stringBuilder.AppendLine("try { window.parent.screen.width; if (window.parent.screen.width < 1024) { window.parent.doFS(1); }}catch(e) { };");
 				stringBuilder.AppendFormat("g_dialerkeySessionid = \"{0}\";", this.agendaManagerInfo.Member.Id);
 				stringBuilder.AppendFormat("g_dialerkeyInstance = \"{0}\";", this.agendaManagerInfo.Context.Id);
 				stringBuilder.AppendFormat("", string.Join(this.listSeparator.ToString(), this.agendaManagerInfo.System.AppointmentIds));
 				stringBuilder.AppendFormat("g_pageDatasetFilter = new Array();");
 				stringBuilder.AppendFormat("g_filteringByCbo = -1;");
+				stringBuilder.AppendLine("</script>");
 				stringBuilder.AppendLine("<form name \"Form1\"><input type=\"hidden\" name=\"u_id\" value=\"\"><input type=\"hidden\" name=\"user_id\" value=\"\"></form>");
 				stringBuilder.Append("<form name= \"Form1\"><input type=\"hidden\" name=\"u_id\" value=\"\"><input type=\"hidden\" name=\"user_id\" value=\"\"></form>");
 				stringBuilder.Append(string.Concat(new object[] {
