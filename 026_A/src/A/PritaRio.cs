@@ -206,7 +206,7 @@ namespace A {
                     agendaManagerInfo.Context = adminAccess.GetAppointmentsContext(member.Context);
                 }
                 else {
-                    agendaManagerInfo.Context = adminAccess.GetAppointmentsContext(member.Context);
+                    agendaManagerInfo.Context = adminAccess.GetAppointmentsContext(agendaManagerInfo.Member.Context);
                 }
             }
             string location = agendaManagerInfo.System.BaseLocation;
