@@ -53,6 +53,7 @@ namespace A {
                 Monitoring.Log(AL.A(19075) + ex);
                 request.Reject(404, AL.A(14514));
             }
+            if (context == null || member == null) return;
             SqlConnection connection = connectionProperties.CreateConnectionNoInitialCatalog(context.Id);
             connection.MonitorConnection();
             connection.Open();
