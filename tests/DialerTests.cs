@@ -264,7 +264,8 @@ namespace Tests
         {
             OutboundActivity out1 = new OutboundActivity { Id = "OUT1", CampaignId = "CAMP", QueueId = "Q1", State = 1, DialMode = (int)DialingMode.Progressive, DataSources = "<DataSources><DataSource id=\"L1\" table=\"Contacts_1\" /></DataSources>" };
             DialerEngine engine = Engine(DataTests.Admin(out1, new Campaign { Id = "CAMP", ConnectionString = NoServer }), new Settings());
-            ActivityEngine activity = new ActivityEngine(new DialerActivity(engine, out1, new Log()), null, engine);
+            Log log = new Log();
+            ActivityEngine activity = new ActivityEngine(new DialerActivity(engine, out1, log), null, engine);
             // placed as DialLocked places a progressive dial: listed, and its line counted
             Contact contact = new Contact(activity, new ContactInformation { ContactId = "C1" }, "L1") { DialId = "D1" };
             ((SortedList<string, Contact>)Field(activity, "dialing")).Add("D1", contact);
@@ -278,6 +279,11 @@ namespace Tests
                 // the list's update stops at the hidden strings
             }
             Assert.Equal(0, activity.LinesInUse);
+            // a second ending of the removed dial only logs: no rules, agent unlock or status write run again
+            int logged = log.Lines.Count;
+            activity.DialingTerminated(contact, DialDisconnectionReason.LineBusy, null);
+            Assert.Equal(0, activity.LinesInUse);
+            Assert.DoesNotContain(log.Lines.Skip(logged), l => l.StartsWith("While executing"));
         }
 
         [Fact]

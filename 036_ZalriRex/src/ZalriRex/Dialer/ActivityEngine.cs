@@ -1241,6 +1241,7 @@ namespace ZalriRex.Dialer
                             previousDialingLock.ReleaseWriterLock();
                         }
                     }
+                    if (!needUnlock) break;
 
                     // The rules may rewrite the reason and pick the destination to record. The
                     // reason variable is overwritten so SetContactDialingStatus stores the rule's
@@ -1298,6 +1299,7 @@ namespace ZalriRex.Dialer
                             previousDialingLock.ReleaseWriterLock();
                         }
                     }
+                    if (!needUnlock) break;
 
                     // Complete still runs the not-reached rules, but their result is discarded.
                     // The status written below keeps reason Complete.
@@ -1399,6 +1401,7 @@ namespace ZalriRex.Dialer
                             previousDialingLock.ReleaseWriterLock();
                         }
                     }
+                    if (!needUnlock) break;
 
                     // Same-contact redial happens only for contacts that are neither callbacks nor
                     // cancelled. TargetDestination is cleared first so the next Dial is not pinned
