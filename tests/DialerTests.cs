@@ -341,6 +341,8 @@ namespace Tests
             DialerEngine engine = Engine(DataTests.Admin(act, new Campaign { Id = "CAMP", ConnectionString = NoServer, SystemTable = "Sys_1" }), new Settings());
             string select = ((System.Data.IDbCommand)Field(new DialerActivity(engine, act, new Log()).ContactsDataSources[0], "m_RetrievalCommand")).CommandText;
             Assert.Contains("SD.DialingModeOverride as SDDialingModeOverride, SD.VoicemailResource as SDVoicemailResource,", select);
+            // no copied field: the description column is followed by the system columns, with no empty item between
+            Assert.Contains("CD.[Name] as [CDName], SD.DialEndDate", select);
         }
 
         [Fact]
