@@ -39,6 +39,23 @@ namespace Tests
         public string Notes { get; set; }
     }
 
+    /// <summary>A table whose columns take their SQL types from the property types.</summary>
+    [DBSerializable(TableName = "Rates")]
+    public class RateRow
+    {
+        [DBSerializableField(Length = 10)]
+        public string Id { get; set; }
+
+        [DBSerializableField]
+        public double Rate { get; set; }
+
+        [DBSerializableField]
+        public float? Share { get; set; }
+
+        [DBSerializableField]
+        public System.Xml.XmlDocument Doc { get; set; }
+    }
+
     /// <summary>
     /// No SQL Server here: DataManager is run up to the command it sends (its managers' commands
     /// and its table's statements, read through their internal members), then to the refused
@@ -49,13 +66,13 @@ namespace Tests
         private const string NoServer = "Data Source=127.0.0.1,1;Initial Catalog=Calls;Connect Timeout=1";
         private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
-        private static object Get(object o, string name)
+        internal static object Get(object o, string name)
         {
             PropertyInfo p = o.GetType().GetProperty(name, Any);
             return p != null ? p.GetValue(o, null) : o.GetType().GetField(name, Any).GetValue(o);
         }
 
-        private static object Call(object o, string name, params object[] args)
+        internal static object Call(object o, string name, params object[] args)
         {
             return o.GetType().GetMethod(name, Any).Invoke(o, args);
         }
@@ -373,6 +390,26 @@ namespace Tests
             Load(typeof(Agent), held, new object[] { new Agent { Id = "A3" } }, true, added, deleted, updated);
             Assert.Equal(new[] { "deleted a1", "deleted A2" }, events);
             Assert.Equal(new[] { "A3" }, held.Keys);
+        }
+    }
+
+    /// <summary>DataManager and its table against the SQL Server stand-in the server fixture starts.</summary>
+    [Collection("server")]
+    public class DataServerTests
+    {
+        [Fact]
+        public void RowsGoThroughTheServerAsGiven()
+        {
+            DataManager manager = new DataManager(DatabasePurpose.All, null, new DBConnectionProperties(ServerFixture.SqlConnection("Rates")), typeof(RateRow));
+            manager.VerifyAndUpdateStructure();
+            AddManager add = manager.CreateAddManager();
+            add.SetObject(new RateRow { Id = "r1", Rate = 1.25, Share = 0.5f });
+            Assert.Equal(1, add.Execute());
+
+            RetrieveManager retrieve = manager.CreateRetrieveManager();
+            Dictionary<string, RateRow> rows = retrieve.Execute().Cast<RateRow>().ToDictionary(r => r.Id);
+            Assert.Equal(1.25, rows["r1"].Rate);
+            Assert.Equal(0.5f, rows["r1"].Share);
         }
     }
 }

@@ -641,9 +641,8 @@ namespace ZalriRex.Data
                             s = a as DBSerializableFieldAttribute;
 
                             // Variant means no explicit SQL type was given, so one is inferred
-                            // from the property type. float and double map to Int, so fractional
-                            // values lose their fraction. Nullable wrappers also force the column
-                            // to be nullable.
+                            // from the property type. float maps to Real and double to Float.
+                            // Nullable wrappers also force the column to be nullable.
                             if (s.FieldType == SqlDbType.Variant)
                             {
                                 if (p.PropertyType == typeof(string))
@@ -652,10 +651,12 @@ namespace ZalriRex.Data
                                 else if (p.PropertyType == typeof(int) ||
                                     p.PropertyType == typeof(uint) ||
                                     p.PropertyType == typeof(short) ||
-                                    p.PropertyType == typeof(ushort) ||
-                                    p.PropertyType == typeof(float) ||
-                                    p.PropertyType == typeof(double))
+                                    p.PropertyType == typeof(ushort))
                                     s.FieldType = SqlDbType.Int;
+                                else if (p.PropertyType == typeof(float))
+                                    s.FieldType = SqlDbType.Real;
+                                else if (p.PropertyType == typeof(double))
+                                    s.FieldType = SqlDbType.Float;
                                 else if (p.PropertyType == typeof(long) ||
                                     p.PropertyType == typeof(ulong))
                                     s.FieldType = SqlDbType.BigInt;
@@ -667,11 +668,15 @@ namespace ZalriRex.Data
                                 else if (p.PropertyType == typeof(int?) ||
                                     p.PropertyType == typeof(uint?) ||
                                     p.PropertyType == typeof(short?) ||
-                                    p.PropertyType == typeof(ushort?) ||
-                                    p.PropertyType == typeof(float?) ||
-                                    p.PropertyType == typeof(double?))
+                                    p.PropertyType == typeof(ushort?))
                                 {
                                     s.FieldType = SqlDbType.Int;
+                                    s.Nullable = true;
+                                }
+                                else if (p.PropertyType == typeof(float?) ||
+                                    p.PropertyType == typeof(double?))
+                                {
+                                    s.FieldType = p.PropertyType == typeof(float?) ? SqlDbType.Real : SqlDbType.Float;
                                     s.Nullable = true;
                                 }
                                 else if (p.PropertyType == typeof(long?) ||
