@@ -241,6 +241,15 @@ namespace Tests
             Call(table, "PrepareAddCommand", insert, Row, new[] { "Ident" }, true);
             Call(table, "PrepareAddCommand", insert, new CallRow { Site = "S2", AgentId = "b", Duration = 3, Notes = "m" }, new[] { "Ident" }, false);
             Assert.Equal("@Site:NVarChar=S2 @AgentId:NVarChar=b @Duration:Int=3 @Notes:NVarChar=m", Params(insert));
+            // a property left null on the next row goes as null, not as the previous row's value
+            Call(table, "PrepareAddCommand", insert, new CallRow { Site = "S3" }, new[] { "Ident" }, false);
+            Assert.Equal("@Site:NVarChar=S3 @AgentId:NVarChar= @Duration:Int= @Notes:NVarChar=", Params(insert));
+            Call(table, "PrepareDeleteCommand", delete, new CallRow { Site = "S2", AgentId = "b" }, new[] { "Ident" }, false);
+            Assert.Equal("DELETE FROM Calls WHERE Site=@Site AND AgentId=@AgentId AND Duration is null AND Notes is null", delete.CommandText);
+            Assert.Equal("@Site:NVarChar=S2 @AgentId:NVarChar=b", Params(delete));
+            Call(table, "PrepareDeleteCommand", delete, new CallRow { Site = "S3", AgentId = "c", Duration = 3 }, new[] { "Ident" }, false);
+            Assert.Equal("DELETE FROM Calls WHERE Site=@Site AND AgentId=@AgentId AND Duration=@Duration AND Notes is null", delete.CommandText);
+            Assert.Equal("@Site:NVarChar=S3 @AgentId:NVarChar=c @Duration:Int=3", Params(delete));
         }
 
         [Fact]

@@ -499,8 +499,6 @@ namespace ZalriRex.Data
                     if (ignore)
                         continue;
                     objValue = fld.PropertyInfo.GetValue(obj, null);
-                    if (objValue == null)
-                        continue;
                     paramName = "@" + fld.Name;
                     // The reuse path only replaces values of parameters created by an earlier
                     // initialize call on this same command. The name indexer throws if @column is
@@ -582,9 +580,16 @@ namespace ZalriRex.Data
                     if (ignore)
                         continue;
                     objValue = fld.PropertyInfo.GetValue(obj, null);
+                    paramName = "@" + fld.Name;
+                    // A null value is "is null" in the text, with no parameter, so a field that
+                    // changes between null and a value needs the command built again.
+                    if ((objValue == null) == command.Parameters.Contains(paramName))
+                    {
+                        PrepareDeleteCommand(command, obj, ignoreList, true);
+                        return;
+                    }
                     if (objValue == null)
                         continue;
-                    paramName = "@" + fld.Name;
                     command.Parameters[paramName].SqlValue = objValue != null ? objValue : DBNull.Value;
                 }
             }
