@@ -415,10 +415,27 @@ namespace Tests
             add.SetObject(new RateRow { Id = "r1", Rate = 1.25, Share = 0.5f });
             Assert.Equal(1, add.Execute());
 
+            // the insert command reused for a row with a document and no share
+            System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+            doc.LoadXml("<a>1</a>");
+            SqlCommand insert = new SqlCommand();
+            object table = DataTests.Get(manager, "m_Table");
+            DataTests.Call(table, "PrepareAddCommand", insert, new RateRow { Id = "r0", Share = 2 }, new string[0], true);
+            DataTests.Call(table, "PrepareAddCommand", insert, new RateRow { Id = "r2", Rate = 2.5, Doc = doc }, new string[0], false);
+            using (SqlConnection connection = new SqlConnection(ServerFixture.SqlConnection("Rates")))
+            {
+                connection.Open();
+                insert.Connection = connection;
+                Assert.Equal(1, insert.ExecuteNonQuery());
+            }
+
             RetrieveManager retrieve = manager.CreateRetrieveManager();
             Dictionary<string, RateRow> rows = retrieve.Execute().Cast<RateRow>().ToDictionary(r => r.Id);
             Assert.Equal(1.25, rows["r1"].Rate);
             Assert.Equal(0.5f, rows["r1"].Share);
+            Assert.Equal(2.5, rows["r2"].Rate);
+            Assert.Null(rows["r2"].Share);
+            Assert.Equal("<a>1</a>", rows["r2"].Doc.InnerXml);
         }
     }
 }

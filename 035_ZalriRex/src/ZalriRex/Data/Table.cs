@@ -503,7 +503,10 @@ namespace ZalriRex.Data
                     // The reuse path only replaces values of parameters created by an earlier
                     // initialize call on this same command. The name indexer throws if @column is
                     // not in the collection.
-                    command.Parameters[paramName].SqlValue = objValue!=null ? objValue : DBNull.Value;
+                    if (fld.DbType == SqlDbType.Xml)
+                        command.Parameters[paramName].SqlValue = objValue != null ? (objValue as XmlDocument).InnerXml : DBNull.Value;
+                    else
+                        command.Parameters[paramName].SqlValue = objValue!=null ? objValue : DBNull.Value;
                 }
             }
         }
