@@ -269,6 +269,11 @@ namespace Tests
             Assert.Equal("SELECT TOP 5 * FROM Calls WHERE (AgentId=@p0 OR Duration>=@p1) AND Notes is null", command.CommandText);
             Assert.Equal("@p0:NVarChar=o'neil @p1:Int=3", Params(command));
             Assert.Throws<ArgumentException>(() => retrieve.AddFilter("Colour", 1));
+
+            // the order array gives the sort priority, whatever the columns' declaration order
+            SqlCommand ordered = new SqlCommand();
+            Call(Get(Manager(), "m_Table"), "PrepareRetrieveCommand", ordered, 5, null, new[] { "Notes", "AgentId" }, new[] { false }, null);
+            Assert.EndsWith(" ORDER BY Notes DESC, AgentId ASC", ordered.CommandText);
         }
 
         // ---- DBConnectionProperties ----

@@ -785,6 +785,7 @@ namespace ZalriRex.Data
                 return;
             string paramName;
             string ordering=null;
+            string[] orderings = new string[order != null ? order.Length : 0];
             object objValue;
 
             List<string> lstFields = new List<string>();
@@ -837,31 +838,25 @@ namespace ZalriRex.Data
                     {
                         if (order[c].Equals(fld.PropertyInfo.Name))
                         {
-                            if (String.IsNullOrEmpty(ordering))
-                            {
-                                // ORDER BY columns come out in field declaration order, not in the
-                                // order of the order array, because the outer loop walks m_Fields.
-                                // ascending[c] pairs with order[c], and a missing entry means
-                                // ascending. With fields A then B, order {"B","A"} and ascending
-                                // {false}, this gives "ORDER BY A ASC, B DESC". ascending must not
-                                // be null whenever a name in order matches a property.
-                                if (c >= ascending.Length || ascending[c])
-                                    ordering = String.Format("ORDER BY {0} ASC", fld.Name);
-                                else
-                                    ordering = String.Format("ORDER BY {0} DESC", fld.Name);
-                            }
+                            // Each column is kept at its place in the order array, so ORDER BY
+                            // follows the order array, not the field declaration order.
+                            // ascending[c] pairs with order[c], and a missing entry means
+                            // ascending. With fields A then B, order {"B","A"} and ascending
+                            // {false}, this gives "ORDER BY B DESC, A ASC". ascending must not
+                            // be null whenever a name in order matches a property.
+                            if (c >= ascending.Length || ascending[c])
+                                orderings[c] = String.Format("{0} ASC", fld.Name);
                             else
-                            {
-                                if (c >= ascending.Length || ascending[c])
-                                    ordering = String.Format("{0}, {1} ASC", ordering, fld.Name);
-                                else
-                                    ordering = String.Format("{0}, {1} DESC", ordering, fld.Name);
-                            }
+                                orderings[c] = String.Format("{0} DESC", fld.Name);
                             break;
                         }
                     }
                 }
             }
+
+            string[] ordered = Array.FindAll(orderings, o => o != null);
+            if (ordered.Length > 0)
+                ordering = "ORDER BY " + String.Join(", ", ordered);
 
             string[] html = lstFields.ToArray();
             for (int c = 0; c < html.Length; c++)
