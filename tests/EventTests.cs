@@ -239,6 +239,17 @@ namespace Tests
         }
 
         [Fact]
+        public void TheAutoStopOfTheQueueIvrIsReadFromItsOwnSetting()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "elmevex-" + Guid.NewGuid().ToString("N") + ".config");
+            File.WriteAllText(file, "<Settings><Setting name=\"AutoStopQueueIvrAfterAgentProcessing\"><Value value=\"true\" /></Setting>"
+                + "<Setting name=\"SupervisionStateMachineReset\"><Value value=\"false\" /></Setting></Settings>");
+            var config = new ElmeVexConfig(file, true, null, "eventserver");
+            File.Delete(file);
+            Assert.True(config.AutoStopQueueIvrAfterAgentProcessing);
+        }
+
+        [Fact]
         public void CalculatedProductionsStopsAtItsStringTableWhenAFormulaFileIsThere()
         {
             string file = Path.Combine(Path.GetTempPath(), "formulas-" + Guid.NewGuid().ToString("N") + ".xml");

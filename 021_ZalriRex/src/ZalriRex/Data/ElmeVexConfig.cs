@@ -1132,7 +1132,7 @@ DescriptionAttribute("Time until Zero Handling Notification(QueueTime not update
 
             bsupervisionDispatchPeakValue = ReadBoolValue(doc, "//Settings/Setting[@name='SupervisionDispatchPeakValue']/Value", true);
 
-            value = doc.SelectSingleNode("//Settings/Setting[@name='SupervisionStateMachineReset']/Value");
+            value = doc.SelectSingleNode("//Settings/Setting[@name='AutoStopQueueIvrAfterAgentProcessing']/Value");
             autoStopQueueIvrAfterAgentProcessing = false;
             if (value != null)
             {
