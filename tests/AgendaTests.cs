@@ -339,19 +339,6 @@ namespace Tests
             Assert.Contains("Internal error!", result);
         }
 
-        /// <summary>A request that keeps the status it is rejected with.</summary>
-        private sealed class Rejected : System.Runtime.Remoting.Proxies.RealProxy
-        {
-            public int Status;
-            public Rejected() : base(typeof(IHttpRequest)) { }
-            public override System.Runtime.Remoting.Messaging.IMessage Invoke(System.Runtime.Remoting.Messaging.IMessage msg)
-            {
-                var call = (System.Runtime.Remoting.Messaging.IMethodCallMessage)msg;
-                if (call.MethodName == "Reject") Status = (int)call.Args[0];
-                return new System.Runtime.Remoting.Messaging.ReturnMessage(null, null, 0, call.LogicalCallContext, call);
-            }
-        }
-
         [Fact]
         public void AppointmentByGuidWithoutMemberIsAParameterError()
         {
@@ -359,7 +346,7 @@ namespace Tests
             app.GetType().GetField("adminAccess", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(app, DataTests.Admin(new AppointmentsContext { Id = "C1" }));
             foreach (string name in new[] { "E", "G" })
             {
-                var request = new Rejected();
+                var request = new ApiRuleTests.Rejected();
                 app.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(IHttpRequest), typeof(bool), typeof(AppointmentsMember), typeof(SortedDictionary<string, string>) }, null)
                     .Invoke(app, new object[] { request.GetTransparentProxy(), false, null, new SortedDictionary<string, string> { { "guid", "g1" }, { "refcontext", "C1" } } });
                 Assert.Equal(400, request.Status);
@@ -375,7 +362,7 @@ namespace Tests
             foreach (string name in new[] { "D", "F" })
                 foreach (string[] given in new[] { new[] { "refmember", "M1" }, new[] { "refcontext", "none" }, new[] { "refcontext", "C1" } })
                 {
-                    var request = new Rejected();
+                    var request = new ApiRuleTests.Rejected();
                     var parameters = new SortedDictionary<string, string> { { "start", "1767600000000" }, { "end", "1767601800000" }, { "description", "d" }, { "info", "i" }, { given[0], given[1] } };
                     app.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(IHttpRequest), typeof(bool), typeof(AppointmentsMember), typeof(SortedDictionary<string, string>) }, null)
                         .Invoke(app, new object[] { request.GetTransparentProxy(), false, null, parameters });

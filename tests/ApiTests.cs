@@ -354,7 +354,7 @@ namespace Tests
         }
 
         /// <summary>A request that keeps the status it is rejected with.</summary>
-        private sealed class Rejected : System.Runtime.Remoting.Proxies.RealProxy
+        internal sealed class Rejected : System.Runtime.Remoting.Proxies.RealProxy
         {
             public int Status;
             public Rejected() : base(typeof(IHttpRequest)) { }
