@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 
+using ZalriRex.ApplicationServer.Formatting;
 using ZalriRex.Tools.Communications;
 using ZalriRex.Tools.Threading;
 
@@ -33,6 +34,12 @@ namespace ZalriRex.Dispatcher
 		/// set; only one request may be pending at a time.
 		/// </summary>
 		private string m_LastResult = null;
+		/// <summary>
+		/// The raw bytes that a "+n" reply announces, and how many of them have come in; the
+		/// response event is set once they all have.
+		/// </summary>
+		private byte[] m_LastData = null;
+		private int m_LastDataCount = 0;
 		/// <summary>
 		/// Starts signalled, so nothing waits on it until BeginExecute resets it before sending.
 		/// </summary>
@@ -267,6 +274,18 @@ namespace ZalriRex.Dispatcher
 			{
 				if(tokens.Length>1) m_LastResult = tokens[1];
 				else m_LastResult = null;
+				// A "+n" value announces n raw bytes, here on the reader thread, before the next
+				// line is read; OnDataReceived completes the reply once they have come in.
+				string[] parms = tokens.Length>1 ? tokens[1].Split(new char[] { ' ' },2, StringSplitOptions.RemoveEmptyEntries) : new string[0];
+				int rawLength;
+				m_LastData = null;
+				if(parms.Length>1 && parms[1][0]=='+' && Int32.TryParse(parms[1].Substring(1),out rawLength) && rawLength>0)
+				{
+					m_LastData = new byte[rawLength];
+					m_LastDataCount = 0;
+					m_Client.ExpectRawData(rawLength);
+					return;
+				}
 				m_ResponseEvent.Set();
 			}
 			else if(String.Compare(tokens[0],"err",StringComparison.OrdinalIgnoreCase)==0)
@@ -402,6 +421,11 @@ namespace ZalriRex.Dispatcher
 
 		private void OnDataReceived(byte[] data,int offset,int count)
 		{
+			// Raw bytes of a reply are kept for its caller; those of an event are not.
+			if(m_LastData==null || m_LastDataCount>=m_LastData.Length) return;
+			Array.Copy(data,offset,m_LastData,m_LastDataCount,count);
+			m_LastDataCount += count;
+			if(m_LastDataCount>=m_LastData.Length) m_ResponseEvent.Set();
 		}
 
 		// send execution command
@@ -580,19 +604,35 @@ namespace ZalriRex.Dispatcher
 			}
 
 			cmd = String.Format("get {0} {1} {2}\r\n",(int)item,itemId,key);
-			// Fetch from remote dispatcher
-			string res = Execute(cmd);
+			// Fetch from remote dispatcher; the reply's raw bytes are taken under the same lock.
+			string res;
+			byte[] data;
+			lock(m_ResponseEvent)
+			{
+				res = Execute(cmd);
+				data = m_LastData;
+			}
 			// Returns boxed false, not null, when no reply text came back.
 			if(res==null) return false;
 			string[] tokens = res.Split(new char[] { ' ' },2, StringSplitOptions.RemoveEmptyEntries);
 			// Check on value when provided
 			if(tokens.Length>1)
 			{
-				// A "+n" value announces n raw bytes; oValue stays null and that null is what gets
-				// cached.
+				// A "+n" value came with n raw bytes, which hold the serialized value.
 				if(tokens[1][0]=='+')
 				{
-					m_Client.ExpectRawData(Convert.ToInt32(tokens[1].Substring(1)));
+					if(data!=null)
+					{
+						FormatterTool tool = FormatterTool.GetFromPool();
+						try
+						{
+							oValue = tool.Deserialize(data);
+						}
+						finally
+						{
+							FormatterTool.ReleaseToPool(tool);
+						}
+					}
 				}
 				else
 				{
